@@ -1,0 +1,48 @@
+namespace ValdeRo.Model.NH
+{
+    public enum ShortcutLinkAccess
+    {
+        /// <summary>
+        /// NoAccess is 0 and so is the default value.
+        /// </summary>
+        NoAccess = 0,
+        CanView = 1,
+        CanEdit = 2,
+    }
+
+    public enum UserStatus
+    {
+        PrototypeOwner = 0,
+        WorkspaceOwner = 1,
+        SharedUser = 2,
+        IssueOwner = 3,
+        ThreadMember = 4,
+        Mentioned = 5,
+        Visitor = 6,
+    }
+
+    public enum RedirectType
+    {
+        /// <summary>
+        /// Numbering starts at 1, so the default value 0 is no member; later members count up
+        /// implicitly as 2 and 3.
+        /// </summary>
+        HttpRedirect = 1,
+        ContentMapping,
+        Proxy,
+    }
+
+    public enum NotificationSourceType
+    {
+        /// <summary>
+        /// Versions takes 1 implicitly; Shortcuts is pinned to 3, which leaves 2 unused, and the
+        /// following members take 4, 5 and 6.
+        /// </summary>
+        Discussions = 0,
+        Versions,
+        Shortcuts = 3,
+        DiskoMentions,
+        ProjectStatusChanged,
+        ProjectAssigneeChanged
+    }
+}

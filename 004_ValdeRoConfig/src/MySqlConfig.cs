@@ -1,0 +1,22 @@
+namespace ValdeRo.Config;
+
+public class MySqlConfig : DatabaseConfig
+{
+    public override DbDialect Dialect => DbDialect.MySql;
+    public override string IfFunction => "IF";
+    public override string NHibernateDialect => "NHibernate.Dialect.MySQL8Dialect";
+    /// <summary>
+    /// Driver and provider are given as assembly-qualified type names, so they are resolved by
+    /// reflection at runtime.
+    /// </summary>
+    public override string ConnectionDriver => "AxShare.Model.NH.MySqlConnectorDriver, AxShare.Model.NH";
+    public override string ConnectionProvider => "AxShare.Model.NH.DynamicConnectionProvider, AxShare.Model.NH";
+}
+
+public class ProfiledMySqlConfig : MySqlConfig
+{
+    /// <summary>
+    /// Only the driver differs from MySqlConfig, so the dialect and the provider are inherited.
+    /// </summary>
+    public override string ConnectionDriver => "AxShare.Model.NH.ProfiledMySqlConnectorDriver, AxShare.Model.NH";
+}

@@ -1,0 +1,108 @@
+using System;
+using ValdeRo.Config;
+using System.IO;
+using System.Threading;
+using NotificationEmailer;
+
+namespace NotificationEmailer
+{
+    public static class Utility
+    {
+        public static void AddLog(string data)
+        {
+            try
+            {
+
+                RetryAction(async () =>
+                {
+                    // The key has no zero padding, as in notifications/year/month/day, with one
+                    // file per UTC day.
+                    var fileName = string.Format("notifications/{0}/{1}/{2}", DateTime.UtcNow.Year,
+                        DateTime.UtcNow.Month, DateTime.UtcNow.Day);
+                    var fileBucket = AxConfig.Current.LogFileBucket;
+                    var fileExits = await AxStorage.ExistsAsync(fileName, fileBucket);
+                    // Appends by downloading the whole file and uploading it again with the new
+                    // line after a newline. An empty or missing file gets the line alone, with no
+                    // leading newline.
+                    var currText = fileExits ? await AxStorage.DownloadFileToStringAsync(fileBucket, fileName) : "";
+
+
+                    await AxStorage.UploadStringToFileAsync(currText == "" ? data : $"{currText}\n{data}", fileBucket,
+                        fileName);
+                });
+            }
+            catch (Exception e)
+            {
+                AddLogToDisk($"[ERROR] Adding log failed! {e}");
+            }
+        }
+
+        public static void AddLogToDisk(string data)
+        {
+            Console.Write(data);
+            var directory = $"{Program.GetCurrentDirectory()}\\logs";
+            var date = $"\\{DateTime.UtcNow.Year}_{DateTime.UtcNow.Month}_{DateTime.UtcNow.Day}.txt";
+            if (!File.Exists(directory))
+            {
+                Directory.CreateDirectory(directory);
+            }
+
+            // The file name is year_month_day.txt in UTC, without zero padding. StreamWriter in
+            // append mode creates the file if it is missing.
+            directory += date;
+            StreamWriter sw = new StreamWriter(directory, true);
+            sw.WriteLine(data);
+            sw.Close();
+        }
+
+        /// <summary>
+        /// Makes one first attempt plus up to numRetries retries, so the default of 3 allows four
+        /// attempts in all, each failure but the last followed by a retryTimeout pause.
+        /// </summary>
+        public static void RetryAction(Action action, int numRetries = 3, int retryTimeout = 500,
+            Func<Exception, bool> retryExhausted = null)
+        {
+            if (action == null)
+            {
+                throw new ArgumentNullException("action");
+            }
+
+            do
+            {
+                try
+                {
+                    action.Invoke();
+                    return;
+                }
+                catch (Exception ex)
+                {
+                    if (numRetries <= 0)
+                    {
+                        AddLog("RetryAction exhausted: " + ex);
+
+                        if (retryExhausted != null)
+                        {
+                            if (retryExhausted(ex))
+                            {
+                                return;
+                            }
+                        }
+
+                        // Rethrows with the original stack unless retryExhausted returned true for
+                        // this exception.
+                        throw;
+                    }
+
+                    if (retryTimeout > 0)
+                    {
+                        Thread.Sleep(retryTimeout);
+                    }
+
+                    // Logs the count remaining before the post-decrement, so the default logs 3,
+                    // 2, 1.
+                    AddLog("RetryAction: " + numRetries + " " + ex);
+                }
+            } while (numRetries-- > 0);
+        }
+    }
+}

@@ -1,0 +1,19 @@
+using ValdeRo.Config;
+using zalledor.Utils;
+using Microsoft.AspNetCore.Mvc;
+using ValdeRo.Shared.Models;
+
+namespace zalledor.Controllers
+{
+    public class CatchAllController : Controller
+    {
+        public ActionResult Index()
+        {
+            if (AxConfig.Current.AccountServiceOnly)
+            {
+                return Redirect(SsoId.Main.ToUrl(HttpContext));
+            }
+            return View("Show_NotFound");
+        }
+    }
+}

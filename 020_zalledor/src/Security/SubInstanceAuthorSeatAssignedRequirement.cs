@@ -1,0 +1,19 @@
+using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.Mvc.Filters;
+using ValdeRo.Model;
+using ValdeRo.Model.NH;
+using ValdeRo.Shared.Models;
+using zalledor.Services.Interfaces;
+using zalledor.Services;
+using zalledor.Utils;
+using Microsoft.AspNetCore.Http;
+
+
+namespace zalledor.Security;
+/// <summary>
+/// Met when the user has an Author seat, or when the organization is on the free plan.
+/// </summary>
+class SubInstanceAuthorSeatAssignedRequirement : IAuthorizationRequirement
+{
+}

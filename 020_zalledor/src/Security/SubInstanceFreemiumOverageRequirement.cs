@@ -1,0 +1,20 @@
+using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.Mvc.Filters;
+using ValdeRo.Model;
+using ValdeRo.Model.NH;
+using ValdeRo.Shared.Models;
+using zalledor.Services.Interfaces;
+using zalledor.Services;
+using zalledor.Utils;
+using Microsoft.AspNetCore.Http;
+
+
+namespace zalledor.Security;
+/// <summary>
+/// Met when the organization is a sub-instance, is subscribed or is within the free-plan file
+/// limits.
+/// </summary>
+class SubInstanceFreemiumOverageRequirement : IAuthorizationRequirement
+{
+}

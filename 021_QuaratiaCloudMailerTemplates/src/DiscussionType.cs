@@ -1,0 +1,11 @@
+namespace Quaratia.Cloud.Mailer.Templates
+{
+    /// <summary>
+    /// Kind of discussion item; Comment decides the "Replied to" and deleted-comment wording.
+    /// </summary>
+    public enum DiscussionType
+    {
+        Issue = 0,
+        Comment = 1,
+    }
+}

@@ -9,7 +9,8 @@ public enum DateFilterTypes
 public enum UserFilterTypes
 {
     CreatedBy,
-    LastModifiedBy
+    LastModifiedBy,
+    ModifiedBy = LastModifiedBy
 }
 
 // Type of feedback
@@ -39,7 +40,14 @@ public enum SearchField
     /// DeepSearch currently equals PageText alone, so it is a subset of TextSearch.
     /// </summary>
     DeepSearch = PageText,
-    All = Shortcut | NodeName | PageName | PageText | CommentText | NoteText | Subtitle
+    All = Shortcut | NodeName | PageName | PageText | CommentText | NoteText | Subtitle,
+    ProjectName = NodeName,
+    RpPageName = PageName,
+    Issues = CommentText,
+    PublishNotes = NoteText,
+    CommentsAndNotes = CommentText | NoteText,
+    Updated = Subtitle,
+    Default = All
 }
 
 public enum FragmentType
@@ -63,5 +71,10 @@ public enum SearchSort
     CreatedDesc,
     CreatedAsc,
     ModifiedDesc,
-    ModifiedAsc
+    ModifiedAsc,
+    CreatedOnDescending = CreatedDesc,
+    CreatedOnAscending = CreatedAsc,
+    ModifiedOnDescending = ModifiedDesc,
+    ModifiedOnAscending = ModifiedAsc,
+    Default = Relevance
 }

@@ -21,5 +21,8 @@ public enum RequestType
     Convert,
     // Represents marking a file—and all of its descendents—for deletion.
     MarkDeleted,
-    Delete
+    Delete,
+    Modify = Update,
+    Rename = Move,
+    Remove = Delete
 }

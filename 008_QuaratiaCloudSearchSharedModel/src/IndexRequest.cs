@@ -33,8 +33,10 @@ public abstract record IndexRequest
     
     
     /// <summary>
-    /// Required but nullable, so callers must set it explicitly even when it is null.
+    /// Required but nullable, so callers must set it explicitly even when it is null; it is written
+    /// even when null, since a reader rejects a message without it.
     /// </summary>
+    [JsonIgnore(Condition = JsonIgnoreCondition.Never)]
     public required Guid? OrganizationId { get; init; }
 
     public required Guid FilesystemId { get; init; }
@@ -76,8 +78,26 @@ public abstract record IndexRequest
     protected IndexRequest(IndexRequest original) : base()
     {
         // A copy made with a with-expression gets a fresh timestamp instead of keeping the
-        // original's, and none of the fields are copied here.
+        // original's.
         this.Timestamp = DateTime.UtcNow.Ticks;
+        this.RequestType = original.RequestType;
+        this.Id = original.Id;
+        this.OrganizationId = original.OrganizationId;
+        this.FilesystemId = original.FilesystemId;
+        this.Shortcut = original.Shortcut;
+        this.ShortcutId = original.ShortcutId;
+        this.FileType = original.FileType;
+        this.CreatedOn = original.CreatedOn;
+        this.CreatedBy = original.CreatedBy;
+        this.CreatedByEmail = original.CreatedByEmail;
+        this.ModifiedOn = original.ModifiedOn;
+        this.ModifiedBy = original.ModifiedBy;
+        this.ModifiedByEmail = original.ModifiedByEmail;
+        this.Status = original.Status;
+        this.StatusModifiedOn = original.StatusModifiedOn;
+        this.Assignee = original.Assignee;
+        this.AssigneeModifiedOn = original.AssigneeModifiedOn;
+        this.DeletedOn = original.DeletedOn;
     }
 
     protected IndexRequest()

@@ -9,10 +9,15 @@ public enum NodeType
     Folder,
     File,
     WorkspaceRoot,
-    OrganizationRoot
+    OrganizationRoot,
+    Shortcut,
+    Project = File,
+    Filesystem = WorkspaceRoot,
+    Workspace = WorkspaceRoot,
+    Organization = OrganizationRoot
 }
 
-public enum PageType { Rp, Canvas, Doc, Artboard }
+public enum PageType { Rp, Canvas, Doc, Artboard, RpFile = Rp, PrototypeAndDesign = Rp, Prototype = Canvas, FlowDocument = Doc, ExineFormPage = Artboard }
 public enum ShortcutType
 {
     Rp,
@@ -28,5 +33,6 @@ public enum ShortcutType
     Document,
     Design,
     Bookmark,
-    Filesystem
+    Filesystem,
+    QuaratiaLibraryPackage = Lib
 }

@@ -336,7 +336,7 @@ public static class Parser {
   /// Terminal tokens of the formula language. The tag doubles as the parser's terminal index, and
   /// only the cases with tags 19 to 25 carry a payload.
   /// </summary>
-  [CompilationMapping(SourceConstructFlags.UnionType)]
+  [CompilationMapping(SourceConstructFlags.SumType)]
   [Serializable]
   [StructLayout(LayoutKind.Auto, CharSet = CharSet.Auto)]
   [DebuggerDisplay("{__DebugDisplay(),nq}")]
@@ -814,7 +814,7 @@ public static class Parser {
   /// Tag-only identifiers of terminals. Equality, ordering and hashing use the tag alone.
   /// </summary>
   [Serializable]
-  [CompilationMapping(SourceConstructFlags.UnionType)]
+  [CompilationMapping(SourceConstructFlags.SumType)]
   [StructLayout(LayoutKind.Auto, CharSet = CharSet.Auto)]
   [DebuggerDisplay("{__DebugDisplay(),nq}")]
   public sealed class tokenId : IEquatable<tokenId>, IStructuralEquatable, IComparable<tokenId>, System.IComparable, IStructuralComparable {
@@ -1111,7 +1111,7 @@ public static class Parser {
   /// Identifiers of the grammar's nonterminals, one per group in prodIdxToNonTerminal.
   /// </summary>
   [Serializable]
-  [CompilationMapping(SourceConstructFlags.UnionType)]
+  [CompilationMapping(SourceConstructFlags.SumType)]
   [StructLayout(LayoutKind.Auto, CharSet = CharSet.Auto)]
   [DebuggerDisplay("{__DebugDisplay(),nq}")]
   public sealed class nonTerminalId : IEquatable<nonTerminalId>, IStructuralEquatable, IComparable<nonTerminalId>, System.IComparable, IStructuralComparable {

@@ -1648,6 +1648,14 @@ public static class Tokens
             // not an expr throws InvalidCastException; it does not compare as unequal.
             return CompareTo((Tokens.expr)obj);
         }
+
+        /// <summary>
+        /// CompareCases compares floats through the generic comparer itself, so comp is not needed.
+        /// </summary>
+        public int CompareTo(object obj, IComparer comp)
+        {
+            return CompareTo((Tokens.expr)obj);
+        }
         
         /// <summary>
         /// Structural hash. It starts from the tag and folds in each field, last field first, as
@@ -2162,6 +2170,69 @@ public static class Tokens
         {
             return (obj is Tokens.expr other) ? Equals(other) : false;
         }
+
+        /// <summary>
+        /// Same case and equal fields, each compared through comp; child nodes, positions and
+        /// argument lists come back through their own Equals(object, comp).
+        /// </summary>
+        public bool Equals(Tokens.expr obj, IEqualityComparer comp)
+        {
+            if (obj == null || _tag != obj._tag)
+            {
+                return false;
+            }
+
+            object[] fields = Fields(), others = obj.Fields();
+
+            for (var i = 0; i < fields.Length; i++)
+            {
+                if (!comp.Equals(fields[i], others[i]))
+                {
+                    return false;
+                }
+            }
+
+            return true;
+        }
+
+        /// <summary>
+        /// Structural equality in which a NaN float equals itself, as F# gives Equals.
+        /// </summary>
+        public bool Equals(Tokens.expr obj)
+        {
+            return Equals(obj, LanguagePrimitives.GenericEqualityERComparer);
+        }
+
+        private object[] Fields() => this switch
+        {
+            Item x => new object[] { x.item1, x.item2 },
+            TargetItem x => new object[] { x.item1, x.item2 },
+            Val x => new object[] { x.item1, x.item2 },
+            String x => new object[] { x.item },
+            Int x => new object[] { x.item },
+            Float x => new object[] { x.item },
+            Boolean x => new object[] { x.item },
+            Paren x => new object[] { x.item },
+            Positive x => new object[] { x.item },
+            Negative x => new object[] { x.item },
+            Not x => new object[] { x.item },
+            Plus x => new object[] { x.item1, x.item2 },
+            Minus x => new object[] { x.item1, x.item2 },
+            Times x => new object[] { x.item1, x.item2 },
+            Divide x => new object[] { x.item1, x.item2 },
+            Modulo x => new object[] { x.item1, x.item2 },
+            Equal x => new object[] { x.item1, x.item2 },
+            NotEqual x => new object[] { x.item1, x.item2 },
+            LessThan x => new object[] { x.item1, x.item2 },
+            LessThanEqual x => new object[] { x.item1, x.item2 },
+            GreaterThan x => new object[] { x.item1, x.item2 },
+            GreaterThanEqual x => new object[] { x.item1, x.item2 },
+            And x => new object[] { x.item1, x.item2 },
+            Or x => new object[] { x.item1, x.item2 },
+            FuncCall x => new object[] { x.item1, x.item2, x.item3 },
+            PropCall x => new object[] { x.item1, x.item2 },
+            _ => new object[0],
+        };
 
         /// <summary>
         /// Debugger proxy. It shows the case fields under their Item names, while the backing

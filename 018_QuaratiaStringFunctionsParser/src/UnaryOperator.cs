@@ -1,0 +1,9 @@
+namespace Quaratia.StringFunctionsParser
+{
+    public enum UnaryOperator
+    {
+        POSITIVE,
+        NEGATIVE,
+        NOT
+    }
+}

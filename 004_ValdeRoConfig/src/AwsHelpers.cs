@@ -42,7 +42,7 @@ namespace ValdeRo.Config
                 // [~/.aws/preferences] file or by editing the .csproj
                 return new AWSOptions
                 {
-                    DefaultConfigurationMode = DefaultConfigurationMode.Legacy,
+                    DefaultConfigurationMode = DefaultConfigurationMode.Standard,
                     Region = regionEndpoint
                 };
             }
@@ -85,7 +85,7 @@ namespace ValdeRo.Config
             // configured.
             return new AWSOptions
             {
-                DefaultConfigurationMode = DefaultConfigurationMode.Legacy,
+                DefaultConfigurationMode = DefaultConfigurationMode.Standard,
                 Credentials = awsCredentials,
                 Profile = axAppProfile.Name,
                 Region = axAppProfile.Region // getting region from aws profile (if set)

@@ -46,7 +46,7 @@ public static class AxStorage
 
     public static Task DeleteFolderAsync(string bucket, string key, bool recursive = true) => Provider.DeleteFolderAsync(bucket, key, recursive);
 
-    public static Task UploadFileAsync(string filename, string bucket, string key, bool publicRead) => Provider.UploadFileAsync(filename, bucket, key, publicRead);
+    public static Task UploadFileAsync(string filename, string bucket, string key, bool publicRead = false) => Provider.UploadFileAsync(filename, bucket, key, publicRead);
 
     public static Task UploadStringToFileAsync(string data, string bucket, string key) => Provider.UploadStringToFileAsync(data, bucket, key);
 
@@ -75,11 +75,11 @@ public static class AxStorage
         => Provider.DownloadFileToStringAsync(bucket, key);
 
     /// <summary>
-    /// readOnly defaults to false here. The tuple also carries the stored name, which may be null.
+    /// readOnly defaults to false here. The tuple also carries the content type, which may be null.
     /// </summary>
-    public static Task<(MemoryStream FileStream, string? Name)> DownloadFileToStreamAsync(string bucket, string key, bool readOnly = false) 
+    public static Task<(MemoryStream Stream, string? ContentType)> DownloadFileToStreamAsync(string bucket, string key, bool readOnly = false) 
         => Provider.DownloadFileToStreamAsync(bucket, key, readOnly);
-    public static Task<(MemoryStream FileStream, string? Name)> DownloadFileToStreamAsyncCancellable(string bucket, string key, CancellationToken cancelToken)
+    public static Task<(MemoryStream Stream, string? ContentType)> DownloadFileToStreamAsyncCancellable(string bucket, string key, CancellationToken cancelToken)
         => Provider.DownloadFileToStreamAsyncCancellable(bucket, key, cancelToken);
     /// <summary>
     /// Ranged download of length bytes starting at startPosition. It returns only the stream, with

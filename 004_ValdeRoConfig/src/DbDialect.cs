@@ -8,5 +8,9 @@ public enum DbDialect {
     /// Order matters if values are stored as numbers.
     /// </summary>
     MySql,
-    SqlServer
+    SqlServer,
+    // Other names callers use for the same two engines; MariaDB is served by the MySQL dialect.
+    MySQL = MySql,
+    MariaDB = MySql,
+    MsSql = SqlServer
 }

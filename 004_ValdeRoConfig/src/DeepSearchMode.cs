@@ -23,5 +23,20 @@ public enum DeepSearchMode {
     /// <summary>
     /// Deep search is additionally controllable from the UI - the user can choose to enable/disable deep search mode.
     /// </summary>
-    Enabled
+    Enabled,
+
+    /// <summary>
+    /// Same as Disabled: no search queue or search cluster client is set up.
+    /// </summary>
+    None = Disabled,
+
+    /// <summary>
+    /// Deep search runs on the AWS-hosted search cluster; whether a user gets it follows the per-user flag.
+    /// </summary>
+    AWS,
+
+    /// <summary>
+    /// Search indexing runs, but deep search results are not offered to users.
+    /// </summary>
+    FramesOnly
 }

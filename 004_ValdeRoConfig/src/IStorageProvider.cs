@@ -42,11 +42,11 @@ public interface IStorageProvider {
     Task<string> DownloadFileToStringAsync(string bucket, string key);
 
     /// <summary>
-    /// The string in the tuple comes back alongside the downloaded stream.
+    /// The content type in the tuple comes back alongside the downloaded stream.
     /// </summary>
-    Task<(MemoryStream, string)> DownloadFileToStreamAsync(string bucket, string key, bool readOnly = false);
+    Task<(MemoryStream Stream, string ContentType)> DownloadFileToStreamAsync(string bucket, string key, bool readOnly = false);
 
-    Task<(MemoryStream, string)> DownloadFileToStreamAsyncCancellable(string bucket, string key, CancellationToken cancelToken);
+    Task<(MemoryStream Stream, string ContentType)> DownloadFileToStreamAsyncCancellable(string bucket, string key, CancellationToken cancelToken);
 
     Task<MemoryStream> DownloadFileToStreamAsync(string bucket, string key, long startPosition, long length);
 
@@ -56,7 +56,7 @@ public interface IStorageProvider {
 
     Task<string> DownloadResourceFileToStringAsync(string srcKey);
 
-    Task<(Stream, string)> DownloadResourceFileAsync(string srcKey);
+    Task<(Stream Stream, string ContentType)> DownloadResourceFileAsync(string srcKey);
 
     Task CleanupEmptyFoldersAsync(string bucket, string folder);
 

@@ -9,8 +9,8 @@ public class MySqlConfig : DatabaseConfig
     /// Driver and provider are given as assembly-qualified type names, so they are resolved by
     /// reflection at runtime.
     /// </summary>
-    public override string ConnectionDriver => "AxShare.Model.NH.MySqlConnectorDriver, AxShare.Model.NH";
-    public override string ConnectionProvider => "AxShare.Model.NH.DynamicConnectionProvider, AxShare.Model.NH";
+    public override string ConnectionDriver => "ValdeRo.Model.NH.MySqlConnectorDriver, ValdeRo.Model.NH";
+    public override string ConnectionProvider => "ValdeRo.Model.NH.DynamicConnectionProvider, ValdeRo.Model.NH";
 }
 
 public class ProfiledMySqlConfig : MySqlConfig
@@ -18,5 +18,5 @@ public class ProfiledMySqlConfig : MySqlConfig
     /// <summary>
     /// Only the driver differs from MySqlConfig, so the dialect and the provider are inherited.
     /// </summary>
-    public override string ConnectionDriver => "AxShare.Model.NH.ProfiledMySqlConnectorDriver, AxShare.Model.NH";
+    public override string ConnectionDriver => "ValdeRo.Model.NH.ProfiledMySqlConnectorDriver, ValdeRo.Model.NH";
 }

@@ -1824,6 +1824,10 @@ namespace ValdeRo.Config
     {
         FileSystem,
         S3,
-        Database
+        Database,
+        InMemory,
+        // Shorter names callers use for the same stores.
+        File = FileSystem,
+        Db = Database
     }
 }

@@ -417,4 +417,12 @@ public class S3Storage : IStorageProvider
     {
         return Task.CompletedTask;
     }
+
+    public async Task<DateTime> GetFileCreationTime(string bucket, string key)
+    {
+        // S3 keeps no creation time; an object is written whole, so its last write is taken, as
+        // FileStorage does.
+        var response = await _Client.GetObjectMetadataAsync(bucket, key);
+        return response.LastModified.GetValueOrDefault().ToUniversalTime();
+    }
 }

@@ -9,6 +9,7 @@ namespace ValdeRo.Config.Utils;
 public interface IMetricsService {
   Task LogMetricAsync(string ns, string metricName, string unit = "Count", long value = 1L);
   Task LogMetricAsync(string ns, params MetricDatum[] data);
+  Task LogMetricAsync(string ns, params (string, int)[] data);
 }
 
 public class CloudWatchMetricsService : IMetricsService {
@@ -108,7 +109,7 @@ public static class Metrics {
       MetricName = name,
       Timestamp = DateTime.UtcNow,
       Dimensions = new List<Dimension> {
-        new Dimension { Name = "Host", Value = AxConfig.Current.ValdeRoHost! }
+        new Dimension { Name = "Host", Value = AxConfig.Current.AxShareHost! }
       },
       Unit = StandardUnit.Count,
       Value = value
@@ -123,7 +124,7 @@ public static class Metrics {
       {
         new Dimension {
           Name = "Host",
-          Value = AxConfig.Current.ValdeRoHost + "-" + hostSubType
+          Value = AxConfig.Current.AxShareHost + "-" + hostSubType
         }
       },
       Unit = metricUnit,

@@ -129,7 +129,7 @@ namespace ValdeRo.Model.NH
                 Type = eventToLog.Type,
                 EventData = eventToLog.EventData
             };
-            var dynamo = new DynamoDBContext(ValdeRo.Config.AwsHelpers.DyanmoDbClient());
+            var dynamo = new DynamoDBContext(ValdeRo.Config.AwsHelpers.DynamoDbClient());
             
             var opConfig = new DynamoDBOperationConfig
             {
@@ -145,7 +145,7 @@ namespace ValdeRo.Model.NH
         public async Task<IList<ActivityEvent>> GetEventsForFilesystems(IList<Guid> filesystemIds, ISession session, int numberOfItems, DateTime? lessThanDate, DateTime? greaterThanDate)
         {
             var fetchTasks = new List<Task<List<DynamoEvent>>>();
-            var dynamo = new DynamoDBContext(AwsHelpers.DyanmoDbClient());
+            var dynamo = new DynamoDBContext(AwsHelpers.DynamoDbClient());
             foreach (var filesystemId in filesystemIds)
             {
                 var queryFilter = new QueryFilter();

@@ -256,7 +256,7 @@ namespace ValdeRo.Model.NH
             });
         }
 
-        public async Task<(MemoryStream stream, string mimeType)> DownloadFileToStreamAsync(string bucket, string key, bool readOnly = false)
+        public async Task<(MemoryStream Stream, string ContentType)> DownloadFileToStreamAsync(string bucket, string key, bool readOnly = false)
         {
             return await Task.Run(async () =>
             {
@@ -301,7 +301,7 @@ namespace ValdeRo.Model.NH
             });
         }
 
-        public Task<(MemoryStream stream, string mimeType)> DownloadFileToStreamAsyncCancellable(string bucket, string key, System.Threading.CancellationToken cancelToken)
+        public Task<(MemoryStream Stream, string ContentType)> DownloadFileToStreamAsyncCancellable(string bucket, string key, System.Threading.CancellationToken cancelToken)
         {
             // The cancel token is not used; the call always runs to completion.
             return DownloadFileToStreamAsync(bucket, key);
@@ -366,10 +366,10 @@ namespace ValdeRo.Model.NH
             return await DownloadFileToStringAsync(AxConfig.Current.S3ResourcesBucket, srcKey);
         }
 
-        public async Task<(Stream contentStream, string mimeType)> DownloadResourceFileAsync(string srcKey)
+        public async Task<(Stream Stream, string ContentType)> DownloadResourceFileAsync(string srcKey)
         {
             var file = await DownloadFileToStreamAsync(AxConfig.Current.S3ResourcesBucket, srcKey);
-            return (file.stream, file.mimeType);
+            return (file.Stream, file.ContentType);
         }
 
         /// <summary>

@@ -45,4 +45,37 @@ namespace ValdeRo.Model.NH
         ProjectStatusChanged,
         ProjectAssigneeChanged
     }
+
+    /// <summary>
+    /// What a mention was written in.
+    /// </summary>
+    public enum MentionSourceType
+    {
+        Issue,
+        Comment,
+        DiskoAnnotation,
+        DiskoComment,
+    }
+
+    /// <summary>
+    /// Which IconData fields describe the icon: a library icon (IconId, colors), a native emoji
+    /// (Native) or an uploaded image (ImageHash, ContentType).
+    /// </summary>
+    public enum IconType
+    {
+        Icon,
+        Native,
+        UploadedImage,
+        CustomImage = UploadedImage,
+    }
+
+    /// <summary>
+    /// Which IconData fields describe the banner: a color or an uploaded image.
+    /// </summary>
+    public enum BannerType
+    {
+        Color,
+        UploadedImage,
+        CustomImage = UploadedImage,
+    }
 }

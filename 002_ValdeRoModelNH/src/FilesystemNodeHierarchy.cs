@@ -51,7 +51,7 @@ namespace ValdeRo.Model.NH
         {
             // The root is appended after its descendants; the constructor finds it again as the
             // node whose parent is missing from the set.
-            var nodes = FilesystemNode.GetAllDescendantsOrdered(root, includeDeleted, ascending: true, session).Append(root);
+            var nodes = FilesystemNode.GetAllDescendantsOrdered(root, includeDeleted, includeFolders: true, session).Append(root);
             return Build(nodes);
         }
 

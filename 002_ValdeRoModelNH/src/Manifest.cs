@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json;
-using AxShare.Constants;
+using ValdeRo.Constants;
 
 namespace ValdeRo.Model.NH
 {

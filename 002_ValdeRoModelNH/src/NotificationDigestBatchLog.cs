@@ -92,7 +92,7 @@ namespace ValdeRo.Model.NH
 			else
 			{
 				// By default, if it's the first log, go back to MIN_DATE
-				return new Tuple<DateTime, DateTime>(Constants.MIN_DATE, current.EndingTimeWindow);
+				return new Tuple<DateTime, DateTime>(Config.Constants.MIN_DATE, current.EndingTimeWindow);
 			}
 		}
 	}

@@ -1,4 +1,3 @@
-using AxSharePublic.Models.Enums;
 using ValdeRo.Utility;
 using Dapper.Contrib.Extensions;
 using NHibernate;

@@ -1,4 +1,3 @@
-using AxSharePublic.Models.Enums;
 using Dapper.Contrib.Extensions;
 using NHibernate;
 using NHibernate.Criterion;

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-using AxShare.Constants;
+using ValdeRo.Constants;
 
 using NHibernate;
 using NHibernate.Criterion;

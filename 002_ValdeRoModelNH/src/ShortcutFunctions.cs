@@ -22,6 +22,15 @@ public static class ShortcutFunctions {
         or FileType.TeamOnline
         or FileType.Filesystem;
 
+    /// <summary>
+    /// Whiteboards, documents and designs: the online kinds that are files, not workspaces. New
+    /// files of these kinds are named "Untitled Spec".
+    /// </summary>
+    public static bool Disko(this FileType type) => type
+        is FileType.RpOnline
+        or FileType.Online
+        or FileType.TeamOnline;
+
     public static bool CanBeTemplate(this FileType type) => type
         is FileType.RpOnline
         or FileType.Online;

@@ -1,6 +1,5 @@
 using ValdeRo.Config;
 using ValdeRo.Config.Utils;
-using ValdeRo.Model.NH.Utils;
 using NHibernate;
 using NHibernate.Criterion;
 using NHibernate.Linq;
@@ -34,6 +33,7 @@ public class SubInstance : IdObject, ISoftDelete
     public static readonly string DEFAULT_ONPREM_SUBINSTANCE_NAME = "[DEFAULT]";
     public static readonly string DEFAULT_ONPREM_ORGANIZATION_NAME = "Organization";
     public static readonly Guid AXSHARE_SUBINSTANCE_ID = Guid.Empty;
+    public static readonly Guid VALDERO_SUBINSTANCE_ID = AXSHARE_SUBINSTANCE_ID;
     public static readonly int GRACE_PERIOD_DAYS = 5;
 
     public virtual string DomainPrefix { get; set; }
@@ -108,7 +108,7 @@ public class SubInstance : IdObject, ISoftDelete
 
     public static string GetDefaultOrganizationName(User owner)
     {
-        return owner.Email.TrimDomainFromEmail() + "'s Org";
+        return StringUtil.TrimDomainFromEmail(owner.Email) + "'s Org";
     }
 
     public static SubInstance CreateOrganization(string organizationName, User owner, ISession session)

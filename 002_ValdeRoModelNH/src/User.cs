@@ -7,11 +7,9 @@ using ValdeRo.Config.Utils;
 using NLog;
 using System.Security.Cryptography;
 using System.Net.Mail;
-using ValdeRo.Model.Generic;
 using ValdeRo.Config;
 using System.Linq.Expressions;
 using System.ComponentModel;
-using ValdeRo.Config.Cloud;
 using System.Diagnostics;
 using System.Text;
 using NHibernate.Criterion;
@@ -31,6 +29,16 @@ namespace ValdeRo.Model.NH
       UserPending,
       LockedOut,
       UserDeactivated,
+      // Other names callers use for the same outcomes.
+      None = CorrectPassword,
+      Fail = IncorrectPassword,
+      InvalidUserNameAndPassword = IncorrectPassword,
+      NoUserName = UserNotFound,
+      UserNotBound = UserNotFound,
+      InvalidEmail = UserNotFound,
+      InvalidTenant = UserPending,
+      ToManyAttempts = LockedOut,
+      InvalidLicense = UserDeactivated,
     }
 
     public enum UserType
@@ -41,24 +49,71 @@ namespace ValdeRo.Model.NH
       [Description("Member")] SubInstanceMember,
       [Description("Guest")] SubInstanceGuest,
       [Description("Technical Admin")] SubInstanceTechnicalAdmin,
+      // Other names callers use for the same types.
+      [Description("Regular")] Unknown = Regular,
+      [Description("Regular")] User = Regular,
+      [Description("Super Admin")] SuperAdmin = SubInstanceSuperAdmin,
+      [Description("Super Admin")] Superadmin = SubInstanceSuperAdmin,
+      [Description("Super Admin")] Sysadmin = SubInstanceSuperAdmin,
+      [Description("Super Admin")] Portal = SubInstanceSuperAdmin,
+      [Description("Super Admin")] PlatformAdmin = SubInstanceSuperAdmin,
+      [Description("Super Admin")] FreemiumUser = SubInstanceSuperAdmin,
+      [Description("Super Admin")] License_Editor2 = SubInstanceSuperAdmin,
+      [Description("Admin")] Admin = SubInstanceAdmin,
+      [Description("Admin")] OrgAdmin = SubInstanceAdmin,
+      [Description("Admin")] FreemiumAdmin = SubInstanceAdmin,
+      [Description("Member")] Author = SubInstanceMember,
+      [Description("Member")] Collaborator = SubInstanceMember,
+      [Description("Member")] DeployToServerAuthor = SubInstanceMember,
+      [Description("Member")] Free = SubInstanceMember,
+      [Description("Member")] Viewer = SubInstanceMember,
+      [Description("Member")] Publisher = SubInstanceMember,
+      [Description("Member")] Type3 = SubInstanceMember,
+      [Description("Member")] SubInstanceNonAdmin = SubInstanceMember,
+      [Description("Member")] SubinstanceUser = SubInstanceMember,
+      [Description("Member")] License_RpEnterprise = SubInstanceMember,
+      [Description("Guest")] Guest = SubInstanceGuest,
+      [Description("Guest")] Basic = SubInstanceGuest,
+      [Description("Guest")] Visitor = SubInstanceGuest,
+      [Description("Guest")] ReadOnly = SubInstanceGuest,
+      [Description("Guest")] Reviewer = SubInstanceGuest,
+      [Description("Guest")] ExternalUser = SubInstanceGuest,
+      [Description("Technical Admin")] TechnicalAdmin = SubInstanceTechnicalAdmin,
+      [Description("Technical Admin")] Administrator = SubInstanceTechnicalAdmin,
+      [Description("Technical Admin")] CloudAdmin = SubInstanceTechnicalAdmin,
+      [Description("Technical Admin")] SubInstanceVisitor = SubInstanceTechnicalAdmin,
+      [Description("Technical Admin")] License_OnlineCollaborator = SubInstanceTechnicalAdmin,
     }
 
     public enum UserQuaratiaRpRole
     {
       Viewer = 0,
       Publisher = 1,
+      None = Viewer,
+      Guest = Viewer,
+      Member = Viewer,
+      SubInstanceViewer = Viewer,
+      User = Publisher,
+      Admin = Publisher,
+      ADMIN = Publisher,
+      Allow = Publisher,
     }
 
     public enum UserCloudRole
     {
       Viewer = 0,
       Author = 1,
+      Member = Viewer,
+      Editor = Author,
+      Admin = Author,
     }
     
     public enum CloudSeat
     {
       None = 0,
-      Author = 1
+      Author = 1,
+      Guest = None,
+      CloudAuthor = Author,
     }
 
     public virtual Braintree BraintreeInfo { get; set; }

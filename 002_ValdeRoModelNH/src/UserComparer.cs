@@ -7,12 +7,12 @@ namespace ValdeRo.Model.NH
         public static readonly UserComparer Instance = new UserComparer();
 
         /// <summary>
-        /// Both Id and SubInstanceId must match. Null arguments throw instead of comparing.
+        /// Both Id and IsSubInstance must match. Null arguments throw instead of comparing.
         /// </summary>
         public bool Equals(User x, User y)
         {
             // Two items are equal if their keys are equal.
-            return x.Id == y.Id && x.SubInstanceId == y.SubInstanceId;
+            return x.Id == y.Id && x.IsSubInstance == y.IsSubInstance;
         }
 
         public int GetHashCode(User obj)

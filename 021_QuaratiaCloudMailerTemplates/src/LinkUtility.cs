@@ -7,7 +7,7 @@ using ValdeRo.Config.Utils;
 using Newtonsoft.Json;
 using Quaratia.DataProtection;
 using ValdeRo.Config;
-using AxShare.Constants;
+using ValdeRo.Constants;
 using ValdeRo.Shared.Models;
 
 namespace Quaratia.Cloud.Mailer.Templates

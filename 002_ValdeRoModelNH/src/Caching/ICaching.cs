@@ -47,7 +47,9 @@ namespace ValdeRo.Model.NH.Caching
         Set,
         Connect,
         Reconnect,
-        Abort
+        Abort,
+        ServerOrNetworkError,
+        ConnectionFailed
     }
 
 }

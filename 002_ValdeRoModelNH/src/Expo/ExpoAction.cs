@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using System.Threading.Tasks;
-using ValdeRo.Model.Dapper.Model;
-using ValdeRo.Model.Dapper.Sql;
 using ValdeRo.Model.NH.Expo.Typings;
 using Dapper;
 using Dapper.Contrib.Extensions;

@@ -4,7 +4,6 @@ using System.Data;
 using System.Linq;
 using System.Threading.Tasks;
 using ValdeRo.Config;
-using ValdeRo.Model.Dapper.Model;
 using Dapper;
 using Dapper.Contrib.Extensions;
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using ValdeRo.Model.Dapper.Model;
 using Dapper;
 using Dapper.Contrib.Extensions;
 

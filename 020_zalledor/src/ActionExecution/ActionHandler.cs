@@ -1,5 +1,5 @@
 using ValdeRo.Config.Utils;
-using AxShare.Constants;
+using ValdeRo.Constants;
 using ValdeRo.Model.NH;
 using MessagePack;
 using Microsoft.AspNetCore.Http;

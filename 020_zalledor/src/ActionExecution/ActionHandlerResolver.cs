@@ -1,7 +1,7 @@
 using System;
 using ValdeRo.Config.Utils;
 using Quaratia.DataProtection;
-using AxShare.Constants;
+using ValdeRo.Constants;
 using zalledor.ActionExecution;
 using Microsoft.Extensions.DependencyInjection;
 

@@ -393,7 +393,7 @@ public class ViewerAuthentication
                 result = true;
             else
             {
-                var sharedUser = User.CreateAxShareAccount(userId, string.Empty, isSub);
+                var sharedUser = User.CreateValdeRoAccount(userId, string.Empty, isSub);
                 var mapping = SharedFilesystemMapping.GetFromUserAndFilesystem(sharedUser, sharedFs, session);
                 // A share mapping counts only once it has been accepted.
                 if (mapping != null && mapping.Accepted == true)

@@ -4,7 +4,7 @@ using System.Text.RegularExpressions;
 using Amazon.S3;
 using ValdeRo.Config;
 using ValdeRo.Config.Utils.Compression;
-using AxShare.Constants;
+using ValdeRo.Constants;
 using ValdeRo.Model.NH;
 using ValdeRo.Model.NH.Caching;
 using ValdeRo.Utility;

@@ -11,7 +11,7 @@ using Newtonsoft.Json;
 using System;
 using System.IO;
 using zalledor.Authentication;
-using AxShare.Constants;
+using ValdeRo.Constants;
 using zalledor.Middleware;
 using Vite.AspNetCore;
 

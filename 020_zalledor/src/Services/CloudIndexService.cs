@@ -5,7 +5,7 @@ using Quaratia.Cloud.Shared.Utils;
 using zalledor.Services.Interfaces;
 using System.Collections.Generic;
 using System.Threading.Channels;
-using AxShare.Constants;
+using ValdeRo.Constants;
 
 namespace zalledor.Services;
 

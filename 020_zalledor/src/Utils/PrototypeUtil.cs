@@ -2,7 +2,7 @@ using System.Text;
 using System.Security.Cryptography;
 using ValdeRo.Config;
 using ValdeRo.Config.Utils;
-using AxShare.Constants;
+using ValdeRo.Constants;
 using ValdeRo.Model.NH;
 using System.Xml;
 using System.Xml.Linq;
@@ -17,7 +17,7 @@ using System.Linq;
 using Microsoft.Extensions.Primitives;
 using ICSharpCode.SharpZipLib.GZip;
 using ICSharpCode.SharpZipLib.Zip;
-using static AxShare.Constants.AxConstants;
+using static ValdeRo.Constants.AxConstants;
 
 namespace zalledor.Utils
 {

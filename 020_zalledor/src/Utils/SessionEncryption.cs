@@ -1,5 +1,5 @@
 using Quaratia.DataProtection;
-using AxShare.Constants;
+using ValdeRo.Constants;
 using ValdeRo.Utility;
 
 namespace zalledor.Utils

@@ -146,7 +146,7 @@ namespace zalledor.Utils
                         await SyncPublicAccountsForEmail(quaratiaSso.userEmail);
                     }
 
-                    axshareUser = User.CreateAxShareAccount(quaratiaSso.userId, quaratiaSso.userEmail, isSubInstance);
+                    axshareUser = User.CreateValdeRoAccount(quaratiaSso.userId, quaratiaSso.userEmail, isSubInstance);
                     axshareUser.Pending = quaratiaSso.pending; // Init() sets this to false
                     axshareUser.Verified = quaratiaSso.verified;
                     axshareUser.WelcomeEmailSent = quaratiaSso.welcomeEmailSent;

@@ -528,7 +528,7 @@ namespace ValdeRo.Admin
 			var select = "SELECT u.id, u.Email from axshare_User AS u INNER JOIN axshare_UserToSubInstance AS uts ON u.id = uts.UserId where uts.Type = @type AND uts.SubInstanceId = @subInstanceId";
 			var parameters = new Params
 			{
-				{ "@type", (int) UserType.Admin },
+				{ "@type", (int) User.UserType.Admin },
 				{ "@subInstanceId", SubInstance.DEFAULT_SUBINSTANCE_ID }
 			};
 

@@ -31,7 +31,7 @@ namespace ValdeRo.Admin
         /// A null value removes an existing key and is ignored when the key is absent; otherwise
         /// the key is updated or added.
         /// </summary>
-        public static void SetValue(this Configuration config, string key, string value)
+        public static void SetValue(this System.Configuration.Configuration config, string key, string value)
         {
             var currentValue = config.AppSettings.Settings[key];
             if (value == null && currentValue != null)

@@ -239,7 +239,7 @@ public class FilesystemNodeConverter
                       "; SET IDENTITY_INSERT axshare_FilesystemNode OFF;";
       }
 
-      using CommandWrapper cmdWrapper = DbUtils.GetCommand(_DbDialect, _ConnectionString, finalQuery, null, scalar: true);
+      using CommandWrapper cmdWrapper = DbUtils.GetCommand(_DbDialect, _ConnectionString, finalQuery, null, overrideSafetyChecks: true);
       await DbUtils.RealOpenAsync(cmdWrapper.Connection);
       // Each chunk commits or rolls back as a whole, so a failure leaves earlier chunks committed
       // and this chunk absent.
@@ -327,7 +327,7 @@ public class FilesystemNodeConverter
       string sql = $"SELECT MAX({identityColumn}) " +
                             $"FROM axshare_{nameof(FilesystemNode)}";
 
-      using CommandWrapper cmd = DbUtils.GetCommand(_DbDialect, _ConnectionString, sql, null, scalar: true);
+      using CommandWrapper cmd = DbUtils.GetCommand(_DbDialect, _ConnectionString, sql, null, overrideSafetyChecks: true);
       var identity = await cmd.ExecuteScalarAsync();
       // MAX over an empty table returns NULL, which maps to 0.
       return identity is DBNull ? 0 : (int)identity;
@@ -340,7 +340,7 @@ public class FilesystemNodeConverter
 
       Params ps = new Params { { "@ident", startingFsIdentity } };
 
-      using CommandWrapper cmd = DbUtils.GetCommand(_DbDialect, _ConnectionString, sql, ps, scalar: true);
+      using CommandWrapper cmd = DbUtils.GetCommand(_DbDialect, _ConnectionString, sql, ps, overrideSafetyChecks: true);
       var reader = await cmd.ExecuteReaderAsync();
       try
       {
@@ -372,7 +372,7 @@ public class FilesystemNodeConverter
                    $" INNER JOIN axshare_{nameof(FilesystemFolder)} as fsFolder ON fsEntry.FolderId = fsFolder.Id" +
                    $" WHERE fsFolder.FilesystemId IN ({paramNames})";
 
-      using CommandWrapper cmd = DbUtils.GetCommand(_DbDialect, _ConnectionString, sql, ps, scalar: true);
+      using CommandWrapper cmd = DbUtils.GetCommand(_DbDialect, _ConnectionString, sql, ps, overrideSafetyChecks: true);
       var entries = await cmd.ExecuteToResultsAsync<FilesystemEntryLight>();
       // Grouping by workspace lets the per-workspace conversion look up its entries directly.
       return entries.GroupBy(fsEntry => fsEntry.FilesystemId)
@@ -389,7 +389,7 @@ public class FilesystemNodeConverter
                    $" FROM axshare_{nameof(FilesystemFolder)} as fsFolder" +
                    $" WHERE fsFolder.FilesystemId IN ({paramNames})";
 
-      using CommandWrapper cmd = DbUtils.GetCommand(_DbDialect, _ConnectionString, sql, ps, scalar: true);
+      using CommandWrapper cmd = DbUtils.GetCommand(_DbDialect, _ConnectionString, sql, ps, overrideSafetyChecks: true);
       var folders = await cmd.ExecuteToResultsAsync<FilesystemFolderLight>();
       return folders.GroupBy(fsFolder => fsFolder.FilesystemId).ToDictionary(group => group.Key, group => group.ToList());
    }

@@ -422,7 +422,7 @@ namespace Quaratia.Document
         /// <summary>
         /// Arrow styles with no case here fall through to None rather than throwing.
         /// </summary>
-        public static RPLineEnding GetLineEnding(ArrowStyle arrow)
+        public static RPLineEnding GetLineEnding(this ArrowStyle arrow)
         {
             switch (arrow)
             {
@@ -447,7 +447,7 @@ namespace Quaratia.Document
         /// <summary>
         /// Unlisted line styles, including any added to LineStyle later, map to None.
         /// </summary>
-        public static RPLinePattern GetLinePattern(LineStyle ls)
+        public static RPLinePattern GetLinePattern(this LineStyle ls)
         {
             switch (ls)
             {

@@ -521,7 +521,7 @@ namespace Quaratia.DocumentAPI
                 {
                     // The package id comes from the frame's default target, and the package is
                     // loaded fresh. The result is cast straight to RPDiagramPackage.
-                    RPDiagramPackage package = (RPDiagramPackage)RPDocument.LoadPackage(new Quaratia.Document.RPPackageHandle(target.TargetPagePackageId));
+                    RPDiagramPackage package = (RPDiagramPackage)RPDocument.LoadPackage(new global::Quaratia.Document.RPPackageHandle(target.TargetPagePackageId));
                     if (package != null)
                     {
                         DocumentModel.Page page = package.GetObjectTypedAs<DocumentModel.Page>();
@@ -708,15 +708,15 @@ namespace Quaratia.DocumentAPI
                 {
                     refDiagObjList.Add(rdo);
                     dia = rdo.ParentDiagram;
-                    var location = rdo.Bounds.Location;
+                    var boundsLocation = rdo.Bounds.Location;
                     var newCompensation = new Point(0, 0);
                     // A background master is fixed at its bounds location and marked as not
                     // background. The difference is carried as compensation to the next master
                     // out.
                     if (rdo.IsBackground)
                     {
-                        newCompensation = rdo.Location - location;
-                        rdo.SetLocation(location);
+                        newCompensation = rdo.Location - boundsLocation;
+                        rdo.SetLocation(boundsLocation);
                         rdo.IsBackground = false;
                     }
                     rdo.SetLocation(rdo.Location - initialCompensation);

@@ -2,7 +2,6 @@ using System;
 using System.Drawing;
 using Quaratia.Platform;
 using Quaratia.Platform.RichTextServices;
-using Quaratia.Drawing;
 using Quaratia.DocumentModel;
 using Quaratia.DocumentModel.Objects;
 using Quaratia.DocumentModel.Composite;

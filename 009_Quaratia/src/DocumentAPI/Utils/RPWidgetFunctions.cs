@@ -9,6 +9,16 @@ namespace Quaratia.DocumentAPI.Utils
     public static class RPWidgetFunctions
     {
         /// <summary>
+        /// Contained widgets always follow their container; panel states and repeater content only
+        /// when onlyDeleteContainedWidgets is false. With addMasters, a master's content follows its
+        /// first instance whose master is not yet in alreadyGeneratedMasters.
+        /// </summary>
+        public static IEnumerable<RPWidget> FlattenWidgets(this IEnumerable<RPWidget> widgets, Boolean onlyDeleteContainedWidgets, Boolean addMasters, Linq.Collections.AxSet<RPPackageHandle> alreadyGeneratedMasters)
+        {
+            return FlattenWidgets(widgets, true, !onlyDeleteContainedWidgets, !onlyDeleteContainedWidgets, addMasters, true, alreadyGeneratedMasters);
+        }
+
+        /// <summary>
         /// Pre-order: each widget is yielded before its children, panel states, repeater content
         /// and master content, in that order.
         /// </summary>

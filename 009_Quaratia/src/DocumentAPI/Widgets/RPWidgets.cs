@@ -12,7 +12,6 @@ using Quaratia.DocumentModel.Objects;
 using Quaratia.DocumentModel.Objects.Composite;
 using Quaratia.DocumentModel.Objects.Components;
 using Quaratia.DocumentAPI.Utils;
-using Quaratia.Drawing;
 using Quaratia.Platform.Drawing;
 using Quaratia.Platform.ObjectPersistanceContext;
 
@@ -431,7 +430,7 @@ namespace Quaratia.DocumentAPI.Widgets
             // Non-vector text rectangles leave ShapeType at its default value.
             var vs = GetObjectTypedAs<TextRectObject>() as VectorShape;
             if (vs != null)
-                ShapeType = vs.Shape;
+                ShapeType = (RPShapeType)vs.Shape;
         }
 
         public RPShapeType ShapeType

@@ -1,0 +1,48 @@
+// Stand-in for the desktop application's line-end styles (not in this repository). Where the
+// parts use two names for one style (ReverseCrow / ReverseCrowsFoot, ...) the names share a value.
+namespace Quaratia.Platform
+{
+    public enum ArrowStyle
+    {
+        None,
+        ReverseCrow,
+        FilledTriangle,
+        SkinnyTriangle,
+        Diamond,
+        CrossBar,
+        HalfReverseCrow,
+        CurvedReverseCrow,
+        DoubleReverseCrow,
+        Crow,
+        DoubleFilledTriangle,
+        HollowTriangle,
+        DoubleHollowTriangle,
+        DoubleCrossBar,
+        SlantedBar,
+        TBar,
+        HollowDiamond,
+        FilledCircle,
+        HollowCircle,
+        FilledSquare,
+        HollowSquare,
+        CrowHollowCircle,
+        CrossBarHollowCircle,
+        DrowCrossBar,
+        TBarReverseCrow,
+        LargeHollowTriangle,
+        LargeFilledTriangle,
+        LargeHollowDiamond,
+        LargeFilledDiamond,
+        ReverseCrowsFoot = ReverseCrow,
+        FilledDiamond = Diamond,
+        Bar = CrossBar,
+        HalfReverseCrowsFoot = HalfReverseCrow,
+        CurvedReverseCrowsFoot = CurvedReverseCrow,
+        TwoReverseCrowsFoot = DoubleReverseCrow,
+        CrowsFoot = Crow,
+        TwoBars = DoubleCrossBar,
+        CrowsFootAndHollowCircle = CrowHollowCircle,
+        BarAndHollowCircle = CrossBarHollowCircle,
+        DoubleBar = DrowCrossBar,
+    }
+}

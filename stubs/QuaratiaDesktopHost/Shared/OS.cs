@@ -1,0 +1,8 @@
+// Stand-in for the desktop application's OS values (not in this repository); the values are the ones the code names.
+namespace Quaratia.Platform
+{
+    public enum OS
+    {
+        Windows,
+    }
+}

@@ -1,0 +1,9 @@
+namespace Quaratia.PreviewServer;
+
+public enum PreviewServerStatus
+{
+    Stopped,
+    Starting,
+    Started,
+    Stopping
+}

@@ -198,7 +198,7 @@ namespace Quaratia.Platform.Win32
         {
             get
             {
-                return Direct2d.Dx.DWrite.GetFontFamilies(byWeb: false);
+                return Direct2d.Dx.DWrite.GetFontFamilies(false);
             }
         }
 

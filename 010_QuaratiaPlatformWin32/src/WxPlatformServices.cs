@@ -289,8 +289,8 @@ namespace Quaratia.Platform.Win32
             var owner = System.Windows.Forms.Form.ActiveForm ?? AxPlatform.CurrentModalWindow as System.Windows.Forms.Form ?? WxApp.Current.MainWindow;
 
             return owner == null ?
-                System.Windows.Forms.MessageBox.Show(message, title, buttons2, icon, System.Windows.Forms.MessageBoxDefaultButton.Button1, System.Windows.Forms.MessageBoxOptions.DefaultDesktopOnly) :
-                System.Windows.Forms.MessageBox.Show(owner, message, title, buttons2, icon);
+                (AxDialogResult)System.Windows.Forms.MessageBox.Show(message, title, buttons2, (System.Windows.Forms.MessageBoxIcon)icon, System.Windows.Forms.MessageBoxDefaultButton.Button1, System.Windows.Forms.MessageBoxOptions.DefaultDesktopOnly) :
+                (AxDialogResult)System.Windows.Forms.MessageBox.Show(owner, message, title, buttons2, (System.Windows.Forms.MessageBoxIcon)icon);
         }
 
         private static AxDialogResult ShowSaveFileDialog(AxSaveFileDialogInfo info)
@@ -314,7 +314,7 @@ namespace Quaratia.Platform.Win32
                 dialog.Title = info.Title;
             }
 
-            var result = dialog.ShowDialog();
+            var result = (AxDialogResult)dialog.ShowDialog();
 
             // FileName and FilterIndex are copied back even when the dialog is cancelled.
             info.FileName = dialog.FileName;
@@ -346,7 +346,7 @@ namespace Quaratia.Platform.Win32
                 info.FireFileOk(e);
                 args.Cancel = e.Handled;
             };
-            var result = dialog.ShowDialog();
+            var result = (AxDialogResult)dialog.ShowDialog();
             dialog.Dispose();
             return result;
         }
@@ -354,7 +354,7 @@ namespace Quaratia.Platform.Win32
         private static AxDialogResult ShowOpenFolderDialog(AxOpenFolderDialogInfo info)
         {
             var dialog = new System.Windows.Forms.FolderBrowserDialog { Description = info.Description };
-            var result = dialog.ShowDialog();
+            var result = (AxDialogResult)dialog.ShowDialog();
             info.FolderName = dialog.SelectedPath;
 
             return result;

@@ -14,7 +14,6 @@ using System.Linq;
 using System.Text;
 using Image = System.Drawing.Image;
 using ImageFormat = System.Drawing.Imaging.ImageFormat;
-using Brush = Quaratia.Platform.Drawing.Brush;
 using Point = Quaratia.Platform.Drawing.Point;
 using Size = Quaratia.Platform.Drawing.Size;
 

@@ -5,9 +5,8 @@ using Quaratia.Platform.Drawing;
 using Quaratia.Platform.RichTextServices;
 using Quaratia.Platform.Services;
 using Quaratia.Platform.Services.Collections;
-using Quaratia.Platform.Theme;
+using static Quaratia.Platform.Theme;
 using Quaratia.Platform.WindowlessControls;
-using Quaratia.Platform.Win32.Interop;
 using Quaratia.Platform.Win32.WinApi;
 using Quaratia.Utils;
 using Quaratia.Utils.Drawing;
@@ -54,6 +53,8 @@ namespace Quaratia.Platform.Win32.Direct2d
         private AxWeakEvent<EventArgs> _GotFocus = new AxWeakEvent<EventArgs>();
         private SharpDX.Direct2D1.Bitmap1 ScrollBuffer { get; set; }
         public IEnumerable<DxRenderer> Renderers { get { return _PaintNodeHosts; } }
+        // The root control has no host renderer of its own: its sub controls and paint nodes render.
+        public DxHostRenderer Renderer { get { return null; } }
 
         public event EventHandler GotFocus { add { _GotFocus.Add(value, true); } remove { _GotFocus.Remove(value); } }
 
@@ -931,7 +932,7 @@ namespace Quaratia.Platform.Win32.Direct2d
             }
 
 
-            var e = packet.ToKeyEventArgs();
+            var e = packet.ToKeyEventArgs(true);
             Message m = new Message();
             if (packet.IsKeyDown)
             {

@@ -7,8 +7,6 @@ using Quaratia.Platform.Drawing.Text;
 using Quaratia.Platform.ObjectPersistanceContext;
 using Quaratia.Platform.Drawing.Controls;
 using Quaratia.Platform.RichTextServices;
-using Quaratia.Platform.Win32.Direct2d.Controls;
-using Quaratia.Platform.Win32.Direct2d.Graphics;
 using Quaratia.Platform.Win32.Direct2d.Text;
 using Quaratia.Platform.Win32.WinApi;
 using AxSize = Quaratia.Platform.Drawing.Size;
@@ -194,7 +192,7 @@ namespace Quaratia.Platform.Win32.Direct2d
             return dlg;
         }
 
-        static void ClipHelper(Quaratia.Platform.Win32.Direct2d.Graphics.DxGraphics dgfx, IImage image,
+        static void ClipHelper(DxGraphics dgfx, IImage image,
                                Rect sectionRect)
         {
             // Bands of zero or negative size, such as when excludeRect touches an edge, are

@@ -11,8 +11,6 @@ using Quaratia.Platform.Drawing;
 using Quaratia.Platform.ObjectPersistanceContext;
 using Quaratia.Platform.RichTextServices;
 using Quaratia.Platform.Win32.Direct2d.Text;
-using Quaratia.Platform.Win32.Native;
-using Quaratia.Platform.Win32.Windowing;
 using Quaratia.Utils;
 using SharpDX;
 using SharpDX.Direct2D1;
@@ -22,6 +20,7 @@ using Rect = Quaratia.Platform.Drawing.Rect;
 using Size = Quaratia.Platform.Drawing.Size;
 using Vector2 = SharpDX.Vector2;
 using DrawingStateBlock = SharpDX.Direct2D1.DrawingStateBlock;
+using CombineMode = Quaratia.Platform.Drawing.CombineMode;
 
 namespace Quaratia.Platform.Win32.Direct2d
 {
@@ -522,7 +521,7 @@ namespace Quaratia.Platform.Win32.Direct2d
                 {
                     if (!rgTransform.HasValue)
                     {
-                        DxHelpers.AddPaths(pathGeom, renderPaths, null, true, rule: FillMode.Alternate);
+                        DxHelpers.AddPaths(pathGeom, renderPaths, null, true, fillMode: FillMode.Alternate);
                         shadowRT.FillGeometry(pathGeom, dxBrush);
                     }
                     else
@@ -1009,7 +1008,7 @@ namespace Quaratia.Platform.Win32.Direct2d
             {
                 return;
             }
-            var txfm = this._Context.Transform;
+            Matrix3x2 txfm = this._Context.Transform;
             if (srcSpace == render && destSpace == local)
             {
                 // Render to local: base transform first, then the inverse of the current
@@ -1530,7 +1529,7 @@ namespace Quaratia.Platform.Win32.Direct2d
 
                 using (var pathGeometry = new PathGeometry(Dx.D2D.Factory))
                 {
-                    DxHelpers.AddPaths(pathGeometry, this.ClipPaths, this.ClipRects, true, rule: rule);
+                    DxHelpers.AddPaths(pathGeometry, this.ClipPaths, this.ClipRects, true, fillMode: rule);
                     // Uses an identity transform. The clip is in local coordinates, and
                     // AppliedTransform, captured here, is what ClipBounds uses to map these bounds
                     // into device space.

@@ -752,7 +752,7 @@ namespace Quaratia.Platform.Win32.Direct2d
         /// </summary>
         public static IDisposable Lock(this SharpDX.Direct2D1.Factory factory)
         {
-            var multithread = factory.QueryInterface<Multithread>();
+            var multithread = factory.QueryInterface<SharpDX.Direct2D1.Multithread>();
             multithread.Enter();
 
             return new Quaratia.Utils.Trapper(() => {

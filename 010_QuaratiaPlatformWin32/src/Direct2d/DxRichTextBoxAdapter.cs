@@ -9,7 +9,6 @@ using Quaratia.Platform.Component.Menus;
 using Quaratia.Platform.Controls;
 using Quaratia.Platform.Drawing;
 using Quaratia.Platform.ObjectPersistanceContext;
-using Quaratia.Platform.Win32.Drawing;
 using Quaratia.Platform.Win32.Direct2d.Text;
 using Quaratia.Platform.WindowlessControls;
 using Quaratia.Event;

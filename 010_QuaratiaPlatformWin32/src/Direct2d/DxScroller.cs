@@ -188,7 +188,7 @@ namespace Quaratia.Platform.Win32.Direct2d
 		{
 			// A knob being dragged keeps painting even when it is disabled or hidden.
 			if ((Enabled && Visible) || _Captured)
-				Theme.Current.DrawScrollKnob(gfx, _KnobRect, _MouseOverHotZone ? AxPlatform.Theme.AddedMouseOverScrollbarCornerRadius : 0);
+				Platform.Theme.Current.DrawScrollKnob(gfx, _KnobRect, _MouseOverHotZone ? AxPlatform.Theme.AddedMouseOverScrollbarCornerRadius : 0);
 		}
 
 		/// <summary>

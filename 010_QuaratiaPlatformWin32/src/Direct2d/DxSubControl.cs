@@ -152,7 +152,7 @@ namespace Quaratia.Platform.Win32.Direct2d
 
             _VerticalScroller = new DxScroller(this);
             _HorizontalScroller = new DxScroller(this);
-            Theme.Current.ColorModeChanged += Theme_ColorModeChanged;
+            Platform.Theme.Current.ColorModeChanged += Theme_ColorModeChanged;
 
             _VerticalScroller.ValueChanged += VerticalScroller_ValueChanged;
             _HorizontalScroller.ValueChanged += HorizontalScroller_ValueChanged;
@@ -165,7 +165,7 @@ namespace Quaratia.Platform.Win32.Direct2d
 
         public void Dispose()
         {
-            Theme.Current.ColorModeChanged -= Theme_ColorModeChanged;
+            Platform.Theme.Current.ColorModeChanged -= Theme_ColorModeChanged;
             Renderer.Dispose();
         }
 

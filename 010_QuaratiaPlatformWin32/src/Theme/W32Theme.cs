@@ -1,5 +1,4 @@
 using Quaratia.Geometry;
-using Quaratia.Platform.Win32.Theme.Components;
 using Quaratia.Platform.Win32.Direct2d;
 
 namespace Quaratia.Platform.Win32.Theme

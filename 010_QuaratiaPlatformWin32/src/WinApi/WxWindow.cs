@@ -21,6 +21,7 @@ using Quaratia.Utils;
 using Quaratia.Win32Wrapper.Gdi32;
 using Point = Quaratia.Platform.Drawing.Point;
 using Size = Quaratia.Platform.Drawing.Size;
+using MenuItem = Quaratia.Platform.Component.Menus.MenuItem;
 
 namespace Quaratia.Platform.Win32.WinApi
 {

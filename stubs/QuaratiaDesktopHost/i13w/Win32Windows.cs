@@ -161,6 +161,7 @@ namespace Quaratia.Win32Wrapper.Windows
         public MouseInputKeyStateFlags InputState;
         public MouseButton Button;
         public bool IsButtonDown;
+        public MouseButtonResult Result;
     }
 
     public unsafe partial struct MouseDoubleClickPacket
@@ -339,11 +340,6 @@ namespace Quaratia.Win32Wrapper.Windows
         }
 
         public void SetFocus() => SetFocusNative(Handle);
-    }
-
-    public unsafe partial struct MouseButtonPacket
-    {
-        public MouseButtonResult Result;
     }
 
     public unsafe partial struct ImeCompositionPacket

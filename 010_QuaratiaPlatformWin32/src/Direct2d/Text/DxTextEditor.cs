@@ -12,7 +12,7 @@ using Quaratia.Platform.Drawing;
 using Quaratia.Platform.ObjectPersistanceContext;
 using Quaratia.Platform.ObjectPersistanceContext.Saving;
 using Quaratia.Platform.RichTextServices;
-using Quaratia.Platform.Theme;
+using static Quaratia.Platform.Theme;
 using Quaratia.Platform.WindowlessControls;
 using Quaratia.Utils;
 using Quaratia.Win32Wrapper;
@@ -31,13 +31,15 @@ using Size = Quaratia.Platform.Drawing.Size;
 
 namespace Quaratia.Platform.Win32.Direct2d.Text;
 
+using Core = Quaratia.Core;
+
 public class DxTextEditor : DxControlExtensionBase, IDxFocusable, IHandlesOwnUndo, ISupportsEdit, IDisposable
 {
     private const double SCROLL_PADDING = 0.0;
     private DxTextStorage _Data;
     public ITimer _CaretTimer;
     private double ScrollOffset;
-    private CaretFormat CaretFormat { get; set; }
+    private DxTextFormat CaretFormat { get; set; }
     public bool _CaretBlinkOn = true;
 
     public nint HostHandle
@@ -437,7 +439,7 @@ public class DxTextEditor : DxControlExtensionBase, IDxFocusable, IHandlesOwnUnd
         SetDataWidth();
         if (DrawingControl?.Root != null)
         {
-            using (var rtTemp = new BitmapRenderTarget(DrawingControl.D2D.Context, CompatibleRenderTargetOptions.None, VisibleEditorRect.Size.Round(0, MidpointRounding.AwayFromZero).ToSize2F()))
+            using (var rtTemp = new SharpDX.Direct2D1.BitmapRenderTarget(DrawingControl.D2D.Context, CompatibleRenderTargetOptions.None, VisibleEditorRect.Size.Round(0, MidpointRounding.AwayFromZero).ToSize2F()))
             {
                 D2dBitmap = rtTemp.Bitmap;
                 BitmapContext = rtTemp.QueryInterface<DeviceContext>();
@@ -2973,7 +2975,7 @@ public class DxTextEditor : DxControlExtensionBase, IDxFocusable, IHandlesOwnUnd
         var editRect = EffectiveEditorRect;
         var scale = Scale;
 
-        return new Rect(((caretScreenRect.X - editRect.X) / scale).Round(0, MidpointRounding.AwayFromZero), (caretScreenRect.Y - editRect.Y) / scale, CARET_WIDTH,
+        return new Rect(Math.Round((caretScreenRect.X - editRect.X) / scale, 0, MidpointRounding.AwayFromZero), (caretScreenRect.Y - editRect.Y) / scale, CARET_WIDTH,
             caretScreenRect.Height);
     }
 
@@ -3016,7 +3018,7 @@ public class DxTextEditor : DxControlExtensionBase, IDxFocusable, IHandlesOwnUnd
         var scale = Scale;
 
         // X is rounded so the thin caret always sits on whole pixels.
-        return new Rect((x * scale - offsetX + editRect.X).Round(0, MidpointRounding.AwayFromZero), ((y + shunt) * scale + editRect.Y), caretWidth,
+        return new Rect(Math.Round(x * scale - offsetX + editRect.X, 0, MidpointRounding.AwayFromZero), ((y + shunt) * scale + editRect.Y), caretWidth,
             caret.Height * scale);
     }
 
@@ -3026,7 +3028,7 @@ public class DxTextEditor : DxControlExtensionBase, IDxFocusable, IHandlesOwnUnd
     /// </summary>
     private void UpdateCaretFormatting()
     {
-        CaretFormat ??= new CaretFormat();
+        CaretFormat ??= new DxTextFormat();
         var position = CaretPositionWithOffset;
         if (position.Location > 0)
         {

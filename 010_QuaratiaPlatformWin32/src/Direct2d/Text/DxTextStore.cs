@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Quaratia.DocumentModel;
 using Quaratia.Platform.Drawing;
 using Quaratia.Platform.ObjectPersistanceContext;
-using Quaratia.Platform.Win32.DirectComposition;
 using Quaratia.Win32Wrapper.DirectWrite;
 using SharpDX;
 using SharpDX.Mathematics.Interop;

@@ -3,7 +3,6 @@ using Quaratia.DocumentModel.Objects;
 using Quaratia.DocumentModel.Objects.Annotations;
 using Quaratia.DocumentModel.Objects.Annotations.AnnotationReply;
 using Quaratia.DocumentModel.Objects.Automation;
-using Quaratia.DocumentModel.Objects.Table;
 using Quaratia.DocumentModel.Saving;
 using Quaratia.Linq;
 using Quaratia.Platform;
@@ -13,12 +12,21 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
-using static Quaratia.Platform.Drawing.Brush;
 
 namespace Quaratia.Mivitor
 {
     class Program
     {
+        static void Main(string[] args)
+        {
+            switch (args[0])
+            {
+                case "load": LoadFile(args[1]); break;
+                case "fromjson": GenerateFileFromIntermediateFormat(args[1]); break;
+                case "sample": GenerateFile(); break;
+            }
+        }
+
         static void LoadFile(string fileName)
         {
             DocumentFile docFile = new DocumentFile();
@@ -56,7 +64,7 @@ namespace Quaratia.Mivitor
                 page.SetPackageId(packageInfo.PackageId);
                 // The text read from the file is converted into objects on this page before the
                 // page package is saved.
-                IntermediateFormat.Convert(text, page);
+                Converter.AddObjectsFromJson(text, page.Diagram);
                 docFile.SavePackage(page);
             }
             // The document package is saved after the page package, so what goes to disk includes

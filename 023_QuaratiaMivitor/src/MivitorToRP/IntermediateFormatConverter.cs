@@ -1,7 +1,5 @@
 using Quaratia.Mivitor.Extensions;
 using Quaratia.Mivitor.Graphics;
-using Quaratia.Mivitor.Graphics.PropertyModel;
-using Quaratia.Mivitor.Graphics.Style;
 using Quaratia.Constants;
 using Quaratia.DocumentModel;
 using Quaratia.DocumentModel.Interaction;

@@ -8,6 +8,7 @@ using Quaratia.Platform.RichTextServices;
 using System.Linq;
 using Point = Quaratia.Platform.Drawing.Point;
 using AxColor = Quaratia.Platform.Drawing.AxColor;
+using VectorShape = Quaratia.DocumentModel.Objects.VectorShape;
 
 namespace Quaratia.Mivitor.RPToMivitor;
 

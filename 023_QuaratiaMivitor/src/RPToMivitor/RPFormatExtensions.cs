@@ -15,6 +15,7 @@ using Point = Quaratia.Mivitor.Graphics.Point;
 using Rect = Quaratia.Mivitor.Graphics.Rect;
 using Shadow = Quaratia.Mivitor.Graphics.Shadow;
 using Size = Quaratia.Mivitor.Graphics.Size;
+using VectorShape = Quaratia.DocumentModel.Objects.VectorShape;
 
 namespace Quaratia.Mivitor.RPToMivitor
 {
@@ -35,7 +36,7 @@ namespace Quaratia.Mivitor.RPToMivitor
         /// Axes are handled independently; a Position outside the listed cases leaves that axis
         /// with the constraint object's default values.
         /// </summary>
-        public static ResizingConstraints ToMivitorResizingConstraints(Position horizontal, Position vertical)
+        public static ResizingConstraints ToMivitorResizingConstraints(this Position horizontal, Position vertical)
         {
             var constraints = new ResizingConstraints();
 
@@ -295,7 +296,7 @@ namespace Quaratia.Mivitor.RPToMivitor
         /// Returns one value per side in top, right, bottom, left order, with 0 for each side not
         /// in the visibility set. A value of 0 returns an empty array instead of four zeros.
         /// </summary>
-        public static double[] GetMivitorPositionVisibility(Position visibility, double val)
+        public static double[] GetMivitorPositionVisibility(this Position visibility, double val)
         {
             if (val == 0)
             {
@@ -460,7 +461,7 @@ namespace Quaratia.Mivitor.RPToMivitor
         /// Vector shapes can contain several subpaths, while other shapes yield a single
         /// control-point list. Every subpath gets the same pair of line endings.
         /// </summary>
-        public static Path[] GetMivitorPathArray(VectorShape axVectorShape)
+        public static Path[] GetMivitorPathArray(this VectorShape axVectorShape)
         {
             var pathList = axVectorShape.Shape.Vector()
                 ? axVectorShape.MultipleControlPoints()

@@ -1,0 +1,10 @@
+namespace Quaratia.Mivitor.Graphics {
+    /// <summary>
+    /// Concrete kind of a gradient fill.
+    /// </summary>
+    internal enum GradientType {
+        Linear,
+        Radial,
+        Angular,
+    }
+}

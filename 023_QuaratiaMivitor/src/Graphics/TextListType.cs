@@ -1,0 +1,9 @@
+namespace Quaratia.Mivitor.Graphics {
+    /// <summary>
+    /// Kind of list a paragraph belongs to.
+    /// </summary>
+    internal enum TextListType {
+        None,
+        Bullet,
+    }
+}

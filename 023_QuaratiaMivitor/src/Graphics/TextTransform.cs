@@ -1,0 +1,10 @@
+namespace Quaratia.Mivitor.Graphics {
+    /// <summary>
+    /// Letter casing applied to a run.
+    /// </summary>
+    internal enum TextTransform {
+        None,
+        Uppercase,
+        Lowercase,
+    }
+}

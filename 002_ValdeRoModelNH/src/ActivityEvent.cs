@@ -44,9 +44,9 @@ public class ActivityEvent
     public enum EventType
     {
         Discussions,
-        Workspaces,
-        Shortcuts,
-        Folders,
+        Workspace,
+        Shortcut,
+        Folder,
         DiskoMention
     }
 }

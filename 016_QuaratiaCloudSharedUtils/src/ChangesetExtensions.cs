@@ -24,10 +24,10 @@ namespace Quaratia.Cloud.Shared.Utils
 			sb.AppendLine();
 			foreach (var entry in changeset.Entries)
 			{
-				// Any operation type other than New or Change is shown as "Deleted", and any
+				// Any operation type other than Add or Edit is shown as "Deleted", and any
 				// package type other than Page or Component as "Property".
-				var action = entry.OperationType == OperationType.New ? "New" :
-					entry.OperationType == OperationType.Change ? "Changed" : "Deleted";
+				var action = entry.OperationType == OperationType.Add ? "New" :
+					entry.OperationType == OperationType.Edit ? "Changed" : "Deleted";
 
 				var type = entry.PackageType == PackageType.Page ? "Page" :
 					entry.PackageType == PackageType.Component ? "Component" : "Property";

@@ -1,4 +1,3 @@
-using ValdeRo.Shared.Enums;
 
 namespace ValdeRo.Shared.Models;
 

@@ -7,12 +7,12 @@ using ValdeRo.Config;
 using ValdeRo.Config.Utils;
 using ValdeRo.Model.NH;
 using ValdeRo.Model.NH.Expo.Typings;
-using ValdeRo.Model.NH.User;
+using static ValdeRo.Model.NH.User;
 using ValdeRo.Shared;
-using ValdeRo.Shared.Enums;
 using ValdeRo.Shared.Models;
 using ValdeRo.Shared.Models.Expo;
 using Microsoft.AspNetCore.Http;
+using FileType = ValdeRo.Model.NH.FileType;
 
 namespace ValdeRo.Shared.Models
 {

@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using ValdeRo.Config;
-using ValdeRo.Contracts;
 using ValdeRo.Model.NH;
 using Newtonsoft.Json;
 

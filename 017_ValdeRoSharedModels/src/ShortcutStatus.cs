@@ -1,5 +1,4 @@
 using System.Diagnostics.CodeAnalysis;
-using ValdeRo.Shared.Enums;
 
 namespace ValdeRo.Shared.Models;
 

@@ -29,7 +29,7 @@ namespace ValdeRo.Shared.Models.Expo
             artboardId = null;
             masterId = null;
             hotspot = new Hotspot();
-            type = ActionType.GotoArtboardAction;
+            type = ActionType.NavigateTo;
             setting = null;
             relativeToBottom = null;
         }
@@ -119,7 +119,7 @@ namespace ValdeRo.Shared.Models.Expo
             targetId = Guid.Empty;
             actionId = Guid.Empty;
             hotspot = new Hotspot();
-            type = ActionType.GotoArtboardAction;
+            type = ActionType.NavigateTo;
             setting = null;
             relativeToBottom = null;
             isSourceMaster = false;

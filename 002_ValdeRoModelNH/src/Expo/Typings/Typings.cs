@@ -90,6 +90,10 @@ namespace ValdeRo.Model.NH.Expo.Typings
         PreviousHistoryScreen,
         PointOnScreen,
         ExternalUrl,
+        NavigateTo,
+        ScrollPosition,
+        ScrollGlobally,
+        ScrollIntoView,
     }
 
     public enum DeviceType {

@@ -10,6 +10,11 @@ namespace Quaratia.Atlassian.Connect
     {
         public AtlassianOptions Jira { get; set; }
         public AtlassianOptions Confluence { get; set; }
+
+        /// <summary>
+        /// Where install keys are fetched from; unset means the public key server.
+        /// </summary>
+        public string CDNServerUrl { get; set; }
     }
 
     public class AtlassianOptions

@@ -56,11 +56,11 @@ namespace Quaratia.Atlassian.Connect
             builder.Services.AddScoped<ConnectCDNServer>();
             builder.Services.AddScoped<InstalledInstanceResolver>();
 
-            // Named clients with fixed base addresses for key lookup and authorization. Their
-            // names must match what the consuming services request.
-            builder.Services.AddHttpClient(Constants.AtlassianCDNServerClient, (HttpClient client) =>
+            // Named clients for key lookup and authorization; the key server address can be set in
+            // the options. Their names must match what the consuming services request.
+            builder.Services.AddHttpClient(Constants.AtlassianCDNServerClient, (IServiceProvider provider, HttpClient client) =>
             {
-                client.BaseAddress = new Uri(Constants.AtlassianCDNServerUrl);
+                client.BaseAddress = new Uri(provider.GetRequiredService<AtlassianConnectOptions>().CDNServerUrl ?? Constants.AtlassianCDNServerUrl);
             });
             builder.Services.AddHttpClient(Constants.AtlassianAuthorizationServerClient, (HttpClient client) =>
             {

@@ -1,5 +1,3 @@
-using AmazingAtlassianConnect_sample_.Services;
-using Quaratia.Atlassian.Connect.Data.Daos;
 using Quaratia.Atlassian.Connect.Models;
 using Microsoft.Extensions.Options;
 using Newtonsoft.Json.Linq;

@@ -204,20 +204,20 @@ namespace NotificationManager
                 var userSetting = notificationSettings[user.User.Id];
 
                 // Roles tied to the thread (prototype owner, issue owner, thread member,
-                // mentioned) go to both sets unless the user chose Daily only. Choosing Daily
-                // removes them from both sets here.
+                // mentioned) go to both sets unless the user chose None, which removes them from
+                // both sets here.
                 if (user.type == UserStatus.PO || user.type == UserStatus.IssueOwner || user.type == UserStatus.ThreadMember || user.type == UserStatus.Mention) {
-                    if (userSetting.ProjectCommentsType != NotificationSetting.ProjectCommentsMethod.Daily) {
+                    if (userSetting.ProjectCommentsType != NotificationSetting.ProjectCommentsMethod.None) {
                         preliminaryUsersToBeNotifiedInstantly.Add(user);
                         preliminaryUsersToBeNotifiedOnDailyBasis.Add(user);
                     }
                 }
                 else if (user.type == UserStatus.Owner || user.type == UserStatus.ShareInstance) {
-                    if (userSetting.ProjectCommentsType == NotificationSetting.ProjectCommentsMethod.Instant) {
+                    if (userSetting.ProjectCommentsType == NotificationSetting.ProjectCommentsMethod.All) {
                         preliminaryUsersToBeNotifiedInstantly.Add(user);
                     }
 
-                    if (userSetting.ProjectCommentsType != NotificationSetting.ProjectCommentsMethod.Daily) {
+                    if (userSetting.ProjectCommentsType != NotificationSetting.ProjectCommentsMethod.None) {
                         preliminaryUsersToBeNotifiedOnDailyBasis.Add(user);
                     }
                 }
@@ -256,64 +256,64 @@ namespace NotificationManager
 
             var sql2 =
                 @"
-FROM axshare_User u
-	INNER JOIN axshare_Notification n 
+FROM valdero_User u
+	INNER JOIN valdero_Notification n 
 		ON u.id = n.SubscriberId 
             AND n.TargetType = 2 /* Shortcut */ 
 		    AND n.SubscriptionType = :subscriptionType
             AND n.Type = 0 /* Legacy */
 		    AND n.SlackWebhookUrl IS NULL
 		    AND n.MsTeamsWebhookUrl IS NULL
-	INNER JOIN axshare_NotificationEvent ne ON n.TargetId = ne.ShortcutId
+	INNER JOIN valdero_NotificationEvent ne ON n.TargetId = ne.ShortcutId
 WHERE 
     u.DeactivatedOn IS NULL -- CHECK FOR USER IS NOT DEACTIVATED
 	AND ne.CreatedOn > :start and ne.CreatedOn <= :end;";
 
             var sql3 =
                 @"
-FROM axshare_User u
-	INNER JOIN axshare_Notification n 
+FROM valdero_User u
+	INNER JOIN valdero_Notification n 
 		ON u.id = n.SubscriberId AND n.TargetType = 1 /* FileSystem */
 		AND n.SubscriptionType = :subscriptionType 
         AND n.Type = 0 /* Legacy */
 		AND n.SlackWebhookUrl IS NULL
         AND n.MsTeamsWebhookUrl IS NULL
-	INNER JOIN axshare_Filesystem fs ON n.TargetId = fs.id
-	INNER JOIN axshare_FilesystemNode fn ON fs.id = fn.FilesystemId
-	INNER JOIN axshare_NotificationEvent ne ON fn.TargetShortcut = ne.ShortcutId
+	INNER JOIN valdero_Filesystem fs ON n.TargetId = fs.id
+	INNER JOIN valdero_FilesystemNode fn ON fs.id = fn.FilesystemId
+	INNER JOIN valdero_NotificationEvent ne ON fn.TargetShortcut = ne.ShortcutId
 WHERE
     u.DeactivatedOn IS NULL -- CHECK FOR USER IS NOT DEACTIVATED
 	AND ne.CreatedOn > :start and ne.CreatedOn <= :end;";
 
             var sql4 =
                 @"
-FROM axshare_User u
-	INNER JOIN axshare_Notification n 
+FROM valdero_User u
+	INNER JOIN valdero_Notification n 
 		ON u.id = n.SubscriberId AND n.TargetType = 0 /* All */
 		AND n.SubscriptionType = :subscriptionType
         AND n.Type = 0 /* Legacy */
 		AND n.SlackWebhookUrl IS NULL
         AND n.MsTeamsWebhookUrl IS NULL
-	INNER JOIN axshare_Filesystem fs ON fs.UserId = u.id
-	INNER JOIN axshare_FilesystemNode fn ON fs.id = fn.FilesystemId
-	INNER JOIN axshare_NotificationEvent ne ON fn.TargetShortcut = ne.ShortcutId
+	INNER JOIN valdero_Filesystem fs ON fs.UserId = u.id
+	INNER JOIN valdero_FilesystemNode fn ON fs.id = fn.FilesystemId
+	INNER JOIN valdero_NotificationEvent ne ON fn.TargetShortcut = ne.ShortcutId
 WHERE
     u.DeactivatedOn IS NULL -- CHECK FOR USER IS NOT DEACTIVATED
 	AND ne.CreatedOn > :start and ne.CreatedOn <= :end;";
 
             var sql5 =
                 @"	
-FROM axshare_User u
-	INNER JOIN axshare_Notification n 
+FROM valdero_User u
+	INNER JOIN valdero_Notification n 
 		ON u.id = n.SubscriberId AND n.TargetType = 0 /* All */
 		AND n.SubscriptionType = :subscriptionType
         AND n.Type = 0 /* Legacy */
 		AND n.SlackWebhookUrl IS NULL
         AND n.MsTeamsWebhookUrl IS NULL
-	INNER JOIN axshare_SharedFilesystemMapping sfm ON u.id = sfm.UserId and sfm.Accepted = N'Y'
-	INNER JOIN axshare_Filesystem fs ON  sfm.FilesystemId = fs.id
-	INNER JOIN axshare_FilesystemNode fn ON fs.id = fn.FilesystemId
-	INNER JOIN axshare_NotificationEvent ne ON fn.TargetShortcut = ne.ShortcutId
+	INNER JOIN valdero_SharedFilesystemMapping sfm ON u.id = sfm.UserId and sfm.Accepted = N'Y'
+	INNER JOIN valdero_Filesystem fs ON  sfm.FilesystemId = fs.id
+	INNER JOIN valdero_FilesystemNode fn ON fs.id = fn.FilesystemId
+	INNER JOIN valdero_NotificationEvent ne ON fn.TargetShortcut = ne.ShortcutId
 WHERE 
     u.DeactivatedOn IS NULL -- CHECK FOR USER IS NOT DEACTIVATED
     AND ne.CreatedOn > :start and ne.CreatedOn <= :end;";
@@ -350,8 +350,8 @@ WHERE
                     sql.SetGuid("emptyGuid", Guid.Empty);
 
                 // Other rates keep the session's default command timeout.
-                if (rate == Notification.SubscriptionRate.Hourly)
-                    //for hourly notifications we need lengthy timeout
+                if (rate == Notification.SubscriptionRate.Digest)
+                    //for digest notifications we need lengthy timeout
                     sql.SetTimeout(180); //seconds
 
                 var list = sql.SetResultTransformer(Transformers.AliasToBean<NotificationToSend>()).List<NotificationToSend>();
@@ -374,9 +374,9 @@ WHERE
 
             var sql =
             session.CreateSQLQuery(@"SELECT u.Email, u.id AS 'UserId', ne.id AS 'NotificationEventId', u.SubInstanceId
-                    FROM axshare_User u
-	                    INNER JOIN axshare_Notification n ON n.SubscriberId = u.id AND n.Type = 1 -- CHECK FOR VISITOR SUBSCRIPTION
-	                    INNER JOIN axshare_NotificationEvent ne ON n.TargetId = ne.ShortcutId and ne.SourceTypeId = 0 -- CHECK FOR DISCUSSIONS ONLY
+                    FROM valdero_User u
+	                    INNER JOIN valdero_Notification n ON n.SubscriberId = u.id AND n.Type = 1 -- CHECK FOR VISITOR SUBSCRIPTION
+	                    INNER JOIN valdero_NotificationEvent ne ON n.TargetId = ne.ShortcutId and ne.SourceTypeId = 0 -- CHECK FOR DISCUSSIONS ONLY
 		                    AND ne.CreatedOn > :start and ne.CreatedOn <= :end
                     WHERE
                         u.DeactivatedOn IS NULL -- CHECK FOR USER IS NOT DEACTIVATED

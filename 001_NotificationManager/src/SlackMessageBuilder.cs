@@ -63,7 +63,7 @@ namespace NotificationManager
 			var historyLink = LinkUtility.GenHistoryLink(shortcutKey, payload);
 
 			var text = GenSingleItemNotification(
-				notificationMessage: notificationMessage,
+				notification: notificationMessage,
 				type: NotificationSourceType.ProjectStatusChanged,
 				name: notificationMessage.CreatorDisplayName,
 				msg: NotificationAction.ProjectStatusChanged,
@@ -92,7 +92,7 @@ namespace NotificationManager
 			var historyLink = LinkUtility.GenHistoryLink(shortcutKey, payload);
 
 			var text = GenSingleItemNotification(
-				notificationMessage: notificationMessage,
+				notification: notificationMessage,
 				type: NotificationSourceType.ProjectAssigneeChanged,
 				name: notificationMessage.CreatorDisplayName,
 				msg: NotificationAction.ProjectAssigneeChanged,
@@ -122,13 +122,13 @@ namespace NotificationManager
 					: discuss.Payload.PageFileName ?? discuss.Payload.PageName
 				 : evt.ShortcutKey.Name;
 
-			var evNoun = discuss.Payload.DiscussionType == DiscussionType.Comment ? "comment" : "reply";
+			var evNoun = discuss.Payload.DiscussionType == DiscussionType.Issue ? "comment" : "reply";
 
 			var fallback = GetFallbackText(evt, discuss, evNoun, sourceName, discuss.Message);
 
-			var issueType = discuss.Payload.DiscussionType == DiscussionType.Comment ? "issue" : "comment";
-			var issueCode = discuss.Payload.DiscussionType == DiscussionType.Comment ? "" : evt.SourceId.ToString();
-			var issueDesc = discuss.Payload.DiscussionType == DiscussionType.Comment ? "" : discuss.Payload.IssueDescription;
+			var issueType = discuss.Payload.DiscussionType == DiscussionType.Issue ? "issue" : "comment";
+			var issueCode = discuss.Payload.DiscussionType == DiscussionType.Issue ? "" : evt.SourceId.ToString();
+			var issueDesc = discuss.Payload.DiscussionType == DiscussionType.Issue ? "" : discuss.Payload.IssueDescription;
 
 			var message = action == NotificationAction.Delete ? "\"" + discuss.Payload.PreviousMessage + "\" Deleted" : action == NotificationAction.Edit ? "\"" + discuss.Payload.PreviousMessage + "\" to \"" + discuss.Message + "\"" : discuss.Message;
 

@@ -19,6 +19,15 @@ namespace ValdeRo.Model.NH
         ThreadMember = 4,
         Mentioned = 5,
         Visitor = 6,
+
+        /// <summary>
+        /// Older names for the same statuses, used by the recipient queries: the workspace
+        /// (filesystem) owner, the prototype owner, a member of a shared workspace, a mentioned user.
+        /// </summary>
+        Owner = WorkspaceOwner,
+        PO = PrototypeOwner,
+        ShareInstance = SharedUser,
+        Mention = Mentioned,
     }
 
     public enum RedirectType
@@ -43,7 +52,20 @@ namespace ValdeRo.Model.NH
         Shortcuts = 3,
         DiskoMentions,
         ProjectStatusChanged,
-        ProjectAssigneeChanged
+        ProjectAssigneeChanged,
+
+        /// <summary>
+        /// Older names for the same sources: comments (the only events visitors are told about),
+        /// version commits, publish notes of shortcuts, Disko mentions, status and assignee changes.
+        /// </summary>
+        Discussion = Discussions,
+        Viewer = Discussions,
+        Commit = Versions,
+        Shortcut = Shortcuts,
+        PublishNote = Shortcuts,
+        Disko = DiskoMentions,
+        Project = ProjectStatusChanged,
+        Assignee = ProjectAssigneeChanged,
     }
 
     /// <summary>
@@ -55,6 +77,7 @@ namespace ValdeRo.Model.NH
         Comment,
         DiskoAnnotation,
         DiskoComment,
+        PublishNote,
     }
 
     /// <summary>

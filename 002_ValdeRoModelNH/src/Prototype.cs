@@ -44,11 +44,11 @@ namespace ValdeRo.Model.NH
             {
                 if (startDate.HasValue)
                 {
-                    return await conn.ExecuteScalarAsync<long>("SELECT Count(*) from axshare_Prototype WHERE ResourceDirVersion >= @minVersion AND CreatedOn >= @startDate", new { minVersion, startDate });
+                    return await conn.ExecuteScalarAsync<long>("SELECT Count(*) from valdero_Prototype WHERE ResourceDirVersion >= @minVersion AND CreatedOn >= @startDate", new { minVersion, startDate });
                 }
                 else
                 {
-                    return await conn.ExecuteScalarAsync<long>("SELECT Count(*) from axshare_Prototype WHERE ResourceDirVersion >= @minVersion", new { minVersion });
+                    return await conn.ExecuteScalarAsync<long>("SELECT Count(*) from valdero_Prototype WHERE ResourceDirVersion >= @minVersion", new { minVersion });
                 }
             }
         }

@@ -16,7 +16,7 @@ namespace ValdeRo.Model.NH;
 /// Dapper view of the same table as PrototypePackageInfo, holding the shortcut as a plain id
 /// instead of an entity reference.
 /// </summary>
-[Table("axshare_PrototypePackageInfo")]
+[Table("valdero_PrototypePackageInfo")]
 public class DapperPackageInfo : DapperObject
 {
     public virtual Guid PackageId { get; set; }
@@ -43,7 +43,7 @@ public class DapperPackageInfo : DapperObject
 
     public static async Task<DapperPackageInfo> Get(IDbDapper db, Guid projectId, Guid shortcutId, Guid artboardId)
     {
-        string sql = $"select * from axshare_PrototypePackageInfo where PrototypeId = @projectId AND ShortcutId = @shortcutId AND PackageId = @artboardId";
+        string sql = $"select * from valdero_PrototypePackageInfo where PrototypeId = @projectId AND ShortcutId = @shortcutId AND PackageId = @artboardId";
         using var conn = db.ConnectRead();
         // FirstOrDefault returns null when nothing matches and silently takes the first row if
         // several do.

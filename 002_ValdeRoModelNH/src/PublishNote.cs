@@ -209,12 +209,12 @@ namespace ValdeRo.Model.NH
             // For each shortcut, the subquery finds its latest CreatedOn and joins back to the
             // note with that time. If two notes share that timestamp, both rows come back.
             const string queryString = @"SELECT {s.*}, {u.*}
-                FROM axshare_PublishNote p
-                INNER JOIN axshare_ShortcutKey s ON s.Id = p.ShortcutId
-                INNER JOIN axshare_User u ON u.Id = p.UserId
+                FROM valdero_PublishNote p
+                INNER JOIN valdero_ShortcutKey s ON s.Id = p.ShortcutId
+                INNER JOIN valdero_User u ON u.Id = p.UserId
                 INNER JOIN (
                     SELECT ShortcutId, MAX(CreatedOn) AS MaxDate
-                    FROM axshare_PublishNote
+                    FROM valdero_PublishNote
                     WHERE ShortcutId IN (:ShortcutIds)
                     GROUP BY ShortcutId
                 ) sq ON p.ShortcutId = sq.ShortcutId AND p.CreatedOn = sq.MaxDate";

@@ -52,12 +52,12 @@ namespace ValdeRo.Model.NH
             // repository comes back when numbers are unique.
             var sql =
                 @"SELECT {rep.*}, {u.*}
-                FROM axshare_Revision rev
-                INNER JOIN axshare_Repository rep ON rep.Id = rev.RepositoryId
-                INNER JOIN axshare_User u ON u.Id = rev.UserId
+                FROM valdero_Revision rev
+                INNER JOIN valdero_Repository rep ON rep.Id = rev.RepositoryId
+                INNER JOIN valdero_User u ON u.Id = rev.UserId
                 INNER JOIN (
                     SELECT RepositoryId, MAX(Number) AS MaxNumber
-                    FROM axshare_Revision
+                    FROM valdero_Revision
                     WHERE RepositoryId IN (:RepositoryIds)
                     GROUP BY RepositoryId
                 ) sq ON rev.RepositoryId = sq.RepositoryId AND rev.Number = sq.MaxNumber";

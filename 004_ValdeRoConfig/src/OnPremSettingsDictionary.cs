@@ -24,7 +24,7 @@ public class OnPremSettingsDictionary : ISettingDictionary
         "RootStoragePath",
     };
 
-    public const string GET_SETTINGS_QUERY = "SELECT SettingKey, SettingValue from axshare_OnPremSetting";
+    public const string GET_SETTINGS_QUERY = "SELECT SettingKey, SettingValue from valdero_OnPremSetting";
 
     static bool _IsAxShareWeb = true;
     public static Exception DbConnectionError { get; set; }

@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -895,7 +896,7 @@ namespace ValdeRo.Generator
                             Shortcut = shortcut.Shortcut,
                             ShortcutId = shortcut.Id,
                             Id = IndexUtils.GetRpId(shortcut.Shortcut, pageId),
-                            FileType = shortcut.Type,
+                            FileType = (ShortcutType)shortcut.Type,
                             FilesystemId = nodeForShortcut.Filesystem.Id,
                             TextFragments = mappedFragment.ToArray(),
                             OrganizationId = nodeForShortcut.Filesystem.SubInstanceId,
@@ -957,7 +958,7 @@ namespace ValdeRo.Generator
                                 PageType = PageType.PrototypeAndDesign,
                                 Shortcut = shortcut.Shortcut,
                                 ShortcutId = shortcut.Id,
-                                FileType = shortcut.Type,
+                                FileType = (ShortcutType)shortcut.Type,
                                 Id = rpId,
                                 NodeId = nodeForShortcut.Id,
                                 FilesystemId = nodeForShortcut.Filesystem.Id,
@@ -1453,7 +1454,7 @@ namespace ValdeRo.Generator
                 {
                     // The shortcut's current target prototype is always kept and only other
                     // mappings are candidates for deletion.
-                    var mappings = ShortcutMapping.GetAllForShortcut(shortcutKey, ns).Where(x => x.Prototype.Id != shortcutKey.TargetPrototype.Id);
+                    var mappings = ShortcutMapping.GetAllForShortcut(shortcutKey, ns, false).Where(x => x.Prototype.Id != shortcutKey.TargetPrototype.Id);
                     if (packagesToGenerate == null)
                     {
                         //Generating with updated version, so just delete the unused prototypes

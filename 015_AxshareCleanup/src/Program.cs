@@ -12,7 +12,7 @@ using Amazon.CloudWatch.Model;
 using Microsoft.Extensions.Configuration;
 using Amazon.S3.Model;
 using static ValdeRo.Model.NH.PublishNote;
-using static NHibernate.Linq.Functions.LinqExtensionMethods;
+using static NHibernate.Linq.LinqExtensionMethods;
 using Microsoft.Extensions.Configuration;
 using Dapper;
 
@@ -612,7 +612,7 @@ namespace AxshareCleanup
                     counter++;
                     // The mappings are removed before session.Delete so that the prototype row is
                     // not deleted while rows still refer to it.
-                    var shortcutMappings = ShortcutMapping.GetAllForPrototype(prototype, session);
+                    var shortcutMappings = ShortcutMapping.GetAllForPrototype(prototype, session, true);
 
                     DeleteHelper("ShortcutMapping", shortcutMappings.Select(x => x.Id).ToList(), session);
 
@@ -729,7 +729,7 @@ namespace AxshareCleanup
                     if (shortcutKey.Repository == null)
                     {
                         // Delete all publish notes only for non-repo shortcuts. Repo shortcut has separate publish notes.
-                        var publishNotes = PublishNote.GetPaginatedPublishNotes(session, shortcutKey, 0, 1000, PublishNote.SortByColumn.Created, false, null);
+                        var publishNotes = PublishNote.GetPaginatedPublishNotes(session, shortcutKey, 0, 1000, PublishNote.SortByColumn.CreatedOn, false, null);
                         // Each page is fetched again from offset 0, because the previous page has
                         // already been deleted. A page of exactly 1000 triggers one more fetch,
                         // which may return empty and end the loop.
@@ -738,7 +738,7 @@ namespace AxshareCleanup
                             DeleteHelper("PublishNote", publishNotes.Select(x => x.Id).ToList(), session);
                             if (publishNotes.Count() == 1000) // Get next 1000.
                             {
-                                publishNotes = PublishNote.GetPaginatedPublishNotes(session, shortcutKey, 0, 1000, PublishNote.SortByColumn.Created, false, null);
+                                publishNotes = PublishNote.GetPaginatedPublishNotes(session, shortcutKey, 0, 1000, PublishNote.SortByColumn.CreatedOn, false, null);
                             } else {
                                 break;
                             }
@@ -755,7 +755,7 @@ namespace AxshareCleanup
                     // Paging from offset 0 works the same way as for publish notes. Screenshot
                     // rows go before comments, comments before issues, and image paths are
                     // gathered for the storage delete after commit.
-                    var issueList = Issue.GetIssuesByShortcut(shortcutKey, session, 0, 1000, Issue.SortByColumn.LastEvent, false, true).ToList();
+                    var issueList = Issue.GetIssuesByShortcut(shortcutKey, session, 0, 1000, Issue.SortByColumn.ModifiedOn, false, true).ToList();
                     while (issueList.Any())
                     {
                         var commentList = IssueComment.GetIssueCommentsByIssues(issueList, session);
@@ -790,7 +790,7 @@ namespace AxshareCleanup
                         // Feedback can have more than 1k issues, and we need to delete them all. 
                         if (issueList.Count == 1000) // Get next 1000.
                         {
-                            issueList = Issue.GetIssuesByShortcut(shortcutKey, session, 0, 1000, Issue.SortByColumn.LastEvent, false, true).ToList();
+                            issueList = Issue.GetIssuesByShortcut(shortcutKey, session, 0, 1000, Issue.SortByColumn.ModifiedOn, false, true).ToList();
                         } else {
                             break;
                         }
@@ -799,7 +799,7 @@ namespace AxshareCleanup
                     var packageInfos = PrototypePackageInfo.GetFromShortcut(shortcutKey, session);
                     DeleteHelper("PrototypePackageInfo", packageInfos.Select(x => x.Id).ToList(), session);
 
-                    var mappings = ShortcutMapping.GetAllForShortcut(shortcutKey, session);
+                    var mappings = ShortcutMapping.GetAllForShortcut(shortcutKey, session, true);
                     DeleteHelper("ShortcutMapping", mappings.Select(x => x.Id).ToList(), session);
 
                     var fsNode = FilesystemNode.GetFromTargetShortcut(shortcutKey, session);
@@ -1702,7 +1702,7 @@ namespace AxshareCleanup
                             foreach (var dl3 in Directory.EnumerateDirectories(dl2))
                             {
                                 ShortcutParameter r = default;
-                                if (ShortcutParameter.TryParse(Path.GetFileName(dl3), ref r)) {
+                                if (ShortcutParameter.TryParse(Path.GetFileName(dl3), out r)) {
                                     yield return r;
                                 }
                             }

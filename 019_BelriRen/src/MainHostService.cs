@@ -23,7 +23,9 @@ namespace BelriRen
         private bool _Stopped = false;
         private readonly List<AxTask> _Tasks;
         private readonly Dictionary<AxTask, DateTime> _TaskToLastRun = new Dictionary<AxTask, DateTime>();
-        private EventLog _EventLog = new System.Diagnostics.EventLog();
+        // The Windows event log exists only on Windows; elsewhere this stays null and the write in
+        // LogException fails into its catch.
+        private EventLog _EventLog = OperatingSystem.IsWindows() ? new System.Diagnostics.EventLog() : null;
         /// <summary>
         /// Read once in the constructor, so a changed appsettings value only takes effect after a
         /// restart even though the file is loaded with reload on change.
@@ -118,16 +120,19 @@ namespace BelriRen
 
         protected void InitLogger()
         {
-            _EventLog.BeginInit();
-            _EventLog.EndInit();
-
-            // Creating an event source registers it in the machine's Application log; the source
-            // must exist before it is assigned below.
-            if (!EventLog.SourceExists(SERVICE_NAME))
+            if (OperatingSystem.IsWindows())
             {
-                EventLog.CreateEventSource(SERVICE_NAME, "Application");
+                _EventLog.BeginInit();
+                _EventLog.EndInit();
+
+                // Creating an event source registers it in the machine's Application log; the source
+                // must exist before it is assigned below.
+                if (!EventLog.SourceExists(SERVICE_NAME))
+                {
+                    EventLog.CreateEventSource(SERVICE_NAME, "Application");
+                }
+                _EventLog.Source = SERVICE_NAME;
             }
-            _EventLog.Source = SERVICE_NAME;
             Log.Initialize(SERVICE_NAME);
         }
 

@@ -7,5 +7,11 @@ namespace Quaratia.Cloud.Mailer.Templates
     {
         Issue = 0,
         Comment = 1,
+
+        /// <summary>
+        /// Names from the other version of this enum: the original post and a reply to it.
+        /// </summary>
+        Original = Issue,
+        Reply = Comment,
     }
 }

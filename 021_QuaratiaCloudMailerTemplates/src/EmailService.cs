@@ -57,7 +57,7 @@ namespace Quaratia.Cloud.Mailer.Templates
         public async Task ResetPassword(string recipientEmail, ResetPasswordModel model, EmailContext context)
         {
             // Sub-instance accounts get their own template; the model is the same in both cases.
-            var template = context.IsSubInstance ? EmailTemplate.QuaratiaResetPassword_SubInstance : EmailTemplate.QuaratiaResetPassword;
+            var template = context.IsSubInstance ? EmailTemplate.QuaratiaResetPasswordSubInstance : EmailTemplate.QuaratiaResetPassword;
 
             await SendEmailBase(recipientEmail, template, model, context);
         }
@@ -97,7 +97,7 @@ namespace Quaratia.Cloud.Mailer.Templates
         public async Task PasswordChanged(string recipientEmail, PasswordChangedModel model, EmailContext context)
         {
             // Same sub-instance split as ResetPassword.
-            var template = context.IsSubInstance ? EmailTemplate.QuaratiaPasswordChanged_SubInstance : EmailTemplate.QuaratiaPasswordChanged;
+            var template = context.IsSubInstance ? EmailTemplate.QuaratiaSubinstancePasswordChangedNotification : EmailTemplate.QuaratiaPasswordChangedNotification;
 
             await SendEmailBase(recipientEmail, template, model, context);
         }
@@ -113,7 +113,7 @@ namespace Quaratia.Cloud.Mailer.Templates
 
         public async Task WorkspaceInvitation(string recipientEmail, WorkspaceInvitationModel model, EmailContext context)
         {
-            await SendEmailBase(recipientEmail, EmailTemplate.AxshareWorkspaceInvitation, model, context);
+            await SendEmailBase(recipientEmail, EmailTemplate.WorkspaceInvitation, model, context);
         }
 
         public async Task RequestWorkspaceInvite(string recipientEmail, WorkspaceInviteRequestedModel model, EmailContext context)

@@ -6,7 +6,7 @@ namespace Quaratia.Cloud.Mailer.Templates
     /// </summary>
     public enum EmailTemplate
     {
-        AxshareWorkspaceInvitation = 1,
+        WorkspaceInvitation = 1,
         QuaratiaAccountRemovedEmailNotification = 2,
         QuaratiaPasswordChangedNotification = 3,
         QuaratiaResetPassword = 4,

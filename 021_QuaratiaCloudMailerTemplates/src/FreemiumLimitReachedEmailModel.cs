@@ -18,8 +18,8 @@ namespace Quaratia.Cloud.Mailer.Templates
                 // gap in the subject.
                 return FileType switch
                 {
-                    FileType.SpecProject => "documents",
-                    FileType.WhiteboardProject => "whiteboards",
+                    FileType.Document => "documents",
+                    FileType.Whiteboard => "whiteboards",
                     _ => string.Empty,
                 };
             }
@@ -31,8 +31,8 @@ namespace Quaratia.Cloud.Mailer.Templates
             {
                 return FileType switch
                 {
-                    FileType.SpecProject => "document",
-                    FileType.WhiteboardProject => "whiteboard",
+                    FileType.Document => "document",
+                    FileType.Whiteboard => "whiteboard",
                     _ => string.Empty,
                 };
             }

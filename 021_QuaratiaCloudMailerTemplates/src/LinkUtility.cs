@@ -2,7 +2,6 @@ using System;
 using ValdeRo.Model;
 using ValdeRo.Model.NH;
 using System.Net;
-using Quaratia.License;
 using ValdeRo.Config.Utils;
 using Newtonsoft.Json;
 using Quaratia.DataProtection;
@@ -28,9 +27,9 @@ namespace Quaratia.Cloud.Mailer.Templates
         {
             var hostUrl = GetHostUrl(payload);
 
-            // Online projects and app files open under app/project/; everything else is addressed
+            // Online projects open under app/project/; everything else is addressed
             // by its bare shortcut.
-            if (ShortcutFunctions.Online(shortcutKey.Type) || shortcutKey.Type == FileType.App)
+            if (ShortcutFunctions.Online(shortcutKey.Type))
             {
                 return hostUrl + ("app/project/") + shortcutKey.Shortcut;
             }
@@ -232,7 +231,7 @@ namespace Quaratia.Cloud.Mailer.Templates
 
             var dataModel = new DataModel<RequestWorkspaceInviteModel>
             {
-                Action = DataActions.AcceptInviteRequest,
+                Action = DataActions.RequestWorkspaceAccess,
                 ActionId = Guid.NewGuid(),
                 CreatedOn = DateTime.UtcNow,
                 SubInstanceId = model.SubInstanceId,

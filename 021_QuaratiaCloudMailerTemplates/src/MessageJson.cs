@@ -1,4 +1,3 @@
-using Quaratia.License;
 using ValdeRo.Model.NH;
 using Newtonsoft.Json;
 using System;
@@ -25,16 +24,18 @@ namespace Quaratia.Cloud.Mailer.Templates
             string message = evt.MessageShort ?? evt.MessageLong;
             switch (evt.SourceTypeId)
             {
-                case NotificationSourceType.Disco:
+                case NotificationSourceType.Discussions:
                     return JsonConvert.DeserializeObject<NotificationMessage<DiscussionPayload>>(message);
                 case NotificationSourceType.Versions:
                     return JsonConvert.DeserializeObject<NotificationMessage<VersionsPayload>>(message);
-                case NotificationSourceType.ShortcutManager:
+                case NotificationSourceType.Shortcuts:
                     return JsonConvert.DeserializeObject<NotificationMessage<ShortcutsPayload>>(message);
                 case NotificationSourceType.DiskoMentions:
                     return JsonConvert.DeserializeObject<NotificationMessage<DiskoMentionPayload>>(message);
-                case NotificationSourceType.ProjectStatusChange:
+                case NotificationSourceType.ProjectStatusChanged:
                     return JsonConvert.DeserializeObject<NotificationMessage<ProjectStatusChangedPayload>>(message);
+                case NotificationSourceType.ProjectAssigneeChanged:
+                    return JsonConvert.DeserializeObject<NotificationMessage<ProjectAssigneeChangedPayload>>(message);
                 // An unknown source type throws instead of returning null, so new source types
                 // must be added here.
                 default:

@@ -123,14 +123,13 @@ namespace Quaratia.Cloud.Mailer.Templates
                 var fileType = Event.ShortcutKey.Type;
                 return fileType switch
                 {
-                    FileType.RapidProject => $"{CreatorDisplayName} published {shortcutName}",
-                    FileType.SpecProject => $"{CreatorDisplayName} created {shortcutName}",
-                    FileType.UxApp => $"{CreatorDisplayName} published {shortcutName}",
-                    FileType.MobileApp => $"{CreatorDisplayName} published {shortcutName}",
-                    FileType.WhiteboardProject => $"{CreatorDisplayName} created {shortcutName}",
-                    FileType.TeamProject => $"{CreatorDisplayName} created {shortcutName}",
-                    FileType.PureStaticPrototype => $"{CreatorDisplayName} created {shortcutName}",
-                    FileType.None => $"{CreatorDisplayName} published {shortcutName}",
+                    FileType.Prototype => $"{CreatorDisplayName} published {shortcutName}",
+                    FileType.Document => $"{CreatorDisplayName} created {shortcutName}",
+                    FileType.Library => $"{CreatorDisplayName} published {shortcutName}",
+                    FileType.TeamRp => $"{CreatorDisplayName} published {shortcutName}",
+                    FileType.Whiteboard => $"{CreatorDisplayName} created {shortcutName}",
+                    FileType.TeamLib => $"{CreatorDisplayName} created {shortcutName}",
+                    FileType.Expo => $"{CreatorDisplayName} created {shortcutName}",
                     _ => $"{CreatorDisplayName} created {shortcutName}",
                 };
             }

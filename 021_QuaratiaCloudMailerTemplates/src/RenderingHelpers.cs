@@ -134,10 +134,10 @@ namespace Quaratia.Cloud.Mailer.Templates
             // so these are deliberately not included.
             switch (shortcut.Type)
             {
-                case FileType.RP:
-                case FileType.TeamProject:
+                case FileType.TeamRp:
+                case FileType.TeamLib:
                     return "team project";
-                case FileType.Clickthrough:
+                case FileType.Expo:
                     return "clickthrough";
                 case FileType.Document:
                     return "document";
@@ -145,7 +145,7 @@ namespace Quaratia.Cloud.Mailer.Templates
                     return "whiteboard";
                 case FileType.Design:
                     return "design";
-                case FileType.Zip:
+                case FileType.Bookmark:
                     return "link"; //zip shortcuts are links to sharepoint
                 default:
                     return "RP prototype";

@@ -20,28 +20,28 @@ namespace Quaratia.Cloud.Mailer.Templates
         /// operation type.
         /// </summary>
         public IEnumerable<ChangesetEntry> AddedPages => (Entries == null ? Enumerable.Empty<ChangesetEntry>() :
-            Entries.Where(x => x.PackageType == PackageType.Page && x.OperationType == OperationType.Added));
+            Entries.Where(x => x.PackageType == PackageType.Page && x.OperationType == OperationType.Add));
 
         public IEnumerable<ChangesetEntry> ChangedPages => (Entries == null ? Enumerable.Empty<ChangesetEntry>() :
-            Entries.Where(x => x.PackageType == PackageType.Page && x.OperationType == OperationType.Changed));
+            Entries.Where(x => x.PackageType == PackageType.Page && x.OperationType == OperationType.Edit));
 
         public IEnumerable<ChangesetEntry> DeletedPages => (Entries == null ? Enumerable.Empty<ChangesetEntry>() :
-            Entries.Where(x => x.PackageType == PackageType.Page && x.OperationType == OperationType.Deleted));
+            Entries.Where(x => x.PackageType == PackageType.Page && x.OperationType == OperationType.Delete));
 
         public IEnumerable<ChangesetEntry> AddedComponents => (Entries == null ? Enumerable.Empty<ChangesetEntry>() :
-            Entries.Where(x => x.PackageType == PackageType.Component && x.OperationType == OperationType.Added));
+            Entries.Where(x => x.PackageType == PackageType.Component && x.OperationType == OperationType.Add));
 
         public IEnumerable<ChangesetEntry> ChangedComponents => (Entries == null ? Enumerable.Empty<ChangesetEntry>() :
-            Entries.Where(x => x.PackageType == PackageType.Component && x.OperationType == OperationType.Changed));
+            Entries.Where(x => x.PackageType == PackageType.Component && x.OperationType == OperationType.Edit));
 
         public IEnumerable<ChangesetEntry> DeletedComponents => (Entries == null ? Enumerable.Empty<ChangesetEntry>() :
-            Entries.Where(x => x.PackageType == PackageType.Component && x.OperationType == OperationType.Deleted));
+            Entries.Where(x => x.PackageType == PackageType.Component && x.OperationType == OperationType.Delete));
 
 
         /// <summary>
         /// Global entries are taken whatever their operation type.
         /// </summary>
         public IEnumerable<ChangesetEntry> ChangedProperties => (Entries == null ? Enumerable.Empty<ChangesetEntry>() :
-            Entries.Where(x => x.PackageType == PackageType.Global));
+            Entries.Where(x => x.PackageType == PackageType.Property));
     }
 }

@@ -96,7 +96,7 @@ public static class DiscussionBuilder
         bool _noShortcut = evt.ShortcutKey is null;
         bool _expo = (!_noShortcut) && ShortcutFunctions.Expo(evt.ShortcutKey.Type);
         bool _online = (!_noShortcut) && ShortcutFunctions.Online(evt.ShortcutKey.Type);
-        bool _comment = notificationMessage.Payload.DiscussionType == DiscussionType.Comment;
+        bool _comment = notificationMessage.Payload.DiscussionType == DiscussionType.Issue;
         string _typestring1 = _comment ? "issue" : "comment";
         string _threadId = _comment ? "" : evt.SourceId.ToString();
         string username = notificationMessage.CreatorDisplayName;

@@ -15,5 +15,6 @@ public enum DataActions {
     ConfirmWorkspaceInvite,
     NewUserWorkspaceInvite,
     NewUserOrganizationInvitation,
-    JoinWorkspace
+    JoinWorkspace,
+    RequestWorkspaceAccess
 }

@@ -5,7 +5,6 @@ using ValdeRo.Model.NH;
 using Quaratia.Cloud.Search.Shared.Model;
 using Microsoft.Extensions.Logging;
 using NHibernate;
-using Index = ValdeRo.Model.NH.Index;
 
 namespace Quaratia.Cloud.Search.Ingestion;
 
@@ -290,7 +289,9 @@ public class Hydrator
             ModifiedOn = request.ModifiedOn,
             ResolvedOn = request.ResolvedOn,
             FeedbackType = request.FeedbackType,
-            Color = request.Color
+            Color = request.Color,
+            PageName = null,
+            PackageId = null
         };
 
         return doc;
@@ -370,8 +371,8 @@ public class Hydrator
     /// </summary>
     private NodeDocument? GetDocumentForNodeMove(FilesystemNode node, FilesystemNodeHierarchy hierarchy, string rootStringPath, IList<Guid> rootPath, long version)
     {
-        var nodePath = hierarchy.GetPath(node, includeRoot: false);
-        var ancestryPath = hierarchy.GetAncestry(node, includeRoot: false).Select(n => n.Id).ToArray();
+        var nodePath = hierarchy.GetPath(node, excludeRoot: true);
+        var ancestryPath = hierarchy.GetAncestry(node, excludeRoot: true).Select(n => n.Id).ToArray();
         
         // The hierarchy path excludes the root, so the separator here joins it to the root's
         // string path without repeating the root's name.
@@ -425,15 +426,14 @@ public class Hydrator
     {
         var doc = new NodeDocument
         {
-            Name = node.Name
+            Name = node.Name,
+            Id = node.Id.ToString(),
+            Version = version,
+            Path = path,
+            StringPath = stringPath,
+            FilesystemId = filesystemId,
+            OrganizationId = organizationId
         };
-
-        doc.Id = node.Id.ToString();
-        doc.Version = version;
-        doc.Path = path;
-        doc.StringPath = stringPath;
-        doc.FilesystemId = filesystemId;
-        doc.OrganizationId = organizationId;
 
         return doc;
     }
@@ -450,7 +450,7 @@ public class Hydrator
         
         // Deleted subinstances are looked up too, so a rename still indexes an organization that
         // is marked deleted.
-        var organization = SubInstance.GetSubInstanceByGuid(rootNode.Filesystem.SubInstanceId, session, onlyNotDeleted: false);
+        var organization = SubInstance.GetSubInstanceByGuid(rootNode.Filesystem.SubInstanceId, session, includeDeleted: true);
         
         if (organization is null)
         {
@@ -465,15 +465,14 @@ public class Hydrator
         
         var doc = new NodeDocument
         {
-            Name = organization.DisplayName
+            Name = organization.DisplayName,
+            Id = rootNode.Id.ToString(),
+            Version = request.Timestamp,
+            Path = path,
+            StringPath = stringPath,
+            FilesystemId = rootNode.Filesystem.Id,
+            OrganizationId = organization.Id
         };
-
-        doc.Id = rootNode.Id.ToString();
-        doc.Version = request.Timestamp;
-        doc.Path = path;
-        doc.StringPath = stringPath;
-        doc.FilesystemId = rootNode.Filesystem.Id;
-        doc.OrganizationId = organization.Id;
 
         return doc;
     }

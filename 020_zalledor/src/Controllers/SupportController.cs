@@ -84,7 +84,7 @@ namespace zalledor.Controllers
                 }
                 // The key is one of four fixed literals chosen above, so the concatenated value
                 // never comes from request input.
-                var specialUsersStr = conn.ExecuteScalar<string>("select SValue from axshare.axshare_Settings where SKey='" + specialUsersKey + "'");
+                var specialUsersStr = conn.ExecuteScalar<string>("select SValue from valdero_Settings where SKey='" + specialUsersKey + "'");
                 // The comparison is ordinal, so an entry matches only when its casing equals the
                 // stored display email.
                 var isSpecialUser = !string.IsNullOrEmpty(specialUsersStr) && !string.IsNullOrEmpty(user.DisplayEmail) && ContainsListEntry(specialUsersStr, user.DisplayEmail);
@@ -1892,7 +1892,7 @@ namespace zalledor.Controllers
                 return Json(ResponseObject.FailWithMessage($"{releaseNotesDate} invalid"));
             }
             using var conn = _Dapper.ConnectWrite();
-            var result = await conn.ExecuteAsync("update axshare_Settings set SValue = @releaseNotesDate where SKey='ReleaseNotesDate'", new { releaseNotesDate });
+            var result = await conn.ExecuteAsync("update valdero_Settings set SValue = @releaseNotesDate where SKey='ReleaseNotesDate'", new { releaseNotesDate });
             // The cached release date is refreshed only when exactly one settings row was updated,
             // so a missing key leaves both the database and the cache unchanged.
             if (result == 1)

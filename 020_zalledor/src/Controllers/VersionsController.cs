@@ -1749,7 +1749,7 @@ namespace zalledor.Controllers
 
         private static async Task<(bool, RpErrorTypes)> TryTakeRepoTransaction(ISession session, Guid repoId, int rev)
         {
-            var cmd = session.CreateSQLQuery(@"INSERT INTO axshare_RepoTransaction(RepositoryId, RevisionNumber, id) SELECT rp.id, :rev, :newId FROM axshare_Repository AS rp LEFT JOIN axshare_RepoTransaction AS rt ON rt.RepositoryId = rp.id WHERE rp.id = :repoId AND rt.RepositoryId IS NULL;")
+            var cmd = session.CreateSQLQuery(@"INSERT INTO valdero_RepoTransaction(RepositoryId, RevisionNumber, id) SELECT rp.id, :rev, :newId FROM valdero_Repository AS rp LEFT JOIN valdero_RepoTransaction AS rt ON rt.RepositoryId = rp.id WHERE rp.id = :repoId AND rt.RepositoryId IS NULL;")
                             .SetParameter("rev", rev)
                             .SetParameter("newId", Guid.NewGuid())
                             .SetParameter("repoId", repoId);

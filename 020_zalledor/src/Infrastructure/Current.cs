@@ -142,7 +142,7 @@ public class Current {
 			cacheKey : "release-note-date",
 			() => {
 				using var readConn = _Dapper.ConnectRead();
-				var state = readConn.ExecuteScalar<string>("select SValue from axshare_Settings where SKey='ReleaseNotesDate'");
+				var state = readConn.ExecuteScalar<string>("select SValue from valdero_Settings where SKey='ReleaseNotesDate'");
 				return state;
 			},
 			TimeSpan.FromMinutes(15));
@@ -163,7 +163,7 @@ public class Current {
 			cacheKey : "PhishingBannerDisabled",
 			() => {
 				using var readConn = _Dapper.ConnectRead();
-				var value = readConn.ExecuteScalar<string>("select SValue from axshare_Settings where SKey='PhishingBannerDisabled'");
+				var value = readConn.ExecuteScalar<string>("select SValue from valdero_Settings where SKey='PhishingBannerDisabled'");
 				// A missing or unparsable value counts as "not disabled".
 				return bool.TryParse(value, out var isDisabled) && isDisabled;
 			},
@@ -178,7 +178,7 @@ public class Current {
 				using var readConn = _Dapper.ConnectRead();
 				// A comma-separated list of GUIDs. Entries are trimmed, and any entry that does
 				// not parse is skipped silently. A missing setting gives an empty set.
-				var ids = readConn.ExecuteScalar<string>("select SValue from axshare_Settings where SKey='SubInstancesWithDisabledStaySignedIn'")?.Split(",");
+				var ids = readConn.ExecuteScalar<string>("select SValue from valdero_Settings where SKey='SubInstancesWithDisabledStaySignedIn'")?.Split(",");
 				foreach (var id in ids ?? Array.Empty<string>()) {
 					if (Guid.TryParse(id.Trim(), out var subinstanceId)) {
 						result.Add(subinstanceId);
@@ -195,7 +195,7 @@ public class Current {
 			cacheKey : "UnreadCommentsStartDate",
 			() => {
 				using var readConn = _Dapper.ConnectRead();
-				var rawValue = readConn.ExecuteScalar<string>("select SValue from axshare_Settings where SKey='UnreadCommentsStartDate'");
+				var rawValue = readConn.ExecuteScalar<string>("select SValue from valdero_Settings where SKey='UnreadCommentsStartDate'");
 				// The value is parsed as UTC with the invariant culture. A missing or bad value
 				// falls back to 1800-01-01, so every comment counts as after the start date.
 				return DateTime.TryParse(rawValue, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AdjustToUniversal | System.Globalization.DateTimeStyles.AssumeUniversal, out var state) ? state : new DateTime(1800, 1, 1);
@@ -208,7 +208,7 @@ public class Current {
 			cacheKey : "DefaultCloudLibrariesWorkspace",
 			() => {
 				using var readConn = _Dapper.ConnectRead();
-				var workspaceIdString = readConn.ExecuteScalar<string>("select SValue from axshare_Settings where SKey=@key", new { key = "DefaultCloudLibrariesWorkspace" });
+				var workspaceIdString = readConn.ExecuteScalar<string>("select SValue from valdero_Settings where SKey=@key", new { key = "DefaultCloudLibrariesWorkspace" });
 				
 				if (Guid.TryParse(workspaceIdString, out var workspaceId)) {
 					return workspaceId;

@@ -27,7 +27,7 @@ namespace zalledor.Utils
                 async (batch, s) =>
                 {
                     string sql = @"
-                    UPDATE axshare_User
+                    UPDATE valdero_User
                     SET IsRpEnterprise = :isRpEnterprise
                     WHERE Id IN (:userIds)
                 ";
@@ -56,7 +56,7 @@ namespace zalledor.Utils
                 async (batch, s) =>
                 {
                     string sql = @"
-                    UPDATE axshare_User
+                    UPDATE valdero_User
                     SET TrialStartDate = :trialStartDate
                     WHERE Id IN (:userIds)
                 ";
@@ -85,7 +85,7 @@ namespace zalledor.Utils
                 async (batch, s) =>
                 {
                     string sql = @"
-                    UPDATE axshare_User
+                    UPDATE valdero_User
                     SET WhitelistDate = :whitelistDate
                     WHERE Id IN (:userIds)
                 ";
@@ -118,7 +118,7 @@ namespace zalledor.Utils
                     // Only the membership row for this sub-instance changes; the user's roles in
                     // other organizations are kept.
                     string sql = @"
-                    UPDATE axshare_UserToSubInstance
+                    UPDATE valdero_UserToSubInstance
                     SET QuaratiaRpRole = :quaratiaRpRole
                     WHERE UserId IN (:userIds) AND SubInstanceId = :subInstanceId
                 ";
@@ -147,7 +147,7 @@ namespace zalledor.Utils
                 async (batch, s) =>
                 {
                     string sql = @"
-                    UPDATE axshare_User
+                    UPDATE valdero_User
                     SET RpAutoExpireDate = null
                     WHERE Id IN (:userIds)
                 ";

@@ -431,23 +431,23 @@ namespace zalledor.Utils
             // The insert is a single conditional statement, so two concurrent sign-ups for the
             // same email cannot both add a row; the duplicate check and the write happen together
             // in the database.
-            var stBase = @"INSERT INTO axshare_User (id, Email, Pending, Verified, ActivationEmailSent, IsSubInstance)
+            var stBase = @"INSERT INTO valdero_User (id, Email, Pending, Verified, ActivationEmailSent, IsSubInstance)
     SELECT a.id, a.Email, a.Pending, a.Verified, a.ActivationEmailSent, a.IsSubInstance
         FROM (SELECT :id id, :email Email, 'Y' Pending, 1 Verified, 0 ActivationEmailSent, :isSubInstance IsSubInstance) a 
     WHERE NOT EXISTS";
 
             // Outside a sub-instance, an email is unique among non-sub-instance users only;
             // sub-instance users with the same email do not block the insert.
-            var existingUserNonSubInstanceCheck = "(SELECT 1 FROM axshare_User WHERE Email=:email AND IsSubInstance=0)";
+            var existingUserNonSubInstanceCheck = "(SELECT 1 FROM valdero_User WHERE Email=:email AND IsSubInstance=0)";
             // Inside a sub-instance, an email only blocks the insert if a sub-instance user with
             // it is already linked to this same sub-instance, so one email can exist once per
             // sub-instance.
-            var existingUserSubInstanceCheck = @"(SELECT 1 FROM axshare_User
-                INNER JOIN axshare_UserToSubInstance
-                ON axshare_User.Id = axshare_UserToSubInstance.UserId
-                WHERE axshare_User.Email=:email
-                AND axshare_User.IsSubInstance=1
-                AND axshare_UserToSubInstance.SubInstanceId=:subInstanceId)";
+            var existingUserSubInstanceCheck = @"(SELECT 1 FROM valdero_User
+                INNER JOIN valdero_UserToSubInstance
+                ON valdero_User.Id = valdero_UserToSubInstance.UserId
+                WHERE valdero_User.Email=:email
+                AND valdero_User.IsSubInstance=1
+                AND valdero_UserToSubInstance.SubInstanceId=:subInstanceId)";
 
             var st = isSubInstance
                 ? $"{stBase} {existingUserSubInstanceCheck}"

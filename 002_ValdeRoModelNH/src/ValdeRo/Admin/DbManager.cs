@@ -499,7 +499,7 @@ namespace ValdeRo.Admin
 
 			// The email may already belong to the admin being updated. Only a match on a different
 			// id blocks the change.
-			using (var cmd = DbUtils.GetCommand(Dialect, GetConnectionString(), "SELECT id from axshare_User where Email like @email", new Params { { "email", email } }))
+			using (var cmd = DbUtils.GetCommand(Dialect, GetConnectionString(), "SELECT id from valdero_User where Email like @email", new Params { { "email", email } }))
 			{
 				var existingId = await cmd.ExecuteScalarAsync<Guid?>();
 				if (existingId.HasValue && existingId != userId)
@@ -508,7 +508,7 @@ namespace ValdeRo.Admin
 				}
 			}
 
-			using (var cmd = DbUtils.GetCommand(Dialect, GetConnectionString(), "UPDATE axshare_User set Email = @email, HashedPassword = @hash, Salt = @salt WHERE id = @id", new Params { { "@email", email }, { "@hash", hash }, { "@salt", salt }, { "@id", userId } }))
+			using (var cmd = DbUtils.GetCommand(Dialect, GetConnectionString(), "UPDATE valdero_User set Email = @email, HashedPassword = @hash, Salt = @salt WHERE id = @id", new Params { { "@email", email }, { "@hash", hash }, { "@salt", salt }, { "@id", userId } }))
 			{
 				// Exactly one row must change. A userId that matches no row is reported as a
 				// failure.
@@ -523,12 +523,12 @@ namespace ValdeRo.Admin
 		}
 		public async Task<(Guid Id, string Email)> GetAdminUser()
 		{
-			// The admin is the user with the Admin type on the default sub-instance. If several
+			// The admin is the user with the super admin type on the default sub-instance. If several
 			// match, the first row returned is used.
-			var select = "SELECT u.id, u.Email from axshare_User AS u INNER JOIN axshare_UserToSubInstance AS uts ON u.id = uts.UserId where uts.Type = @type AND uts.SubInstanceId = @subInstanceId";
+			var select = "SELECT u.id, u.Email from valdero_User AS u INNER JOIN valdero_UserToSubInstance AS uts ON u.id = uts.UserId where uts.Type = @type AND uts.SubInstanceId = @subInstanceId";
 			var parameters = new Params
 			{
-				{ "@type", (int) User.UserType.Admin },
+				{ "@type", (int) User.UserType.SubInstanceSuperAdmin },
 				{ "@subInstanceId", SubInstance.DEFAULT_SUBINSTANCE_ID }
 			};
 
@@ -546,7 +546,7 @@ namespace ValdeRo.Admin
 		public async Task<Version> GetCurrentVersion()
 		{
 			string version = null;
-			using (var cmd = DbUtils.GetCommand(Dialect, GetConnectionString(), "SELECT SettingValue from axshare_OnPremSetting where SettingKey = 'SchemaVersion';"))
+			using (var cmd = DbUtils.GetCommand(Dialect, GetConnectionString(), "SELECT SettingValue from valdero_OnPremSetting where SettingKey = 'SchemaVersion';"))
 			{
 				await cmd.Connection.RealOpenAsync();
 				try
@@ -557,7 +557,7 @@ namespace ValdeRo.Admin
 				{
 					// Table does not exist
 					// Check if original table setup
-					using (var cmd2 = DbUtils.GetCommand(Dialect, GetConnectionString(), "SELECT id from axshare_User where id = @id", new Params { { "id", INITIAL_ADMIN_USER_ID } }))
+					using (var cmd2 = DbUtils.GetCommand(Dialect, GetConnectionString(), "SELECT id from valdero_User where id = @id", new Params { { "id", INITIAL_ADMIN_USER_ID } }))
 					{
 						try
 						{
@@ -672,9 +672,9 @@ exec sp_addrolemember db_datawriter, 'axshare_user';";
 				DbEscapeString(setting.Value);
 
 				var select = Dialect == DbDialect.MySQL ?
-					"insert into axshare_OnPremSetting(SettingKey, SettingValue) values (@key, @val) on duplicate key update SettingValue = @val, ModifiedOn = CURRENT_TIMESTAMP; " :
-					@"update axshare_OnPremSetting set SettingValue = @val, ModifiedOn = CURRENT_TIMESTAMP where SettingKey = @key;
-if @@rowcount = 0 insert into axshare_OnPremSetting(SettingKey, SettingValue) values (@key, @val)
+					"insert into valdero_OnPremSetting(SettingKey, SettingValue) values (@key, @val) on duplicate key update SettingValue = @val, ModifiedOn = CURRENT_TIMESTAMP; " :
+					@"update valdero_OnPremSetting set SettingValue = @val, ModifiedOn = CURRENT_TIMESTAMP where SettingKey = @key;
+if @@rowcount = 0 insert into valdero_OnPremSetting(SettingKey, SettingValue) values (@key, @val)
 ";
 
 				using (var cmd = DbUtils.GetCommand(Dialect, GetConnectionString(), select, new Params { { "key", setting.Key }, { "val", setting.Value } }))
@@ -692,7 +692,7 @@ if @@rowcount = 0 insert into axshare_OnPremSetting(SettingKey, SettingValue) va
 
 		public async Task<IEnumerable<KeyValuePair<string, string>>> LoadSettings()
 		{
-			var select = $"SELECT SettingKey, SettingValue FROM axshare_OnPremSetting";
+			var select = $"SELECT SettingKey, SettingValue FROM valdero_OnPremSetting";
 			using (var cmd = DbUtils.GetCommand(Dialect, GetConnectionString(), select))
 			{
 				return (await cmd.ExecuteToResultsAsync<SettingsRow>()).Select(x => new KeyValuePair<string, string>(x.SettingKey, x.SettingValue));
@@ -705,7 +705,7 @@ if @@rowcount = 0 insert into axshare_OnPremSetting(SettingKey, SettingValue) va
 			// not from the values.
 			var parameters = DbUtils.GetArrayParams(settingKeys, "settings");
 			var keyParams = string.Join(", ", parameters.Select(c => "@" + c.Key));
-			var select = $"SELECT SettingKey, SettingValue FROM axshare_OnPremSetting WHERE SettingKey IN ({keyParams})";
+			var select = $"SELECT SettingKey, SettingValue FROM valdero_OnPremSetting WHERE SettingKey IN ({keyParams})";
 			using (var cmd = DbUtils.GetCommand(Dialect, GetConnectionString(), select, parameters, true))
 			{
 				return (await cmd.ExecuteToResultsAsync<SettingsRow>()).Select(x => new KeyValuePair<string, string>(x.SettingKey, x.SettingValue));
@@ -740,7 +740,7 @@ if @@rowcount = 0 insert into axshare_OnPremSetting(SettingKey, SettingValue) va
 		{
 			// Only rows with no TrialStartDate are changed, so repeated calls never move an
 			// existing trial date. The logged count is 0 or 1.
-			var update = "UPDATE axshare_User set TrialStartDate = @date, IsRpEnterprise = 1 WHERE id = @id AND TrialStartDate IS NULL";
+			var update = "UPDATE valdero_User set TrialStartDate = @date, IsRpEnterprise = 1 WHERE id = @id AND TrialStartDate IS NULL";
 			var cmd = DbUtils.GetCommand(Dialect, GetConnectionString(), update, new Params
 			{
 				{ "@date", DateTime.UtcNow },

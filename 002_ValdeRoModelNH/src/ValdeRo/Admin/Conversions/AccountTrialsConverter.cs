@@ -64,7 +64,7 @@ namespace ValdeRo.Admin.Conversions
 
         private async Task SetReviewersAndTechnicalAdminsAsRpEnterprise()
         {
-            using (var cmd = DbUtils.GetCommand(_DbDialect, _ConnectionString, @"UPDATE axshare_User set axshare_User.IsRpEnterprise = 1 WHERE axshare_User.TYPE IN (4, 5)"))
+            using (var cmd = DbUtils.GetCommand(_DbDialect, _ConnectionString, @"UPDATE valdero_User set valdero_User.IsRpEnterprise = 1 WHERE valdero_User.TYPE IN (4, 5)"))
             {
                 var rowsAffected = await cmd.ExecuteNonQueryAsync();
                 OnDbOperationInfo($"{rowsAffected} users have been set as RPEnterprise");
@@ -75,7 +75,7 @@ namespace ValdeRo.Admin.Conversions
         {
             // "IS NULL" limits the update to users with no trial yet, so running it again will not
             // restart trials that already exist.
-            const string sql = "UPDATE axshare_User set TrialStartDate = @date, IsRpEnterprise = 1 WHERE axshare_User.TYPE IN (1, 2, 3) AND axshare_User.TrialStartDate IS NULL";
+            const string sql = "UPDATE valdero_User set TrialStartDate = @date, IsRpEnterprise = 1 WHERE valdero_User.TYPE IN (1, 2, 3) AND valdero_User.TrialStartDate IS NULL";
             // The date is taken in UTC once, so every user updated here gets the same start date.
             using (var cmd = DbUtils.GetCommand(_DbDialect, _ConnectionString, sql, new Params() { { "@date", DateTime.UtcNow } }))
             {
@@ -88,7 +88,7 @@ namespace ValdeRo.Admin.Conversions
         {
             // A fixed date far in the past makes each trial count as already expired; like the
             // trial branch, it changes only users with no date set.
-            using (var cmd = DbUtils.GetCommand(_DbDialect, _ConnectionString, @"UPDATE axshare_User set TrialStartDate = '2000-01-01' WHERE axshare_User.TYPE IN (1, 2, 3) AND axshare_User.TrialStartDate IS NULL"))
+            using (var cmd = DbUtils.GetCommand(_DbDialect, _ConnectionString, @"UPDATE valdero_User set TrialStartDate = '2000-01-01' WHERE valdero_User.TYPE IN (1, 2, 3) AND valdero_User.TrialStartDate IS NULL"))
             {
                 var rowsAffected = await cmd.ExecuteNonQueryAsync();
                 OnDbOperationInfo($"TrialStartDate has been set as expired for {rowsAffected} users");

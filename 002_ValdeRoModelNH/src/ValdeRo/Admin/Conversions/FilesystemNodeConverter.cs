@@ -224,7 +224,7 @@ public class FilesystemNodeConverter
       string identityColumn = DbUtils.EscapeColumnName("identity", _DbDialect);
       // The identity value is supplied explicitly, so the numbering chosen in memory is what gets
       // stored.
-      string insertBodySql = $"INSERT INTO axshare_{nameof(FilesystemNode)} ({identityColumn}, " +
+      string insertBodySql = $"INSERT INTO valdero_{nameof(FilesystemNode)} ({identityColumn}, " +
                          $"Id, FilesystemId, ParentIdentity," +
                          $" Children, Name, NodeType, TargetShortcut," +
                          $" CreatedOn, ModifiedOn, DeletedOn)" +
@@ -235,8 +235,8 @@ public class FilesystemNodeConverter
       {
          // SQL Server rejects explicit values for an identity column unless IDENTITY_INSERT is
          // switched on for the same session.
-         finalQuery = "SET IDENTITY_INSERT axshare_FilesystemNode ON; " + insertBodySql +
-                      "; SET IDENTITY_INSERT axshare_FilesystemNode OFF;";
+         finalQuery = "SET IDENTITY_INSERT valdero_FilesystemNode ON; " + insertBodySql +
+                      "; SET IDENTITY_INSERT valdero_FilesystemNode OFF;";
       }
 
       using CommandWrapper cmdWrapper = DbUtils.GetCommand(_DbDialect, _ConnectionString, finalQuery, null, overrideSafetyChecks: true);
@@ -325,7 +325,7 @@ public class FilesystemNodeConverter
    {
       string identityColumn = DbUtils.EscapeColumnName("identity", _DbDialect);
       string sql = $"SELECT MAX({identityColumn}) " +
-                            $"FROM axshare_{nameof(FilesystemNode)}";
+                            $"FROM valdero_{nameof(FilesystemNode)}";
 
       using CommandWrapper cmd = DbUtils.GetCommand(_DbDialect, _ConnectionString, sql, null, overrideSafetyChecks: true);
       var identity = await cmd.ExecuteScalarAsync();
@@ -336,7 +336,7 @@ public class FilesystemNodeConverter
    private async Task<List<Guid>> GetAllFilesystemIds(int startingFsIdentity)
    {
       string identityColumn = DbUtils.EscapeColumnName("identity", _DbDialect);
-      string sql = $"SELECT id FROM axshare_{nameof(Filesystem)} WHERE {identityColumn} > @ident ORDER BY {identityColumn}";
+      string sql = $"SELECT id FROM valdero_{nameof(Filesystem)} WHERE {identityColumn} > @ident ORDER BY {identityColumn}";
 
       Params ps = new Params { { "@ident", startingFsIdentity } };
 
@@ -367,9 +367,9 @@ public class FilesystemNodeConverter
 
       string sql = $"SELECT fsEntry.Id, fsEntry.FolderId, fsEntry.Name, fsEntry.TargetShortcut, fsEntry.CreatedOn," +
                    $" fsFolder.FilesystemId as FilesystemId, sk.ModifiedOn as ShortcutModifiedOn, sk.DeletedOn as ShortcutDeletedOn" +
-                   $" FROM axshare_{nameof(FilesystemEntry)} as fsEntry" +
-                   $" INNER JOIN axshare_{nameof(ShortcutKey)} as sk ON fsEntry.TargetShortcut = sk.Id" +
-                   $" INNER JOIN axshare_{nameof(FilesystemFolder)} as fsFolder ON fsEntry.FolderId = fsFolder.Id" +
+                   $" FROM valdero_{nameof(FilesystemEntry)} as fsEntry" +
+                   $" INNER JOIN valdero_{nameof(ShortcutKey)} as sk ON fsEntry.TargetShortcut = sk.Id" +
+                   $" INNER JOIN valdero_{nameof(FilesystemFolder)} as fsFolder ON fsEntry.FolderId = fsFolder.Id" +
                    $" WHERE fsFolder.FilesystemId IN ({paramNames})";
 
       using CommandWrapper cmd = DbUtils.GetCommand(_DbDialect, _ConnectionString, sql, ps, overrideSafetyChecks: true);
@@ -386,7 +386,7 @@ public class FilesystemNodeConverter
       var paramNames = string.Join(", ", ps.Select(c => $"@{c.Key}"));
 
       string sql = $"SELECT fsFolder.Id, fsFolder.FilesystemId, fsFolder.Path, fsFolder.CreatedOn, fsFolder.ModifiedOn, fsFolder.DeletedOn" +
-                   $" FROM axshare_{nameof(FilesystemFolder)} as fsFolder" +
+                   $" FROM valdero_{nameof(FilesystemFolder)} as fsFolder" +
                    $" WHERE fsFolder.FilesystemId IN ({paramNames})";
 
       using CommandWrapper cmd = DbUtils.GetCommand(_DbDialect, _ConnectionString, sql, ps, overrideSafetyChecks: true);

@@ -1,0 +1,870 @@
+-- Schema of a new database (MySQL dialect, run by DbManager.InitializeSchema statement by statement).
+-- Guids are BINARY(16) in .NET byte order, as MySqlConnector writes them with OldGuids=true.
+
+DELIMITER $$
+CREATE FUNCTION Guid2Bin(s CHAR(36)) RETURNS BINARY(16) DETERMINISTIC
+RETURN UNHEX(CONCAT(SUBSTRING(s, 7, 2), SUBSTRING(s, 5, 2), SUBSTRING(s, 3, 2), SUBSTRING(s, 1, 2), SUBSTRING(s, 12, 2), SUBSTRING(s, 10, 2), SUBSTRING(s, 17, 2), SUBSTRING(s, 15, 2), SUBSTRING(s, 20, 4), SUBSTRING(s, 25, 12)))$$
+DELIMITER ;
+
+-- Tables of the NHibernate mappings (Mappings/*.hbm.xml).
+
+CREATE TABLE valdero_ActivityEvent (
+  Id BINARY(16) NOT NULL,
+  FilesystemId BINARY(16) NOT NULL,
+  Timestamp DATETIME NOT NULL,
+  Shortcut VARCHAR(255) NULL,
+  Type INT NOT NULL DEFAULT 0,
+  EventData LONGTEXT NULL,
+  PRIMARY KEY (Id)
+);
+
+CREATE TABLE valdero_AiLedgerEntry (
+  `Identity` INT NOT NULL AUTO_INCREMENT,
+  UserId BINARY(16) NOT NULL,
+  CreatedOn DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  Amount DECIMAL(19,5) NOT NULL DEFAULT 0,
+  PRIMARY KEY (`Identity`)
+);
+
+CREATE TABLE valdero_Bookmark (
+  `Identity` INT NOT NULL AUTO_INCREMENT,
+  TargetShortcut BINARY(16) NULL,
+  Url TEXT NULL,
+  PRIMARY KEY (`Identity`)
+);
+
+CREATE TABLE valdero_Braintree (
+  Id BINARY(16) NOT NULL,
+  CreatedOn DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  PRIMARY KEY (Id)
+);
+
+CREATE TABLE valdero_CachedResponse (
+  `Identity` INT NOT NULL AUTO_INCREMENT,
+  Tag VARCHAR(255) NULL,
+  AuthToken VARCHAR(255) NULL,
+  ContentType VARCHAR(255) NULL,
+  Response LONGTEXT NULL,
+  CreatedOn DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  PRIMARY KEY (`Identity`)
+);
+
+CREATE TABLE valdero_CloudRequestFailedEvent (
+  Id BINARY(16) NOT NULL,
+  CreatedOn DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  Shortcut VARCHAR(255) NULL,
+  UserAgent TEXT NULL,
+  PRIMARY KEY (Id)
+);
+
+CREATE TABLE valdero_DomainMapping (
+  Id BINARY(16) NOT NULL,
+  CreatedOn DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  ReversedDomain VARCHAR(255) NULL,
+  SubInstanceId BINARY(16) NOT NULL,
+  ShortcutId BINARY(16) NULL,
+  UserId BINARY(16) NULL,
+  IsValdero TINYINT(1) NOT NULL DEFAULT 0,
+  DomainLevel INT NOT NULL DEFAULT 0,
+  Verified TINYINT(1) NOT NULL DEFAULT 0,
+  DefaultDestination TEXT NULL,
+  ModifiedOn DATETIME NULL,
+  DeletedOn DATETIME NULL,
+  PRIMARY KEY (Id)
+);
+
+CREATE TABLE valdero_EventLog (
+  Id BINARY(16) NOT NULL,
+  CreatedOn DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  Task INT NOT NULL DEFAULT 0,
+  Metric INT NOT NULL DEFAULT 0,
+  Value TEXT NULL,
+  PRIMARY KEY (Id)
+);
+
+CREATE TABLE valdero_FileStorageItem (
+  Id BINARY(16) NOT NULL,
+  CreatedOn DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  Bucket VARCHAR(255) NULL,
+  FileKey VARCHAR(1024) NULL,
+  ContentType VARCHAR(255) NULL,
+  Content LONGBLOB NULL,
+  PRIMARY KEY (Id)
+);
+
+CREATE TABLE valdero_Filesystem (
+  Id BINARY(16) NOT NULL,
+  CreatedOn DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  UserId BINARY(16) NULL,
+  Name VARCHAR(255) NULL,
+  Type INT NOT NULL DEFAULT 0,
+  DefaultMappingType INT NOT NULL DEFAULT 0,
+  SubInstanceId BINARY(16) NULL,
+  HttpsOnly TINYINT(1) NOT NULL DEFAULT 0,
+  UserViewOnly TINYINT(1) NOT NULL DEFAULT 0,
+  IsArchived TINYINT(1) NOT NULL DEFAULT 0,
+  DeletedOn DATETIME NULL,
+  `Identity` INT NOT NULL AUTO_INCREMENT,
+  UNIQUE KEY (`Identity`),
+  PRIMARY KEY (Id)
+);
+
+CREATE TABLE valdero_FilesystemEntry (
+  Id BINARY(16) NOT NULL,
+  CreatedOn DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  FolderId BINARY(16) NULL,
+  Name VARCHAR(255) NULL,
+  EntryType INT NOT NULL DEFAULT 0,
+  TargetShortcut BINARY(16) NULL,
+  PRIMARY KEY (Id)
+);
+
+CREATE TABLE valdero_FilesystemFolder (
+  Id BINARY(16) NOT NULL,
+  CreatedOn DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  FilesystemId BINARY(16) NULL,
+  Path TEXT NULL,
+  ModifiedOn DATETIME NULL,
+  DeletedOn DATETIME NULL,
+  PRIMARY KEY (Id)
+);
+
+CREATE TABLE valdero_FilesystemNode (
+  `Identity` INT NOT NULL AUTO_INCREMENT,
+  Id BINARY(16) NOT NULL,
+  CreatedOn DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  FilesystemId BINARY(16) NOT NULL,
+  ParentIdentity INT NULL,
+  TargetShortcut BINARY(16) NULL,
+  Name VARCHAR(255) NOT NULL,
+  NodeType INT NOT NULL DEFAULT 0,
+  ModifiedOn DATETIME NULL,
+  DeletedOn DATETIME NULL,
+  Version INT NOT NULL DEFAULT 0,
+  Children BLOB NULL,
+  UNIQUE KEY (Id),
+  KEY (FilesystemId),
+  PRIMARY KEY (`Identity`)
+);
+
+CREATE TABLE valdero_IdentityLog (
+  Id BINARY(16) NOT NULL,
+  CreatedOn DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  RequestToken LONGTEXT NULL,
+  RequestTime DATETIME NULL,
+  Operation VARCHAR(255) NULL,
+  ResponseToken LONGTEXT NULL,
+  ResponseTime DATETIME NULL,
+  IdentityProvider VARCHAR(255) NULL,
+  UserAsserted VARCHAR(255) NULL,
+  ExpiryCheck VARCHAR(255) NULL,
+  PRIMARY KEY (Id)
+);
+
+CREATE TABLE valdero_IdentityProvider (
+  Id BINARY(16) NOT NULL,
+  CreatedOn DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  SubInstanceId BINARY(16) NOT NULL,
+  Certificate LONGTEXT NULL,
+  SignOnUrl TEXT NULL,
+  LogOutUrl TEXT NULL,
+  ChangePasswordUrl TEXT NULL,
+  Name VARCHAR(255) NULL,
+  Exclusive TINYINT(1) NOT NULL DEFAULT 0,
+  AllowCreateNewAccountsAutomatically TINYINT(1) NOT NULL DEFAULT 0,
+  PRIMARY KEY (Id)
+);
+
+CREATE TABLE valdero_Issue (
+  Id BINARY(16) NOT NULL,
+  CreatedOn DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  IssueCode VARCHAR(255) NULL,
+  PackageInfoId BINARY(16) NULL,
+  Description LONGTEXT NULL,
+  DescriptionRichText LONGTEXT NULL,
+  UserId BINARY(16) NULL,
+  Creator VARCHAR(255) NULL,
+  LastModifiedBy VARCHAR(255) NULL,
+  X INT NULL,
+  Y INT NULL,
+  RelativeX FLOAT NULL,
+  RelativeY FLOAT NULL,
+  Color VARCHAR(255) NULL,
+  PinNumber INT NULL,
+  ResolvedOn DATETIME NULL,
+  ModifiedOn DATETIME NULL,
+  DeletedOn DATETIME NULL,
+  PackageDeletedOn DATETIME NULL,
+  PRIMARY KEY (Id)
+);
+
+CREATE TABLE valdero_IssueChangeLog (
+  Id BINARY(16) NOT NULL,
+  CreatedOn DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  Operation INT NOT NULL DEFAULT 0,
+  IssueId BINARY(16) NOT NULL,
+  IssueCode VARCHAR(255) NULL,
+  PackageInfoId BINARY(16) NULL,
+  Description LONGTEXT NULL,
+  Creator VARCHAR(255) NULL,
+  LastModifiedBy VARCHAR(255) NULL,
+  IssueCreatedOn DATETIME NOT NULL,
+  PRIMARY KEY (Id)
+);
+
+CREATE TABLE valdero_IssueComment (
+  Id BINARY(16) NOT NULL,
+  CreatedOn DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  IssueId BINARY(16) NULL,
+  UserId BINARY(16) NULL,
+  Commenter VARCHAR(255) NULL,
+  CommentText LONGTEXT NULL,
+  CommentTextRichText LONGTEXT NULL,
+  ModifiedOn DATETIME NULL,
+  PRIMARY KEY (Id)
+);
+
+CREATE TABLE valdero_IssueCommentChangeLog (
+  Id BINARY(16) NOT NULL,
+  CreatedOn DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  Operation INT NOT NULL DEFAULT 0,
+  CommentId BINARY(16) NOT NULL,
+  IssueId BINARY(16) NOT NULL,
+  Commenter VARCHAR(255) NULL,
+  CommentText LONGTEXT NULL,
+  CommentCreatedOn DATETIME NOT NULL,
+  PRIMARY KEY (Id)
+);
+
+CREATE TABLE valdero_IssueCommentScreenshot (
+  Id BINARY(16) NOT NULL,
+  CreatedOn DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  IssueCommentId BINARY(16) NULL,
+  Creator VARCHAR(255) NULL,
+  DeletedOn DATETIME NULL,
+  ChangeLogId BINARY(16) NULL,
+  DeleteChangeLogId BINARY(16) NULL,
+  PRIMARY KEY (Id)
+);
+
+CREATE TABLE valdero_IssueCommentScreenshotChangeLog (
+  Id BINARY(16) NOT NULL,
+  CreatedOn DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  Operation INT NOT NULL DEFAULT 0,
+  CommentScreenshotId BINARY(16) NOT NULL,
+  CommentId BINARY(16) NOT NULL,
+  Commenter VARCHAR(255) NULL,
+  CommentCreatedOn DATETIME NOT NULL,
+  PRIMARY KEY (Id)
+);
+
+CREATE TABLE valdero_IssueScreenshot (
+  Id BINARY(16) NOT NULL,
+  CreatedOn DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  IssueId BINARY(16) NULL,
+  Creator VARCHAR(255) NULL,
+  DeletedOn DATETIME NULL,
+  ChangeLogId BINARY(16) NULL,
+  PRIMARY KEY (Id)
+);
+
+CREATE TABLE valdero_IssueScreenshotChangeLog (
+  Id BINARY(16) NOT NULL,
+  CreatedOn DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  Operation INT NOT NULL DEFAULT 0,
+  IssueScreenshotId BINARY(16) NOT NULL,
+  IssueId BINARY(16) NOT NULL,
+  Creator VARCHAR(255) NULL,
+  IssueCreatedOn DATETIME NOT NULL,
+  PRIMARY KEY (Id)
+);
+
+CREATE TABLE valdero_JiraUser (
+  `Identity` INT NOT NULL AUTO_INCREMENT,
+  ClientKey VARCHAR(255) NULL,
+  OauthClientId VARCHAR(255) NULL,
+  SharedSecret VARCHAR(255) NULL,
+  BaseUrl TEXT NULL,
+  CreatedOn DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  PRIMARY KEY (`Identity`)
+);
+
+CREATE TABLE valdero_MigrationLog (
+  Id BINARY(16) NOT NULL,
+  CreatedOn DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  SourceSubInstanceId BINARY(16) NOT NULL,
+  TargetSubInstanceId BINARY(16) NOT NULL,
+  SourceUserId BINARY(16) NOT NULL,
+  TargetUserId BINARY(16) NOT NULL,
+  FilesystemIds LONGTEXT NULL,
+  UserIds LONGTEXT NULL,
+  Progress LONGTEXT NULL,
+  CompletedOn DATETIME NULL,
+  PRIMARY KEY (Id)
+);
+
+CREATE TABLE valdero_Notification (
+  Id BINARY(16) NOT NULL,
+  CreatedOn DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  SubscriberId BINARY(16) NOT NULL,
+  TargetId BINARY(16) NULL,
+  TargetType INT NOT NULL DEFAULT 0,
+  SubscriptionType INT NOT NULL DEFAULT 0,
+  SlackAccessToken VARCHAR(255) NULL,
+  SlackWebhookUrl TEXT NULL,
+  SlackManageUrl TEXT NULL,
+  SlackChannel VARCHAR(255) NULL,
+  MsTeamsWebhookUrl TEXT NULL,
+  ModifiedOn DATETIME NULL,
+  Type INT NOT NULL DEFAULT 0,
+  PRIMARY KEY (Id)
+);
+
+CREATE TABLE valdero_NotificationBatchLog (
+  `Identity` INT NOT NULL AUTO_INCREMENT,
+  Id BINARY(16) NOT NULL,
+  CreatedOn DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  CompletedOn DATETIME NULL,
+  UNIQUE KEY (Id),
+  PRIMARY KEY (`Identity`)
+);
+
+CREATE TABLE valdero_NotificationDigestBatchLog (
+  `Identity` INT NOT NULL AUTO_INCREMENT,
+  Id BINARY(16) NOT NULL,
+  CreatedOn DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  EndingTimeWindow DATETIME NOT NULL,
+  CompletedOn DATETIME NULL,
+  UNIQUE KEY (Id),
+  PRIMARY KEY (`Identity`)
+);
+
+CREATE TABLE valdero_NotificationEvent (
+  Id BINARY(16) NOT NULL,
+  CreatedOn DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  ShortcutId BINARY(16) NULL,
+  SourceTypeId INT NOT NULL DEFAULT 0,
+  SourceId BINARY(16) NOT NULL,
+  MessageShort VARCHAR(255) NULL,
+  MessageLong LONGTEXT NULL,
+  KEY (CreatedOn),
+  PRIMARY KEY (Id)
+);
+
+CREATE TABLE valdero_NotificationEventToUser (
+  Id BINARY(16) NOT NULL,
+  CreatedOn DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  EventId BINARY(16) NOT NULL,
+  UserId BINARY(16) NULL,
+  ShortcutId BINARY(16) NOT NULL,
+  FilesystemId BINARY(16) NOT NULL,
+  UserStatus INT NOT NULL DEFAULT 0,
+  Inactive TINYINT(1) NOT NULL DEFAULT 0,
+  PRIMARY KEY (Id)
+);
+
+CREATE TABLE valdero_NotificationMuteItem (
+  Id BINARY(16) NOT NULL,
+  CreatedOn DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  UserId BINARY(16) NOT NULL,
+  NotificationType INT NOT NULL DEFAULT 0,
+  TargetId BINARY(16) NULL,
+  TargetType INT NOT NULL DEFAULT 0,
+  PRIMARY KEY (Id)
+);
+
+CREATE TABLE valdero_NotificationSetting (
+  Id BINARY(16) NOT NULL,
+  CreatedOn DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  IsDailySummary TINYINT(1) NOT NULL DEFAULT 1,
+  UserId BINARY(16) NOT NULL,
+  NotificationType INT NOT NULL DEFAULT 0,
+  ProjectCommentsType INT NOT NULL DEFAULT 0,
+  ModifiedOn DATETIME NULL,
+  PRIMARY KEY (Id)
+);
+
+CREATE TABLE valdero_OnPremSetting (
+  SettingKey VARCHAR(255) NOT NULL,
+  SettingValue TEXT NULL,
+  ModifiedOn DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  CreatedOn DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  PRIMARY KEY (SettingKey)
+);
+
+CREATE TABLE valdero_Plugin (
+  Id BINARY(16) NOT NULL,
+  CreatedOn DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  Location INT NOT NULL DEFAULT 0,
+  LocationElementLabel VARCHAR(255) NULL,
+  Content LONGTEXT NULL,
+  PRIMARY KEY (Id)
+);
+
+CREATE TABLE valdero_PluginPageMapping (
+  Id BINARY(16) NOT NULL,
+  CreatedOn DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  Exclude TINYINT(1) NOT NULL DEFAULT 0,
+  ProtoPackageInfoId BINARY(16) NULL,
+  ShortcutPluginMappingId BINARY(16) NULL,
+  PRIMARY KEY (Id)
+);
+
+CREATE TABLE valdero_Prototype (
+  Id BINARY(16) NOT NULL,
+  CreatedOn DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  ShortcutId BINARY(16) NOT NULL,
+  FileName VARCHAR(255) NULL,
+  ResourceDirVersion VARCHAR(255) NULL,
+  PrototypeConfigPkgId BINARY(16) NULL,
+  BasicLinks TINYINT(1) NOT NULL DEFAULT 0,
+  FromRp TINYINT(1) NULL,
+  DeletionRequestTimestamp DATETIME NULL,
+  GenerationTimestamp DATETIME NULL,
+  GenerationFailedTimestamp DATETIME NULL,
+  RegenStartTimestamp DATETIME NULL,
+  CleanupTimestamp DATETIME NULL,
+  GenType INT NOT NULL DEFAULT 0,
+  SinglePageGenProgress INT NOT NULL DEFAULT 0,
+  PRIMARY KEY (Id)
+);
+
+CREATE TABLE valdero_PrototypePackageInfo (
+  Id BINARY(16) NOT NULL,
+  CreatedOn DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  PackageId BINARY(16) NOT NULL,
+  ShortcutId BINARY(16) NULL,
+  PrototypeId BINARY(16) NULL,
+  PageName VARCHAR(255) NULL,
+  PageTitle TEXT NULL,
+  FileName VARCHAR(255) NULL,
+  PrettyUrl TEXT NULL,
+  MetaDescription TEXT NULL,
+  GenerationFailedTimestamp DATETIME NULL,
+  `Identity` INT NOT NULL AUTO_INCREMENT,
+  UNIQUE KEY (`Identity`),
+  KEY (ShortcutId),
+  PRIMARY KEY (Id)
+);
+
+CREATE TABLE valdero_PublishNote (
+  Id BINARY(16) NOT NULL,
+  CreatedOn DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  UserId BINARY(16) NOT NULL,
+  PrototypeId BINARY(16) NOT NULL,
+  ShortcutId BINARY(16) NULL,
+  Description LONGTEXT NULL,
+  PRIMARY KEY (Id)
+);
+
+CREATE TABLE valdero_Recent (
+  `Identity` INT NOT NULL AUTO_INCREMENT,
+  ShortcutId BINARY(16) NULL,
+  UserId BINARY(16) NOT NULL,
+  Date DATETIME NOT NULL,
+  PRIMARY KEY (`Identity`)
+);
+
+CREATE TABLE valdero_Redirect (
+  Id BINARY(16) NOT NULL,
+  CreatedOn DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  ShortcutId BINARY(16) NULL,
+  Type INT NOT NULL DEFAULT 0,
+  `From` TEXT NULL,
+  `To` TEXT NULL,
+  PRIMARY KEY (Id)
+);
+
+CREATE TABLE valdero_RepoLock (
+  Id BINARY(16) NOT NULL,
+  CreatedOn DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  RepositoryId BINARY(16) NOT NULL,
+  PackageId BINARY(16) NOT NULL,
+  UserEmail VARCHAR(255) NULL,
+  UserId BINARY(16) NULL,
+  PRIMARY KEY (Id)
+);
+
+CREATE TABLE valdero_RepoTransaction (
+  Id BINARY(16) NOT NULL,
+  CreatedOn DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  RepositoryId BINARY(16) NOT NULL,
+  RevisionNumber INT NOT NULL DEFAULT 0,
+  UNIQUE KEY (RepositoryId),
+  PRIMARY KEY (Id)
+);
+
+CREATE TABLE valdero_Repository (
+  Id BINARY(16) NOT NULL,
+  CreatedOn DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  Name VARCHAR(255) NULL,
+  StatusChangedOn DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  RpVersion VARCHAR(255) NULL,
+  PRIMARY KEY (Id)
+);
+
+CREATE TABLE valdero_Revision (
+  Id BINARY(16) NOT NULL,
+  CreatedOn DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  RepositoryId BINARY(16) NOT NULL,
+  Number INT NOT NULL DEFAULT 0,
+  UserId BINARY(16) NULL,
+  Message LONGTEXT NULL,
+  TransactionInProgress TINYINT(1) NOT NULL DEFAULT 0,
+  Changeset LONGTEXT NULL,
+  NewMajorVersion INT NULL,
+  KEY (RepositoryId),
+  PRIMARY KEY (Id)
+);
+
+CREATE TABLE valdero_Settings (
+  Id BINARY(16) NOT NULL,
+  CreatedOn DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  SKey VARCHAR(255) NULL,
+  SValue TEXT NULL,
+  PRIMARY KEY (Id)
+);
+
+CREATE TABLE valdero_SharedFilesystemMapping (
+  Id BINARY(16) NOT NULL,
+  CreatedOn DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  UserId BINARY(16) NULL,
+  FilesystemId BINARY(16) NULL,
+  InviteMessage TEXT NULL,
+  Accepted CHAR(1) NULL,
+  Viewer TINYINT(1) NOT NULL DEFAULT 0,
+  SenderId BINARY(16) NULL,
+  PRIMARY KEY (Id)
+);
+
+CREATE TABLE valdero_ShortcutKey (
+  Id BINARY(16) NOT NULL,
+  CreatedOn DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  Shortcut VARCHAR(50) CHARACTER SET utf8 COLLATE utf8_general_ci NOT NULL,
+  Name VARCHAR(255) NULL,
+  Description LONGTEXT NULL,
+  Type INT NOT NULL DEFAULT 0,
+  UserId BINARY(16) NULL,
+  SubInstanceId BINARY(16) NOT NULL,
+  RepositoryId BINARY(16) NULL,
+  TargetPrototypeId BINARY(16) NULL,
+  Password VARCHAR(255) NULL,
+  UserAccessSalt BINARY(16) NULL,
+  IsUserOnly TINYINT(1) NOT NULL DEFAULT 0,
+  HttpsOnly TINYINT(1) NOT NULL DEFAULT 0,
+  LinkAccess INT NOT NULL DEFAULT 0,
+  FeedbackEnabled TINYINT(1) NOT NULL DEFAULT 0,
+  AllowOndemand TINYINT(1) NOT NULL DEFAULT 0,
+  AutoName TINYINT(1) NOT NULL DEFAULT 0,
+  FromRp TINYINT(1) NULL,
+  Status BINARY(16) NOT NULL,
+  StatusModifiedOn DATETIME NULL,
+  AssigneeId BINARY(16) NULL,
+  AssigneeModifiedOn DATETIME NULL,
+  ModifiedOn DATETIME NULL,
+  ModifiedBy BINARY(16) NULL,
+  AdvancedModifiedOn DATETIME NULL,
+  DeletedOn DATETIME NULL,
+  IconData LONGTEXT NULL,
+  UNIQUE KEY (Shortcut),
+  PRIMARY KEY (Id)
+);
+
+CREATE TABLE valdero_ShortcutMapping (
+  Id BINARY(16) NOT NULL,
+  CreatedOn DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  ShortcutId BINARY(16) NULL,
+  PrototypeId BINARY(16) NULL,
+  DeletedOn DATETIME NULL,
+  PRIMARY KEY (Id)
+);
+
+CREATE TABLE valdero_ShortcutPluginMapping (
+  Id BINARY(16) NOT NULL,
+  CreatedOn DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  ShortcutId BINARY(16) NULL,
+  PluginId BINARY(16) NULL,
+  PluginName VARCHAR(255) NULL,
+  Priority INT NULL,
+  InsertInAllPages TINYINT(1) NOT NULL DEFAULT 0,
+  PRIMARY KEY (Id)
+);
+
+CREATE TABLE valdero_StorageMigration (
+  Id INT NOT NULL AUTO_INCREMENT,
+  PrototypeId BINARY(16) NULL,
+  RepositoryId BINARY(16) NULL,
+  BucketId VARCHAR(255) NULL,
+  MigratedOn DATETIME NOT NULL,
+  PRIMARY KEY (Id)
+);
+
+CREATE TABLE valdero_SubInstance (
+  Id BINARY(16) NOT NULL,
+  CreatedOn DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  MemberAllowGuestCreation TINYINT(1) NOT NULL DEFAULT 1,
+  GuestAllowGuestCreation TINYINT(1) NOT NULL DEFAULT 1,
+  DomainPrefix VARCHAR(255) NULL,
+  OwnerEmail VARCHAR(255) NULL,
+  Name VARCHAR(255) NULL,
+  DisableAi TINYINT(1) NOT NULL DEFAULT 0,
+  DeletedOn DATETIME NULL,
+  LastLicenseCheck DATETIME NULL,
+  Type INT NOT NULL DEFAULT 0,
+  PRIMARY KEY (Id)
+);
+
+CREATE TABLE valdero_SubInstanceFeatureFlags (
+  Id BINARY(16) NOT NULL,
+  CreatedOn DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  SubInstanceId BINARY(16) NOT NULL,
+  HasSpecs TINYINT(1) NOT NULL DEFAULT 0,
+  HasSims TINYINT(1) NOT NULL DEFAULT 0,
+  PRIMARY KEY (Id)
+);
+
+CREATE TABLE valdero_Template (
+  `Identity` INT NOT NULL AUTO_INCREMENT,
+  TargetShortcut BINARY(16) NULL,
+  PublishUserId BINARY(16) NULL,
+  PublishDate DATETIME NULL,
+  IconData LONGTEXT NULL,
+  Description LONGTEXT NULL,
+  PRIMARY KEY (`Identity`)
+);
+
+CREATE TABLE valdero_User (
+  Id BINARY(16) NOT NULL,
+  CreatedOn DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  BraintreeInfoId BINARY(16) NULL,
+  Email VARCHAR(255) NULL,
+  HashedPassword VARBINARY(255) NULL,
+  Salt VARBINARY(255) NULL,
+  Pending CHAR(1) NOT NULL DEFAULT 'N',
+  LastFailed DATETIME NULL,
+  FailedAttempts INT NOT NULL DEFAULT 0,
+  IdentityProviderId BINARY(16) NULL,
+  IsIdpAdmin TINYINT(1) NOT NULL DEFAULT 0,
+  ResetToken VARCHAR(255) NULL,
+  HasProfileImg TINYINT(1) NOT NULL DEFAULT 0,
+  Nickname VARCHAR(255) NULL,
+  Bio TEXT NULL,
+  TokenExpireTime DATETIME NULL,
+  DeactivatedOn DATETIME NULL,
+  IsHidden TINYINT(1) NOT NULL DEFAULT 0,
+  IsRpEnterprise TINYINT(1) NOT NULL DEFAULT 0,
+  WhitelistDate DATETIME NULL,
+  ModifiedOn DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  ActivationEmailSent TINYINT(1) NOT NULL DEFAULT 0,
+  WelcomeEmailSent TINYINT(1) NOT NULL DEFAULT 0,
+  LocalTimeZone VARCHAR(255) NULL,
+  TrialStartDate DATETIME NULL,
+  IsSubInstance TINYINT(1) NOT NULL DEFAULT 0,
+  RpAutoExpireDate DATETIME NULL,
+  Verified TINYINT(1) NOT NULL DEFAULT 0,
+  SubInstanceId BINARY(16) NULL,
+  KEY (Email),
+  PRIMARY KEY (Id)
+);
+
+CREATE TABLE valdero_UserFilesystemProperty (
+  `Identity` INT NOT NULL AUTO_INCREMENT,
+  UserId BINARY(16) NOT NULL,
+  FilesystemId BINARY(16) NOT NULL,
+  IsFavorite TINYINT(1) NULL,
+  CreatedOn DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  ModifiedOn DATETIME NULL,
+  UNIQUE KEY (UserId, FilesystemId),
+  PRIMARY KEY (`Identity`)
+);
+
+CREATE TABLE valdero_UserIssueRead (
+  `Identity` INT NOT NULL AUTO_INCREMENT,
+  UserId BINARY(16) NOT NULL,
+  ShortcutId BINARY(16) NOT NULL,
+  IssueId BINARY(16) NOT NULL,
+  CommentsLastViewed DATETIME NOT NULL,
+  CreatedOn DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  ModifiedOn DATETIME NULL,
+  UNIQUE KEY (UserId, ShortcutId, IssueId),
+  PRIMARY KEY (`Identity`)
+);
+
+CREATE TABLE valdero_UserMigrate (
+  Id BINARY(16) NOT NULL,
+  CreatedOn DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  SubInstanceId BINARY(16) NULL,
+  PublicUserId BINARY(16) NULL,
+  AcbUserId BINARY(16) NULL,
+  PRIMARY KEY (Id)
+);
+
+CREATE TABLE valdero_UserNotificationDelivery (
+  Id BINARY(16) NOT NULL,
+  CreatedOn DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  NotificationEventId BINARY(16) NOT NULL,
+  UserId BINARY(16) NOT NULL,
+  PRIMARY KEY (Id)
+);
+
+CREATE TABLE valdero_UserProperty (
+  Id BINARY(16) NOT NULL,
+  CreatedOn DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  UserId BINARY(16) NOT NULL,
+  `Key` VARCHAR(255) NULL,
+  `Value` TEXT NULL,
+  PRIMARY KEY (Id)
+);
+
+CREATE TABLE valdero_UserSession (
+  Id BINARY(16) NOT NULL,
+  CreatedOn DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  SessionId INT NOT NULL DEFAULT 0,
+  UserId BINARY(16) NOT NULL,
+  Expiration DATETIME NOT NULL,
+  PRIMARY KEY (Id)
+);
+
+CREATE TABLE valdero_UserToAiChat (
+  `Identity` INT NOT NULL AUTO_INCREMENT,
+  UserId BINARY(16) NOT NULL,
+  ChatId BINARY(16) NOT NULL,
+  CreatedOn DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  LastUserPromptOn DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  PRIMARY KEY (`Identity`)
+);
+
+CREATE TABLE valdero_UserToSubInstance (
+  `Identity` INT NOT NULL AUTO_INCREMENT,
+  UserId BINARY(16) NOT NULL,
+  SubInstanceId BINARY(16) NULL,
+  Type INT NOT NULL DEFAULT 0,
+  QuaratiaRpRole INT NOT NULL DEFAULT 0,
+  CloudRole INT NOT NULL DEFAULT 0,
+  CloudSeat INT NOT NULL DEFAULT 0,
+  CreatedOn DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  CloudAutoExpireDate DATETIME NULL,
+  KEY (UserId),
+  PRIMARY KEY (`Identity`)
+);
+-- Tables written through Dapper (DapperObject: Identity numbered by the database, Id set by the code).
+
+CREATE TABLE valdero_DataProtectionKey (
+  `Identity` INT NOT NULL AUTO_INCREMENT,
+  Id BINARY(16) NOT NULL,
+  CreatedOn DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  FriendlyName VARCHAR(255) NULL,
+  Xml LONGTEXT NULL,
+  UNIQUE KEY (Id),
+  PRIMARY KEY (`Identity`)
+);
+
+CREATE TABLE valdero_ExpoProject (
+  `Identity` INT NOT NULL AUTO_INCREMENT,
+  Id BINARY(16) NOT NULL,
+  CreatedOn DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  ShortcutId BINARY(16) NOT NULL,
+  Name VARCHAR(255) NULL,
+  Device INT NOT NULL DEFAULT 0,
+  Width INT NOT NULL DEFAULT 0,
+  Height INT NOT NULL DEFAULT 0,
+  Orientation INT NOT NULL DEFAULT 0,
+  PageAlignment INT NOT NULL DEFAULT 0,
+  IsUsingBackgroundColor TINYINT(1) NOT NULL DEFAULT 0,
+  HasBackgroundImage TINYINT(1) NOT NULL DEFAULT 0,
+  BackgroundImageName VARCHAR(255) NULL,
+  BackgroundImageWidth INT NOT NULL DEFAULT 0,
+  BackgroundImageHeight INT NOT NULL DEFAULT 0,
+  HorizontalAlignment INT NOT NULL DEFAULT 0,
+  VerticalAlignment INT NOT NULL DEFAULT 0,
+  ImageRepeat INT NOT NULL DEFAULT 0,
+  HasStatusBar TINYINT(1) NOT NULL DEFAULT 0,
+  StatusBarHeight INT NOT NULL DEFAULT 0,
+  HasBackgroundColor TINYINT(1) NOT NULL DEFAULT 0,
+  ForegroundColor INT NOT NULL DEFAULT 0,
+  ShowScreensBelowStatusBar TINYINT(1) NOT NULL DEFAULT 0,
+  Zoom INT NOT NULL DEFAULT 0,
+  BackgroundColor VARCHAR(255) NULL,
+  BackgroundImageExt VARCHAR(255) NULL,
+  ModifiedOn DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  UNIQUE KEY (Id),
+  KEY (ShortcutId),
+  PRIMARY KEY (`Identity`)
+);
+
+CREATE TABLE valdero_ExpoMaster (
+  `Identity` INT NOT NULL AUTO_INCREMENT,
+  Id BINARY(16) NOT NULL,
+  CreatedOn DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  Name VARCHAR(255) NULL,
+  ExpoProjectId BINARY(16) NOT NULL,
+  ModifiedOn DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  UNIQUE KEY (Id),
+  KEY (ExpoProjectId),
+  PRIMARY KEY (`Identity`)
+);
+
+-- IsArchived is read by ExpoArtboard.GetByProject; the code keeps the archive state in ArchiveDate.
+CREATE TABLE valdero_ExpoArtboard (
+  `Identity` INT NOT NULL AUTO_INCREMENT,
+  Id BINARY(16) NOT NULL,
+  CreatedOn DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  ExpoProjectId BINARY(16) NOT NULL,
+  SourceId VARCHAR(255) NULL,
+  Name VARCHAR(255) NULL,
+  NextArtboardId BINARY(16) NULL,
+  HeaderHeight INT NOT NULL DEFAULT 0,
+  FooterHeight INT NOT NULL DEFAULT 0,
+  CurrentRevisionNumber INT NOT NULL DEFAULT 0,
+  ArchiveDate DATETIME NULL,
+  ModifiedOn DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  IsArchived TINYINT(1) AS (ArchiveDate IS NOT NULL) VIRTUAL,
+  UNIQUE KEY (Id),
+  KEY (ExpoProjectId),
+  PRIMARY KEY (`Identity`)
+);
+
+CREATE TABLE valdero_ExpoArtboardMaster (
+  ExpoArtboardId BINARY(16) NOT NULL,
+  ExpoMasterId BINARY(16) NOT NULL,
+  KEY (ExpoMasterId),
+  PRIMARY KEY (ExpoArtboardId, ExpoMasterId)
+);
+
+CREATE TABLE valdero_ExpoAction (
+  `Identity` INT NOT NULL AUTO_INCREMENT,
+  Id BINARY(16) NOT NULL,
+  CreatedOn DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  ExpoArtboardId BINARY(16) NULL,
+  ExpoMasterId BINARY(16) NULL,
+  ActionType INT NOT NULL DEFAULT 0,
+  X INT NOT NULL DEFAULT 0,
+  Y INT NOT NULL DEFAULT 0,
+  Width INT NOT NULL DEFAULT 0,
+  Height INT NOT NULL DEFAULT 0,
+  InteractionType INT NOT NULL DEFAULT 0,
+  InEasing INT NULL,
+  InAnimation INT NULL,
+  InDuration INT NULL,
+  OutEasing INT NULL,
+  OutAnimation INT NULL,
+  OutDuration INT NULL,
+  Url TEXT NULL,
+  ScrollX INT NULL,
+  ScrollY INT NULL,
+  IsSmoothScroll TINYINT(1) NULL,
+  TargetArtboardId BINARY(16) NOT NULL,
+  RelativeToBottom INT NULL,
+  ModifiedOn DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  UNIQUE KEY (Id),
+  KEY (ExpoArtboardId),
+  KEY (ExpoMasterId),
+  PRIMARY KEY (`Identity`)
+);
+
+-- The organization of an on-premises install and its first admin; setup sets the admin's e-mail and password.
+INSERT INTO valdero_SubInstance (Id, Name, Type) VALUES (Guid2Bin('00DE3840-A431-482E-BEF4-573E2F1297D6'), '[DEFAULT]', 1);
+INSERT INTO valdero_User (Id, Email, Pending, Verified, IsSubInstance) VALUES (Guid2Bin('E47B7BBF-1076-488D-8660-44E9916730B1'), 'admin', 'N', 1, 1);
+INSERT INTO valdero_UserToSubInstance (UserId, SubInstanceId, Type, QuaratiaRpRole, CloudRole, CloudSeat) VALUES (Guid2Bin('E47B7BBF-1076-488D-8660-44E9916730B1'), Guid2Bin('00DE3840-A431-482E-BEF4-573E2F1297D6'), 1, 1, 1, 1);
+
+INSERT INTO valdero_OnPremSetting (SettingKey, SettingValue) VALUES ('SchemaVersion', '1.0.0.55');

@@ -17,6 +17,12 @@ namespace ValdeRo.Model.NH
         Bookmark = 9,
         Filesystem = 10,
         Organization = 11,
+        /// <summary>
+        /// Kinds that zalledor's authorization handlers exempt (a published template's own
+        /// instance, a system prototype); nothing in this version creates them.
+        /// </summary>
+        PublishTemplate = 12,
+        SysProto = 13,
 
         /// <summary>
         /// Older names for the same kinds: the second RP kind is the library, the RP folder kind the

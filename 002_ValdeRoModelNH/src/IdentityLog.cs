@@ -23,5 +23,16 @@ namespace ValdeRo.Model.NH
         public virtual string UserAsserted { get; set; }
 
         public virtual string ExpiryCheck { get; set; }
+
+        /// <summary>
+        /// The request row logged for this request token and identity provider, or null.
+        /// </summary>
+        public static IdentityLog FindCorrespondingRequest(string requestToken, string identityProvider, NHibernate.ISession session)
+        {
+            return session.QueryOver<IdentityLog>()
+                .Where(log => log.RequestToken == requestToken && log.IdentityProvider == identityProvider)
+                .Take(1)
+                .SingleOrDefault();
+        }
     }
 }

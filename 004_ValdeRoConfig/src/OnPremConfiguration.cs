@@ -102,7 +102,7 @@ namespace ValdeRo.Config
         /// <summary>
         /// Uses the base bucket name when one is set and otherwise falls back to "user-content".
         /// </summary>
-        public override string S3UserContentBucket => string.IsNullOrEmpty(base.S3UserContentBucket) ? "user-content" : base.S3UserContentBucket;
+        public override string S3UserContentBucket => string.IsNullOrEmpty(AppSettings["S3UserContentBucket"]) ? "user-content" : AppSettings["S3UserContentBucket"];
         public override string S3FbImgPreupload => "fb-img-preupload";
         public override string S3FbImgPersist => "fb-img";
         public override string VersionsDataBucket => "axversions-data";

@@ -136,7 +136,9 @@ namespace ValdeRo.Shared.Models
             Clone,
             Deleted,
             StatusChanged,
-            AssigneeChanged
+            AssigneeChanged,
+            HighlightEdit,
+            TransitionOpen
         }
     }
 
@@ -155,7 +157,8 @@ namespace ValdeRo.Shared.Models
             Archived,
             Unarchived,
             Migrated,
-            Renamed
+            Renamed,
+            CreateVersion
         }
     }
 

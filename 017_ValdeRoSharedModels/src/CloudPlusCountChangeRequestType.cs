@@ -16,4 +16,8 @@ public enum CloudPlusCountChangeRequestType
     Create,
     Move,
     PublishTemplate,
+    /// <summary>
+    /// Writing to, cloning or converting an existing shortcut (zalledor's ShortcutKey policies).
+    /// </summary>
+    ShortcutKeyCloudPlusAction,
 }

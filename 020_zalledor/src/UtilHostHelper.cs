@@ -446,11 +446,11 @@ Please run this command again using the --user and --password flags with a user 
       newPassword = args.NewAdminPassword;
       if (!string.IsNullOrEmpty(newPassword) && newPassword.Trim().Length < newPassword.Length)
       {
-        WriteWarning(UserActions.GetChangePasswordErrorMessage(RpErrorTypes.CannotBeginOrEndWithSpaces, AxConfig.ON_PREM));
+        WriteWarning(UserActions.GetChangePasswordErrorMessage(RpErrorTypes.TrailingSpaceInPassword, AxConfig.ON_PREM));
       }
       else if (!PasswordGenerator.ValidatePassword(newPassword, adminEmail, false))
       {
-        WriteWarning(UserActions.GetChangePasswordErrorMessage(RpErrorTypes.InvalidPassword, AxConfig.ON_PREM));
+        WriteWarning(UserActions.GetChangePasswordErrorMessage(RpErrorTypes.InvalidPasswordComplexity, AxConfig.ON_PREM));
       }
       else
       {

@@ -12,6 +12,8 @@ using Xunit;
 
 namespace NotificationManager.Tests
 {
+    // AxConfig is one per process: the classes that set it up run one after the other.
+    [Collection("config")]
     public class MessageBuilderTests
     {
         static MessageBuilderTests()

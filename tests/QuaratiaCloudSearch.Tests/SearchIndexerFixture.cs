@@ -28,6 +28,7 @@ public sealed class SearchIndexerFixture : IAsyncLifetime
     private const string MOTO = "http://127.0.0.1:4566";
 
     private WebApplication _IndexService;
+    private readonly List<string> _Queues = new();
 
     public string DbName { get; } = $"t_i8_{Guid.NewGuid():N}"[..20];
     public string ConnectionString => $"{SERVER};Database={DbName}";
@@ -91,6 +92,7 @@ public sealed class SearchIndexerFixture : IAsyncLifetime
     public async Task<string> CreateQueue(string name)
     {
         var response = await Sqs.CreateQueueAsync($"i8-{name}-{Guid.NewGuid():N}"[..40]);
+        _Queues.Add(response.QueueUrl);
         return response.QueueUrl;
     }
 
@@ -167,6 +169,10 @@ public sealed class SearchIndexerFixture : IAsyncLifetime
         if (_IndexService != null)
         {
             await _IndexService.StopAsync();
+        }
+        foreach (var queue in _Queues)
+        {
+            await Sqs.DeleteQueueAsync(queue);
         }
         var manager = new DbManager { Dialect = DbDialect.MySql, UserConnectionString = SERVER };
         using var connection = await manager.OpenConnection();

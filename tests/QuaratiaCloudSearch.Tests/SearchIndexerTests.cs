@@ -1,4 +1,7 @@
+using Microsoft.Extensions.DependencyInjection;
+using Quaratia.Cloud.Search.Ingestion;
 using Quaratia.Cloud.Search.Shared.Model;
+using ValdeRo.Config;
 using Xunit;
 
 namespace Quaratia.Cloud.Search.Tests;
@@ -66,5 +69,19 @@ public class SearchIndexerTests : IClassFixture<SearchIndexerFixture>
         await SearchIndexerFixture.WaitFor(() => _Fixture.FindNode("After the bad one"), d => d != null, "the valid message\n" + worker.Output);
         await SearchIndexerFixture.WaitFor(() => _Fixture.MessagesLeft(queue), n => n == 1, "only the unreadable message left");
         Assert.Contains("Could not deserialize index request: null", worker.Output);
+    }
+
+    [Fact]
+    public async Task Update_NotNewerThanTheIndexedVersion_IsRejected()
+    {
+        var indexer = new ServiceCollection().AddLogging().Configure<OpensearchConfig>(c => c.UpdateRetries = 1)
+            .AddSingleton(_Fixture.Search).AddSingleton<Indexer>().BuildServiceProvider().GetRequiredService<Indexer>();
+        var id = Guid.NewGuid().ToString();
+        Assert.True(await indexer.Create(new NodeDocument { Id = id, Version = 10, Name = "Versioned", Subtitle = "first" }, default));
+
+        Assert.False(await indexer.Update(new NodeDocument { Id = id, Version = 10, Subtitle = "replayed" }, default));
+        Assert.Equal("first", (await _Fixture.FindNode("Versioned")).Subtitle);
+        Assert.True(await indexer.Update(new NodeDocument { Id = id, Version = 11, Subtitle = "newer" }, default));
+        Assert.Equal("newer", (await _Fixture.FindNode("Versioned")).Subtitle);
     }
 }

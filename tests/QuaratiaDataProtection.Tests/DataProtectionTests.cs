@@ -6,6 +6,7 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using MySqlConnector;
 using Quaratia.DataProtection;
+using ValdeRo.Admin;
 using ValdeRo.Config;
 using Xunit;
 
@@ -13,22 +14,25 @@ namespace QuaratiaDataProtection.Tests
 {
     public class DataProtectionTests
     {
-        private const string Server = "Server=127.0.0.1;Port=3306;User ID=test;Password=test";
-        private const string Database = "t_i5b_dataprotection";
+        private const string DbName = "t_i5b_dataprotection";
+        private static readonly string ConnectionString = DbUtils.BuildConnectionString(DbDialect.MySql, "127.0.0.1", 3306, DbName, "test", "test");
 
         public DataProtectionTests()
         {
-            using (var c = new MySqlConnection(Server))
+            // A fresh database through DbManager's create path, key table included.
+            var server = DbUtils.BuildConnectionString(DbDialect.MySql, "127.0.0.1", 3306, null, "test", "test");
+            using (var c = new MySqlConnection(server))
             {
-                c.Execute($"DROP DATABASE IF EXISTS {Database}; CREATE DATABASE {Database};");
-                // The key table as the schema has it (Guids are BINARY(16): connections use OldGuids).
-                c.Execute($@"USE {Database}; CREATE TABLE valdero_DataProtectionKey (`Identity` INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
-                    `Id` BINARY(16) NOT NULL, `CreatedOn` DATETIME NOT NULL, `FriendlyName` VARCHAR(255) NULL, `Xml` LONGTEXT NULL);");
+                c.Execute($"DROP DATABASE IF EXISTS {DbName}");
             }
+            var manager = new DbManager { Dialect = DbDialect.MySql, UserConnectionString = server };
+            manager.CreateDatabase(DbName).GetAwaiter().GetResult();
+            manager.UserConnectionString = ConnectionString;
+            manager.InitializeSchema().GetAwaiter().GetResult();
             AxConfig.Init(new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string>
             {
                 ["DbDialect"] = "MySql",
-                ["ConnectionStrings:ApplicationServices"] = $"{Server};Database={Database}",
+                ["ConnectionStrings:ApplicationServices"] = ConnectionString,
             }).Build());
         }
 
@@ -45,7 +49,7 @@ namespace QuaratiaDataProtection.Tests
             var link = "{\"Action\":\"AcceptInvite\",\"Email\":\"a@example.com\"}";
             var token = DataProtectionHelpers.Protect(link, "Links", NewApp());
 
-            using (var c = new MySqlConnection($"{Server};Database={Database}"))
+            using (var c = new MySqlConnection(ConnectionString))
             {
                 Assert.Contains("<key ", c.ExecuteScalar<string>("select Xml from valdero_DataProtectionKey"));
             }

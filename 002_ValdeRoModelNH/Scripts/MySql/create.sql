@@ -289,6 +289,20 @@ CREATE TABLE valdero_JiraUser (
   PRIMARY KEY (`Identity`)
 );
 
+CREATE TABLE valdero_Mention (
+  Id BINARY(16) NOT NULL,
+  CreatedOn DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  UserId BINARY(16) NOT NULL,
+  AuthorId BINARY(16) NOT NULL,
+  ShortcutId BINARY(16) NOT NULL,
+  SourceType INT NOT NULL DEFAULT 0,
+  SourceId BINARY(16) NOT NULL,
+  ViewedOn DATETIME NULL,
+  KEY (UserId, ShortcutId),
+  KEY (SourceId),
+  PRIMARY KEY (Id)
+);
+
 CREATE TABLE valdero_MigrationLog (
   Id BINARY(16) NOT NULL,
   CreatedOn DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,

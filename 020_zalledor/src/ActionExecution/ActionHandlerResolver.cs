@@ -24,7 +24,7 @@ namespace zalledor.ActionExecution {
                 case DataActions.UnsubscribeProject:
                     handler = _Provider.GetService<UnsubscribeProjectHandler>();
                     break;
-                case DataActions.UnsubscribeAllProject:
+                case DataActions.UnsubscribeAllProjects:
                     handler = _Provider.GetService<UnsubscribeAllProjectsHandler>();
                     break;
                 case DataActions.RequestWorkspaceAccess:

@@ -69,7 +69,7 @@ namespace zalledor.ActionExecution
             {
                 notificationSetting =
                     NotificationSetting
-                        .GetNotificationsByUserAndNotificationType(_User.Id, ValdeRo.Model.NH.Notification.NotificationMethod.InApp, session)
+                        .GetNotificationsByUserAndNotificationType(_User.Id, ValdeRo.Model.NH.Notification.NotificationMethod.Email, session)
                         .SingleOrDefault();
             }
             catch
@@ -88,7 +88,7 @@ namespace zalledor.ActionExecution
                 notificationSetting = new NotificationSetting
                 {
                     UserId = _User.Id,
-                    NotificationType = ValdeRo.Model.NH.Notification.NotificationMethod.InApp,
+                    NotificationType = ValdeRo.Model.NH.Notification.NotificationMethod.Email,
                     ProjectCommentsType = NotificationSetting.ProjectCommentsMethod.None
                 };
                 session.Save(notificationSetting);

@@ -65,12 +65,12 @@ namespace zalledor.ActionExecution
             {
                 // The presence check stops a second mute row being added when the link is opened
                 // again.
-                if (!NotificationMuteItem.IsNotificationMuteItemPresent(_User.Id, ValdeRo.Model.NH.Notification.NotificationMethod.InApp, _ShortcutKey.Id, NotificationMuteItem.ItemType.Project, session))
+                if (!NotificationMuteItem.IsNotificationMuteItemPresent(_User.Id, ValdeRo.Model.NH.Notification.NotificationMethod.Email, _ShortcutKey.Id, NotificationMuteItem.ItemType.Project, session))
                 {
                     var notificationMuteItem = new NotificationMuteItem
                     {
                         UserId = _User.Id,
-                        NotificationType = ValdeRo.Model.NH.Notification.NotificationMethod.InApp,
+                        NotificationType = ValdeRo.Model.NH.Notification.NotificationMethod.Email,
                         TargetId = _ShortcutKey.Id,
                         TargetType = NotificationMuteItem.ItemType.Project
                     };

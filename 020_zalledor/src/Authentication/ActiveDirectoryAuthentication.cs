@@ -40,7 +40,7 @@ namespace zalledor.Authentication
 			// for this server comes back instead.
 			if(result == null)
 			{
-				result = new LdapAuthenticationResult(AuthenticationProviderType.AD, _ServerName);
+				result = new LdapAuthenticationResult(AuthenticationProviderType.ActiveDirectory, _ServerName);
 			}
 
 			return result;
@@ -204,7 +204,7 @@ namespace zalledor.Authentication
 				var user = searcher.FindOne() as UserPrincipal;
 				if (user != null)
 				{
-					var result = new LdapAuthenticationResult(AuthenticationProviderType.AD, serverName);
+					var result = new LdapAuthenticationResult(AuthenticationProviderType.ActiveDirectory, serverName);
 					// A user found outside the configured domain gets a result with
 					// DomainValidated false and no password check. Because it is non-null, it
 					// stops the search in trusted domains.

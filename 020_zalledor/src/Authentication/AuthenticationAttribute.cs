@@ -220,7 +220,7 @@ namespace zalledor.Authentication
                     if (isAxversion)
                     {
                         // Axversion clients get a JSON error type instead of an HTTP redirect.
-                        return new JsonResult(new RpResponseObject(false) { ErrorType = RpErrorTypes.SsoRedirect });
+                        return new JsonResult(new RpResponseObject(false) { ErrorType = RpErrorTypes.SamlRedirectToIdp });
                     }
                     // true asks the login redirect to return to the current URL after sign-in.
                     return RedirectToLoginPage(currFilterContext, true);
@@ -238,7 +238,7 @@ namespace zalledor.Authentication
                     {
                         return new JsonResult(new RpResponseObject(false)
                         {
-                            ErrorType = RpErrorTypes.InvalidAuthToken
+                            ErrorType = RpErrorTypes.AuthenticationFailed
                         });
                     }
 
@@ -262,7 +262,7 @@ namespace zalledor.Authentication
                     {
                         return new JsonResult(new RpResponseObject(false)
                         {
-                            ErrorType = RpErrorTypes.InvalidAuthToken,
+                            ErrorType = RpErrorTypes.AuthenticationFailed,
                             AuthToken = sso.authToken
                         });
                     }
@@ -285,7 +285,7 @@ namespace zalledor.Authentication
                             errorMessage = AxConfig.Current.ReadOnlyMessage,
                             data = new ApiErrorData
                             {
-                                ApiErrorType = ApiErrorTypes.ReadOnlyMode
+                                ApiErrorType = ApiErrorTypes.ReadOnlyError
                             }
                         });
                     }
@@ -332,7 +332,7 @@ namespace zalledor.Authentication
                     return new JsonResult(new RpResponseObject(false)
                     {
                         ErrorType = accessResult.Error == FilesystemAccessError.ViewOnlyFilesystem 
-                            ? RpErrorTypes.FilesystemViewerOnly 
+                            ? RpErrorTypes.ViewOnlyFilesystem 
                             : RpErrorTypes.FilesystemAccessError,
                         Payload = accessResult.Payload
                     });
@@ -344,7 +344,7 @@ namespace zalledor.Authentication
                 {
                     return new JsonResult(new RpResponseObject(false)
                     {
-                        ErrorType = RpErrorTypes.FilesystemViewerOnly,
+                        ErrorType = RpErrorTypes.ViewOnlyFilesystem,
                         Payload = accessResult.Payload
                     });
                 }
@@ -513,7 +513,7 @@ namespace zalledor.Authentication
                     var respObject = new ResponseObject()
                     {
                         success = false,
-                        ErrorType = RpErrorTypes.SsoRedirect,
+                        ErrorType = RpErrorTypes.SamlRedirectToIdp,
                         redirecturl = "/" + loginUrl,
                         message = message
                     };
@@ -549,7 +549,7 @@ namespace zalledor.Authentication
 
                 if (isAjax)
                 {
-                    var failResponse = ResponseObject.FailWithErrorType(RpErrorTypes.UserHasNoFilesystemAccess);
+                    var failResponse = ResponseObject.FailWithErrorType(RpErrorTypes.FilesystemNotSharedError);
                     return new JsonResult(failResponse);
                 }
 
@@ -577,8 +577,8 @@ namespace zalledor.Authentication
 
                 var isAjax = Utils.IsJsonAttribute.IsAjaxRequest(currFilterContext);
                 // Active links let non-AJAX requests through without any viewer check.
-                if ((shortcutKey.GetState() == ShortcutKey.ShortcutState.Deactivated
-                     || (isAjax && shortcutKey.GetState() != ShortcutKey.ShortcutState.Active)))
+                if ((shortcutKey.GetState() == ShortcutKey.ShortcutState.Deleted
+                     || (isAjax && shortcutKey.GetState() != ShortcutKey.ShortcutState.Ready)))
                 {
                     string shortcut = (string)currFilterContext.ActionArguments["shortcut"];
                     var viewerTokenString = currFilterContext.HttpContext.Request.Query["vtk"]

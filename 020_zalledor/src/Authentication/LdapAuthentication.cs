@@ -69,7 +69,7 @@ namespace zalledor.Authentication
 
 		private LdapAuthenticationResult Challenge(string login, string password, int? protocolVersion = null, AuthType? authType = null)
 		{
-			LdapAuthenticationResult authResult = new(AuthenticationProviderType.LDAP, _Host);
+			LdapAuthenticationResult authResult = new(AuthenticationProviderType.Ldap, _Host);
 
 			// Step 1: Find the user's Distinguished Name (DN)
 
@@ -312,7 +312,7 @@ namespace zalledor.Authentication
 	{
 		bool _domainValid = true;
 
-		private LdapAuthenticationResult() : this(AuthenticationProviderType.None, null) { }
+		private LdapAuthenticationResult() : this(AuthenticationProviderType.BuiltIn, null) { }
 
 		public LdapAuthenticationResult(AuthenticationProviderType providerType, string? serverUrl)
 		{

@@ -56,7 +56,7 @@ namespace zalledor.Authentication
 			IOnPremAuthentication iop = authProvider switch
 			{
 				AuthenticationProviderType.ActiveDirectory => ActiveDirectoryAuthentication(config),
-				AuthenticationProviderType.LDAP => LdapAuthentication(config),
+				AuthenticationProviderType.Ldap => LdapAuthentication(config),
 				_ => throw new ArgumentOutOfRangeException(nameof(authProvider)),
 			};
 			return iop;

@@ -174,7 +174,7 @@ namespace zalledor.Authentication {
             string emailOrId,
             bool makeVerificationUrl = false,
             bool portalCreate = false,
-            SsoId ssoId = SsoId.Axshare,
+            SsoId ssoId = SsoId.ValdeRo,
             bool includeDeactivated = false,
             bool doNotSendWelcomeEmail = false
         ) {

@@ -109,7 +109,7 @@ namespace zalledor.Authentication
 			if (response is not null && response.ErrorType != RpErrorTypes.None)
 			{
 				string errorMessage = "Log In Failed";
-				if (response.ErrorType == RpErrorTypes.TooManyLoginAttempts)
+				if (response.ErrorType == RpErrorTypes.LoginLockedOut)
 				{
 					// For this error type, response.message holds the wait in minutes.
 					string loginTimeout = response.message;
@@ -140,7 +140,7 @@ namespace zalledor.Authentication
 						response.UserEmail,
 						allowCreate: false,
 						optIn: false,
-						ssoId: SsoId.SsoWebsite,
+						ssoId: SsoId.Quaratia,
 						forceRefresh: false,
 						allowChangingUpdatesOptionAndLogin: false);
 

@@ -105,7 +105,7 @@ namespace zalledor.Authentication
 				// Requests from the desktop design tool get a JSON AccessDenied instead of a
 				// redirect they could not follow.
 				if (filterContext.HttpContext.IsRpRequest())
-					return VersionsController.JsonNet(null, false, RpErrorTypes.AccessDenied);
+					return VersionsController.JsonNet(null, false, RpErrorTypes.NoPermissionToAccess);
 
 				return RedirectToLoginPage(filterContext);
 			}
@@ -199,7 +199,7 @@ namespace zalledor.Authentication
 				// Axversion requests are checked first, so they get AccessDenied even when they
 				// are also AJAX.
 				if (IsAxversionAttribute.IsAxversionRequest(currFilterContext))
-					return new JsonResult(new RpResponseObject(false, RpErrorTypes.None) { ErrorType = RpErrorTypes.AccessDenied }); // Axshare will need to try logging back in, and not just log out the user.
+					return new JsonResult(new RpResponseObject(false, RpErrorTypes.None) { ErrorType = RpErrorTypes.NoPermissionToAccess }); // Axshare will need to try logging back in, and not just log out the user.
 				if (IsJsonAttribute.IsAjaxRequest(currFilterContext))
 				{
 					var method = currFilterContext.HttpContext.Request.Method;

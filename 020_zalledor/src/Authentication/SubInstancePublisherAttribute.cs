@@ -59,7 +59,7 @@ namespace zalledor.Authentication
 			// not allowed
 			if (currFilterContext.HttpContext.IsRpRequest())
 			{
-				return VersionsController.JsonNet(null, false, RpErrorTypes.AccessDenied);// Axshare will need to try logging back in, and not just log out the user.
+				return VersionsController.JsonNet(null, false, RpErrorTypes.NoPermissionToAccess);// Axshare will need to try logging back in, and not just log out the user.
 			}
 			else
 			{
@@ -70,10 +70,10 @@ namespace zalledor.Authentication
 		private ActionResult? HandleNoPermissions(ActionExecutingContext currFilterContext)
 		{
 			if (IsAxversionAttribute.IsAxversionRequest(currFilterContext))
-				return new JsonResult(new RpResponseObject(false, RpErrorTypes.None) { ErrorType = RpErrorTypes.AccessDenied }); // Axshare will need to try logging back in, and not just log out the user.
+				return new JsonResult(new RpResponseObject(false, RpErrorTypes.None) { ErrorType = RpErrorTypes.NoPermissionToAccess }); // Axshare will need to try logging back in, and not just log out the user.
 			if (IsJsonAttribute.IsAjaxRequest(currFilterContext))
 			{
-				var loResponse = new RpResponseObject(false, RpErrorTypes.AccessDenied)
+				var loResponse = new RpResponseObject(false, RpErrorTypes.NoPermissionToAccess)
 				{
 					errorMessage = "You do not have sufficient permissions to perform this action."
 				};

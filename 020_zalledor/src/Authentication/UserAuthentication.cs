@@ -297,7 +297,7 @@ namespace zalledor.Authentication
                 return authTokenLegacy;
             }
 
-            httpRequest.Headers.TryGetValue(HeaderNames.Authorization, out var bearerToken);
+            httpRequest.Headers.TryGetValue(Microsoft.Net.Http.Headers.HeaderNames.Authorization, out var bearerToken);
             return bearerToken;
         }
 

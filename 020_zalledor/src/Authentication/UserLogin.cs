@@ -61,7 +61,7 @@ public class UserLogin {
         // redirected no matter what password they send.
         var samlResult = IsSamlLogin(user, session, passwordBlank);
         if (samlResult.IsSaml && samlResult.Idp != null) {
-            return (new RpResponseObject(false, RpErrorTypes.RpResponse_SAML, "") { redirecturl = GetSamlLoginUrl(samlResult.Idp.Name) }, samlResult.User);
+            return (new RpResponseObject(false, RpErrorTypes.SamlRedirectToIdp, "") { redirecturl = GetSamlLoginUrl(samlResult.Idp.Name) }, samlResult.User);
         }
         User.LoginStatus? verify = null;
         var onpremLdapEnabled = LdapAuthentication.ShouldAuthenticateAgainstOnPremLdap(user, subInstanceGuid);
@@ -69,7 +69,7 @@ public class UserLogin {
             // An older client that sends no encrypted password cannot take part in LDAP sign-in,
             // so it is told to update instead of falling back to the local password.
             if (encryptedPassword == null)
-                return new(new RpResponseObject(false, RpErrorTypes.RpResponse_LDAP, "Quaratia RP needs to be updated to log in to this Quaratia Cloud for Business On-Premises Server because it is configured to use Active Directory / LDAP authentication."), user);
+                return new(new RpResponseObject(false, RpErrorTypes.LdapRequiresClearPassword, "Quaratia RP needs to be updated to log in to this Quaratia Cloud for Business On-Premises Server because it is configured to use Active Directory / LDAP authentication."), user);
             var outcome = await VerifyLdapLoginAsync(email, Encryption.Decrypt(encryptedPassword), subInstanceGuid, session);
             verify = outcome.Status;
             user = outcome.User;
@@ -87,17 +87,17 @@ public class UserLogin {
                 // 11. Only the Minutes part of the elapsed time is used, so an elapsed time over
                 // an hour wraps round.
                 var waitTime = 15 - elapsed.Minutes;
-                return new(new RpResponseObject(false, RpErrorTypes.RpResponse_Locked, waitTime.ToString(CultureInfo.InvariantCulture)), user);
+                return new(new RpResponseObject(false, RpErrorTypes.LoginLockedOut, waitTime.ToString(CultureInfo.InvariantCulture)), user);
             }
-            return new(new RpResponseObject(false, RpErrorTypes.LoginFailed_InvalidUsernameOrPassword, ""), user);
+            return new(new RpResponseObject(false, RpErrorTypes.AuthenticationFailed, ""), user);
         }
         if (user == null)
-            return new(new RpResponseObject(false, RpErrorTypes.LoginFailed_InvalidUsernameOrPassword, ""), null);
+            return new(new RpResponseObject(false, RpErrorTypes.AuthenticationFailed, ""), null);
         // A pending LDAP account becomes active on its first successful sign-in. The welcome email
         // is sent at most once, guarded by WelcomeEmailSent.
         if (user.Pending && onpremLdapEnabled) {
             if (ValdeRo.Config.AxConfig.Current.ReadOnlyMode) {
-                return new(new RpResponseObject(false, RpErrorTypes.ReadOnlyNoLogin, ""), user);
+                return new(new RpResponseObject(false, RpErrorTypes.InReadonlyMode, ""), user);
             }
             // Reloaded through the write session so that the flag changes are saved. The user
             // loaded above came from the read session.

@@ -18,8 +18,6 @@ using Newtonsoft.Json;
 
 using NHibernate;
 
-using ISession = NHibernate.ISession;
-
 
 namespace zalledor.Controllers
 {
@@ -95,9 +93,9 @@ namespace zalledor.Controllers
 
                 switch (parsedEnum)
                 {
-                    case DataActions.GetNewUserWorkspaceInvitation:
+                    case DataActions.NewUserWorkspaceInvite:
                         return GetNewUserWorkspaceInviteResponse(encryptedPayload, subInstanceId, session);
-                    case DataActions.GetNewUserOrganizationInvitation:
+                    case DataActions.NewUserOrganizationInvitation:
                         return GetNewUserOrganizationInvitationResponse(encryptedPayload, subInstanceId, session);
                     default:
                         {
@@ -121,7 +119,7 @@ namespace zalledor.Controllers
 
             if (payload?.Data is null) return Json(ResponseObject.Fail);
             var data = payload.Data;
-            User? user = User.GetUserByEmail(data.userEmail, httpContextSubInstanceId, session);
+            User? user = ValdeRo.Model.NH.User.GetUserByEmail(data.userEmail, httpContextSubInstanceId, session);
 
             if (user is null) return Json(ResponseObject.Fail);
             var responseData = new NewUserInviteData { userEmail = user.Email };
@@ -150,7 +148,7 @@ namespace zalledor.Controllers
 
             if (payload?.Data is null) return Json(ResponseObject.Fail);
             var data = payload.Data;
-            User? user = User.GetUserByEmail(data.userEmail, subinstanceId, session);
+            User? user = ValdeRo.Model.NH.User.GetUserByEmail(data.userEmail, subinstanceId, session);
 
             if (user is null) return Json(ResponseObject.Fail);
             var responseData = new NewUserInviteData { userEmail = user.Email };

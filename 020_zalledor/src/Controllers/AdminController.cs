@@ -106,7 +106,7 @@ namespace zalledor.Controllers
                 return Json(ResponseObject.FailWithMessage("A SSO Provider is not set up."));
             }
 
-            var users = User.GetUsersForIdentityProvider(samlSetup.Id, session);
+            var users = ValdeRo.Model.NH.User.GetUsersForIdentityProvider(samlSetup.Id, session);
             if (users.Count > 0)
             {
                 return Json(ResponseObject.FailWithMessage($"There are still {users.Count} SSO users, please remove them from SSO before clearing the provider."));
@@ -153,7 +153,7 @@ namespace zalledor.Controllers
 
             try
             {
-                OnPremSetting.SyncSettings(session, values, useInvariantCulture: false);
+                OnPremSetting.SyncSettings(session, values);
 
                 // The change must be committed before AxConfig.Init reloads settings from the
                 // database, or the reload would read the old values. A new transaction is opened
@@ -163,7 +163,7 @@ namespace zalledor.Controllers
 
                 // Rebuilds the cached configuration, so that OnPremConfiguration.Current returns
                 // the new values from this point on.
-                AxConfig.Init(_Configuration, reloadDb: true);
+                AxConfig.Init(_Configuration, true);
             }
             catch (Exception ex)
             {
@@ -357,7 +357,7 @@ namespace zalledor.Controllers
         {
             var values = new Dictionary<string, string>
             {
-                { "AuthenticationProvider", AuthenticationProviderType.None.ToString() },
+                { "AuthenticationProvider", AuthenticationProviderType.BuiltIn.ToString() },
                 { "ActiveDirectoryServerName", string.Empty },
                 { "ActiveDirectoryDomainName", string.Empty },
                 { "ActiveDirectoryAdminUser", string.Empty },
@@ -375,7 +375,7 @@ namespace zalledor.Controllers
         {
             var values = new Dictionary<string, string>
             {
-                { "AuthenticationProvider", AuthenticationProviderType.None.ToString() },
+                { "AuthenticationProvider", AuthenticationProviderType.BuiltIn.ToString() },
                 { "LdapHost", string.Empty },
                 { "LdapUserTemplate", string.Empty },
                 { "LdapUserFilter", string.Empty },
@@ -399,13 +399,13 @@ namespace zalledor.Controllers
             try
             {
                 var session = _DbSessionManager.Current();
-                OnPremSetting.SyncSettings(session, newValues, useInvariantCulture: false);
+                OnPremSetting.SyncSettings(session, newValues);
 
                 // Commit before reload, for the same reason as in SubmitEmail.
                 session.GetCurrentTransaction().Commit();
                 session.BeginTransaction();
 
-                AxConfig.Init(_Configuration, reloadDb: true);
+                AxConfig.Init(_Configuration, true);
                 return Json(ResponseObject.Success);
             }
             catch (Exception ex)
@@ -505,7 +505,7 @@ namespace zalledor.Controllers
             var userAccessLevel = (User.UserType)accessLevel;
             var quaratiaRpRoleValue = (User.UserQuaratiaRpRole)quaratiaRpRole;
             var cloudRoleValue = (User.UserCloudRole)cloudRole;
-            if (userAccessLevel == User.UserType.Superadmin)
+            if (userAccessLevel == ValdeRo.Model.NH.User.UserType.Superadmin)
             {
                 return Json(ResponseObject.FailWithMessage("Cannot add Super Admin."));
             }
@@ -522,12 +522,12 @@ namespace zalledor.Controllers
             {
                 if (!String.IsNullOrEmpty(umail))
                 {
-                    if (!User.IsAllowedEmail(umail, this.HttpContext.IsQuaratiaSubInstance(_HostingEnvironment.IsTesting())))
+                    if (!ValdeRo.Model.NH.User.IsAllowedEmail(umail, this.HttpContext.IsQuaratiaSubInstance(_HostingEnvironment.IsTesting())))
                     {
                         causes = causes + "'" + umail + "' is not a valid email address; ";
                         continue;
                     }
-                    var oldUser = User.GetUserByEmail(umail, instanceGuid, session);
+                    var oldUser = ValdeRo.Model.NH.User.GetUserByEmail(umail, instanceGuid, session);
                     if (oldUser != null)
                     {
                         // Hidden users do not count as existing. They are passed on, so their
@@ -612,7 +612,7 @@ namespace zalledor.Controllers
                 if (!string.IsNullOrEmpty(email))
                 {
                     var isRpEnterprise = true;
-                    if (options.UserQuaratiaRpRole == User.UserQuaratiaRpRole.User)
+                    if (options.UserQuaratiaRpRole == ValdeRo.Model.NH.User.UserQuaratiaRpRole.User)
                     {
                         // A publisher seat is granted only while the number of seats given out in
                         // this batch stays below the free count. Users after that are created as
@@ -623,15 +623,15 @@ namespace zalledor.Controllers
                         }
                     }
 
-                    var cloudSeat = User.CloudSeat.Guest;
-                    if (options.UserCloudRole == User.UserCloudRole.Author)
+                    var cloudSeat = ValdeRo.Model.NH.User.CloudSeat.Guest;
+                    if (options.UserCloudRole == ValdeRo.Model.NH.User.UserCloudRole.Author)
                     {
                         // Author seats are granted while assigned seats are below the total. Once
                         // the seats run out, further users requested as Author get a Guest seat
                         // instead.
                         if (cloudAuthorSeatsAssigned < cloudAuthorSeatsTotal)
                         {
-                            cloudSeat = User.CloudSeat.Author;
+                            cloudSeat = ValdeRo.Model.NH.User.CloudSeat.Author;
                         }
                     }
 
@@ -664,12 +664,12 @@ namespace zalledor.Controllers
 
                     // The count is taken from the created user rather than from the request, so it
                     // matches what CreateUserAsync actually stored.
-                    if (!user.IsRpEnterprise && userQuaratiaRpRole == User.UserQuaratiaRpRole.User)
+                    if (!user.IsRpEnterprise && userQuaratiaRpRole == ValdeRo.Model.NH.User.UserQuaratiaRpRole.User)
                     {
                         newRpPublisherSeatUsersCount++;
                     }
 
-                    if (cloudSeat == User.CloudSeat.Author)
+                    if (cloudSeat == ValdeRo.Model.NH.User.CloudSeat.Author)
                     {
                         cloudAuthorSeatsAssigned++;
                     }
@@ -682,7 +682,7 @@ namespace zalledor.Controllers
                     }
 
                     // Publisher-role users without a seat start their trial at creation.
-                    if (user.IsRpEnterprise && userQuaratiaRpRole == User.UserQuaratiaRpRole.User)
+                    if (user.IsRpEnterprise && userQuaratiaRpRole == ValdeRo.Model.NH.User.UserQuaratiaRpRole.User)
                     {
                         user.TrialStartDate = DateTime.UtcNow;
                     }
@@ -736,12 +736,12 @@ namespace zalledor.Controllers
         {
             // With no sender user there is no SSO profile, so the sender name and avatar stay
             // null.
-            var sso = currentUser == null ? null : await _ProxyAuthentication.SyncUserEmailAndGetSso(currentUser, saveDbChanges: true);
+            var sso = currentUser == null ? null : await _ProxyAuthentication.SyncUserEmailAndGetSso(currentUser, true);
 
             var model = new AddNewAccountModel
             {
-                // Email will entice user to go through setting password. Null "utcExpirationDate" will force the subInstance's Password Expiry Policy to apply.
-                SetPasswordUrl = this.HttpContext.MakeResetPasswordUrl(newUser, SsoId.NoSso, isMobile: false, utcExpirationDate: null, useSso: useSaml, destinationUrl: null),
+                // Email will entice user to go through setting password.
+                SetPasswordUrl = this.HttpContext.MakeResetPasswordUrl(newUser, SsoId.Quaratia, forNewUser: true),
                 SenderEmail = currentUser?.DisplayEmail,
                 SenderName = sso?.nickname,
                 UseSso = useSaml
@@ -782,7 +782,7 @@ namespace zalledor.Controllers
             // rolled back below.
             foreach (Guid userGuid in userGuids)
             {
-                User user = User.GetUserByGuid(userGuid, session);
+                User user = ValdeRo.Model.NH.User.GetUserByGuid(userGuid, session);
                 if (user == null)
                 {
                     errorMessage = "Invalid user. Please refresh page and retry.";
@@ -799,7 +799,7 @@ namespace zalledor.Controllers
 
                 string changeState = active ? "activate" : "disable";
 
-                if (userType == User.UserType.Superadmin)
+                if (userType == ValdeRo.Model.NH.User.UserType.Superadmin)
                 {
                     errorMessage = "Cannot " + changeState + " Super Admin.";
                     break;
@@ -896,7 +896,7 @@ namespace zalledor.Controllers
             User.UserType subInstanceType = currentUser.GetType(subInstance.Id);
             // Users are loaded in one query, then matched in request order, so an unknown id is
             // reported before any change is made.
-            IList<User> users = User.GetUsersByGuid(userGuids, session, true, false);
+            IList<User> users = ValdeRo.Model.NH.User.GetUsersByGuid(userGuids, session, true, false);
 
             foreach (Guid userGuid in userGuids)
             {
@@ -915,7 +915,7 @@ namespace zalledor.Controllers
 
                 // Deactivated users and guests are skipped silently. Only users whose seat state
                 // would actually change are collected.
-                if (user.DeactivatedOn == null && user.GetQuaratiaRpRole(subInstance.Id) != User.UserQuaratiaRpRole.Guest)
+                if (user.DeactivatedOn == null && user.GetQuaratiaRpRole(subInstance.Id) != ValdeRo.Model.NH.User.UserQuaratiaRpRole.Guest)
                 {
                     if (assignSeats == true)
                     {
@@ -1002,12 +1002,12 @@ namespace zalledor.Controllers
                 .Select(ids => Guid.Parse(ids.Trim()))
                 .ToList();
 
-            var users = User.GetUsersByGuid(list, session, true, true).ToList();
+            var users = ValdeRo.Model.NH.User.GetUsersByGuid(list, session, true, true).ToList();
             var currentUserType = currentUser.GetType(organization.Id);
             var userType = (User.UserType)accessLevel;
             // Super Admin can be granted only by the current Super Admin, to exactly one active
             // user other than themselves. The current user is demoted further down.
-            if (userType == User.UserType.Superadmin && (currentUserType != User.UserType.Superadmin || users.Count != 1 || currentUser.Id == users[0].Id || users[0].DeactivatedOn != null))
+            if (userType == ValdeRo.Model.NH.User.UserType.Superadmin && (currentUserType != ValdeRo.Model.NH.User.UserType.Superadmin || users.Count != 1 || currentUser.Id == users[0].Id || users[0].DeactivatedOn != null))
                 return Json(ResponseObject.FailWithMessage("Cannot change Super Admin's access level."));
 
             var isSubInstance = this.HttpContext.IsSubInstance();
@@ -1015,28 +1015,28 @@ namespace zalledor.Controllers
             {
                 // Technical Admin exists only on sub-instances. Neither side may hold that role on
                 // cloud.
-                if (userType == User.UserType.TechnicalAdmin || currentUserType == User.UserType.TechnicalAdmin)
+                if (userType == ValdeRo.Model.NH.User.UserType.TechnicalAdmin || currentUserType == ValdeRo.Model.NH.User.UserType.TechnicalAdmin)
                 {
                     return Json(ResponseObject.FailWithMessage("Technical Admins cannot exist on Cloud."));
                 }
             }
 
 
-            if (currentUserType == User.UserType.Admin)
+            if (currentUserType == ValdeRo.Model.NH.User.UserType.Admin)
             {
-                if (userType == User.UserType.Superadmin
-                || userType == User.UserType.TechnicalAdmin)
+                if (userType == ValdeRo.Model.NH.User.UserType.Superadmin
+                || userType == ValdeRo.Model.NH.User.UserType.TechnicalAdmin)
                     return Json(ResponseObject.FailWithMessage("Admin cannot assign super admin or technical admin."));
             }
-            if (currentUserType == User.UserType.User)
+            if (currentUserType == ValdeRo.Model.NH.User.UserType.User)
             {
                 if (isSubInstance
-                || userType == User.UserType.Superadmin
-                || userType == User.UserType.Admin
-                || userType == User.UserType.TechnicalAdmin)
+                || userType == ValdeRo.Model.NH.User.UserType.Superadmin
+                || userType == ValdeRo.Model.NH.User.UserType.Admin
+                || userType == ValdeRo.Model.NH.User.UserType.TechnicalAdmin)
                     return Json(ResponseObject.FailWithMessage("You cannot change role to super admin, technical admin or admin."));
             }
-            if (currentUserType != User.UserType.Superadmin && currentUserType != User.UserType.TechnicalAdmin && userType == User.UserType.TechnicalAdmin)
+            if (currentUserType != ValdeRo.Model.NH.User.UserType.Superadmin && currentUserType != ValdeRo.Model.NH.User.UserType.TechnicalAdmin && userType == ValdeRo.Model.NH.User.UserType.TechnicalAdmin)
             {
                 return Json(ResponseObject.FailWithMessage("You cannot change role to technical admin."));
             }
@@ -1046,17 +1046,17 @@ namespace zalledor.Controllers
                 var user_oldType = user.GetType(organization.Id);
                 // A Super Admin cannot lower their own level here. The role moves only by handing
                 // it to someone else.
-                if (currentUserType == User.UserType.Superadmin && user.Id == currentUser.Id && userType != User.UserType.Superadmin)
+                if (currentUserType == ValdeRo.Model.NH.User.UserType.Superadmin && user.Id == currentUser.Id && userType != ValdeRo.Model.NH.User.UserType.Superadmin)
                     return Json(ResponseObject.FailWithMessage("Cannot change Super Admin's access level."));
 
-                if (currentUserType != User.UserType.Superadmin && user_oldType == User.UserType.Superadmin)
+                if (currentUserType != ValdeRo.Model.NH.User.UserType.Superadmin && user_oldType == ValdeRo.Model.NH.User.UserType.Superadmin)
                     return Json(ResponseObject.FailWithMessage("Cannot change Super Admin's access level."));
 
                 // Only sub-instance admins may change users who are currently Admin.
-                if (!currentUser.IsSubInstanceAdmin(organization.Id) && user.GetType(organization.Id) == User.UserType.Admin)
+                if (!currentUser.IsSubInstanceAdmin(organization.Id) && user.GetType(organization.Id) == ValdeRo.Model.NH.User.UserType.Admin)
                     return Json(ResponseObject.FailWithMessage("You cannot change admins' access level."));
 
-                if (currentUserType != User.UserType.Superadmin && currentUserType != User.UserType.TechnicalAdmin && user_oldType == User.UserType.TechnicalAdmin)
+                if (currentUserType != ValdeRo.Model.NH.User.UserType.Superadmin && currentUserType != ValdeRo.Model.NH.User.UserType.TechnicalAdmin && user_oldType == ValdeRo.Model.NH.User.UserType.TechnicalAdmin)
                 {
                     return Json(ResponseObject.FailWithMessage("You cannot change technical admins' access."));
                 }
@@ -1070,7 +1070,7 @@ namespace zalledor.Controllers
                 // and open shared filesystems.
                 if (user.IsSubInstanceAdmin(organization.Id))
                 {
-                    if (userType == User.UserType.User || userType == User.UserType.Author)
+                    if (userType == ValdeRo.Model.NH.User.UserType.User || userType == ValdeRo.Model.NH.User.UserType.Author)
                     {
                         var shared = SharedFilesystemMapping.GetAcceptedUserSharedFilesystems(user, session);
                         shared = SharedFilesystemMapping.GetOpenUserSharedFilesystems(user, session).Concat(shared).ToList();
@@ -1092,9 +1092,9 @@ namespace zalledor.Controllers
 
             // Completes the handover. The previous Super Admin becomes Technical Admin on a
             // sub-instance and Admin on cloud.
-            if (userType == User.UserType.Superadmin)
+            if (userType == ValdeRo.Model.NH.User.UserType.Superadmin)
             {
-                var user_oldType = isSubInstance ? User.UserType.TechnicalAdmin : User.UserType.Admin;
+                var user_oldType = isSubInstance ? ValdeRo.Model.NH.User.UserType.TechnicalAdmin : ValdeRo.Model.NH.User.UserType.Admin;
                 currentUser.SetOrganizationUserType(organization, user_oldType);
                 await _PushNotificationsService.UserOrganizationAccessChanged(new UserOrganizationAccessChangedArgs(organization, currentUser));
             }
@@ -1126,9 +1126,9 @@ namespace zalledor.Controllers
             // Any other caller type, including Admin and Technical Admin, continues.
             switch (subInstanceType)
             {
-                case User.UserType.User:
-                case User.UserType.Author:
-                case User.UserType.Basic:
+                case ValdeRo.Model.NH.User.UserType.User:
+                case ValdeRo.Model.NH.User.UserType.Author:
+                case ValdeRo.Model.NH.User.UserType.Basic:
                     return Json(ResponseObject.FailWithMessage("You do not have permissions to change the role."));
             }
 
@@ -1137,7 +1137,7 @@ namespace zalledor.Controllers
                 .Select(ids => Guid.Parse(ids.Trim()))
                 .ToList();
 
-            var users = User.GetUsersByGuid(userGuids, session, true, true).ToList();
+            var users = ValdeRo.Model.NH.User.GetUsersByGuid(userGuids, session, true, true).ToList();
             var newQuaratiaRpRole = (User.UserQuaratiaRpRole)quaratiaRpRole;
 
             var (rpPublisherSeatsTotal, rpPublisherSeatUsersCount) = (
@@ -1159,7 +1159,7 @@ namespace zalledor.Controllers
                     // only if they are still enterprise and a seat is free or the limit is -1.
                     if (user.GetQuaratiaRpRole(subInstance.Id) == newQuaratiaRpRole)
                     {
-                        if ((newQuaratiaRpRole == User.UserQuaratiaRpRole.User) && assignSeats == true && user.IsRpEnterprise &&
+                        if ((newQuaratiaRpRole == ValdeRo.Model.NH.User.UserQuaratiaRpRole.User) && assignSeats == true && user.IsRpEnterprise &&
                             ((rpPublisherSeatUsersCount < rpPublisherSeatsTotal) || (rpPublisherSeatsTotal == -1)))
                         {
                             usersToWhitelistNull.Add(user);
@@ -1171,7 +1171,7 @@ namespace zalledor.Controllers
                     else
                     {
                         usersToUpdateQuaratiaRpRole.Add(user);
-                        if (newQuaratiaRpRole == User.UserQuaratiaRpRole.User)
+                        if (newQuaratiaRpRole == ValdeRo.Model.NH.User.UserQuaratiaRpRole.User)
                         {
                             // Each seat taken raises the running count. For example, with 10 seats
                             // and 9 used, only the first of two new users gets a seat and the
@@ -1274,7 +1274,7 @@ namespace zalledor.Controllers
             // A null email throws here, before any lookup.
             email = email.Trim();
 
-            User targetUser = User.GetUserByGuid(Guid.Parse(targetUserId), session);
+            User targetUser = ValdeRo.Model.NH.User.GetUserByGuid(Guid.Parse(targetUserId), session);
             if (targetUser == null)
             {
                 return Json(ResponseObject.FailWithMessage("Invalid user. Please refresh page and retry."));
@@ -1285,12 +1285,12 @@ namespace zalledor.Controllers
                 return Json(ResponseObject.FailWithMessage("Cannot change other admins' emails."));
             }
 
-            if (!User.IsAllowedEmail(email, currentUser.IsQuaratiaAccount()))
+            if (!ValdeRo.Model.NH.User.IsAllowedEmail(email, currentUser.IsQuaratiaAccount()))
             {
                 return Json(ResponseObject.FailWithMessage("Email entered is not valid."));
             }
 
-            var emailOwner = User.GetUserByEmail(email, instanceGuid, _DbSessionManager.Current());
+            var emailOwner = ValdeRo.Model.NH.User.GetUserByEmail(email, instanceGuid, _DbSessionManager.Current());
             // The deactivation check comes after the ownership lookup but before any change is
             // made.
             if (targetUser.DeactivatedOn != null)
@@ -1327,26 +1327,26 @@ namespace zalledor.Controllers
             var session = _DbSessionManager.Current();
             var instanceGuid = this.HttpContext.GetSubInstanceGuid();
 
-            User targetUser = User.GetUserByGuid(Guid.Parse(targetUserId), session);
+            User targetUser = ValdeRo.Model.NH.User.GetUserByGuid(Guid.Parse(targetUserId), session);
             if (targetUser == null)
             {
-                return FailedChangePasswordResponse(RpErrorTypes.INVALID_USER);
+                return FailedChangePasswordResponse(RpErrorTypes.InvalidUser);
             }
 
             if (!PermissionsUtil.CanChangeUserPassword(currentUser.GetType(instanceGuid), targetUser.GetType(instanceGuid)))
             {
-                return FailedChangePasswordResponse(RpErrorTypes.NO_PERMISSIONS);
+                return FailedChangePasswordResponse(RpErrorTypes.NoPermissionToAccess);
             }
 
             // Any leading or trailing whitespace fails this check, not only a trailing space.
             if (password.Trim().Length < password.Length)
             {
-                return FailedChangePasswordResponse(RpErrorTypes.PASSWORD_CANNOT_END_IN_SPACE);
+                return FailedChangePasswordResponse(RpErrorTypes.TrailingSpaceInPassword);
             }
 
             if (!PasswordGenerator.ValidatePassword(password, targetUser.Email, this.HttpContext.IsSubInstance()))
             {
-                return FailedChangePasswordResponse(RpErrorTypes.PASSWORD_NOT_VALID);
+                return FailedChangePasswordResponse(RpErrorTypes.InvalidPasswordComplexity);
             }
 
             if (targetUser.DeactivatedOn != null)
@@ -1355,8 +1355,8 @@ namespace zalledor.Controllers
             }
 
             // The clear password is hashed first, and SaltAndHash is applied to that hash.
-            password = User.GetHashForClearPass(password);
-            User.SaltAndHash(targetUser, password);
+            password = ValdeRo.Model.NH.User.GetHashForClearPass(password);
+            ValdeRo.Model.NH.User.SaltAndHash(targetUser, password);
 
             // The new password invalidates any outstanding reset link.
             UserController.ClearResetToken(targetUser);
@@ -1410,7 +1410,7 @@ namespace zalledor.Controllers
 
             foreach (var userId in list)
             {
-                User targetUser = User.GetUserByGuid(userId, session);
+                User targetUser = ValdeRo.Model.NH.User.GetUserByGuid(userId, session);
                 if (targetUser == null)
                 {
                     return Json(ResponseObject.FailWithMessage("Invalid user. Please refresh page and retry."));
@@ -1425,7 +1425,7 @@ namespace zalledor.Controllers
                 targetUser.IdentityProviderId = samlSetup.Id;
                 // Only a Super Admin becomes the provider's admin. Everyone else is added as a
                 // regular SSO user.
-                targetUser.IsIdpAdmin = targetUserType == User.UserType.Superadmin;
+                targetUser.IsIdpAdmin = targetUserType == ValdeRo.Model.NH.User.UserType.Superadmin;
             }
 
             return Json(ResponseObject.Success);
@@ -1454,7 +1454,7 @@ namespace zalledor.Controllers
 
             foreach (var userId in list)
             {
-                User targetUser = User.GetUserByGuid(userId, session);
+                User targetUser = ValdeRo.Model.NH.User.GetUserByGuid(userId, session);
                 if (targetUser == null)
                 {
                     return Json(ResponseObject.FailWithMessage("Invalid user. Please refresh page and retry."));

@@ -4,11 +4,9 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using zalledor.AI;
-using zalledor.AI.Tools;
 using zalledor.Authentication;
 using zalledor.Utils;
 using ValdeRo.Model.NH;
-using ValdeRo.Model.NH.Scopes;
 using Microsoft.AspNetCore.Mvc;
 using NHibernate;
 using OpenAI.Chat;
@@ -49,7 +47,7 @@ public class AiController(ProxyAuthentication proxyAuthentication, IFusionCache 
   /// </summary>
   private static ChatMessage GetMessage(AiMessage message) => message.Role switch
   {
-    AiMessageRole.User => new UserChatMessage(message.Content),
+    Role.User => new UserChatMessage(message.Content),
     _ => new AssistantChatMessage(message.Content)
   };
 

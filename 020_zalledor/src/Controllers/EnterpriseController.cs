@@ -166,7 +166,7 @@ namespace zalledor.Controllers
 
             // The prefix is verified again here because it could have been taken between the name
             // check and submission.
-            var newSubinstance = new SubInstance { DomainPrefix = domainPrefix, Type = SubInstance.SubInstanceType.Enterprise };
+            var newSubinstance = new SubInstance { DomainPrefix = domainPrefix, Type = SubInstance.SubInstanceType.SubInstance };
             session.Save(newSubinstance);
 
             // The subinstance is committed before the user is created, so newSubinstance.Id is
@@ -184,9 +184,9 @@ namespace zalledor.Controllers
                 AllowToCreateForSubInstance = true,
 
                 SubInstanceId = newSubinstance.Id,
-                UserType = User.UserType.Admin,
-                QuaratiaRpRole = User.UserQuaratiaRpRole.Admin,
-                CloudRole = User.UserCloudRole.Admin,
+                UserType = ValdeRo.Model.NH.User.UserType.Admin,
+                QuaratiaRpRole = ValdeRo.Model.NH.User.UserQuaratiaRpRole.Admin,
+                CloudRole = ValdeRo.Model.NH.User.UserCloudRole.Admin,
 
                 DoNotSendWelcomeEmail = true,				// instead of sending regular welcome email we will send upgrade.sendcreatenewinstanceemail email here
 

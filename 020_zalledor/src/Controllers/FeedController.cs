@@ -80,7 +80,7 @@ namespace zalledor.Controllers
                         mentionedUserIds.Add(discussionsItem.IssueCreatorId.Value);
                         break;
                     case ShortcutItem shortcutItem:
-                        if (shortcutItem.Action == ShortcutItem.ShortcutAction.Delete)
+                        if (shortcutItem.Action == ShortcutItem.ShortcutAction.Deleted)
                         {
                             // NOTE: we do not have the timestamp of when the anchor was created, only when it was deleted.
                             // NOTE: we assume that the shortcut key was created sometime before it was moved
@@ -99,7 +99,7 @@ namespace zalledor.Controllers
                                 }
                             }
                         }
-                        else if (shortcutItem.Action == ShortcutItem.ShortcutAction.Assign)
+                        else if (shortcutItem.Action == ShortcutItem.ShortcutAction.AssigneeChanged)
                         {
                             // Both the previous and the new assignee are collected so an
                             // assignment can show both profiles.
@@ -242,7 +242,7 @@ namespace zalledor.Controllers
 
         static private bool IsHighlightShortcutKeyEvent(this ActivityFeedItem feedItem)
         {
-            if (feedItem.Type != ActivityEvent.EventType.ShortcutKey) { return false; }
+            if (feedItem.Type != ActivityEvent.EventType.Shortcut) { return false; }
             if (feedItem.Data is not ShortcutItem shortcutKey) { return false; }
             // Any event with a publish message counts as a highlight, whatever its action.
             if (shortcutKey.PublishMessage != null)
@@ -253,7 +253,7 @@ namespace zalledor.Controllers
             {
                 case ShortcutItem.ShortcutAction.HighlightEdit:
                 case ShortcutItem.ShortcutAction.TransitionOpen:
-                case ShortcutItem.ShortcutAction.Assign:
+                case ShortcutItem.ShortcutAction.AssigneeChanged:
                     return true;
                 default:
                     return false;
@@ -262,7 +262,7 @@ namespace zalledor.Controllers
 
         static private bool IsHighlightDiscussionEvent(this ActivityFeedItem feedItem)
         {
-            if (feedItem.Type == ActivityEvent.EventType.Discussions || feedItem.Type == ActivityEvent.EventType.DiscussionReply)
+            if (feedItem.Type == ActivityEvent.EventType.Discussions)
             {
                 return true;
             }

@@ -68,7 +68,7 @@ namespace zalledor.Controllers
                     unsharedUsers.Add(mapping.User);
                     // Feed tasks are started here and awaited together after the loop, so they all
                     // use the same session.
-                    workspaceTasks.Add(_FeedService.Workspace(session, WorkspaceItem.WorkspaceAction.Delete, filesystem, mapping.User));
+                    workspaceTasks.Add(_FeedService.Workspace(session, WorkspaceItem.WorkspaceAction.Left, filesystem, mapping.User));
                 }
 
                 notificationsToRemove.AddRange(Notification.GetNotificationsByTargetId(filesystem.Id, session, currentUser.Id));
@@ -85,7 +85,7 @@ namespace zalledor.Controllers
                 User.UserType currentUserType = currentUser.GetType(filesystem.SubInstanceId);
                 foreach (Guid userToRemove in usersToRemove)
                 {
-                    User targetUser = User.GetUserByGuid(userToRemove, session, true);
+                    User targetUser = ValdeRo.Model.NH.User.GetUserByGuid(userToRemove, session, true);
                     // A user cannot remove themselves here because leaving goes through
                     // UnjoinShare, which also handles ownership handover.
                     if (currentUser == targetUser)
@@ -121,7 +121,7 @@ namespace zalledor.Controllers
                 {
                     session.Delete(m);
                     unsharedUsers.Add(m.User);
-                    workspaceTasks.Add(_FeedService.Workspace(session, WorkspaceItem.WorkspaceAction.Delete, filesystem, m.User));
+                    workspaceTasks.Add(_FeedService.Workspace(session, WorkspaceItem.WorkspaceAction.Left, filesystem, m.User));
 
                     // Only notifications belonging to each removed user are dropped, both for the
                     // workspace and for its shortcuts.
@@ -286,7 +286,7 @@ namespace zalledor.Controllers
 
             ISession session = _DbSessionManager.Current();
             Guid subInstanceId = HostUrlFunctions.GetSubInstanceGuid(this.HttpContext);
-            User newOwner = User.GetUserByGuid(newOwnerId, session, false);
+            User newOwner = ValdeRo.Model.NH.User.GetUserByGuid(newOwnerId, session, false);
             if (newOwner == null)
             {
                 return Json(ResponseObject.FailWithMessage("That user doesn't exist."));
@@ -300,7 +300,7 @@ namespace zalledor.Controllers
                 return Json(ResponseObject.FailWithMessage($"{newOwner} is not a member of the organization.")); 
             }
 
-            if (uts.Type == User.UserType.Visitor)
+            if (uts.Type == ValdeRo.Model.NH.User.UserType.Visitor)
             {
                 return Json(ResponseObject.FailWithMessage("The guest cannot be the owner of the workspace."));
             }
@@ -377,7 +377,7 @@ namespace zalledor.Controllers
                     return Json(ResponseObject.FailWithMessage("You are the owner of this workspace. Please select the new owner of the workspace before leaving."));
                 }
 
-                User newOwnerUser = User.GetUserByGuid(newOwner.Value, session, false);
+                User newOwnerUser = ValdeRo.Model.NH.User.GetUserByGuid(newOwner.Value, session, false);
                 if (newOwnerUser == null)
                 {
                     return Json(ResponseObject.FailWithMessage("You are the owner of this workspace. Please select the new owner of the workspace before leaving."));
@@ -391,17 +391,17 @@ namespace zalledor.Controllers
                 // Unknown means the user has no membership in the workspace's organization. Guests
                 // and viewer-only users are refused as owners too.
                 User.UserType newOwnerType = newOwnerUser.GetType(filesystem.SubInstanceId);
-                if (newOwnerType == User.UserType.Unknown)
+                if (newOwnerType == ValdeRo.Model.NH.User.UserType.Unknown)
                 {
                     return Json(ResponseObject.FailWithMessage($"{newOwnerUser.Email} is not a member of the organization."));
                 }
 
-                if (newOwnerType == User.UserType.Visitor)
+                if (newOwnerType == ValdeRo.Model.NH.User.UserType.Visitor)
                 {
                     return Json(ResponseObject.FailWithMessage("The guest cannot be the owner of the workspace."));
                 }
 
-                if (newOwnerType == User.UserType.ReadOnly)
+                if (newOwnerType == ValdeRo.Model.NH.User.UserType.ReadOnly)
                 {
                     return Json(ResponseObject.FailWithMessage("The selected user currently has viewer only permissions."));
                 }
@@ -433,7 +433,7 @@ namespace zalledor.Controllers
                 session.Delete(filesystemMapping);
             }
 
-            await _FeedService.Workspace(session, WorkspaceItem.WorkspaceAction.Delete, filesystem, currentUser);
+            await _FeedService.Workspace(session, WorkspaceItem.WorkspaceAction.Left, filesystem, currentUser);
 
             // Only the leaving user's notifications for the workspace and its shortcuts are
             // deleted. Other members keep theirs.

@@ -242,7 +242,7 @@ namespace zalledor.Controllers
                 {
                     organizationWithWorkspace.Workspaces = GetUserTree(userFsState, filterFunc, workspacesForOrg) as TreeNodeWorkspaceJs;
                 }
-                else if (org.CurrentUserAccessLevel == User.UserType.Viewer)
+                else if (org.CurrentUserAccessLevel == ValdeRo.Model.NH.User.UserType.Viewer)
                 {
                     var defaultWorkspaces = workspacesForOrg.Where(fs => fs.DefaultMappingType == FilesystemDefaultMappingType.DefaultProjects);
                     organizationWithWorkspace.Workspaces = GetUserTree(userFsState, filterFunc, defaultWorkspaces) as TreeNodeWorkspaceJs;

@@ -250,12 +250,12 @@ namespace zalledor.Controllers
             // accepted share of it, but only to archive; unarchiving has no such check.
             var isOwnFilesystem = (filesystem.User == currentUser);
             var fsPermissionType = currentUser.GetType(filesystem.SubInstanceId);
-            var canArchiveSharedfs = fsPermissionType != User.UserType.Reviewer;
+            var canArchiveSharedfs = fsPermissionType != ValdeRo.Model.NH.User.UserType.Reviewer;
             if (!canArchiveSharedfs)
             {
                 return Json(ResponseObject.FailWithMessage("You do not have sufficient permission for this action."));
             }
-            if (archive && !isOwnFilesystem && fsPermissionType == User.UserType.Admin)
+            if (archive && !isOwnFilesystem && fsPermissionType == ValdeRo.Model.NH.User.UserType.Admin)
             {
                 var sharedFsMapping = SharedFilesystemMapping.GetFromUserAndFilesystem(currentUser, filesystem, session);
                 // A mapping whose Accepted is null counts as not accepted.
@@ -270,7 +270,7 @@ namespace zalledor.Controllers
             filesystem.IsArchived = archive;
 
             // The feed entry is written before clients are notified of the archive state.
-            await _FeedService.Workspace(session, archive ? WorkspaceItem.WorkspaceAction.Archive : WorkspaceItem.WorkspaceAction.Unarchive, filesystem, currentUser);
+            await _FeedService.Workspace(session, archive ? WorkspaceItem.WorkspaceAction.Archived : WorkspaceItem.WorkspaceAction.Unarchived, filesystem, currentUser);
             await _PushNotificationsService.WorkspaceArchived(new WorkspaceArchivedArgs(filesystem, archive, currentUser));
 
             return Json(ResponseObject.Success);
@@ -322,7 +322,7 @@ namespace zalledor.Controllers
             // This value is never used below; permissions are worked out from the filesystem's own
             // SubInstanceId.
             var requestingSubInstanceId = HostUrlFunctions.GetSubInstanceGuid(HttpContext);
-            var targetUser = User.GetUserByGuid(userToChange, session, true);
+            var targetUser = ValdeRo.Model.NH.User.GetUserByGuid(userToChange, session, true);
             if (targetUser == null)
             {
                 return Json(new ResponseObject

@@ -246,7 +246,7 @@ namespace zalledor.Controllers
                         NoPasswordShouldSetForSaml = true,
                         IsForRp = false,
                         SubInstanceId = subInstanceGuid,
-                        UserType = User.UserType.SubinstanceUser,
+                        UserType = ValdeRo.Model.NH.User.UserType.SubinstanceUser,
                         IdentityProviderId = samlSetup.Id,
                         IsIdpAdmin = false,
                         IsRpEnterprise = true
@@ -298,7 +298,7 @@ namespace zalledor.Controllers
             // This runs after all checks pass, so only verified responses update the identity log.
             LogSamlResponse(samlResponse, idp);
 
-            var assertionUser = User.GetUserByEmail(userEmail, subInstanceGuid, session);
+            var assertionUser = ValdeRo.Model.NH.User.GetUserByEmail(userEmail, subInstanceGuid, session);
             var staySignedIn = true;
             var sessionID = samlResponse.GetSessionID();
 

@@ -187,7 +187,7 @@ namespace zalledor.Controllers
 		[GoogleReCaptcha]
 		[LicenseCheck]
 		public async Task<ActionResult> InviteUsersToOrganization(User? currentUser, string organizationId, SubInstance? organization, string? userEmails,
-			User.UserType organizationRole = User.UserType.Author, User.UserCloudRole cloudRole = User.UserCloudRole.Viewer)
+			ValdeRo.Model.NH.User.UserType organizationRole = ValdeRo.Model.NH.User.UserType.Author, ValdeRo.Model.NH.User.UserCloudRole cloudRole = ValdeRo.Model.NH.User.UserCloudRole.Viewer)
 		{
 			if (string.IsNullOrEmpty(userEmails))
 				return Json(ResponseObject.FailWithMessage("Please enter an email address."));
@@ -195,15 +195,15 @@ namespace zalledor.Controllers
 			if (organization == null || organization.IsSubInstance)
 				return Json(ResponseObject.FailWithMessage("Organization is invalid."));
 
-			if (organizationRole == User.UserType.SuperAdmin)
+			if (organizationRole == ValdeRo.Model.NH.User.UserType.SuperAdmin)
 				return Json(ResponseObject.FailWithMessage("Cannot add Super Admin."));
 
 			var subInstanceId = organization.Id;
 			var currentUserType = currentUser.GetType(subInstanceId);
 
-			if (!HostUrlFunctions.IsSubInstance(HttpContext) && currentUserType == User.UserType.Author)
+			if (!HostUrlFunctions.IsSubInstance(HttpContext) && currentUserType == ValdeRo.Model.NH.User.UserType.Author)
 			{
-				if (organizationRole == User.UserType.SuperAdmin || organizationRole == User.UserType.Admin || organizationRole == User.UserType.TechnicalAdmin)
+				if (organizationRole == ValdeRo.Model.NH.User.UserType.SuperAdmin || organizationRole == ValdeRo.Model.NH.User.UserType.Admin || organizationRole == ValdeRo.Model.NH.User.UserType.TechnicalAdmin)
 					return Json(ResponseObject.FailWithMessage("Member cannot add " + organizationRole.GetDescription()));
 			}
 			else
@@ -212,7 +212,7 @@ namespace zalledor.Controllers
 					return Json(ResponseObject.FailWithMessage("You cannot add " + organizationRole.GetDescription()));
 			}
 
-			if (cloudRole == User.UserCloudRole.Editor && !currentUser.IsSubInstanceAdmin(subInstanceId))
+			if (cloudRole == ValdeRo.Model.NH.User.UserCloudRole.Editor && !currentUser.IsSubInstanceAdmin(subInstanceId))
 				return Json(ResponseObject.FailWithMessage("You cannot add Author"));
 
 			if (currentUser.Email.Contains("旺旺") || (currentUser.Nickname?.Contains("旺旺") ?? false))
@@ -231,7 +231,7 @@ namespace zalledor.Controllers
 				if (string.IsNullOrEmpty(email)) 
 					continue;
 
-				if (!User.IsAllowedEmail(email, true))
+				if (!ValdeRo.Model.NH.User.IsAllowedEmail(email, true))
 				{
 					errorMsg += $"'{email}' is not a valid email address; ";
 					continue;
@@ -249,7 +249,7 @@ namespace zalledor.Controllers
 
 				if (_HostingEnvironment.IsTesting())
 				{
-					inviteUser = User.GetUserByEmail(email, SubInstance.AXSHARE_SUBINSTANCE_ID, session, true);
+					inviteUser = ValdeRo.Model.NH.User.GetUserByEmail(email, SubInstance.AXSHARE_SUBINSTANCE_ID, session, true);
 					if (inviteUser == null)
 					{
 						var user = await _UserActions.GetOrCreate(email, true, false, false);
@@ -264,7 +264,7 @@ namespace zalledor.Controllers
 				else
 				{
 					newAccount = await _UserActions.GetOrCreateQuaratiaUser(email);
-					inviteUser = newAccount != null ? User.GetUserByGuid(newAccount!.userId, session, true) : null;
+					inviteUser = newAccount != null ? ValdeRo.Model.NH.User.GetUserByGuid(newAccount!.userId, session, true) : null;
 					if (inviteUser == null)
 					{
 						notExistingAccounts.Add(newAccount!);
@@ -302,14 +302,14 @@ namespace zalledor.Controllers
 
 			var cloudAuthorSeatsTotal = 0;
 			var cloudAuthorSeatsAssigned = 0;
-			var cloudSeat = User.CloudSeat.None;
-			if (cloudRole == User.UserCloudRole.Editor)
+			var cloudSeat = ValdeRo.Model.NH.User.CloudSeat.None;
+			if (cloudRole == ValdeRo.Model.NH.User.UserCloudRole.Editor)
 			{
 				cloudAuthorSeatsTotal = await _LicenseUtil.GetCloudAuthorSeatsCount(organization);
 				cloudAuthorSeatsAssigned = organization.GetAssignedCloudAuthorSeatsCount(session);
 				if (cloudAuthorSeatsAssigned < cloudAuthorSeatsTotal)
 				{
-					cloudSeat = User.CloudSeat.CloudAuthor;
+					cloudSeat = ValdeRo.Model.NH.User.CloudSeat.CloudAuthor;
 				}
 			}
 
@@ -320,10 +320,10 @@ namespace zalledor.Controllers
 			{
 				if (cloudAuthorSeatsAssigned == cloudAuthorSeatsTotal)
 				{
-					cloudSeat = User.CloudSeat.None;
+					cloudSeat = ValdeRo.Model.NH.User.CloudSeat.None;
 				}
 				await _OrganizationService.InviteUserToOrganization(currentUser, currentUserSso, user, organization, organizationRole, cloudRole, cloudSeat, false, session);
-				if (cloudSeat == User.CloudSeat.CloudAuthor)
+				if (cloudSeat == ValdeRo.Model.NH.User.CloudSeat.CloudAuthor)
 				{
 					cloudAuthorSeatsAssigned++;
 				}
@@ -336,10 +336,10 @@ namespace zalledor.Controllers
 				var user = await _UserActions.SyncOrCreateAxShareUser(ssoObject);
 				if (cloudAuthorSeatsAssigned == cloudAuthorSeatsTotal)
 				{
-					cloudSeat = User.CloudSeat.None;
+					cloudSeat = ValdeRo.Model.NH.User.CloudSeat.None;
 				}
 				await _OrganizationService.InviteUserToOrganization(currentUser, currentUserSso, user, organization, organizationRole, cloudRole, cloudSeat, true, session);
-				if (cloudSeat == User.CloudSeat.CloudAuthor)
+				if (cloudSeat == ValdeRo.Model.NH.User.CloudSeat.CloudAuthor)
 				{
 					cloudAuthorSeatsAssigned++;
 				}
@@ -487,7 +487,7 @@ namespace zalledor.Controllers
 
 			var currentUserType = currentUserToSubInstance.Type;
 
-			var isCurrentUserSuperAdmin = currentUserType == User.UserType.SuperAdmin;
+			var isCurrentUserSuperAdmin = currentUserType == ValdeRo.Model.NH.User.UserType.SuperAdmin;
 			var superAdmin = organization.GetSuperAdminUsers(session).FirstOrDefault();
 
 			if (isCurrentUserSuperAdmin)
@@ -503,7 +503,7 @@ namespace zalledor.Controllers
 					return Json(ResponseObject.FailWithMessage("Please select a new Super Admin before leaving."));
 				}
 
-				var newSuperAdmin = User.GetUserByGuid((Guid)newOwner, session);
+				var newSuperAdmin = ValdeRo.Model.NH.User.GetUserByGuid((Guid)newOwner, session);
 				if (newSuperAdmin == null)
 				{
 					return Json(ResponseObject.FailWithMessage("The selected user does not exist."));
@@ -515,7 +515,7 @@ namespace zalledor.Controllers
 					return Json(ResponseObject.FailWithMessage("The selected user is not a member of the organization."));
 				}
 
-				if (newSuperAdminToSubInstance.Type == User.UserType.SuperAdmin)
+				if (newSuperAdminToSubInstance.Type == ValdeRo.Model.NH.User.UserType.SuperAdmin)
 				{
 					return Json(ResponseObject.FailWithMessage("You cannot select a super admin as the new owner of the organization."));
 				}
@@ -537,7 +537,7 @@ namespace zalledor.Controllers
 				}
 
 				superAdmin = newSuperAdmin;
-				newSuperAdminToSubInstance.Type = User.UserType.SuperAdmin;
+				newSuperAdminToSubInstance.Type = ValdeRo.Model.NH.User.UserType.SuperAdmin;
 			}
 
 			await _OrganizationService.RemoveUsersFromOrganization(
@@ -566,7 +566,7 @@ namespace zalledor.Controllers
 				return Json(ResponseObject.FailWithMessage("You have not selected a user to remove."));
 
 			var currentUserToSubInstance = currentUser.UserToSubInstances.FirstOrDefault(uts => uts.SubInstance.Id == organization.Id);
-			if (currentUserToSubInstance == null || currentUserToSubInstance.Type == User.UserType.Guest || currentUser.IsSubInstanceUser && currentUserToSubInstance.Type == User.UserType.Author)
+			if (currentUserToSubInstance == null || currentUserToSubInstance.Type == ValdeRo.Model.NH.User.UserType.Guest || currentUser.IsSubInstanceUser && currentUserToSubInstance.Type == ValdeRo.Model.NH.User.UserType.Author)
 				return Json(ResponseObject.FailWithMessage("You do not have sufficient permission for this action."));
 
 			var session = _DbSessionManager.Current();
@@ -576,7 +576,7 @@ namespace zalledor.Controllers
 				.Select(ids => Guid.Parse(ids.Trim()))
 				.ToList();
 
-			var usersToRemove = User.GetUsersByGuid(usersToRemoveIdsList, session, true).ToList();
+			var usersToRemove = ValdeRo.Model.NH.User.GetUsersByGuid(usersToRemoveIdsList, session, true).ToList();
 
 			var currentUserType = currentUserToSubInstance.Type;
 			foreach (var user in usersToRemove)
@@ -588,20 +588,20 @@ namespace zalledor.Controllers
 				}
 
 				var userTypeToRemove = userToRemoveSubInstance.Type;
-				if (userTypeToRemove == User.UserType.SuperAdmin)
+				if (userTypeToRemove == ValdeRo.Model.NH.User.UserType.SuperAdmin)
 				{
 					return Json(ResponseObject.FailWithMessage("Cannot remove a super admin."));
 				}
 
-				if (currentUserType is not (User.UserType.SuperAdmin or User.UserType.TechnicalAdmin) &&
-					userTypeToRemove == User.UserType.TechnicalAdmin)
+				if (currentUserType is not (ValdeRo.Model.NH.User.UserType.SuperAdmin or ValdeRo.Model.NH.User.UserType.TechnicalAdmin) &&
+					userTypeToRemove == ValdeRo.Model.NH.User.UserType.TechnicalAdmin)
 				{
 					return Json(ResponseObject.FailWithMessage("You cannot remove a technical admin."));
 				}
 
-				if (currentUserType is not (User.UserType.SuperAdmin or User.UserType.TechnicalAdmin)
-					&& currentUserType != User.UserType.Admin
-					&& userTypeToRemove == User.UserType.Admin
+				if (currentUserType is not (ValdeRo.Model.NH.User.UserType.SuperAdmin or ValdeRo.Model.NH.User.UserType.TechnicalAdmin)
+					&& currentUserType != ValdeRo.Model.NH.User.UserType.Admin
+					&& userTypeToRemove == ValdeRo.Model.NH.User.UserType.Admin
 					)
 				{
 					return Json(ResponseObject.FailWithMessage("You cannot remove an admin."));
@@ -627,7 +627,7 @@ namespace zalledor.Controllers
 				return Json(ResponseObject.FailWithMessage("Organization is invalid"));
 
 			var currentUserToSubInstance = currentUser.UserToSubInstances.FirstOrDefault(uts => uts.SubInstance.Id == organization.Id);
-			if (currentUserToSubInstance == null || currentUserToSubInstance.Type != User.UserType.SuperAdmin)
+			if (currentUserToSubInstance == null || currentUserToSubInstance.Type != ValdeRo.Model.NH.User.UserType.SuperAdmin)
 				return Json(ResponseObject.FailWithMessage("You do not have sufficient permission for this action."));
 
 			var session = _DbSessionManager.Current();
@@ -707,7 +707,7 @@ namespace zalledor.Controllers
 				.Select(ids => Guid.Parse(ids.Trim()))
 				.ToList();
 
-			var usersToEdit = User.GetUsersByGuid(userIdsGuid, session, true).ToList();
+			var usersToEdit = ValdeRo.Model.NH.User.GetUsersByGuid(userIdsGuid, session, true).ToList();
 
 			var cloudAuthorSeatsTotal = await _LicenseUtil.GetCloudAuthorSeatsCount(organization);
 			var cloudAuthorSeatsAssigned = organization.GetAssignedCloudAuthorSeatsCount(session);
@@ -720,23 +720,23 @@ namespace zalledor.Controllers
 				var hasAvailableCloudAuthorSeat = cloudAuthorSeatsAssigned < cloudAuthorSeatsTotal;
 
 				// Set new user's organization cloud role
-				if (cloudRole == User.UserCloudRole.Editor && currentCloudRole == User.UserCloudRole.Viewer)
+				if (cloudRole == ValdeRo.Model.NH.User.UserCloudRole.Editor && currentCloudRole == ValdeRo.Model.NH.User.UserCloudRole.Viewer)
 				{
 					if (hasAvailableCloudAuthorSeat)
 					{
-						user.SetOrganizationRoles(organization, cloudRole: cloudRole, cloudSeat: User.CloudSeat.CloudAuthor);
+						user.SetOrganizationRoles(organization, cloudRole: cloudRole, cloudSeat: ValdeRo.Model.NH.User.CloudSeat.CloudAuthor);
 						cloudAuthorSeatsAssigned++;
 						seatAssignmentsModified = true;
 					}
 					else
 					{
-						user.SetOrganizationRoles(organization, cloudRole: cloudRole, cloudSeat: User.CloudSeat.None);
+						user.SetOrganizationRoles(organization, cloudRole: cloudRole, cloudSeat: ValdeRo.Model.NH.User.CloudSeat.None);
 					}
 				}
-				else if (cloudRole == User.UserCloudRole.Viewer && currentCloudRole == User.UserCloudRole.Editor)
+				else if (cloudRole == ValdeRo.Model.NH.User.UserCloudRole.Viewer && currentCloudRole == ValdeRo.Model.NH.User.UserCloudRole.Editor)
 				{
 					cloudAuthorSeatsAssigned -= user.IsCloudAuthorSeatAssigned(organization) ? 1 : 0;
-					user.SetOrganizationRoles(organization, cloudRole: cloudRole, cloudSeat: User.CloudSeat.None);
+					user.SetOrganizationRoles(organization, cloudRole: cloudRole, cloudSeat: ValdeRo.Model.NH.User.CloudSeat.None);
 					seatAssignmentsModified = true;
 				}
 				else
@@ -753,7 +753,7 @@ namespace zalledor.Controllers
 				var newCloudAuthorSeat = user.GetCloudSeat(organization);
 				if (currentCloudAuthorSeat != newCloudAuthorSeat)
 				{
-					await _AnalyticsService.CloudAuthorSeatChanged(currentUser, organization, user, newCloudAuthorSeat == User.CloudSeat.CloudAuthor);
+					await _AnalyticsService.CloudAuthorSeatChanged(currentUser, organization, user, newCloudAuthorSeat == ValdeRo.Model.NH.User.CloudSeat.CloudAuthor);
 				}
 
 				await _PushNotificationsService.UserOrganizationAccessChanged(new UserOrganizationAccessChangedArgs(organization, user));
@@ -842,13 +842,13 @@ namespace zalledor.Controllers
 			var users = organization.GetUsers(session).ToList();
 
 			var cloudAuthorUsersWithSeatCount = AxConfig.ON_PREM ? 0 : users.Count(user =>
-				user.GetCloudRole(organization) == User.UserCloudRole.Editor && user.GetCloudSeat(organization) == User.CloudSeat.CloudAuthor);
+				user.GetCloudRole(organization) == ValdeRo.Model.NH.User.UserCloudRole.Editor && user.GetCloudSeat(organization) == ValdeRo.Model.NH.User.CloudSeat.CloudAuthor);
 			var cloudAuthorUsersWithoutSeatCount = AxConfig.ON_PREM ? 0 : users.Count(user =>
-				user.GetCloudRole(organization) == User.UserCloudRole.Editor && user.GetCloudSeat(organization) == User.CloudSeat.None);
+				user.GetCloudRole(organization) == ValdeRo.Model.NH.User.UserCloudRole.Editor && user.GetCloudSeat(organization) == ValdeRo.Model.NH.User.CloudSeat.None);
 			var rpPublisherUsersWithSeatCount = isSubInstance ? users.Count(user =>
-				user.GetQuaratiaRpRole(organization) == User.UserQuaratiaRpRole.Publisher && !user.IsRpEnterprise) : 0;
+				user.GetQuaratiaRpRole(organization) == ValdeRo.Model.NH.User.UserQuaratiaRpRole.Publisher && !user.IsRpEnterprise) : 0;
 			var rpPublisherUsersWithoutSeatOrLicenseCount = isSubInstance ? users.Count(user =>
-				user.GetQuaratiaRpRole(organization) == User.UserQuaratiaRpRole.Publisher && user.IsRpEnterprise && !user.IsWhitelisted) : 0;
+				user.GetQuaratiaRpRole(organization) == ValdeRo.Model.NH.User.UserQuaratiaRpRole.Publisher && user.IsRpEnterprise && !user.IsWhitelisted) : 0;
 
 			var seatsAndLicensesInfo = new SeatsAndLicensesInfo
 			{
@@ -893,7 +893,7 @@ namespace zalledor.Controllers
 			if (allowOnlyForSubscriptionOwner)
 				return false;
 
-			return subscription.IsAdminManaged && User.IsAdminType(currentUserToSubInstance.Type);
+			return subscription.IsAdminManaged && ValdeRo.Model.NH.User.IsAdminType(currentUserToSubInstance.Type);
         }
 
         [HttpPost]
@@ -924,12 +924,12 @@ namespace zalledor.Controllers
 			var userToSubinstancesToUpdate = new List<(User User, UserToSubInstance UserToSubInstance)>();
             foreach (var id in userIdsGuid)
             {
-                var user = User.GetUserByGuid(id, session, true);
+                var user = ValdeRo.Model.NH.User.GetUserByGuid(id, session, true);
                 if (user == null)
                     return Json(ResponseObject.FailWithMessage("Invalid user. Please refresh page and retry."));
 				if (user.DeactivatedOn != null)
 					return Json(ResponseObject.FailWithMessage("Cannot change cloud author seat status for deactivated users."));
-				if (user.GetCloudRole(organization.Id) == User.UserCloudRole.Viewer)
+				if (user.GetCloudRole(organization.Id) == ValdeRo.Model.NH.User.UserCloudRole.Viewer)
 					return Json(ResponseObject.FailWithMessage("Cannot change cloud author seat status for Viewers."));
 
                 var userToChangeUts = user.UserToSubInstances.SingleOrDefault(u => u.SubInstance.Id == organization.Id);
@@ -950,7 +950,7 @@ namespace zalledor.Controllers
 			{
                 var cloudAuthorSeatsCount = await _LicenseUtil.GetCloudAuthorSeatsCount(organization);
                 var assignedSeatsCount = organization.GetAssignedCloudAuthorSeatsCount(session);
-                var changeRpRoleCount = userToSubinstancesToUpdate.Count(uts => uts.UserToSubInstance.CloudSeat == User.CloudSeat.None);
+                var changeRpRoleCount = userToSubinstancesToUpdate.Count(uts => uts.UserToSubInstance.CloudSeat == ValdeRo.Model.NH.User.CloudSeat.None);
 
                 if (assignedSeatsCount + changeRpRoleCount > cloudAuthorSeatsCount)
                     return Json(ResponseObject.FailWithMessage("Not enough seats are available. Please upgrade to add more seats."));
@@ -958,7 +958,7 @@ namespace zalledor.Controllers
 
 			foreach (var (user, userToChangeUts) in userToSubinstancesToUpdate)
 			{
-                userToChangeUts.CloudSeat = assignSeats ? User.CloudSeat.CloudAuthor : User.CloudSeat.None;
+                userToChangeUts.CloudSeat = assignSeats ? ValdeRo.Model.NH.User.CloudSeat.CloudAuthor : ValdeRo.Model.NH.User.CloudSeat.None;
                 userToChangeUts.CloudAutoExpireDate = null;
 
                 await _AnalyticsService.CloudAuthorSeatChanged(currentUser, userToChangeUts.SubInstance, user, assignSeats);
@@ -992,12 +992,12 @@ namespace zalledor.Controllers
                 return Json(ResponseObject.FailWithMessage("Invalid user ID."));
 
             var userToChangeIdGuid = Guid.Parse(userToChangeId);
-            var userToChange = User.GetUserByGuid(userToChangeIdGuid, session, true);
+            var userToChange = ValdeRo.Model.NH.User.GetUserByGuid(userToChangeIdGuid, session, true);
             if (userToChange == null)
                 return Json(ResponseObject.FailWithMessage("Invalid user. Please refresh page and retry."));
             if (userToChange.DeactivatedOn != null)
                 return Json(ResponseObject.FailWithMessage("Cannot change cloud author seat status for deactivated users."));
-            if (userToChange.GetCloudRole(organization.Id) == User.UserCloudRole.Viewer)
+            if (userToChange.GetCloudRole(organization.Id) == ValdeRo.Model.NH.User.UserCloudRole.Viewer)
                 return Json(ResponseObject.FailWithMessage("Cannot change cloud author seat status for Viewers."));
 
             var userToChangeUts = userToChange.UserToSubInstances.SingleOrDefault(u => u.SubInstance.Id == organization.Id);
@@ -1013,10 +1013,10 @@ namespace zalledor.Controllers
 
             var cloudAuthorSeatsCount = await _LicenseUtil.GetCloudAuthorSeatsCount(organization);
             var assignedSeatsCount = organization.GetAssignedCloudAuthorSeatsCount(session);
-            if (assignSeat && userToChangeUts.CloudSeat == User.CloudSeat.None && assignedSeatsCount == cloudAuthorSeatsCount)
+            if (assignSeat && userToChangeUts.CloudSeat == ValdeRo.Model.NH.User.CloudSeat.None && assignedSeatsCount == cloudAuthorSeatsCount)
                 return Json(ResponseObject.FailWithMessage("You have reached or will exceed your available Cloud author seats. To assign more Cloud authors, the subscription owner can add seats on the Billing page."));
 
-            userToChangeUts.CloudSeat = assignSeat ? User.CloudSeat.CloudAuthor : User.CloudSeat.None;
+            userToChangeUts.CloudSeat = assignSeat ? ValdeRo.Model.NH.User.CloudSeat.CloudAuthor : ValdeRo.Model.NH.User.CloudSeat.None;
             userToChangeUts.CloudAutoExpireDate = null;
 
             await _AnalyticsService.CloudAuthorSeatChanged(currentUser, userToChangeUts.SubInstance, userToChange, assignSeat);
@@ -1099,21 +1099,21 @@ namespace zalledor.Controllers
 				return Json(ResponseObject.FailWithMessage("Please specify at least one email address."));
 
 			var currentUserToSubInstance = currentUser?.UserToSubInstances.FirstOrDefault(uts => uts.SubInstance.Id == organization.Id);
-			if (currentUserToSubInstance == null || currentUserToSubInstance.Type == User.UserType.Guest)
+			if (currentUserToSubInstance == null || currentUserToSubInstance.Type == ValdeRo.Model.NH.User.UserType.Guest)
 				return Json(ResponseObject.FailWithMessage("You do not have sufficient permission for this action."));
 
 			var session = _DbSessionManager.Current();
 
-			var guests = User.GetUsersByEmail(request.UserEmails, organization.Id, session);
+			var guests = ValdeRo.Model.NH.User.GetUsersByEmail(request.UserEmails, organization.Id, session);
 
 			var guestIds = guests.Select(x => x.Id);
 			var uts = UserToSubInstance.GetUserToSubInstancesByGuid(organization.Id, guestIds, session);
 
 			foreach (var userToSubInstance in uts)
 			{
-				if (userToSubInstance.Type == User.UserType.Guest)
+				if (userToSubInstance.Type == ValdeRo.Model.NH.User.UserType.Guest)
 				{
-					userToSubInstance.Type = User.UserType.Author;
+					userToSubInstance.Type = ValdeRo.Model.NH.User.UserType.Author;
 				}
 			}
 

@@ -207,7 +207,7 @@ namespace zalledor.Controllers
                 IsClearTextPassword = true,
                 AllowToCreateForSubInstance = true,
                 SubInstanceId = newSubinstance.Id,
-                UserType = User.UserType.SubInstanceAdmin
+                UserType = ValdeRo.Model.NH.User.UserType.SubInstanceAdmin
             };
             
             var (responseObj, newUser) = await _UserActions.CreateUserAsync(createUserOptions);
@@ -579,7 +579,7 @@ namespace zalledor.Controllers
                     {
                         // An issue or comment author is kept only if a user with the same email
                         // exists in the target instance; otherwise the author is cleared to null.
-                        var user = comment.UserId is { } userId ? User.GetUserByGuid(userId, session) : null;
+                        var user = comment.UserId is { } userId ? ValdeRo.Model.NH.User.GetUserByGuid(userId, session) : null;
                         if(user != null && subinUsers.ContainsKey(user.Email.ToLowerInvariant()))
                         {
                             comment.UserId = subinUsers[user.Email.ToLowerInvariant()].Id;
@@ -591,7 +591,7 @@ namespace zalledor.Controllers
                     }
                     foreach (var issue in issues)
                     {
-                        var user = issue.UserId is { } userId ? User.GetUserByGuid(userId, session) : null;
+                        var user = issue.UserId is { } userId ? ValdeRo.Model.NH.User.GetUserByGuid(userId, session) : null;
                         if(user != null && subinUsers.ContainsKey(user.Email.ToLowerInvariant()))
                         {
                             issue.UserId = subinUsers[user.Email.ToLowerInvariant()].Id;
@@ -723,7 +723,7 @@ namespace zalledor.Controllers
 
             // The lookup is scoped to the sub-instance of the current host, not to a value chosen
             // by the caller.
-            var user = User.GetUsersByEmail(userEmail, subInstanceId, _DbSessionManager.Current());
+            var user = ValdeRo.Model.NH.User.GetUsersByEmail(userEmail, subInstanceId, _DbSessionManager.Current());
 
             if(user is null || user.Count == 0)
             {
@@ -944,7 +944,7 @@ namespace zalledor.Controllers
             // found or "User not found", in request order.
             targetUserIds = targetUserIds.Distinct().ToList();
 
-            var quaratiaUsers = User
+            var quaratiaUsers = ValdeRo.Model.NH.User
                 .GetUsersByGuid(targetUserIds, session, includeSubInstanceUsers: true, includeSubInstanceAdmins: true)
                 .ToDictionary(u => u.Id);
 
@@ -993,7 +993,7 @@ namespace zalledor.Controllers
             // by the stored Email, so a requested email matches only when its casing is the same.
             targetUserEmails = targetUserEmails.Distinct().ToList();
 
-            var quaratiaUsers = User
+            var quaratiaUsers = ValdeRo.Model.NH.User
                 .GetUsersByEmail(targetUserEmails, targetSubinstanceGuid, session, includeUnverified: true)
                 .ToDictionary(u => u.Email);
             var ssoUsers = targetSubinstanceGuid != SubInstance.AXSHARE_SUBINSTANCE_ID 
@@ -1096,7 +1096,7 @@ namespace zalledor.Controllers
                     continue;
                 }
 
-                var targetUser = User.GetUserByGuid(targetUserId, _DbSessionManager.CurrentRead(), includeSubInstanceUsers: true);
+                var targetUser = ValdeRo.Model.NH.User.GetUserByGuid(targetUserId, _DbSessionManager.CurrentRead(), includeSubInstanceUsers: true);
                 if (targetUser == null)
                 {
                     users.Add(new DeletionRecord { success = false, userId = userGuid, message = "User not found" });
@@ -1138,7 +1138,7 @@ namespace zalledor.Controllers
                 return Json(ResponseObject.FailWithMessage("Invalid user ID"));
             }
 
-            var targetUser = User.GetUserByGuid(targetUserId, _DbSessionManager.CurrentRead(), includeSubInstanceUsers: true);
+            var targetUser = ValdeRo.Model.NH.User.GetUserByGuid(targetUserId, _DbSessionManager.CurrentRead(), includeSubInstanceUsers: true);
             if (targetUser == null)
             {
                 return Json(ResponseObject.FailWithMessage("User not found"));
@@ -1188,7 +1188,7 @@ namespace zalledor.Controllers
             // Only instances where the user is a sub-instance admin are deleted, and never the
             // main instance. This is a lazy query and it is enumerated once.
             var subinstancesToDelete = resolvedUserPermissions
-                .Where(uts => uts.Type == User.UserType.SubInstanceAdmin && uts.SubInstance.Id != SubInstance.AXSHARE_SUBINSTANCE_ID)
+                .Where(uts => uts.Type == ValdeRo.Model.NH.User.UserType.SubInstanceAdmin && uts.SubInstance.Id != SubInstance.AXSHARE_SUBINSTANCE_ID)
                 .Select(uts => uts.SubInstance);
             foreach (var subinstance in subinstancesToDelete)
             {
@@ -1218,13 +1218,13 @@ namespace zalledor.Controllers
                         ? null
                         : UserToSubInstance
                             .GetUserToSubInstancesBySubId(newUserInst.Id, session)
-                            ?.FirstOrDefault(uts => uts.Type == User.UserType.SubInstanceAdmin);
+                            ?.FirstOrDefault(uts => uts.Type == ValdeRo.Model.NH.User.UserType.SubInstanceAdmin);
                     if (admin == null)
                     {
                         fs.MarkDeleted(session);
                         continue;
                     }
-                    var user = User.GetUserByGuid(admin.UserId, session);
+                    var user = ValdeRo.Model.NH.User.GetUserByGuid(admin.UserId, session);
                     // Any share the new owner already had on this workspace is removed, since they
                     // now own it.
                     var userSharing = SharedFilesystemMapping.GetFromUserAndFilesystem(user, fs, session);
@@ -1301,7 +1301,7 @@ namespace zalledor.Controllers
             var session = _DbSessionManager.CurrentWrite();
 
             var subinstanceGuid = HostUrlFunctions.GetSubInstanceGuid(HttpContext);
-            var targetUser = User.GetUserByGuid(targetUserIdGuid, session);
+            var targetUser = ValdeRo.Model.NH.User.GetUserByGuid(targetUserIdGuid, session);
             if (targetUser == null)
             {
                 return View("Show_NotFound");
@@ -1524,7 +1524,7 @@ namespace zalledor.Controllers
                 return Content("Shortcut is not deleted.");
             }
             // The restore owner is looked up within the current host's sub-instance only.
-            var user = User.GetUserByEmail(restoreUser, subInstanceId, session);
+            var user = ValdeRo.Model.NH.User.GetUserByEmail(restoreUser, subInstanceId, session);
             if (user == null)
             {
                 return Content("Problem with given email, check and try again.");

@@ -1,11 +1,8 @@
 using Quaratia.Cloud.Profiling;
 using Quaratia.Cloud.Shared.Utils;
-using AxShare.Linq.Collections;
 using ValdeRo.Model.NH;
 using ValdeRo.Shared.Models;
-using ValdeRo.Shared.Models.Packaging;
 using ValdeRo.Utility;
-using ValdeRo.Utility.Atlassian;
 using zalledor.Authentication;
 using zalledor.Middleware;
 using zalledor.Utils;
@@ -33,11 +30,8 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Web;
 using Utility = ValdeRo.Utility.Utility;
-using ISession = NHibernate.ISession;
-using zalledor.Config;
 using zalledor.Services;
 using static zalledor.Services.PrototypeService;
-using AxShare.Linq.Collections;
 using MessagePack;
 using NHibernate.Criterion;
 using NHibernate.Linq;
@@ -49,16 +43,10 @@ using ValdeRo.Config;
 using ValdeRo.Config.Utils;
 using Microsoft.Extensions.Primitives;
 using ValdeRo.Shared;
-using Quaratia.Cloud.Shared.Models;
-using ValdeRo.Model.NH.Storage;
-using AxShare.AI;
 using static zalledor.Controllers.AdminController;
-using zalledor.Config.Options;
 using Microsoft.Extensions.Options;
 using Microsoft.Extensions.Configuration;
 using MySqlConnector;
-using zalledor.Config.Options.Waivers;
-using static zalledor.Controllers.AIAgentController;
 using System.Linq.Expressions;
 using zalledor.Services.Interfaces;
 using Quaratia.Atlassian.Connect;
@@ -130,7 +118,7 @@ namespace zalledor.Controllers
                    };
         }
 
-        private static ActionResult ExceptionJsonNet(string errorMsg, Guid? exceptionId, object payload = null, RpErrorTypes errorType = RpErrorTypes.Exception)
+        private static ActionResult ExceptionJsonNet(string errorMsg, Guid? exceptionId, object payload = null, RpErrorTypes errorType = RpErrorTypes.ValdeRoException)
         {
             RpResponseObject rpResponse = new RpResponseObject(false)
                                           {
@@ -149,13 +137,13 @@ namespace zalledor.Controllers
 
             if (shortcutKey == null)
             {
-                errorType = RpErrorTypes.ShortcutNotFound;
+                errorType = RpErrorTypes.ShortcutNotExist;
                 return false;
             }
 
             if (shortcutKey.Repository == null)
             {
-                errorType = RpErrorTypes.RepositoryNotFound;
+                errorType = RpErrorTypes.ShortcutHasNoRepository;
                 return false;
             }
 
@@ -201,7 +189,7 @@ namespace zalledor.Controllers
                 return true;
             }
 
-            errorType    = RpErrorTypes.FileTooOld;
+            errorType    = RpErrorTypes.ValdeRoError;
             errorMessage = "Please upgrade to RP 9 to continue publishing to Quaratia Cloud. Go to www.vendor.example/8-to-9 for more info.";
             return false;
         }
@@ -217,9 +205,9 @@ namespace zalledor.Controllers
         [Authentication.Authentication(AuthenticationRole.User)]
         [MiddlewareFilter(typeof(RpVersionCheckPipeline))]
         [SubInstancePublisher]
-        [LicenseAudit(force: true)]
+        [LicenseAudit(isTeam: true)]
         [LicenseCheck]
-        public async Task<ActionResult> Create(string token, User currentUser, string folderId, FilesystemNode fsNode, string projectName, FileType fileType = FileType.UserProject, string password = null, string rpVersion = null)
+        public async Task<ActionResult> Create(string token, User currentUser, string folderId, FilesystemNode fsNode, string projectName, FileType fileType = FileType.TeamRp, string password = null, string rpVersion = null)
         {
 
             await this.HttpContext.Request.CheckRequestUserIdIntegrity(currentUser.Id);
@@ -229,7 +217,7 @@ namespace zalledor.Controllers
             {
                 if (fsNode == null && currentUser.IsSubInstanceUser && currentUser.GetQuaratiaRpRole(this.HttpContext.GetSubInstanceGuid()) == UserQuaratiaRpRole.SubInstanceViewer)
                 {
-                    return JsonNet(null, success: false, errorType: RpErrorTypes.SubInstancePermissionDenied);
+                    return JsonNet(null, success: false, errorType: RpErrorTypes.NoPermissionToAccess);
                 }
 
                 var accountErrorResult = CheckAccountLicense(currentUser, this.HttpContext.Request, true);
@@ -272,17 +260,17 @@ namespace zalledor.Controllers
             }
             catch (Exception error)
             {
-                return ExceptionJsonNet(error.Message, PrototypeUtil.LogVersionsErrorWithId(error, "VC.Create", shortcut, method: "", token: "", projectName, "VersionsController"));
+                return ExceptionJsonNet(error.Message, PrototypeUtil.LogVersionsErrorWithId(error, "VC.Create", shortcut, revision: "", additionalMsg: "", projectName, "VersionsController"));
             }
         }
 
-        public async Task<(ShortcutKey shortcut, string errorMessage, RpErrorTypes errorType)> CreateVersionShortcut(User currentUser, FilesystemNode fsfolder, string formName, string formPassword, Repository repo, FileType type = FileType.UserProject, bool userOnly = false)
+        public async Task<(ShortcutKey shortcut, string errorMessage, RpErrorTypes errorType)> CreateVersionShortcut(User currentUser, FilesystemNode fsfolder, string formName, string formPassword, Repository repo, FileType type = FileType.TeamRp, bool userOnly = false)
         {
             var session = _DbSessionManager.Current();
             fsfolder ??= FilesystemNode.GetRootFolderForFilesystem(Filesystem.GetUserDefaultFilesystem(currentUser, session), session);
             if (fsfolder.DeletedOn != null)
             {
-                return (null, FilesystemNode.GetFullPath(fsfolder, session), RpErrorTypes.FolderDeleted);
+                return (null, FilesystemNode.GetFullPath(fsfolder, session), RpErrorTypes.CreateShortCutParentDeleted);
             }
 
             var isShortcutOwner = fsfolder.Filesystem.User == currentUser;
@@ -290,7 +278,7 @@ namespace zalledor.Controllers
             if (check != null)
             {
                 var jsonResult = (JsonResult)check;
-                return (null, ((ResponseObject)jsonResult.Value).message, RpErrorTypes.UserProjectLimit);
+                return (null, ((ResponseObject)jsonResult.Value).message, RpErrorTypes.CloudPlusRequired);
             }
 
             var createShortcutResult = await _ShortcutKeyService.Create(new CreateShortcutKeyOptions(currentUser, fsfolder, type)
@@ -303,7 +291,7 @@ namespace zalledor.Controllers
 
             if (!createShortcutResult.Success)
             {
-                return (null, createShortcutResult.ErrorMessage, RpErrorTypes.UserProjectLimit);
+                return (null, createShortcutResult.ErrorMessage, RpErrorTypes.CloudPlusRequired);
             }
 
             await _IndexService.IndexNewNode(createShortcutResult.FilesystemNode, currentUser);
@@ -325,7 +313,7 @@ namespace zalledor.Controllers
         [AllowReadOnlyMode]
         public ActionResult Available()
         {
-            return !AxConfig.Current.ReadOnlyMode ? JsonNet(true, true, RpErrorTypes.None, PublicConfiguration.ServerVersion.ToString()) : JsonNet(false, false, RpErrorTypes.ServerReadOnly, PublicConfiguration.ServerVersion.ToString());
+            return !AxConfig.Current.ReadOnlyMode ? JsonNet(true, true, RpErrorTypes.None, PublicConfiguration.ServerVersion.ToString()) : JsonNet(false, false, RpErrorTypes.InReadonlyMode, PublicConfiguration.ServerVersion.ToString());
         }
 
 
@@ -346,7 +334,7 @@ namespace zalledor.Controllers
             }
             catch (Exception error)
             {
-                return ExceptionJsonNet(error.Message, PrototypeUtil.LogVersionsErrorWithId(error, "VC.GetManifestAtRevision", shortcutKey, method: revision.ToString(CultureInfo.InvariantCulture), token: "getUrl: " + getUrl, "", "VersionsController"));
+                return ExceptionJsonNet(error.Message, PrototypeUtil.LogVersionsErrorWithId(error, "VC.GetManifestAtRevision", shortcutKey, revision: revision.ToString(CultureInfo.InvariantCulture), additionalMsg: "getUrl: " + getUrl, "", "VersionsController"));
             }
         }
 
@@ -369,7 +357,7 @@ namespace zalledor.Controllers
             }
             catch (Exception error)
             {
-                return ExceptionJsonNet(error.Message, PrototypeUtil.LogVersionsErrorWithId(error, "VC.GetManifestAndNameForViewer", shortcutKey, method: revision.ToString(CultureInfo.InvariantCulture), "", "", "VersionsController"));
+                return ExceptionJsonNet(error.Message, PrototypeUtil.LogVersionsErrorWithId(error, "VC.GetManifestAndNameForViewer", shortcutKey, revision: revision.ToString(CultureInfo.InvariantCulture), "", "", "VersionsController"));
             }
         }
 
@@ -390,11 +378,11 @@ namespace zalledor.Controllers
 
                 var versionFileKey = manifest.KeyInfos.Keys.FirstOrDefault(k => k.EndsWith(".version"));
 
-                return versionFileKey != null ? JsonNet(versionFileKey) : JsonNet(null, success: false, errorType: RpErrorTypes.VersionFileNotFound);
+                return versionFileKey != null ? JsonNet(versionFileKey) : JsonNet(null, success: false, errorType: RpErrorTypes.CannotFindVersionFile);
             }
             catch (Exception error)
             {
-                return ExceptionJsonNet(error.Message, PrototypeUtil.LogVersionsErrorWithId(error, "VC.GetVersionFile", shortcutKey, method: revision, "", "", "VersionsController"));
+                return ExceptionJsonNet(error.Message, PrototypeUtil.LogVersionsErrorWithId(error, "VC.GetVersionFile", shortcutKey, revision: revision, "", "", "VersionsController"));
             }
         }
 
@@ -417,7 +405,7 @@ namespace zalledor.Controllers
 
                 if (fileInfo == null)
                 {
-                    return JsonNet(null, success: false, errorType: RpErrorTypes.FileNotFound, message: fileKey);
+                    return JsonNet(null, success: false, errorType: RpErrorTypes.CannotFindFileKeyFor, message: fileKey);
                 }
 
                 var fileUrl = new[] { shortcutKey.Repository.S3TripletBasePath, "/", fileInfo.Revision.ToString(), "/", fileInfo.Key };
@@ -425,7 +413,7 @@ namespace zalledor.Controllers
 
                 if (PrototypeService.LocalTestingAndCloud)
                 {
-                    var one = await Utility.RetryFunc(() => Task.FromResult(AxStorage.GetFileUrl(AxConfig.Current.VersionsDataBucket, string.Join("", fileUrl), durationSeconds: 3600, contentDisposition: ContentDisposition.Attachment)), retries: 5, timeoutMs: 501);
+                    var one = await Utility.RetryFunc(() => Task.FromResult(AxStorage.GetFileUrl(AxConfig.Current.VersionsDataBucket, string.Join("", fileUrl), 3600, ContentDisposition.Attachment)), numRetries: 5, retryTimeout: 501);
 
                     url = one;
                 }
@@ -439,7 +427,7 @@ namespace zalledor.Controllers
             catch (Exception error)
             {
 
-                return ExceptionJsonNet(error.Message, PrototypeUtil.LogVersionsErrorWithId(error, "VC.GetUrlForFile", shortcutKey, method: revision.ToString(CultureInfo.InvariantCulture), $"file key: {fileKey}; fileinfo rev: {(fileInfo != null ? fileInfo.Revision.ToString(CultureInfo.InvariantCulture) : "")}", "", "VersionsController"));
+                return ExceptionJsonNet(error.Message, PrototypeUtil.LogVersionsErrorWithId(error, "VC.GetUrlForFile", shortcutKey, revision: revision.ToString(CultureInfo.InvariantCulture), $"file key: {fileKey}; fileinfo rev: {(fileInfo != null ? fileInfo.Revision.ToString(CultureInfo.InvariantCulture) : "")}", "", "VersionsController"));
             }
         }
 
@@ -480,7 +468,7 @@ namespace zalledor.Controllers
 
                 foreach (var r in rev)
                 {
-                    Changeset.TryParse(r.Changeset, out var changeset);
+                    ChangesetExtensions.TryParse(r.Changeset, out var changeset);
                     data.Add(new
                     {
                         number = r.Number.ToString(CultureInfo.InvariantCulture),
@@ -495,7 +483,7 @@ namespace zalledor.Controllers
             }
             catch (Exception error)
             {
-                return ExceptionJsonNet(error.Message, PrototypeUtil.LogVersionsErrorWithId(error, "VS.gethistory", shortcutKey, method: "", token: $"startRev:{startRev}; endRev:{endRev}", "", "VersionsController"));
+                return ExceptionJsonNet(error.Message, PrototypeUtil.LogVersionsErrorWithId(error, "VS.gethistory", shortcutKey, revision: "", additionalMsg: $"startRev:{startRev}; endRev:{endRev}", "", "VersionsController"));
             }
         }
 
@@ -673,7 +661,7 @@ namespace zalledor.Controllers
         [PrototypeLoad]
         [Authentication.Authentication(AuthenticationRole.User)]
         [SubInstancePublisher]
-        [LicenseAudit(force: true)]
+        [LicenseAudit(isTeam: true)]
         [LicenseCheck]
         public async Task<ActionResult> LockFiles(string shortcut, ShortcutKey shortcutKey, string token, User currentUser, bool force, int revision, HashSet<string> pkgIds)
         {
@@ -746,7 +734,7 @@ namespace zalledor.Controllers
                     {
                         _DbSessionManager.Rollback();
                         lockedFileInfo.Clear();
-                        errorType = RpErrorTypes.LockFilesFailed;
+                        errorType = RpErrorTypes.LockFileFailed;
                         throw;
                     }
                 }
@@ -763,7 +751,7 @@ namespace zalledor.Controllers
             catch (Exception error)
             {
                 var additionalMessage = $"force:{force}; email:{(currentUser == null ? "" : currentUser.Email)}";
-                var errorId = PrototypeUtil.LogVersionsErrorWithId(error, "VC.LockFiles", shortcutKey, method: revision.ToString(CultureInfo.InvariantCulture), additionalMessage, "", "VersionsController");
+                var errorId = PrototypeUtil.LogVersionsErrorWithId(error, "VC.LockFiles", shortcutKey, revision: revision.ToString(CultureInfo.InvariantCulture), additionalMessage, "", "VersionsController");
 
                 var haveException = haveRepoTran;
                 if (haveException)
@@ -771,12 +759,12 @@ namespace zalledor.Controllers
                     var removedRepoTransaction = await TryReleaseRepoTransaction(session, repoId);
                     if (!removedRepoTransaction)
                     {
-                        errorId = PrototypeUtil.LogVersionsErrorWithId(new Exception("Remove repotran failed in commit"), "VC.LockFiles", shortcutKey, method: revision.ToString(CultureInfo.InvariantCulture), additionalMessage, "", "VersionsController");
-                        errorType = RpErrorTypes.Exception;
+                        errorId = PrototypeUtil.LogVersionsErrorWithId(new Exception("Remove repotran failed in commit"), "VC.LockFiles", shortcutKey, revision: revision.ToString(CultureInfo.InvariantCulture), additionalMessage, "", "VersionsController");
+                        errorType = RpErrorTypes.ValdeRoException;
                     }
                 }
 
-                if (errorType != RpErrorTypes.None && errorType != RpErrorTypes.Exception)
+                if (errorType != RpErrorTypes.None && errorType != RpErrorTypes.ValdeRoException)
                 {
                     return JsonNet(null, success: false, errorType: errorType);
                 }
@@ -813,7 +801,7 @@ namespace zalledor.Controllers
 
                 if(!InternalUnlock(session, repoId, pkgIdGuids, dBidGuids, force))
                 {
-                    return JsonNet(false, success: false, errorType: RpErrorTypes.UnlockFilesFailed);
+                    return JsonNet(false, success: false, errorType: RpErrorTypes.UnlockFileFailed);
                 }
 
                 return JsonNet(true);
@@ -857,7 +845,7 @@ namespace zalledor.Controllers
             uploadedKeys = finalUploadedKeys;
             if (manifest == null)
             {
-                errorType = RpErrorTypes.InvalidData;
+                errorType = RpErrorTypes.CommitFailed;
                 skipLogException = false;
                 throw new Exception("manifest is null");
             }
@@ -878,12 +866,12 @@ namespace zalledor.Controllers
                 }
                 catch (Exception)
                 {
-                    errorType = RpErrorTypes.NotAllFilesUploaded;
+                    errorType = RpErrorTypes.SaveFromPreuploadFailed;
                     throw;
                 }
             }
 
-            await this.SaveManifest(s3TripletBasePath, manifest);
+            await SaveManifest(s3TripletBasePath, manifest);
 
             return new CommitActionResult
             {
@@ -938,7 +926,7 @@ namespace zalledor.Controllers
                 }
 
                 changeset = WebUtility.UrlDecode(changeset);
-                Changeset.TryParse(changeset, out Changeset changesetObj);
+                ChangesetExtensions.TryParse(changeset, out Changeset changesetObj);
                 newRev = new Revision
                          {
                              RepositoryId = repoId,
@@ -982,14 +970,14 @@ namespace zalledor.Controllers
 
                 if (!HasRepoTran(session, repoId))
                 {
-                    return JsonNet(null, success: false, errorType: RpErrorTypes.NoRepoTran);
+                    return JsonNet(null, success: false, errorType: RpErrorTypes.RepoTranTaken);
                 }
 
                 // we don't want to even save if the repotran doesn't exist
                 session.Save(newRev);
 
                 var text = UnwrapTeamProjectCheckin(newRev.Message);
-                var action = newRev.IsInitial ? ShortcutItem.ShortcutAction.New : ShortcutItem.ShortcutAction.Edit;
+                var action = newRev.IsInitial ? ShortcutItem.ShortcutAction.Create : ShortcutItem.ShortcutAction.Edit;
                 await _FeedService.CreateEditDeleteShortcut(session, action, shortcutKey, currentUser, null, null, null, RichTextExtensions.Serialize(new RichText(text)), changesetObj);
 
                 var commitNotificationOptions = new CommitNotificationOptions
@@ -1012,7 +1000,7 @@ namespace zalledor.Controllers
 
                 if (currentRev != null && toUnlock.Any() && !InternalUnlock(session, repoId, toUnlock, null, true))
                 {
-                    errorType = RpErrorTypes.UnlockFilesFailed;
+                    errorType = RpErrorTypes.UnlockFileFailed;
                     canFailToLog = false;
                     throw new Exception("Cannot unlock files");
                 }
@@ -1062,7 +1050,7 @@ namespace zalledor.Controllers
                 var user                                                                        = currentUser == null ? "" : currentUser.Email;
                 var additionalMessages                                                          = $"user: {user};";
                 if (errorType == RpErrorTypes.None)
-                    errorType                                                                   = RpErrorTypes.Exception;
+                    errorType                                                                   = RpErrorTypes.ValdeRoException;
                 Guid? errorId                                                                   = null;
                 if (canFailToLog)
                 {
@@ -1115,7 +1103,7 @@ namespace zalledor.Controllers
                 return true;
             }
 
-            errorType = RpErrorTypes.FileTooOld;
+            errorType = RpErrorTypes.ValdeRoError;
             errorMessage = "Please upgrade to RP 9 to continue publishing to Quaratia Cloud. Go to www.vendor.example/8-to-9 for more info.";
             return false;
         }
@@ -1125,7 +1113,7 @@ namespace zalledor.Controllers
         [Authentication.Authentication(AuthenticationRole.User)]
         [MiddlewareFilter(typeof(RpVersionCheckPipeline))]
         [SubInstancePublisher]
-        [LicenseAudit(force: true)]
+        [LicenseAudit(isTeam: true)]
         [LicenseCheck]
         public async Task<ActionResult> Commit(string shortcut, ShortcutKey shortcutKey, string token, User currentUser,
                                                SsoResponse ssoResponse,
@@ -1292,7 +1280,7 @@ namespace zalledor.Controllers
         [PrototypeLoad]
         [Authentication.Authentication(AuthenticationRole.User)]
         [SubInstancePublisher]
-        [LicenseAudit(force: true)]
+        [LicenseAudit(isTeam: true)]
         [LicenseCheck]
         public async Task<ActionResult> PreUpload(string token, string shortcut, ShortcutKey shortcutKey, User currentUser, int uploadToRevision = -1)
         {
@@ -1372,7 +1360,7 @@ namespace zalledor.Controllers
 
             if (node == null)
             {
-                errmsg = RpErrorTypes.FilesystemNodeNotFound;
+                errmsg = RpErrorTypes.EntryForShortcutNotFound;
                 return (false, errmsg);
             }
 
@@ -1585,7 +1573,7 @@ namespace zalledor.Controllers
                     {
                         var key     = keylocal;
                         var fileUrl = repoBasPath + key.Revision + "/" + key.Key;
-                        key.Url = LocalTestingAndCloud ? AxStorage.GetFileUrl(AxConfig.Current.VersionsDataBucket, repoBasPath + key.Revision + "/" + key.Key, durationSeconds: 3600, contentDisposition: ContentDisposition.Inline) : this.HttpContext.ToVersionsCdnUrl("/versions/GetPackageFromKey/" + fileUrl + "?token=" + PrototypeUtil.GenerateToken(fileUrl, false, false));
+                        key.Url = LocalTestingAndCloud ? AxStorage.GetFileUrl(AxConfig.Current.VersionsDataBucket, repoBasPath + key.Revision + "/" + key.Key, 3600, ContentDisposition.Inline) : this.HttpContext.ToVersionsCdnUrl("/versions/GetPackageFromKey/" + fileUrl + "?token=" + PrototypeUtil.GenerateToken(fileUrl, false, false));
                     }
                 }
 
@@ -1801,7 +1789,7 @@ namespace zalledor.Controllers
 
             if (rowChanged == 0)
             {
-                return (false, RpErrorTypes.Locked);
+                return (false, RpErrorTypes.RepoTranTaken);
             }
 
             session.GetCurrentTransaction().Commit();
@@ -1889,7 +1877,7 @@ namespace zalledor.Controllers
 
 
             var filePath = await DownloadAndZipRevisionProto(revNumToUse, shortcutKey.Repository);
-            var extension = shortcutKey.Type == FileType.UserTeamLibrary ? "rplib" : "rp";
+            var extension = shortcutKey.Type == FileType.TeamLib ? "rplib" : "rp";
 
             return this.PhysicalFile(filePath, "application/octet-stream", $"{shortcutKey.Name ?? shortcut}-Rev{revNumToUse}.{extension}");
         }
@@ -2046,7 +2034,7 @@ namespace zalledor.Controllers
             if (user.IsRpEnterprise)
             {
                 var subInstance = HostUrlFunctions.GetSubInstanceObject(this.HttpContext);
-                if (subInstance is { Type: SubInstance.SubInstanceType.Publisher } 
+                if (subInstance is { Type: SubInstance.SubInstanceType.SubInstance } 
                     && !user.IsWhitelisted
                     && !user.IsTrialActive(subInstance.Id))
                 {
@@ -2057,7 +2045,7 @@ namespace zalledor.Controllers
                     }
                     else
                     {
-                        return JsonNet(null, success: false, errorType: RpErrorTypes.RPUserLicenseLimit, message: ACCOUNT_NEEDS_VERIFIED_MESSAGE);
+                        return JsonNet(null, success: false, errorType: RpErrorTypes.LicenseAuditFailed, message: ACCOUNT_NEEDS_VERIFIED_MESSAGE);
                     }
                 }
             }

@@ -18,22 +18,22 @@ public class FilesystemAuthorizationUtils
         var failures = result.Failure.FailedRequirements.ToList();
         if (failures.Any(r => r is FilesystemFreemiumOverageRequirement))
         {
-            return RpErrorTypes.CloudPlusCountExceeded;
+            return RpErrorTypes.CloudPlusRequired;
         }
         
         if (failures.Any(r => r is FilesystemAuthorRoleRequirement))
         {
-            return RpErrorTypes.AuthorSeatRequired;
+            return RpErrorTypes.CloudAuthorRoleRequired;
         }
         
         if (failures.Any(r => r is FilesystemAuthorSeatAssignedRequirement))
         {
-            return RpErrorTypes.AuthorSeatAssignRequired;
+            return RpErrorTypes.CloudAuthorSeatRequired;
         }
 
         if (failures.Any(r => r is FilesystemWriteRequirement))
         {
-            return RpErrorTypes.WritePermissionRequired;
+            return RpErrorTypes.ViewOnlyFilesystem;
         }
 
         // A failure from any other requirement also maps to None, the same as success.

@@ -22,15 +22,15 @@ public class OrganizationAuthorizationErrorUtils
 		// 1. FIRST: Check Freemium restrictions
 		// Even if the user is an author, they might be blocked by account limits
 		if (failedRequirements.Any(r => r is SubInstanceFreemiumOverageRequirement))
-			return RpErrorTypes.FreemiumExceedsLimits;
+			return RpErrorTypes.CloudPlusRequired;
 
 		// 2. SECOND: Check Role (Author vs Member/Not Found)
 		if (failedRequirements.Any(r => r is SubInstanceAuthorRoleRequirement))
-			return RpErrorTypes.NoAuthor;
+			return RpErrorTypes.CloudAuthorRoleRequired;
 
 		// 3. THIRD: Check Seats (Paywall/Seat Check)
 		if (failedRequirements.Any(r => r is SubInstanceAuthorSeatAssignedRequirement))
-			return RpErrorTypes.NoAuthorSeat;
+			return RpErrorTypes.CloudAuthorSeatRequired;
 
 		return RpErrorTypes.None;
 	}

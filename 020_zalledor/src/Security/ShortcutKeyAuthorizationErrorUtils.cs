@@ -25,17 +25,17 @@ public class ShortcutKeyAuthorizationErrorUtils
 			r is ShortcutKeyFreemiumOverageRequirement ||
 			r is ShortcutKeyFreemiumFutureOverageRequirement ||
 			r is ShortcutKeyFreemiumConvertRequirement))
-			return RpErrorTypes.FreemiumExceedsLimits;
+			return RpErrorTypes.CloudPlusRequired;
 
 		// Role check:
 		if (failedRequirements.Any(r =>
 			r is ShortcutKeySubInstanceAuthorRoleRequirement))
-			return RpErrorTypes.NoAuthor;
+			return RpErrorTypes.CloudAuthorRoleRequired;
 
 		// Seat check comes last:
 		if (failedRequirements.Any(r =>
 			r is ShortcutKeySubInstanceAuthorSeatAssignedRequirement))
-			return RpErrorTypes.NoAuthorSeat;
+			return RpErrorTypes.CloudAuthorSeatRequired;
 
 		// Any other failed requirement has no specific code.
 		return RpErrorTypes.None;

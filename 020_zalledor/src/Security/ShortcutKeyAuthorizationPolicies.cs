@@ -177,19 +177,19 @@ internal class AuthorizeShortcutKey : TypeFilterAttribute
                     // client can prompt for sign-in, not as access denied.
                     if (currentUser is null)
                     {
-                        var errorResponse = AuthorizationResponseObject.Fail(organizationId, RpErrorTypes.NotLoggedIn);
+                        var errorResponse = AuthorizationResponseObject.Fail(organizationId, RpErrorTypes.AuthenticationFailed);
                         filterContext.Result = new JsonResult(errorResponse);
                         return;
                     }
                     
-                    var errorResponse2 = AuthorizationResponseObject.Fail(organizationId, RpErrorTypes.ShortcutKeyAccessDenied);
+                    var errorResponse2 = AuthorizationResponseObject.Fail(organizationId, RpErrorTypes.NoPermissionToAccess);
                     filterContext.Result = new JsonResult(errorResponse2);
                     return;
                 }
 
                 if (failures.Any(r => r is ShortcutKeyWriteRequirement))
                 {
-                    var errorResponse = AuthorizationResponseObject.Fail(organizationId, RpErrorTypes.ShortcutKeyWritePermissionRequired);
+                    var errorResponse = AuthorizationResponseObject.Fail(organizationId, RpErrorTypes.ViewOnlyFilesystem);
                     filterContext.Result = new JsonResult(errorResponse);
                     return;
                 }
@@ -209,21 +209,21 @@ internal class AuthorizeShortcutKey : TypeFilterAttribute
                     
                     // This response carries its organization id in the payload, unlike the others.
                     var errorResponse = AuthorizationResponseObject.Fail(
-                        RpErrorTypes.CloudPlusCountExceeded, errorPayload);
+                        RpErrorTypes.CloudPlusRequired, errorPayload);
                     filterContext.Result = new JsonResult(errorResponse);
                     return;
                 }
 
                 if (failures.Any(r => r is ShortcutKeySubInstanceAuthorSeatAssignedRequirement))
                 {
-                    var errorResponse = AuthorizationResponseObject.Fail(organizationId, RpErrorTypes.AuthorSeatAssignRequired);
+                    var errorResponse = AuthorizationResponseObject.Fail(organizationId, RpErrorTypes.CloudAuthorSeatRequired);
                     filterContext.Result = new JsonResult(errorResponse);
                     return;
                 }
 
                 if (failures.Any(r => r is ShortcutKeySubInstanceAuthorRoleRequirement))
                 {
-                    var errorResponse = AuthorizationResponseObject.Fail(organizationId, RpErrorTypes.AuthorSeatRequired);
+                    var errorResponse = AuthorizationResponseObject.Fail(organizationId, RpErrorTypes.CloudAuthorRoleRequired);
                     filterContext.Result = new JsonResult(errorResponse);
                     return;
                 }

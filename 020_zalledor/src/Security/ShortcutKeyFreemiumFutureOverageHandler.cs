@@ -71,7 +71,7 @@ internal class ShortcutKeyFreemiumFutureOverageHandler : AuthorizationHandler<Sh
             return;
         }
 
-        int projects = FilesystemNode.GetNumberOfFilesForSubInstance(organization, session, FileType.Proto);
+        int projects = FilesystemNode.GetNumberOfFilesForSubInstance(organization, session, FileType.Prototype);
         int designs = FilesystemNode.GetNumberOfFilesForSubInstance(organization, session, FileType.Design);
         // Counts the file about to be added: with 10 prototypes stored, a new Proto makes 11 and
         // is refused. Other types are not counted.
@@ -80,7 +80,7 @@ internal class ShortcutKeyFreemiumFutureOverageHandler : AuthorizationHandler<Sh
             case FileType.Design:
                 designs++;
                 break;
-            case FileType.Proto:
+            case FileType.Prototype:
                 projects++;
                 break;
         }

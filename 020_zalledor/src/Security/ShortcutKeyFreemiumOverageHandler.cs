@@ -82,7 +82,7 @@ internal class ShortcutKeyFreemiumOverageHandler : AuthorizationHandler<Shortcut
         }
 
         // Counts are the totals already stored for the whole organization, not only this file.
-        int projects = FilesystemNode.GetNumberOfFilesForSubInstance(organization, session, FileType.Proto);
+        int projects = FilesystemNode.GetNumberOfFilesForSubInstance(organization, session, FileType.Prototype);
         int designs = FilesystemNode.GetNumberOfFilesForSubInstance(organization, session, FileType.Design);
         int publishedProjects = FilesystemNode.GetNumberOfPublishedTemplatesForSubInstance(organization, session);
         int managedLibraries = FilesystemNode.GetNumberOfLibrariesForSubInstance(organization, session, true);

@@ -31,7 +31,7 @@ internal class ShortcutKeyLinkAccessHandler : AuthorizationHandler<ShortcutKeyRe
             return Task.CompletedTask;
         }
 
-        if (shortcutKey.LinkAccess == ShortcutLinkAccess.Disabled)
+        if (shortcutKey.LinkAccess == ShortcutLinkAccess.NoAccess)
         {
             return Task.CompletedTask;
         }
@@ -53,8 +53,8 @@ internal class ShortcutKeyLinkAccessHandler : AuthorizationHandler<ShortcutKeyRe
         // closed until listed here.
         switch (shortcutKey.LinkAccess)
         {
-            case ShortcutLinkAccess.ViewOnly:
-            case ShortcutLinkAccess.ViewAndEdit:
+            case ShortcutLinkAccess.CanView:
+            case ShortcutLinkAccess.CanEdit:
                 context.Succeed(requirement);
                 return Task.CompletedTask;
         }

@@ -36,7 +36,7 @@ internal class ShortcutKeyLinkAccessWriteHandler : AuthorizationHandler<Shortcut
         }
 
         // ViewOnly and Disabled links never grant write through this handler.
-        if (shortcutKey.LinkAccess != ShortcutLinkAccess.ViewAndEdit)
+        if (shortcutKey.LinkAccess != ShortcutLinkAccess.CanEdit)
         {
             return Task.CompletedTask;
         }

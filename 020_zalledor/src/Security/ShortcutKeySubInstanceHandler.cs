@@ -1,5 +1,4 @@
 using zalledor.Utils;
-using zalledor.Utils.Extensions;
 using ValdeRo.Model.NH;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;

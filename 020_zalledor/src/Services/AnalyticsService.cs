@@ -96,7 +96,7 @@ public class AnalyticsService(ILogger<AnalyticsBackgroundService> logger, Channe
     public async Task FileCreated(User user, ShortcutKey shortcutKey)
     {
         // Website files are not reported as created.
-        if (shortcutKey.Type == FileType.WEBSITE)
+        if (shortcutKey.Type == FileType.Bookmark)
         {
             return;
         }
@@ -234,7 +234,7 @@ public class AnalyticsService(ILogger<AnalyticsBackgroundService> logger, Channe
     public async Task TemplateCreated(User user, ShortcutKey shortcutKey, FilesystemType filesystemType)
     {
         // As with FileCreated, website files are not reported.
-        if (shortcutKey.Type == FileType.WEBSITE)
+        if (shortcutKey.Type == FileType.Bookmark)
         {
             return;
         }

@@ -9,7 +9,7 @@ using System.Text;
 /// Page lookup data for one prototype, serialized with MessagePack; only Ppis and LastModifiedTicks
 /// go on the wire, and the lookup maps are rebuilt when Ppis is set.
 /// </summary>
-[MessagePackObject(AllowPrivate = true)]
+[MessagePackObject] // MessagePack 2 fills LastModifiedTicks (private set) through the constructor
 public class CachedPpiBag: IEnumerable<SlimPpi>
 {
     public CachedPpiBag(List<SlimPpi> ppis, long lastModifiedticks)

@@ -10,9 +10,9 @@ using ValdeRo.Shared.Models;
 using Quaratia.Cloud.Shared.Utils;
 using zalledor.Controllers;
 using zalledor.Services.Interfaces;
+using zalledor.Models;
 using zalledor.Utils;
 using Microsoft.AspNetCore.Http;
-using ISession = NHibernate.ISession;
 
 namespace zalledor.Services
 {
@@ -211,7 +211,7 @@ namespace zalledor.Services
                         fileType = FileType.Library;
                         break;
                     case var x when x.Equals(".rp", StringComparison.OrdinalIgnoreCase):
-                        fileType = FileType.Quaratia;
+                        fileType = FileType.Prototype;
                         break;
                     default:
                         fileType = null;
@@ -261,7 +261,7 @@ namespace zalledor.Services
             // has already been checked to be .rp.
             Options.ShortcutKey.Type = string.Equals(Path.GetExtension(Options.FileToUpload.FileName), ".rplib", StringComparison.OrdinalIgnoreCase)
                 ? FileType.Library
-                : FileType.Quaratia;
+                : FileType.Prototype;
             var prototype = new Prototype
             {
                 FromRp = Options.FromQuaratiaRp
@@ -293,7 +293,7 @@ namespace zalledor.Services
             // the notification below.
             var (publishNote, mentionedUsers) = await _ShortcutKeyService.CreatePublishNote(Options.CurrentUser, FsEntry, Options.Request.GetPublishNoteModel());
             var mentionedUserIds = mentionedUsers.Select(mentionedUser => mentionedUser.Id).ToList();
-            await _FeedService.CreateEditDeleteShortcut(session, ShortcutItem.ShortcutAction.Upload, Options.ShortcutKey, Options.CurrentUser,
+            await _FeedService.CreateEditDeleteShortcut(session, ShortcutItem.ShortcutAction.Edit, Options.ShortcutKey, Options.CurrentUser,
                  mentionedUserIds, publishNote);
 
             ShortcutNotificationOptions shortcutNotificationOptions = new()
@@ -367,7 +367,7 @@ namespace zalledor.Services
             {
                 Options.ShortcutKey.Repository.Name = _NewName;
             }
-            if (Options.ShortcutKey.Type == FileType.Expodo)
+            if (Options.ShortcutKey.Type == FileType.Expo)
             {
                 var expo = await ExpoProject.GetByShortcut(_Db, Options.ShortcutKey.Id).ConfigureAwait(false);
                 if (expo is not null)
@@ -484,7 +484,7 @@ namespace zalledor.Services
             return new ChangePrototypeInfoOperationResult
             {
                 Errors = _Errors,
-                ResponseObject = new ResponseObject<bool, string>(false, error),
+                ResponseObject = new ResponseObject<Tuple<bool, string>> { success = false, data = Tuple.Create(false, error) },
             };
         }
 
@@ -539,12 +539,16 @@ namespace zalledor.Services
             // filesystem display name. The desktop editor reads these by position.
             return new ChangePrototypeInfoOperationResult
             {
-                ResponseObject = new ResponseObject<bool, string, bool, string, string>(
+                ResponseObject = new ResponseObject<Tuple<bool, string, bool, string, string>>
+                {
+                    success = true,
+                    data = Tuple.Create(
                     true,
                     uri,
                     hasHashedAccessCode,
                     Options.ShortcutKey.Name,
                     FsEntry.Filesystem?.DisplayName)
+                }
             };
         }
     }

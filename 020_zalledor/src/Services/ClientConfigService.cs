@@ -1,11 +1,9 @@
-using Quaratia.Profiling;
 using zalledor.Authentication;
 using zalledor.Infrastructure;
 using zalledor.Infrastructure.Profiling;
 using zalledor.Utils;
 using ValdeRo.Config;
 using ValdeRo.Model.NH;
-using ValdeRo.Model.NH.Services;
 using ValdeRo.Shared.Models;
 using Microsoft.AspNetCore.Http;
 using System;
@@ -35,7 +33,7 @@ namespace zalledor.Services
         /// Throws when there is no current HttpContext; otherwise always returns a fully populated
         /// model.
         /// </summary>
-        public ValdeRoConfigModel GetConfig()
+        public AxShareConfigModel GetConfig()
         {
             // Every URL and the tenant id below come from the request, so calling this outside a
             // request fails fast instead of returning a half-filled model.
@@ -60,18 +58,18 @@ namespace zalledor.Services
             // false otherwise.
             return new()
             {
-                ValdeRoPublicClientUrl = AxConfig.Current.ValdeRoClientUrl,
-                ValdeRoClientUrl = HostUrlFunctions.GetCurrentValdeRoClientUrl(httpContext),
-                ValdeRoHost = HostUrlFunctions.GetCurrentValdeRoHost(httpContext),
-                ValdeRoHostUrl = HostUrlFunctions.GetCurrentValdeRoHostUrl(httpContext),
-                ValdeRoHostSecureUrl = HostUrlFunctions.GetCurrentValdeRoHostSecureUrl(httpContext),
+                AxSharePublicClientUrl = AxConfig.Current.AxShareClientUrl,
+                AxShareClientUrl = HostUrlFunctions.GetCurrentAxShareClientUrl(httpContext),
+                AxShareHost = HostUrlFunctions.GetCurrentAxShareHost(httpContext),
+                AxShareHostUrl = HostUrlFunctions.GetCurrentAxShareHostUrl(httpContext),
+                AxShareHostSecureUrl = HostUrlFunctions.GetCurrentAxShareHostSecureUrl(httpContext),
                 AxSitesPrototypeDomain = AxConfig.Current.AxSitesPrototypeDomain,
                 AxSitesFramedPrototypeDomain = AxConfig.Current.AxSitesFramedPrototypeDomain,
                 AccountServiceUrl = HostUrlFunctions.GetCurrentAccountServiceUrl(httpContext),
                 AccountServiceSecureUrl = HostUrlFunctions.GetCurrentAccountServiceSecureUrl(httpContext),
                 ClientStaticResourcesCacheUrl = AxConfig.Current.ClientStaticResourcesCacheUrl,
                 LicensingServiceHost = AxConfig.Current.LicensingServiceHost,
-                ValdeRoOnPrem = AxConfig.ON_PREM,
+                AxShareOnPrem = AxConfig.ON_PREM,
                 MatchProtocolMode = AxConfig.Current.MatchProtocolMode,
 
                 NeedsSetup = AxConfig.Current.NeedsSetup,

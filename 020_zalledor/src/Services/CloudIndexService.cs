@@ -41,7 +41,7 @@ public class CloudIndexService : IIndexService
             FilesystemId = node.Filesystem.Id,
             Name = node.IsRoot ? node.Filesystem.DisplayName : node.Name,
             Subtitle = node.TargetShortcut?.Description,
-            FileType = node.TargetShortcut?.Type?.ToShortcutType(),
+            FileType = node.TargetShortcut?.Type.ToShortcutType(),
             NodeType = node.IsRoot ? NodeType.Filesystem : node.IsFile ? NodeType.File : NodeType.Folder,
             Shortcut = node.TargetShortcut?.Shortcut,
             ShortcutId = node.TargetShortcut?.Id,
@@ -77,7 +77,7 @@ public class CloudIndexService : IIndexService
             Subtitle = node.TargetShortcut?.Description,
             OrganizationId = node.Filesystem.SubInstanceId,
             FilesystemId = node.Filesystem.Id,
-            FileType = node.TargetShortcut?.Type?.ToShortcutType(),
+            FileType = node.TargetShortcut?.Type.ToShortcutType(),
             ModifiedOn = DateTime.UtcNow,
             ModifiedBy = user.Id,
             ModifiedByEmail = user.DisplayEmail
@@ -98,7 +98,7 @@ public class CloudIndexService : IIndexService
             OrganizationId = node.Filesystem.SubInstanceId,
             Id = node.Id.ToString(),
             Name = node.IsRoot ? node.Filesystem.DisplayName : node.Name,
-            FileType = node.TargetShortcut?.Type?.ToShortcutType(),
+            FileType = node.TargetShortcut?.Type.ToShortcutType(),
             NodeType = node.IsRoot ? NodeType.Filesystem : node.IsFile ? NodeType.File : NodeType.Folder
         };
         await _RequestChannel.Writer.WriteAsync(request, token);
@@ -117,7 +117,7 @@ public class CloudIndexService : IIndexService
             OrganizationId = organization.Id,
             FilesystemId = node.Filesystem.Id,
             Name = organization.DisplayName,
-            FileType = node.TargetShortcut?.Type?.ToShortcutType(),
+            FileType = node.TargetShortcut?.Type.ToShortcutType(),
             NodeType = NodeType.Organization,
             Shortcut = node.TargetShortcut?.Shortcut,
             ShortcutId = node.TargetShortcut?.Id,
@@ -144,7 +144,7 @@ public class CloudIndexService : IIndexService
             OrganizationId = organization.Id,
             Id = node.Id.ToString(),
             Name = organization.DisplayName,
-            FileType = node.TargetShortcut?.Type?.ToShortcutType(),
+            FileType = node.TargetShortcut?.Type.ToShortcutType(),
             NodeType = NodeType.Organization
         };
         await _RequestChannel.Writer.WriteAsync(request, token);
@@ -162,7 +162,7 @@ public class CloudIndexService : IIndexService
             {
                 RequestType = RequestType.Modify,
                 Id = node.Id.ToString(),
-                FileType = node.TargetShortcut?.Type?.ToShortcutType(),
+                FileType = node.TargetShortcut?.Type.ToShortcutType(),
                 Subtitle = node.TargetShortcut?.Description,
                 OrganizationId = node.Filesystem.SubInstanceId,
                 FilesystemId = node.Filesystem.Id,
@@ -183,7 +183,7 @@ public class CloudIndexService : IIndexService
                 RequestType = RequestType.Rename,
                 Id = node.Id.ToString(),
                 Name = node.IsRoot ? node.Filesystem.DisplayName : node.Name,
-                FileType = node.TargetShortcut?.Type?.ToShortcutType(),
+                FileType = node.TargetShortcut?.Type.ToShortcutType(),
                 NodeType = node.IsRoot ? NodeType.Filesystem : node.IsFile ? NodeType.File : NodeType.Folder,
                 FilesystemId = node.Filesystem.Id,
                 OrganizationId = node.Filesystem.SubInstanceId
@@ -477,17 +477,17 @@ public class CloudIndexService : IIndexService
     /// </summary>
     private async Task IndexNewDiskoPages(FilesystemNode node, User user, CancellationToken token = default)
     {
-        // A DiskoSpace gets both a doc and a canvas home page, a DiskoDoc only the doc page, and a
-        // DiskoCanvas only the canvas page. The two checks are separate ifs, not else-if, so a
+        // A Design (space) gets both a doc and a canvas home page, a Document only the doc page, and a
+        // Whiteboard (canvas) only the canvas page. The two checks are separate ifs, not else-if, so a
         // space passes both.
-        if (node.TargetShortcut.Type == FileType.DiskoSpace || node.TargetShortcut.Type == FileType.DiskoDoc)
+        if (node.TargetShortcut.Type == FileType.Design || node.TargetShortcut.Type == FileType.Document)
         {
             // Home pages are created with no text fragments; passing null yields an empty array in
             // the request.
             await IndexNewDocPage(node, user, AxConstants.DISKO_HOME_ID, null, token);
         }
 
-        if (node.TargetShortcut.Type == FileType.DiskoSpace || node.TargetShortcut.Type == FileType.DiskoCanvas)
+        if (node.TargetShortcut.Type == FileType.Design || node.TargetShortcut.Type == FileType.Whiteboard)
         {
             await IndexNewCanvasPage(node, user, AxConstants.DISKO_HOME_ID, null, token);
         }
@@ -506,7 +506,7 @@ public class CloudIndexService : IIndexService
             Id = node.Id.ToString(),
             OrganizationId = node.Filesystem.SubInstanceId,
             FilesystemId = node.Filesystem.Id,
-            FileType = node.TargetShortcut?.Type?.ToShortcutType(),
+            FileType = node.TargetShortcut?.Type.ToShortcutType(),
             ModifiedOn = node.ModifiedOn,
             ModifiedBy = node.TargetShortcut?.ModifiedBy,
             ModifiedByEmail = user.Email
@@ -515,7 +515,7 @@ public class CloudIndexService : IIndexService
 
         // Unlike IndexNewDiskoPages, conversion adds only the canvas home page, so a DiskoDoc
         // conversion queues just the node update.
-        if (node.TargetShortcut.Type == FileType.DiskoSpace || node.TargetShortcut.Type == FileType.DiskoCanvas)
+        if (node.TargetShortcut.Type == FileType.Design || node.TargetShortcut.Type == FileType.Whiteboard)
         {
             await IndexNewCanvasPage(node, user, AxConstants.DISKO_HOME_ID, null, token);
         }
@@ -658,4 +658,12 @@ public class CloudIndexService : IIndexService
             await _RequestChannel.Writer.WriteAsync(request, token);
         }
     }
+}
+
+internal static class FileTypeExtensions
+{
+    /// <summary>
+    /// The search model numbers its shortcut kinds as FileType does.
+    /// </summary>
+    internal static ShortcutType ToShortcutType(this FileType type) => (ShortcutType)type;
 }

@@ -1,7 +1,5 @@
 using ValdeRo.Config.Utils;
 using ValdeRo.Model.NH;
-using ValdeRo.Model.Serialization;
-using ValdeRo.Model.Serialization.Ppis;
 using ValdeRo.Utility;
 using zalledor.Utils;
 using Microsoft.AspNetCore.Http;
@@ -64,7 +62,7 @@ namespace zalledor.Services
         public async Task<(long, long)?> GetBundledFilePosition(HttpContext context, ShortcutKey shortcutKey, string s3BundleBucket, string path)
         {
             string cloudfrontUrl = HostUrlFunctions.GetCloudfrontCacheUrl(context);
-            var getBfPositionUrl = $"{cloudfrontUrl}/gfp/{shortcutKey.Shortcut}/{s3BundleBucket}".NormalizeUrl(context);
+            var getBfPositionUrl = context.NormalizeUrl($"{cloudfrontUrl}/gfp/{shortcutKey.Shortcut}/{s3BundleBucket}");
             var queryValues = new Dictionary<string, string>
             {
                 ["path"] = path
@@ -111,7 +109,7 @@ namespace zalledor.Services
         {
             var bundleInfoPath = $"{s3BundleBucket}/bundleinfo.binf";
             var staticContentUrl = HostUrlFunctions.GetStaticContentUrl(context);
-            var bundleInfoUrl = $"{staticContentUrl}/gbf/{bundleInfoPath}".NormalizeUrl(context);
+            var bundleInfoUrl = context.NormalizeUrl($"{staticContentUrl}/gbf/{bundleInfoPath}");
             var queryValues = new Dictionary<string, string>
             {
                 ["ondemand"] = (shortcutKey.TargetPrototype.IsSinglePage()).ToString(),
@@ -165,7 +163,7 @@ namespace zalledor.Services
         {
             var cloudfrontUrl = HostUrlFunctions.GetCloudfrontCacheUrl(context);
             var path = $"/gppi/{shortcut.Shortcut}/{prototype.Id}";
-            var getPpisUrl = (cloudfrontUrl + path).NormalizeUrl(context);
+            var getPpisUrl = context.NormalizeUrl(cloudfrontUrl + path);
 
             var client = _HttpClientFactory.CreateClient();
 

@@ -19,7 +19,7 @@ public class DiskoSubInstanceAuthService : ISubInstanceFeatureAuthService
     public bool Enabled(ShortcutKey shortcut)
     {
         return
-            (shortcut.Type == FileType.DiskoTemplate || shortcut.Type == FileType.DiskoApp)
+            (shortcut.Type == FileType.Document || shortcut.Type == FileType.Whiteboard)
             && EnabledForSubInstance(shortcut.SubInstanceId);
     }
 

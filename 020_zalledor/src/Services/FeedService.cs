@@ -61,7 +61,7 @@ namespace zalledor.Services {
          // is the one notified.
          var fse = FilesystemNode.GetFromTargetShortcut(info.ShortcutKey, session);
 
-         var se = new ActivityEvent(fse.Filesystem.Id, ActivityEvent.EventType.Discussion, item.ToJson(), info.ShortcutKey.Shortcut);
+         var se = new ActivityEvent(fse.Filesystem.Id, ActivityEvent.EventType.Discussions, item.ToJson(), info.ShortcutKey.Shortcut);
 
          // The event is stored before the push goes out, so a client that refreshes on the push
          // can read it.
@@ -107,7 +107,7 @@ namespace zalledor.Services {
 
          var fsn = FilesystemNode.GetFromTargetShortcut(info.ShortcutKey, session);
 
-         var se = new ActivityEvent(fsn.Filesystem.Id, ActivityEvent.EventType.Discussion, item.ToJson(), info.ShortcutKey.Shortcut);
+         var se = new ActivityEvent(fsn.Filesystem.Id, ActivityEvent.EventType.Discussions, item.ToJson(), info.ShortcutKey.Shortcut);
 
          await this._ActivityEventStore.LogEvent(se);
 
@@ -191,7 +191,7 @@ namespace zalledor.Services {
          foreach (var record in last) {
             // Only events for this shortcut are considered, and the first rename among them wins.
             if (record.Shortcut == shortcutKey.Shortcut) {
-               var model = record.EventData.Decode() as ShortcutItem;
+               var model = record.Decode() as ShortcutItem;
                if (model != null && model.Action == ShortcutItem.ShortcutAction.Rename) {
                   // Only the displayed name is updated; the earlier event keeps its original
                   // Previous and Current values.
@@ -234,7 +234,7 @@ namespace zalledor.Services {
             UserId = user.Id,
             UserName = user.DisplayEmail,
             ShortcutName = shortcutKey.Name,
-            Action = ShortcutItem.ShortcutAction.Move,
+            Action = ShortcutItem.ShortcutAction.Moved,
             TargetPrototypeId = shortcutKey.TargetPrototype?.Id,
             CurrentFilesystemId = currentFolder.Filesystem.Id,
             CurrentFilesystemName = currentFolder.Filesystem.Name,
@@ -268,7 +268,7 @@ namespace zalledor.Services {
          var item = new FolderItem() {
             UserId = user.Id,
             UserName = user.DisplayEmail,
-            Action = FolderItem.FolderAction.Move, 
+            Action = FolderItem.FolderAction.Moved, 
             FolderId = folder.Id,
             FolderName = folderName,
             CurrentFilesystemId = currentFolder.Filesystem.Id,
@@ -288,7 +288,7 @@ namespace zalledor.Services {
          if (currentFolder.Filesystem.Id != previousFolder.Filesystem.Id) {
             // Same two-workspace rule as for shortcut moves; folder events carry no shortcut, so
             // the timestamp is passed by name.
-            var mergedEvent = new ActivityEvent(previousFolder.Filesystem.Id, ActivityEvent.EventType.Folder, item.ToJson(), timestamp: newEvent.Timestamp);
+            var mergedEvent = new ActivityEvent(previousFolder.Filesystem.Id, ActivityEvent.EventType.Folder, item.ToJson(), timeOverride: newEvent.Timestamp);
             await this._ActivityEventStore.LogEvent(mergedEvent);
             await this._PushNotificationsService.WorkspaceActivityEvent(new WorkspaceActivityEventArgs(previousFolder.Filesystem));
          }
@@ -348,7 +348,7 @@ namespace zalledor.Services {
             UserId = user.Id,
             UserName = user.DisplayEmail,
             ShortcutName = shortcutKey.Name,
-            Action = ShortcutItem.ShortcutAction.SetStatus,
+            Action = ShortcutItem.ShortcutAction.StatusChanged,
             PreviousStatusId = previous.Id,
             CurrentStatusId = current.Id,
             TargetPrototypeId = shortcutKey.TargetPrototype?.Id
@@ -366,7 +366,7 @@ namespace zalledor.Services {
             UserId = user.Id,
             UserName = user.DisplayEmail,
             ShortcutName = shortcutKey.Name,
-            Action = ShortcutItem.ShortcutAction.SetAssignee,
+            Action = ShortcutItem.ShortcutAction.AssigneeChanged,
             PreviousAssigneeId = previous?.Id,
             CurrentAssigneeId = current?.Id,
          };

@@ -239,7 +239,7 @@ public class FilesystemService(
 	{
 		var httpContext = _HttpContextAccessor.HttpContext ?? throw new InvalidOperationException();
 
-		if (filesystem == null || filesystem.IsDefault() || filesystem.DeletedOn != null || filesystem.Type != FilesystemType.Filesystem)
+		if (filesystem == null || filesystem.IsDefault() || filesystem.DeletedOn != null || filesystem.Type != FilesystemType.Regular)
 		{
 			return new ShareFilesystemResult { Success = false, ErrorMessage = "Filesystem is invalid." };
 		}
@@ -344,7 +344,7 @@ public class FilesystemService(
 					// Publishers.
 					if (allowGuestCreation)
 					{
-						var guestUser = await _UserActions.GetOrCreate(email, syncProfileImage: true);
+						var guestUser = await _UserActions.GetOrCreate(email);
 						var ssoResponse = new SsoResponse(guestUser, filesystem.SubInstanceId, new SsoResponseOptions(true, true, null))
 						{ quaratiaRpRole = viewerOnly ? (int)User.UserQuaratiaRpRole.None : (int)User.UserQuaratiaRpRole.Publisher };
 						ssoResponses.Add(ssoResponse);
@@ -356,12 +356,12 @@ public class FilesystemService(
 					}
 				}
 			}
-			else if (zalledor.Extensions.HostEnvironmentExtensions.IsTesting(hostEnvironment: _HostEnvironment))
+			else if (zalledor.Extensions.HostEnvironmentExtensions.IsTesting(_HostEnvironment))
 			{
 				sharedToUser = User.GetUserByEmail(email, subInstanceId, session, true);
 				if (sharedToUser == null)
 				{
-					var inv = await _UserActions.GetOrCreate(email, syncProfileImage: true);
+					var inv = await _UserActions.GetOrCreate(email);
 					var ssoResponse = new SsoResponse(inv, filesystem.SubInstanceId, new SsoResponseOptions(true, false, null));
 					ssoResponses.Add(ssoResponse);
 					ssoResponse.quaratiaRpRole = (int)User.UserQuaratiaRpRole.Publisher;
@@ -620,7 +620,7 @@ public class FilesystemService(
 		// before the mapping can exist.
 		foreach (var ssoResp in ssoResponses)
 		{
-			var newUser = await _UserActions.SyncOrCreateAxShareUser(ssoResp);
+			var newUser = await _UserActions.SyncOrCreateAxShareUser(ssoResp, false);
 			newUser.AddToSubInstance(filesystem.SubInstanceId, session, User.UserQuaratiaRpRole.Publisher);
 			invitedGuests.Add(newUser);
 
@@ -703,7 +703,7 @@ public class FilesystemService(
 
 		foreach (var immediatelyJoinedUser in immediatelyJoinedUsers)
 		{
-			await _FeedService.Workspace(session, WorkspaceItem.WorkspaceAction.Share, filesystem, immediatelyJoinedUser);
+			await _FeedService.Workspace(session, WorkspaceItem.WorkspaceAction.Joined, filesystem, immediatelyJoinedUser);
 			// Users who joined immediately lose any visitor subscriptions on the workspace's
 			// shortcuts, and all existing comments are marked read for them, the same as in
 			// AcceptInvite.
@@ -804,7 +804,7 @@ public class FilesystemService(
 		{
 			var httpContext = _HttpContextAccessor.HttpContext ?? throw new InvalidOperationException();
 			userFsState.EntryCount = FilesystemNode.GetNumberOfFilesForUser(currentUser,
-				Utils.HostUrlFunctions.GetSubInstanceGuid(httpContext), session: session);
+				Utils.HostUrlFunctions.GetSubInstanceGuid(httpContext), false, false, session);
 		}
 
 		// Always set, whatever the options are.
@@ -1036,7 +1036,7 @@ public class FilesystemService(
 			{
 				var httpContext = _HttpContextAccessor.HttpContext ?? throw new InvalidOperationException();
 				// A user with no sub-instance memberships is initialized as a new user.
-				await _UserActions.InitializeUser(currentUser, isNewUser: !currentUser.UserToSubInstances.Any(),
+				await _UserActions.InitializeUser(currentUser, !currentUser.UserToSubInstances.Any(),
 					session, Utils.HostUrlFunctions.GetSubInstanceGuid(httpContext));
 				state.IsUserInitialized = true;
 			}
@@ -1098,7 +1098,7 @@ public class FilesystemService(
 				{
 					// Only show default workspace for external users if there is content.
 
-					if (FilesystemNode.GetNumberOfFilesForFilesystem(fs, session: session) == 0)
+					if (FilesystemNode.GetNumberOfFilesForFilesystem(fs, false, session) == 0)
 					{
 						continue;
 					}
@@ -1225,7 +1225,7 @@ public class FilesystemService(
 		return null;
 	}
 
-	public async Task<MoveFilesystemItemsResult> Move(User currentUser, IEnumerable<FilesystemNode> nodes, Filesystem fromFilesystem, FilesystemNode destination, FilesystemNode insertAfter = null, InsertLocation insertLocation = InsertLocation.Append)
+	public async Task<MoveFilesystemItemsResult> Move(User currentUser, IEnumerable<FilesystemNode> nodes, Filesystem fromFilesystem, FilesystemNode destination, FilesystemNode insertAfter = null, InsertLocation insertLocation = InsertLocation.End)
 	{
 		var destinationFilesystem = destination.Filesystem;
 		var errors = new List<string>();
@@ -1280,7 +1280,7 @@ public class FilesystemService(
 			var hierarchy = FilesystemNodeHierarchy.Build(fromFilesystem, session);
 			// MySQL stores the id as binary, so the parameter is wrapped in Guid2Bin there; other
 			// dialects bind the GUID string directly.
-			var filesystemIdArgName = ValdeRo.Config.AxConfig.Current.DbDialect == ValdeRo.Config.Utils.DbDialect.MYSQL ?
+			var filesystemIdArgName = ValdeRo.Config.AxConfig.Current.DbDialect == ValdeRo.Config.DbDialect.MySql ?
 				"Guid2Bin(:filesystemId)" : ":filesystemId";
 
 			// Only descendants are bulk updated here; the moved root nodes themselves get their
@@ -1345,7 +1345,7 @@ public class FilesystemService(
 
 		//insert the node
 
-		if (insertAfter == null && insertLocation == InsertLocation.Append)
+		if (insertAfter == null && insertLocation == InsertLocation.End)
 		{
 			insertAfter = destination.GetChildAt(destination.Children.Count - 1, session);
 		}
@@ -1354,7 +1354,7 @@ public class FilesystemService(
 		{
 			destination.InsertRangeAfter(insertAfter, fsNodeList, session);
 		}
-		else if (insertLocation == InsertLocation.Prepend)
+		else if (insertLocation == InsertLocation.Start)
 		{
 			destination.InsertRange(0, fsNodeList, session);
 		}
@@ -1387,9 +1387,9 @@ public class FilesystemService(
 			DeleteInvalidShortcutNotifications(sksIds, destinationFilesystem);
 
 			var sourceFilesystemActiveMappings =
-				SharedFilesystemMapping.GetMappingsForFilesystem(fromFilesystem, session, activeOnly: true);
+				SharedFilesystemMapping.GetMappingsForFilesystem(fromFilesystem, session, includeDeactivated: false);
 			var destFilesystemActiveMappings =
-				SharedFilesystemMapping.GetMappingsForFilesystem(destinationFilesystem, session, activeOnly: true);
+				SharedFilesystemMapping.GetMappingsForFilesystem(destinationFilesystem, session, includeDeactivated: false);
 
 			// In a view-only destination, every visitor subscription on the moved files is
 			// dropped. Otherwise only subscriptions of the destination's active members are
@@ -1458,7 +1458,7 @@ public class FilesystemService(
 	private void DeleteInvalidShortcutNotifications(List<Guid> shortcutGuids, Filesystem destinationFilesystem)
 	{
 		var session = _DbSessionManager.Current();
-		var notifications = Notification.GetNotificationsByTargetIds(shortcutGuids, session, targetType: Notification.NotificationType.File);
+		var notifications = Notification.GetNotificationsByTargetIds(shortcutGuids, session);
 		var subscriberToNotifications = new Dictionary<Guid, List<Notification>>();
 		foreach (var notification in notifications)
 		{
@@ -1471,7 +1471,7 @@ public class FilesystemService(
 			notifications2.Add(notification);
 		}
 
-		var shareMappings = SharedFilesystemMapping.GetMappingsForFilesystem(destinationFilesystem, session, activeOnly: true);
+		var shareMappings = SharedFilesystemMapping.GetMappingsForFilesystem(destinationFilesystem, session, includeDeactivated: false);
 		var subscriberIdsOfDestinationFilesystem = shareMappings
 			.Where(mapping => mapping.Accepted.GetValueOrDefault())
 			.Select(mapping => mapping.User.Id)
@@ -1496,7 +1496,7 @@ public class FilesystemService(
 	{
 		var isSelf = currentUser == destinationUser;
 		var session = _DbSessionManager.Current();
-		var destinationUserPrototypeCount = FilesystemNode.GetNumberOfFilesForUser(destinationUser, destinationSubInstanceId, session: session, onlySinceUserEnteredProp: false);
+		var destinationUserPrototypeCount = FilesystemNode.GetNumberOfFilesForUser(destinationUser, destinationSubInstanceId, false, false, session);
 		var destinationUserLimit = destinationUser.GetEntryLimit();
 
 		// Example: with a limit of 10 and 10 files already, this branch fails even for a single
@@ -1623,7 +1623,7 @@ public class FilesystemService(
 		var filesystemShortcuts = filesystem.GetAllShortcuts(session).ToList();
 		UserIssueRead.MarkAllShortcutsAsUserViewedAllComments(currentUser.Id, filesystemShortcuts, DateTime.UtcNow, session);
 		Notification.DeleteVisitorSubscriptionsForUserAndShortcuts(currentUser, filesystemShortcuts, session);
-		await _FeedService.Workspace(session, WorkspaceItem.WorkspaceAction.Share, filesystem, currentUser);
+		await _FeedService.Workspace(session, WorkspaceItem.WorkspaceAction.Joined, filesystem, currentUser);
 	}
 
 	///<summary>
@@ -1634,7 +1634,7 @@ public class FilesystemService(
 		if (filesystem == null
 		|| filesystem.IsDefault()
 		|| filesystem.DeletedOn != null
-		|| filesystem.Type != FilesystemType.Filesystem)
+		|| filesystem.Type != FilesystemType.Regular)
 		{
 			return FilesystemActionResult.FailWithMessage("Filesystem is invalid.");
 		}
@@ -1694,7 +1694,7 @@ public class FilesystemService(
 		//delete notifs
 		var filesystemShortcuts = filesystem.GetAllShortcuts(session).ToList();
 
-		await _FeedService.Workspace(session, WorkspaceItem.WorkspaceAction.Share, filesystem, currentUser);
+		await _FeedService.Workspace(session, WorkspaceItem.WorkspaceAction.Joined, filesystem, currentUser);
 		Notification.DeleteVisitorSubscriptionsForUserAndShortcuts(currentUser, filesystemShortcuts, session);
 		UserIssueRead.MarkAllShortcutsAsUserViewedAllComments(currentUser.Id, filesystemShortcuts, DateTime.UtcNow, session);
 
@@ -1747,7 +1747,7 @@ public class FilesystemService(
 		}
 
 		//Check for users to dismiss notifications for later
-		var idObjects = SharedFilesystemMapping.GetMappingsForFilesystem(filesystem, session, activeOnly: true);
+		var idObjects = SharedFilesystemMapping.GetMappingsForFilesystem(filesystem, session, includeDeactivated: false);
 		var unsharedUsers = new List<User>();
 		foreach (var idObj in idObjects)
 		{
@@ -1840,7 +1840,7 @@ public class FilesystemService(
 
 			foreach (var node in deletedNodes.Where(n => n.IsFile))
 			{
-				await _FeedService.CreateEditDeleteShortcut(session, ShortcutItem.ShortcutAction.Delete, node, currentUser);
+				await _FeedService.CreateEditDeleteShortcut(session, ShortcutItem.ShortcutAction.Deleted, node, currentUser);
 			}
 			return new DeleteFilesystemItemsResult
 			{
@@ -2031,14 +2031,14 @@ public class FilesystemService(
 			//owners always full access
 			if (isTargetUserOwner)
 			{
-				return WorkspacePermissionType.Full;
+				return WorkspacePermissionType.CanEdit;
 			}
 			//shared filesystem editors have full access
 			if (options.TargetUserSharedFsMapping != null && !options.TargetUserSharedFsMapping.Viewer)
 			{
-				return WorkspacePermissionType.Full;
+				return WorkspacePermissionType.CanEdit;
 			}
-			return WorkspacePermissionType.Viewer;
+			return WorkspacePermissionType.ViewOnly;
 		}
 
 		// Nobody can change their own permission or the owner's. A sub-instance admin cannot

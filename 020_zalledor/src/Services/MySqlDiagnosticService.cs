@@ -84,7 +84,8 @@ namespace zalledor.Services
                 using (NHibernate.ISession session = Db.CreateSession())
                 {
                     var info = StatusController.GetDbPoolInfo(rwDbString);
-                    Console.WriteLine($"RwDb available: {info.available}, idle:{info.idlePool}, inUse: {info.inUsePool}");
+                    // GetDbPoolInfo reports the pool's host only; the counters are not exposed by MySqlConnector.
+                    Console.WriteLine($"RwDb pool: {info}");
                 }
 
                 string roDbString = AxConfig.Current.GetConnectionString(true);
@@ -95,7 +96,7 @@ namespace zalledor.Services
                     using (NHibernate.ISession session = Db.CreateReadSession())
                     {
                         var info = StatusController.GetDbPoolInfo(roDbString);
-                        Console.WriteLine($"RoDb available: {info.available}, idle:{info.idlePool}, inUse: {info.inUsePool}");
+                        Console.WriteLine($"RoDb pool: {info}");
                     }
                 }
             }

@@ -6,6 +6,7 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using Amazon.CloudWatch.Model;
 using zalledor.Services.Interfaces;
+using zalledor.Utils;
 using Quaratia.Cloud.Mailer.Templates;
 using Quaratia.Cloud.Shared.Utils;
 using ValdeRo.Config;
@@ -101,7 +102,7 @@ public class NotificationService
           int num = Random.Shared.Next(1, 100);
           if (num == 1)
           {
-            MetricDatum metricData = Metrics.GetEmailerMetricData(metricName, stopwatch?.ElapsedMilliseconds ?? -1L, Notification.SubscriptionRate.OneByOne.ToString());
+            MetricDatum metricData = Metrics.GetEmailerMetricData(metricName, stopwatch?.ElapsedMilliseconds ?? -1L, Notification.SubscriptionRate.Instant.ToString());
             await this._MetricsService.LogMetricAsync(Metrics.EmailerNamespace, metricData);
           }
         }
@@ -376,7 +377,7 @@ public class NotificationService
     {
       // File-limit mail applies only to Files and Disko shortcuts, and never to shared asset
       // filesystems.
-      if (shortcutKey.Type != FileType.Files && shortcutKey.Type != FileType.Disko)
+      if (shortcutKey.Type != FileType.Prototype && !shortcutKey.Type.Disko())
         return;
       Filesystem dbContainer = Filesystem.GetByShortcut(shortcutKey, session);
       if (dbContainer.IsSharedAssetFilesystem())
@@ -398,7 +399,7 @@ public class NotificationService
         recipients.Add(user.Email);
       // The alert fires only when the count equals the limit exactly, for example the 10th file
       // for Files or the 3rd for Disko. A later upload past the limit does not send it again.
-      int limit = shortcutKey.Type == FileType.Files ? 10 : 3;
+      int limit = shortcutKey.Type == FileType.Prototype ? 10 : 3;
       int currentCount = FilesystemNode.GetNumberOfFilesForSubInstance(organization, session, shortcutKey.Type);
       if (currentCount != limit)
         return;

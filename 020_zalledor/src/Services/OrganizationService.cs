@@ -261,10 +261,10 @@ namespace zalledor.Services
                 // sharing notifications can target either.
                 notificationsToBeDeleted.AddRange(
                     Notification.GetNotificationsByUserAndTargetIds(userToRemove.Id,
-                        organizationFilesystemsIdsList, session, Notification.NotificationType.FilesystemSharing));
+                        organizationFilesystemsIdsList, session, Notification.NotificationType.Legacy));
                 notificationsToBeDeleted.AddRange(
                     Notification.GetNotificationsByUserAndTargetIds(userToRemove.Id, organizationShortcutsIdList,
-                        session, Notification.NotificationType.FilesystemSharing));
+                        session, Notification.NotificationType.Legacy));
             }
 
             using (var tx = session.BeginTransaction())
@@ -300,7 +300,7 @@ namespace zalledor.Services
             // the rows are deleted.
             foreach (var mapping in mappingsToBeDeleted)
             {
-                tasks.Add(_FeedService.Workspace(session, WorkspaceItem.WorkspaceAction.REMOVE, mapping.Filesystem, mapping.User));   
+                tasks.Add(_FeedService.Workspace(session, WorkspaceItem.WorkspaceAction.Left, mapping.Filesystem, mapping.User));   
             }
 
             await Task.WhenAll(tasks);
@@ -332,7 +332,7 @@ namespace zalledor.Services
 
             // Query parameters are "a" for the action and "p" for the encrypted invitation
             // payload.
-            addQuaratiaOrgUrl = QueryHelpers.AddQueryString(addQuaratiaOrgUrl, "a", DataActions.join_quaratia_group.ToString());
+            addQuaratiaOrgUrl = QueryHelpers.AddQueryString(addQuaratiaOrgUrl, "a", DataActions.NewUserOrganizationInvitation.ToString());
             addQuaratiaOrgUrl = QueryHelpers.AddQueryString(addQuaratiaOrgUrl, "p", cryptedPayloadQuaratiaOrg);
 
             return addQuaratiaOrgUrl;

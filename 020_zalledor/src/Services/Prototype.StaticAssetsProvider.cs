@@ -1,3 +1,6 @@
+using Microsoft.Extensions.FileProviders;
+using Newtonsoft.Json;
+using ValdeRo.Utility;
 using zalledor.Extensions;
 
 namespace zalledor.Services;

@@ -1,4 +1,11 @@
 using System.Globalization;
+using Newtonsoft.Json;
+using ValdeRo.Config;
+using ValdeRo.Config.Utils;
+using ValdeRo.Model.NH;
+using ValdeRo.Shared.Models;
+using ValdeRo.Utility;
+using zalledor.Utils;
 
 namespace zalledor.Services;
 

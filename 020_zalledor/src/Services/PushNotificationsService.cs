@@ -1,3 +1,8 @@
+using ValdeRo.Model.NH;
+using ValdeRo.Shared.Models;
+using ValdeRo.Utility;
+using zalledor.Hubs;
+using zalledor.Utils;
 using Microsoft.AspNetCore.SignalR;
 
 namespace zalledor.Services;

@@ -1,3 +1,5 @@
+using ValdeRo.Utility;
+
 namespace zalledor.Services;
 
 public class QueuedEmailSendingHostedService : QueuedHostedService {

@@ -4,7 +4,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using ValdeRo.Model.NH;
 using ValdeRo.Shared.Models;
-using ValdeRo.Shared.Models.ShortcutItem;
+using static ValdeRo.Shared.Models.ShortcutItem;
 using Quaratia.Cloud.Mailer.Templates;
 using zalledor.Authentication;
 using zalledor.Services.Interfaces;
@@ -111,13 +111,13 @@ public class ShortcutKeyService(
         if (folder.Filesystem.UserViewOnly || options.IsUserOnly)
             shortcutKey.SetRandomUserAccessSalt();
 
-        if (shortcutType == FileType.WireframeDiagram || shortcutType == FileType.Diagram)
+        if (shortcutType.Disko())
             shortcutKey.Status = ShortcutStatus.ToDo.Id;
 
         FilesystemNode fileNode;
         // A web link creates no new node. It reuses the given folder node as its file node and is
         // not indexed.
-        if (options.ShortcutType == FileType.WeblinkUrl)
+        if (options.ShortcutType == FileType.Bookmark)
         {
             fileNode = options.Folder;
             fileNode.TargetShortcut = shortcutKey;
@@ -182,7 +182,7 @@ public class ShortcutKeyService(
         // type counts as a template.
         if (fileNode.Filesystem.IsSharedAssetFilesystem())
         {
-            if (fileNode.Filesystem.Type == FilesystemType.SharedLibrary)
+            if (fileNode.Filesystem.Type == FilesystemType.Library)
             {
                 await _AnalyticsService.LibraryCreated(user, shortcutKey, fileNode.Filesystem.Type);
             }
@@ -192,9 +192,7 @@ public class ShortcutKeyService(
             }
         }
 
-        if (shortcutKey.Type
-            is FileType.WireframeDiagram
-            or FileType.Diagram)
+        if (shortcutKey.Type.Disko())
         {
             _NotificationService.SendFreemiumLimitReachedEmail(user, shortcutKey, httpContext.GetEmailContext());
         }
@@ -210,10 +208,7 @@ public class ShortcutKeyService(
         if (options.ShortcutType.Team()) return false;
         if (options.ShortcutType.Rp()) return true;
         if (options.ShortcutType.Expo()) return true;
-        if (options.ShortcutType is FileType.WireframeDiagram
-                                    or FileType.Diagram
-                                    or FileType.FigJam
-                                    or FileType.Board)
+        if (options.ShortcutType.Disko())
         {
             return true;
         }
@@ -286,7 +281,7 @@ public class ShortcutKeyService(
             var sso = await _ProxyAuthentication.SyncUserEmailAndGetSso(currentUser, true);
 
             await _MentionsService.SendNotificationsToMentionedUsers(mentionsResult, shortcutKey, currentUser, sso,
-                model.Description.GetCleanTextFromRichString(), MentionSourceType.Comment);
+                model.Description.GetCleanTextFromRichString(), MentionSourceType.Comment, publishNote.Id.ToString());
         }
 
         // A null mention list is returned as empty, so callers never get null.

@@ -17,9 +17,9 @@ public class SimsSubInstanceAuthService: ISubInstanceFeatureAuthService
 
     public bool Enabled(ShortcutKey shortcut)
     {
-        // Only LU shortcuts qualify; any other file type is off even when its sub-instance has the
+        // Only Design (formerly LU) shortcuts qualify; any other file type is off even when its sub-instance has the
         // feature.
-        return shortcut.Type == FileType.LU
+        return shortcut.Type == FileType.Design
             && EnabledForSubInstance(shortcut.SubInstanceId);
     }
 

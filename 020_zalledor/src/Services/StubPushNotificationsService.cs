@@ -5,7 +5,6 @@ using ValdeRo.Model.NH;
 using ValdeRo.Shared.Models;
 using zalledor.Controllers;
 using Quaratia.Cloud.Profiling;
-using ValdeRo.Shared.Utils;
 using ValdeRo.Config;
 
 namespace zalledor.Services

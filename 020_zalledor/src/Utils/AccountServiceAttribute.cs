@@ -50,7 +50,7 @@ namespace zalledor.Utils
         filterContext.ActionArguments.TryGetValue("IsAccountService", out object accountService);
         if (accountService == null)
         {
-          filterContext.Result = new RedirectResult(SsoId.None.ToUrl(filterContext.HttpContext));
+          filterContext.Result = new RedirectResult(SsoId.Quaratia.ToUrl(filterContext.HttpContext));
         }
       }
       base.OnActionExecuting(filterContext);

@@ -134,7 +134,7 @@ namespace zalledor.Utils
             }
             else
             {
-                message += Environment.StackTrace + "\n";
+                message += System.Environment.StackTrace + "\n";
             }
 
             if (errors != null)

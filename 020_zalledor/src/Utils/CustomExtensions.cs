@@ -367,7 +367,7 @@ namespace zalledor.Utils
                 return true;
             }
             if (!string.IsNullOrEmpty(userAgent)
-                && userAgent.StartsWith(Constants.RpUserAgentPrefix, StringComparison.OrdinalIgnoreCase))
+                && userAgent.StartsWith(ValdeRo.Config.Constants.RpUserAgentPrefix, StringComparison.OrdinalIgnoreCase))
             {
                 return true;
             }

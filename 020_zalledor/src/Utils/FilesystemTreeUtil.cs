@@ -54,7 +54,7 @@ namespace zalledor.Utils
                         // types can override it from the prototype revision below.
                         var rpmajorversion = node.TargetShortcut.Repository?.RpVersion == null ? 8 : new AxVersion(node.TargetShortcut.Repository.RpVersion).Major;
 
-                        if (node.TargetShortcut.Type is not FileType.ULTIMATE_FILE and not FileType.CONTROLLED_FILE)
+                        if (node.TargetShortcut.Type is not FileType.TeamRp and not FileType.TeamLib)
                         {
                             if (AxVersion.TryParseFromRevision(node.TargetShortcut.TargetPrototype?.RevisionDirNumber ?? 0, out var proRevMajorVersion))
                                 rpmajorversion = proRevMajorVersion.Major;
@@ -79,7 +79,7 @@ namespace zalledor.Utils
                         isFavorite = node.IsRoot && filesystem.IsFavorite,
                         defaultWorkspace = node.IsRoot && filesystem.IsDefaultFs,
                         isFolder = !node.IsRoot,
-                        inviteOnly = !node.IsRoot && filesystem.DefaultMappingType == FilesystemDefaultMappingType.NONE
+                        inviteOnly = !node.IsRoot && filesystem.DefaultMappingType == FilesystemDefaultMappingType.None
                     };
                 }
             }

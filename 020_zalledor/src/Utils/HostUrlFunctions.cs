@@ -70,7 +70,7 @@ namespace zalledor.Utils
           DomainPrefix = onPremSubDomain,
           GuestAllowGuestCreation = subInstance.GuestAllowGuestCreation,
           MemberAllowGuestCreation = subInstance.MemberAllowGuestCreation,
-          Type = SubInstance.SubInstanceType.OnPrem,
+          Type = SubInstance.SubInstanceType.SubInstance,
           Name = subInstance.Name
         };
       }
@@ -468,7 +468,7 @@ namespace zalledor.Utils
       return url;
     }
 
-    public static string MakeResetPasswordUrl(this HttpContext httpContext, User user, SsoId target = SsoId.None, int tokenExpirationMinute = 24 * 60, bool forNewUser = false, string subinstanceHost = null, string redirect = "")
+    public static string MakeResetPasswordUrl(this HttpContext httpContext, User user, SsoId target = SsoId.Quaratia, int tokenExpirationMinute = 24 * 60, bool forNewUser = false, string subinstanceHost = null, string redirect = "")
     {
       // The existing token is kept when it has no expiry, or when it was issued less than a minute
       // ago. Otherwise a new token and expiry are written onto the user object.

@@ -109,7 +109,7 @@ public class LicenseAuditAttribute : TypeFilterAttribute
                     success = false,
                     errorMessage = string.IsNullOrEmpty(headers?.Build) ? targetMsg : _IsTeamProject ? s_teamMsg : s_msg,
                     errorMessageHtml = targetMsg,
-                    errorType = RpErrorTypes.License
+                    errorType = RpErrorTypes.LicenseAuditFailed
                 });
                 return;
             }

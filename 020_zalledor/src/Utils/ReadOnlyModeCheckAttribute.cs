@@ -53,7 +53,7 @@ namespace zalledor.Utils
 
         private void SetResult(ActionExecutingContext filterContext)
         {
-            var error = RpErrorTypes.LicenseExpired;
+            var error = RpErrorTypes.InReadonlyMode;
             var message = ReadOnlyMessage;
 
             ActionResult result;
@@ -75,7 +75,7 @@ namespace zalledor.Utils
                         success = false,
                         errorMessage = message,
                         message = message,
-                        data = new ApiErrorData { ApiErrorType = ApiErrorTypes.LicenseExpired }
+                        data = new ApiErrorData { ApiErrorType = ApiErrorTypes.ReadOnlyError }
                     });
                 }
                 else
@@ -85,7 +85,7 @@ namespace zalledor.Utils
                         success = false,
                         errorMessage = message,
                         message = message,
-                        data = new ApiErrorData { ApiErrorType = ApiErrorTypes.LicenseExpired }
+                        data = new ApiErrorData { ApiErrorType = ApiErrorTypes.ReadOnlyError }
                     })
                     {
                         ContentType = "text/plain"

@@ -71,7 +71,7 @@ namespace zalledor.Utils
                     return (true, userContentPath);
                 }
 
-                if (redirect.Type == RedirectType.Redirect)
+                if (redirect.Type == RedirectType.HttpRedirect)
                 {
                     var target = redirect.To;
                     // A target without a scheme is treated as site-relative and gets a leading
@@ -120,7 +120,7 @@ namespace zalledor.Utils
                     return (true, userContentPath);
                 }
 
-                if (redirect.Type == RedirectType.Rewrite)
+                if (redirect.Type == RedirectType.ContentMapping)
                 {
                     if (redirect.From.EndsWith("/*") && redirect.To.EndsWith("*"))
                     {

@@ -60,7 +60,7 @@ public class SubInstanceLicenseAuditAttribute : ActionFilterAttribute
                 context.Result = new JsonResult(new
                 {
                     success = false,
-                    message = _ForClickthrough ? RpErrorTypes.UPGRADE_REQUIRED_CLICKTHROUGH : RpErrorTypes.UPGRADE_REQUIRED
+                    message = _ForClickthrough ? RpErrorTypes.ClickthroughPublishRequiresLicense : RpErrorTypes.SubInstanceLicenseAuditFailed
                 });
                 return;
             }

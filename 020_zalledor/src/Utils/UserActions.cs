@@ -102,7 +102,7 @@ namespace zalledor.Utils
             return user;
         }
 
-        public async Task<SsoResponse> GetOrCreateQuaratiaUser(string emailOrId, bool makeVerificationUrl = false, bool portalCreate = false, SsoId ssoId = SsoId.RpEnterprise, bool includeDeactivated = false, bool doNotSendWelcomeEmail = false)
+        public async Task<SsoResponse> GetOrCreateQuaratiaUser(string emailOrId, bool makeVerificationUrl = false, bool portalCreate = false, SsoId ssoId = SsoId.Quaratia, bool includeDeactivated = false, bool doNotSendWelcomeEmail = false)
         {
             // Tests skip the identity service and create the user locally with no verification
             // URL.
@@ -274,20 +274,20 @@ namespace zalledor.Utils
                 var writeSession = _DbSessionManager.CurrentWrite();
 
                 var existingUser = User.GetUserByEmail(userEmail, subInstanceGuid, writeSession, true);
-                RpErrorTypes errorType = RpErrorTypes.Success;
+                RpErrorTypes errorType = RpErrorTypes.None;
 
                 // The checks form one chain, so only the first failing rule is reported.
                 if (AxConfig.Current.PreventNewUsers)
                 {
-                    errorType = RpErrorTypes.UserRegistrationDisabled;
+                    errorType = RpErrorTypes.PreventNewUsers;
                 }
                 else if (!User.IsAllowedEmail(userEmail, HostUrlFunctions.IsQuaratiaSubInstance(context, _HostingEnvironment.IsTesting())))
                 {
-                    errorType = RpErrorTypes.ResticrtedEmailDomain;
+                    errorType = RpErrorTypes.EmailIsInvalid;
                 }
                 else if (!createUserOptions.AllowToCreateForSubInstance && subInstanceGuid != SubInstance.AXSHARE_SUBINSTANCE_ID)
                 {
-                    errorType = existingUser == null ? RpErrorTypes.SubInstanceUserCreationNotAllowed : RpErrorTypes.Success;
+                    errorType = existingUser == null ? RpErrorTypes.CannotCreateUser : RpErrorTypes.None;
                 }
                 else if (createUserOptions.IsClearTextPassword)
                 {
@@ -297,11 +297,11 @@ namespace zalledor.Utils
                         // characters but 6 trimmed.
                         if (clearTextPass.Trim().Length < clearTextPass.Length)
                         {
-                            errorType = RpErrorTypes.PasswordContainsUntrimmedSpace;
+                            errorType = RpErrorTypes.TrailingSpaceInPassword;
                         }
                         else if (!PasswordGenerator.ValidatePassword(clearTextPass, userEmail, passwordUseExtraRules))
                         {
-                            errorType = RpErrorTypes.InvalidPassword;
+                            errorType = RpErrorTypes.InvalidPasswordComplexity;
                         }
                     }
                     // From here clearTextPass holds the hash, even when SAML skips validation.
@@ -312,10 +312,10 @@ namespace zalledor.Utils
                 var passHash = (clearTextPass ?? "").Trim();
                 if (string.IsNullOrEmpty(passHash) && !createUserOptions.NoPasswordShouldSetForSaml && !createUserOptions.UseEmptyPassword)
                 {
-                    errorType = RpErrorTypes.NoPasswordProvided;
+                    errorType = RpErrorTypes.EmptyPassword;
                 }
 
-                if (errorType != RpErrorTypes.Success)
+                if (errorType != RpErrorTypes.None)
                 {
                     return (ResponseForCreateUser(false, createUserOptions.IsForRp, errorType, passwordUseExtraRules), null);
                 }
@@ -330,11 +330,11 @@ namespace zalledor.Utils
                         {
                             return (ResponseForCreateUser(true, createUserOptions.IsForRp), existingUser);
                         }
-                        return (ResponseForCreateUser(false, createUserOptions.IsForRp, RpErrorTypes.UserExists), null);
+                        return (ResponseForCreateUser(false, createUserOptions.IsForRp, RpErrorTypes.EmailAlreadyInUse), null);
                     }
                     if (!existingUser.Pending)
                     {
-                        return (ResponseForCreateUser(false, createUserOptions.IsForRp, RpErrorTypes.UserExists), null);
+                        return (ResponseForCreateUser(false, createUserOptions.IsForRp, RpErrorTypes.EmailAlreadyInUse), null);
                     }
                 }
 
@@ -344,7 +344,7 @@ namespace zalledor.Utils
                     userToAdd = InsertUserIntoDatabase(writeSession, userEmail, subInstanceGuid, subInstance.IsSubInstance);
                     if (userToAdd == null)
                     {
-                        return (ResponseForCreateUser(false, createUserOptions.IsForRp, RpErrorTypes.UserExists), null);
+                        return (ResponseForCreateUser(false, createUserOptions.IsForRp, RpErrorTypes.EmailAlreadyInUse), null);
                     }
                     // Sub-instance membership is added here with the seat, and again below without
                     // it, so both new and existing users end up linked.
@@ -499,7 +499,7 @@ namespace zalledor.Utils
             {
                 // create default sub instance and workspace
                 var subInstance = SubInstance.CreateDefaultOrganization(userToAdd, session);
-                var workspace = Filesystem.Create(userToAdd, Filesystem.FIRST_WORKSPACE_NAME, session, FilesystemDefaultMappingType.WEB, subInstance.Id);
+                var workspace = Filesystem.Create(userToAdd, Filesystem.FIRST_WORKSPACE_NAME, session, FilesystemDefaultMappingType.Organization, subInstance.Id);
                 // New workspaces are HTTPS-only from creation.
                 workspace.HttpsOnly = true;
                 var rootNode = FilesystemNode.CreateRootFolderForFilesystem(workspace, session);
@@ -518,13 +518,13 @@ namespace zalledor.Utils
             }
         }
 
-        private ResponseObject ResponseForCreateUser(bool success, bool isForRp = false, RpErrorTypes errorType = RpErrorTypes.Success, bool passwordUseExtraRules = false)
+        private ResponseObject ResponseForCreateUser(bool success, bool isForRp = false, RpErrorTypes errorType = RpErrorTypes.None, bool passwordUseExtraRules = false)
         {
             if (success)
             {
                 if (isForRp)
                 {
-                    return new RpResponseObject(true, RpErrorTypes.Success);
+                    return new RpResponseObject(true, RpErrorTypes.None);
                 }
                 return ResponseObject.Success;
             }
@@ -548,19 +548,19 @@ namespace zalledor.Utils
         {
             switch (errorType)
             {
-                case RpErrorTypes.SubInstanceUserCreationNotAllowed:
+                case RpErrorTypes.CannotCreateUser:
                     return "Cannot create user, please contact your System Administrator.";
-                case RpErrorTypes.UserRegistrationDisabled:
+                case RpErrorTypes.PreventNewUsers:
                     return "Please go to signup.example to sign up for a new account.";
-                case RpErrorTypes.NoPasswordProvided:
+                case RpErrorTypes.EmptyPassword:
                     return "Please enter a password.";
-                case RpErrorTypes.ResticrtedEmailDomain:
+                case RpErrorTypes.EmailIsInvalid:
                     return "The email address is not valid.";
-                case RpErrorTypes.UserExists:
+                case RpErrorTypes.EmailAlreadyInUse:
                     return "The email is already in use.";
-                case RpErrorTypes.InvalidPassword:
-                case RpErrorTypes.PasswordTooShort:
-                case RpErrorTypes.PasswordContainsUntrimmedSpace:
+                case RpErrorTypes.InvalidPasswordComplexity:
+                case RpErrorTypes.UserPasswordTooShort:
+                case RpErrorTypes.TrailingSpaceInPassword:
                     return GetChangePasswordErrorMessage(errorType, isSubInstance, passwordUseExtraRules);
             }
             // Error types with no message here return an empty string rather than failing.
@@ -571,17 +571,17 @@ namespace zalledor.Utils
         {
             switch (errorType)
             {
-                case RpErrorTypes.SuperAdminCantBeChanged:
+                case RpErrorTypes.PasswordForSuperAdmin:
                     return "Cannot change Super Admin's password.";
-                case RpErrorTypes.UserNotExists:
+                case RpErrorTypes.InvalidUser:
                     return "Invalid user. Please refresh page and retry.";
-                case RpErrorTypes.AdminCantChangeOtherAdminPassword:
+                case RpErrorTypes.PasswordForOtherAdmins:
                     return "Admin cannot change other admins' passwords.";
-                case RpErrorTypes.PasswordTooShort:
+                case RpErrorTypes.UserPasswordTooShort:
                     return $"Please enter at least {AxConfig.Current.PasswordMinLength} characters for your new password.";
-                case RpErrorTypes.PasswordContainsUntrimmedSpace:
+                case RpErrorTypes.TrailingSpaceInPassword:
                     return "Leading and trailing spaces are not allowed in your password.";
-                case RpErrorTypes.InvalidPassword:
+                case RpErrorTypes.InvalidPasswordComplexity:
                     // The detailed rule text is shown whenever any of these stricter-rule switches
                     // applies, matching what the validator was asked to enforce.
                     if (AxConfig.ON_PREM || AxConfig.Current.PasswordUseExtraRules || passwordUseExtraRules || isSubInstance)

@@ -21,17 +21,17 @@ public static class ExpoUtil {
     public static async Task<ExpoProject> GenerateExpoProjectAsync(IDbDapper db, ShortcutKey shortcutKey,
         string name, DeviceType device, Orientation ori, Dimensions dim) {
         var newGuid = Guid.NewGuid();
-        var projectIsMobile = device
-            is DeviceType.MOBILE_IOS
-            or DeviceType.MOBILE_ANDROID;
+        var projectIsMobile = device.GetPlatformType()
+            is PlatformType.MobileApple
+            or PlatformType.Mobile;
 
         var project = projectIsMobile
-            ? new ExpoProject(newGuid, shortcutKey.Id, name, new WebPlatform(device, dim, ori))
+            ? new ExpoProject(newGuid, shortcutKey.Id, name, new MobilePlatform(device, dim, ori))
             : new ExpoProject(
                 newGuid,
                 shortcutKey.Id,
                 name,
-                new MobilePlatform(device, dim, ori));
+                new WebPlatform(device, dim, ori));
 
         await project.Create(db);
         return project;

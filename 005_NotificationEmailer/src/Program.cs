@@ -454,7 +454,7 @@ namespace NotificationEmailer
 
                 // Each row is added on its own. A row whose user or event cannot be resolved is
                 // logged and skipped, not fatal.
-                foreach (var eventToUser in NotificationEventToUser.GetNotificationToUserEventsByEventIds(idToEvents.Keys.ToList(), session, false, false, UserStatus.Active, UserStatus.Visitor, UserStatus.Regular))
+                foreach (var eventToUser in NotificationEventToUser.GetNotificationToUserEventsByEventIds(idToEvents.Keys.ToList(), session, false, false, Enum.GetValues<UserStatus>()))
                 {
                     try
                     {
@@ -639,7 +639,7 @@ namespace NotificationEmailer
                         if (loadedUsers.Any())
                         {
                             var allowsMentions = NotificationSetting.GetNotificationsSettings(loadedUsers, Notification.NotificationMethod.Email, session)
-                                .Where(kv => kv.Value.ProjectCommentsType != NotificationSetting.ProjectCommentsMethod.Never && !kv.Key.DeactivatedOn.HasValue)
+                                .Where(kv => kv.Value.ProjectCommentsType != NotificationSetting.ProjectCommentsMethod.None && !kv.Key.DeactivatedOn.HasValue)
                                 .Select(x => x.Key);
                             loadedAll.AddRange(allowsMentions);
                         }

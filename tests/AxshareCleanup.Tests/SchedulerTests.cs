@@ -1,7 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Threading;
+using System.Threading.Tasks;
 using Dapper;
 using MySqlConnector;
 using ValdeRo.Config;
@@ -22,7 +22,7 @@ namespace AxshareCleanup.Tests
         }
 
         [Fact]
-        public void SchedulerStartsTheCleanupOnItsTestSchedule()
+        public async Task SchedulerStartsTheCleanupOnItsTestSchedule()
         {
             using var install = new Installation("t_i9b_scheduler");
             install.AddProgram("AxshareCleanup");
@@ -41,7 +41,7 @@ namespace AxshareCleanup.Tests
             {
                 for (var i = 0; i < 120 && !cleanedUp; i++)
                 {
-                    Thread.Sleep(500);
+                    await Task.Delay(500);
                     cleanedUp = !File.Exists(file) && conn.ExecuteScalar<DateTime?>("SELECT CleanupTimestamp FROM valdero_Prototype WHERE Id = @Id", marked) != null;
                 }
             }
@@ -49,7 +49,7 @@ namespace AxshareCleanup.Tests
             {
                 process.Kill(true);
                 process.WaitForExit();
-                _Output.WriteLine(output.Result);
+                _Output.WriteLine(await output);
             }
             Assert.True(cleanedUp);
         }

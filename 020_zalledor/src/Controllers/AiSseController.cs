@@ -1,10 +1,8 @@
 using zalledor.AI;
 using zalledor.Authentication;
-using zalledor.Model.CachedValues;
 using zalledor.Services;
 using zalledor.Utils;
 using ValdeRo.Model.NH;
-using ValdeRo.Shared.AI;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.AI;

@@ -62,7 +62,7 @@ namespace zalledor.Controllers
 
             // With no userId, or an unknown one, the null user becomes the current user context,
             // so the checks below run with no user.
-            User user = userId.HasValue ? User.GetUserByGuid(userId.Value, dbSession) : null;
+            User user = userId.HasValue ? ValdeRo.Model.NH.User.GetUserByGuid(userId.Value, dbSession) : null;
             // The user context is swapped only for the duration of the check and is restored when
             // the scope is disposed.
             using (HttpContext.UseCurrentUserContext(user))
@@ -379,7 +379,7 @@ namespace zalledor.Controllers
             
 
             var feedTasks = new List<Task>();
-            var newAssigneeUser = newAssignee.HasValue ? User.GetUserByGuid(newAssignee.Value, session) : null;
+            var newAssigneeUser = newAssignee.HasValue ? ValdeRo.Model.NH.User.GetUserByGuid(newAssignee.Value, session) : null;
             // This loop walks the nodes that were found, not the requested list; validation above
             // has already ensured every requested shortcut is present and belongs to this
             // filesystem.
@@ -404,9 +404,10 @@ namespace zalledor.Controllers
                 var usersWithChangedRoles = new List<User>();
                 if (oldAssigneeUser != null) usersWithChangedRoles.Add(oldAssigneeUser);
                 if (newAssigneeUser != null) usersWithChangedRoles.Add(newAssigneeUser);
-                // throwOnError is set, so an SSO failure aborts the request midway. Projects
-                // already handled keep their changed entities and any e-mails already queued.
-                var ssos = await this._ProxyAuthentication.SyncUserEmailAndGetSso(usersWithChangedRoles, throwOnError: true);
+                // getSso is set, so every user passed in has an entry. An SSO failure aborts the
+                // request midway; projects already handled keep their changed entities and any
+                // e-mails already queued.
+                var ssos = await this._ProxyAuthentication.SyncUserEmailAndGetSso(usersWithChangedRoles, getSso: true);
                 // The indexer assumes the SSO result is keyed by user Id and has an entry for each
                 // user passed in.
                 var oldAssigneeSso = oldAssigneeUser != null ? ssos[oldAssigneeUser.Id] : null;

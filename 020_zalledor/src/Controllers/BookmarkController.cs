@@ -34,7 +34,7 @@ namespace zalledor.Controllers
         [Authentication(AuthenticationRole.AuthenticateOnly)]
         [LicenseCheck]
         [Route("/bookmarks/create")]
-        public async Task<ActionResult> Create(User currentUser, [ModelBinder(Name = "folderId")] FilesystemNode fsNode, [ModelBinder(Name = "filesystemId")] Filesystem filesystem, string name, string password, string url, InsertLocation insertLocation = InsertLocation.Default, string insertAfter = null)
+        public async Task<ActionResult> Create(User currentUser, [ModelBinder(Name = "folderId")] FilesystemNode fsNode, [ModelBinder(Name = "filesystemId")] Filesystem filesystem, string name, string password, string url, InsertLocation insertLocation = InsertLocation.Start, string insertAfter = null)
         {
             var session = _DbSessionManager.Current();
 

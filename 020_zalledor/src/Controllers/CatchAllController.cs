@@ -11,7 +11,7 @@ namespace zalledor.Controllers
         {
             if (AxConfig.Current.AccountServiceOnly)
             {
-                return Redirect(SsoId.Main.ToUrl(HttpContext));
+                return Redirect(SsoId.Quaratia.ToUrl(HttpContext));
             }
             return View("Show_NotFound");
         }

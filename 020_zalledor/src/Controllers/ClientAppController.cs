@@ -47,7 +47,7 @@ namespace zalledor.Controllers
                 return "Quaratia Cloud";
             }
 
-            if(shortcutKey.Type == FileType.Project)
+            if(shortcutKey.Type == FileType.Filesystem)
             {
                 var session = _DbSessionManager.CurrentRead();
                 var filesystem = Filesystem.GetByShortcut(shortcutKey, session);

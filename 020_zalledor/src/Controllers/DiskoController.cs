@@ -89,7 +89,7 @@ namespace zalledor.Controllers
 
 			(ShortcutKey shortcutKey, _, _) = await CreateNew(currentUser, rootFsFolder, new CreateShortcutRequest
 			{
-				Type = FileType.Specs,
+				Type = FileType.Document,
 			});
 			if (shortcutKey == null)
 			{
@@ -109,7 +109,7 @@ namespace zalledor.Controllers
 			return
 				await Create(currentUser, folderId: null, fsNode: null, userDefaultFilesystem.Id.ToString(), userDefaultFilesystem, new CreateShortcutRequest
 				{
-					Type = FileType.Specs,
+					Type = FileType.Document,
 				});
 		}
 
@@ -173,7 +173,7 @@ namespace zalledor.Controllers
 			}
 
 			var session = _DbSessionManager.Current();
-			SubInstance fsSubInstance = SubInstance.GetSubInstanceByGuid(fsfolder.Filesystem.SubInstanceId, session, allowNull: false);
+			SubInstance fsSubInstance = SubInstance.GetSubInstanceByGuid(fsfolder.Filesystem.SubInstanceId, session);
 
 			var filesystemAuthResult = await _AuthorizationService.AuthorizeAsync(HttpContext.User,
 				fsfolder.Filesystem, "Filesystem.CreateCloudPlusProject");
@@ -239,7 +239,7 @@ namespace zalledor.Controllers
 			}
 
 			ISession session = _DbSessionManager.Current();
-			SubInstance fsSubInstance = SubInstance.GetSubInstanceByGuid(shortcutKey.SubInstanceId, session, allowNull: false);
+			SubInstance fsSubInstance = SubInstance.GetSubInstanceByGuid(shortcutKey.SubInstanceId, session);
 
 			var shortcutKeyAuthResult = await _AuthorizationService.AuthorizeAsync(HttpContext.User,
 				shortcutKey, "ShortcutKey.Convert");
@@ -353,10 +353,10 @@ namespace zalledor.Controllers
 		{
 			switch (fileType)
 			{
-				case FileType.Specs:
-				case FileType.Diagrams:
+				case FileType.Document:
+				case FileType.Whiteboard:
 					return _DiskoSubInstanceAuthService;
-				case FileType.Sims:
+				case FileType.Design:
 					return _SimsSubInstanceAuthService;
 				default:
 					return null;
@@ -419,13 +419,13 @@ namespace zalledor.Controllers
 
 			var (dbMentionSourceType, feedMentionType, notificationMentionType) = data.SourceType switch
 			{
-				ValdeRo.Shared.Models.Disko.DiskoMentionSourceType.Annotation => (MentionSourceType.DiskoAnnotation, DiskoMentionType.Annotation, Quaratia.Cloud.Mailer.Templates.DiskoMentionType.Annotation),
-				ValdeRo.Shared.Models.Disko.DiskoMentionSourceType.Comment => (MentionSourceType.DiskoComment, DiskoMentionType.Comment, Quaratia.Cloud.Mailer.Templates.DiskoMentionType.Comment),
+				ValdeRo.Shared.Models.Disko.DiskoMentionSourceType.Document => (MentionSourceType.DiskoAnnotation, DiskoMentionType.Document, Quaratia.Cloud.Mailer.Templates.DiskoMentionType.Annotation),
+				ValdeRo.Shared.Models.Disko.DiskoMentionSourceType.DiagramObject => (MentionSourceType.DiskoComment, DiskoMentionType.DiagramObject, Quaratia.Cloud.Mailer.Templates.DiskoMentionType.Comment),
 				_ => throw new NotImplementedException("Unknown DiskoMentionSourceType appeared during processing Disko mentions request")
 			};
 
 			var mentionerIds = data.SourceMentions.SelectMany(x => x.Mentions).Select(x => x.MentionerId).Distinct().ToList();
-			var mentionersList = ValdeRo.Model.NH.User.GetUsersByGuid(mentionerIds, session, withOrganizations: false);
+			var mentionersList = ValdeRo.Model.NH.User.GetUsersByGuid(mentionerIds, session);
 			var idToSso = await _ProxyAuthentication.SyncUserEmailAndGetSso(mentionersList);
 
 			foreach (var src in data.SourceMentions)

@@ -12,7 +12,6 @@ using zalledor.Middleware;
 using zalledor.Utils;
 using zalledor.Services;
 using zalledor.Services.Interfaces;
-using zalledor.Utils.Web;
 using ValdeRo.Model.NH;
 using ValdeRo.Model.NH.Expo;
 using ValdeRo.Model.NH.Expo.Typings;
@@ -24,6 +23,7 @@ using Microsoft.AspNetCore.Mvc;
 using Newtonsoft.Json;
 using NHibernate;
 using Action = ValdeRo.Shared.Models.Expo.Action;
+using FileType = ValdeRo.Model.NH.FileType;
 using ResponseObject = ValdeRo.Shared.Models.ResponseObject;
 using UpdatePlatformRequest = ValdeRo.Shared.Models.Expo.UpdatePlatformRequest;
 
@@ -600,7 +600,7 @@ namespace zalledor.Controllers
 				var mentionedUserIds = mentionedUsers.Select(mentionedUser => mentionedUser.Id).ToList();
 
 				await _FeedService.CreateEditDeleteShortcut(session,
-					ShortcutItem.ShortcutAction.Updated,
+					ShortcutItem.ShortcutAction.Edit,
 					shortcutKey,
 					currentUser,
 					mentionedUserIds,
@@ -692,10 +692,9 @@ namespace zalledor.Controllers
 
 			if (request.platform.Device != DeviceType.Custom &&
 				request.platform.Device != DeviceType.Web &&
-				request.platform.Device != DeviceType.Mobile &&
-				PlatformInfo.DeviceSettings[request.platform.Device].dimensions != null)
+				PlatformInfo.DeviceSettings[request.platform.Device].Dims != null)
 			{
-				request.platform.Settings.Dimensions = PlatformInfo.DeviceSettings[request.platform.Device].dimensions.Value;
+				request.platform.Settings.Dimensions = PlatformInfo.DeviceSettings[request.platform.Device].Dims.Value;
 			}
 
 			request.platform.ApplyTo(project);
@@ -825,7 +824,7 @@ namespace zalledor.Controllers
 				var mentionedUserIds = mentionedUsers.Select(mentionedUser => mentionedUser.Id).ToList();
 
 				await _FeedService.CreateEditDeleteShortcut(session,
-					ShortcutItem.ShortcutAction.Updated,
+					ShortcutItem.ShortcutAction.Edit,
 					shortcutKey,
 					currentUser,
 					mentionedUserIds,
@@ -1526,7 +1525,7 @@ namespace zalledor.Controllers
 			session.GetCurrentTransaction().Commit();
 			session.BeginTransaction();
 
-			var device = request.Platform ?? DeviceType.Mobile;
+			var device = request.Platform ?? DeviceType.Custom;
 			var height = request.Height;
 			var width = request.Width;
 			var orientation = height > width || height == 0 && width == 0 ? Orientation.Portrait : Orientation.Landscape;

@@ -114,7 +114,7 @@ namespace zalledor.Controllers
             
             // For team file types, only entries whose repository has no RpVersion are kept. A
             // missing repository also counts as having no RpVersion.
-            if (types != null && (types.Contains(FileType.RpTeam) || types.Contains(FileType.Team)))
+            if (types != null && (types.Contains(FileType.TeamRp) || types.Contains(FileType.TeamLib)))
             {
                 predicateFunc = (FilesystemNode entry) =>
                 {
@@ -244,7 +244,7 @@ namespace zalledor.Controllers
                 }
                 else if (org.CurrentUserAccessLevel == ValdeRo.Model.NH.User.UserType.Viewer)
                 {
-                    var defaultWorkspaces = workspacesForOrg.Where(fs => fs.DefaultMappingType == FilesystemDefaultMappingType.DefaultProjects);
+                    var defaultWorkspaces = workspacesForOrg.Where(fs => fs.DefaultMappingType == FilesystemDefaultMappingType.Organization);
                     organizationWithWorkspace.Workspaces = GetUserTree(userFsState, filterFunc, defaultWorkspaces) as TreeNodeWorkspaceJs;
                 }
 
@@ -279,7 +279,7 @@ namespace zalledor.Controllers
 
             // Older RP clients asking for exactly RpTeam plus Quaratia get only prototypes below
             // RP10. Entries without a resource directory version are kept.
-            if (HttpContext.IsRpBelow10Request() && types?.Length == 2 && types.Contains(FileType.RpTeam) && types.Contains(FileType.Quaratia))
+            if (HttpContext.IsRpBelow10Request() && types?.Length == 2 && types.Contains(FileType.TeamRp) && types.Contains(FileType.Prototype))
             {
                 predicateFunc = (FilesystemNode entry) =>
                 {
@@ -331,11 +331,10 @@ namespace zalledor.Controllers
             if (filesystem == null)
                 return Json(result);
 
-            // deep is false, so only top-level entries of the library workspace are listed.
-            var allFilesystems = FilesystemNode.GetFilesForFilesystem(filesystem, deep: false, session);
+            var allFilesystems = FilesystemNode.GetFilesForFilesystem(filesystem, false, session);
 
-            var entries = allFilesystems.Where(entry => entry.TargetShortcut.Type == FileType.Quaratia
-                                                     || entry.TargetShortcut.Type == FileType.RpTeam);
+            var entries = allFilesystems.Where(entry => entry.TargetShortcut.Type == FileType.Prototype
+                                                     || entry.TargetShortcut.Type == FileType.TeamRp);
             foreach (var entry in entries)
             {
                 var lib = new CloudLibraryJs
@@ -360,7 +359,7 @@ namespace zalledor.Controllers
         [IgnoreCorsGate]
         public async Task<ActionResult> QuaratiaGetUserTeamTreeAll(IFormCollection form)
         {
-            var types = new[] { FileType.Team, FileType.RpTeam };
+            var types = new[] { FileType.TeamLib, FileType.TeamRp };
             Predicate<FilesystemNode> predicateFunc =
                 (FilesystemNode entry) =>
                 {
@@ -382,7 +381,7 @@ namespace zalledor.Controllers
         [IgnoreCorsGate]
         public async Task<ActionResult> QuaratiaGetUserTeamTreeForVersion(IFormCollection form, string version)
         {
-            var types = new[] { FileType.Team, FileType.RpTeam };
+            var types = new[] { FileType.TeamLib, FileType.TeamRp };
             // Only the major version is compared. For example, "9.1" matches team files whose
             // repository version is "9.0". Entries with no RpVersion are excluded.
             var rpVersion = new ValdeRo.Config.Utils.AxVersion(version);

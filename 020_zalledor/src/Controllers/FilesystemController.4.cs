@@ -346,7 +346,7 @@ namespace zalledor.Controllers
             Filesystem filesystem,
             SharedFilesystemMapping currSharedFsMapping,
             bool isMobileApp = false,
-            WorkspaceViewFilter workspaceViewFilter = WorkspaceViewFilter.AllFilter,
+            WorkspaceViewFilter workspaceViewFilter = WorkspaceViewFilter.All,
             Guid[] assigneeFilter = null)
         {
 
@@ -435,7 +435,7 @@ namespace zalledor.Controllers
             }
 
             // Personal workspaces are not returned by this endpoint.
-            if (filesystem.Type == FilesystemType.Personal)
+            if (filesystem.IsDefault())
             {
                 return Json(ResponseObject.Fail);
             }
@@ -504,7 +504,7 @@ namespace zalledor.Controllers
             {
                 // The new document is created as a markdown file owned by the current user and
                 // attached to the root.
-                var opts = new CreateShortcutKeyOptions(currentUser, writeFsRoot, ValdeRo.Model.NH.FileType.Markdown);
+                var opts = new CreateShortcutKeyOptions(currentUser, writeFsRoot, ValdeRo.Model.NH.FileType.Document);
                 var csk = await _ShortcutKeyService.Create(opts);
                 shortcutKey = csk.ShortcutKey;
             }

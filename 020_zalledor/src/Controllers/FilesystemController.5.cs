@@ -13,14 +13,10 @@ using Quaratia.Atlassian.Connect;
 using NHibernate;
 using NHibernate.Criterion;
 using NHibernate.SqlCommand;
-using ValdeRo.Shared.Exceptions;
-using ValdeRo.Config.Utilities;
-using ValdeRo.Shared.Utilities.Files;
 using MessagePack;
 using Microsoft.AspNetCore.Http.Features;
 using Microsoft.AspNetCore.StaticFiles;
 using DateTime = System.DateTime;
-using ValdeRo.Model.Auth;
 
 namespace zalledor.Controllers;
 
@@ -273,7 +269,7 @@ public partial class FilesystemController : BaseController
     public static List<FolderNavItemJs> GetFolderPath(FilesystemNode fsNode, User currentUser, ISession session)
     {
         var filesystem = fsNode.Filesystem;
-        var ancestors = fsNode.GetAncestors(session);
+        var ancestors = FilesystemNode.GetAncestors(fsNode, session);
         // GetAncestors is expected to return root first; fsNode is appended so the list ends with
         // the node itself and First() is the root.
         ancestors.Add(fsNode);
@@ -355,7 +351,7 @@ public partial class FilesystemController : BaseController
     [AllowReadOnlyMode]
     [LicenseCheck]
     public async Task<ActionResult> GetFilesystemNodeContents(User currentUser, string? folderId, FilesystemNode? fsNode,
-        SharedFilesystemMapping? currSharedFsMapping, WorkspaceViewFilter workspaceViewFilter = WorkspaceViewFilter.AllFiles, Guid[]? assigneeFilter = null)
+        SharedFilesystemMapping? currSharedFsMapping, WorkspaceViewFilter workspaceViewFilter = WorkspaceViewFilter.All, Guid[]? assigneeFilter = null)
     {
         // Unlike GetFolderContents, this returns a plain failure with no redirect.
         if (fsNode is null || fsNode.DeletedOn is not null)
@@ -421,7 +417,7 @@ public partial class FilesystemController : BaseController
                 if (existingInvite.Accepted is null)
                 {
                     // If the invite was requested or resent, accept it and show confirmation screen.
-                    await _FilesystemService.InviteRespond(currentUser, filesystem, existingInvite, isAccepted: true);
+                    await _FilesystemService.InviteRespond(currentUser, filesystem, existingInvite, accept: true);
 
                     var existingInviteResponse = new RequestInviteResponse
                     {

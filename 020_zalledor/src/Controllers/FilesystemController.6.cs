@@ -133,7 +133,7 @@ namespace zalledor.Controllers
             bool isTargetNewCloudPlusFilesystem = (destination.Filesystem.SubInstanceId != filesystem.SubInstanceId && destination.Filesystem.SubInstanceId != Guid.Empty);
             if (isTargetNewCloudPlusFilesystem)
             {
-                var targetOrg = SubInstance.GetSubInstanceByGuid(destination.Filesystem.SubInstanceId, session, includeHidden: false);
+                var targetOrg = SubInstance.GetSubInstanceByGuid(destination.Filesystem.SubInstanceId, session);
                 var projectCount = CloudPlusUtilities.GetCloudPlusProjectCount(nodes, session);
                 var operation = new MoveCloudPlusItemsOperation
                 {
@@ -146,16 +146,16 @@ namespace zalledor.Controllers
 
                 if (!newCloudPlusProductTypeAuthorizationResult.Succeeded)
                 {
-                    var targetSubInstance = SubInstance.GetSubInstanceByGuid(destination.Filesystem.SubInstanceId, session, includeHidden: false);
+                    var targetSubInstance = SubInstance.GetSubInstanceByGuid(destination.Filesystem.SubInstanceId, session);
 
-                    RpErrorTypes errorType = RpErrorTypes.AuthorizationMissingCloudPlusDocumentPermission;
+                    RpErrorTypes errorType = RpErrorTypes.CloudPlusRequired;
                     var payloadData = new CloudPlusCountChangeErrorPayload()
                     {
                         OrganizationId = targetSubInstance.Id.ToString(),
                         OrganizationName = targetSubInstance.DisplayName,
                         FilesystemName = destination.Filesystem.Name,
-                        FileType = FileType.CloudPlusProject,
-                        RequestType = CloudPlusCountChangeRequestType.MoveFilesystemItemsTo
+                        FileType = FileType.Document,
+                        RequestType = CloudPlusCountChangeRequestType.Move
                     };
                     var cloudPlusDocumentPermissionErrorResponse = AuthorizationResponseObject.Fail(errorType, payloadData);
 
@@ -184,7 +184,7 @@ namespace zalledor.Controllers
                 }
             }
             // With no location given, items go after the reference node.
-            var insertLocation = request.InsertLocation ?? InsertLocation.After;
+            var insertLocation = request.InsertLocation ?? InsertLocation.End;
 
             // Distinct drops a node reached twice, for example as both a folder and a shortcut
             // entry, so it is moved only once.
@@ -399,18 +399,18 @@ namespace zalledor.Controllers
             var session = _DbSessionManager.Current();
 
             // Archived workspaces are never suggested.
-            var allFilesystemsToJoin = Filesystem.GetFilesystemsToJoin(currentUser, session, new GetFilesystemOptions(includeFolders : false, includeUsers: false, organizationId: organization.Id))
+            var allFilesystemsToJoin = Filesystem.GetFilesystemsToJoin(currentUser, session, new GetFilesystemOptions(organizationId: organization.Id))
                                                  .Where(x => !x.IsArchived)
                                                  .ToList();
             var allFilesystemsIds = allFilesystemsToJoin.Select(x => x.Id).ToList();
 
             var startDate = DateTime.UtcNow - timespan;
-            var latestEvents = await _FeedService.GetEventsForFilesystem(allFilesystemsToJoin, startDate: startDate);
+            var latestEvents = await _FeedService.GetEventsForFilesystem(allFilesystemsToJoin, greaterThanDate: startDate);
             var fsActivitiesDict = latestEvents
                 .GroupBy(g => g.FilesystemId)
                 .ToDictionary(g => g.Key, g => g.Count());
 
-            var preCalculation = await _FilesystemService.GetFilesystemsPreCalculatedState(allFilesystemsToJoin, session, includeRootFolder: false);
+            var preCalculation = await _FilesystemService.GetFilesystemsPreCalculatedState(allFilesystemsToJoin, session);
             var fsMembersDict = new Dictionary<Guid, int>();
             // If no pre-calculated state comes back, every member count stays 0 and the ordering
             // rests on activity alone.
@@ -490,14 +490,13 @@ namespace zalledor.Controllers
         }
 
         /// <summary>
-        /// True only for prototype content: the node must point at a shortcut that is neither an
-        /// online type nor a landing page.
+        /// True only for prototype content: the node must point at a shortcut that is not an
+        /// online type.
         /// </summary>
         private static bool NodeIsValidContent(FilesystemNode entry)
         {
             return entry.TargetShortcut != null
-                   && !ShortcutFunctions.Online(entry.TargetShortcut.Type)
-                   && entry.TargetShortcut.Type != FileType.Landing;
+                   && !ShortcutFunctions.Online(entry.TargetShortcut.Type);
         }
     }
 }

@@ -338,7 +338,7 @@ namespace zalledor.Controllers
 
             // Workspaces on a sub-instance host start invite-only, and all others start as
             // sign-in.
-            var defaultMappingType = HostUrlFunctions.IsSubInstance(HttpContext) ? FilesystemDefaultMappingType.InviteOnly: FilesystemDefaultMappingType.SignIn;
+            var defaultMappingType = HostUrlFunctions.IsSubInstance(HttpContext) ? FilesystemDefaultMappingType.None: FilesystemDefaultMappingType.Organization;
 
             var result = await _FilesystemService.CreateFilesystem(
                 currentUser, 
@@ -348,7 +348,7 @@ namespace zalledor.Controllers
 
             // The workspace is already created at this point, so a shortcut or icon failure below
             // returns an error even though the workspace stays.
-            var createShortcutKeyResult = await _ShortcutKeyService.Create(new CreateShortcutKeyOptions(currentUser, result.FilesystemFolder, FileType.Workspace));
+            var createShortcutKeyResult = await _ShortcutKeyService.Create(new CreateShortcutKeyOptions(currentUser, result.FilesystemFolder, FileType.Filesystem));
 
             if (!createShortcutKeyResult.Success)
             {
@@ -625,7 +625,7 @@ namespace zalledor.Controllers
 
             // Invite-only is allowed only on sub-instance hosts, the same rule that picks the
             // starting access in CreateFilesystemInternal.
-            if(!HostUrlFunctions.IsSubInstance(HttpContext) && newMappingType == FilesystemDefaultMappingType.InviteOnly)
+            if(!HostUrlFunctions.IsSubInstance(HttpContext) && newMappingType == FilesystemDefaultMappingType.None)
             {
                 return Json(ResponseObject.FailWithMessage("Cannot set general access to Invite-only."));
             }

@@ -202,7 +202,7 @@ public class IconController : BaseController
         if (shortcutKey == null)
         {
             var createShortcutKeyResult = await _ShortcutKeyService.Create(
-                new CreateShortcutKeyOptions(currentUser, rootNode, FileType.Project));
+                new CreateShortcutKeyOptions(currentUser, rootNode, FileType.Filesystem));
 
             if (!createShortcutKeyResult.Success)
             {
@@ -262,7 +262,7 @@ public class IconController : BaseController
         if (shortcutKey == null)
         {
             var createShortcutKeyResult = await _ShortcutKeyService.Create(
-                new CreateShortcutKeyOptions(currentUser, rootNode, FileType.Project));
+                new CreateShortcutKeyOptions(currentUser, rootNode, FileType.Filesystem));
 
             if (!createShortcutKeyResult.Success)
             {
@@ -410,7 +410,7 @@ public class IconController : BaseController
             var user = filesystem.User;
 
             var createShortcutKeyResult = await _ShortcutKeyService.Create(
-                new CreateShortcutKeyOptions(user, rootNode, FileType.Project));
+                new CreateShortcutKeyOptions(user, rootNode, FileType.Filesystem));
 
             if (!createShortcutKeyResult.Success)
             {

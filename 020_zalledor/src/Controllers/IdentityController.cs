@@ -398,7 +398,7 @@ namespace zalledor.Controllers
                         // The request kind must be read before Response is overwritten, because
                         // the marker value lives in Response.
                         var isAppRequest = cached.Response == SAML_REQUEST_FROM_APP;
-                        var rpResponse = new RpResponseObject(false, RpErrorTypes.NotSuccessful);
+                        var rpResponse = new RpResponseObject(false, RpErrorTypes.ValdeRoError);
                         cached.Response = JsonFunctions.Serialize(rpResponse);
 
                         // An app entry is deleted. An RP entry is kept so CheckRpSamlLogin can

@@ -174,7 +174,7 @@ namespace zalledor.Controllers
                 }
 
                 Guid? userGuid = string.IsNullOrEmpty(userId) ? (Guid?)null : Guid.Parse(userId);
-                var user = userGuid == null ? null : User.GetUserByGuid(userGuid.Value, session);
+                var user = userGuid == null ? null : ValdeRo.Model.NH.User.GetUserByGuid(userGuid.Value, session);
 
                 var issuePlainText = isRichText ? ConvertToPlainTextFromRichText(description) : description;
                 var issueRichText = isRichText ? description : null;
@@ -333,7 +333,7 @@ namespace zalledor.Controllers
                 var issue = Issue.GetFromIssueCode(issueCode, session);
 
                 Guid? userGuid = string.IsNullOrEmpty(userId) ? null : Guid.Parse(userId);
-                var user = userGuid.HasValue ? User.GetUserByGuid(userGuid.Value, session) : null;
+                var user = userGuid.HasValue ? ValdeRo.Model.NH.User.GetUserByGuid(userGuid.Value, session) : null;
 
                 if (issue is null || issue.DeletedOn is not null || !BelongsToShortcut(issue, shortcutKey))
                 {
@@ -573,7 +573,7 @@ namespace zalledor.Controllers
                 if (result != null) { return result; }
 
                 Guid? userGuid = string.IsNullOrEmpty(userId) ? (Guid?)null : Guid.Parse(userId);
-                var user = userGuid.HasValue ? User.GetUserByGuid(userGuid.Value, session) : null;
+                var user = userGuid.HasValue ? ValdeRo.Model.NH.User.GetUserByGuid(userGuid.Value, session) : null;
 
                 // X. Track change history for deletion restore (one per issue)
                 var changeLogEntry = new IssueChangeLog(IssueChangeLog.IssueOperation.Delete, issue);
@@ -704,7 +704,7 @@ namespace zalledor.Controllers
                 if (result != null) { return result; }
 
                 Guid? userGuid = string.IsNullOrEmpty(userId) ? (Guid?)null : Guid.Parse(userId);
-                var user = userGuid.HasValue ? User.GetUserByGuid(userGuid.Value, session) : null;
+                var user = userGuid.HasValue ? ValdeRo.Model.NH.User.GetUserByGuid(userGuid.Value, session) : null;
                 var changeLogEntry = new IssueCommentChangeLog(IssueCommentChangeLog.CommentOperation.Delete, comment);
 
                 // Remove attachments associated with this issue comment
@@ -826,14 +826,14 @@ namespace zalledor.Controllers
 
                 // Build list of user ids from the issue comment creators (if any and if user was deleted) and the person editing the issue
                 Guid? userGuid = string.IsNullOrEmpty(userId) ? null : Guid.Parse(userId);
-                var currentUser = userGuid.HasValue ? User.GetUserByGuid(userGuid.Value, session) : null;
+                var currentUser = userGuid.HasValue ? ValdeRo.Model.NH.User.GetUserByGuid(userGuid.Value, session) : null;
                 var uniqueUserIds = new HashSet<Guid>();
                 if (userGuid.HasValue)
                 {
                     uniqueUserIds.Add(userGuid.Value);
                 }
                 uniqueUserIds.UnionWith(issueCommentsForIssue.Select(i => i.UserId).Where(id => id.HasValue).Select(id => id.Value));
-                var uniqueUsers = User.GetUsersByGuid(uniqueUserIds.ToList(), session, true);
+                var uniqueUsers = ValdeRo.Model.NH.User.GetUsersByGuid(uniqueUserIds.ToList(), session, true);
 
                 result = validator(new[]
                 {
@@ -1034,7 +1034,7 @@ namespace zalledor.Controllers
                 var currentUserIdCompat = await GetUserId();
                 if (currentUserIdCompat.HasValue)
                 {
-                    currentUser = User.GetUserByGuid(currentUserIdCompat.Value, session);
+                    currentUser = ValdeRo.Model.NH.User.GetUserByGuid(currentUserIdCompat.Value, session);
                 }
             }
 
@@ -1084,7 +1084,7 @@ namespace zalledor.Controllers
                 var currentUserIdCompat = await GetUserId();
                 if (currentUserIdCompat.HasValue)
                 {
-                    currentUser = User.GetUserByGuid(currentUserIdCompat.Value, session);
+                    currentUser = ValdeRo.Model.NH.User.GetUserByGuid(currentUserIdCompat.Value, session);
                 }
             }
 
@@ -1126,7 +1126,7 @@ namespace zalledor.Controllers
                 var currentUserIdCompat = await GetUserId();
                 if (currentUserIdCompat.HasValue)
                 {
-                    currentUser = User.GetUserByGuid(currentUserIdCompat.Value, session);
+                    currentUser = ValdeRo.Model.NH.User.GetUserByGuid(currentUserIdCompat.Value, session);
                 }
             }
 
@@ -1248,7 +1248,7 @@ namespace zalledor.Controllers
                 var originalCommentText = comment.IsRichText ? comment.CommentTextRichText : comment.CommentText;
 
                 Guid? userGuid = string.IsNullOrEmpty(userId) ? (Guid?)null : Guid.Parse(userId);
-                var user = userGuid.HasValue ? User.GetUserByGuid(userGuid.Value, session) : null;
+                var user = userGuid.HasValue ? ValdeRo.Model.NH.User.GetUserByGuid(userGuid.Value, session) : null;
 
                 result = GetValidator()(new[]
                 {
@@ -1566,7 +1566,7 @@ namespace zalledor.Controllers
             {
                 var visitorCommentators = Notification.GetVisitorSubscriptionsByShortcut(shortcutKey, session);
                 var visitorCommentatorIds = visitorCommentators.Select(g => g.SubscriberId).ToList();
-                var visitorCommentatorsUsers = User.GetUsersByGuid(visitorCommentatorIds, session, false).Select(user =>
+                var visitorCommentatorsUsers = ValdeRo.Model.NH.User.GetUsersByGuid(visitorCommentatorIds, session, false).Select(user =>
                     new UserSuggest() { User = user, Invited = false, JoinedFilesystem = false }).ToList();
                 usersToSuggest = usersToSuggest.Union(visitorCommentatorsUsers).ToList();
             }
@@ -2003,7 +2003,7 @@ namespace zalledor.Controllers
             }
 
             var session = _DbSessionManager.Current();
-            var visitorUser = User.GetUserByGuid(visitorUserId.Value, session);
+            var visitorUser = ValdeRo.Model.NH.User.GetUserByGuid(visitorUserId.Value, session);
             var visitorSso = await _ProxyAuthentication.SyncUserEmailAndGetSso(visitorUser);
 
             if (visitorSso is null)
@@ -2137,7 +2137,7 @@ namespace zalledor.Controllers
 
                 // Build list of user ids from issue creator and the issue comment creators (if any and if user was deleted)
                 Guid? userGuid = string.IsNullOrEmpty(userId) ? (Guid?)null : Guid.Parse(userId);
-                var user = userGuid.HasValue ? User.GetUserByGuid(userGuid.Value, session) : null;
+                var user = userGuid.HasValue ? ValdeRo.Model.NH.User.GetUserByGuid(userGuid.Value, session) : null;
 
                 var uniqueUserIds = new HashSet<Guid>();
                 if (issue.UserId.HasValue)
@@ -2145,7 +2145,7 @@ namespace zalledor.Controllers
                     uniqueUserIds.Add(issue.UserId.Value);
                 }
                 uniqueUserIds.UnionWith(issueCommentsForIssue.Select(i => i.UserId).Where(id => id.HasValue).Select(id => id.Value));
-                var uniqueUsers = User.GetUsersByGuid(uniqueUserIds.ToList(), session, true);
+                var uniqueUsers = ValdeRo.Model.NH.User.GetUsersByGuid(uniqueUserIds.ToList(), session, true);
                 var idToSso = await _ProxyAuthentication.SyncUserEmailAndGetSso(uniqueUsers, true);
 
                 // Update issue
@@ -2226,7 +2226,7 @@ namespace zalledor.Controllers
                 var mentionedUsers = GetMentionedUsers(issues, issueCommentsForAllIssues);
                 uniqueUserIds.UnionWith(mentionedUsers);
 
-                var users = User.GetUsersByGuid(uniqueUserIds.ToList(), session, true);
+                var users = ValdeRo.Model.NH.User.GetUsersByGuid(uniqueUserIds.ToList(), session, true);
 
                 var idToSso = await _ProxyAuthentication.SyncUserEmailAndGetSso(users, true);
 
@@ -2256,7 +2256,7 @@ namespace zalledor.Controllers
                 var userId = await GetUserId();
                 if (userId.HasValue)
                 {
-                    var user = User.GetUserByGuid(userId.Value, session);
+                    var user = ValdeRo.Model.NH.User.GetUserByGuid(userId.Value, session);
                     if (user is not null)
                     {
                         await SetIssueUserReadAndMentionStates(issuesJs, user, shortcutKey, session);
@@ -2336,7 +2336,7 @@ namespace zalledor.Controllers
 
                 if (hasChanges && userGuid.HasValue)
                 {
-                    var user = User.GetUserByGuid(userGuid.Value, session);
+                    var user = ValdeRo.Model.NH.User.GetUserByGuid(userGuid.Value, session);
 
                     if (user is not null)
                     {
@@ -2383,7 +2383,7 @@ namespace zalledor.Controllers
 
                 var session = _DbSessionManager.Current();
                 Guid? userGuid = string.IsNullOrEmpty(userId) ? (Guid?)null : Guid.Parse(userId);
-                var user = userGuid.HasValue ? User.GetUserByGuid(userGuid.Value, session) : null;
+                var user = userGuid.HasValue ? ValdeRo.Model.NH.User.GetUserByGuid(userGuid.Value, session) : null;
                 var profile = user is not null ? await _ProxyAuthentication.SyncUserEmailAndGetSso(user)   : null;
 
                 if (profile is null)
@@ -2434,7 +2434,7 @@ namespace zalledor.Controllers
                     var mentionedUsers = GetMentionedUsers(issues, issueCommentsForAllIssues);
                     uniqueUserIds.UnionWith(mentionedUsers);
 
-                    var users = User.GetUsersByGuid(uniqueUserIds.ToList(), session, true);
+                    var users = ValdeRo.Model.NH.User.GetUsersByGuid(uniqueUserIds.ToList(), session, true);
                     var idToSso = await _ProxyAuthentication.SyncUserEmailAndGetSso(users, true);
 
                     // Build an ILookup so that the nested LINQ below that is looking for the comments per issue
@@ -2449,7 +2449,7 @@ namespace zalledor.Controllers
 
                     if (userId.HasValue)
                     {
-                        var user = User.GetUserByGuid(userId.Value, session);
+                        var user = ValdeRo.Model.NH.User.GetUserByGuid(userId.Value, session);
                         if (user is not null)
                         {
                             await SetIssueUserReadAndMentionStates(issuesJs, user, shortcutKey, session);
@@ -2569,7 +2569,7 @@ namespace zalledor.Controllers
                     uniqueUserIds.UnionWith(mentionedUsers);
 
                     var session = _DbSessionManager.Current();
-                    var users = User.GetUsersByGuid(uniqueUserIds.ToList(), session, true);
+                    var users = ValdeRo.Model.NH.User.GetUsersByGuid(uniqueUserIds.ToList(), session, true);
                     var idToSso = await _ProxyAuthentication.SyncUserEmailAndGetSso(users, true);
                     var (issueScreenshots, commentScreenshots) = GetScreenshotLookups(issue, comments, session);
 
@@ -2676,7 +2676,7 @@ namespace zalledor.Controllers
             var pages = await _PrototypeService.GetPages(packageInfo.ShortcutKey);
             var page = pages.FirstOrDefault(a => packageInfo.PackageId.Equals(a.OriginalId));
 
-            var users = issue.UserId.HasValue ? User.GetUsersByGuid(uniqueUserIds.ToList(), session, true) : null;
+            var users = issue.UserId.HasValue ? ValdeRo.Model.NH.User.GetUsersByGuid(uniqueUserIds.ToList(), session, true) : null;
             var idToSso = issue.UserId.HasValue ? await _ProxyAuthentication.SyncUserEmailAndGetSso(users, true) : null;
             var (issueScreenshots, commentScreenshots) = GetScreenshotLookups(issue, comments, session);
             var issueJs = GetJsonObjectForIssue(issue, comments, issueScreenshots[issue.Id], commentScreenshots, null, page);

@@ -459,7 +459,7 @@ namespace zalledor.Controllers
                         using (HostUrlFunctions.UseCloudContext(HttpContext)) {
                             // Cloud accounts are created inside the cloud context, so the user is
                             // created for the cloud rather than for the current sub instance.
-                            var getOrCreateQuaratiaUserResponse = await _UserActions.GetOrCreateQuaratiaUser(acbUser.Email.ToLowerInvariant(), false, true, SsoId.QuaratiaCloud, false, true);
+                            var getOrCreateQuaratiaUserResponse = await _UserActions.GetOrCreateQuaratiaUser(acbUser.Email.ToLowerInvariant(), false, true, SsoId.Quaratia, false, true);
 
                             userInSub = getOrCreateQuaratiaUserResponse != null ? NhUser.GetUserByGuid(getOrCreateQuaratiaUserResponse.userId, session) : null;
                             // We need to map the target user to the public user too, if the user changes their password, the migrate page will need to map CSV user id <-> ACB user id for the remap
@@ -544,10 +544,10 @@ namespace zalledor.Controllers
                 };
                 var moveCloudPlusItemsResult = await _AuthorizationService.AuthorizeAsync(HttpContext.User, moveCloudPlusItemsOperation, "MoveFilesystemItemsOperation.Move");
                 if (!moveCloudPlusItemsResult.Succeeded) {
-                    return Json(AuthorizationResponseObject.Fail(RpErrorTypes.CloudPlusCountLimits, new CloudPlusCountChangeErrorPayload {
+                    return Json(AuthorizationResponseObject.Fail(RpErrorTypes.CloudPlusRequired, new CloudPlusCountChangeErrorPayload {
                         OrganizationId = organization.Id.ToString(),
                         OrganizationName = organization.DisplayName,
-                        FileType = FileType.Workspace,
+                        FileType = FileType.Filesystem,
                         RequestType = CloudPlusCountChangeRequestType.Move
                     }));
                 }
@@ -736,7 +736,7 @@ namespace zalledor.Controllers
 
 
                     // Migrate issue info.
-                    var allIssues = Issue.GetIssuesByShortcut(shortcutKey, session, 0, 1000, Issue.SortByColumn.IssueLinkTitle, false, true).ToList();
+                    var allIssues = Issue.GetIssuesByShortcut(shortcutKey, session, 0, 1000, Issue.SortByColumn.CreatedOn, false, true).ToList();
                     var goodBatch = allIssues.Count != 0;
                     var startingRecord = 1000;
                     
@@ -761,7 +761,7 @@ namespace zalledor.Controllers
                         // users referenced on later pages would never be mapped and their ids
                         // would be left unchanged.
                         if (allIssues.Count == 1000) {
-                            allIssues = Issue.GetIssuesByShortcut(shortcutKey, session, startingRecord, 1000, Issue.SortByColumn.IssueLinkTitle, false, true).ToList();
+                            allIssues = Issue.GetIssuesByShortcut(shortcutKey, session, startingRecord, 1000, Issue.SortByColumn.CreatedOn, false, true).ToList();
                             startingRecord += 1000;
                             goodBatch = allIssues.Count != 0;
                         } else {
@@ -791,7 +791,7 @@ namespace zalledor.Controllers
                         // Publish notes are only handled when there is no repository. The first
                         // call uses the default paging, and later pages are taken 100 at a time
                         // from offset 100. A page shorter than 100 stops the loop.
-                        var publishNotes = PublishNote.GetPaginatedPublishNotes(session, shortcutKey).ToList();
+                        var publishNotes = PublishNote.GetPaginatedPublishNotes(session, shortcutKey, 0, 100, PublishNote.SortByColumn.CreatedOn, false).ToList();
                         goodBatch = publishNotes.Count != 0;
                         var batch = 100;
                         while (goodBatch) {
@@ -801,7 +801,7 @@ namespace zalledor.Controllers
                                 }
                             }
                             if (publishNotes.Count == 100) {
-                                publishNotes = PublishNote.GetPaginatedPublishNotes(session, shortcutKey, batch, 100).ToList();
+                                publishNotes = PublishNote.GetPaginatedPublishNotes(session, shortcutKey, batch, 100, PublishNote.SortByColumn.CreatedOn, false).ToList();
                                 batch += 100;
                                 goodBatch = publishNotes.Count != 0;
                             } else {
@@ -816,7 +816,7 @@ namespace zalledor.Controllers
                 // The cloud sub instance is stored as a null column. Any other target stores its
                 // own id.
                 fs.SubInstanceIdColumn = newSubInstanceId == SubInstance.AXSHARE_SUBINSTANCE_ID ? null : newSubInstanceId;
-                fs.DefaultMappingType = newOwner.IsSubInstanceUser ? FilesystemDefaultMappingType.Organization : FilesystemDefaultMappingType.User;
+                fs.DefaultMappingType = newOwner.IsSubInstanceUser ? FilesystemDefaultMappingType.Organization : FilesystemDefaultMappingType.None;
 
                 // Each workspace is committed on its own, and a new transaction is opened for the
                 // next one. A failure later on leaves the workspaces already moved in place. This
@@ -840,7 +840,7 @@ namespace zalledor.Controllers
                 var allFilesInFilesystem = FilesystemNode.GetFilesForFilesystem(filesystem, true, session);
                 foreach (var file in allFilesInFilesystem) {
                     var shortcutKey = file.TargetShortcut;
-                    var allIssues = Issue.GetIssuesByShortcut(shortcutKey, session, 0, 1000, Issue.SortByColumn.IssueLinkTitle, false, true).ToList();
+                    var allIssues = Issue.GetIssuesByShortcut(shortcutKey, session, 0, 1000, Issue.SortByColumn.CreatedOn, false, true).ToList();
                     var goodBatch = allIssues.Count != 0;
                     var startingRecord = 1000;
 
@@ -858,7 +858,7 @@ namespace zalledor.Controllers
                             }
                         }
                         if (allIssues.Count == 1000) {
-                            allIssues = Issue.GetIssuesByShortcut(shortcutKey, session, startingRecord, 1000, Issue.SortByColumn.IssueLinkTitle, false, true).ToList();
+                            allIssues = Issue.GetIssuesByShortcut(shortcutKey, session, startingRecord, 1000, Issue.SortByColumn.CreatedOn, false, true).ToList();
                             startingRecord += 1000;
                             goodBatch = allIssues.Count != 0;
                         } else {

@@ -188,11 +188,11 @@ namespace zalledor.Controllers {
                 try {
                     string targetName = "";
                     switch ((Notification.EntryType)targetType) {
-                        case Notification.EntryType.Project:
+                        case Notification.EntryType.Filesystem:
                             var wp = Filesystem.GetFilesystemByGuid(targetId.GetValueOrDefault(), session);
                             targetName = wp.Name ?? Filesystem.DEFAULT_WORKSPACE_NAME;
                             break;
-                        case Notification.EntryType.File:
+                        case Notification.EntryType.Shortcut:
                             var file = ShortcutKey.GetFromId(targetId.GetValueOrDefault(), session);
                             targetName = file.Name;
                             break;
@@ -277,7 +277,7 @@ namespace zalledor.Controllers {
             var method = slackHookUrl != null ? Notification.NotificationMethod.Slack : msTeamsUrl != null ? Notification.NotificationMethod.MsTeams : Notification.NotificationMethod.Email;
             // Only email supports the Daily rate. This repeats the check in the public
             // AddSubscription, because SlackRegisterUser reaches this method directly.
-            if (method != Notification.NotificationMethod.Email && subscriptionRate == Notification.SubscriptionRate.Daily) {
+            if (method != Notification.NotificationMethod.Email && subscriptionRate == Notification.SubscriptionRate.Digest) {
                 return Json(new ResponseObject() { success = false, message = "Daily notifications not supported for Slack or Microsoft Teams." });
             }
 
@@ -312,10 +312,10 @@ namespace zalledor.Controllers {
                 string projName = null;
                 ShortcutKey shortcut = null;
                 switch (targetType) {
-                    case Notification.EntryType.Project:
+                    case Notification.EntryType.Filesystem:
                         wsName = Filesystem.GetFilesystemByGuid(targetId.GetValueOrDefault(), session).DisplayName;
                         break;
-                    case Notification.EntryType.File:
+                    case Notification.EntryType.Shortcut:
                         var userFs = HostUrlFunctions.GetSubInstanceGuid(HttpContext);
                         var filesystemEntries = FilesystemNode.GetFilesForUser(currentUser, userFs, true, false, session);
                         // This throws if the same shortcut appears more than once in the user's
@@ -362,7 +362,7 @@ namespace zalledor.Controllers {
             if (entryType != Notification.EntryType.All) {
                 Filesystem fs = null;
                 try {
-                    if (entryType == Notification.EntryType.File) {
+                    if (entryType == Notification.EntryType.Shortcut) {
                         var file = ShortcutKey.GetFromId(targetIdGuid.Value, session);
                         var fsFile = FilesystemNode.GetFromTargetShortcut(file, session);
                         fs = fsFile.Filesystem;
@@ -400,7 +400,7 @@ namespace zalledor.Controllers {
             if (entryType == Notification.EntryType.All) {
                 targetIdGuid = null;
             }
-            else if (entryType == Notification.EntryType.File) {
+            else if (entryType == Notification.EntryType.Shortcut) {
                 var shortcut = ShortcutKey.GetFromShortcut(targetId, session);
                 if (shortcut == null) {
                     return Json(new ResponseObject() { success = false, message = "Invalid shortcut provided." });
@@ -413,7 +413,7 @@ namespace zalledor.Controllers {
                 targetIdGuid = Guid.Parse(targetId);
             }
 
-            if ((isSlack || isMsTeams) && subRate == Notification.SubscriptionRate.Daily) {
+            if ((isSlack || isMsTeams) && subRate == Notification.SubscriptionRate.Digest) {
                 return Json(new ResponseObject() { success = false, message = "Daily notifications not supported for Slack or Microsoft Teams." });
             }
 
@@ -494,12 +494,12 @@ namespace zalledor.Controllers {
             if (newTargetType1 == Notification.EntryType.All) {
                 newTargetGuid = null;
             }
-            else if (newTargetType1 == Notification.EntryType.File) {
-                var shortcut = ShortcutKey.GetFromShortcut(newTargetId, session);
-                if (shortcut == null) {
+            else if (newTargetType1 == Notification.EntryType.Shortcut) {
+                var newTargetShortcut = ShortcutKey.GetFromShortcut(newTargetId, session);
+                if (newTargetShortcut == null) {
                     return Json(new ResponseObject() { success = false, message = "Invalid shortcut provided." });
                 }
-                newTargetGuid = shortcut.Id;
+                newTargetGuid = newTargetShortcut.Id;
             }
             else {
                 newTargetGuid = Guid.Parse(newTargetId);
@@ -511,7 +511,7 @@ namespace zalledor.Controllers {
                 return Json(new ResponseObject() { success = false, message = "Notification already exists." });
             }
 
-            if (!isEmail && newSubRate1 == Notification.SubscriptionRate.Daily) {
+            if (!isEmail && newSubRate1 == Notification.SubscriptionRate.Digest) {
                 return Json(new ResponseObject() { success = false, message = "Daily notifications not supported for Slack or Microsoft Teams." });
             }
 
@@ -535,13 +535,13 @@ namespace zalledor.Controllers {
             string projName = null;
             ShortcutKey shortcut = null;
             switch (newTargetType1) {
-                case Notification.EntryType.Project:
+                case Notification.EntryType.Filesystem:
                     // Unlike AddSubscription, a Project target here also sets Name to the
                     // workspace name.
                     targetName = Filesystem.GetFilesystemByGuid(newTargetGuid.GetValueOrDefault(), session).DisplayName;
                     wsName = targetName;
                     break;
-                case Notification.EntryType.File:
+                case Notification.EntryType.Shortcut:
                     var userFs = HostUrlFunctions.GetSubInstanceGuid(HttpContext);
                     var filesystemEntries = FilesystemNode.GetFilesForUser(currentUser, userFs, true, false, session);
                     var fsNode = filesystemEntries.SingleOrDefault(entry => newTargetGuid == entry.TargetShortcut.Id);
@@ -595,7 +595,7 @@ namespace zalledor.Controllers {
             var filesystemEntries = FilesystemNode.GetFilesForUser(currentUser, userFs, true, false, session);
             var list = new List<NotificationJs>();
             foreach (var notification in notifications) {
-                if (notification.TargetType == Notification.EntryType.File) {
+                if (notification.TargetType == Notification.EntryType.Shortcut) {
                     // This throws if the shortcut appears more than once in the file list.
                     var entry = filesystemEntries.SingleOrDefault(entry => notification.TargetId == entry.TargetShortcut.Id);
                     if (entry == null) {
@@ -612,7 +612,7 @@ namespace zalledor.Controllers {
                         ProjectName = entry.TargetShortcut.Name,
                         WorkspaceName = wsName,
                         TargetId = entry.TargetShortcut.Id,
-                        TargetType = Notification.EntryType.File,
+                        TargetType = Notification.EntryType.Shortcut,
                         ShortcutType = entry.TargetShortcut.Type,
                         ShortcutKey = entry.TargetShortcut.Shortcut,
                         Method = notification.GetNotificationMethod(),
@@ -624,7 +624,7 @@ namespace zalledor.Controllers {
                     };
                     list.Add(dto);
                 }
-                else if (notification.TargetType == Notification.EntryType.Project) {
+                else if (notification.TargetType == Notification.EntryType.Filesystem) {
                     //for legacy subscribed to entire projects
                     var ws = Filesystem.GetFilesystemByGuid(notification.TargetId.GetValueOrDefault(), session);
                     var dto = new NotificationJs() {
@@ -632,7 +632,7 @@ namespace zalledor.Controllers {
                         Name = ws.DisplayName,
                         WorkspaceName = ws.DisplayName,
                         TargetId = ws.Id,
-                        TargetType = Notification.EntryType.Project,
+                        TargetType = Notification.EntryType.Filesystem,
                         Method = notification.GetNotificationMethod(),
                         SlackChannel = notification.SlackChannel,
                         SubRate = notification.SubscriptionType,
@@ -690,7 +690,7 @@ namespace zalledor.Controllers {
                     Name = file.Name,
                     ProjectName = file.Name,
                     TargetId = file.Id,
-                    TargetType = Notification.EntryType.File,
+                    TargetType = Notification.EntryType.Shortcut,
                     ShortcutType = file.Type,
                     ShortcutKey = file.Shortcut,
                     Method = notification.GetNotificationMethod(),
@@ -793,7 +793,7 @@ namespace zalledor.Controllers {
                 string projectName = null;
                 string wsName = null;
                 switch (muteItem.TargetType) {
-                    case NotificationMuteItem.ItemType.Project:
+                    case NotificationMuteItem.ItemType.Page:
                         var ws = fsState.AllFilesystems.SingleOrDefault(fsEntry => fsEntry.Id == targetId);
                         if (ws == null) {
                             skip = true;
@@ -802,7 +802,7 @@ namespace zalledor.Controllers {
                             wsName = ws.Name ?? Filesystem.DEFAULT_WORKSPACE_NAME;
                         }
                         break;
-                    case NotificationMuteItem.ItemType.File:
+                    case NotificationMuteItem.ItemType.Project:
                         var entry = filesystemEntries.SingleOrDefault(entry => targetId == entry.TargetShortcut.Id);
                         if (entry == null) {
                             skip = true;
@@ -845,7 +845,7 @@ namespace zalledor.Controllers {
 
             Guid? targetIdGuid = null;
             if (!string.IsNullOrEmpty(targetId)) {
-                if (targetType == NotificationMuteItem.ItemType.File) {
+                if (targetType == NotificationMuteItem.ItemType.Project) {
                     if (Guid.TryParse(targetId, out var targetIdGuidV)) {
                         targetIdGuid = targetIdGuidV;
                     }
@@ -880,10 +880,10 @@ namespace zalledor.Controllers {
             // Pending events for the muted file or workspace are deactivated so they are not sent
             // later. A null target deactivates nothing.
             if (targetIdGuid.HasValue) {
-                if (targetType == NotificationMuteItem.ItemType.File) {
+                if (targetType == NotificationMuteItem.ItemType.Project) {
                     NotificationEventToUser.DeactivateByUserAndShortcut(currentUser, targetIdGuid.Value, session);
                 }
-                else if (targetType == NotificationMuteItem.ItemType.Project) {
+                else if (targetType == NotificationMuteItem.ItemType.Page) {
                     NotificationEventToUser.DeactivateByUserAndFilesystem(currentUser, targetIdGuid.Value, session);
                 }
             }
@@ -891,13 +891,13 @@ namespace zalledor.Controllers {
             string projectName = null;
             string wsName = null;
             switch (targetType) {
-                case NotificationMuteItem.ItemType.Project:
+                case NotificationMuteItem.ItemType.Page:
                     // This uses Name, not DisplayName, so the value can be null for unnamed
                     // workspaces. GetNotificationMuteItems falls back to DEFAULT_WORKSPACE_NAME in
                     // that case.
                     wsName = Filesystem.GetFilesystemByGuid(targetIdGuid.GetValueOrDefault(), session).Name;                    
                     break;
-                case NotificationMuteItem.ItemType.File:
+                case NotificationMuteItem.ItemType.Project:
                     var userFs = HostUrlFunctions.GetSubInstanceGuid(HttpContext);
                     var filesystemEntries = FilesystemNode.GetFilesForUser(currentUser, userFs, true, false, session);
                     var entry = filesystemEntries.SingleOrDefault(entry => targetIdGuid == entry.TargetShortcut.Id);

@@ -85,8 +85,8 @@ namespace zalledor.Controllers
 			
 			var firstFsResult = await _FilesystemService.CreateFilesystem(currentUser, Filesystem.FIRST_WORKSPACE_NAME, organization.Id,
 				new CreateFilesystemOptions(
-					onlyOtherUsersGetAdminMappings: false,
-					fsDefaultMappingType: FilesystemDefaultMappingType.AdminMappingForSuperAdmins
+					viewerOnly: false,
+					defaultMappingType: FilesystemDefaultMappingType.AdminOnly
 				));
 
 			var organizationFsResult = await _FilesystemService.CreateOrganizationFilesystem(organization, currentUser);
@@ -94,7 +94,7 @@ namespace zalledor.Controllers
 			var createShortcutResult = await _ShortcutKeyService.Create(new CreateShortcutKeyOptions(
 				user: currentUser,
 				folder: organizationFsResult.FilesystemFolder,
-				type: FileType.Organization
+				shortcutType: FileType.Organization
 				));
 
 			if (!createShortcutResult.Success)

@@ -6,7 +6,6 @@ using ValdeRo.Config;
 using ValdeRo.Model.NH;
 using ValdeRo.Shared.Models;
 using zalledor.Authentication;
-using zalledor.Model.Views;
 using zalledor.Services;
 using zalledor.Services.Interfaces;
 using zalledor.Utils;

@@ -96,7 +96,7 @@ namespace zalledor.Controllers
 		{
 			var session = _DbSessionManager.Current();
 			User.UserQuaratiaRpRole userRpRole = user.GetQuaratiaRpRole(fs.SubInstanceId);
-			bool isViewer = userRpRole == User.UserQuaratiaRpRole.rgViewer;
+			bool isViewer = userRpRole == ValdeRo.Model.NH.User.UserQuaratiaRpRole.rgViewer;
 			if (user.IsSubInstanceUser && isViewer)
 			{
 				return Json(new
@@ -111,10 +111,10 @@ namespace zalledor.Controllers
 			{
 				if (!fs.IsDefault())
 				{
-					if (User.IsAdminType(userType))
+					if (ValdeRo.Model.NH.User.IsAdminType(userType))
 						return null;
 					if (!fs.IsArchived && fs.DefaultMappingType != FilesystemDefaultMappingType.None &&
-						userType == User.UserType.rgFreeUser)
+						userType == ValdeRo.Model.NH.User.UserType.rgFreeUser)
 						return null;
 				}
 
@@ -132,9 +132,9 @@ namespace zalledor.Controllers
 				}
 			}
 
-			if (userType == User.UserType.rgEnterpriseUser)
+			if (userType == ValdeRo.Model.NH.User.UserType.rgEnterpriseUser)
 			{
-				if (userRpRole == User.UserQuaratiaRpRole.rgPublisher &&
+				if (userRpRole == ValdeRo.Model.NH.User.UserQuaratiaRpRole.rgPublisher &&
 					fs.IsDefault())
 				{
 					return Json(new

@@ -1,5 +1,4 @@
 using System.Web;
-using ValdeRo.Model.DAO;
 using zalledor.Authentication;
 using zalledor.Utils;
 using Microsoft.AspNetCore.Mvc;

@@ -43,7 +43,7 @@ namespace zalledor.Controllers
         [AllowReadOnlyMode]
         public async Task<ActionResult> GetHistory(string shortcut, ShortcutKey shortcutKey, int startingResult = 0, int resultsPerPage = 0, int sortByColumnNum = 0, bool sortDescending = true, int beforeRevision = 0, DateTime? untilTime = null) {
             // A missing or nonexistent shortcut fails with no message.
-            if (shortcutKey == null || shortcutKey.GetState() == ShortcutKey.ShortcutState.NonExistent) {
+            if (shortcutKey == null || shortcutKey.GetState() == ShortcutKey.ShortcutState.NotFound) {
                 return Json(ResponseObject.Fail);
             }
 
@@ -99,7 +99,7 @@ namespace zalledor.Controllers
 
                         Changeset changeset = null;
                         // A changeset that is missing or cannot be parsed leaves changeset null.
-                        revision.Changeset?.TryParse(out changeset);
+                        ChangesetExtensions.TryParse(revision.Changeset, out changeset);
 
                         int? oldMajorVersion = null;
                         if (revision.NewMajorVersion.HasValue)
@@ -189,7 +189,7 @@ namespace zalledor.Controllers
         private async Task<Dictionary<Guid, SsoResponse>> GetRevisionsUsers(IEnumerable<Revision> revisions, ISession session)
         {
             var userIds = revisions.Select(x => x.User.Id).Distinct().ToList();
-            var users = User.GetUsersByGuid(userIds, session);
+            var users = ValdeRo.Model.NH.User.GetUsersByGuid(userIds, session);
 
             // update user emails
             var ssos = await _ProxyAuthentication.SyncUserEmailAndGetSso(users);
@@ -215,7 +215,7 @@ namespace zalledor.Controllers
                 }
             }
 
-            var users = User.GetUsersByGuid(userIds.ToList(), session);
+            var users = ValdeRo.Model.NH.User.GetUsersByGuid(userIds.ToList(), session);
 
             // update user emails
             var ssos = await _ProxyAuthentication.SyncUserEmailAndGetSso(users);
@@ -240,14 +240,14 @@ namespace zalledor.Controllers
                 });
             }
 
-            if (shortcutKey == null || shortcutKey.GetState() == ShortcutKey.ShortcutState.NonExistent) {
+            if (shortcutKey == null || shortcutKey.GetState() == ShortcutKey.ShortcutState.NotFound) {
                 return Json(ResponseObject.Fail);
             }
 
             var session = _DbSessionManager.Current();
 
             // must be published prototype i.e native shortcut
-            if (shortcutKey.GetState() != ShortcutKey.ShortcutState.NativeShortcut) {
+            if (shortcutKey.GetState() != ShortcutKey.ShortcutState.Ready) {
                 return Json(new ResponseObject {
                     success = false,
                     message = "Shortcut is not valid."
@@ -335,7 +335,7 @@ namespace zalledor.Controllers
                 });
             }
 
-            if (shortcutKey == null || shortcutKey.GetState() == ShortcutKey.ShortcutState.NonExistent) {
+            if (shortcutKey == null || shortcutKey.GetState() == ShortcutKey.ShortcutState.NotFound) {
                 return Json(ResponseObject.Fail);
             }
 
@@ -356,7 +356,7 @@ namespace zalledor.Controllers
             // Enum.Parse ignores case here, and an unknown location name throws.
             var enumPluginLocation = (Plugin.PluginLocation)Enum.Parse(typeof(Plugin.PluginLocation), pluginLocation, true);
 
-            if (enumPluginLocation == Plugin.PluginLocation.HeaderLabeledElement && string.IsNullOrEmpty(elementLabel)) {
+            if (enumPluginLocation == Plugin.PluginLocation.Element && string.IsNullOrEmpty(elementLabel)) {
                 return Json(new ResponseObject {
                     success = false,
                     message = "Please provide an element label."
@@ -404,7 +404,7 @@ namespace zalledor.Controllers
             var plugin = new Plugin();
             plugin.Location = enumPluginLocation;
             plugin.Content = pluginContent;
-            if (enumPluginLocation == Plugin.PluginLocation.HeaderLabeledElement) {
+            if (enumPluginLocation == Plugin.PluginLocation.Element) {
                 // The label is kept only for the labelled-element location and is stored trimmed.
                 plugin.LocationElementLabel = elementLabel.Trim();
             }
@@ -443,7 +443,7 @@ namespace zalledor.Controllers
                 });
             }
 
-            if (shortcutKey == null || shortcutKey.GetState() == ShortcutKey.ShortcutState.NonExistent) {
+            if (shortcutKey == null || shortcutKey.GetState() == ShortcutKey.ShortcutState.NotFound) {
                 return Json(ResponseObject.Fail);
             }
 
@@ -469,7 +469,7 @@ namespace zalledor.Controllers
 
             if (!string.IsNullOrEmpty(pluginLocation)) {
                 var requestedLocation = (Plugin.PluginLocation)Enum.Parse(typeof(Plugin.PluginLocation), pluginLocation, true);
-                if (requestedLocation == Plugin.PluginLocation.HeaderLabeledElement && string.IsNullOrEmpty(elementLabel)) {
+                if (requestedLocation == Plugin.PluginLocation.Element && string.IsNullOrEmpty(elementLabel)) {
                     return Json(new ResponseObject {
                         success = false,
                         message = "Please provide an element label."
@@ -478,7 +478,7 @@ namespace zalledor.Controllers
 
                 // A label is kept only for the labelled-element location; any other location
                 // clears it.
-                elementLabel = requestedLocation == Plugin.PluginLocation.HeaderLabeledElement ? elementLabel.Trim() : null;
+                elementLabel = requestedLocation == Plugin.PluginLocation.Element ? elementLabel.Trim() : null;
             }
 
             if (pluginPriority <= 0) {
@@ -600,7 +600,7 @@ namespace zalledor.Controllers
                 });
             }
 
-            if (shortcutKey == null || shortcutKey.GetState() == ShortcutKey.ShortcutState.NonExistent) {
+            if (shortcutKey == null || shortcutKey.GetState() == ShortcutKey.ShortcutState.NotFound) {
                 return Json(ResponseObject.Fail);
             }
 
@@ -698,7 +698,7 @@ namespace zalledor.Controllers
                 });
             }
 
-            if (shortcutKey == null || shortcutKey.GetState() == ShortcutKey.ShortcutState.NonExistent) {
+            if (shortcutKey == null || shortcutKey.GetState() == ShortcutKey.ShortcutState.NotFound) {
                 return Json(ResponseObject.Fail);
             }
 
@@ -754,14 +754,14 @@ namespace zalledor.Controllers
         [Authentication(AuthenticationRole.User)]
         [AllowReadOnlyMode]
         public ActionResult GetRedirects(string shortcut, ShortcutKey shortcutKey) {
-            if (shortcutKey == null || shortcutKey.GetState() == ShortcutKey.ShortcutState.NonExistent) {
+            if (shortcutKey == null || shortcutKey.GetState() == ShortcutKey.ShortcutState.NotFound) {
                 return Json(ResponseObject.Fail);
             }
 
             var session = _DbSessionManager.Current();
 
             // must be published prototype i.e native shortcut
-            if (shortcutKey.GetState() != ShortcutKey.ShortcutState.NativeShortcut) {
+            if (shortcutKey.GetState() != ShortcutKey.ShortcutState.Ready) {
                 return Json(new ResponseObject {
                     success = false,
                     message = "Shortcut is not valid."
@@ -778,7 +778,7 @@ namespace zalledor.Controllers
                 }
             }
 
-            var redirects = Redirect.GetRedirectsForShortcut(shortcutKey, session);
+            var redirects = ValdeRo.Model.NH.Redirect.GetRedirectsForShortcut(shortcutKey, session);
 
             var redirectsJs = new List<RedirectJs>();
             foreach (var redirect in redirects) {
@@ -874,7 +874,7 @@ namespace zalledor.Controllers
                     }
 
                     // A bare absolute domain is a complete target for a plain redirect.
-                    if (redirectType == RedirectType.Redirect) {
+                    if (redirectType == RedirectType.HttpRedirect) {
                         return null;
                     }
 
@@ -890,7 +890,7 @@ namespace zalledor.Controllers
             // A plain redirect may carry a query or fragment; only the part before it is
             // validated. Other types reject them.
             if (toPath.Contains("#") || toPath.Contains('?')) {
-                if (redirectType == RedirectType.Redirect) {
+                if (redirectType == RedirectType.HttpRedirect) {
                     toPath = toPath.Split('#', '?')[0];
                 }
                 else {
@@ -908,7 +908,7 @@ namespace zalledor.Controllers
                 return "'Redirect To' path is invalid.";
             }
 
-            if (redirectType == RedirectType.Redirect) {
+            if (redirectType == RedirectType.HttpRedirect) {
                 if (!Regex.IsMatch(toPath, "^(([a-z0-9]-|[a-z0-9_])*[a-z0-9_]+/)*(((([a-z0-9_]-|[a-z0-9_])*[a-z0-9_]+)(\\.[a-z]+)?)|\\*)?$") || (toPath == "*" && !toPathAbsolute)) {
                     return "'Redirect To' path is invalid.";
                 }
@@ -929,7 +929,7 @@ namespace zalledor.Controllers
                     return "Content Mapping 'Redirect To' path cannot be wildcard if 'Incoming URL' isn't a wildcard path.";
                 }
             }
-            else if (redirectType == RedirectType.Redirect) {
+            else if (redirectType == RedirectType.HttpRedirect) {
                 if (!fromWildcard && toPath.EndsWith("*")) {
                     return "Redirect 'To' path cannot be wildcard if 'Incoming URL' isn't a wildcard path.";
                 }
@@ -944,7 +944,7 @@ namespace zalledor.Controllers
         [HttpPostAttribute]
         [Authentication(AuthenticationRole.User)]
         public ActionResult AddRedirect(string shortcut, ShortcutKey shortcutKey, string fromPath, string toPath) {
-            if (shortcutKey == null || shortcutKey.GetState() == ShortcutKey.ShortcutState.NonExistent) {
+            if (shortcutKey == null || shortcutKey.GetState() == ShortcutKey.ShortcutState.NotFound) {
                 return Json(ResponseObject.Fail);
             }
 
@@ -960,7 +960,7 @@ namespace zalledor.Controllers
             fromPath = fromPath.Trim().ToLowerInvariant();
             toPath = toPath.Trim();
 
-            var pathError = CheckPaths(fromPath, toPath, RedirectType.Redirect);
+            var pathError = CheckPaths(fromPath, toPath, RedirectType.HttpRedirect);
             if (!string.IsNullOrEmpty(pathError)) {
                 return Json(new ResponseObject {
                     success = false,
@@ -971,7 +971,7 @@ namespace zalledor.Controllers
             var session = _DbSessionManager.Current();
 
             // Only one redirect may exist per incoming path within a shortcut.
-            if (Redirect.GetReadOnlyRedirectForPath(shortcutKey, fromPath, session) != null) {
+            if (ValdeRo.Model.NH.Redirect.GetReadOnlyRedirectForPath(shortcutKey, fromPath, session) != null) {
                 return Json(new ResponseObject {
                     success = false,
                     message = "Redirect already exists for this path."
@@ -982,7 +982,7 @@ namespace zalledor.Controllers
             redirect.Shortcut = shortcutKey;
             redirect.From = fromPath;
             redirect.To = toPath;
-            redirect.Type = RedirectType.Redirect;
+            redirect.Type = RedirectType.HttpRedirect;
 
             session.Save(redirect);
 
@@ -1005,13 +1005,13 @@ namespace zalledor.Controllers
         [HttpPostAttribute]
         [Authentication(AuthenticationRole.User)]
         public ActionResult EditRedirect(User currentUser, string shortcut, ShortcutKey shortcutKey, string redirectId, string fromPath, string toPath) {
-            if (shortcutKey == null || shortcutKey.GetState() == ShortcutKey.ShortcutState.NonExistent) {
+            if (shortcutKey == null || shortcutKey.GetState() == ShortcutKey.ShortcutState.NotFound) {
                 return Json(ResponseObject.Fail);
             }
 
             var session = _DbSessionManager.Current();
 
-            var redirect = Redirect.GetRedirectByGuid(Guid.Parse(redirectId), session);
+            var redirect = ValdeRo.Model.NH.Redirect.GetRedirectByGuid(Guid.Parse(redirectId), session);
             // The redirect must belong to this shortcut, or the edit is refused.
             if (redirect == null || redirect.Shortcut != shortcutKey) {
                 return Json(new ResponseObject {
@@ -1047,7 +1047,7 @@ namespace zalledor.Controllers
                 }
                 // A duplicate is checked only when the incoming path changed; otherwise the
                 // redirect would find itself.
-                if (pathHasChanged && (Redirect.GetReadOnlyRedirectForPath(redirect.Shortcut, fromPath, session) != null)) {
+                if (pathHasChanged && (ValdeRo.Model.NH.Redirect.GetReadOnlyRedirectForPath(redirect.Shortcut, fromPath, session) != null)) {
                     return Json(new ResponseObject {
                         success = false,
                         message = "Redirect already exists for this path."
@@ -1078,13 +1078,13 @@ namespace zalledor.Controllers
         [HttpPostAttribute]
         [Authentication(AuthenticationRole.User)]
         public ActionResult DeleteRedirect(User currentUser, string shortcut, ShortcutKey shortcutKey, string redirectId) {
-            if (shortcutKey == null || shortcutKey.GetState() == ShortcutKey.ShortcutState.NonExistent) {
+            if (shortcutKey == null || shortcutKey.GetState() == ShortcutKey.ShortcutState.NotFound) {
                 return Json(ResponseObject.Fail);
             }
 
             var session = _DbSessionManager.Current();
 
-            var redirect = Redirect.GetRedirectByGuid(Guid.Parse(redirectId), session);
+            var redirect = ValdeRo.Model.NH.Redirect.GetRedirectByGuid(Guid.Parse(redirectId), session);
             // The redirect must belong to this shortcut, or the delete is refused.
             if (redirect == null || redirect.Shortcut != shortcutKey) {
                 return Json(new ResponseObject {
@@ -1111,14 +1111,14 @@ namespace zalledor.Controllers
         [Authentication(AuthenticationRole.User)]
         [AllowReadOnlyMode]
         public ActionResult GetSeoInfo(User currentUser, string shortcut, ShortcutKey shortcutKey) {
-            if (shortcutKey == null || shortcutKey.GetState() == ShortcutKey.ShortcutState.NonExistent) {
+            if (shortcutKey == null || shortcutKey.GetState() == ShortcutKey.ShortcutState.NotFound) {
                 return Json(ResponseObject.Fail);
             }
 
             var session = _DbSessionManager.Current();
 
             // must be published prototype i.e native shortcut
-            if (shortcutKey.GetState() != ShortcutKey.ShortcutState.NativeShortcut) {
+            if (shortcutKey.GetState() != ShortcutKey.ShortcutState.Ready) {
                 return Json(new ResponseObject {
                     success = false,
                     message = "Shortcut is not valid."
@@ -1209,7 +1209,7 @@ namespace zalledor.Controllers
         [HttpPostAttribute]
         [Authentication(AuthenticationRole.User)]
         public ActionResult EditSeoInfo(User currentUser, string shortcut, ShortcutKey shortcutKey, string[] pageInfoIds, string[] pageInfoTitles, string[] pageInfoUrls, string[] pageInfoDescriptions) {
-            if (shortcutKey == null || shortcutKey.GetState() == ShortcutKey.ShortcutState.NonExistent) {
+            if (shortcutKey == null || shortcutKey.GetState() == ShortcutKey.ShortcutState.NotFound) {
                 return Json(ResponseObject.Fail);
             }
 
@@ -1351,7 +1351,7 @@ namespace zalledor.Controllers
         [HttpPostAttribute]
         [Authentication(AuthenticationRole.User)]
         public ActionResult SetRootPage(User currentUser, string shortcut, ShortcutKey shortcutKey, string rootPage, bool clearRoot = false) {
-            if (shortcutKey == null || shortcutKey.GetState() == ShortcutKey.ShortcutState.NonExistent) {
+            if (shortcutKey == null || shortcutKey.GetState() == ShortcutKey.ShortcutState.NotFound) {
                 return Json(ResponseObject.Fail);
             }
 
@@ -1416,7 +1416,7 @@ namespace zalledor.Controllers
         [HttpPostAttribute]
         [Authentication(AuthenticationRole.User)]
         public ActionResult Set404Page(User currentUser, string shortcut, ShortcutKey shortcutKey, string notFoundPage, bool clear404 = false) {
-            if (shortcutKey == null || shortcutKey.GetState() == ShortcutKey.ShortcutState.NonExistent) {
+            if (shortcutKey == null || shortcutKey.GetState() == ShortcutKey.ShortcutState.NotFound) {
                 return Json(ResponseObject.Fail);
             }
 
@@ -1481,7 +1481,7 @@ namespace zalledor.Controllers
         [Authentication(AuthenticationRole.User)]
         public ActionResult AllowOndemand(User currentUser, string shortcut, ShortcutKey shortcutKey, bool allow)
         {
-            if (shortcutKey == null || shortcutKey.GetState() == ShortcutKey.ShortcutState.NonExistent)
+            if (shortcutKey == null || shortcutKey.GetState() == ShortcutKey.ShortcutState.NotFound)
             {
                 return Json(ResponseObject.Fail);
             }

@@ -234,13 +234,13 @@ namespace zalledor.Controllers
             var filesystemJsList = new List<FilesystemJs>();
             if (templatesFs != null)
             {
-                var templateFilesystemJs = FilesystemService.GetObjectForFilesystem(currentUser, templatesFs, FilesystemsPreCalculatedState.Empty);
+                var templateFilesystemJs = FilesystemService.GetObjectForFilesystem(currentUser, templatesFs, FilesystemsPreCalculatedState.Empty, null);
                 filesystemJsList.Add(templateFilesystemJs);
             }
 
             if (librariesFs != null)
             {
-                var librariesFilesystemJs = FilesystemService.GetObjectForFilesystem(currentUser, librariesFs, FilesystemsPreCalculatedState.Empty);
+                var librariesFilesystemJs = FilesystemService.GetObjectForFilesystem(currentUser, librariesFs, FilesystemsPreCalculatedState.Empty, null);
                 filesystemJsList.Add(librariesFilesystemJs);
             }
 
@@ -341,7 +341,7 @@ namespace zalledor.Controllers
             var session = _DbSessionManager.Current();
             // The answer only tells whether the count is greater than zero; the count itself is
             // not returned.
-            int numOfLibraryFiles = FilesystemNode.GetNumberOfLibrariesForSubInstance(organization, session);
+            int numOfLibraryFiles = FilesystemNode.GetNumberOfLibrariesForSubInstance(organization, session, false);
             return Json(new ResponseObject<bool> { success = true, data = numOfLibraryFiles > 0 });
         }
 

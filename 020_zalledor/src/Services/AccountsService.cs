@@ -1,3 +1,4 @@
+using ValdeRo.Model.NH;
 using System.Diagnostics.CodeAnalysis;
 
 namespace zalledor.Services;

@@ -299,7 +299,7 @@ public class AnalyticsService(ILogger<AnalyticsBackgroundService> logger, Channe
         });
     }
 
-    public async Task McpToolCalled(User user, ShortcutParameter shortcut, string toolName, Guid? objectId, Guid? nodeId)
+    public async Task McpToolCalled(User user, ShortcutParameter shortcut, string toolName, Guid? objectId = null, Guid? nodeId = null)
     {
         await TrackEvent(user, "MCP tool called", new()
         {

@@ -1045,9 +1045,13 @@ public class FilesystemService(
 	}
 
 	public async Task<IReadOnlyList<InvitationJs>> GetUserOpenInvitations(User currentUser, NHibernate.ISession session,
-		bool syncOwnersAndSendersProfile = false)
+		bool syncOwnersAndSendersProfile = false, bool filesystemShouldExist = false)
 	{
 		var openMappings = SharedFilesystemMapping.GetOpenUserSharedFilesystems(currentUser, session);
+		if (filesystemShouldExist)
+		{
+			openMappings = openMappings.Where(m => m.Filesystem != null && m.Filesystem.DeletedOn == null).ToList();
+		}
 		var sharedUsers = openMappings.Select(x => x.Filesystem.User)
 			.Concat(openMappings.Select(x => x.Sender));
 		var sso = new Dictionary<Guid, SsoResponse>();

@@ -25,14 +25,14 @@ namespace zalledor.Services
         /// Check and set are not atomic: two callers missing the same key at once both run
         /// getFunction, and the last Set wins.
         /// </summary>
-        public T  GetSet<T>(string key, Func<T> getFunction, TimeSpan? duration = null)
+        public T  GetSet<T>(string cacheKey, Func<T> getFunction, TimeSpan? absoluteExpirationRelativeToNow = null)
         {
-            if (!_Cache.TryGetValue(key, out T existingValue))
+            if (!_Cache.TryGetValue(cacheKey, out T existingValue))
             {
                 T value = getFunction();
                 // A null duration means no absolute expiry, so the entry stays until evicted or
                 // cleared. A null result is cached too and is returned as a hit afterwards.
-                _Cache.Set(key, value, new MemoryCacheEntryOptions { AbsoluteExpirationRelativeToNow = duration });
+                _Cache.Set(cacheKey, value, new MemoryCacheEntryOptions { AbsoluteExpirationRelativeToNow = absoluteExpirationRelativeToNow });
                 return value;
             }
 

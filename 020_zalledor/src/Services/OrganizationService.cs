@@ -120,7 +120,7 @@ namespace zalledor.Services
             return organizations;
         }
 
-        public async Task<IReadOnlyList<OrganizationJs>> GetUserOrganizations(User currentUser, CancellationToken cancellationToken)
+        public async Task<IReadOnlyList<OrganizationJs>> GetUserOrganizations(User currentUser, CancellationToken cancellationToken = default)
         {
             var session = _DbSessionManager.Current();
 

@@ -73,7 +73,7 @@ public class PortalClient : IPortalClient
             subcode = subscriptionCode,
             domain = subInstance.DomainPrefix,
             email = subInstance.Id.ToString(),
-            is_org = subInstance.Type == SubInstance.SubInstanceType.Master
+            is_org = subInstance.Type == SubInstance.SubInstanceType.Cloud
         };
         
         var payload = JsonSerializer.Serialize(body);

@@ -1,6 +1,7 @@
 using System.Globalization;
 using System.Net.Http.Json;
 using ValdeRo.Config;
+using zalledor.Utils;
 
 namespace zalledor.Services;
 

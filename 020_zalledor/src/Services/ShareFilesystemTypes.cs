@@ -66,7 +66,7 @@ public class ShareFilesystemResult : FilesystemActionResult {
 
 public class CreateFilesystemOptions(
     bool viewerOnly = false,
-    FilesystemDefaultMappingType defaultMappingType = FilesystemDefaultMappingType.NotDefault) {
+    FilesystemDefaultMappingType defaultMappingType = FilesystemDefaultMappingType.None) {
 
     /// <summary>
     /// Fixed after construction; only the constructor sets these.

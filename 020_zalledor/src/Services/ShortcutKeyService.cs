@@ -178,7 +178,7 @@ public class ShortcutKeyService(
 
         await _AnalyticsService.FileCreated(user, shortcutKey);
 
-        // For shared-asset filesystems, a SharedLibrary counts as a library and every other shared
+        // For shared-asset filesystems, a Library filesystem counts as a library and every other shared
         // type counts as a template.
         if (fileNode.Filesystem.IsSharedAssetFilesystem())
         {

@@ -1,10 +1,7 @@
 using ValdeRo.Config;
 using ValdeRo.Shared.Models;
 using ValdeRo.Utils;
-using AxShare.Vite;
 using zalledor.Models;
-using zalledor.Models.System;
-using zalledor.OAuth;
 using JWT.Exceptions;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Filters;

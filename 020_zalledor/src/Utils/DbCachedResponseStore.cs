@@ -1,4 +1,3 @@
-using AxShare.Data;
 using ValdeRo.Model.NH;
 using ValdeRo.Model.NH.Caching;
 using ValdeRo.Config;

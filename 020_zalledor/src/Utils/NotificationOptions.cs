@@ -1,17 +1,11 @@
 using System;
 using System.Collections.Generic;
 using ValdeRo.Config;
-using AxShare.Helpers;
 using ValdeRo.Model.NH;
-using ValdeRo.Model.NH.ExtensionClasses;
 using ValdeRo.Shared.Models;
-using ValdeRo.Shared.Utils.Exceptions;
 using zalledor.Services;
-using Quaratia.Cloud.Mailer;
 using Quaratia.Cloud.Mailer.Templates;
 using zalledor.Utils;
-using zalledor.ViewModels.ProjectsAndFolders;
-using ValdeRo.Shared.Enums;
 using NHibernate;
 using MentionsResult = zalledor.Services.MentionsResult;
 using Newtonsoft.Json;
@@ -104,6 +98,17 @@ namespace zalledor.Utils
         /// <summary>
         /// Carries the mention and visitor lists made by MentionsService into the notification.
         /// </summary>
+        public MentionsResult MentionsResult { get; set; }
+    }
+
+    public class DiskoMentionNotificationOptions : NotificationOptions
+    {
+        public Guid SourceId { get; set; }
+
+        public Quaratia.Cloud.Mailer.Templates.DiskoMentionType MentionType { get; set; }
+
+        public string MentionerName { get; set; }
+
         public MentionsResult MentionsResult { get; set; }
     }
 }

@@ -21,7 +21,7 @@ namespace zalledor.Utils
         {
             var data = new DataModel<NewUserWorkspaceInviteLinkModel>()
             {
-                Action = DataActions.InviteUserToWorkspaceFromText,
+                Action = DataActions.NewUserWorkspaceInvite,
                 ActionId = Guid.NewGuid(),
                 CreatedOn = DateTime.UtcNow,
                 SubInstanceId = subInstanceId,
@@ -40,7 +40,7 @@ namespace zalledor.Utils
             // is enforced when it is read back.
             return DataProtectionHelpers.Protect(
                 unprotectedContent,
-                AxShare.Constants.AxConstants.GetDataContentPurpose,
+                ValdeRo.Constants.AxConstants.GetDataContentPurpose,
                 TimeSpan.FromDays(1),
                 provider);
         }
@@ -58,7 +58,7 @@ namespace zalledor.Utils
         {
             var data = new DataModel<NewUserOrganizationInvitationLinkModel>()
             {
-                Action = DataActions.InviteUserToOrganizationFromText,
+                Action = DataActions.NewUserOrganizationInvitation,
                 ActionId = Guid.NewGuid(),
                 CreatedOn = DateTime.UtcNow,
                 SubInstanceId = httpContextSubInstanceId,
@@ -74,7 +74,7 @@ namespace zalledor.Utils
 
             return DataProtectionHelpers.Protect(
                  unprotectedContent,
-                 AxShare.Constants.AxConstants.GetDataContentPurpose,
+                 ValdeRo.Constants.AxConstants.GetDataContentPurpose,
                  TimeSpan.FromDays(1),
                  provider);
         }

@@ -1,7 +1,6 @@
 using ValdeRo.Config;
 using ValdeRo.Model.NH;
 using ValdeRo.Utility;
-using ValdeRo.Utility.Extensions;
 using Microsoft.AspNetCore.Mvc;
 using System.Collections.Concurrent;
 using System.Text;
@@ -86,7 +85,7 @@ public class ZipCreator
 
     public string GetPublicUrl(DateTime expireTime)
     {
-        return AxStorage.GetFileUrl(AxConfig.Current.S3CacheBucket, ZipOutputFile, expireTime);
+        return AxStorage.GetFileUrl(AxConfig.Current.S3CacheBucket, ZipOutputFile, expireTime, ContentDisposition.Inline);
     }
 
     public async Task CreateZipAsync(bool allowExternalGenerator = true)
@@ -302,7 +301,7 @@ public class ZipCreator
         {
             (stream, _) =
                 await AxStorage.DownloadFileToStreamAsync(AxConfig.Current!.S3ResourcesBucket!,
-                                                          s3Key, cannotFail: false);
+                                                          s3Key);
         });
 
         // Drops the first path segment, which is the resource version, so "v5/css/a.css" becomes
@@ -324,7 +323,7 @@ public class ZipCreator
         MemoryStream stream = null;
         await Utility.RetryAction(async () =>
         {
-            (stream, _) = await AxStorage.DownloadFileToStreamAsync(AxConfig.Current!.S3StaticBucket!, s3Key, cannotFail: false);
+            (stream, _) = await AxStorage.DownloadFileToStreamAsync(AxConfig.Current!.S3StaticBucket!, s3Key);
         });
 
         var path = s3Key.Replace(prefix + "/", "");

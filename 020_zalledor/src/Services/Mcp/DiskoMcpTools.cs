@@ -60,9 +60,9 @@ public class DiskoMcpTools
     private async Task<ProjectContext> GetContextFromLink(ProjectScopeInfo info)
     {
         var request = new ProjectContextRequest(
-            nodeId: info.NodeId,
-            objectId: info.ObjectId,
-            maxDepth: null
+            NodeId: info.NodeId,
+            ObjectId: info.ObjectId,
+            TokenLimit: null
         );
         // Parse here, not TryParse, on the assumption that the validator already accepted this
         // shortcut.
@@ -110,8 +110,8 @@ public class DiskoMcpTools
             throw new McpException(allowError);
         }
         var request = new VisualCanvasContextRequest(
-            token: visualContextToken,
-            objectId: objectId 
+            Token: visualContextToken,
+            ObjectId: objectId 
         );
         // A 204 from the client becomes null here and is turned into an agent-visible error.
         var bytes = await _DiskoMcpClient.GetVisualCanvasContext(shortcut, request) ?? throw new McpException("No visual context is available.");

@@ -1,5 +1,6 @@
 using ValdeRo.Config;
 using ValdeRo.Model.NH;
+using zalledor.Utils;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Filters;
 

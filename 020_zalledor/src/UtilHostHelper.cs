@@ -89,15 +89,15 @@ public static class UtilHostHelper
         .AddSafeJsonFile(
             awsSettingsPath,
             optional: true,
-            onFileNotFound: null,
-            onLoadError: ex =>
+            success: null,
+            error: ex =>
             {
               // A broken customsettings.json is reported but not fatal here. Only AWS
               // configuration errors throw, inside AxConfig.Init.
               WriteError("Unable to load customsettings.json", false, ex);
             })
         .Build();
-    AxConfig.Init(config, throwOnAWSConfigError: true);
+    AxConfig.Init(config);
   }
 
   private static void WriteHelpInfo()
@@ -539,7 +539,7 @@ Please run this command again using the --user and --password flags with a user 
     // supplies one. Any key other than '0' selects SqlServer.
     if (args.DbDialect == null)
     {
-      var connectionString = AxConfig.Current.GetConnectionString();
+      var connectionString = AxConfig.Current.GetConnectionString(false);
       var dbSettingsExists = !string.IsNullOrEmpty(connectionString);
       if (!dbSettingsExists)
       {
@@ -678,7 +678,7 @@ Please run this command again using the --user and --password flags with a user 
     out string password,
     out IEnumerable<KeyValuePair<string, string>> extraProps)
   {
-    var connectionString = AxConfig.Current.GetConnectionString();
+    var connectionString = AxConfig.Current.GetConnectionString(false);
     var dbSettingsExists = !string.IsNullOrEmpty(connectionString);
     string tempHostname = string.Empty;
     string tempDb, tempUser, tempPassword;

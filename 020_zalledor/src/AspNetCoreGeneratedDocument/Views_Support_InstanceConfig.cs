@@ -1,18 +1,13 @@
+// The assembly attribute is what MVC reads to find a compiled view by its path.
+[assembly: Microsoft.AspNetCore.Razor.Hosting.RazorCompiledItemAttribute(typeof(AspNetCoreGeneratedDocument.Views_Support_InstanceConfig), @"mvc.1.0.view", @"/Views/Support/InstanceConfig.cshtml")]
 namespace AspNetCoreGeneratedDocument
 {
-    using Quaratia.Atlassian.Connect.Controllers;
-    using Quaratia.Atlassian.Connect.Filters;
-    using Quaratia.Cloud.Crypto;
-    using Quaratia.Cloud.Logging;
     using Quaratia.Cloud.Mailer.Templates;
     using Quaratia.Cloud.Profiling;
-    using Quaratia.Cloud.Utility;
     using ValdeRo.Config;
-    using AxShare.Entities;
-    using AxShare.Models;
-    using AxShare.Security;
-    using AxShare.Security.OAuth.Services;
-    using AxShare.Services;
+    using zalledor.Models;
+    using zalledor.Security;
+    using zalledor.Services;
     using ValdeRo.Utility;
     using Microsoft.AspNetCore.Http;
     using Microsoft.AspNetCore.Mvc;

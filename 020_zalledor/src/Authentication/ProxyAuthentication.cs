@@ -1,10 +1,8 @@
 using ValdeRo.Config;
 using ValdeRo.Model.NH;
-using ValdeRo.Shared.Extensions;
 using ValdeRo.Shared.Models;
 using ValdeRo.Utility;
 using zalledor.Extensions;
-using zalledor.Identity;
 using zalledor.Utils;
 using NHibernate;
 using System.Net.Http.Json;
@@ -70,7 +68,7 @@ namespace zalledor.Authentication {
                     // Create session token using original session ID
                     var sessionAuthToken = _UserAuthentication.CreateUserAuthToken(user, payload.SessionId, staySignedIn);
 
-                    var response = MakeSsoResponse(user, new(IncludeIdentityProviderInfo: true));
+                    var response = MakeSsoResponse(user, new(includeIdentityProviderInfo: true));
                     response.success = true;
                     response.authToken = sessionAuthToken;
                     return response;
@@ -99,7 +97,7 @@ namespace zalledor.Authentication {
                 // GetCurrentAuthToken is read only in that case and the incoming token is returned
                 // otherwise.
                 if (_UserAuthentication.Valid && _UserAuthentication.IsActive(renewToken, out var user)) {
-                    var response = MakeSsoResponse(user, new(IncludeIdentityProviderInfo: true));
+                    var response = MakeSsoResponse(user, new(includeIdentityProviderInfo: true));
                     response.success = true;
                     response.authToken = renewToken ? _UserAuthentication.GetCurrentAuthToken() : utoken;
                     return response;
@@ -125,7 +123,7 @@ namespace zalledor.Authentication {
             if (AxConfig.ON_PREM || (HostUrlFunctions.IsSubInstance(httpContext) && !AxConfig.Current.ReadOnlyMode) || _HostEnvironment.IsTesting()) {
                 _UserAuthentication.SetAuthParams(utoken);
                 if (_UserAuthentication.Valid && _UserAuthentication.IsActive(renewToken, out var user)) {
-                    var response = MakeSsoResponse(user, new(IncludeIdentityProviderInfo: true, IncludeProfile: true));
+                    var response = MakeSsoResponse(user, new(includeIdentityProviderInfo: true, includeProfile: true));
                     response.success = true;
                     response.authToken = renewToken ? _UserAuthentication.GetCurrentAuthToken() : utoken;
                     return response;
@@ -174,7 +172,7 @@ namespace zalledor.Authentication {
             string emailOrId,
             bool makeVerificationUrl = false,
             bool portalCreate = false,
-            SsoId ssoId = SsoId.ValdeRo,
+            SsoId ssoId = SsoId.Quaratia,
             bool includeDeactivated = false,
             bool doNotSendWelcomeEmail = false
         ) {
@@ -222,7 +220,7 @@ namespace zalledor.Authentication {
                 var s = _DbSessionManager.Current();
                 var subInstanceId = HostUrlFunctions.GetSubInstanceGuid(httpContext);
                 var users = USER.GetUsersByGuid(quaratiaId.ToList(), s, true, false);
-                var ssoUsers = users.Select(u => new SsoResponse(u, subInstanceId, new SsoResponseOptions(IncludeIdentityProviderInfo: false))).ToList().AsReadOnly();
+                var ssoUsers = users.Select(u => new SsoResponse(u, subInstanceId, new SsoResponseOptions(includeIdentityProviderInfo: false))).ToList().AsReadOnly();
                 return ssoUsers;
             }
 
@@ -433,7 +431,7 @@ namespace zalledor.Authentication {
             if (HostUrlFunctions.IsSubInstance(httpContext) || _HostEnvironment.IsTesting()) {
                 var ssoUsers = new Dictionary<Guid, SsoResponse>();
                 foreach (var user in users) {
-                    ssoUsers[user.Id] = MakeSsoResponse(user, new SsoResponseOptions(IncludeIdentityProviderInfo: true));
+                    ssoUsers[user.Id] = MakeSsoResponse(user, new SsoResponseOptions(includeIdentityProviderInfo: true));
                 }
                 return ssoUsers;
             }
@@ -537,7 +535,7 @@ namespace zalledor.Authentication {
             // The t parameter is ModifiedOn in whole seconds (ticks / 10,000,000), so the link
             // changes whenever the user record changes; e.g. 638000000005000000 ticks gives
             // 63800000000.
-            var url = $"{HostUrlFunctions.GetStaticContentUrl(httpContext)}/gpi/{profileImgPath}?token={PrototypeUtil.GenerateToken(profileImgPath, isDate: false)}&t={(user.ModifiedOn.Ticks / 10_000_000)}";
+            var url = $"{HostUrlFunctions.GetStaticContentUrl(httpContext)}/gpi/{profileImgPath}?token={PrototypeUtil.GenerateToken(profileImgPath, priorDay: false)}&t={(user.ModifiedOn.Ticks / 10_000_000)}";
             return httpContext.NormalizeUrl(url);
         }
     }

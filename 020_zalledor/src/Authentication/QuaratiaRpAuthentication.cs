@@ -138,11 +138,8 @@ namespace zalledor.Authentication
 				{
 					sso = await _UserActions.GetOrCreateQuaratiaUser(
 						response.UserEmail,
-						allowCreate: false,
-						optIn: false,
-						ssoId: SsoId.Quaratia,
-						forceRefresh: false,
-						allowChangingUpdatesOptionAndLogin: false);
+						portalCreate: false,
+						ssoId: SsoId.Quaratia);
 
 					axshareUser = await _UserActions.SyncOrCreateAxShareUser(sso, true, false);
 					// A null user at this point means the local user could not be synced or

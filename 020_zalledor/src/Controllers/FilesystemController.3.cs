@@ -228,10 +228,8 @@ namespace zalledor.Controllers
             // non-default workspaces.
             foreach (var org in organizations)
             {
-                OrganizationWithTreeNodesJs organizationWithWorkspace = new();
+                OrganizationWithTreeNodesJs organizationWithWorkspace = new() { Name = org.Name, Type = org.Type };
                 organizationWithWorkspace.Id = org.Id;
-                organizationWithWorkspace.Name = org.Name;
-                organizationWithWorkspace.Type = org.Type;
                 organizationWithWorkspace.CurrentUserAccessLevel = org.CurrentUserAccessLevel;
 
                 // filesystemsToJoinIds already excludes archived workspaces, so none are listed

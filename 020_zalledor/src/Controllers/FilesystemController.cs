@@ -9,7 +9,6 @@ using zalledor.Services;
 using zalledor.Utils;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
-using ValdeRo.Shared.Services;
 using System.Net;
 using zalledor.Services.Interfaces;
 
@@ -509,7 +508,7 @@ namespace zalledor.Controllers
                 .Select(email => email.Trim()).ToList();
 
             // Email send failures do not throw, so one bad address does not abort the whole share.
-            var options = new ShareFilesystemOptions(viewerFlag, inviteMessage, allowNonUser: true, idolizeEmail: false)
+            var options = new ShareFilesystemOptions(viewerFlag, inviteMessage)
             {
                 IgnorePending = ignorePending,
                 IgnoreAccepted = ignoreAccepted,
@@ -637,6 +636,155 @@ namespace zalledor.Controllers
             }
 
             return Json(ResponseObject.Success);
+        }
+
+        /// <summary>
+        /// The client row of a file: the shortcut's own fields, its prototype's generation state,
+        /// the workspace of the node, and the caller's viewer flag and comment state.
+        /// </summary>
+        public static ShortcutJs GetObjectForShortcut(Microsoft.AspNetCore.Http.HttpContext httpContext, FilesystemNode node, ShortcutKey shortcutKey,
+            bool readOnly = false, ShortcutNotificationState notificationState = null)
+        {
+            var obj = new ShortcutJs
+            {
+                PrototypeUrl = HostUrlFunctions.BuildPrototypeUrl(httpContext, shortcutKey),
+                CustomDomain = false,
+                Shortcut = shortcutKey.Shortcut,
+                Name = shortcutKey.Name,
+                AutoName = shortcutKey.AutoName,
+                Description = shortcutKey.Description,
+                CreatedOn = shortcutKey.CreatedOn,
+                ModifiedOn = shortcutKey.ModifiedOn,
+                DeletedOn = shortcutKey.DeletedOn,
+                HasPassword = shortcutKey.AccessCodeEnabled(),
+                FeedbackEnabled = shortcutKey.FeedbackEnabled,
+                IsUserOnly = shortcutKey.IsUserOnly,
+                ShortcutState = Enum.GetName(typeof(ShortcutKey.ShortcutState), shortcutKey.GetState()),
+                InFsViewerFolder = readOnly,
+                IsTeamProject = shortcutKey.Repository != null,
+                IsExpoProject = shortcutKey.Type == FileType.Expo,
+                ShortcutType = shortcutKey.Type,
+                AllowOndemand = shortcutKey.AllowOndemand,
+                NotificationState = ShortcutNotificationStateJs.LoadFromState(notificationState),
+                HasChildren = node?.Children?.Count > 0,
+                Status = shortcutKey.Status,
+                LinkAccess = shortcutKey.LinkAccessToDisplay,
+                Assignee = shortcutKey.Assignee?.Id,
+                IconData = shortcutKey.GetTypedIconData(),
+                SubInstanceId = shortcutKey.SubInstanceId,
+            };
+
+            if (node?.Filesystem != null)
+            {
+                obj.FilesystemId = node.Filesystem.Id;
+                obj.WorkspaceName = node.Filesystem.DisplayName;
+                obj.IsUserOnlyWorkspace = node.Filesystem.UserViewOnly;
+            }
+
+            // As in GetShortPrototypeInfo, the prototype is read apart because loading it can
+            // throw; the row is then returned without the generation fields.
+            try
+            {
+                var prototype = shortcutKey.TargetPrototype;
+                if (prototype != null)
+                {
+                    obj.TargetPrototypeId = prototype.Id;
+                    obj.TargetPrototypeFileName = prototype.FileName;
+                    obj.TargetPrototypeCreatedOn = prototype.CreatedOn;
+                    obj.TargetPrototypeGenerationTimestamp = prototype.GenerationTimestamp;
+                    obj.TargetPrototypeGenerationFailedTimestamp = prototype.GenerationFailedTimestamp;
+                    obj.Regenerating = prototype.IsRegenerating();
+                    obj.ResourceDirVersion = prototype.RevisionDirNumber;
+                    obj.GenType = (int)prototype.GenType;
+                }
+            }
+            catch (Exception ex)
+            {
+                ValdeRo.Utility.Log.Warn($"Failed to load target prototype for shortcut '{shortcutKey.Shortcut}'", ex);
+            }
+
+            return obj;
+        }
+
+        /// <summary>
+        /// The folders and files directly in a folder, in the folder's own order. DisplayOrder
+        /// holds folder ids and file shortcuts, the keys a move sends back as InsertOrder, and
+        /// AdditionalVars["isFsViewer"] tells whether the caller only views the workspace. The
+        /// mobile app gets prototype files only; the view filter and the assignee filter narrow
+        /// the files.
+        /// </summary>
+        private async Task<ListingJs> GetObjectForFolderListing(User currentUser, FilesystemNode folder, SharedFilesystemMapping currSharedFsMapping,
+            bool isMobileApp, WorkspaceViewFilter workspaceViewFilter = WorkspaceViewFilter.All, Guid[] assigneeFilter = null)
+        {
+            var session = _DbSessionManager.Current();
+            var filesystem = folder.Filesystem;
+            var acceptedMappings = currSharedFsMapping?.Accepted == true ? new[] { currSharedFsMapping } : Array.Empty<SharedFilesystemMapping>();
+            var isFsViewer = filesystem.IsViewerFs(currentUser, acceptedMappings);
+
+            var children = FilesystemNode.GetChildNodes(folder, false, session).ToList();
+            var files = children
+                .Where(node => node.IsFile && node.TargetShortcut != null && node.TargetShortcut.DeletedOn == null)
+                .Where(node => !isMobileApp || NodeIsValidContent(node))
+                .Where(node => node.TargetShortcut.Matches(workspaceViewFilter))
+                .Where(node => assigneeFilter is not { Length: > 0 } || (node.TargetShortcut.Assignee != null && assigneeFilter.Contains(node.TargetShortcut.Assignee.Id)))
+                .ToList();
+            var shortcuts = files.Select(node => node.TargetShortcut).ToList();
+
+            // Comment state is loaded for all files at once and split per shortcut.
+            var shortcutIds = shortcuts.Select(sk => sk.Id).ToList();
+            var unreadCommentsStartDate = _Current.GetUnreadCommentsStartDate();
+            var unreadMentions = await Mention.GetUnreadMentions(currentUser, shortcutIds, session);
+            var issues = shortcuts.Count > 0 ? Issue.GetVisibleIssues(shortcuts, session) : new List<Issue>();
+            var issuesByShortcut = issues.ToLookup(i => i.PackageInfo.ShortcutKey.Id);
+            var commentsByShortcut = IssueComment.GetIssueCommentsByIssues(issues.ToList(), session).ToLookup(c => c.Issue.PackageInfo.ShortcutKey.Id);
+            var readByShortcut = UserIssueRead.GetAllForShortcutsUser(shortcutIds, currentUser.Id, session).ToLookup(r => r.ShortcutId);
+
+            var shortcutRows = new List<ShortcutJs>();
+            foreach (var node in files)
+            {
+                var shortcutKey = node.TargetShortcut;
+                var notificationState = await shortcutKey.GetFullNotificationState(currentUser, unreadCommentsStartDate, session,
+                    unreadMentions, issuesByShortcut[shortcutKey.Id], commentsByShortcut[shortcutKey.Id], readByShortcut[shortcutKey.Id]);
+                shortcutRows.Add(GetObjectForShortcut(HttpContext, node, shortcutKey, isFsViewer, notificationState));
+            }
+
+            var folderRows = children.Where(node => node.IsFolder).Select(node => new FolderRowJs
+            {
+                FolderId = node.Id,
+                FolderName = node.Name,
+                CreatedOn = node.CreatedOn,
+                ModifiedOn = new FolderModifiedOnJs
+                {
+                    Value = node.ModifiedOn ?? node.CreatedOn
+                },
+                NotificationState = new FolderNotificationStateJs(),
+                HasChildren = node.Children.Count > 0,
+                SubInstanceId = filesystem.SubInstanceId,
+                FilesystemId = filesystem.Id
+            }).ToList();
+
+            var displayOrder = children
+                .Where(node => node.IsFolder || files.Contains(node))
+                .Select(node => node.IsFile ? node.TargetShortcut.Shortcut : node.Id.ToString())
+                .ToList();
+
+            var additionalVars = new Dictionary<string, string>
+            {
+                { "isFsViewer", isFsViewer.ToString() }
+            };
+
+            return new ListingJs(null, folderRows, shortcutRows, displayOrder, additionalVars);
+        }
+
+        /// <summary>
+        /// The prototype limit check of a transfer of ownership (FilesystemService's rule), as a
+        /// response: null when the new owner may take the files.
+        /// </summary>
+        private ActionResult CheckDestinationUserFileLimit(User currentUser, User destinationUser, Guid destinationSubInstanceId,
+            int numberOfPrototypesMoving, NHibernate.ISession session, bool isNewFsOwner)
+        {
+            var error = _FilesystemService.CheckDestinationUserFileLimit(currentUser, destinationUser, destinationSubInstanceId, numberOfPrototypesMoving, isNewFsOwner);
+            return error == null ? null : Json(ResponseObject.FailWithMessage(error));
         }
     }
 }

@@ -3,7 +3,6 @@ using ValdeRo.Config;
 using ValdeRo.Config.Utils;
 using Quaratia.Cloud.Mailer.Templates;
 using Quaratia.Cloud.Profiling;
-using Quaratia.Cloud.Shared.Models;
 using Quaratia.Cloud.Shared.Utils;
 using zalledor.Authentication;
 using zalledor.Extensions;
@@ -26,7 +25,7 @@ using System.Text.Encodings.Web;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 using IssueByShortcutListJs = ValdeRo.Shared.Models.IssueByShortcutListJs;
-using ValdeRo.Shared.Models.DiscussionsItem;
+using static ValdeRo.Shared.Models.DiscussionsItem;
 using zalledor.Infrastructure;
 using UserSuggestions = ValdeRo.Shared.Models.UserSuggestions;
 
@@ -188,7 +187,7 @@ namespace zalledor.Controllers
 
                 if (newIssue.PinNumber is not null)
                 {
-                    var issues = Issue.GetIssuesByShortcut(shortcutKey, session, sortBy: Issue.SortByColumn.IssueCode, sortDescending: true, includeDeleted: true);
+                    var issues = Issue.GetIssuesByShortcut(shortcutKey, session, 0, 0, Issue.SortByColumn.CreatedOn, true, includeDeleted: true);
                     var maybeCurrentIssue = issues.FirstOrDefault(i => i.Id == newIssue.Id);
                     if (maybeCurrentIssue is not null)
                     {
@@ -213,15 +212,15 @@ namespace zalledor.Controllers
                     {
                         var id = imgId.Trim();
                         IssueScreenshot.Finalize(Guid.Parse(id), newIssue.Id, creator, session);
-                        IssueScreenshotChangeLog.Create(IssueScreenshotChangeLog.IssueScreenshotOperation.Insert, Guid.Parse(id), newIssue, session);
+                        IssueScreenshotChangeLog.Create(IssueScreenshotChangeLog.IssueScreenshotOperation.Create, Guid.Parse(id), newIssue, session);
 
                         var key = IssueScreenshot.BuildFbImgPath(id);
                         var thmKey = IssueScreenshot.BuildFbThumbnailPath(id);
                         try
                         {
                             // Sometimes S3 takes a bit to copy thumbnails. Adding a retry just in case.
-                            await Utility.Utility.RetryAction(() => AxStorage.CopyObjectAsync(AxConfig.Current.S3FbImgPreupload, key, AxConfig.Current.S3FbImgPersist, key));
-                            await Utility.Utility.RetryAction(() => AxStorage.CopyObjectAsync(AxConfig.Current.S3FbImgPreupload, thmKey, AxConfig.Current.S3FbImgPersist, thmKey));
+                            await Utility.RetryAction(() => AxStorage.CopyObjectAsync(AxConfig.Current.S3FbImgPreupload, key, AxConfig.Current.S3FbImgPersist, key));
+                            await Utility.RetryAction(() => AxStorage.CopyObjectAsync(AxConfig.Current.S3FbImgPreupload, thmKey, AxConfig.Current.S3FbImgPersist, thmKey));
 
                             imgList.Add(thmKey);
                         }
@@ -239,7 +238,7 @@ namespace zalledor.Controllers
                     mentionedUsersGuids = mentionsResult.MentionedUsers.Select(mentionedUser => mentionedUser.Id).ToList();
                 }
 
-                await _FeedService.Issue(session, DiscussionAction.IssueWasPosted, user, creator, newIssue, mentionedUsersGuids, imgList, prPages);
+                await _FeedService.Issue(session, DiscussionAction.Create, user, creator, newIssue, mentionedUsersGuids, imgList, prPages);
 
                 UserIssueRead.UpdateUserLastViewedCommentTime(user, shortcutKey, newIssue, newIssue.CreatedOn, session);
 
@@ -287,7 +286,7 @@ namespace zalledor.Controllers
                     shortcutKey: shortcutKey,
                     node: node,
                     issue: newIssue,
-                    user: user));
+                    currentUser: user));
 
                 // Index new issue
                 await _IndexService.IndexNewIssue(newIssue, pageName: protoPkgInfo?.PageName, user, node);
@@ -367,15 +366,15 @@ namespace zalledor.Controllers
                     {
                         var id = imgId.Trim();
                         IssueCommentScreenshot.Finalize(Guid.Parse(id), newCommentObj.Id, commenter, session);
-                        IssueCommentScreenshotChangeLog.Create(IssueCommentScreenshotChangeLog.CommentScreenshotOperation.Insert, Guid.Parse(id), newCommentObj, session);
+                        IssueCommentScreenshotChangeLog.Create(IssueCommentScreenshotChangeLog.CommentScreenshotOperation.Create, Guid.Parse(id), newCommentObj, session);
 
                         var key = IssueScreenshot.BuildFbImgPath(id);
                         var thmKey = IssueScreenshot.BuildFbThumbnailPath(id);
                         try
                         {
                             // Sometimes S3 takes a bit to copy thumbnails. Adding a retry just in case.
-                            await Utility.Utility.RetryAction(() => AxStorage.CopyObjectAsync(AxConfig.Current.S3FbImgPreupload, key, AxConfig.Current.S3FbImgPersist, key));
-                            await Utility.Utility.RetryAction(() => AxStorage.CopyObjectAsync(AxConfig.Current.S3FbImgPreupload, thmKey, AxConfig.Current.S3FbImgPersist, thmKey));
+                            await Utility.RetryAction(() => AxStorage.CopyObjectAsync(AxConfig.Current.S3FbImgPreupload, key, AxConfig.Current.S3FbImgPersist, key));
+                            await Utility.RetryAction(() => AxStorage.CopyObjectAsync(AxConfig.Current.S3FbImgPreupload, thmKey, AxConfig.Current.S3FbImgPersist, thmKey));
 
                             imgList.Add(thmKey);
                         }
@@ -396,7 +395,7 @@ namespace zalledor.Controllers
                     mentionedUsersGuids = mentionsResult.MentionedUsers.Select(mentionedUser => mentionedUser.Id).ToList();
                 }
 
-                await _FeedService.Comment(session, DiscussionAction.IssueWasPosted, user,
+                await _FeedService.Comment(session, DiscussionAction.Create, user,
                     newCommentObj.Commenter, newCommentObj, mentionedUsersGuids, imgList);
 
                 UserIssueRead.UpdateUserLastViewedCommentTime(user, shortcutKey, issue, newCommentObj.CreatedOn, session);
@@ -424,7 +423,7 @@ namespace zalledor.Controllers
                     shortcutKey: shortcutKey,
                     node: node,
                     issue: issue,
-                    user: user));
+                    currentUser: user));
 
                 // Index new comment
                 await _IndexService.IndexNewComment(newCommentObj, issue.PackageInfo.PageName, user, node);
@@ -490,8 +489,8 @@ namespace zalledor.Controllers
                     var thmPath = IssueScreenshot.BuildFbThumbnailPath(result.ToString());
 
                     // Sometimes S3 writes fail. Adding a retry just in case.
-                    await Utility.Utility.RetryAction(() => AxStorage.UploadStreamToFileAsync(new System.IO.MemoryStream(imgByteArr), AxConfig.Current.S3FbImgPreupload, path));
-                    await Utility.Utility.RetryAction(() => AxStorage.UploadStreamToFileAsync(new System.IO.MemoryStream(thmByteArr), AxConfig.Current.S3FbImgPreupload, thmPath));
+                    await Utility.RetryAction(() => AxStorage.UploadStreamToFileAsync(new System.IO.MemoryStream(imgByteArr), AxConfig.Current.S3FbImgPreupload, path));
+                    await Utility.RetryAction(() => AxStorage.UploadStreamToFileAsync(new System.IO.MemoryStream(thmByteArr), AxConfig.Current.S3FbImgPreupload, thmPath));
 
                     return Json(new ImagePreUploadJs
                     {
@@ -632,7 +631,7 @@ namespace zalledor.Controllers
                     shortcutKey: shortcutKey,
                     node: node,
                     issue: issue,
-                    user: user));
+                    currentUser: user));
 
                 // Remove issue from search index
                 await _IndexService.MarkIssueDeleted(issue, node);
@@ -748,7 +747,7 @@ namespace zalledor.Controllers
                     shortcutKey: shortcutKey,
                     node: node,
                     issue: comment.Issue,
-                    user: user));
+                    currentUser: user));
 
                 // Remove comment from search index
                 await _IndexService.DeleteComment(comment, node);
@@ -794,7 +793,7 @@ namespace zalledor.Controllers
             var validation = new[] {
                 ValidationCriteria.Required(pageId, "pageId"),
                 ValidationCriteria.Required(issueId, "issueId"),
-                ValidationCriteria.AtLeastOneOf((creator, "creator"), (userId, "userId")),
+                ValidationCriteria.AtLeastOneOf(new[] { Tuple.Create<object, string>(creator, "creator"), Tuple.Create<object, string>(userId, "userId") }),
                 new ValidationCriteria
                 {
                     Condition = () => tag == null || tag.Trim().Length > 10,
@@ -849,7 +848,7 @@ namespace zalledor.Controllers
                 if (result != null) { return result; }
 
                 // 1. Track change history for deletion restore
-                var changeLogEntry = new IssueChangeLog(IssueChangeLog.IssueOperation.Update, issue);
+                var changeLogEntry = new IssueChangeLog(IssueChangeLog.IssueOperation.Edit, issue);
                 session.Save(changeLogEntry);
 
                 // 2. Do update
@@ -914,7 +913,7 @@ namespace zalledor.Controllers
                 foreach (var imgId in newImgs)
                 {
                     IssueScreenshot.Finalize(Guid.Parse(imgId), issue.Id, changeLogEntry.Id, creator, session);
-                    IssueScreenshotChangeLog.Create(IssueScreenshotChangeLog.IssueScreenshotOperation.Insert, Guid.Parse(imgId), issue, session);
+                    IssueScreenshotChangeLog.Create(IssueScreenshotChangeLog.IssueScreenshotOperation.Create, Guid.Parse(imgId), issue, session);
 
                     var imgKey = IssueScreenshot.BuildFbImgPath(imgId);
                     var thmbKey = IssueScreenshot.BuildFbThumbnailPath(imgId);
@@ -922,8 +921,8 @@ namespace zalledor.Controllers
                     try
                     {
                         // Sometimes S3 takes a bit to copy thumbnails. Adding a retry just in case.
-                        await Utility.Utility.RetryAction(() => AxStorage.CopyObjectAsync(AxConfig.Current.S3FbImgPreupload, imgKey, AxConfig.Current.S3FbImgPersist, imgKey));
-                        await Utility.Utility.RetryAction(() => AxStorage.CopyObjectAsync(AxConfig.Current.S3FbImgPreupload, thmbKey, AxConfig.Current.S3FbImgPersist, thmbKey));
+                        await Utility.RetryAction(() => AxStorage.CopyObjectAsync(AxConfig.Current.S3FbImgPreupload, imgKey, AxConfig.Current.S3FbImgPersist, imgKey));
+                        await Utility.RetryAction(() => AxStorage.CopyObjectAsync(AxConfig.Current.S3FbImgPreupload, thmbKey, AxConfig.Current.S3FbImgPersist, thmbKey));
 
                         imgList.Add(thmbKey);
                     }
@@ -957,10 +956,10 @@ namespace zalledor.Controllers
                     shortcutKey: issue.PackageInfo.ShortcutKey,
                     node: node,
                     issue: issue,
-                    user: currentUser));
+                    currentUser: currentUser));
 
                 // Save updates to search index
-                await _IndexService.IndexModifiedIssue(issue, modifyingUser: currentUser, node);
+                await _IndexService.IndexModifiedIssue(issue, user: currentUser, node);
 
                 if (mentionsResult is not null && mentionsResult.MentionedUsers is not null && mentionsResult.MentionedUsers.Any())
                 {
@@ -1053,7 +1052,7 @@ namespace zalledor.Controllers
                 shortcutKey: shortcutKey,
                 node: node,
                 issue: issue,
-                user: currentUser));
+                currentUser: currentUser));
 
             return Json(ResponseObject.Success);
         }
@@ -1101,7 +1100,7 @@ namespace zalledor.Controllers
                 shortcutKey: shortcutKey,
                 node: node,
                 issue: issue,
-                user: currentUser));
+                currentUser: currentUser));
 
             return Json(ResponseObject.Success);
         }
@@ -1153,7 +1152,7 @@ namespace zalledor.Controllers
                 shortcutKey: shortcutKey,
                 node: node,
                 issue: null,
-                user: currentUser));
+                currentUser: currentUser));
 
             return Json(ResponseObject.Success);
         }
@@ -1218,7 +1217,7 @@ namespace zalledor.Controllers
             var validation = new[] {
                 ValidationCriteria.Required(pageId, "pageId"),
                 ValidationCriteria.Required(commentId, "commentId"),
-                ValidationCriteria.AtLeastOneOf((commenter, "commenter"), (commentText, "commentText")),
+                ValidationCriteria.AtLeastOneOf(new[] { Tuple.Create<object, string>(commenter, "commenter"), Tuple.Create<object, string>(commentText, "commentText") }),
                 new ValidationCriteria
                 {
                     Condition = () => tag == null || tag.Trim().Length > 10,
@@ -1263,7 +1262,7 @@ namespace zalledor.Controllers
                 });
                 if (result != null) { return result; }
 
-                var changeLogEntry = new IssueCommentChangeLog(IssueCommentChangeLog.CommentOperation.Update, comment);
+                var changeLogEntry = new IssueCommentChangeLog(IssueCommentChangeLog.CommentOperation.Edit, comment);
                 session.Save(changeLogEntry);
 
                 // do update
@@ -1326,15 +1325,15 @@ namespace zalledor.Controllers
                 foreach (var newImageId in newImages)
                 {
                     IssueCommentScreenshot.Finalize(Guid.Parse(newImageId), comment.Id, changeLogEntry.Id, comment.Commenter, session);
-                    IssueCommentScreenshotChangeLog.Create(IssueCommentScreenshotChangeLog.CommentScreenshotOperation.Insert, Guid.Parse(newImageId), comment, session);
+                    IssueCommentScreenshotChangeLog.Create(IssueCommentScreenshotChangeLog.CommentScreenshotOperation.Create, Guid.Parse(newImageId), comment, session);
 
                     var imgKey = IssueScreenshot.BuildFbImgPath(newImageId);
                     var thmbKey = IssueScreenshot.BuildFbThumbnailPath(newImageId);
                     try
                     {
                         // Sometimes S3 takes a bit to copy thumbnails. Adding a retry just in case.
-                        await Utility.Utility.RetryAction(() => AxStorage.CopyObjectAsync(AxConfig.Current.S3FbImgPreupload, imgKey, AxConfig.Current.S3FbImgPersist, imgKey));
-                        await Utility.Utility.RetryAction(() => AxStorage.CopyObjectAsync(AxConfig.Current.S3FbImgPreupload, thmbKey, AxConfig.Current.S3FbImgPersist, thmbKey));
+                        await Utility.RetryAction(() => AxStorage.CopyObjectAsync(AxConfig.Current.S3FbImgPreupload, imgKey, AxConfig.Current.S3FbImgPersist, imgKey));
+                        await Utility.RetryAction(() => AxStorage.CopyObjectAsync(AxConfig.Current.S3FbImgPreupload, thmbKey, AxConfig.Current.S3FbImgPersist, thmbKey));
 
                         imgList.Add(thmbKey);
                     }
@@ -1369,10 +1368,10 @@ namespace zalledor.Controllers
                     shortcutKey: shortcutKey,
                     node: node,
                     issue: comment.Issue,
-                    user: user));
+                    currentUser: user));
 
                 // Save updated comment to search index
-                await _IndexService.IndexModifiedComment(comment, modifyingUser: user, node);
+                await _IndexService.IndexModifiedComment(comment, user: user, node);
 
                 if (mentionsResult is not null && mentionsResult.MentionedUsers is not null && mentionsResult.MentionedUsers.Any())
                 {
@@ -1578,7 +1577,7 @@ namespace zalledor.Controllers
             if (isSubInstance)
             {
                 var subInstance = HostUrlFunctions.GetSubInstanceObject(HttpContext);
-                subInstanceUsers = subInstance.GetUsers(session).Select(user =>
+                subInstanceUsers = subInstance.GetUsers(session, false).Select(user =>
                     new UserSuggest() { User = user, Invited = false, JoinedFilesystem = false }).ToList();
                 usersToSuggest = usersToSuggest.Union(subInstanceUsers).ToList();
             }
@@ -1986,7 +1985,7 @@ namespace zalledor.Controllers
                 // Check if the user needs to be recreated
                 if (!isSubInstance && userProfile.Success())
                 {
-                    await _UserActions.SyncOrCreateAxShareUser(ssoResponse: userProfile, sso: true);
+                    await _UserActions.SyncOrCreateAxShareUser(userProfile, true);
                 }
             }
 
@@ -2053,7 +2052,7 @@ namespace zalledor.Controllers
                     shortcutKey: shortcutKey,
                     node: node,
                     issue: issue,
-                    user: currentUser));
+                    currentUser: currentUser));
             }
             catch (Exception ex)
             {
@@ -2083,9 +2082,9 @@ namespace zalledor.Controllers
                     shortcutKey: shortcutKey,
                     node: node,
                     issue: issue,
-                    user: currentUser));
+                    currentUser: currentUser));
 
-                await _IndexService.IndexModifiedIssue(issue, modifyingUser: null, node);
+                await _IndexService.IndexModifiedIssue(issue, user: null, node);
             }
             catch (Exception ex)
             {
@@ -2155,7 +2154,7 @@ namespace zalledor.Controllers
                 issue.LastModifiedBy = creator;
                 session.Save(changeLogEntry);
 
-                await _FeedService.Issue(session, isResolve ? DiscussionAction.IssueWasResolved : DiscussionAction.IssueWasUnresolved, user, creator, issue);
+                await _FeedService.Issue(session, isResolve ? DiscussionAction.Resolve : DiscussionAction.Unresolve, user, creator, issue);
 
                 var issuePlainText = ConvertToPlainTextFromRichText(issue.Description);
                 var profile = user is not null ? idToSso?.GetValueOrDefault(user.Id) : null;
@@ -2179,10 +2178,10 @@ namespace zalledor.Controllers
                     shortcutKey: shortcutKey,
                     node: node,
                     issue: issue,
-                    user: user));
+                    currentUser: user));
 
                 // Save updated issue to search index
-                await _IndexService.IndexModifiedIssue(issue, modifyingUser: user, node);
+                await _IndexService.IndexModifiedIssue(issue, user: user, node);
 
                 return JsonOrJsonp(new ResponseObject<GetIssueJs>
                 {
@@ -2214,7 +2213,7 @@ namespace zalledor.Controllers
             {
                 var session = _DbSessionManager.Current();
                 var issues = pageId == null
-                    ? Issue.GetIssuesByShortcut(shortcutKey, session, sortBy: Issue.SortByColumn.IssueCode, sortDescending: true, includeDeleted: includeDeleted)
+                    ? Issue.GetIssuesByShortcut(shortcutKey, session, 0, 0, Issue.SortByColumn.CreatedOn, true, includeDeleted: includeDeleted)
                     : Issue.GetIssuesByPackageInfo(PrototypePackageInfo.GetFromPackageAndShortcut(Guid.Parse(pageId), shortcutKey, session), session, 0, 0, true, includeDeleted);
                 var issueCommentsForAllIssues = IssueComment.GetIssueCommentsByIssues(issues.ToList(), session);
 
@@ -2307,12 +2306,12 @@ namespace zalledor.Controllers
                 if (pageId == null)
                 {
                     issues = Issue.GetIssuesByShortcut(shortcutKey, session,
-                        sortBy: Issue.SortByColumn.IssueCode, sortDescending: true, changedOn: lastPollDateTime);
+                        0, 0, Issue.SortByColumn.CreatedOn, true, startFromDate: lastPollDateTime);
                 }
                 else
                 {
                     issues = Issue.GetIssuesByPackageInfo(PrototypePackageInfo.GetFromPackageAndShortcut(Guid.Parse(pageId), shortcutKey, session),
-                                session, changedOn: lastPollDateTime);
+                                session, 0, 0, true, startFromDate: lastPollDateTime);
                 }
 
                 var issueComments = IssueComment.GetIssueCommentsByIssues(issues.ToList(), session).Where(c =>
@@ -2461,7 +2460,7 @@ namespace zalledor.Controllers
                         success = true,
                         readOnlyMode = AxConfig.Current.ReadOnlyMode,
                         readOnlyMessage = ReadOnlyModeCheckAttribute.ReadOnlyMessage,
-                        feedbackEnabled = (shortcutKey.FeedbackEnabled && shortcutKey.GetState() != ShortcutKey.ShortcutState.NotAvailable),
+                        feedbackEnabled = (shortcutKey.FeedbackEnabled && shortcutKey.GetState() != ShortcutKey.ShortcutState.NotFound),
                         data = new IssueByShortcutListItemsJs
                         {
                             issues = issuesJs,
@@ -2619,7 +2618,7 @@ namespace zalledor.Controllers
                     readOnlyMessage = ReadOnlyModeCheckAttribute.ReadOnlyMessage,
                     data = new FbEnabledJs
                     {
-                        feedbackEnabled = (shortcutKey.FeedbackEnabled && shortcutKey.GetState() != ShortcutKey.ShortcutState.NotAvailable),
+                        feedbackEnabled = (shortcutKey.FeedbackEnabled && shortcutKey.GetState() != ShortcutKey.ShortcutState.NotFound),
                         passwordProtected = shortcutKey.Password != null,
                         viewCookieName = ViewerAuthentication.GetViewerCookieName(shortcut),
                         userCookieName = "utoken",
@@ -2679,7 +2678,7 @@ namespace zalledor.Controllers
             var users = issue.UserId.HasValue ? ValdeRo.Model.NH.User.GetUsersByGuid(uniqueUserIds.ToList(), session, true) : null;
             var idToSso = issue.UserId.HasValue ? await _ProxyAuthentication.SyncUserEmailAndGetSso(users, true) : null;
             var (issueScreenshots, commentScreenshots) = GetScreenshotLookups(issue, comments, session);
-            var issueJs = GetJsonObjectForIssue(issue, comments, issueScreenshots[issue.Id], commentScreenshots, null, page);
+            var issueJs = GetJsonObjectForIssue(issue, comments, issueScreenshots[issue.Id], commentScreenshots, (Dictionary<Guid, SsoResponse>)null, page);
             var profiles = idToSso == null ? null : GetJsonObjectForProfiles(idToSso);
 
             return (issueJs, profiles);

@@ -333,7 +333,7 @@ namespace zalledor.Controllers
 			/* Not Existing Accounts */
 			foreach (var ssoObject in notExistingAccounts)
 			{
-				var user = await _UserActions.SyncOrCreateAxShareUser(ssoObject);
+				var user = await _UserActions.SyncOrCreateAxShareUser(ssoObject, false);
 				if (cloudAuthorSeatsAssigned == cloudAuthorSeatsTotal)
 				{
 					cloudSeat = ValdeRo.Model.NH.User.CloudSeat.None;
@@ -492,7 +492,7 @@ namespace zalledor.Controllers
 
 			if (isCurrentUserSuperAdmin)
 			{
-				var users = organization.GetUsers(session);
+				var users = organization.GetUsers(session, false);
 				var hasOtherUsers = users.Any(user => user != currentUser);
 				if (!hasOtherUsers)
 				{
@@ -724,24 +724,24 @@ namespace zalledor.Controllers
 				{
 					if (hasAvailableCloudAuthorSeat)
 					{
-						user.SetOrganizationRoles(organization, cloudRole: cloudRole, cloudSeat: ValdeRo.Model.NH.User.CloudSeat.CloudAuthor);
+						user.SetOrganizationRoles(organization, userCloudRole: cloudRole, cloudSeat: ValdeRo.Model.NH.User.CloudSeat.CloudAuthor);
 						cloudAuthorSeatsAssigned++;
 						seatAssignmentsModified = true;
 					}
 					else
 					{
-						user.SetOrganizationRoles(organization, cloudRole: cloudRole, cloudSeat: ValdeRo.Model.NH.User.CloudSeat.None);
+						user.SetOrganizationRoles(organization, userCloudRole: cloudRole, cloudSeat: ValdeRo.Model.NH.User.CloudSeat.None);
 					}
 				}
 				else if (cloudRole == ValdeRo.Model.NH.User.UserCloudRole.Viewer && currentCloudRole == ValdeRo.Model.NH.User.UserCloudRole.Editor)
 				{
 					cloudAuthorSeatsAssigned -= user.IsCloudAuthorSeatAssigned(organization) ? 1 : 0;
-					user.SetOrganizationRoles(organization, cloudRole: cloudRole, cloudSeat: ValdeRo.Model.NH.User.CloudSeat.None);
+					user.SetOrganizationRoles(organization, userCloudRole: cloudRole, cloudSeat: ValdeRo.Model.NH.User.CloudSeat.None);
 					seatAssignmentsModified = true;
 				}
 				else
 				{
-					user.SetOrganizationRoles(organization, cloudRole: cloudRole);
+					user.SetOrganizationRoles(organization, userCloudRole: cloudRole);
 				}
 
 				if (user.IsCloudAuthorSeatExpired(organization))
@@ -839,7 +839,7 @@ namespace zalledor.Controllers
 			var rpPublisherSeatsTotal = isSubInstance ? await _LicenseUtil.GetRpPublisherSeatsCount(organization) : 0;
 			var cloudAuthorSeatsTotal = AxConfig.ON_PREM ? 0 : await _LicenseUtil.GetCloudAuthorSeatsCount(organization);
 
-			var users = organization.GetUsers(session).ToList();
+			var users = organization.GetUsers(session, false).ToList();
 
 			var cloudAuthorUsersWithSeatCount = AxConfig.ON_PREM ? 0 : users.Count(user =>
 				user.GetCloudRole(organization) == ValdeRo.Model.NH.User.UserCloudRole.Editor && user.GetCloudSeat(organization) == ValdeRo.Model.NH.User.CloudSeat.CloudAuthor);
@@ -1075,10 +1075,10 @@ namespace zalledor.Controllers
         {
             return errorCode switch
             {
-                AssignSubscriptionError.InvalidCloudSubscriptionCode => "This subscription code is invalid. Please check for typos and try again.",
-                AssignSubscriptionError.CloudSubscriptionAlreadyHasOrgId => "This subscription code is already assigned to another organization. Please contact the subscription owner for assistance.",
-                AssignSubscriptionError.CloudSubscriptionExpired => "This subscription code has expired and cannot be assigned. Please use a valid code.",
-                AssignSubscriptionError.CloudSubscriptionAlreadyHasSameOrgId => "This subscription code is already assigned to your organization. No further action is needed.",
+                AssignSubscriptionError.SubscriptionInvalid => "This subscription code is invalid. Please check for typos and try again.",
+                AssignSubscriptionError.SubscriptionInUse => "This subscription code is already assigned to another organization. Please contact the subscription owner for assistance.",
+                AssignSubscriptionError.SubscriptionExpired => "This subscription code has expired and cannot be assigned. Please use a valid code.",
+                AssignSubscriptionError.SubscriptionNoOp => "This subscription code is already assigned to your organization. No further action is needed.",
                 _ => "Something went wrong while assigning the subscription. Please try again or contact support@quaratia.example if the issue persists."
             };
         }
@@ -1137,7 +1137,7 @@ namespace zalledor.Controllers
                 var response = await _PortalService.SetSubscriptionManagement(organization, subscriptionId, currentUser.Email, adminManaged);
                 if (!response.success)
                 {
-                    var errorMsg = response.errorCode == SetAdminManagementError.NoPaymentOnFile
+                    var errorMsg = response.errorCode == SetAdminManagementError.NoPaymentMethod
                         ? "You must have payment information saved in the Quaratia Portal to enable admin subscription management"
                         : "Failed to enable admin subscription management";
                     return Json(ResponseObject.FailWithMessage(errorMsg));
@@ -1286,7 +1286,7 @@ namespace zalledor.Controllers
             var session = _DbSessionManager.Current();
             var isSubscribed = await _PortalService.IsSubscribedAsync(organization);
 
-            var documentsCount = FilesystemNode.GetNumberOfFilesForSubInstance(organization, session, FileType.Wireframe);
+            var documentsCount = FilesystemNode.GetNumberOfFilesForSubInstance(organization, session, FileType.Document);
             var whiteboardsCount = FilesystemNode.GetNumberOfFilesForSubInstance(organization, session, FileType.Whiteboard);
             var templatesCount = FilesystemNode.GetNumberOfPublishedTemplatesForSubInstance(organization, session);
             var librariesCount = FilesystemNode.GetNumberOfLibrariesForSubInstance(organization, session, true);

@@ -3,9 +3,6 @@ using ValdeRo.Config.Utils;
 using ValdeRo.Config.Utils.Compression;
 using ValdeRo.Model.NH;
 using ValdeRo.Model.NH.Caching;
-using ValdeRo.Model.Services.CacheServices;
-using ValdeRo.Shared.Config;
-using ValdeRo.Shared.Key;
 using ValdeRo.Shared.Models;
 using ValdeRo.Utility;
 using zalledor.Authentication;
@@ -43,8 +40,8 @@ namespace zalledor.Controllers
             {
                 switch (shortcutKey.TargetPrototype.SinglePageGenProgress)
                 {
-                    case Prototype.SinglePageGenerationProgress.NotGenerated:
-                    case Prototype.SinglePageGenerationProgress.PartialGeneration:
+                    case Prototype.SinglePageGenerationProgress.MetadataOnly:
+                    case Prototype.SinglePageGenerationProgress.PartiallyGenerated:
                         {
                             if (AxConfig.Current.ReadOnlyMode)
                             {
@@ -63,7 +60,7 @@ namespace zalledor.Controllers
                             await PollForSinglePageGenCompletion(shortcutKey, session);
                             break;
                         }
-                    case Prototype.SinglePageGenerationProgress.Generating:
+                    case Prototype.SinglePageGenerationProgress.NotStarted:
                         await PollForSinglePageGenCompletion(shortcutKey, _DbSessionManager.Current());
                         break;
                 }
@@ -82,8 +79,8 @@ namespace zalledor.Controllers
         private static async Task PollForSinglePageGenCompletion(ShortcutKey shortcut, ISession session)
         {
             int timePassed = 0;
-            while (shortcut.TargetPrototype.SinglePageGenProgress != Prototype.SinglePageGenerationProgress.Complete
-                && shortcut.GetState() != ShortcutKey.ShortcutState.Archived
+            while (shortcut.TargetPrototype.SinglePageGenProgress != Prototype.SinglePageGenerationProgress.FullyGenerated
+                && shortcut.GetState() != ShortcutKey.ShortcutState.Deleted
                 && timePassed < 600000)
             {
                 await Task.Delay(10000);
@@ -98,7 +95,7 @@ namespace zalledor.Controllers
             var offsets = new List<(SinglePageFolderItem, Guid)>();
             foreach (PrototypePackageInfo ppi in latestPpi)
             {
-                var siteFolderInfo = await LoadSinglePageBundleInfo(prototype.S3ResourcePrefix, ppi.PackageId, shortcutKey, prototype, detectOrigin: true, silent: true);
+                var siteFolderInfo = await LoadSinglePageBundleInfo(prototype.S3ResourcePrefix, ppi.PackageId, shortcutKey, prototype, shouldGenerate: false);
                 offsets.Add((siteFolderInfo, ppi.PackageId));
             }
             foreach (var offset in offsets)

@@ -4,7 +4,6 @@ using zalledor.Authentication;
 using zalledor.Models;
 using zalledor.Services;
 using zalledor.Utils;
-using ValdeRo.Shared.Utils;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -52,9 +51,9 @@ namespace zalledor.Controllers
         [LicenseCheck]
         public async Task<ActionResult> GetPrototypeInfo(User currentUser, ShortcutKey shortcutKey)
         {
-            // An Activated shortcut fails here with a generic failure before any filesystem
+            // A deleted shortcut fails here with a generic failure before any filesystem
             // lookup.
-            if (shortcutKey.GetState() == ShortcutKey.ShortcutState.Activated)
+            if (shortcutKey.GetState() == ShortcutKey.ShortcutState.Deleted)
             {
                 return Json(ResponseObject.Fail);
             }
@@ -299,9 +298,9 @@ namespace zalledor.Controllers
 
             ProjectPage page = null;
             string issueCode = null;
-            // Comment position is only resolved for ActiveTeam shortcuts. Any other state gets
+            // Comment position is only resolved for ready shortcuts. Any other state gets
             // issue code "new" with no page.
-            if (shortcutKey.GetState() == ShortcutKey.ShortcutState.ActiveTeam)
+            if (shortcutKey.GetState() == ShortcutKey.ShortcutState.Ready)
             {
                 var session = _DbSessionManager.Current();
                 // The unread mention count is fetched but not used in the response.
@@ -369,7 +368,7 @@ namespace zalledor.Controllers
 
                 await _FeedService.CreateEditDeleteShortcut(
                     session,
-                    ShortcutItem.ShortcutAction.Publish,
+                    ShortcutItem.ShortcutAction.Edit,
                     shortcutKey,
                     currentUser,
                     mentionedUserIds,

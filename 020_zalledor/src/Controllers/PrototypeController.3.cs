@@ -14,20 +14,16 @@ using ValdeRo.Utility;
 using zalledor.Services;
 using zalledor.Services.Interfaces;
 using zalledor.Utils;
+using zalledor.Models;
 using zalledor.Extensions;
 using Quaratia.Atlassian.Connect;
-using Quaratia.Cloud.Mailer.Templates.Controllers;
-using Quaratia.Cloud.Shared.Utils.Extensions;
 using zalledor.Security;
-using zalledor.Security.AuthorizationPolicies;
 using Microsoft.AspNetCore.Http.Extensions;
 using ValdeRo.Model;
 using ValdeRo.Shared.Models;
 using Quaratia.Cloud.Shared.Utils;
-using Certio.oAuth;
 using System.Collections;
 using System.IO;
-using zalledor.OAuth.ForceLogin;
 
 
 namespace zalledor.Controllers;
@@ -59,9 +55,9 @@ public partial class PrototypeController : JsonpController
                 message = "Cannot clone a Team Project."
             });
         }
-        // Only prototypes in the Generated state can be copied, because the copy shares the
+        // Only prototypes in the Ready state can be copied, because the copy shares the
         // source's target prototype below.
-        if (shortcutKey.GetState(null) != ShortcutKey.ShortcutState.Generated)
+        if (shortcutKey.GetState(null) != ShortcutKey.ShortcutState.Ready)
         {
             return Json(new ResponseObject
             {
@@ -112,7 +108,7 @@ public partial class PrototypeController : JsonpController
                         OrganizationName = subInstance.DisplayName,
                         FilesystemName = cloneToFilesystem.Name,
                         FileType = shortcutKey.Type,
-                        RequestType = CloudPlusCountChangeRequestType.DuplicateOnlineFile
+                        RequestType = CloudPlusCountChangeRequestType.Create
                     });
 
                 return Json(failureResponse);
@@ -122,7 +118,7 @@ public partial class PrototypeController : JsonpController
         string newShortcutName = FilesystemNode.GetDuplicateFileName(cloneTo, shortcutKey.Name, session);
 
         ShortcutKey newShortcutKey = ShortcutKey.CreateShortcut(currentUser, shortcutKey.SubInstanceId, newShortcutName, shortcutKey.Password, false, session, type: shortcutKey.Type);
-        FilesystemNode fsNode = FilesystemNode.CreateFileNode(cloneTo, newShortcutKey, session, InsertLocation.Front);
+        FilesystemNode fsNode = FilesystemNode.CreateFileNode(cloneTo, newShortcutKey, session, InsertLocation.Start);
         // The copy points at the same generated prototype as the source. The notification below
         // reads TargetPrototype.Id, so this must come first.
         newShortcutKey.SetTargetPrototype(shortcutKey.TargetPrototype, session);
@@ -154,7 +150,7 @@ public partial class PrototypeController : JsonpController
         Dictionary<ShortcutPluginMapping, ShortcutPluginMapping> cloneShortcutPluginMapping = ShortcutPluginMapping.CloneShortcutToOther(shortcutKey, newShortcutKey, session);
         Dictionary<PrototypePackageInfo, PrototypePackageInfo> clonePrototypePackageInfo = PrototypePackageInfo.CloneShortcutCurrentToOther(shortcutKey, newShortcutKey, session);
         PluginPageMapping.CloneShortcutToOther(shortcutKey, clonePrototypePackageInfo, cloneShortcutPluginMapping, session);
-        Redirect.CloneShortcutToOther(shortcutKey, newShortcutKey, session);
+        ValdeRo.Model.NH.Redirect.CloneShortcutToOther(shortcutKey, newShortcutKey, session);
 
         string oldPrototypeDescription = "The project was duplicated from '" + shortcutKey.Name + " (" + shortcutKey.Shortcut + ")'";
         // The note records the source name and shortcut, for example "The project was duplicated
@@ -187,7 +183,7 @@ public partial class PrototypeController : JsonpController
     [HttpPost]
     [IsJson]
     [zalledor.Authentication.Authentication(AuthenticationRole.AuthenticateOnly)]
-    [AuthorizeShortcutKey($"{nameof(ShortcutKey)}.{nameof(AuthorizationOperations.Write)}")]
+    [AuthorizeShortcutKey("ShortcutKey.Write")]
     [SubInstanceAuth(SubInstanceAuthRole.BlockedForSubInstance)]
     [LicenseCheck]
     public async Task<ActionResult> CloneFromRevision(User currentUser, SsoResponse ssoResponse, int revision, ShortcutKey shortcutKey)
@@ -362,7 +358,7 @@ public partial class PrototypeController : JsonpController
         }
 
         ShortcutKey newShortcutKey = ShortcutKey.CreateShortcut(currentUser, shortcutKey.SubInstanceId, newShortcutName, shortcutKey.Password, false, session);
-        FilesystemNode fsNode = FilesystemNode.CreateFileNode(shortcutFsEntry.Parent, newShortcutKey, session, InsertLocation.Front);
+        FilesystemNode fsNode = FilesystemNode.CreateFileNode(shortcutFsEntry.Parent, newShortcutKey, session, InsertLocation.Start);
 
         // The revision copy always starts with feedback off. A duplicate of a published prototype
         // copies the source setting instead.
@@ -370,7 +366,7 @@ public partial class PrototypeController : JsonpController
         newShortcutKey.HttpsOnly = shortcutKey.HttpsOnly;
         // A library team project becomes a plain library, and every other type becomes a plain
         // prototype file.
-        newShortcutKey.Type = shortcutKey.Type == FileType.Rplibprj ? FileType.Rplib : FileType.Rp;
+        newShortcutKey.Type = shortcutKey.Type == FileType.TeamLib ? FileType.Library : FileType.Prototype;
         newShortcutKey.UserAccessSalt = shortcutKey.UserAccessSalt;
         newShortcutKey.IsUserOnly = shortcutKey.IsUserOnly;
         newShortcutKey.ModifiedOn = newShortcutKey.CreatedOn;         // Hack around NH and its evilness 
@@ -378,7 +374,7 @@ public partial class PrototypeController : JsonpController
         Dictionary<ShortcutPluginMapping, ShortcutPluginMapping> cloneShortcutPluginMapping = ShortcutPluginMapping.CloneShortcutToOther(shortcutKey, newShortcutKey, session);
         Dictionary<PrototypePackageInfo, PrototypePackageInfo> clonePrototypePackageInfo = PrototypePackageInfo.CloneShortcutRevToOther(shortcutKey, newShortcutKey, prototypePackageIds, session);
         PluginPageMapping.CloneShortcutToOther(shortcutKey, clonePrototypePackageInfo, cloneShortcutPluginMapping, session);
-        Redirect.CloneShortcutToOther(shortcutKey, newShortcutKey, session);
+        ValdeRo.Model.NH.Redirect.CloneShortcutToOther(shortcutKey, newShortcutKey, session);
 
         string fileNameToUpload = await VersionsController.DownloadAndZipRevisionProto(revision, shortcutKey.Repository);
         FileStream stream = new FileStream(fileNameToUpload, FileMode.Open);
@@ -387,7 +383,7 @@ public partial class PrototypeController : JsonpController
         int versionToUse = prototypeToSet.RevisionDirNumber;
 
         // The extension comes from the Type set above, so that assignment must run first.
-        var prototypeFileName = newShortcutKey.Shortcut + (newShortcutKey.Type == FileType.Rplib ? ".rplib" : ".rp");
+        var prototypeFileName = newShortcutKey.Shortcut + (newShortcutKey.Type == FileType.Library ? ".rplib" : ".rp");
         var generatePrototypeOptions = new GeneratePrototypeOptions
         {
             PrototypeToAdd = new Prototype(),
@@ -432,7 +428,7 @@ public partial class PrototypeController : JsonpController
     [HttpPost]
     [IsJson]
     [zalledor.Authentication.Authentication(AuthenticationRole.AuthenticateOnly)]
-    [AuthorizeShortcutKey($"{nameof(ShortcutKey)}.{nameof(AuthorizationOperations.Write)}")]
+    [AuthorizeShortcutKey("ShortcutKey.Write")]
     [LicenseCheck]
     public ActionResult SetFeedback(ShortcutKey shortcutKey, bool feedbackEnabled)
     {

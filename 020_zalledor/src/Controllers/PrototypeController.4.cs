@@ -1,19 +1,15 @@
 using ValdeRo.Config;
-using AxShare.Logging;
 using ValdeRo.Model.NH;
 using System;
 using System.IO;
 using System.Linq;
 using ValdeRo.Model;
-using ValdeRo.Shared.Extensions;
 using Microsoft.AspNetCore.DataProtection;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Http.Extensions;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.WebUtilities;
 using System.Net;
-using ValdeRo.Config.RemoteRender;
-using ValdeRo.Model.NH.Repository;
 using zalledor.Authentication;
 using zalledor.Utils;
 using Newtonsoft.Json;
@@ -21,12 +17,9 @@ using ValdeRo.Shared;
 using NHibernate;
 using NHibernate.Criterion;
 using System.Net.Http;
-using zalledor.Utils.AuthCookie;
 using ValdeRo.Shared.Models;
 
 using System.Threading.Tasks;
-using zalledor.Data.DynamoDB;
-using ValdeRo.Shared.Sources;
 using System.Diagnostics.CodeAnalysis;
 using System.Net.Http.Json;
 using System.Threading.Channels;
@@ -350,6 +343,17 @@ namespace zalledor.Controllers
             return false;
         }
 
+        /// <summary>
+        /// The root folder of the user's default workspace, where a desktop upload goes when no
+        /// folder is named.
+        /// </summary>
+        private Task<FilesystemNode> GetDesktop(User user)
+        {
+            var session = _DbSessionManager.Current();
+            var filesystem = Filesystem.GetUserDefaultFilesystem(user, session);
+            return Task.FromResult(FilesystemNode.GetRootFolderForFilesystem(filesystem, session));
+        }
+
         private async Task<FilesystemNode> GetCreateDestination(CreateRpShortcutFromQuaratiaRpRequest request, User user)
         {
             var session = _DbSessionManager.Current();
@@ -408,7 +412,7 @@ namespace zalledor.Controllers
                 }
 
                 owner = destinationNode.Filesystem.User;
-                int numFiles = FilesystemNode.GetNumberOfFilesForUser(owner, destinationNode.Filesystem.SubInstanceId, countUploadingFiles: false, excludeDeletedFiles: false, session);
+                int numFiles = FilesystemNode.GetNumberOfFilesForUser(owner, destinationNode.Filesystem.SubInstanceId, false, false, session);
                 int accountLimit = owner.GetEntryLimit();
                 if (numFiles >= accountLimit)
                 {
@@ -431,7 +435,7 @@ namespace zalledor.Controllers
 
                 if (sk.Repository != null)
                 {
-                    return Json(new { success = false, message = $"{sk.Shortcut} is a team project that automatically updates when you check in or send changes. To publish to a separate link, use \"Create a new project\".", errorType = RpErrorTypes.TeamProject });
+                    return Json(new { success = false, message = $"{sk.Shortcut} is a team project that automatically updates when you check in or send changes. To publish to a separate link, use \"Create a new project\".", errorType = RpErrorTypes.ShouldNotPublishToTeam });
                 }
                 if (sk.DeletedOn.HasValue)
                 {

@@ -54,7 +54,7 @@ namespace zalledor.Controllers
 					return checkPermissionResult;
 				}
 				await _FilesystemService.JoinToFilesystem(user, fsfolder.Filesystem);
-				ActionResult createResult = await CreatePrototype(user, fsfolder, request, rpFile, fromRp: true);
+				ActionResult createResult = await CreatePrototype(user, fsfolder, request, rpFile, fromQuaratiaRp: true);
 				return createResult;
 			}
 			else
@@ -96,7 +96,7 @@ namespace zalledor.Controllers
 		{
 			var session = _DbSessionManager.Current();
 			User.UserQuaratiaRpRole userRpRole = user.GetQuaratiaRpRole(fs.SubInstanceId);
-			bool isViewer = userRpRole == ValdeRo.Model.NH.User.UserQuaratiaRpRole.rgViewer;
+			bool isViewer = userRpRole == ValdeRo.Model.NH.User.UserQuaratiaRpRole.Viewer;
 			if (user.IsSubInstanceUser && isViewer)
 			{
 				return Json(new
@@ -114,7 +114,7 @@ namespace zalledor.Controllers
 					if (ValdeRo.Model.NH.User.IsAdminType(userType))
 						return null;
 					if (!fs.IsArchived && fs.DefaultMappingType != FilesystemDefaultMappingType.None &&
-						userType == ValdeRo.Model.NH.User.UserType.rgFreeUser)
+						userType == ValdeRo.Model.NH.User.UserType.SubInstanceMember)
 						return null;
 				}
 
@@ -132,9 +132,9 @@ namespace zalledor.Controllers
 				}
 			}
 
-			if (userType == ValdeRo.Model.NH.User.UserType.rgEnterpriseUser)
+			if (userType == ValdeRo.Model.NH.User.UserType.SubInstanceGuest)
 			{
-				if (userRpRole == ValdeRo.Model.NH.User.UserQuaratiaRpRole.rgPublisher &&
+				if (userRpRole == ValdeRo.Model.NH.User.UserQuaratiaRpRole.Publisher &&
 					fs.IsDefault())
 				{
 					return Json(new
@@ -162,12 +162,12 @@ namespace zalledor.Controllers
 				var result           = "Unknown result.";
 				switch (shortcutKey.GetState())
 				{
-					case ShortcutKey.ShortcutState.None:
+					case ShortcutKey.ShortcutState.Waiting:
 						genSuccess = false;
 						result = "Generating...";
 						break;
 
-					case ShortcutKey.ShortcutState.Failure:
+					case ShortcutKey.ShortcutState.Error:
 						result = "Generation Failed";
 						break;
 
@@ -175,7 +175,7 @@ namespace zalledor.Controllers
 						result = "Generation Canceled: Prototype Deleted";
 						break;
 
-					case ShortcutKey.ShortcutState.Success:
+					case ShortcutKey.ShortcutState.Ready:
 						genSuccessLatest = true;
 						result           = "Generation Successful";
 						break;
@@ -246,7 +246,7 @@ namespace zalledor.Controllers
 				string contentType;
 
 				if (isInfoFile)
-					(stream, contentType) = await AxStorage.DownloadFileToStreamAsync(AxConfig.Current.S3ContentBucket, path, noMonitoring: false);
+					(stream, contentType) = await AxStorage.DownloadFileToStreamAsync(AxConfig.Current.S3ContentBucket, path);
 				else
 				{
 					stream = await AxStorage.DownloadFileToStreamAsync(AxConfig.Current.S3ContentBucket, path, offset, length);
@@ -322,7 +322,7 @@ namespace zalledor.Controllers
 				var pageId = GenFunctions.GetSinglePageIdFromPath(path);
 				var prefix = GetS3PrefixForProtoID(proto.Id);
 				NHibernateUtil.Initialize(shortcut.User.Email);
-				MemoryStream stream = await LoadSinglePageBundleInfoStream(prefix, pageId, shortcut, proto, noHeatbeatCheck: true, isAlwaysCloud: true);
+				MemoryStream stream = await LoadSinglePageBundleInfoStream(prefix, pageId, shortcut, proto, shouldGenerate: true);
 				return (stream, "application/octet-stream");
 			}
 		}
@@ -338,7 +338,7 @@ namespace zalledor.Controllers
 			Guid pageIdGuid = new Guid(pageId);
 			var pageAvailable = false;
 
-			if (shortcutKey.TargetPrototype.GenType == Prototype.GenerationType.Versioned)
+			if (shortcutKey.TargetPrototype.GenType == Prototype.GenerationType.Legacy)
 			{
 				var session = _DbSessionManager.Current();
 				var ppis = await GetPpisForProto(shortcutKey, shortcutKey.TargetPrototype, session);
@@ -358,10 +358,9 @@ namespace zalledor.Controllers
 				else {
 					const bool alwaysCloud = false;
 					const bool waitForContent = true;
-					const bool includeExtra = false;
-					MemoryStream result = await GetBundleItemAsync(getInfo:true, key:path, offset:-1, length: -1, 
-					                                               proto: shortcutKey.TargetPrototype, alwaysCloud, 
-					                                               waitForContent: waitForContent, includeExtraData: includeExtra);
+					MemoryStream result = await GetBundleItemAsync(isInfoFile:true, s3key:path, offset:-1, length: -1, 
+					                                               prototype: shortcutKey.TargetPrototype, alwaysCloud, 
+					                                               shouldProxyRequest: true, waitForContent: waitForContent);
 
 					pageAvailable = result != null && result.Length > 0;
 					if (pageAvailable)
@@ -382,7 +381,7 @@ namespace zalledor.Controllers
 			if (shortcutKey == null || string.IsNullOrEmpty(pageId))
 				return View("Show_NotFound");
 
-			if (shortcutKey.GetState() != ShortcutKey.ShortcutState.Success && !IsOnPremTeamProject(shortcutKey))
+			if (shortcutKey.GetState() != ShortcutKey.ShortcutState.Ready && !IsOnPremTeamProject(shortcutKey))
 				return View("Show_NotFound");
 
 			try
@@ -408,7 +407,7 @@ namespace zalledor.Controllers
 			if (shortcutKey == null)
 				return View("Show_NotFound");
 
-			if (shortcutKey.GetState() != ShortcutKey.ShortcutState.Success && !IsOnPremTeamProject(shortcutKey))
+			if (shortcutKey.GetState() != ShortcutKey.ShortcutState.Ready && !IsOnPremTeamProject(shortcutKey))
 				return View("Show_NotFound");
 
 			var prototypeGuid = Guid.Empty;
@@ -593,7 +592,7 @@ namespace zalledor.Controllers
 					return true;
 				if (checkReferer)
 				{
-					var referer = request.Headers[HeaderNames.Referer].FirstOrDefault();
+					var referer = request.Headers[Microsoft.Net.Http.Headers.HeaderNames.Referer].FirstOrDefault();
 					if (!string.IsNullOrEmpty(referer))
 					{
 						var uri    = new Uri(referer);

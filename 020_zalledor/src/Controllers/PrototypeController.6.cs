@@ -9,16 +9,13 @@ using System.Text.Encodings.Web;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using zalledor.Authentication;
-using zalledor.Constants;
 using zalledor.Extensions;
 using zalledor.Middleware;
 using zalledor.Services;
 using zalledor.Utils;
 using zalledor.ViewHelpers;
-using AxShare.CacheInvalidation;
 using ValdeRo.Config;
 using ValdeRo.Model.NH;
-using AxShare.Redis;
 using ValdeRo.Shared.Models;
 using ValdeRo.Utility;
 using Microsoft.AspNetCore.Cors.Infrastructure;
@@ -101,7 +98,7 @@ namespace zalledor.Controllers
             // An empty path means the project root. It can redirect to the member link, add the
             // trailing slash, or apply the access code; otherwise it falls back to start.html.
             if (string.IsNullOrEmpty(path)) {
-                if (shortcutKey.IsUserOnly && !IsCloudMode(this.Request, acceptMaintenance: true)) {
+                if (shortcutKey.IsUserOnly && !IsCloudMode(this.Request, checkReferer: true)) {
                     return RedirectToMemberLink(shortcutKey.Shortcut);
                 }
 
@@ -124,7 +121,7 @@ namespace zalledor.Controllers
 
                 // Root content is served from a pretty URL only outside cloud mode and only if an
                 // entry with the empty pretty URL exists; otherwise start.html is served.
-                if (ppiBag.GetByPrettyUrl(path) == null || IsCloudMode(Request, acceptMaintenance: false)) {
+                if (ppiBag.GetByPrettyUrl(path) == null || IsCloudMode(Request, checkReferer: false)) {
                     path = "start.html";
                 }
             }
@@ -326,11 +323,11 @@ namespace zalledor.Controllers
 
                 // User-only prototypes are sent to the member link, to the matching page when the
                 // file name matches; this is skipped in cloud mode.
-                if (shortcutKey is not null && shortcutKey.IsUserOnly && !IsCloudMode(Request, acceptMaintenance: true)) {
+                if (shortcutKey is not null && shortcutKey.IsUserOnly && !IsCloudMode(Request, checkReferer: true)) {
                     if (currProtoPkgInfo is not null) {
                         // User only prototypes are managers only, route the user to the corresponding page on the project page
                         var pages = await _PrototypeService.GetPages(shortcutKey);
-                        var page = pages.FirstOrDefault(p => p.FileName.ToLowerInvariant() == currProtoPkgInfo.FileName.ToLowerInvariant());
+                        var page = pages.FirstOrDefault(p => p.OriginalId == currProtoPkgInfo.PackageId);
                         if (page is not null) {
                             var op = new Dictionary<string, string>() {
                                 {"id", page.Id }
@@ -344,7 +341,7 @@ namespace zalledor.Controllers
 
                 string queryOnPage = (HttpContext.Request.QueryString.Value ?? String.Empty);
                 bool isQuerySupportPrototype = (shortcutKey != null) && shortcutKey.IsQuerySupportPrototype();
-                if (!string.IsNullOrEmpty(queryOnPage) && !isQuerySupportPrototype && !IsCloudMode(Request, acceptMaintenance: false)) {
+                if (!string.IsNullOrEmpty(queryOnPage) && !isQuerySupportPrototype && !IsCloudMode(Request, checkReferer: false)) {
                     string returnUrl = HttpContext.NormalizeUrl(this.Request.GetDisplayUrl());
                     // Prototypes without query support get the query moved into the fragment with
                     // a permanent redirect. "/abc/page?x=1" becomes "/abc/page#x=1"; only the
@@ -379,7 +376,7 @@ namespace zalledor.Controllers
 
             // Insecure iframes are rewritten only when the request itself is HTTPS, ignoring
             // forwarded headers.
-            if(!AxConfig.ON_PREM && Request.IsSecure(ignoreForwardedProto: true)) {
+            if(!AxConfig.ON_PREM && Request.IsSecure(checkXforwarded: false)) {
                 delimitedHtml = ProcessInsecureIframes(delimitedHtml, currProtoPkgInfo);
             }
 
@@ -457,7 +454,7 @@ namespace zalledor.Controllers
                     }
 
                     // subfolder count was broke with leading dots for expo, but expo pages can't have subfolder pages, so manually set it
-                    if(prototypeToShow.Type == PrototypeType.Expo) {
+                    if(shortcutKey.Type == FileType.Expo) {
                         return path;
                     }
 
@@ -505,7 +502,7 @@ namespace zalledor.Controllers
                     return path;
                 }
 
-                var protoType = PrototypeUtil.GetPrototypeType(shortcutKey.Type, shortcutKey.IsAdmin, prototypeToShow);
+                var protoType = PrototypeUtil.GetPrototypeType(shortcutKey.Type, false, prototypeToShow);
 
                 if (isResourceRequestPath) {
 
@@ -543,15 +540,15 @@ namespace zalledor.Controllers
 
                 //image map support
                 if (path.EndsWith("_usemap", StringComparison.OrdinalIgnoreCase)) {
-                    Log("_usemap() request detected {0}", path);
+                    Log.Info("_usemap() request detected {0}", path);
                     // Takes the text after the first '#' or '?', then keeps the part before the
                     // first comma as the map name. "p.html#map1,x_usemap" becomes "#map1".
                     var commaContainingHalves = path.Split('#', '?')[1];
                     if (commaContainingHalves != null) {
-                        Log("parsed suffix part {0}", commaContainingHalves);
+                        Log.Info("parsed suffix part {0}", commaContainingHalves);
                         var mapName = commaContainingHalves.Split(',')[0];
                         if (!string.IsNullOrEmpty(mapName)) {
-                            Log("usemap map name is:{0}", mapName);
+                            Log.Info("usemap map name is:{0}", mapName);
                             path = "#" + mapName;
                         }
                     }
@@ -562,12 +559,28 @@ namespace zalledor.Controllers
         }
 
         /// <summary>
+        /// The folders a data.js path holds besides the page's own files folder: the folders
+        /// before an old "{page}_files" folder, or those between "files/" and the page folder in
+        /// new projects. "files/a/b/page_1/data.js" gives "a/b"; "files/page_1/data.js" and
+        /// "page_1_files/data.js" give "".
+        /// </summary>
+        private static string GetFolderPathFromDataJsPath(string path, bool isAxRevisionFilesDir) {
+            var folders = path.Split('/', StringSplitOptions.RemoveEmptyEntries).Where(part => part != "." && part != "..").SkipLast(1).ToList();
+            if (isAxRevisionFilesDir) {
+                var filesIndex = folders.FindIndex(part => part.EndsWith("_files", StringComparison.OrdinalIgnoreCase));
+                return string.Join("/", filesIndex < 0 ? folders : folders.Take(filesIndex));
+            }
+            var newFilesIndex = folders.FindIndex(part => part.Equals("files", StringComparison.OrdinalIgnoreCase));
+            return string.Join("/", folders.Skip(newFilesIndex + 1).SkipLast(1));
+        }
+
+        /// <summary>
         /// Returns a URL to redirect to when the access-code query needs to be added, corrected or
         /// removed; returns null otherwise.
         /// </summary>
         private String GetAccessCodeRedirectUrl(ShortcutKey shortcutKey) {
             // don't use accessmode with cloud mode swap
-            if(IsCloudMode(Request, acceptMaintenance: true)) {
+            if(IsCloudMode(Request, checkReferer: true)) {
                 return null;
             }
 

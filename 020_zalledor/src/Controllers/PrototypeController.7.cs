@@ -178,9 +178,9 @@ namespace zalledor.Controllers
             var isPageJsFile = false;
             // URLs are rewritten for the public edge cache; the final flag is set only when a 404
             // path was supplied.
-            var processedHtml = content.ProcessHtml(x =>
+            var processedHtml = UrlProcessor.ProcessHtml(content, x =>
                 ProcessUrl(shortcutKey, prototypeToShow, parentDirPath, x, fileNamesToPrettyUrls, prettyUrlLevelCount,
-                    isPageJsFile, ProcessedUrlType.PublicEdgeCached, invalidPathFor404 != null));
+                    isPageJsFile, ProcessedUrlType.PublicEdgeCached, invalidPathFor404 != null, null, null));
 
             return new ContentResult
             {
@@ -293,7 +293,7 @@ namespace zalledor.Controllers
                 // Outside on-demand generation any page bundle may hold shared files, so one is
                 // picked as a fallback. On-demand prototypes skip this so a missing page is not
                 // served from another page's bundle.
-                if (pageId == null && prototypeToShow.GenType != Prototype.GenerationType.byOnDemand)
+                if (pageId == null && prototypeToShow.GenType != Prototype.GenerationType.SinglePage)
                 {
                     pageId = ppiBag.GetOne(); // Some pages are shared among multiple prototypes
                 }
@@ -363,7 +363,7 @@ namespace zalledor.Controllers
             if (fileInfo == null)
             {
                 // Handle On Demand Loading
-                if (path.EndsWith(".html.processed") && prototype.GenType == Prototype.GenerationType.byOnDemand)
+                if (path.EndsWith(".html.processed") && prototype.GenType == Prototype.GenerationType.SinglePage)
                 {
                     var loadingPageContent = await GetLoadingPageContent(protoResourcePrefix, singlePageId, shortcutKey, prototype);
                     return loadingPageContent;
@@ -386,7 +386,7 @@ namespace zalledor.Controllers
                     {
                         { "offset", fileInfo.Value.Item1.ToString() },
                         { "length", fileInfo.Value.Item2.ToString() },
-                        { "ondemand", (prototype.GenType == Prototype.GenerationType.byOnDemand).ToString() }
+                        { "ondemand", (prototype.GenType == Prototype.GenerationType.SinglePage).ToString() }
                     });
 
                     var client = _HttpClientFactory.CreateClient();
@@ -413,7 +413,7 @@ namespace zalledor.Controllers
             }
             var reader = new StreamReader(fileContentStream, Encoding.UTF8);
             var content = await reader.ReadToEndAsync();
-            await reader.DisposeAsync();
+            reader.Dispose();
 
             return content;
         }
@@ -471,14 +471,11 @@ namespace zalledor.Controllers
             var bundleFileLocation = GenFunctions.GetSinglePageBundleDataPath(protoResourcePrefix, singlePageId);
 
             var content = await GetBundleItemAsync(
-                useCache: false,
-                s3Key: bundleFileLocation,
+                isInfoFile: false,
+                s3key: bundleFileLocation,
                 offset: fileInfo.Item1,
-                fileSize: fileInfo.Item2,
-                prototype: prototype,
-                bypassCache: false,
-                useGenBucket: false,
-                allowCompression: true);
+                length: fileInfo.Item2,
+                prototype: prototype);
 
             return content;
         }
@@ -545,7 +542,7 @@ namespace zalledor.Controllers
 
             // For on-demand HTML with no bundle info yet, null tells the caller to show the
             // loading page. Non-on-demand prototypes go on and get null from the lookup.
-            if (rootFolder == null & htmlResource && prototype.GenType == Prototype.GenerationType.byOnDemand)
+            if (rootFolder == null & htmlResource && prototype.GenType == Prototype.GenerationType.SinglePage)
             {
                 // run without content, need to be handled later.
                 return null;
@@ -577,7 +574,7 @@ namespace zalledor.Controllers
                     var url = staticContentUrl + "/gbf/" + bundleInfoKey;
                     url = HttpContext.NormalizeUrl(url);
                     url = QueryHelpers.AddQueryString(url, new Dictionary<string, string> {
-                        { "ondemand", (prototype.GenType == Prototype.GenerationType.byOnDemand).ToString() },
+                        { "ondemand", (prototype.GenType == Prototype.GenerationType.SinglePage).ToString() },
                         { "waitForContent", waitForContent.ToString() }
                     });
 
@@ -587,7 +584,7 @@ namespace zalledor.Controllers
 
                     fileContent = await response.Content.ReadAsStringAsync();
 
-                    if (fileContent == null & shouldGenerate && prototype.GenType == Prototype.GenerationType.byOnDemand)
+                    if (fileContent == null & shouldGenerate && prototype.GenType == Prototype.GenerationType.SinglePage)
                     {
                         return null;
                     }
@@ -601,7 +598,7 @@ namespace zalledor.Controllers
             }
 
             await using var contentStream = await LoadSinglePageBundleInfoStream(protoResourcePrefix, singlePageId, shortcutKey, prototype, shouldGenerate, false, waitForContent);
-            if (contentStream == null & shouldGenerate && prototype.GenType == Prototype.GenerationType.byOnDemand)
+            if (contentStream == null & shouldGenerate && prototype.GenType == Prototype.GenerationType.SinglePage)
             {
                 return null;
             }
@@ -623,6 +620,24 @@ namespace zalledor.Controllers
             var genAge = DateTime.UtcNow - prototype.GenerationTimestamp;
             var isNewPublish = genAge.Value.TotalMinutes <= 5;
             return !AxConfig.ON_PREM && (AxConfig.Current.XRegionS3ProxyingLevel == 2 || (AxConfig.Current.XRegionS3ProxyingLevel == 1 && isNewPublish));
+        }
+
+        /// <summary>
+        /// When the request is to be proxied and only content is wanted (no generation here), the
+        /// client is redirected to the same request on the static content host, which serves it
+        /// from the other region; newUrl is that address.
+        /// </summary>
+        private static bool TryProxyRequestToAlternateRegion(HttpContext context, bool shouldProxyRequest, bool contentOnly, out string newUrl)
+        {
+            newUrl = null;
+            if (!shouldProxyRequest || !contentOnly)
+            {
+                return false;
+            }
+
+            newUrl = context.NormalizeUrl(HostUrlFunctions.GetStaticContentUrl(context) + context.Request.Path + context.Request.QueryString);
+            context.Response.Redirect(newUrl);
+            return true;
         }
 
         /// <summary>
@@ -654,8 +669,7 @@ namespace zalledor.Controllers
                 else
                 {
                     contentStream =
-                        await GetBundleItemAsync(true, bundleInfoKey, 0, int.MaxValue, prototype,
-                            allowCompression: true);
+                        await GetBundleItemAsync(true, bundleInfoKey, 0, int.MaxValue, prototype);
                 }
             }
 
@@ -669,7 +683,7 @@ namespace zalledor.Controllers
                 return null;
             }
 
-            if (noContentFound & shouldGenerate && prototype.GenType == Prototype.GenerationType.byOnDemand)
+            if (noContentFound & shouldGenerate && prototype.GenType == Prototype.GenerationType.SinglePage)
             {
                 if (AxConfig.Current.ReadOnlyMode && !AxConfig.Current.AllowOnDemandInReadOnly)
                 {
@@ -692,7 +706,7 @@ namespace zalledor.Controllers
                     repositoryVersionId = int.Parse(match.Value.Substring(12).Replace("@", ""));
                 }
 
-                await _GeneratorLauncher.Launch(shortcutKey, shortcutMapping.Id, fileVersion, isAutoGen: false, isOnDemandGenOnly: false, allowReplacePageVersion: true, repositoryVersionId, singlePageId: singlePageId);
+                await _GeneratorLauncher.Launch(shortcutKey, shortcutMapping.Id, fileVersion, false, false, true, repositoryVersionId, singlePageId: singlePageId);
 
                 if (!waitForContent)
                 {
@@ -749,7 +763,7 @@ namespace zalledor.Controllers
         /// </summary>
         private async Task<GenerationManifest> GetManifestIfExists(ShortcutKey shortcutKey, Prototype prototype)
         {
-            if (!AxConfig.Current.DiffGenEnabled || shortcutKey.Repository == null || prototype.GenType != Prototype.GenerationType.formal)
+            if (!AxConfig.Current.DiffGenEnabled || shortcutKey.Repository == null || prototype.GenType == Prototype.GenerationType.SinglePage)
             {
                 return null;
             }

@@ -3,16 +3,12 @@ using System.Diagnostics;
 using System.Net.Http.Headers;
 using System.Text;
 using System.Text.RegularExpressions;
-using AxShare.Attributes;
 using ValdeRo.Config;
 using ValdeRo.Model;
 using ValdeRo.Model.NH;
 using ValdeRo.Utility;
 using zalledor.Services;
 using zalledor.Utils;
-using Quaratia.Cloud.Common;
-using Quaratia.Cloud.Mailer.Mailers;
-using Ics;
 using JWT;
 using JWT.Serializers;
 using Microsoft.AspNetCore.Hosting;
@@ -29,9 +25,6 @@ using Microsoft.Net.Http.Headers;
 using Newtonsoft.Json;
 using StackExchange.Profiling;
 using Quaratia.Atlassian.Connect;
-using zalledor.Services.WebHooks;
-using DataLayer;
-using ExpressionBuilding;
 
 namespace zalledor.Controllers
 {
@@ -65,8 +58,8 @@ namespace zalledor.Controllers
 			// we need to proxy the request to our public hosts since there we don't have an express limit between the end-user browser and our s3 bucket
 			Response.Headers["x-region"] += "-s3bundleproxy";
 
-			var singlePage = prototype.GenType == Prototype.GenerationType.SpecSite;
-			// Info files for single-page (SpecSite) prototypes go to the secure main host.
+			var singlePage = prototype.GenType == Prototype.GenerationType.SinglePage;
+			// Info files for single-page (SinglePage) prototypes go to the secure main host.
 			// Everything else goes to the static content host.
 			var mainHost = isInfoFile
 				&& singlePage
@@ -77,7 +70,7 @@ namespace zalledor.Controllers
 			{
 				{ "offset", offset.ToString() },
 				{ "length", length.ToString() },
-				{ "ondemand", (prototype.GenType == Prototype.GenerationType.SpecSite).ToString() },
+				{ "ondemand", (prototype.GenType == Prototype.GenerationType.SinglePage).ToString() },
 				{ "waitForContent", waitForContent.ToString() },
 			};
 			url = QueryHelpers.AddQueryString(url, urlParams);
@@ -313,7 +306,7 @@ namespace zalledor.Controllers
 						matchingPlugins.Add(new Plugin
 						{
 							Content = $@"<SCRIPT type='text/javascript' src='{script}'></SCRIPT>",
-							Location = Plugin.PluginLocation.InHead,
+							Location = Plugin.PluginLocation.Head,
 						});
 					}
 				}
@@ -332,15 +325,15 @@ namespace zalledor.Controllers
 					var pluginInjectionContent = plugin.Content + "\r\n";
 
 					int insertAtIdx = -1;
-					if (plugin.Location == Plugin.PluginLocation.InHead)
+					if (plugin.Location == Plugin.PluginLocation.Head)
 					{
 						insertAtIdx = delimitedHtml.IndexOf("</head>", StringComparison.OrdinalIgnoreCase);
 					}
-					else if (plugin.Location == Plugin.PluginLocation.InTail)
+					else if (plugin.Location == Plugin.PluginLocation.Body)
 					{
 						insertAtIdx = delimitedHtml.LastIndexOf("</body>", StringComparison.OrdinalIgnoreCase);
 					}
-					else if (plugin.Location == Plugin.PluginLocation.InElement)
+					else if (plugin.Location == Plugin.PluginLocation.Element)
 					{
 						insertAtIdx = ProcessElementPlugin(delimitedHtml, plugin, isPre70);
 					}
@@ -539,7 +532,7 @@ namespace zalledor.Controllers
 			// A 304 is allowed only for the current prototype, and only when the generation time
 			// and both shortcut modification times are older than the client's cached time. A null
 			// modification time does not block the cache.
-			var respondWith304 = Response.ShouldUseCache(Request, lastStreamTime: x => !isPrevPrototype &&
+			var respondWith304 = Response.ShouldUseCache(Request, lastStreamTimePredicate: x => !isPrevPrototype &&
 																							shortcutKey.TargetPrototype.GenerationTimestamp < x &&
 																							(shortcutKey.ModifiedOn == null || shortcutKey.ModifiedOn < x) &&
 																							(shortcutKey.AdvancedModifiedOn == null || shortcutKey.AdvancedModifiedOn < x));

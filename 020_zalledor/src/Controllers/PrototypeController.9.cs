@@ -2,7 +2,6 @@ using ValdeRo.Config;
 using ValdeRo.Config.Utils;
 using ValdeRo.Model.NH;
 using ValdeRo.Model.NH.Caching;
-using ValdeRo.Model.NH.Settings;
 using ValdeRo.Shared.Models;
 using zalledor.Authentication;
 using zalledor.Infrastructure;
@@ -46,7 +45,7 @@ namespace zalledor.Controllers
 
                 string filePath = fakeFilePath;
 
-                var fileName = shortcut + (shortcutObj.Type == FileType.RpLibrary ? ".rplib" : ".rp");
+                var fileName = shortcut + (shortcutObj.Type == FileType.Library ? ".rplib" : ".rp");
                 return new PhysicalFileResult(filePath, "application/octet-stream")
                 {
                     FileDownloadName = fileName
@@ -64,7 +63,7 @@ namespace zalledor.Controllers
             }
             else
             {
-                var signedUrlForImportFile = AxStorage.GetFileUrl(AxConfig.Current.S3RpFileBucket, shortcutKey.TargetPrototype.S3FileKey, expirationMinutes: 300);
+                var signedUrlForImportFile = AxStorage.GetFileUrl(AxConfig.Current.S3RpFileBucket, shortcutKey.TargetPrototype.S3FileKey, 300 * 60, ContentDisposition.Inline);
                 return this.Redirect(signedUrlForImportFile);
             }
         }
@@ -85,7 +84,7 @@ namespace zalledor.Controllers
                 return DownloadRpFileForViewer(token, shortcut, shortcutKey, rpPrototypeId, typesFilter);
             }
 
-            return Json(new RpResponseObject(false, RpErrorTypes.GeneralError));
+            return Json(new RpResponseObject(false, RpErrorTypes.ValdeRoError));
         }
 
         [IsAxversion]
@@ -105,7 +104,7 @@ namespace zalledor.Controllers
 
             if (rpPrototypeId != Guid.Empty && shortcutKey.TargetPrototype.Id == rpPrototypeId)
             {
-                return new JsonResult(new RpResponseObject(true, RpErrorTypes.Ok)
+                return new JsonResult(new RpResponseObject(true, RpErrorTypes.None)
                 {
                     Payload = new Tuple<string, Guid, string>(null, rpPrototypeId, shortcutKey.Name)
                 });
@@ -120,7 +119,7 @@ namespace zalledor.Controllers
             {
                 if (!AxConfig.ON_PREM)
                 {
-                    fileUrl = AxStorage.GetFileUrl(AxConfig.Current.S3RpFileBucket, shortcutKey.TargetPrototype.S3FileKey, expirationMinutes: 300);
+                    fileUrl = AxStorage.GetFileUrl(AxConfig.Current.S3RpFileBucket, shortcutKey.TargetPrototype.S3FileKey, 300 * 60, ContentDisposition.Inline);
                 }
                 else
                 {
@@ -129,7 +128,7 @@ namespace zalledor.Controllers
                 }
             }
 
-            return new JsonResult(new RpResponseObject(true, RpErrorTypes.Ok)
+            return new JsonResult(new RpResponseObject(true, RpErrorTypes.None)
             {
                 Payload = new Tuple<string, Guid, string>(fileUrl, shortcutKey.TargetPrototype.Id, shortcutKey.Name)
             });
@@ -168,7 +167,7 @@ namespace zalledor.Controllers
                 return result;
             }
 
-            return new JsonResult(new RpResponseObject(true, RpErrorTypes.Ok)
+            return new JsonResult(new RpResponseObject(true, RpErrorTypes.None)
             {
                 Payload = new { shortcutKey.Name, shortcutKey.Type }
             });
@@ -370,14 +369,14 @@ namespace zalledor.Controllers
             switch (urlType)
             {
                 case ProcessedUrlType.PublicEdgeCached:
-                    baseUrl = $"{urlResolvedByNode}/gsc/{shortcut}/{resourcePath}".NormalizeUrl(HttpContext);
+                    baseUrl = HttpContext.NormalizeUrl($"{urlResolvedByNode}/gsc/{shortcut}/{resourcePath}");
                     break;
                 case ProcessedUrlType.StaticResource:
-                    baseUrl = $"{urlResolvedByNode}/gsr/{resourceDirVersion}/{resourcePath}".NormalizeUrl(HttpContext);
+                    baseUrl = HttpContext.NormalizeUrl($"{urlResolvedByNode}/gsr/{resourceDirVersion}/{resourcePath}");
                     break;
                 case ProcessedUrlType.AppStaticResource:
                     baseUrl = urlResolvedByNode + "/" + resourcePath;
-                    baseUrl = baseUrl.NormalizeUrl(HttpContext);
+                    baseUrl = HttpContext.NormalizeUrl(baseUrl);
                     break;
             }
 
@@ -433,7 +432,7 @@ namespace zalledor.Controllers
             {
                 LoadSubInstance(shortcutKey);
             }
-            if (shortcutKey.TargetPrototype == null || shortcutKey.TargetPrototype.GenType == Prototype.GenerationType.Ondemand &&
+            if (shortcutKey.TargetPrototype == null || shortcutKey.TargetPrototype.GenType == Prototype.GenerationType.SinglePage &&
                 (!shortcutKey.AllowOndemand || !OnDemandStatusProvider.SubInstanceAllowsOnDemand(shortcutKey.SubInstanceId)))
             {
                 return View("Show_NotFound");
@@ -460,14 +459,14 @@ namespace zalledor.Controllers
         {
             if(shortcutKey is null)
             {
-                return new JsonResult(new RpResponseObject(false, RpErrorTypes.GeneralError));
+                return new JsonResult(new RpResponseObject(false, RpErrorTypes.ValdeRoError));
             }
             
             if (typesFilter is not null)
             {
                 if (!typesFilter.Contains(shortcutKey.Type))
                 {
-                    return new JsonResult(new RpResponseObject(false, RpErrorTypes.IncorrectFileType));
+                    return new JsonResult(new RpResponseObject(false, RpErrorTypes.ShortcutTypeMissMatch));
                 }
             }
 
@@ -476,7 +475,7 @@ namespace zalledor.Controllers
                 && AxVersion.TryParseFromRevision(revision, out var appVersion) 
                 && appVersion >= AxVersion.RP10)
             {
-                return new JsonResult(new RpResponseObject(false, RpErrorTypes.Rp10Required));
+                return new JsonResult(new RpResponseObject(false, RpErrorTypes.FileTooNew));
             }
             
             var state = shortcutKey.GetState();
@@ -488,13 +487,13 @@ namespace zalledor.Controllers
             switch (shortcutKey.GetState())
             {
                 case ShortcutKey.ShortcutState.NotFound:
-                    return new JsonResult(new RpResponseObject(false, RpErrorTypes.GeneralError));
+                    return new JsonResult(new RpResponseObject(false, RpErrorTypes.ValdeRoError));
                 case ShortcutKey.ShortcutState.Error:
-                    return new JsonResult(new RpResponseObject(false, RpErrorTypes.ProjectGenError));
+                    return new JsonResult(new RpResponseObject(false, RpErrorTypes.ShortcutGenerationFailed));
                 case ShortcutKey.ShortcutState.Waiting:
-                    return new JsonResult(new RpResponseObject(false, RpErrorTypes.ProjectGenWaiting));
+                    return new JsonResult(new RpResponseObject(false, RpErrorTypes.ShortcutStillGenerating));
                 case ShortcutKey.ShortcutState.Deleted:
-                    return new JsonResult(new RpResponseObject(false, RpErrorTypes.Rp10Required));     // intentionally using Rp10Required since this is not supporeted anymore
+                    return new JsonResult(new RpResponseObject(false, RpErrorTypes.FileTooNew));     // intentionally using FileTooNew since this is not supporeted anymore
                 case ShortcutKey.ShortcutState.Ready:
                     return null;
                 default:

@@ -10,11 +10,11 @@ using ValdeRo.Shared.Models;
 using zalledor.Authentication;
 using zalledor.Infrastructure;
 using zalledor.Middleware;
+using zalledor.Models;
 using zalledor.Security;
 using zalledor.Services;
 using zalledor.Services.Interfaces;
 using zalledor.Utils;
-using zalledor.Utils.Filters;
 using Quaratia.Cloud.Mailer.Templates;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Hosting;
@@ -139,7 +139,7 @@ namespace zalledor.Controllers
 
             // The shortcut object is always returned, but pages are only loaded for an active key.
             // For any other state Pages is left unset.
-            if (shortcutKey.GetState() == ShortcutKey.ShortcutState.Active)
+            if (shortcutKey.GetState() == ShortcutKey.ShortcutState.Ready)
             {
                 response.Pages = await _PrototypeService.GetPages(shortcutKey);
             }
@@ -164,9 +164,9 @@ namespace zalledor.Controllers
             {
                 return View("Show_NotFound");
             }
-            // Uploads, online types and inactive prototypes have no page listing to search, so
+            // Links, online types and inactive prototypes have no page listing to search, so
             // each returns null and the client gets an empty result.
-            if (shortcutKey.Type == FileType.Upload)
+            if (shortcutKey.Type == FileType.Bookmark)
             {
                 return null;    //There's no page structure in a file
             }
@@ -177,7 +177,7 @@ namespace zalledor.Controllers
             }
 
             var shortcutState = shortcutKey.GetState();
-            if (shortcutState != ShortcutKey.ShortcutState.Active)
+            if (shortcutState != ShortcutKey.ShortcutState.Ready)
             {
                 return null; //No active prototype - perhaps a redirect is set
             }
@@ -268,7 +268,7 @@ namespace zalledor.Controllers
 
             // A corrupted key returns null before any notification lookup. Every other state,
             // including inactive ones, still reports comment state.
-            if (shortcutKey.GetState() == ShortcutKey.ShortcutState.Corrupted)
+            if (shortcutKey.GetState() == ShortcutKey.ShortcutState.Error)
             {
                 return null;   
             }
@@ -375,7 +375,7 @@ namespace zalledor.Controllers
             // has to be rejected by this check.
             var checkForErrorsResult =
                 await _PrototypeUtil.CheckFileToUploadForErrors(currentUser, subInstanceGuid,
-                    parentNode.Filesystem.User, fileToUpload, proxyMode: false, fromQuaratiaRp: fromQuaratiaRp);
+                    parentNode.Filesystem.User, fileToUpload, false, fromQuaratiaRp);
             if (!string.IsNullOrEmpty(checkForErrorsResult))
             {
                 return ReturnErrorMessageJson(checkForErrorsResult, fromQuaratiaRp);
@@ -384,7 +384,7 @@ namespace zalledor.Controllers
             var extension = Path.GetExtension(fileToUpload.FileName);
             // The extension comparison is exact and case-sensitive: only ".rplib" makes a Library,
             // and everything else, including ".RPLIB", is created as a File.
-            var type = extension == ".rplib" ? FileType.Library : FileType.File;
+            var type = extension == ".rplib" ? FileType.Library : FileType.Prototype;
 
             var prototype = new Prototype
             {
@@ -502,7 +502,7 @@ namespace zalledor.Controllers
             // The new prototype is always created in the root folder of the user's default
             // filesystem. If creation fails, the user is sent to the site root.
             var (shortcutKey, _, _) = 
-                await CreateNewEmpty(currentUser, fsNode, new CreateShortcutRequest{ Type = FileType.File });
+                await CreateNewEmpty(currentUser, fsNode, new CreateShortcutRequest{ Type = FileType.Prototype });
             if (null == shortcutKey)
             {
                 return Redirect("~/");
@@ -546,7 +546,7 @@ namespace zalledor.Controllers
             {
                 string shortcut = Base36.GenerateRandomString(6).ToUpper();
                 ShortcutJs shortcutJs =
-                    FilesystemController.GetObjectForShortcut(HttpContext, fsNode, new ShortcutKey { Shortcut = shortcut, Name = request.Name, Type = FileType.File });
+                    FilesystemController.GetObjectForShortcut(HttpContext, fsNode, new ShortcutKey { Shortcut = shortcut, Name = request.Name, Type = FileType.Prototype });
                 return Json(new ResponseObject<ShortcutCreateJs>
                 {
                     success = true,
@@ -594,7 +594,7 @@ namespace zalledor.Controllers
             // Empty prototypes skip the instant notification, and no prototype object or
             // generation step is attached, so the key starts with no content.
             var result = await _ShortcutKeyService.Create(new CreateShortcutKeyOptions(currentUser, fsfolder,
-                FileType.File)
+                FileType.Prototype)
             {
                 Name = request.Name,
                 Password = request.Password,

@@ -211,7 +211,7 @@ namespace zalledor.Controllers
             // password lead/trail whitespace check
             if (adminPassword.Trim().Length < adminPassword.Length)
             {
-                return Json(ValdeRo.Shared.Models.ResponseObject.FailWithMessage(UserActions.GetChangePasswordErrorMessage(RpErrorTypes.LeadingTrailingSpaces, isSubInstance)));
+                return Json(ValdeRo.Shared.Models.ResponseObject.FailWithMessage(UserActions.GetChangePasswordErrorMessage(RpErrorTypes.TrailingSpaceInPassword, isSubInstance)));
             }
             // complexity check
             if (!PasswordGenerator.ValidatePassword(adminPassword, adminEmail, HostUrlFunctions.IsSubInstance(HttpContext)))

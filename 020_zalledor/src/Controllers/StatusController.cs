@@ -26,6 +26,7 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Net.Http.Headers;
 using NHibernate.Linq;
+using Metrics = ValdeRo.Config.Utils.Metrics;
 
 namespace zalledor.Controllers
 {
@@ -519,12 +520,7 @@ namespace zalledor.Controllers
                     possibleGenerators = config.GetAllGenerators(_HostingEnvironment.ContentRootPath).Select(kv => kv.Key.ToString() + " : " + kv.Value).ToList()
                 },
 
-                sso = new Dictionary<string, string>()
-                {
-                    { SsoId.Saml2Ok.ToString(), SsoId.Saml2Ok.ToUrl(HttpContext)},
-                    { SsoId.Google.ToString(), SsoId.Google.ToUrl(HttpContext)},
-                    { SsoId.Apple.ToString(), SsoId.Apple.ToUrl(HttpContext)}
-                },
+                sso = Enum.GetValues<SsoId>().ToDictionary(ssoId => ssoId.ToString(), ssoId => ssoId.ToUrl(HttpContext)),
 
                 VNextUrl = _Configuration["VNextUrl"],
                 UserAgent = config.InternalUserAgent,

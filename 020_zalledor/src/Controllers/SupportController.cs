@@ -25,7 +25,6 @@ using StackExchange.Redis;
 using StackExchange.Redis.KeyspaceIsolation;
 using zalledor.Infrastructure.Profiling;
 using ValdeRo.Shared;
-using zalledor.Utils.Metrics;
 
 namespace zalledor.Controllers
 {
@@ -240,8 +239,8 @@ namespace zalledor.Controllers
         /// </summary>
         private async void SendEmailToNewUser(User newUser, SubInstance newSubinstance)
         {
-            var url = HostUrlFunctions.MakeResetPasswordUrl(HttpContext, newUser, SsoId.Atlassian, 1440, true, 
-                subInstanceUrl: HostUrlFunctions.GetAxShareHostSecureUrlForSubInstance(HttpContext, newSubinstance));
+            var url = HostUrlFunctions.MakeResetPasswordUrl(HttpContext, newUser, SsoId.Quaratia, 1440, true, 
+                subinstanceHost: HostUrlFunctions.GetAxShareHostSecureUrlForSubInstance(HttpContext, newSubinstance));
 
             var model = new AdminPanelCreateSubinstanceModel
             {
@@ -521,7 +520,7 @@ namespace zalledor.Controllers
             // Keys are lowercased emails, so authors are matched to target-instance users by email
             // regardless of case. ToDictionary throws if two users in the instance share an email
             // that differs only in casing.
-            var subinUsers = subinstance.GetUsers(session).ToDictionary(user => user.Email.ToLowerInvariant(), user => user);
+            var subinUsers = subinstance.GetUsers(session, false).ToDictionary(user => user.Email.ToLowerInvariant(), user => user);
 
             // Remove SharedFilesystemMapping
             var sharings = SharedFilesystemMapping.GetMappingsForFilesystem(filesystem, session);
@@ -566,7 +565,7 @@ namespace zalledor.Controllers
                         shortcut.UserAccessSalt = null;
                     }
                 }
-                var issues = Issue.GetIssuesByShortcut(shortcut, session).ToList();
+                var issues = Issue.GetIssuesByShortcut(shortcut, session, 0, 1000, Issue.SortByColumn.CreatedOn, false).ToList();
                 var issuesAny = issues.Any();
                 // Issues are fetched in pages of 1000. A first page of exactly 1000 triggers a
                 // fetch from offset 1000, then 2000, and so on, until a short or empty page ends
@@ -603,7 +602,7 @@ namespace zalledor.Controllers
                     }
                     if (issues.Count == 1000)
                     {
-                        issues = Issue.GetIssuesByShortcut(shortcut, session, start).ToList();
+                        issues = Issue.GetIssuesByShortcut(shortcut, session, start, 1000, Issue.SortByColumn.CreatedOn, false).ToList();
                         start += 1000;
                         issuesAny = issues.Any();
                     } else
@@ -945,7 +944,7 @@ namespace zalledor.Controllers
             targetUserIds = targetUserIds.Distinct().ToList();
 
             var quaratiaUsers = ValdeRo.Model.NH.User
-                .GetUsersByGuid(targetUserIds, session, includeSubInstanceUsers: true, includeSubInstanceAdmins: true)
+                .GetUsersByGuid(targetUserIds, session)
                 .ToDictionary(u => u.Id);
 
             // Account-service emails exist only for main-instance users. For other instances an
@@ -994,7 +993,7 @@ namespace zalledor.Controllers
             targetUserEmails = targetUserEmails.Distinct().ToList();
 
             var quaratiaUsers = ValdeRo.Model.NH.User
-                .GetUsersByEmail(targetUserEmails, targetSubinstanceGuid, session, includeUnverified: true)
+                .GetUsersByEmail(targetUserEmails, targetSubinstanceGuid, session)
                 .ToDictionary(u => u.Email);
             var ssoUsers = targetSubinstanceGuid != SubInstance.AXSHARE_SUBINSTANCE_ID 
                 ? new Dictionary<Guid, SsoResponse>() 
@@ -1096,7 +1095,7 @@ namespace zalledor.Controllers
                     continue;
                 }
 
-                var targetUser = ValdeRo.Model.NH.User.GetUserByGuid(targetUserId, _DbSessionManager.CurrentRead(), includeSubInstanceUsers: true);
+                var targetUser = ValdeRo.Model.NH.User.GetUserByGuid(targetUserId, _DbSessionManager.CurrentRead());
                 if (targetUser == null)
                 {
                     users.Add(new DeletionRecord { success = false, userId = userGuid, message = "User not found" });
@@ -1138,7 +1137,7 @@ namespace zalledor.Controllers
                 return Json(ResponseObject.FailWithMessage("Invalid user ID"));
             }
 
-            var targetUser = ValdeRo.Model.NH.User.GetUserByGuid(targetUserId, _DbSessionManager.CurrentRead(), includeSubInstanceUsers: true);
+            var targetUser = ValdeRo.Model.NH.User.GetUserByGuid(targetUserId, _DbSessionManager.CurrentRead());
             if (targetUser == null)
             {
                 return Json(ResponseObject.FailWithMessage("User not found"));
@@ -1178,9 +1177,9 @@ namespace zalledor.Controllers
             } 
             else
             {
-                var ssoResponse = await _ProxyAuthentication.ScrambleUserForSupport(targetUser.Id, removeEmail: !identifiable);
+                var ssoResponse = await _ProxyAuthentication.ScrambleUserForSupport(targetUser.Id, forGdpr: !identifiable);
                 // We need to update name/email in our database after this change
-                targetUser = await _UserActions.SyncOrCreateAxShareUser(ssoResponse, shouldUpdateLastLogin: false, createExisting: false);
+                targetUser = await _UserActions.SyncOrCreateAxShareUser(ssoResponse, false);
             }
 
             // Get (Sub-instances to remove in the transaction, and subinstances to delete)
@@ -1320,7 +1319,7 @@ namespace zalledor.Controllers
                 : $"DELETED.GDPR.{Guid.NewGuid()}@deleted-account.example.DELETED";
             targetUser.SetEmail(newEmail);
             targetUser.Nickname = "(User Deleted)";
-            User.SetRandomPassword(targetUser);
+            ValdeRo.Model.NH.User.SetRandomPassword(targetUser);
         }
 
         #region Restore Shortcut
@@ -1406,7 +1405,7 @@ namespace zalledor.Controllers
                 {
                     switch (shortcutKey.Type)
                     {
-                        case FileType.Cpml:
+                        case FileType.Prototype:
 
                             var s3GetObjectRequest = new GetObjectRequest
                             {
@@ -1428,13 +1427,13 @@ namespace zalledor.Controllers
                 var generationType = shortcutMapping.Prototype.GenType switch
                 {
                     Prototype.GenerationType.Legacy => "Legacy",
-                    Prototype.GenerationType.Bundled => "Bundled",
-                    Prototype.GenerationType.OnDemand => "On-Demand",                
+                    Prototype.GenerationType.BundleGen => "Bundled",
+                    Prototype.GenerationType.SinglePage => "On-Demand",                
                     _ => "Unknown"
                 };
 
                 var isSpecialGenerating = false;
-                if ( shortcutMapping.Prototype.GenType == Prototype.GenerationType.OnDemand && redisDb != null)
+                if ( shortcutMapping.Prototype.GenType == Prototype.GenerationType.SinglePage && redisDb != null)
                 {
                     isSpecialGenerating = await redisDb.IsPrototypeGenerating(shortcutMapping.Prototype);
                 }
@@ -1463,7 +1462,7 @@ namespace zalledor.Controllers
                 shortcut = shortcut,
                 shortcutUrl = AxConfig.Current.AxSitesPrototypeDomain != "" ? ("https://" + (shortcutKey.Shortcut + AxConfig.Current.AxSitesPrototypeDomain).ToLowerInvariant()) : "",
                 shortcutState = shortcutKey.GetState().ToString(),
-                isSpecial = shortcutKey.TargetPrototype?.CleanupTimestamp == null && shortcutKey.GetState() == ShortcutKey.ShortcutState.Generated,
+                isSpecial = shortcutKey.TargetPrototype?.CleanupTimestamp == null && shortcutKey.GetState() == ShortcutKey.ShortcutState.Ready,
                 protoOwner = shortcutKey.User.DisplayEmail,
                 fileEntryOwner = fileEntryOwner,
                 password = string.IsNullOrEmpty(shortcutKey.Password) ? "NO PASSWORD SET" : shortcutKey.Password, //Do not log any password values to prevent logging customer passwords to file system (we dont know which portion of the string is the actual password)
@@ -1656,7 +1655,7 @@ namespace zalledor.Controllers
 
             // Redirects to a storage URL that asks the browser to download the file as an
             // attachment, rather than streaming it through this server.
-            var fileUrl = AxStorage.GetFileUrl(AxConfig.Current.S3RpFileBucket, prototype.S3FileKey, contentDisposition: ContentDisposition.Attachment);
+            var fileUrl = AxStorage.GetFileUrl(AxConfig.Current.S3RpFileBucket, prototype.S3FileKey, 3600, ContentDisposition.Attachment);
 
             return new RedirectResult(fileUrl);
         }

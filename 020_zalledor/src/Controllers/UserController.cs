@@ -41,6 +41,7 @@ using System.Data;
 using NHibernate;
 using NHibernate.Linq;
 using FromBodyAttribute = Microsoft.AspNetCore.Mvc.FromBodyAttribute;
+using HeaderNames = Microsoft.Net.Http.Headers.HeaderNames;
 
 namespace zalledor.Controllers
 {
@@ -335,7 +336,7 @@ namespace zalledor.Controllers
             var hostAllowed = await HostUrlFunctions.VerifyAllowedHostsAsync(Request);
             if (!hostAllowed)
             {
-                _ = Log.Info("OAuth2. Request host is not allowed. RequestUrl=" + HttpContext.Request.GetDisplayUrl());
+                Log.Info("OAuth2. Request host is not allowed. RequestUrl=" + HttpContext.Request.GetDisplayUrl());
                 return Json(ResponseObject.FailWithMessage("Invalid request."));
             }
 
@@ -361,7 +362,7 @@ namespace zalledor.Controllers
             var hostAllowed = await HostUrlFunctions.VerifyAllowedHostsAsync(Request);
             if (!hostAllowed)
             {
-                _ = Log.Info("Auth. Request host is not allowed. RequestUrl=" + HttpContext.Request.GetDisplayUrl());
+                Log.Info("Auth. Request host is not allowed. RequestUrl=" + HttpContext.Request.GetDisplayUrl());
                 return Json(ResponseObject.FailWithMessage("Invalid request."));
             }
 
@@ -460,13 +461,13 @@ namespace zalledor.Controllers
                 });
             }
             
-            var response = await GetQuaratiaAuthRedirectResponse(user, targetId: SsoId.Cloud, redirect, staySignedIn);
+            var response = await GetQuaratiaAuthRedirectResponse(user, targetId: SsoId.Quaratia, redirect, staySignedIn);
             
             return response;
         }
 
         [HttpGet, AllowReadOnlyMode, Authentication(AuthenticationRole.User)]
-        public async Task<ActionResult> QuaratiaAuthRedirect(User currentUser, SsoId targetId = SsoId.Cloud,
+        public async Task<ActionResult> QuaratiaAuthRedirect(User currentUser, SsoId targetId = SsoId.Quaratia,
             string redirect = "", bool staySignedIn = true)
         {
             var response = await GetQuaratiaAuthRedirectResponse(currentUser, targetId, redirect, staySignedIn);
@@ -474,7 +475,7 @@ namespace zalledor.Controllers
         }
         
 
-        private async Task<ActionResult> GetQuaratiaAuthRedirectResponse(User user, SsoId targetId = SsoId.Cloud,
+        private async Task<ActionResult> GetQuaratiaAuthRedirectResponse(User user, SsoId targetId = SsoId.Quaratia,
              string redirect = "", bool staySignedIn = false)
         {
             var isJson = IsJsonAttribute.IsAjaxRequest(HttpContext);
@@ -496,7 +497,7 @@ namespace zalledor.Controllers
             var hostAllowed = await HostUrlFunctions.VerifyAllowedHostsAsync(Request, authRedirectUrl);
             if (!hostAllowed)
             {
-                _ = Log.Info("GetQuaratiaAuthRedirectResponse. Request host or redirect URL is not allowed. RequestUrl=" + HttpContext.Request.GetDisplayUrl() + ". RedirectUrl=" + authRedirectUrl);
+                Log.Info("GetQuaratiaAuthRedirectResponse. Request host or redirect URL is not allowed. RequestUrl=" + HttpContext.Request.GetDisplayUrl() + ". RedirectUrl=" + authRedirectUrl);
                 return isJson ? Json(ResponseObject.FailWithMessage("Invalid request.")) : Problem("Invalid request.");
             }
             
@@ -513,7 +514,7 @@ namespace zalledor.Controllers
             }) : Redirect(authRedirectUrl);
         }
         
-        private string GetQuaratiaAuthRedirectUrl(SsoId targetId = SsoId.Cloud,
+        private string GetQuaratiaAuthRedirectUrl(SsoId targetId = SsoId.Quaratia,
             string redirect = "")
         {
             string targetUrl;
@@ -665,7 +666,7 @@ namespace zalledor.Controllers
             var hostAllowed = await HostUrlFunctions.VerifyAllowedHostsAsync(Request);
             if (!hostAllowed)
             {
-                _ = Log.Info("ExchangeCodeForToken. Request host is not allowed. RequestUrl=" + HttpContext.Request.GetDisplayUrl());
+                Log.Info("ExchangeCodeForToken. Request host is not allowed. RequestUrl=" + HttpContext.Request.GetDisplayUrl());
                 return Json(ResponseObject.FailWithMessage("Invalid request."));
             }
             
@@ -776,7 +777,7 @@ namespace zalledor.Controllers
                     var hostAllowed = await HostUrlFunctions.VerifyAllowedHostsAsync(Request, redirect);
                     if (!hostAllowed)
                     {
-                        _ = Log.Info("GetAfterLoginRedirectUrl. Request host is not allowed. RequestUrl=" + HttpContext.Request.GetDisplayUrl());
+                        Log.Info("GetAfterLoginRedirectUrl. Request host is not allowed. RequestUrl=" + HttpContext.Request.GetDisplayUrl());
                         return _ProxyAuthentication.GetSignInUrl(redirect);
                     }
                     
@@ -807,7 +808,7 @@ namespace zalledor.Controllers
                             var decodedHostAllowed = await HostUrlFunctions.VerifyAllowedHostsAsync(Request, trimmedRedirect);
                             if (!decodedHostAllowed)
                             {
-                                _ = Log.Info("GetAfterLoginRedirectUrl. Redirect host is not allowed. RequestUrl=" + HttpContext.Request.GetDisplayUrl());
+                                Log.Info("GetAfterLoginRedirectUrl. Redirect host is not allowed. RequestUrl=" + HttpContext.Request.GetDisplayUrl());
                                 return finalOutput;
                             }
                         }
@@ -894,7 +895,7 @@ namespace zalledor.Controllers
         }
         
         [HttpPost, IsJson, AllowHttpOverride, ProxyAccountService, SkipLicenseCheck]
-        public async Task<ActionResult> ForgotPassword(string email, SsoId target = SsoId.Cloud, string redirect = "")
+        public async Task<ActionResult> ForgotPassword(string email, SsoId target = SsoId.Quaratia, string redirect = "")
         {
             if (string.IsNullOrEmpty(email))
             {
@@ -926,7 +927,7 @@ namespace zalledor.Controllers
                 {
                     var resetModel = new ResetPasswordModel
                     {
-                        ResetPasswordUrl = HostUrlFunctions.MakeResetPasswordUrl(HttpContext, user, target, redirectUrl: redirect)
+                        ResetPasswordUrl = HostUrlFunctions.MakeResetPasswordUrl(HttpContext, user, target, redirect: redirect)
                     };
                     
                     await _EmailService.ResetPassword(email, resetModel, HostUrlFunctions.GetEmailContext(HttpContext));
@@ -935,7 +936,7 @@ namespace zalledor.Controllers
             catch (Exception ex)
             {
                 var errString = "Unable to send 'Forgot Password' email.";
-                _ = Log.Error(errString, ex);
+                Log.Error(errString, ex);
                 
                 if(AxConfig.ON_PREM) 
                 {
@@ -959,16 +960,16 @@ namespace zalledor.Controllers
             var user = ValdeRo.Model.NH.User.GetUserByEmail(email, subInstanceGuid, _DbSessionManager.Current(), false);
             if (user == null)
             {
-                return Json(new RpResponseObject(false, RpErrorTypes.RpEmailNotFound, ""));
+                return Json(new RpResponseObject(false, RpErrorTypes.InvalidUser, ""));
             }
             if (HostUrlFunctions.IsSubInstance(HttpContext) && user.IsHidden)
             {
-                return Json(new RpResponseObject(false, RpErrorTypes.RpEmailNotFound, ""));
+                return Json(new RpResponseObject(false, RpErrorTypes.InvalidUser, ""));
             }
             
             if (_UserLogin.IsRegularSamlUser(user) || LdapAuthentication.IsOnPremWithLdapEnabled())
             {
-                return Json(new RpResponseObject(false, RpErrorTypes.RpPasswordManagedExternally, ""));
+                return Json(new RpResponseObject(false, RpErrorTypes.LdapRequiresClearPassword, ""));
             }
             
             var resetModel = new ResetPasswordModel
@@ -1016,14 +1017,14 @@ namespace zalledor.Controllers
             }
             catch (Exception ex)
             {
-                _ = Log.Error("UserController: PortalResetPassword() - Exception Found", ex);
+                Log.Error("UserController: PortalResetPassword() - Exception Found", ex);
             }
 
             return Jsonp(ResponseObject.FailWithMessage("Failed to connect to server."), "application/json");
         }
 
         [HttpPost, IsJson, SkipLicenseCheck]
-        public async Task<ActionResult> ResetPasswordSpa(string email, string token, string newPassword, SsoId target = SsoId.Cloud, bool doNotSendWelcomeEmail = false, string redirect = "")
+        public async Task<ActionResult> ResetPasswordSpa(string email, string token, string newPassword, SsoId target = SsoId.Quaratia, bool doNotSendWelcomeEmail = false, string redirect = "")
         {
             var response = await ResetPassword(email, token, newPassword, target, doNotSendWelcomeEmail, redirect);
             return response;
@@ -1053,7 +1054,7 @@ namespace zalledor.Controllers
         }
         
         [HttpPost, IsJson, SkipLicenseCheck]
-        public async Task<ActionResult> ResetPassword(string email, string token, string newPassword, SsoId target = SsoId.Cloud, bool doNotSendWelcomeEmail = false, string redirect = "")
+        public async Task<ActionResult> ResetPassword(string email, string token, string newPassword, SsoId target = SsoId.Quaratia, bool doNotSendWelcomeEmail = false, string redirect = "")
         {
             if (string.IsNullOrEmpty(email))
             {
@@ -1071,12 +1072,12 @@ namespace zalledor.Controllers
                 {
                     if (newPassword.Trim().Length < newPassword.Length)
                     {
-                        return Json(ResponseObject.FailWithMessage(UserActions.GetCreateUserErrorMessage(RpErrorTypes.RpRequestInvalidPassword, isSubInstance)));
+                        return Json(ResponseObject.FailWithMessage(UserActions.GetCreateUserErrorMessage(RpErrorTypes.TrailingSpaceInPassword, isSubInstance)));
                     }
 
                     if (!PasswordGenerator.ValidatePassword(newPassword, email, isSubInstance))
                     {
-                        return Json(ResponseObject.FailWithMessage(UserActions.GetCreateUserErrorMessage(RpErrorTypes.RpRequestPasswordTooSimple, isSubInstance)));
+                        return Json(ResponseObject.FailWithMessage(UserActions.GetCreateUserErrorMessage(RpErrorTypes.InvalidPasswordComplexity, isSubInstance)));
                     }
                     
                     newPassword = ValdeRo.Model.NH.User.GetHashForClearPass(newPassword);
@@ -1148,7 +1149,7 @@ namespace zalledor.Controllers
         }
         
         [HttpPost, IsJson]
-        public async Task<ActionResult> Create(string email, string password, SsoId callerId = SsoId.Cloud, Guid? rpRequestId = null, bool doNotSendWelcomeEmail = false, bool allowForSubInstances = false, string redirect = "")
+        public async Task<ActionResult> Create(string email, string password, SsoId callerId = SsoId.Quaratia, Guid? rpRequestId = null, bool doNotSendWelcomeEmail = false, bool allowForSubInstances = false, string redirect = "")
         {
             var options = new CreateUserOptions { UserEmail = email, Password = password, IsClearTextPassword = true, DoNotSendWelcomeEmail = doNotSendWelcomeEmail, AllowToCreateForSubInstance = allowForSubInstances };
             (var response, var user) = await _UserActions.CreateUserAsync(options);
@@ -1328,7 +1329,7 @@ namespace zalledor.Controllers
 
             if (hasPasswordChange && !PasswordGenerator.ValidatePassword(newPassword, currentUser.Email, isSubInstance))
             {
-                ajaxErrorString += UserActions.GetChangePasswordErrorMessage(RpErrorTypes.RpRequestPasswordTooSimple, isSubInstance);
+                ajaxErrorString += UserActions.GetChangePasswordErrorMessage(RpErrorTypes.InvalidPasswordComplexity, isSubInstance);
                 return Json(ResponseObject.FailWithMessage(ajaxErrorString));
             }
 
@@ -1413,7 +1414,7 @@ namespace zalledor.Controllers
                 }
                 catch (Exception ex)
                 {
-                    _ = Log.Error("Unable to send 'Password Changed' email.", ex);
+                    Log.Error("Unable to send 'Password Changed' email.", ex);
                     var errorMessage = "Your password was successfully changed but error occurred during sending email process.";
 
                     if (AxConfig.ON_PREM)
@@ -1455,13 +1456,13 @@ namespace zalledor.Controllers
             if (currentUser.IsSubInstanceUser && currentUser.IsRpEnterprise)
             {
                 var userAgent = (string)HttpContext.Request.Headers[HeaderNames.UserAgent];
-                if (!string.IsNullOrEmpty(userAgent) && userAgent.StartsWith(Constants.RpUserAgentPrefix) && userAgent.Contains("Enterprise"))
+                if (!string.IsNullOrEmpty(userAgent) && userAgent.StartsWith(ValdeRo.Config.Constants.RpUserAgentPrefix) && userAgent.Contains("Enterprise"))
                 {
                     currentUser.Whitelist();
                     return Json(new RpResponseObject(true));
                 }
             }
-            return Json(new RpResponseObject(false, RpErrorTypes.RpStandardEnterpriseError));
+            return Json(new RpResponseObject(false, RpErrorTypes.EnterpriseRequired));
         }
 
         [AllowHttpOverride, AllowReadOnlyMode]
@@ -1536,7 +1537,7 @@ namespace zalledor.Controllers
             }
             catch (Exception ex)
             {
-                _ = Log.Error("UserController.GetUserProfile() - Failed to get user's profile information! - " + currentUser.Id, ex);
+                Log.Error("UserController.GetUserProfile() - Failed to get user's profile information! - " + currentUser.Id, ex);
             }
             return Jsonp(ResponseObject.Fail);
         }
@@ -1567,7 +1568,7 @@ namespace zalledor.Controllers
             }
             catch (Exception ex)
             {
-                _ = Log.Error("UserController.UpdateUserProfileBio() - Failed to update user profile bio! - {0}", ex);
+                Log.Error("UserController.UpdateUserProfileBio() - Failed to update user profile bio! - {0}", ex);
             }
 
             return Json(ResponseObject.FailWithMessage("The server was unable to process your request at this time. Please try again later."));
@@ -1599,7 +1600,7 @@ namespace zalledor.Controllers
             }
             catch (Exception ex)
             {
-                _ = Log.Error("UserController.UpdateUserProfileBio() - Failed to update user profile bio! - {0}", ex);
+                Log.Error("UserController.UpdateUserProfileBio() - Failed to update user profile bio! - {0}", ex);
             }
 
             return Json(ResponseObject.FailWithMessage("The server was unable to process your request at this time. Please try again later."));
@@ -1689,7 +1690,7 @@ namespace zalledor.Controllers
                 }
                 catch(Exception ex)
                 {
-                    _ = Log.Error("UserController.UploadUserProfileImg() - Failed to upload to the storage", ex);
+                    Log.Error("UserController.UploadUserProfileImg() - Failed to upload to the storage", ex);
                     return Json(ResponseObject.FailWithMessage("Failed to upload image to our server. Please try again later."));
                 }
             
@@ -1705,7 +1706,7 @@ namespace zalledor.Controllers
             }
             catch (Exception ex)
             {
-                _ = Log.Error("UserController.UploadUserProfileImg() - Failure to check and upload profile img - ", ex);
+                Log.Error("UserController.UploadUserProfileImg() - Failure to check and upload profile img - ", ex);
                 return Json(ResponseObject.FailWithMessage("There was an error processing the image. Please try again or select a different file."));
             }
         }
@@ -1728,7 +1729,7 @@ namespace zalledor.Controllers
             }
             catch (Exception ex)
             {
-                _ = Log.Error("UserController.DeleteUserProfileImg() - Failed to mark used to have no profile img - " + currentUser.Id, ex);
+                Log.Error("UserController.DeleteUserProfileImg() - Failed to mark used to have no profile img - " + currentUser.Id, ex);
             }
 
             return Json(ResponseObject.FailWithMessage("Failed to delete profile image. Please try again later."));
@@ -1740,7 +1741,7 @@ namespace zalledor.Controllers
             var isSubInstance = HostUrlFunctions.IsSubInstance(HttpContext);
             if (!ValdeRo.Model.NH.User.IsAllowedEmail(email, false))
             {
-                var errorMessage = UserActions.GetCreateUserErrorMessage(RpErrorTypes.RpEmailNotValid, isSubInstance);
+                var errorMessage = UserActions.GetCreateUserErrorMessage(RpErrorTypes.EmailIsInvalid, isSubInstance);
                 return Json(ResponseObject.FailWithMessage(errorMessage));
             }
 
@@ -1777,7 +1778,7 @@ namespace zalledor.Controllers
             }
             else
             {
-                var sso = await _UserActions.GetOrCreateQuaratiaUser(email, createSubInstanceIfEligible: false, registerSubInstanceUser: false, includeDeactivated: true);
+                var sso = await _UserActions.GetOrCreateQuaratiaUser(email, includeDeactivated: true);
                 user = await _UserActions.SyncOrCreateAxShareUser(sso, false, true);
                 if (!user.IsVisitor)
                 {
@@ -1968,7 +1969,7 @@ namespace zalledor.Controllers
 
         
         [HttpGet, AllowReadOnlyMode, DisableViewResultOverride]
-        public async Task<ActionResult> CheckExistingAuth(string redirect, bool firstLoad = false, SsoId targetId = SsoId.Cloud)
+        public async Task<ActionResult> CheckExistingAuth(string redirect, bool firstLoad = false, SsoId targetId = SsoId.Quaratia)
         {
             if (string.IsNullOrEmpty(redirect))
             {
@@ -1993,7 +1994,7 @@ namespace zalledor.Controllers
                 }
                 else
                 {
-                    _ = Log.Info("CheckExistingAuth. Redirect host is not allowed. RequestUrl=" + HttpContext.Request.GetDisplayUrl());
+                    Log.Info("CheckExistingAuth. Redirect host is not allowed. RequestUrl=" + HttpContext.Request.GetDisplayUrl());
                 }
             }
             

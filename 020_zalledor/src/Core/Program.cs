@@ -95,12 +95,12 @@ namespace zalledor.Core
             // https://andrewlock.net/exploring-the-dotnet-6-preview-configuration-improvements/	
             builder.Configuration.AddSafeJsonFile("customsettings.json", optional: true, 
                 reloadOnChange: !IsCI,
-                onReload: () =>
+                success: () =>
                     {
                         // A successful reload clears the error recorded by an earlier failed load.
                         JsonLoadExceptionHolder.JsonLoadException = null;
                     },
-                onError: ex =>
+                error: ex =>
                 {
                     // log any errors that occur when reloading the JSON file
                     Log.Error(ex);

@@ -8,7 +8,6 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text.Json;
 using System.Threading.Tasks;
-using AxShare;
 using ValdeRo.Admin;
 using ValdeRo.Config;
 using ValdeRo.Config.Utils;
@@ -23,7 +22,6 @@ using zalledor.Hubs;
 using zalledor.Infrastructure;
 using zalledor.Infrastructure.Aws;
 using ValdeRo.Shared;
-using zalledor.Infrastructure.DynamoDBCache;
 using zalledor.Infrastructure.Profiling;
 using zalledor.Middleware;
 using zalledor.Models;
@@ -59,7 +57,6 @@ using JsonSerializer = Newtonsoft.Json.JsonSerializer;
 using MessagePack;
 using Microsoft.AspNetCore.Cors;
 using Polly;
-using zalledor.Services.Search;
 using OpenSearch.Client;
 using Joonasw.AspNetCore.SecurityHeaders;
 using Amazon.XRay.Recorder.Handlers.System.Net;
@@ -82,7 +79,7 @@ namespace zalledor.Core
             Configuration = config;
 
             Log.Initialize("zalledor");
-            AxConfig.Init(config, updateConfig: true);
+            AxConfig.Init(config);
             // Startup.cs is always initialized by Main in the MVC project.
             // Set the static RequiredSettingsMissing based on the data in this project's appsettings.
             // Note that RequiredSettingsMissing is initialized in the AxShare.Config project, where there is no customsettings.json.
@@ -992,7 +989,7 @@ namespace zalledor.Core
         {
             // Order matters: config is reloaded first, then storage is rebuilt from the new
             // storage type, then the DB version is checked against the new connection settings.
-            AxConfig.Init(configuration, updateConfig: true);
+            AxConfig.Init(configuration);
             AxStorage.Init(GetStorageProvider());
             HandleDbUpgradeRequired();
         }
@@ -1029,7 +1026,7 @@ namespace zalledor.Core
         private static async Task<bool> IsLatestDbVersion()
         {
             var connString = DbUtils.BuildUnifiedConnectionString(AxConfig.Current.DbDialect, 
-                AxConfig.Current.GetConnectionString(ensureDatabase: true));
+                AxConfig.Current.GetConnectionString(false));
             var db = new ValdeRo.Admin.DbManager
             {
                 // Required to populate the schema version table in case it

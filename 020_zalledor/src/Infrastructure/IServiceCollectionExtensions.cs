@@ -43,6 +43,7 @@ using Braintree;
 using Amazon.DynamoDBv2;
 using StackExchange.Redis;
 using zalledor.Authentication;
+using zalledor.Infrastructure.Aws;
 using ModelContextProtocol.Server;
 
 namespace zalledor.Infrastructure;

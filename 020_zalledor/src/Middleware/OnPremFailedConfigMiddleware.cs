@@ -47,7 +47,7 @@ namespace zalledor.Middleware
 		{
 			// Ajax callers get JSON with NeedsToProceedToForce set; all others are redirected to
 			// ClientApp/Index.
-			if (httpContext.IsAjaxRequest())
+			if (IsJsonAttribute.IsAjaxRequest(httpContext))
 			{
 				var data = new { NeedsToProceedToForce = true };
 				var failJson = new ResponseObject<object>

@@ -69,7 +69,7 @@ namespace zalledor.Middleware
 			// Storing the error makes the next request attempt a reinit again.
 			OnPremSettingsDictionary.DbConnectionError = e;
 
-			if (httpContext.IsAjaxRequest())
+			if (IsJsonAttribute.IsAjaxRequest(httpContext))
 			{
 				var data = new {NeedsToProceedToForce = true};
 				var failJson = new ResponseObject<object>

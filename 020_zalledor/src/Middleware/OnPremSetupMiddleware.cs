@@ -40,7 +40,7 @@ namespace zalledor.Middleware
 
 			var url = _LinkGenerator.GetUriByAction(context, nameof(Controllers.ClientAppController.Index), "ClientApp");
 
-			if (context.IsAjaxRequest())
+			if (IsJsonAttribute.IsAjaxRequest(context))
 			{
 				// Ajax clients get forceRedirect so the client side follows the setup URL itself.
 				var failJson = new ResponseObject

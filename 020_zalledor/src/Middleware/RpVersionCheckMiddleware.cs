@@ -43,9 +43,9 @@ public class RpVersionCheckMiddleware
         {
             string message =
                 "Please upgrade to RP 9 to continue publishing to Quaratia Cloud. Go to www.vendor.example/8-to-9 for more info.";
-            var rpResponseObject = new RpResponseObject(false, RpErrorTypes.saveFailed, "")
+            var rpResponseObject = new RpResponseObject(false, RpErrorTypes.ValdeRoError, "")
             {
-                ErrorType = RpErrorTypes.saveFailed,
+                ErrorType = RpErrorTypes.ValdeRoError,
                 message = message,
                 errorMessage = message
             };

@@ -81,7 +81,7 @@ class ShortcutKeyFreemiumConvertHandler : AuthorizationHandler<ShortcutKeyFreemi
 
 		// Get the current amount of files on freemium:
 		int numberOfPrototypes = FilesystemNode.GetNumberOfFilesForSubInstance(organization, session, FileType.Prototype);
-		int numberOfSpecifications = FilesystemNode.GetNumberOfFilesForSubInstance(organization, session, FileType.Design);
+		int numberOfSpecifications = FilesystemNode.GetNumberOfFilesForSubInstance(organization, session, FileType.Document);
 
 		// Since the user is currently trying to switch from publish to cloud
 		// we need to consider that after switching to the cloud the user will have one version only instead of two!

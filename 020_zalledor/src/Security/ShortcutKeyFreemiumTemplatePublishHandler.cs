@@ -114,7 +114,7 @@ class ShortcutKeyFreemiumTemplatePublishHandler : AuthorizationHandler<ShortcutK
 		{
 			// Only allow the addition of 1 Library Filesystem:
 			// Get the current amount of Libraries on freemium:
-			int numberOfLibraries = FilesystemNode.GetNumberOfLibrariesForSubInstance(organization, session, onlyParentLibraries: true);
+			int numberOfLibraries = FilesystemNode.GetNumberOfLibrariesForSubInstance(organization, session, publishedOnly: true);
 
 			if (numberOfLibraries + 1 <= 1)
 			{

@@ -54,7 +54,7 @@ class SubInstanceFreemiumOverageHandler : AuthorizationHandler<SubInstanceFreemi
 
 		// Get the current amount of files on freemium:
 		int numberOfPrototypes = FilesystemNode.GetNumberOfFilesForSubInstance(subInstance, session, FileType.Prototype);
-		int numberOfSpecifications = FilesystemNode.GetNumberOfFilesForSubInstance(subInstance, session, FileType.Design);
+		int numberOfSpecifications = FilesystemNode.GetNumberOfFilesForSubInstance(subInstance, session, FileType.Document);
 		int numberOfTemplates = FilesystemNode.GetNumberOfPublishedTemplatesForSubInstance(subInstance, session);
 		int numberOfLibraries = FilesystemNode.GetNumberOfLibrariesForSubInstance(subInstance, session, true);
 

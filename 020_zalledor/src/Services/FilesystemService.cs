@@ -371,7 +371,7 @@ public class FilesystemService(
 			{
 				// Outside sub-instances and tests, the Quaratia identity is looked up or created
 				// first; a local User exists only if that identity was seen before.
-				var ssoResponse = await _UserActions.GetOrCreateQuaratiaUser(email, false, false, ValdeRo.Shared.Models.SsoId.NickName);
+				var ssoResponse = await _UserActions.GetOrCreateQuaratiaUser(email, false, false, ValdeRo.Shared.Models.SsoId.Quaratia);
 				if (ssoResponse == null)
 				{
 					throw new InvalidOperationException("Failed to share filesystem. Unable to find user.");
@@ -1495,7 +1495,7 @@ public class FilesystemService(
 		}
 	}
 
-	private string CheckDestinationUserFileLimit(User currentUser, User destinationUser, Guid destinationSubInstanceId,
+	public string CheckDestinationUserFileLimit(User currentUser, User destinationUser, Guid destinationSubInstanceId,
 		int numberOfPrototypesMoving, bool isNewFsOwner = false)
 	{
 		var isSelf = currentUser == destinationUser;

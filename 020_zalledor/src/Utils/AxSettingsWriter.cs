@@ -79,11 +79,11 @@ namespace zalledor.Utils
 
         private static void WriteDbSettings(JObject jSettings, DbDialect dbDialect, string connectionString)
         {
-            if (jSettings[nameof(DatabaseConfig.DbDialect)] != null)
+            if (jSettings[nameof(PublicConfiguration.DbDialect)] != null)
             {
-                jSettings.Remove(nameof(DatabaseConfig.DbDialect));
+                jSettings.Remove(nameof(PublicConfiguration.DbDialect));
             }
-            jSettings.Add(nameof(DatabaseConfig.DbDialect), dbDialect.ToString());
+            jSettings.Add(nameof(PublicConfiguration.DbDialect), dbDialect.ToString());
 
             // The old ConnectionStrings object is dropped entirely, so any other named connection
             // strings in it are lost.
@@ -100,10 +100,10 @@ namespace zalledor.Utils
         {
             // Only fills RootStoragePath when neither the loaded config nor the file already has
             // one, so an existing value is never overwritten.
-            if (string.IsNullOrEmpty(AxConfig.Current.RootStoragePath) && jConfig[nameof(AxConfig.RootStoragePath)] == null)
+            if (string.IsNullOrEmpty(AxConfig.Current.RootStoragePath) && jConfig[nameof(PublicConfiguration.RootStoragePath)] == null)
             {
                 var storageDir = Path.Combine(System.Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "QuaratiaShare", "data");
-                jConfig.Add(nameof(AxConfig.RootStoragePath), storageDir);
+                jConfig.Add(nameof(PublicConfiguration.RootStoragePath), storageDir);
 
                 var tempDir = Path.Combine(storageDir, "temp");
                 if (!Directory.Exists(tempDir))

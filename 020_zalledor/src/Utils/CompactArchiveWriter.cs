@@ -120,13 +120,15 @@ namespace zalledor.Utils {
                 await writer.WritePropertyNameAsync("parts");
                 await writer.WriteStartObjectAsync();
 
+                // Bundle parts come first: WriteData copies the bundle's data block before the
+                // loose files, and offsets are handed out in that same order.
+                if (bundleRoot != null) {
+                    await WriteBundleParts(bundleRoot, writer, state);
+                }
+
                 foreach (var file in files) {
                     await writer.WritePropertyNameAsync(file.Name, true);
                     await WriteItem(writer, (uint) file.Length, state);
-                }
-
-                if (bundleRoot != null) {
-                    await WriteBundleParts(bundleRoot, writer, state);
                 }
 
                 await writer.WriteEndObjectAsync();

@@ -619,6 +619,15 @@ namespace zalledor.Utils
       return isAllowed;
     }
 
+    /// <summary>
+    /// The base a prototype's relative links resolve against: the client URL followed by
+    /// "{shortcut}/".
+    /// </summary>
+    public static string BuildPrototypeBaseHref(this HttpContext httpContext, string shortcut)
+    {
+      return httpContext.GetCurrentAxShareClientUrlEndingWithSlash() + shortcut + "/";
+    }
+
     public static string BuildPrototypeUrl(this HttpContext httpContext, ShortcutKey shortcutKey, string path = "")
     {
       // Slashes are trimmed here so that each branch below can add its own separators.

@@ -12,6 +12,7 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.WebUtilities;
 using Microsoft.Net.Http.Headers;
 using Newtonsoft.Json;
+using FileType = ValdeRo.Model.NH.FileType;
 
 namespace zalledor.Utils;
 
@@ -232,7 +233,7 @@ public class PageMetadata
 
             var artboardAssetManifest = await Artboard.GetArtboardAssetManifest(project.Id, artboard.Id, artboard.CurrentRevisionNumber);
             var imageAsset = artboardAssetManifest.ArtboardAsset;
-            var expoImagePath = ExpoController.GetExpoImagePath(project.Id, shortcutKey.Shortcut, artboard.Id, artboard.CurrentRevisionNumber, imageAsset, attempt2xImage: true);
+            var expoImagePath = ExpoController.GetExpoImagePath(project.Id, shortcutKey.Shortcut, artboard.Id, artboard.CurrentRevisionNumber, imageAsset, isThumbnail: true);
 
             return _HttpContextAccessor.HttpContext.NormalizeUrl(_Current.PublicProjectResxCdnBaseUrl + expoImagePath);
         }

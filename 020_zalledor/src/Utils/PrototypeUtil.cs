@@ -11,6 +11,7 @@ using NHibernate;
 using ValdeRo.Utility;
 using System.Net;
 using ValdeRo.Shared.Models;
+using zalledor.Models;
 using Microsoft.AspNetCore.Http;
 using System.Net.Http;
 using System.Linq;
@@ -352,6 +353,66 @@ namespace zalledor.Utils
         public static bool CanGenerateTeamFile(AxVersion version)
         {
             return version <= AxVersion.CurrentTeamFileVersion;
+        }
+
+        /// <summary>
+        /// Number of folder levels in a path: "a/b/" and "a/b" are 2, "" is 0, null stays null.
+        /// </summary>
+        public static int? GetPathDepth(string folderPath)
+        {
+            return folderPath?.Split('/', StringSplitOptions.RemoveEmptyEntries).Count(part => part != ".");
+        }
+
+        private static readonly string[] RESOURCE_FOLDERS = { "resources/", "images/", "plugins/", "data/" };
+
+        /// <summary>
+        /// True for the support files of a generated prototype rather than its pages: the page files
+        /// folder ("files/..." in new projects, any "..._files" folder in old ones) and the shared
+        /// resources, images, plugins and data folders. Leading "./" and "../" are ignored.
+        /// </summary>
+        public static bool IsResourceRequestPath(string path, bool isAxRevisionFilesDir)
+        {
+            if (string.IsNullOrEmpty(path))
+            {
+                return false;
+            }
+
+            var trimmed = path;
+            while (trimmed.StartsWith("./") || trimmed.StartsWith("../"))
+            {
+                trimmed = trimmed.Substring(trimmed.IndexOf('/') + 1);
+            }
+
+            if (isAxRevisionFilesDir ? trimmed.Contains("_files/", StringComparison.OrdinalIgnoreCase) : trimmed.StartsWith("files/", StringComparison.OrdinalIgnoreCase))
+            {
+                return true;
+            }
+            return RESOURCE_FOLDERS.Any(folder => trimmed.StartsWith(folder, StringComparison.OrdinalIgnoreCase));
+        }
+
+        /// <summary>
+        /// A prototype generated with a prototype configuration package carries its own theme.
+        /// </summary>
+        public static bool IsUsingCustomTheme(Prototype prototype)
+        {
+            return prototype?.PrototypeConfigPkgId != null;
+        }
+
+        public static PrototypeType GetPrototypeType(FileType shortcutType, bool isAdmin, Prototype prototype)
+        {
+            if (shortcutType == FileType.Expo)
+            {
+                return PrototypeType.Expo;
+            }
+            return shortcutType.Team() || (prototype?.FileName != null && prototype.IsTeamPrototype) ? PrototypeType.TeamProject : PrototypeType.Prototype;
+        }
+
+        /// <summary>
+        /// The page a folder-style (extensionless) link opens inside its folder.
+        /// </summary>
+        public static string GetFileSystemEntryName(PrototypeType prototypeType)
+        {
+            return prototypeType == PrototypeType.Expo ? "index.html" : "start.html";
         }
 
         public async Task<string> GenerateVersionsPrototype(ShortcutKey shortcutKey, int fileVersion, int revNum, ISession session, bool generateBasicLinks = false, string prototypeConfigPkgId = null)

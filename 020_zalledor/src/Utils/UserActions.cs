@@ -102,7 +102,7 @@ namespace zalledor.Utils
             return user;
         }
 
-        public async Task<SsoResponse> GetOrCreateQuaratiaUser(string emailOrId, bool makeVerificationUrl = false, bool portalCreate = false, SsoId ssoId = SsoId.Quaratia, bool includeDeactivated = false, bool doNotSendWelcomeEmail = false)
+        public async Task<SsoResponse> GetOrCreateQuaratiaUser(string emailOrId, bool makeVerificationUrl = false, bool portalCreate = false, SsoId ssoId = SsoId.ValdeRo, bool includeDeactivated = false, bool doNotSendWelcomeEmail = false)
         {
             // Tests skip the identity service and create the user locally with no verification
             // URL.

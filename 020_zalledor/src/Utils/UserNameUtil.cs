@@ -108,9 +108,9 @@ namespace zalledor.Utils
                 return new Dictionary<string, string>();
             }
 
-            // One SSO round trip covers every user. The cache is bypassed so renamed or deleted
+            // One SSO round trip covers every user. SSO data is fetched fresh so renamed or deleted
             // users show current names.
-            var emailBySub = await proxy.SyncUserEmailAndGetSso(shortcutsToUsers.Values, bypassCache: true);
+            var emailBySub = await proxy.SyncUserEmailAndGetSso(shortcutsToUsers.Values, getSso: true);
 
             var idToNameDictionary = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
@@ -182,7 +182,7 @@ namespace zalledor.Utils
                 }
             }
 
-            var emailBySub = await proxy.SyncUserEmailAndGetSso(users, bypassCache: true);
+            var emailBySub = await proxy.SyncUserEmailAndGetSso(users, getSso: true);
 
             // create shortcut to username dictionary
             var shortcutToUsername = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);

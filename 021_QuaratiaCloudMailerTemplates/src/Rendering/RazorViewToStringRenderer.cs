@@ -10,12 +10,13 @@ using Microsoft.AspNetCore.Mvc.Razor;
 using Microsoft.AspNetCore.Mvc.Rendering;
 using Microsoft.AspNetCore.Mvc.ViewFeatures;
 using Microsoft.AspNetCore.Routing;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace Quaratia.Mailer.Templates.Rendering
 {
     /// <summary>
     /// Renders a Razor view outside of a request: the view runs against an empty HTTP context on
-    /// the renderer's own service provider.
+    /// a scope of the renderer's own service provider.
     /// </summary>
     public class RazorViewToStringRenderer : IRazorViewToStringRenderer
     {
@@ -32,7 +33,10 @@ namespace Quaratia.Mailer.Templates.Rendering
 
         public async Task<string> RenderViewToStringAsync<TModel>(string viewName, TModel model)
         {
-            var httpContext = new DefaultHttpContext { RequestServices = _ServiceProvider };
+            // A scope per render: the view buffers are scoped services and not safe to share
+            // between renders running at the same time.
+            using var scope = _ServiceProvider.CreateScope();
+            var httpContext = new DefaultHttpContext { RequestServices = scope.ServiceProvider };
             var actionContext = new ActionContext(httpContext, new RouteData(), new ActionDescriptor());
 
             var result = _ViewEngine.GetView(executingFilePath: null, viewPath: viewName, isMainPage: true);

@@ -1,0 +1,21 @@
+// Stands in for AWSSDK.SecretsManager's request and response of GetSecretValue (see
+// AmazonSecretsManagerClient.cs): only the members 020 reads or sets.
+using Amazon.Runtime;
+
+namespace Amazon.SecretsManager.Model
+{
+    public class GetSecretValueRequest : AmazonWebServiceRequest
+    {
+        public string SecretId { get; set; }
+        public string VersionId { get; set; }
+        public string VersionStage { get; set; }
+    }
+
+    public class GetSecretValueResponse : AmazonWebServiceResponse
+    {
+        public string ARN { get; set; }
+        public string Name { get; set; }
+        public string VersionId { get; set; }
+        public string SecretString { get; set; }
+    }
+}

@@ -508,7 +508,7 @@ Please run this command again using the --user and --password flags with a user 
     // Order matters here. The database must exist before switching to the database-scoped
     // connection string, and GetCurrentVersion returning null means there is no schema yet, so the
     // full create runs instead of an upgrade.
-    await dbManager.CreateDatabase(args.DbName);
+    await dbManager.CreateDatabase(db);
     dbManager.UserConnectionString = connectionString;
     var version = await dbManager.GetCurrentVersion();
     if (version == null)

@@ -88,6 +88,9 @@ namespace zalledor.Core
             // re-read and storage re-initialized before AxStorage.Init below uses them.
             if (settingsFileChanged)
             {
+                // The file was written after config was built: read it now rather than when its
+                // watcher fires, since storage below needs the new values.
+                (config as IConfigurationRoot)?.Reload();
                 ReInitApp(config);
             }
 
@@ -987,8 +990,9 @@ namespace zalledor.Core
 
         public static void ReInitApp(IConfiguration configuration)
         {
-            // Order matters: config is reloaded first, then storage is rebuilt from the new
-            // storage type, then the DB version is checked against the new connection settings.
+            // Order matters: config (already reloaded by the caller) is re-read first, then storage is
+            // rebuilt from the new storage type, then the DB version is checked against the new
+            // connection settings.
             AxConfig.Init(configuration);
             AxStorage.Init(GetStorageProvider());
             HandleDbUpgradeRequired();

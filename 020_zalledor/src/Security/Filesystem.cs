@@ -32,23 +32,6 @@ internal static partial class AuthorizationPolicies
     /// </summary>
     public const string Write = nameof(Filesystem) + "." + nameof(Write);
 
-    /// <summary>
-    /// Read the filesystem (e.g. search it): its owner, or a member of the organization whose
-    /// organization filesystem it is.
-    /// </summary>
-    public const string Read = nameof(Filesystem) + "." + nameof(Read);
-
-    static AuthorizationPolicy CreateFilesystemReadPolicy()
-    {
-      var policy = new AuthorizationPolicyBuilder()
-      .AddRequirements(new FilesystemNotDeletedRequirement())
-      .AddRequirements(new FilesystemReadRequirement())
-      .Build()
-      ;
-
-      return policy;
-    }
-
     static AuthorizationPolicy CreateFilesystemCreateCloudPlusProjectPolicy()
     {
       var policy = new AuthorizationPolicyBuilder()
@@ -101,7 +84,6 @@ internal static partial class AuthorizationPolicies
     {
       builder.AddPolicy(CreateCloudPlusProject, CreateFilesystemCreateCloudPlusProjectPolicy());
       builder.AddPolicy(Write, CreateFilesystemWritePolicy());
-      builder.AddPolicy(Read, CreateFilesystemReadPolicy());
     }
   }
 }

@@ -13,7 +13,6 @@ internal static class FilesystemAuthorizationExtensions
 		AuthorizationPolicies.Filesystem.AddFilesystemPolicies(services.AddAuthorizationBuilder());
 
 		services.AddTransient<IAuthorizationHandler, FilesystemNotDeletedHandler>();
-		services.AddTransient<IAuthorizationHandler, FilesystemReadHandler>();
 		services.AddTransient<IAuthorizationHandler, FilesystemWriteHandler>();
 		services.AddTransient<IAuthorizationHandler, FilesystemAuthorRoleHandler>();
 		services.AddTransient<IAuthorizationHandler, FilesystemAuthorSeatAssignedHandler>();

@@ -102,7 +102,7 @@ namespace ValdeRo.Admin
                 //Guard against passing keys that override properties with specific parameters to this function
                 //Duplicates can never override, those will always be used
                 //For safety, also override any other conn props fed in
-                var forceUseProps = new[] { "data source", "server", "initial catalog", "use xa transactions" };
+                var forceUseProps = new[] { "data source", "server", "initial catalog", "database", "use xa transactions" };
                 // Key names come from the builder after it is filled, so only properties that were
                 // actually set are protected.
                 var allKeys = new List<string>();

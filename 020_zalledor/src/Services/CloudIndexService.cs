@@ -494,14 +494,15 @@ public class CloudIndexService : IIndexService
     }
 
     /// <summary>
-    /// Sent as an Update rather than a Modify request, and always typed as a file node. Here the
-    /// modifier id comes from the shortcut while the email comes from the user argument.
+    /// Sent as a Convert request, which the indexer applies to the file type and modifier fields
+    /// only, and always typed as a file node. Here the modifier id comes from the shortcut while the
+    /// email comes from the user argument.
     /// </summary>
     public async Task IndexDiskoConversion(FilesystemNode node, User user, CancellationToken token = default)
     {
         var request = new NodeIndexRequest
         {
-            RequestType = RequestType.Update,
+            RequestType = RequestType.Convert,
             NodeType = NodeType.File,
             Id = node.Id.ToString(),
             OrganizationId = node.Filesystem.SubInstanceId,

@@ -420,6 +420,35 @@ namespace ValdeRo.Model.NH
             => user == null || IsViewerFs(user, SharedFilesystemMapping.GetAcceptedUserSharedFilesystems(user, session));
 
         /// <summary>
+        /// Who sees the files of the workspace: its owner, a shared-asset member, an admin of its
+        /// organization, a member when it is open to the organization or is the organization
+        /// filesystem, and a user whose share was accepted. Links open single files only, so with
+        /// no user nothing is seen. The user's accepted shares are loaded when none are given.
+        /// </summary>
+        public virtual bool CanUserOrAnyoneWithLinkViewContent(User user, IEnumerable<SharedFilesystemMapping> acceptedUserMappings, ISession session)
+        {
+            if (user == null)
+            {
+                return false;
+            }
+
+            if (IsOwner(user) || IsSharedAssetMember(user))
+            {
+                return true;
+            }
+
+            var userType = user.GetTypeOrDefault(SubInstanceId);
+            if (!IsDefault() && userType.HasValue && (User.IsAdminType(userType.Value) || Type == FilesystemType.Organization
+                || (userType == User.UserType.SubInstanceMember && DefaultMappingType != FilesystemDefaultMappingType.None)))
+            {
+                return true;
+            }
+
+            acceptedUserMappings ??= SharedFilesystemMapping.GetAcceptedUserSharedFilesystems(user, session);
+            return acceptedUserMappings.Any(m => m.Filesystem.Id == Id && m.User.Id == user.Id);
+        }
+
+        /// <summary>
         /// The links of the live files in the workspace.
         /// </summary>
         public virtual IEnumerable<ShortcutKey> GetAllShortcuts(ISession session)

@@ -4,7 +4,7 @@ using NHibernate.Criterion;
 
 namespace ValdeRo.Model.NH;
 
-public class FilesystemNode : IdObject
+public partial class FilesystemNode : IdObject
 {
     public virtual int Identity { get; set; }
     public virtual Filesystem Filesystem { get; set; } = null!;

@@ -36,7 +36,12 @@ public partial class FilesystemController : BaseController
         string requireSqlSearchResults = "false",
         Guid[]? assigneeFilter = null)
     {
-        var organizationFilesystem = filesystem.GetOrganizationFilesystem();
+        var session = _DbSessionManager.Current();
+        var currentUser = HttpContext.GetCurrentUser();
+        // The current user's accepted shares, loaded once for every permission check below.
+        var acceptedUserMappings = currentUser is null ? null : SharedFilesystemMapping.GetAcceptedUserSharedFilesystems(currentUser, session);
+        var organization = SubInstance.GetSubInstanceByGuid(filesystem.SubInstanceId, session);
+        var organizationFilesystem = organization is null ? null : await _FilesystemService.GetOrCreateOrganizationFilesystem(organization);
         // Should never be null, because we perform an explicit authorization check
         // to ensure that the filesystem is owned by the user or is an Organization filesystem
         // but let's be safe.
@@ -50,14 +55,14 @@ public partial class FilesystemController : BaseController
         if (assigneeFilter != null)
         {
             var assigneeResults = await FilesystemNode.SearchByQuery(query, organizationFilesystem, limit,
-                f => f.TargetShortcut.Assignee != null && assigneeFilter.Contains(f.TargetShortcut.Assignee.Id), Session);
+                f => f.TargetShortcut.Assignee != null && assigneeFilter.Contains(f.TargetShortcut.Assignee.Id), session);
 
             // Trashed nodes, and nodes whose filesystem the caller cannot view, are dropped only
             // after the search has applied limit. So fewer than limit items can come back.
             assigneeResults = assigneeResults
                 .Where(f => !f.IsTrashedOrHasAncestorTrashed
                 && f.Filesystem != null
-                && f.Filesystem.CanUserOrAnyoneWithLinkViewContent(CurrentUser, CurrentUserPermissionsRequest, Session)).ToList();
+                && f.Filesystem.CanUserOrAnyoneWithLinkViewContent(currentUser, acceptedUserMappings, session)).ToList();
 
             return Json(assigneeResults.Select(f => new
             {
@@ -68,7 +73,7 @@ public partial class FilesystemController : BaseController
             }));
         }
 
-        var queryResults = await FilesystemNode.SearchByQueryV2(query, organizationFilesystem, limit, ancestorId: ancestorId, findSequence: forAllAncestors == "true", requireSqlSearchResults: requireSqlSearchResults == "true", includeContent: true);
+        var queryResults = await FilesystemNode.SearchByQueryV2(query, organizationFilesystem, limit, session, ancestorId: ancestorId, findSequence: forAllAncestors == "true", requireSqlSearchResults: requireSqlSearchResults == "true", includeContent: true);
 
         //"Limit" is actually "limit + offset
         var limitPlusOffset = limit;
@@ -80,7 +85,7 @@ public partial class FilesystemController : BaseController
         }
 
         var trimmedResult = queryResults?
-            .FilterFileNodes(CurrentUserIdOrNull, CurrentUserPermissionsRequest, Session)
+            .FilterFileNodes(currentUser?.Id, acceptedUserMappings, session)
             .LimitResults(restrictToDepth: ancestorId != Guid.Empty, trim: startingPointNodeId == null ? ancestorId : startingPointNodeId);
 
         var results = trimmedResult?.result;
@@ -118,7 +123,7 @@ public partial class FilesystemController : BaseController
             return Json(
                 new
                 {
-                    results = results?.Where(r => r.Filesystem?.CanUserOrAnyoneWithLinkViewContent(CurrentUser, CurrentUserPermissionsRequest, Session) == true && !r.IsTrashedOrHasAncestorTrashed).Select(f => new
+                    results = results?.Where(r => r.Filesystem?.CanUserOrAnyoneWithLinkViewContent(currentUser, acceptedUserMappings, session) == true && !r.IsTrashedOrHasAncestorTrashed).Select(f => new
                     {
                         path = f.GetPath(ancestorId),
                         lastModified = f.LastModified,

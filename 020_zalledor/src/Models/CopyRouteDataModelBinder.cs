@@ -29,10 +29,10 @@ namespace zalledor.Models
 			bindingContext.ModelState.SetModelValue(modelName, valueProviderResult); //set the value
 
 			// take the object stored in the route data under the type name
-			if (bindingContext.ActionContext.RouteData.Values.TryGetValue(modelName, out var o))
+			if (bindingContext.ActionContext.RouteData.Values.TryGetValue(modelName, out var o) && bindingContext.ModelType.IsInstanceOfType(o))
 			{
 				// The route-data object is handed over as is, with no conversion from the string
-				// value.
+				// value; a plain route string (the {user} of users/{user?}/...) leaves the model unbound.
 				bindingContext.Result = ModelBindingResult.Success(o);
 			}
 			return Task.CompletedTask;

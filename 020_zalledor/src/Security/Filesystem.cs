@@ -32,6 +32,11 @@ internal static partial class AuthorizationPolicies
     /// </summary>
     public const string Write = nameof(Filesystem) + "." + nameof(Write);
 
+    /// <summary>
+    /// See the workspace and its content, e.g. search it.
+    /// </summary>
+    public const string Read = nameof(Filesystem) + "." + nameof(Read);
+
     static AuthorizationPolicy CreateFilesystemCreateCloudPlusProjectPolicy()
     {
       var policy = new AuthorizationPolicyBuilder()
@@ -80,10 +85,22 @@ internal static partial class AuthorizationPolicies
       return policy;
     }
 
+    static AuthorizationPolicy CreateFilesystemReadPolicy()
+    {
+      var policy = new AuthorizationPolicyBuilder()
+      .AddRequirements(new FilesystemNotDeletedRequirement())
+      .AddRequirements(new FilesystemReadRequirement())
+      .Build()
+      ;
+
+      return policy;
+    }
+
     public static void AddFilesystemPolicies(AuthorizationBuilder builder)
     {
       builder.AddPolicy(CreateCloudPlusProject, CreateFilesystemCreateCloudPlusProjectPolicy());
       builder.AddPolicy(Write, CreateFilesystemWritePolicy());
+      builder.AddPolicy(Read, CreateFilesystemReadPolicy());
     }
   }
 }

@@ -14,6 +14,7 @@ internal static class FilesystemAuthorizationExtensions
 
 		services.AddTransient<IAuthorizationHandler, FilesystemNotDeletedHandler>();
 		services.AddTransient<IAuthorizationHandler, FilesystemWriteHandler>();
+		services.AddTransient<IAuthorizationHandler, FilesystemReadHandler>();
 		services.AddTransient<IAuthorizationHandler, FilesystemAuthorRoleHandler>();
 		services.AddTransient<IAuthorizationHandler, FilesystemAuthorSeatAssignedHandler>();
 		services.AddTransient<IAuthorizationHandler, FilesystemFreemiumOverageHandler>();

@@ -133,7 +133,7 @@ public class FilesystemNodeSearchResult(FilesystemNode node, IList<FilesystemNod
     public bool IsTrashedOrHasAncestorTrashed => Node.DeletedOn != null || Ancestors.Any(ancestor => ancestor.DeletedOn != null);
 
     /// The names below the node with the id from, when it is an ancestor, e.g. "Designs/Home";
-    /// otherwise the path from the workspace root, e.g. "/Site/Designs/Home".
+    /// otherwise the path from the organization down, e.g. "/Team Space/Designs/Home".
     public string GetPath(Guid? from = null)
     {
         var chain = Ancestors.Append(Node).ToList();
@@ -142,7 +142,8 @@ public class FilesystemNodeSearchResult(FilesystemNode node, IList<FilesystemNod
             return string.Join(FilesystemNode.PATH_SEPARATOR, chain.Skip(start + 1).Select(node => node.Name));
         }
 
-        return FilesystemNode.PATH_SEPARATOR + string.Join(FilesystemNode.PATH_SEPARATOR, chain.Where(node => !node.IsRoot).Select(node => node.Name));
+        var names = chain.Where(node => !node.IsRoot).Select(node => node.Name).Prepend(Filesystem.DisplayName);
+        return FilesystemNode.PATH_SEPARATOR + string.Join(FilesystemNode.PATH_SEPARATOR, names);
     }
 }
 

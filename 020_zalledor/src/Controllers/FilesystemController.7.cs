@@ -55,7 +55,7 @@ public partial class FilesystemController : BaseController
         if (assigneeFilter != null)
         {
             var assigneeResults = await FilesystemNode.SearchByQuery(query, organizationFilesystem, limit,
-                f => f.TargetShortcut.Assignee != null && assigneeFilter.Contains(f.TargetShortcut.Assignee.Id), session);
+                f => f.TargetShortcut?.Assignee != null && assigneeFilter.Contains(f.TargetShortcut.Assignee.Id), session);
 
             // Trashed nodes, and nodes whose filesystem the caller cannot view, are dropped only
             // after the search has applied limit. So fewer than limit items can come back.

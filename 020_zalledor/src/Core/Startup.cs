@@ -734,7 +734,7 @@ namespace zalledor.Core
                         defaults: new { controller = "Sites", action = "Manage" });
                     endpoints.MapControllerRoute(
                         name: "Prototype",
-                        pattern: "prototype/{action}/{shortcut}",
+                        pattern: "prototype/{action}/{shortcut?}",
                         defaults: new { controller = "Prototype", action="Create", version = "" });
                     endpoints.MapControllerRoute(
                         name: "Feed",

@@ -11,7 +11,7 @@ DELIMITER ;
 CREATE TABLE valdero_ActivityEvent (
   Id BINARY(16) NOT NULL,
   FilesystemId BINARY(16) NOT NULL,
-  Timestamp DATETIME NOT NULL,
+  Timestamp DATETIME(3) NOT NULL,
   Shortcut VARCHAR(255) NULL,
   Type INT NOT NULL DEFAULT 0,
   EventData LONGTEXT NULL,

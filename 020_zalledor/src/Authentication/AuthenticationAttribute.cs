@@ -557,9 +557,10 @@ namespace zalledor.Authentication
             }
 
             /// <summary>
-            /// Guards shared prototype links. Deactivated links, and for AJAX any link that is not
-            /// active, need sign-in, a password or a viewer token (vtk). Successful vtk sign-ins
-            /// redirect to strip vtk from the URL.
+            /// Guards shared prototype links. Ready links, and for AJAX any link that is not
+            /// being generated, need sign-in, a password or a viewer token (vtk); AJAX to a link
+            /// still being generated is refused. Successful vtk sign-ins redirect to strip vtk from
+            /// the URL.
             /// </summary>
             private async Task<ActionResult> AuthenticateViewer(ActionExecutingContext currFilterContext, bool loggedInUser = false)
             {
@@ -576,9 +577,10 @@ namespace zalledor.Authentication
                     return null;
 
                 var isAjax = Utils.IsJsonAttribute.IsAjaxRequest(currFilterContext);
-                // Active links let non-AJAX requests through without any viewer check.
-                if ((shortcutKey.GetState() == ShortcutKey.ShortcutState.Deleted
-                     || (isAjax && shortcutKey.GetState() != ShortcutKey.ShortcutState.Ready)))
+                // Links that are not ready (their status page shows nothing of the prototype) let
+                // non-AJAX requests through without any viewer check.
+                if ((shortcutKey.GetState() == ShortcutKey.ShortcutState.Ready
+                     || (isAjax && shortcutKey.GetState() != ShortcutKey.ShortcutState.Waiting)))
                 {
                     string shortcut = (string)currFilterContext.ActionArguments["shortcut"];
                     var viewerTokenString = currFilterContext.HttpContext.Request.Query["vtk"]

@@ -466,7 +466,7 @@ namespace zalledor.Authentication {
                 ? HostUrlFunctions.GetCurrentAxShareClientUrl(httpContext)
                 : HostUrlFunctions.GetCurrentAccountServiceSecureUrl(httpContext) + "/app/";
             urlBase += "login";
-            var authTokenFetcher = HostUrlFunctions.GetCurrentAxShareHostSecureUrl(httpContext)  + "/user/axureauth";
+            var authTokenFetcher = HostUrlFunctions.GetCurrentAxShareHostSecureUrl(httpContext)  + "/user/quaratiaauth";
             if (!string.IsNullOrEmpty(redirect)) {
                 // The final redirect is nested inside the auth-fetcher URL, which is itself the
                 // login page's redirect, so it ends up encoded twice.

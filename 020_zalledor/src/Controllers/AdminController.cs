@@ -782,7 +782,7 @@ namespace zalledor.Controllers
             // rolled back below.
             foreach (Guid userGuid in userGuids)
             {
-                User user = ValdeRo.Model.NH.User.GetUserByGuid(userGuid, session);
+                User user = ValdeRo.Model.NH.User.GetUserByGuid(userGuid, session, true);
                 if (user == null)
                 {
                     errorMessage = "Invalid user. Please refresh page and retry.";

@@ -1477,6 +1477,11 @@ namespace zalledor.Controllers
 			var session = _DbSessionManager.Current();
 			var isSubInstance = this.HttpContext.IsSubInstance();
 
+			if (fsNode == null)
+			{
+				return (null, null, "Parent folder is invalid.");
+			}
+
 			if (request.Type == FileType.Expo && isSubInstance)
 			{
 				if (currentUser.IsRpEnterprise && (currentUser.IsWhitelisted == false && currentUser.IsTrialActive(fsNode.Filesystem.SubInstanceId) == false))
@@ -1485,10 +1490,6 @@ namespace zalledor.Controllers
 				}
 			}
 
-			if (fsNode == null)
-			{
-				return (null, null, "Parent folder is invalid.");
-			}
 			if (fsNode.DeletedOn != null)
 			{
 				return (null, null, "Parent folder has been deleted.");

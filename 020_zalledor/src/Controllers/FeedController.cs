@@ -117,7 +117,7 @@ namespace zalledor.Controllers
             var users = ValdeRo.Model.NH.User.GetUsersByGuid(mentionedUserIds.ToList() ,session);
             // The profiles are built from the SSO responses, so a user appears only if this call
             // returns an entry for them.
-            var ssoResponses = await _ProxyAuthentication.SyncUserEmailAndGetSso(users);
+            var ssoResponses = await _ProxyAuthentication.SyncUserEmailAndGetSso(users, true);
 
             var userFilesystemPropertyForFilesystem = UserFilesystemProperty.GetUserFilesystemProperties(currentUser.Id, filesystem.Id, session);
             var filesystemInfo = new ActivityFeedFilesystemInfo

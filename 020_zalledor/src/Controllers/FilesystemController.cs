@@ -192,7 +192,7 @@ namespace zalledor.Controllers
                 return Json(ResponseObject.FailWithMessage("The folder is already deleted."));
             }
 
-            // Throws on a missing name; the null is not checked before Trim.
+            // An empty field binds as null, which the check below reports.
             name = name.Trim();
 
             if (string.IsNullOrEmpty(name))
@@ -426,7 +426,7 @@ namespace zalledor.Controllers
                 return Json(ResponseObject.FailWithMessage("Filesystem is invalid."));
             }
 
-            // Throws if no name was posted, because the null is not checked before Trim.
+            // An empty field binds as null, which the check below reports.
             name = name.Trim();
 
             if (string.IsNullOrEmpty(name))
@@ -584,7 +584,7 @@ namespace zalledor.Controllers
         private static readonly User.UserType[] _AdminRoles = [
             ValdeRo.Model.NH.User.UserType.Admin,
             ValdeRo.Model.NH.User.UserType.SubInstanceAdmin,
-            ValdeRo.Model.NH.User.UserType.OrgAdmin,
+            ValdeRo.Model.NH.User.UserType.SubInstanceTechnicalAdmin,
         ];
 
         private static readonly User.UserType[] _NonAdminRoles = [

@@ -125,7 +125,7 @@ namespace zalledor.Controllers
                 ValidationCriteria.Required(pageId, "pageId"),
                 ValidationCriteria.Required(pageName, "pageName"),
                 ValidationCriteria.Required(description, "description"),
-                ValidationCriteria.Required(description, "creator")
+                ValidationCriteria.Required(creator, "creator")
             };
             var result = GetValidator()(validation);
             if (result != null) { return result; }

@@ -61,7 +61,11 @@ namespace zalledor.Controllers {
             SubInstance subInstance = null;
             if (!string.IsNullOrEmpty(subInstanceId)) {
                 if (Guid.TryParse(subInstanceId, out var subInstanceGuid)) {
-                    subInstance = SubInstance.GetSubInstanceByGuid(subInstanceGuid, _DbSessionManager.Current(), false);
+                    // The request's own instance is taken from the context: that copy carries the host
+                    // (the stored on-prem instance has none, which gave "http://:port/..." URLs).
+                    subInstance = subInstanceGuid == HostUrlFunctions.GetSubInstanceGuid(HttpContext)
+                        ? HostUrlFunctions.GetSubInstanceObject(HttpContext)
+                        : SubInstance.GetSubInstanceByGuid(subInstanceGuid, _DbSessionManager.Current(), false);
                 }
 
                 if (subInstance == null) {

@@ -405,8 +405,10 @@ namespace zalledor.Controllers
                 delimitedHtml = await this.AddPageMetadata(delimitedHtml, currProtoPkgInfo, shortcutKey);
             }
 
-            //substitute URLs to final form
-            string retVal = UrlProcessor.ProcessHtml(delimitedHtml, AddPreviewModePathToPrettyUrl);
+            //substitute URLs to final form: pages, scripts and styles stay relative to this page, images and
+            //other static files go to gsc/ (this page cannot serve them)
+            string retVal = UrlProcessor.ProcessHtml(delimitedHtml, x => ProcessUrl(shortcutKey, prototypeToShow, parentDirPath, x, fileNamesToPrettyUrls,
+                prettyUrlLevelCount, isPageJsFile, ProcessedUrlType.PublicEdgeCached, invalidPathFor404 != null, genManifest, null));
 
             // adjust for secure url substitution for webfonts, and css data-uri (embedded) fonts
             if (currProtoPkgInfo != null && !SkipSecureWebfonts(prototypeToShow)) {

@@ -192,7 +192,7 @@ namespace zalledor.Controllers
             var users = ValdeRo.Model.NH.User.GetUsersByGuid(userIds, session);
 
             // update user emails
-            var ssos = await _ProxyAuthentication.SyncUserEmailAndGetSso(users);
+            var ssos = await _ProxyAuthentication.SyncUserEmailAndGetSso(users, true);
 
             return ssos;
         }
@@ -218,7 +218,7 @@ namespace zalledor.Controllers
             var users = ValdeRo.Model.NH.User.GetUsersByGuid(userIds.ToList(), session);
 
             // update user emails
-            var ssos = await _ProxyAuthentication.SyncUserEmailAndGetSso(users);
+            var ssos = await _ProxyAuthentication.SyncUserEmailAndGetSso(users, true);
 
             return ssos;
         }

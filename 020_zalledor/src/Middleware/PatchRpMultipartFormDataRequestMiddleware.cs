@@ -124,7 +124,7 @@ namespace zalledor.Middleware
 			// break out the boundary and see if the last boundary terminator is patched
 			var contentType = request.GetTypedHeaders().ContentType;
 			if (contentType == null) return request.Body;
-			var boundary = contentType.Boundary.Value;
+			var boundary = HeaderUtilities.RemoveQuotes(contentType.Boundary).Value;
 			// Expected tail is boundary + "--\r\n". For boundary "xyz" the body must end with
 			// "xyz--\r\n".
 			var lastBoundaryReference = boundary + BoundaryTerminator + LineFeed;
@@ -154,9 +154,9 @@ namespace zalledor.Middleware
 			}
 
 			Log.Warn("Unnecessary patching attempted: " + request.Path);
-			// When the body already ends correctly the original stream is returned, but it has
-			// already been read to the end.
-			return request.Body;
+			// The body already ends correctly; the request stream has been read to the end, so the
+			// buffered bytes are handed on unchanged.
+			return new MemoryStream(rawBytes);
 		}
 
 		private static async Task<byte[]> GetRawBodyBytesAsync(HttpRequest request)

@@ -34,6 +34,7 @@ public class AiChatDataService
             var ledgerEntry = new AiLedgerEntry
             {
                 UserId = user.Id,
+                CreatedOn = DateTime.UtcNow,
                 Amount = amount,
             };
 

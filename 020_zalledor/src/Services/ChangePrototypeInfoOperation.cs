@@ -157,8 +157,8 @@ namespace zalledor.Services
         }
 
         /// <summary>
-        /// Errors are collected, not thrown. A missing or deleted shortcut leaves _FsEntry unset,
-        /// and later FsEntry reads throw.
+        /// Errors are collected, not thrown. A missing or deleted shortcut, or one without its
+        /// entry, is reported alone: the other checks need both.
         /// </summary>
         private async Task ValidateRequest(ISession session)
         {
@@ -181,6 +181,11 @@ namespace zalledor.Services
                 {
                     _FsEntry = fsEntry;
                 }
+            }
+
+            if (HasError)
+            {
+                return;
             }
 
             await ValidateFileToUpload();

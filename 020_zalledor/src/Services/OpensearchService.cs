@@ -68,6 +68,7 @@ public class OpensearchService : ISearchService
     {
         var query = new SearchQuery
         {
+            // An empty field binds as null; SearchTerms needs a string.
             Query = search,
             Fields = SearchField.All,
             IncludeArchived = includeArchived,

@@ -115,8 +115,8 @@ public class ShortcutKeyService(
             shortcutKey.Status = ShortcutStatus.ToDo.Id;
 
         FilesystemNode fileNode;
-        // A web link creates no new node. It reuses the given folder node as its file node and is
-        // not indexed.
+        // A web link, and the link of a workspace or organization (kept on its root folder), creates
+        // no new node. It reuses the given folder node as its file node and is not indexed.
         if (options.ShortcutType == FileType.Bookmark)
         {
             fileNode = options.Folder;

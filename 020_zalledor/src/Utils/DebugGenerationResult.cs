@@ -1,5 +1,6 @@
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace zalledor.Utils;
 
@@ -30,6 +31,10 @@ public class DebugGenerationResult : ActionResult
 
     public override void ExecuteResult(ActionContext context)
     {
-        _GeneratorLauncher.DebugLaunch(Id, GeneratiorVersion, context.HttpContext, _HostingEnvironment.ContentRootPath);
+        // Built from the action with only the id: the launcher and host come from the request's services.
+        var services = context.HttpContext.RequestServices;
+        var generatorLauncher = _GeneratorLauncher ?? services.GetRequiredService<GeneratorLauncher>();
+        var hostingEnvironment = _HostingEnvironment ?? services.GetRequiredService<IWebHostEnvironment>();
+        generatorLauncher.DebugLaunch(Id, GeneratiorVersion, context.HttpContext, hostingEnvironment.ContentRootPath);
     }
 }

@@ -70,6 +70,7 @@ namespace zalledor.Utils
           DomainPrefix = onPremSubDomain,
           GuestAllowGuestCreation = subInstance.GuestAllowGuestCreation,
           MemberAllowGuestCreation = subInstance.MemberAllowGuestCreation,
+          DisableAi = subInstance.DisableAi,
           Type = SubInstance.SubInstanceType.SubInstance,
           Name = subInstance.Name
         };

@@ -156,7 +156,8 @@ namespace zalledor.Utils
         public async Task<string> CheckFileToUploadForErrors(User uploadingUser, Guid subInstanceId,
             User destFilesystemUser, IFormFile fileToUpload, bool isCustomLoginPrototype = false, bool fromRp = false)
         {
-            int extLocation = fileToUpload.FileName.LastIndexOf('.');
+            // No file at all fails the type check below.
+            int extLocation = fileToUpload?.FileName.LastIndexOf('.') ?? -1;
             string fileTypeExtension = "";
             if (extLocation != -1)
             {
@@ -173,6 +174,11 @@ namespace zalledor.Utils
             else if (fileToUpload.Length > destMaxFileSize)
             {
                 errorString = errorString + "File size must be less than " + (destMaxFileSizeDisplay / 1024 / 1024) + " MB. ";
+            }
+            if (!string.IsNullOrEmpty(errorString))
+            {
+                // Neither the wrong kind of file nor one too large is read.
+                return errorString;
             }
             var streamcopy = new ChunkedMemoryStream();
             fileToUpload.CopyTo(streamcopy);

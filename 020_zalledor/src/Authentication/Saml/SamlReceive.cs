@@ -87,7 +87,16 @@ public class SamlReceive
         // PreserveWhitespace must be on, otherwise signature digests over the original bytes fail
         // to verify.
         _XmlDoc = new XmlDocument() { PreserveWhitespace = true };
-        _XmlDoc.LoadXml(xmlString);
+        try
+        {
+            _XmlDoc.LoadXml(xmlString);
+        }
+        catch (XmlException)
+        {
+            // A response that is not XML cannot be read.
+            _XmlDoc = null;
+            return false;
+        }
 
         _Manager = new XmlNamespaceManager(_XmlDoc.NameTable);
         _Manager.AddNamespace("ds", "http://www.w3.org/2000/09/xmldsig#");

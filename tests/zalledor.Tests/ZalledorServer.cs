@@ -53,6 +53,11 @@ namespace zalledor.Tests
         /// <summary>More settings for the server's command line, e.g. "--EmailsEnabled=true".</summary>
         protected virtual IEnumerable<string> ExtraArguments => Array.Empty<string>();
 
+        /// <summary>Last changes to the server's process start (e.g. its environment) before it runs.</summary>
+        protected virtual void ConfigureStart(ProcessStartInfo start)
+        {
+        }
+
         public ZalledorServer()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
@@ -91,6 +96,7 @@ namespace zalledor.Tests
             }
             start.Environment["ASPNETCORE_ENVIRONMENT"] = "Production";
             start.Environment.Remove("DOTNET_ENVIRONMENT");
+            ConfigureStart(start);
 
             _Process = new Process { StartInfo = start };
             _Process.OutputDataReceived += (_, e) => { lock (_Output) _Output.AppendLine(e.Data); };

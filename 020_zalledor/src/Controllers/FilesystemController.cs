@@ -193,7 +193,7 @@ namespace zalledor.Controllers
             }
 
             // An empty field binds as null, which the check below reports.
-            name = name.Trim();
+            name = name?.Trim();
 
             if (string.IsNullOrEmpty(name))
             {
@@ -427,7 +427,7 @@ namespace zalledor.Controllers
             }
 
             // An empty field binds as null, which the check below reports.
-            name = name.Trim();
+            name = name?.Trim();
 
             if (string.IsNullOrEmpty(name))
             {
@@ -582,7 +582,7 @@ namespace zalledor.Controllers
         }
 
         private static readonly User.UserType[] _AdminRoles = [
-            ValdeRo.Model.NH.User.UserType.Admin,
+            ValdeRo.Model.NH.User.UserType.SubInstanceSuperAdmin,
             ValdeRo.Model.NH.User.UserType.SubInstanceAdmin,
             ValdeRo.Model.NH.User.UserType.SubInstanceTechnicalAdmin,
         ];

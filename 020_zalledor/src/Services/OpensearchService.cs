@@ -69,7 +69,7 @@ public class OpensearchService : ISearchService
         var query = new SearchQuery
         {
             // An empty field binds as null; SearchTerms needs a string.
-            Query = search,
+            Query = search ?? string.Empty,
             Fields = SearchField.All,
             IncludeArchived = includeArchived,
             MaxResults = limit,

@@ -117,7 +117,7 @@ public class ShortcutKeyService(
         FilesystemNode fileNode;
         // A web link, and the link of a workspace or organization (kept on its root folder), creates
         // no new node. It reuses the given folder node as its file node and is not indexed.
-        if (options.ShortcutType == FileType.Bookmark)
+        if (options.ShortcutType is FileType.Bookmark or FileType.Filesystem or FileType.Organization)
         {
             fileNode = options.Folder;
             fileNode.TargetShortcut = shortcutKey;

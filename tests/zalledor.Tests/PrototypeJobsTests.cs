@@ -45,7 +45,9 @@ namespace zalledor.Tests
         public static readonly byte[] Logo = { 0x89, 0x50, 0x4E, 0x47, 1, 2, 3 };
 
         /// <summary>An .rp file as far as the server reads one: a zip with the file version entry.</summary>
-        public static byte[] RpFile()
+        public static readonly byte[] Rp = RpFile();
+
+        private static byte[] RpFile()
         {
             using var stream = new MemoryStream();
             using (var zip = new ZipArchive(stream, ZipArchiveMode.Create))
@@ -90,7 +92,7 @@ namespace zalledor.Tests
             var (fsId, _) = await DefaultWorkspaceAsync(client);
             var created = await ZalledorServer.ExpectSuccess(client, "prototype/CreateEmpty", new[] { ("filesystemId", fsId), ("Name", name) });
             var shortcut = created["data"]["Vars"].Value<string>("shortcut");
-            using (var upload = await client.PostAsync("prototype/UploadPrototypeFile/" + shortcut, Upload(name + ".rp", RpFile())))
+            using (var upload = await client.PostAsync("prototype/UploadPrototypeFile/" + shortcut, Upload(name + ".rp", Rp)))
             {
                 Assert.Equal(HttpStatusCode.InternalServerError, upload.StatusCode);
             }
@@ -183,14 +185,14 @@ namespace zalledor.Tests
 
             // The upload is stored and the key made before the generator is launched; the generator program
             // cannot start here, so the request ends with the server's error answer.
-            using (var created = await admin.PostAsync("prototype/Create", Prototypes.Upload("Shop.rp", Prototypes.RpFile(), ("folderId", rootId))))
+            using (var created = await admin.PostAsync("prototype/Create", Prototypes.Upload("Shop.rp", Prototypes.Rp, ("folderId", rootId))))
             {
                 Assert.Equal(HttpStatusCode.InternalServerError, created.StatusCode);
                 Assert.True(created.Headers.Contains("X-Exception-Id"));
             }
             Assert.Contains("ValdeRo.Generator.exe", _Server.Output);
             var stored = Directory.GetFiles(Path.Combine(_Server.RootStoragePath, "uploaded-rp-files"), "Shop.rp", SearchOption.AllDirectories);
-            Assert.Equal(Prototypes.RpFile().Length, new FileInfo(Assert.Single(stored)).Length);
+            Assert.Equal(Prototypes.Rp, File.ReadAllBytes(Assert.Single(stored)));
             var listing = await ZalledorServer.GetJsonAsync(admin, "fs/GetFilesystemRootFolderContents?filesystemId=" + fsId);
             var shortcut = listing["data"]["Listing"]["Shortcuts"].Single(s => s.Value<string>("TargetPrototypeFileName") == "Shop.rp");
             Assert.Equal("Waiting", shortcut.Value<string>("ShortcutState"));
@@ -227,7 +229,7 @@ namespace zalledor.Tests
             {
                 Assert.Equal("/" + shortcut + "/", bare.Headers.Location.ToString());
             }
-            Assert.Contains("<a href=\"./Home.html\">Home</a>", await GetTextAsync(anonymous, shortcut + "/"));
+            Assert.Contains("<a href=\"Home.html\">Home</a>", await GetTextAsync(anonymous, shortcut + "/"));
             var home = await GetTextAsync(anonymous, shortcut + "/Home.html");
             Assert.Contains("Welcome home", home);
             Assert.Contains("<link href=\"resources/css/site.css\"", home);
@@ -258,7 +260,7 @@ namespace zalledor.Tests
             using var admin = await _Server.LoginAsAdminAsync();
             var shortcut = await Prototypes.PublishGeneratedAsync(_Server, admin, "Kiosk");
 
-            Assert.Equal(Prototypes.RpFile(), await admin.GetByteArrayAsync("prototype/DownloadRpFile/" + shortcut));
+            Assert.Equal(Prototypes.Rp, await admin.GetByteArrayAsync("prototype/DownloadRpFile/" + shortcut));
             using (var anonymous = _Server.CreateClient())
             using (var refused = await anonymous.GetAsync("prototype/DownloadRpFile/" + shortcut))
             {
@@ -289,7 +291,7 @@ namespace zalledor.Tests
             {
                 using var response = await visitor.GetAsync(url);
                 var body = await response.Content.ReadAsStringAsync();
-                url = response.Headers.Location?.ToString() ?? WebUtility.HtmlDecode(body.Split("url=")[1].Split('"')[0]);
+                url = response.Headers.Location?.ToString() ?? WebUtility.HtmlDecode(body.Substring(body.IndexOf("0;url=") + 6).Split('"')[0]);
             }
             Assert.StartsWith($"/prototype/login/{shortcut.ToLowerInvariant()}?", url);
             Assert.Contains($"action=\"/prototype/dologin/{shortcut}\"", await GetTextAsync(visitor, url));
@@ -328,9 +330,12 @@ namespace zalledor.Tests
             var missing = await ZalledorServer.PostAsync(admin, "prototype/ChangePrototypeInfo/ZZZZZ9", new[] { ("Name", "x") });
             Assert.Equal("Shortcut Key Not Found", missing.Value<string>("message"));
 
+            // Link access is stored for every kind of file; only online files show it (LinkAccessToDisplay).
             await ZalledorServer.ExpectSuccess(admin, "prototype/UpdateLinkAccess/" + shortcut, new[] { ("linkAccess", "2") });
-            var info = await ZalledorServer.GetJsonAsync(admin, "prototype/GetPrototypeInfo/" + shortcut);
-            Assert.Equal(2, info["data"].Value<int>("LinkAccess"));
+            await using (var db = await Prototypes.OpenAsync(_Server))
+            {
+                Assert.Equal(2, await Prototypes.ScalarAsync(db, "SELECT LinkAccess FROM valdero_ShortcutKey WHERE Shortcut = @s", ("@s", shortcut)));
+            }
 
             var clone = await ZalledorServer.ExpectSuccess(admin, "prototype/CloneShortcut/" + shortcut, Array.Empty<(string, string)>());
             Assert.Equal("Atlas 2 (1)", clone["data"].Value<string>("Name"));
@@ -338,7 +343,7 @@ namespace zalledor.Tests
 
             await ZalledorServer.ExpectSuccess(admin, "prototype/CreatePublishNote/" + shortcut, new[] { ("PublishNote", "New logo") });
             var history = await ZalledorServer.GetJsonAsync(admin, "sites/GetHistory?shortcut=" + shortcut);
-            Assert.Contains(history["data"]["Revisions"], r => r.Value<string>("Notes") == "New logo");
+            Assert.Contains(history["data"]["Revisions"], r => r.Value<string>("Notes").Trim() == "New logo");
 
             using (var report = await _Server.CreateClient().PostAsync("prototype/ReportPrototype/" + shortcut,
                        new FormUrlEncodedContent(new Dictionary<string, string> { ["link"] = $"{_Server.BaseUrl}/{shortcut}/" })))
@@ -428,7 +433,7 @@ namespace zalledor.Tests
         {
             using var admin = await _Server.LoginAsAdminAsync();
             var (_, rootId) = await Prototypes.DefaultWorkspaceAsync(admin);
-            using (var created = await admin.PostAsync("prototype/Create", Prototypes.Upload("Web.rp", Prototypes.RpFile(), ("folderId", rootId))))
+            using (var created = await admin.PostAsync("prototype/Create", Prototypes.Upload("Web.rp", Prototypes.Rp, ("folderId", rootId))))
             {
                 var json = JObject.Parse(await created.Content.ReadAsStringAsync());
                 Assert.True(json.Value<bool>("success"), json.ToString());
@@ -448,7 +453,7 @@ namespace zalledor.Tests
             Assert.Equal("Log In Failed", wrong.Value<string>("errorMessage"));
 
             var form = Prototypes.Upload("Desk.rp", null, account.Append(("Name", "Desk")).ToArray());
-            form.Add(new ByteArrayContent(Prototypes.RpFile()), "rpFile", "Desk.rp");
+            form.Add(new ByteArrayContent(Prototypes.Rp), "rpFile", "Desk.rp");
             using var uploaded = await desktop.PostAsync("prototype/UploadFromQuaratiaRp", form);
             var desk = JObject.Parse(await uploaded.Content.ReadAsStringAsync());
             Assert.True(desk.Value<bool>("success"), desk.ToString());

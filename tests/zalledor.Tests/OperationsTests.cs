@@ -10,8 +10,8 @@ using Xunit;
 namespace zalledor.Tests
 {
     /// <summary>
-    /// The server as installed on-prem (not under CI, so the settings files are watched) with a web root holding built
-    /// front-end assets: Vite manifests that name entries and the clickthrough viewer page.
+    /// The server with a web root holding built front-end assets: Vite manifests that name entries and the clickthrough
+    /// viewer page.
     /// </summary>
     public class OperationsServer : ZalledorServer
     {
@@ -19,7 +19,6 @@ namespace zalledor.Tests
 
         protected override void ConfigureStart(ProcessStartInfo start)
         {
-            start.Environment.Remove("CI");
             Write("Scripts/Expo/Scripts/expo/.vite/manifest.json",
                 "{\"src/main.ts\":{\"file\":\"assets/expo-1a2b.js\",\"src\":\"src/main.ts\",\"isEntry\":true},\"style.css\":{\"file\":\"assets/expo-1a2b.css\"}}");
             Write("Scripts/plugins/standalone/.vite/manifest.json", "{\"main.ts\":{\"file\":\"assets/standalone-9z.js\",\"isEntry\":true}}");
@@ -37,8 +36,7 @@ namespace zalledor.Tests
         }
     }
 
-    // Issue 12, job 9: the on-prem hosted services (PrototypeStaticAssetsProviderService, OnPremConfigListener) and the
-    // debug pages.
+    // Issue 12, job 9: the Vite manifests loaded by PrototypeStaticAssetsProviderService at start, and the debug pages.
     public class OperationsTests : IClassFixture<OperationsServer>
     {
         private readonly OperationsServer _Server;
@@ -64,6 +62,40 @@ namespace zalledor.Tests
         }
 
         [Fact]
+        public async Task DebugPagesRenderAndTheTestMailFailsWithoutSmtp()
+        {
+            using var admin = await _Server.LoginAsAdminAsync();
+            Assert.Contains("Stats", await admin.GetStringAsync("debug/Stats"));
+            Assert.Contains("<form method=\"post\" action=\"/debug/testemailpost\">", await admin.GetStringAsync("debug/TestEmail"));
+
+            using var response = await admin.PostAsync("debug/TestEmailPost", new System.Net.Http.FormUrlEncodedContent(new[]
+            {
+                new System.Collections.Generic.KeyValuePair<string, string>("emailAddress", "someone@example.com"),
+            }));
+            Assert.Contains("The test email could not be sent:", await response.Content.ReadAsStringAsync());
+        }
+    }
+
+    /// <summary>The server as installed on-prem, not under CI: its settings files are watched.</summary>
+    public class WatchedSettingsServer : ZalledorServer
+    {
+        protected override void ConfigureStart(ProcessStartInfo start)
+        {
+            start.Environment.Remove("CI");
+        }
+    }
+
+    // Issue 12, job 9: OnPremConfigListener re-initializes the server when a settings file changes.
+    public class SettingsListenerTests : IClassFixture<WatchedSettingsServer>
+    {
+        private readonly WatchedSettingsServer _Server;
+
+        public SettingsListenerTests(WatchedSettingsServer server)
+        {
+            _Server = server;
+        }
+
+        [Fact]
         public async Task ChangedSettingsFileIsPickedUpWithoutRestart()
         {
             using var admin = await _Server.LoginAsAdminAsync();
@@ -83,23 +115,11 @@ namespace zalledor.Tests
             Assert.Equal("Renamed in the file", sender);
         }
 
-        [Fact]
-        public async Task DebugPagesRenderAndTheTestMailFailsWithoutSmtp()
-        {
-            using var admin = await _Server.LoginAsAdminAsync();
-            Assert.Contains("Stats", await admin.GetStringAsync("debug/Stats"));
-            Assert.Contains("<form method=\"post\" action=\"/debug/testemailpost\">", await admin.GetStringAsync("debug/TestEmail"));
-
-            using var response = await admin.PostAsync("debug/TestEmailPost", new System.Net.Http.FormUrlEncodedContent(new[]
-            {
-                new System.Collections.Generic.KeyValuePair<string, string>("emailAddress", "someone@example.com"),
-            }));
-            Assert.Contains("The test email could not be sent:", await response.Content.ReadAsStringAsync());
-        }
-
+        /// <summary>The sender name in force, or null while the server is still re-initializing (its answer is an error).</summary>
         private static async Task<string> EmailSender(System.Net.Http.HttpClient admin)
         {
-            return (await ZalledorServer.GetJsonAsync(admin, "admin/GetEmailSettings"))["data"].Value<string>("EmailSender");
+            using var response = await admin.GetAsync("admin/GetEmailSettings");
+            return response.IsSuccessStatusCode ? JObject.Parse(await response.Content.ReadAsStringAsync())["data"].Value<string>("EmailSender") : null;
         }
     }
 

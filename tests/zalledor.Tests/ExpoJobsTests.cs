@@ -104,7 +104,7 @@ namespace zalledor.Tests
         {
             using var admin = await _Server.LoginAsAdminAsync();
             // No workspace or folder given: no parent to create the clickthrough in.
-            var create = await ZalledorServer.PostAsync(admin, "expo/Create/new", new[] { ("Name", "Nowhere") });
+            var create = await ZalledorServer.PostAsync(admin, "expo/Create", new[] { ("Name", "Nowhere") });
             Assert.Equal("Parent folder is invalid.", create.Value<string>("message"));
 
             var mine = await CreateClickthroughAsync(admin, "Mine");
@@ -129,7 +129,7 @@ namespace zalledor.Tests
         {
             var workspaces = await ZalledorServer.GetJsonAsync(client, "fs/GetUserWorkspaces");
             var fsId = workspaces["data"]["Filesystems"].First(f => f.Value<bool>("IsDefaultFs")).Value<string>("FilesystemId");
-            var created = await ZalledorServer.ExpectSuccess(client, "expo/Create/new", new[] { ("Name", name), ("filesystemId", fsId) });
+            var created = await ZalledorServer.ExpectSuccess(client, "expo/Create", new[] { ("Name", name), ("filesystemId", fsId) });
             return created["data"]["Vars"].Value<string>("shortcut");
         }
 

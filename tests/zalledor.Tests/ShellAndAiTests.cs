@@ -26,7 +26,13 @@ namespace zalledor.Tests
         public async Task ShellPagesRenderAndOnlyTheEmbedOneMayBeFramed()
         {
             using var admin = await _Server.LoginAsAdminAsync();
-            var shortcut = await ExpoJobsTests.CreateClickthroughAsync(admin, "Shell");
+            // "New clickthrough" makes one in the user's default workspace and opens it in the shell.
+            using var created = await admin.GetAsync("clickthrough/new");
+            Assert.Equal(HttpStatusCode.Redirect, created.StatusCode);
+            var opened = created.Headers.Location.ToString();
+            Assert.Matches($"^{_Server.BaseUrl}/app/project/[a-z0-9]{{6}}/overview/$", opened);
+            var shortcut = opened.Split('/')[^3].ToUpperInvariant();
+            Assert.Contains("<div id=\"app\">", await admin.GetStringAsync(opened));
 
             using var app = await admin.GetAsync("app");
             Assert.Equal(HttpStatusCode.OK, app.StatusCode);

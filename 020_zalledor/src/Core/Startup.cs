@@ -894,7 +894,7 @@ namespace zalledor.Core
                 defaults: new {controller = "Expo", action = "GetExpoImage", restPath = "", version = ""});
             endpoints.MapControllerRoute(
                 name: "Expo",
-                pattern: "expo/{action}/{shortcut}",
+                pattern: "expo/{action}/{shortcut?}",
                 defaults: new { controller = "Expo", action="Create", version = "" });
         }
 

@@ -16,18 +16,21 @@ public static class PasswordGenerator {
 
     /// <summary>
     /// A random password of the given length holding at least the given numbers of uppercase
-    /// letters, lowercase letters and digits.
+    /// letters, lowercase letters and digits, and no repeated or ascending run that
+    /// ValidatePassword refuses.
     /// </summary>
     public static string GetUniquePass(int length = 16, int minUpper = 1, int minLower = 1, int minDigits = 1) {
         length = Math.Max(length, minUpper + minLower + minDigits);
         var chars = new char[length];
-        var i = 0;
-        for (var n = 0; n < minUpper; n++) chars[i++] = Pick(Upper);
-        for (var n = 0; n < minLower; n++) chars[i++] = Pick(Lower);
-        for (var n = 0; n < minDigits; n++) chars[i++] = Pick(Digits);
-        const string all = Upper + Lower + Digits;
-        while (i < length) chars[i++] = Pick(all);
-        RandomNumberGenerator.Shuffle(chars.AsSpan());
+        do {
+            var i = 0;
+            for (var n = 0; n < minUpper; n++) chars[i++] = Pick(Upper);
+            for (var n = 0; n < minLower; n++) chars[i++] = Pick(Lower);
+            for (var n = 0; n < minDigits; n++) chars[i++] = Pick(Digits);
+            const string all = Upper + Lower + Digits;
+            while (i < length) chars[i++] = Pick(all);
+            RandomNumberGenerator.Shuffle(chars.AsSpan());
+        } while (HasRepeatingPattern(new string(chars)));
         return new string(chars);
     }
 
@@ -54,14 +57,17 @@ public static class PasswordGenerator {
             return false;
         }
 
+        return !HasRepeatingPattern(password);
+    }
+
+    private static bool HasRepeatingPattern(string password) {
         for (var i = 2; i < password.Length; i++) {
             char a = char.ToLowerInvariant(password[i - 2]), b = char.ToLowerInvariant(password[i - 1]), c = char.ToLowerInvariant(password[i]);
             if ((a == b && b == c) || (b == a + 1 && c == b + 1 && char.IsLetterOrDigit(a) && char.IsLetterOrDigit(c))) {
-                return false;
+                return true;
             }
         }
-
-        return true;
+        return false;
     }
 
     private static char Pick(string from) => from[RandomNumberGenerator.GetInt32(from.Length)];

@@ -201,6 +201,29 @@ namespace zalledor.Tests
             Assert.True(locked.Value<bool>("success"), locked.ToString());
         }
 
+        // A user just added by the admin has no default workspace until she lists her workspaces: Create without a folder
+        // makes it and puts the project there.
+        [Fact]
+        public async Task FreshlyAddedUserCreatesATeamProjectWithoutAFolder()
+        {
+            using (var admin = await _Server.LoginAsAdminAsync())
+            {
+                await ZalledorServer.ExpectSuccess(admin, "admin/AddAccounts", new[]
+                {
+                    ("userEmails", "fresh@example.com"), ("useSaml", "false"), ("password", ZalledorServer.AdminPassword), ("accessLevel", "3"),
+                    ("quaratiaRpRole", "1"), ("pending", "false"), ("assignSeats", "false"), ("cloudRole", "1"),
+                });
+            }
+            var (app, token) = await DesktopApp.SignInAsync(_Server, "fresh@example.com", ZalledorServer.AdminPassword);
+            var created = await DesktopApp.Versions(app, token, "Create", ("projectName", "Fresh"), ("rpVersion", "10.0.0.3900"));
+            Assert.True(created.Value<bool>("success"), created.ToString());
+
+            using var web = await _Server.LoginAsync("fresh@example.com", ZalledorServer.AdminPassword);
+            var (fsId, _) = await Prototypes.DefaultWorkspaceAsync(web);
+            var listing = await ZalledorServer.GetJsonAsync(web, "fs/GetFilesystemRootFolderContents?filesystemId=" + fsId);
+            Assert.Equal(created.Value<string>("Payload"), listing["data"]["Listing"]["Shortcuts"].Single().Value<string>("Shortcut"));
+        }
+
         [Fact]
         public async Task WrongShortcutFileVersionAndFileTokenAreRefused()
         {

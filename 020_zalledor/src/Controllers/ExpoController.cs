@@ -359,11 +359,12 @@ namespace zalledor.Controllers
 		[Route("/clickthrough/new")]
 		[NodeLoad]
 		[Authentication(AuthenticationRole.User)]
-		public async Task<ActionResult> New(User currentUser)
+		public async Task<ActionResult> New(User currentUser, [FromServices] FilesystemService filesystemService)
 		{
 			var session = _DbSessionManager.Current();
 			var fileSystem = Filesystem.GetUserDefaultFilesystem(currentUser, session);
-			var parentFolder = FilesystemNode.GetRootFolderForFilesystem(fileSystem, session);
+			var parentFolder = fileSystem != null ? FilesystemNode.GetRootFolderForFilesystem(fileSystem, session)
+				: (await filesystemService.CreateUserDefaultFilesystem(currentUser, HttpContext.GetSubInstanceGuid())).FilesystemFolder;
 
 			var createRequest = new CreateExpoShortcutRequest { Type = FileType.Expo };
 

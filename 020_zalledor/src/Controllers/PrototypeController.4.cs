@@ -347,11 +347,16 @@ namespace zalledor.Controllers
         /// The root folder of the user's default workspace, where a desktop upload goes when no
         /// folder is named.
         /// </summary>
-        private Task<FilesystemNode> GetDesktop(User user)
+        private async Task<FilesystemNode> GetDesktop(User user)
         {
             var session = _DbSessionManager.Current();
             var filesystem = Filesystem.GetUserDefaultFilesystem(user, session);
-            return Task.FromResult(FilesystemNode.GetRootFolderForFilesystem(filesystem, session));
+            if (filesystem == null)
+            {
+                // Not made yet for a user who has never listed their workspaces: made here, as listing makes it.
+                return (await _FilesystemService.CreateUserDefaultFilesystem(user, HttpContext.GetSubInstanceGuid())).FilesystemFolder;
+            }
+            return FilesystemNode.GetRootFolderForFilesystem(filesystem, session);
         }
 
         private async Task<FilesystemNode> GetCreateDestination(CreateRpShortcutFromQuaratiaRpRequest request, User user)

@@ -497,7 +497,8 @@ namespace zalledor.Controllers
         {
             ISession session = _DbSessionManager.Current();
             Filesystem filesystem = Filesystem.GetUserDefaultFilesystem(currentUser, session);
-            FilesystemNode fsNode = FilesystemNode.GetRootFolderForFilesystem(filesystem, session);
+            FilesystemNode fsNode = filesystem != null ? FilesystemNode.GetRootFolderForFilesystem(filesystem, session)
+                : (await _FilesystemService.CreateUserDefaultFilesystem(currentUser, HttpContext.GetSubInstanceGuid())).FilesystemFolder;
             
             // The new prototype is always created in the root folder of the user's default
             // filesystem. If creation fails, the user is sent to the site root.

@@ -73,9 +73,10 @@ namespace zalledor.Controllers
         private readonly ShortcutKeyService _ShortcutKeyService;
         private readonly IIndexService _IndexService;
         private readonly AnalyticsService _AnalyticsService;
+        private readonly FilesystemService _FilesystemService;
         private static bool LocalTestingAndCloud;
 
-        public VersionsController(DbSessionManager dbSessionManager, ProxyAuthentication proxyAuthentication, PrototypeUtil prototypeUtil, IPrototypeService prototypeService, IPushNotificationsService pushNotificationsService, NotificationService notificationService, FeedService feedService, ShortcutKeyService shortcutKeyService, IIndexService indexService, AnalyticsService analyticsService)
+        public VersionsController(DbSessionManager dbSessionManager, ProxyAuthentication proxyAuthentication, PrototypeUtil prototypeUtil, IPrototypeService prototypeService, IPushNotificationsService pushNotificationsService, NotificationService notificationService, FeedService feedService, ShortcutKeyService shortcutKeyService, IIndexService indexService, AnalyticsService analyticsService, FilesystemService filesystemService)
         {
             _DbSessionManager = dbSessionManager;
             _ProxyAuthentication = proxyAuthentication;
@@ -87,6 +88,7 @@ namespace zalledor.Controllers
             _ShortcutKeyService = shortcutKeyService;
             _IndexService = indexService;
             _AnalyticsService = analyticsService;
+            _FilesystemService = filesystemService;
         }
 
         private IEnumerable<Guid> ToGuid(IEnumerable<string> idStrings)
@@ -267,7 +269,10 @@ namespace zalledor.Controllers
         public async Task<(ShortcutKey shortcut, string errorMessage, RpErrorTypes errorType)> CreateVersionShortcut(User currentUser, FilesystemNode fsfolder, string formName, string formPassword, Repository repo, FileType type = FileType.TeamRp, bool userOnly = false)
         {
             var session = _DbSessionManager.Current();
-            fsfolder ??= FilesystemNode.GetRootFolderForFilesystem(Filesystem.GetUserDefaultFilesystem(currentUser, session), session);
+            // A user who has not listed their workspaces yet has no default workspace: it is made here, as listing makes it.
+            fsfolder ??= Filesystem.GetUserDefaultFilesystem(currentUser, session) is { } defaultFilesystem
+                ? FilesystemNode.GetRootFolderForFilesystem(defaultFilesystem, session)
+                : (await _FilesystemService.CreateUserDefaultFilesystem(currentUser, this.HttpContext.GetSubInstanceGuid())).FilesystemFolder;
             if (fsfolder.DeletedOn != null)
             {
                 return (null, FilesystemNode.GetFullPath(fsfolder, session), RpErrorTypes.CreateShortCutParentDeleted);

@@ -497,24 +497,7 @@ namespace ValdeRo.Model.NH
         /// <returns>IconData object or null if not specified</returns>
         public virtual IconData GetTypedIconData()
         {
-            if (string.IsNullOrEmpty(this.IconData))
-            {
-                return null;
-            }
-
-            try
-            {
-                var iconData = JsonSerializer.Deserialize<IconData>(this.IconData);
-                // Filter out empty IconData - treat as no icon
-                if (iconData != null && iconData.IsEmpty)
-                    return null;
-                return iconData;
-            }
-            catch
-            {
-                // If deserialization fails, return null rather than throwing
-                return null;
-            }
+            return NH.IconData.FromJson(this.IconData);
         }
 
         /// <summary>
@@ -523,16 +506,7 @@ namespace ValdeRo.Model.NH
         /// <param name="iconData">The icon data to store</param>
         public virtual void SetTypedIconData(IconData iconData)
         {
-            ArgumentNullException.ThrowIfNull(iconData);
-
-            // Treat empty IconData as null to reduce stored data
-            if (iconData.IsEmpty)
-            {
-                this.IconData = null;
-                return;
-            }
-
-            this.IconData = JsonSerializer.Serialize(iconData);
+            this.IconData = NH.IconData.ToJson(iconData);
         }
 
         /// <summary>

@@ -106,26 +106,7 @@ public class Template
     /// <returns>IconData object or null if not specified</returns>
     public virtual IconData GetTypedIconData()
     {
-        if (string.IsNullOrEmpty(this.IconData))
-        {
-            return null;
-        }
-
-        try
-        {
-            // A stored JSON value that describes an empty icon reads back as null, the same as no
-            // icon.
-            var iconData = JsonSerializer.Deserialize<IconData>(this.IconData);
-            // Filter out empty IconData - treat as no icon
-            if (iconData != null && iconData.IsEmpty)
-                return null;
-            return iconData;
-        }
-        catch
-        {
-            // If deserialization fails, return null rather than throwing
-            return null;
-        }
+        return NH.IconData.FromJson(this.IconData);
     }
 
     /// <summary>
@@ -134,17 +115,7 @@ public class Template
     /// <param name="iconData">The icon data to store</param>
     public virtual void SetTypedIconData(IconData iconData)
     {
-        // A null icon throws. To clear the icon, pass an empty IconData.
-        ArgumentNullException.ThrowIfNull(iconData);
-
-        // Treat empty IconData as null to reduce stored data
-        if (iconData.IsEmpty)
-        {
-            this.IconData = null;
-            return;
-        }
-
-        this.IconData = JsonSerializer.Serialize(iconData);
+        this.IconData = NH.IconData.ToJson(iconData);
     }
 
     /// <summary>

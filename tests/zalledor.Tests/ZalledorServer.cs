@@ -38,8 +38,8 @@ namespace zalledor.Tests
         private readonly StringBuilder _Output = new StringBuilder();
         private Process _Process;
 
-        public int Port { get; }
-        public string BaseUrl { get; }
+        public int Port { get; private set; }
+        public string BaseUrl { get; private set; }
         public string DbName { get; }
         public string ContentRoot { get; }
         public string RootStoragePath => Path.Combine(ContentRoot, "data");
@@ -60,13 +60,33 @@ namespace zalledor.Tests
 
         public ZalledorServer()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            Port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            BaseUrl = $"http://127.0.0.1:{Port}";
+            TakeFreePort();
             DbName = "t_zs_" + Guid.NewGuid().ToString("N").Substring(0, 12);
             ContentRoot = Path.Combine(Path.GetTempPath(), "zalledor_" + DbName);
+        }
+
+        /// <summary>
+        /// A port free now, below the range the system hands out to outgoing connections (32768 and up), so that
+        /// none of those takes it before the server binds it; another test's server still may: then it is chosen again.
+        /// </summary>
+        private void TakeFreePort()
+        {
+            while (true)
+            {
+                var listener = new TcpListener(IPAddress.Loopback, Random.Shared.Next(20000, 32000));
+                try
+                {
+                    listener.Start();
+                }
+                catch (SocketException)
+                {
+                    continue;
+                }
+                Port = ((IPEndPoint)listener.LocalEndpoint).Port;
+                listener.Stop();
+                BaseUrl = $"http://127.0.0.1:{Port}";
+                return;
+            }
         }
 
         public async Task InitializeAsync()
@@ -74,6 +94,39 @@ namespace zalledor.Tests
             Directory.CreateDirectory(RootStoragePath);
             File.Copy(Path.Combine(ProjectDir, "appsettings.json"), Path.Combine(ContentRoot, "appsettings.json"));
 
+            try
+            {
+                for (var attempt = 1; ; attempt++)
+                {
+                    StartProcess();
+                    try
+                    {
+                        await WaitUntilAnswering();
+                        break;
+                    }
+                    catch (InvalidOperationException) when (attempt < 5 && Output.Contains("address already in use"))
+                    {
+                        // the port was taken between choosing it and the server binding it: choose again
+                        _Process.Dispose();
+                        lock (_Output) _Output.Clear();
+                        TakeFreePort();
+                    }
+                }
+                if (RunsFirstSetup)
+                {
+                    await RunFirstSetupAsync();
+                }
+            }
+            catch (Exception e)
+            {
+                var output = Output;
+                await DisposeAsync();
+                throw new InvalidOperationException($"{e.Message}\nServer output:\n{output}", e);
+            }
+        }
+
+        private void StartProcess()
+        {
             var serverDll = typeof(zalledor.Core.Program).Assembly.Location;
             var start = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
             {
@@ -104,21 +157,6 @@ namespace zalledor.Tests
             _Process.Start();
             _Process.BeginOutputReadLine();
             _Process.BeginErrorReadLine();
-
-            try
-            {
-                await WaitUntilAnswering();
-                if (RunsFirstSetup)
-                {
-                    await RunFirstSetupAsync();
-                }
-            }
-            catch (Exception e)
-            {
-                var output = Output;
-                await DisposeAsync();
-                throw new InvalidOperationException($"{e.Message}\nServer output:\n{output}", e);
-            }
         }
 
         private async Task WaitUntilAnswering()
@@ -129,6 +167,7 @@ namespace zalledor.Tests
             {
                 if (_Process.HasExited)
                 {
+                    _Process.WaitForExit();
                     throw new InvalidOperationException($"The server exited with code {_Process.ExitCode}.");
                 }
                 try

@@ -138,13 +138,17 @@ namespace Quaratia.Platform.Win32.Direct2d
             }
         }
 
-        /// <summary>A graphics that draws into this image; the drawing reaches the image when it is disposed.</summary>
+        /// <summary>A graphics that draws into this image's WIC bitmap; the drawing is ended when it is disposed.</summary>
         public IGraphics GetGraphics(LineHeightOptions lineHeight)
         {
-            var context = Dx.D2D.Factory1 == null ? null : new DeviceContext(new SharpDX.Direct2D1.Device(Dx.D2D.Factory1, Dx.D3D.Device.QueryInterface<SharpDX.DXGI.Device>()), DeviceContextOptions.None);
-            var target = new Bitmap1(context, new Size2(_WicBitmap.Size.Width, _WicBitmap.Size.Height), DxHelpers.DEFAULT_BITMAP_PROPERTIES);
-            context.Target = target;
-            return new DxGraphics(context, lineHeight);
+            // Device bitmaps made before would not show the new drawing.
+            ClearD2dBitmaps();
+            using (var target = new WicRenderTarget(Dx.D2D.Factory, _WicBitmap, new RenderTargetProperties()))
+            {
+                var context = target.QueryInterface<DeviceContext>();
+                context.BeginDraw();
+                return new DxGraphics(context, lineHeight);
+            }
         }
 
         public Stream SaveToOptimizedJpegStream(float quality)

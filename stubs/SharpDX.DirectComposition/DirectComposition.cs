@@ -13,10 +13,6 @@ namespace SharpDX.DirectComposition
         [DllImport("dcomp.dll")]
         private static extern int DCompositionCreateDevice(IntPtr dxgiDevice, ref Guid iid, out IntPtr device);
 
-        public Device(IntPtr nativePtr) : base(nativePtr)
-        {
-        }
-
         public Device(SharpDX.DXGI.Device dxgiDevice)
         {
             var iid = typeof(Device).GUID;
@@ -81,10 +77,6 @@ namespace SharpDX.DirectComposition
     public partial class Visual : ComObject
     {
         private ComObject _Content;
-
-        public Visual(IntPtr nativePtr) : base(nativePtr)
-        {
-        }
 
         public Visual(Device device) : base(device.CreateVisual())
         {

@@ -27,6 +27,7 @@ namespace Quaratia.Platform.Win32.Direct2d
         private SharpDX.WIC.Bitmap _WicBitmap;
         private readonly Dictionary<DeviceContext, Bitmap> _D2dBitmaps = new Dictionary<DeviceContext, Bitmap>();
         private readonly byte[] _SavedBytes;
+        private readonly Guid _SavedFormat;
 
         public DxImage(Size size, DeviceContext context)
         {
@@ -46,6 +47,7 @@ namespace Quaratia.Platform.Win32.Direct2d
             using (var frame = decoder.GetFrame(0))
             using (var converter = new FormatConverter(Dx.WIC.Factory))
             {
+                _SavedFormat = decoder.ContainerFormat;
                 converter.Initialize(frame, PixelFormat.Format32bppPBGRA);
                 _WicBitmap = new SharpDX.WIC.Bitmap(Dx.WIC.Factory, converter, BitmapCreateCacheOption.CacheOnLoad);
                 frame.GetResolution(out var dpiX, out var dpiY);
@@ -161,7 +163,7 @@ namespace Quaratia.Platform.Win32.Direct2d
 
         public void SaveToMyStream(Stream stream, AxImageFormat format, bool closeStream = false)
         {
-            if (_SavedBytes != null && format == AxImageFormat.Png)
+            if (_SavedBytes != null && format.ToContainerFormat(false) == _SavedFormat)
                 stream.Write(_SavedBytes, 0, _SavedBytes.Length);
             else
                 Encode(stream, format.ToContainerFormat(), null);

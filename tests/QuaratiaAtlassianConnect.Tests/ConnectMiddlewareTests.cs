@@ -41,16 +41,9 @@ namespace QuaratiaAtlassianConnect.Tests
             builder.Services.AddAtlassianConnect(options =>
                 {
                     options.CDNServerUrl = _keyServer.Urls.First();
-                    options.Jira = new AtlassianOptions
-                    {
-                        Prefix = "/jira",
-                        InstallCallbackPath = "/installed",
-                        UninstallCallbackPath = "/uninstalled",
-                        DescriptorPath = "/app/atlassian-connect.json",
-                        EnabledCallbackPath = "/enabled",
-                        DisabledCallbackPath = "/disabled",
-                        AddOnKey = "quaratia.cloud.jira",
-                    };
+                    // Only the paths these tests call: the server never switches the Jira
+                    // integration on (on premises it is off), so there is no wiring of its own to reuse.
+                    options.Jira = new AtlassianOptions { Prefix = "/jira", InstallCallbackPath = "/installed", UninstallCallbackPath = "/uninstalled", DescriptorPath = "/descriptor", AddOnKey = "test.addon" };
                 })
                 .AddPersister<InMemoryInstalledInstancePersister>();
             // What AddAtlassianConnect adds when the Jira integration is switched on.
@@ -71,11 +64,11 @@ namespace QuaratiaAtlassianConnect.Tests
         [Fact]
         public async Task DescriptorIsServed()
         {
-            var response = await _client.GetAsync("/jira/app/atlassian-connect.json");
+            var response = await _client.GetAsync("/jira/descriptor");
 
             Assert.Equal(HttpStatusCode.OK, response.StatusCode);
             var descriptor = JObject.Parse(await response.Content.ReadAsStringAsync());
-            Assert.Equal("quaratia.cloud.jira", (string)descriptor["key"]);
+            Assert.Equal("test.addon", (string)descriptor["key"]);
             Assert.Equal("http://localhost", (string)descriptor["baseUrl"]);
             Assert.Equal("/jira/installed", (string)descriptor["lifecycle"]["installed"]);
             Assert.Equal("maximum", (string)descriptor["modules"]["dialogs"][0]["options"]["size"]);

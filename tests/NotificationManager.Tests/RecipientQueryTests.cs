@@ -1,13 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Dapper;
-using Microsoft.Extensions.Configuration;
-using MySqlConnector;
+using AxshareCleanup.Tests;
 using NotificationManager;
 using Quaratia.Cloud.Mailer.Templates;
-using ValdeRo.Admin;
-using ValdeRo.Config;
 using ValdeRo.Model.NH;
 using ValdeRo.Model.NH.Caching.Services;
 using Xunit;
@@ -18,37 +14,19 @@ namespace NotificationManager.Tests
     [Collection("config")]
     public class RecipientQueryTests : IDisposable
     {
-        private const string DbName = "t_i5b_notifications";
-        private readonly string _ConnectionString = DbUtils.BuildConnectionString(DbDialect.MySql, "127.0.0.1", 3306, DbName, "test", "test");
+        private readonly Installation _Install = new Installation("t_i5b_notifications");
         private readonly IDbSessionFactory _Sessions;
 
         public RecipientQueryTests()
         {
-            // A fresh database through DbManager's create path, as setup makes it.
-            var server = DbUtils.BuildConnectionString(DbDialect.MySql, "127.0.0.1", 3306, null, "test", "test");
-            using (var conn = new MySqlConnection(server))
-            {
-                conn.Execute($"DROP DATABASE IF EXISTS {DbName}");
-            }
-            var manager = new DbManager { Dialect = DbDialect.MySql, UserConnectionString = server };
-            manager.CreateDatabase(DbName).GetAwaiter().GetResult();
-            manager.UserConnectionString = _ConnectionString;
-            manager.InitializeSchema().GetAwaiter().GetResult();
-
-            AxConfig.Init(new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string>
-            {
-                ["DbDialect"] = "MySql",
-                ["ConnectionStrings:ApplicationServices"] = _ConnectionString,
-                ["LastUsedHost"] = "chat.test",
-            }).Build());
+            _Install.UseFromTests();
             _Sessions = new DbSessionFactory(new CacheUserService(null), new CacheSessionService(null));
         }
 
         public void Dispose()
         {
             ((IDisposable)_Sessions).Dispose();
-            using var conn = new MySqlConnection(_ConnectionString);
-            conn.Execute($"DROP DATABASE IF EXISTS {DbName}");
+            _Install.Dispose();
         }
 
         private static User NewUser(ISession session, string name, NotificationSetting.ProjectCommentsMethod? comments = null, bool deactivated = false)

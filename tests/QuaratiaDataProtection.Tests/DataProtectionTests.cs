@@ -1,40 +1,25 @@
 using System;
-using System.Collections.Generic;
 using System.Security.Cryptography;
+using AxshareCleanup.Tests;
 using Dapper;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using MySqlConnector;
 using Quaratia.DataProtection;
-using ValdeRo.Admin;
-using ValdeRo.Config;
 using Xunit;
 
 namespace QuaratiaDataProtection.Tests
 {
-    public class DataProtectionTests
+    public sealed class DataProtectionTests : IDisposable
     {
-        private const string DbName = "t_i5b_dataprotection";
-        private static readonly string ConnectionString = DbUtils.BuildConnectionString(DbDialect.MySql, "127.0.0.1", 3306, DbName, "test", "test");
+        // A fresh database through DbManager's create path, key table included.
+        private readonly Installation _Install = new Installation("t_i5b_dataprotection");
 
         public DataProtectionTests()
         {
-            // A fresh database through DbManager's create path, key table included.
-            var server = DbUtils.BuildConnectionString(DbDialect.MySql, "127.0.0.1", 3306, null, "test", "test");
-            using (var c = new MySqlConnection(server))
-            {
-                c.Execute($"DROP DATABASE IF EXISTS {DbName}");
-            }
-            var manager = new DbManager { Dialect = DbDialect.MySql, UserConnectionString = server };
-            manager.CreateDatabase(DbName).GetAwaiter().GetResult();
-            manager.UserConnectionString = ConnectionString;
-            manager.InitializeSchema().GetAwaiter().GetResult();
-            AxConfig.Init(new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string>
-            {
-                ["DbDialect"] = "MySql",
-                ["ConnectionStrings:ApplicationServices"] = ConnectionString,
-            }).Build());
+            _Install.UseFromTests();
         }
+
+        public void Dispose() => _Install.Dispose();
 
         private static IServiceProvider NewApp()
         {
@@ -49,7 +34,7 @@ namespace QuaratiaDataProtection.Tests
             var link = "{\"Action\":\"AcceptInvite\",\"Email\":\"a@example.com\"}";
             var token = DataProtectionHelpers.Protect(link, "Links", NewApp());
 
-            using (var c = new MySqlConnection(ConnectionString))
+            using (var c = new MySqlConnection(_Install.ConnectionString))
             {
                 Assert.Contains("<key ", c.ExecuteScalar<string>("select Xml from valdero_DataProtectionKey"));
             }

@@ -1,12 +1,11 @@
-// Stand-in for namespaces of the desktop application (not in this repository) that the document API
-// imports without using anything from them; one empty class each lets those using directives
+// Stand-in for namespaces of the desktop application (not in this repository) that the parts
+// import without using anything from them; one empty class each lets those using directives
 // resolve.
 namespace Quaratia.Updates { public static partial class NamespaceMarker { } }
 namespace Quaratia.Executor { public static partial class NamespaceMarker { } }
 namespace Quaratia.Executor.Emulation { public static partial class NamespaceMarker { } }
 namespace Quaratia.Executor.EmulatedActions { public static partial class NamespaceMarker { } }
 namespace Quaratia.Executor.Errors { public static partial class NamespaceMarker { } }
-namespace Quaratia.ObjectPersistanceContext { public static partial class NamespaceMarker { } }
 namespace Quaratia.Platform.View { public static partial class NamespaceMarker { } }
 namespace Quaratia.Platform.Formatting { public static partial class NamespaceMarker { } }
 namespace Quaratia.DocumentModel.Composite { public static partial class NamespaceMarker { } }
@@ -14,3 +13,27 @@ namespace Quaratia.DocumentModel.Objects.Composite { public static partial class
 namespace Quaratia.DocumentModel.Objects.Components { public static partial class NamespaceMarker { } }
 namespace Quaratia.DocumentAPI.Internal { public static partial class NamespaceMarker { } }
 namespace Quaratia.DocumentModel.Constants { public static partial class NamespaceMarker { } }
+namespace Quaratia.Tools { public static partial class NamespaceMarker { } }
+namespace Quaratia.Components.Drawing { public static partial class NamespaceMarker { } }
+namespace Quaratia.Model.Properties.Clipping { public static partial class NamespaceMarker { } }
+namespace Quaratia.Model.Properties.Model { public static partial class NamespaceMarker { } }
+namespace Quaratia.Model.Properties.Shapes.Diagonals { public static partial class NamespaceMarker { } }
+namespace Quaratia.Models.Shapes.ObjectPersistence { public static partial class NamespaceMarker { } }
+namespace Quaratia.HashedImages { public static partial class NamespaceMarker { } }
+namespace Quaratia.InformationDriven.Core { public static partial class NamespaceMarker { } }
+namespace Quaratia.Utils.Drawing { public static partial class NamespaceMarker { } }
+namespace Quaratia.Platform.Services { public static partial class NamespaceMarker { } }
+namespace Quaratia.Platform.Services.Collections { public static partial class NamespaceMarker { } }
+namespace Quaratia.Platform.Drawing.Text { public static partial class NamespaceMarker { } }
+namespace Quaratia.Platform.Drawing.Controls { public static partial class NamespaceMarker { } }
+namespace Quaratia.Extensions { public static partial class NamespaceMarker { } }
+namespace Quaratia.Geometry { public static partial class NamespaceMarker { } }
+namespace Quaratia.Platform.Component.DragDrop { public static partial class NamespaceMarker { } }
+namespace Quaratia.MathLib.Collections { public static partial class NamespaceMarker { } }
+namespace Quaratia.Platform.ObjectPersistanceContext.Saving { public static partial class NamespaceMarker { } }
+namespace Quaratia.Win32Wrapper.Dxgi { public static partial class NamespaceMarker { } }
+namespace Quaratia.Win32Wrapper.DirectWrite { public static partial class NamespaceMarker { } }
+namespace Quaratia.RichTextServices { public static partial class NamespaceMarker { } }
+namespace Quaratia.DocumentModel.Objects.Annotations { public static partial class NamespaceMarker { } }
+namespace Quaratia.DocumentModel.Objects.Annotations.AnnotationReply { public static partial class NamespaceMarker { } }
+namespace Quaratia.DocumentModel.Objects.Automation { public static partial class NamespaceMarker { } }

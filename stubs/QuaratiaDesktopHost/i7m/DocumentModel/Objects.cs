@@ -369,8 +369,3 @@ namespace Quaratia.Platform.Drawing
         }
     }
 }
-
-// Namespaces the Program.cs harness of 023 imports without using anything from them.
-namespace Quaratia.DocumentModel.Objects.Annotations { public static partial class NamespaceMarker { } }
-namespace Quaratia.DocumentModel.Objects.Annotations.AnnotationReply { public static partial class NamespaceMarker { } }
-namespace Quaratia.DocumentModel.Objects.Automation { public static partial class NamespaceMarker { } }

@@ -126,16 +126,10 @@ namespace Quaratia.Platform
         public AxProcessHoldingFileException(IOException inner, List<string> processIds, string fileName, int ioErrorCode, int win32ErrorCode)
             : base(inner.Message, inner)
         {
-            ProcessIds = processIds;
             FileName = fileName;
-            IoErrorCode = ioErrorCode;
-            Win32ErrorCode = win32ErrorCode;
         }
 
-        public List<string> ProcessIds { get; }
         public string FileName { get; }
-        public int IoErrorCode { get; }
-        public int Win32ErrorCode { get; }
     }
 
     public static partial class StringExtensionsForText

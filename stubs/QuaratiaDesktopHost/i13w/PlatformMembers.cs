@@ -280,9 +280,8 @@ namespace Quaratia.Platform
         public event EventHandler<CancelableMouseEventArgs> MouseUp;
         public event EventHandler<CancelableMouseEventArgs> MouseMove;
 
-        public bool IsBound { get; private set; }
-        public void BindHooks() => IsBound = true;
-        public void UnbindHooks() => IsBound = false;
+        public void BindHooks() { }
+        public void UnbindHooks() { }
 
         public void OnMouseDown(CancelableMouseEventArgs e) => MouseDown?.Invoke(this, e);
         public void OnMouseUp(CancelableMouseEventArgs e) => MouseUp?.Invoke(this, e);
@@ -371,8 +370,7 @@ namespace Quaratia.Platform.WindowlessControls
         public bool DisposeContentOnClose { get; set; }
         public bool MaintainLocationOnResize { get; set; }
 
-        public event EventHandler BeforeShown;
-        public void OnBeforeShown(EventArgs e) => BeforeShown?.Invoke(this, e);
+        public void OnBeforeShown(EventArgs e) { }
 
         public bool IsInTargetControl(Point screenPoint, bool includeDeadZone) =>
             TargetControl?.Host != null && new Rect(TargetControl.Host.HostPointToScreenPoint(TargetControl.Location), TargetControl.Size).Contains(screenPoint);
@@ -388,7 +386,6 @@ namespace Quaratia.Platform.WindowlessControls
         public event EventHandler HostBound;
         public event EventHandler<MouseEventArgs> MouseDown;
 
-        public void OnHostBound(EventArgs e) => HostBound?.Invoke(this, e);
         public void OnMouseDown(MouseEventArgs e) => MouseDown?.Invoke(this, e);
 
         public bool Focus()
@@ -414,21 +411,14 @@ namespace Quaratia.Platform.WindowlessControls
         public Point PointToHost(Point p, bool includeScroll) => Location + p;
         public void SyncNativeControlProperties() => Host?.SyncNativeControlProperties(this);
 
-        public event EventHandler<AxKeyEventArgs> NativeControlCommandKeyPressed;
-        public event EventHandler<AxKeyEventArgs> NativeControlKeyUp;
-        public event EventHandler<AxTextInputEventArgs> NativeControlTextInput;
-        public event EventHandler<AxCancelEventArgs> NativeControlPreviewGotFocus;
-        public event EventHandler NativeControlGotFocus;
-        public event EventHandler<AxCancelEventArgs> NativeControlPreviewLostFocus;
-        public event EventHandler NativeControlLostFocus;
-
-        public void DoNativeControlCommandKeyPressed(AxKeyEventArgs e) => NativeControlCommandKeyPressed?.Invoke(this, e);
-        public void DoNativeControlKeyUp(AxKeyEventArgs e) => NativeControlKeyUp?.Invoke(this, e);
-        public void DoNativeControlTextInput(AxTextInputEventArgs e) => NativeControlTextInput?.Invoke(this, e);
-        public void DoNativeControlPreviewGotFocus(AxCancelEventArgs e) => NativeControlPreviewGotFocus?.Invoke(this, e);
-        public void DoNativeControlGotFocus(EventArgs e) => NativeControlGotFocus?.Invoke(this, e);
-        public void DoNativeControlPreviewLostFocus(AxCancelEventArgs e) => NativeControlPreviewLostFocus?.Invoke(this, e);
-        public void DoNativeControlLostFocus(EventArgs e) => NativeControlLostFocus?.Invoke(this, e);
+        // The native control's input is handed to the container's listeners; no part listens.
+        public void DoNativeControlCommandKeyPressed(AxKeyEventArgs e) { }
+        public void DoNativeControlKeyUp(AxKeyEventArgs e) { }
+        public void DoNativeControlTextInput(AxTextInputEventArgs e) { }
+        public void DoNativeControlPreviewGotFocus(AxCancelEventArgs e) { }
+        public void DoNativeControlGotFocus(EventArgs e) { }
+        public void DoNativeControlPreviewLostFocus(AxCancelEventArgs e) { }
+        public void DoNativeControlLostFocus(EventArgs e) { }
     }
 
     public abstract partial class WindowlessControlHost

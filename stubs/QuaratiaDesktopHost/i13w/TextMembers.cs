@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
+using Quaratia.MathLib;
 using Quaratia.Platform.Drawing;
 using Quaratia.Platform.ObjectPersistanceContext;
 using Quaratia.Platform.RichTextServices;
@@ -48,8 +49,6 @@ namespace Quaratia.Platform
 
     public partial class AxParagraph : IParagraph
     {
-        private bool _Frozen;
-
         public AxParagraph(string text, WidgetStyle style = null)
             : this(new AxRun(text ?? ""))
         {
@@ -77,9 +76,9 @@ namespace Quaratia.Platform
 
         public int Length => GetTextStringBuilder().Length;
 
-        public bool IsFrozen => _Frozen;
-
-        public void Freeze() => _Frozen = true;
+        public void Freeze()
+        {
+        }
 
         public void AppendTrailingNewline()
         {
@@ -187,16 +186,11 @@ namespace Quaratia.Platform.Drawing
             Underline = underline;
         }
 
-        public double SizeInPoints => Size.PixelsToPointsValue();
+        public double SizeInPoints => Size.PixelsToPoints();
         public int Weight { get; } = 400;
         public AxFontStyle Style { get; } = AxFontStyle.Normal;
         public int Stretch { get; } = 5;
         public bool Underline { get; }
-    }
-
-    internal static class FontSizeConversion
-    {
-        public static double PixelsToPointsValue(this double pixels) => pixels * 72d / 96d;
     }
 }
 
@@ -272,11 +266,9 @@ namespace Quaratia.Platform.RichTextServices
         public RichTextStyle(string name, bool isSelectionStyle)
         {
             Name = name;
-            IsSelectionStyle = isSelectionStyle;
         }
 
         public string Name { get; }
-        public bool IsSelectionStyle { get; }
     }
 
     public partial interface IParagraph

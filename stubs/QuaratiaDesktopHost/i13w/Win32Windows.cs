@@ -38,21 +38,13 @@ namespace Quaratia.Win32Wrapper.Windows
     /// <summary>Registers a window class and creates windows of it.</summary>
     public partial class WindowFactory
     {
-        public string ClassName { get; private set; }
-        public WindowClassStyles ClassStyles { get; private set; }
-
         public static WindowFactory Create(string className, WindowClassStyles styles = WindowClassStyles.None, IntPtr? icon = null, IntPtr? cursor = null, IntPtr background = default, string menuName = null, object procedure = null) =>
-            new WindowFactory { ClassName = className, ClassStyles = styles };
+            new WindowFactory();
 
         public T CreateWindow<T>(Func<T> create, string text = null, IntPtr parent = default, WindowStyles styles = WindowStyles.None, WindowExStyles exStyles = WindowExStyles.None, object constructionParams = null)
             where T : EventedWindowCore
         {
-            var window = create();
-            window.Factory = this;
-            window.ParentHandle = parent;
-            window.Styles = styles;
-            window.ExStyles = exStyles;
-            return window;
+            return create();
         }
     }
 
@@ -66,10 +58,6 @@ namespace Quaratia.Win32Wrapper.Windows
         private readonly List<IHwndObserver> _Observers = new List<IHwndObserver>();
 
         public IntPtr Handle { get; protected set; }
-        public WindowFactory Factory { get; internal set; }
-        public IntPtr ParentHandle { get; internal set; }
-        public WindowStyles Styles { get; internal set; }
-        public WindowExStyles ExStyles { get; internal set; }
 
         public void AddObserver(IHwndObserver observer) => _Observers.Add(observer);
         public void RemoveObserver(IHwndObserver observer) => _Observers.Remove(observer);

@@ -12,18 +12,7 @@ namespace Quaratia.Platform.Drawing
     {
         public PathSvg(double opacity, Fill fill, Fill stroke, string transform, FillRuleSvg fillRule)
         {
-            Opacity = opacity;
-            Fill = fill;
-            Stroke = stroke;
-            Transform = transform;
-            FillRule = fillRule;
         }
-
-        public double Opacity { get; }
-        public Fill Fill { get; }
-        public Fill Stroke { get; }
-        public string Transform { get; }
-        public FillRuleSvg FillRule { get; }
 
         public List<List<AxBezierPoint>> BezierShape { get; } = new List<List<AxBezierPoint>>();
 

@@ -109,11 +109,9 @@ namespace Quaratia.DocumentModel
 
     public partial class UpdateInfo
     {
-        public AdaptiveView View { get; private set; }
-
         public static UpdateInfo Normal(AdaptiveView view, bool updateSize, bool updateText, bool updateStyle, bool updateChildren)
         {
-            return new UpdateInfo { View = view };
+            return new UpdateInfo();
         }
     }
 
@@ -139,8 +137,6 @@ namespace Quaratia.DocumentModel
 
         public IxTreeMap IxMap => _IxMap ?? (_IxMap = new IxTreeMap(this));
 
-        public AdaptiveView CurrentView { get; private set; }
-
         public bool HasInteractions() => _IxMap != null && _IxMap.GetEvents().Any();
 
         public bool HasOnPageLoadCases()
@@ -157,7 +153,6 @@ namespace Quaratia.DocumentModel
 
         public void Update(UpdateInfo info)
         {
-            CurrentView = info.View;
         }
 
         public IEnumerable<PackageObject> GetSubPackages(bool includeSelf) => includeSelf ? new PackageObject[] { this } : new PackageObject[0];

@@ -41,7 +41,7 @@ namespace Quaratia.Platform.Drawing
         public static Rect? operator *(Rect? r, double d) => r == null ? null : r.Value * d;
         public static Rect? operator -(Rect? r, Point p) => r == null ? null : r.Value - p;
         public static Rect operator /(Rect r, double d) => new Rect(r.X / d, r.Y / d, r.Width / d, r.Height / d);
-        public static Rect operator +(Rect r, double d) => new Rect(r.X - d, r.Y - d, r.Width + 2 * d, r.Height + 2 * d);
+        public static Rect operator +(Rect r, double d) => r + new Size(d, d);
         public static bool operator ==(Rect a, Rect b) => a.X == b.X && a.Y == b.Y && a.Width == b.Width && a.Height == b.Height;
         public static bool operator !=(Rect a, Rect b) => !(a == b);
         public override bool Equals(object obj) => obj is Rect r && r == this;

@@ -102,9 +102,9 @@ namespace Quaratia.DocumentModel
             if (!PrototypeVisible)
                 return;
             var g = ctx.Graphics;
-            using (var fill = new AxSolidBrush(WidgetStyleChain.ColorOf(Chain.Fill)))
+            using (var fill = new AxSolidBrush(Chain.Fill?.Color ?? default))
                 g.FillRect(fill, Rect.X, Rect.Y, Rect.Width, Rect.Height);
-            using (var border = new AxSolidBrush(WidgetStyleChain.ColorOf(Chain.BorderFill)))
+            using (var border = new AxSolidBrush(Chain.BorderFill?.Color ?? default))
             using (var pen = new AxPen(border))
                 g.DrawRect(pen, Rect.X, Rect.Y, Rect.Width, Rect.Height);
             if (this is IDiagramObjectContainer c)

@@ -76,15 +76,6 @@ namespace Quaratia.DocumentModel
         public AxStringAlignment HorizontalAlignment { get; set; } = AxStringAlignment.Center;
         public ArrowStylePair LineEnds { get; set; }
         public LineStyle LinePattern { get; set; } = LineStyle.Solid;
-
-        internal static AxColor ColorOf(Fill fill)
-        {
-            if (fill is SolidFill s)
-                return s.Color;
-            if (fill is LinearGradientFill l && l.Stops.Length > 0)
-                return l.Stops[0].Color;
-            return new AxColor(0, 0, 0, 0);
-        }
     }
 }
 

@@ -128,7 +128,7 @@ namespace Quaratia.Platform.Drawing
         {
             if (_Image == null)
                 return;
-            uint argb = (uint)(color.A << 24 | color.R << 16 | color.G << 8 | color.B);
+            uint argb = (uint)color.ToArgb();
             for (int y = Math.Max(0, y0); y < Math.Min(_Image.PixelHeight, y1); y++)
                 for (int x = Math.Max(0, x0); x < Math.Min(_Image.PixelWidth, x1); x++)
                     _Image.Pixels[y * _Image.PixelWidth + x] = argb;

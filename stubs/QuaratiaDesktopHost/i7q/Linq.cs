@@ -9,6 +9,9 @@ namespace Quaratia.Linq
 {
     public static partial class Enumerable
     {
+        public static IEnumerable<T> Where<T>(this IEnumerable<T> source, Func<T, bool> predicate, bool hostVariant = true)
+            => Sys.Where(source, predicate);
+
         public static IEnumerable<TResult> Select<TSource, TResult>(this IEnumerable<TSource> source, Func<TSource, TResult> selector, bool hostVariant = true)
             => Sys.Select(source, selector);
 
@@ -62,5 +65,24 @@ namespace Quaratia.Linq
         public static bool IsNullOrEmpty<T>(this IEnumerable<T> source) => source == null || !Sys.Any(source);
 
         public static List<T> ToEnumList<T>(this T item) => new List<T> { item };
+
+        /// <summary>True when every item equals the first; an empty sequence gives true.</summary>
+        public static bool AllEqual<T>(this IEnumerable<T> source)
+        {
+            var comparer = EqualityComparer<T>.Default;
+            bool first = true;
+            T firstItem = default;
+            foreach (var item in source)
+            {
+                if (first)
+                {
+                    firstItem = item;
+                    first = false;
+                }
+                else if (!comparer.Equals(firstItem, item))
+                    return false;
+            }
+            return true;
+        }
     }
 }

@@ -14,5 +14,13 @@ namespace Quaratia.IO
         {
             return new GZipStream(stream, CompressionMode.Compress);
         }
+
+        /// <summary>Reads the stream from its current position to its end.</summary>
+        public static byte[] ToBytes(this Stream stream)
+        {
+            var copy = new MemoryStream();
+            stream.CopyTo(copy);
+            return copy.ToArray();
+        }
     }
 }

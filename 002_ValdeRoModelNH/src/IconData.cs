@@ -31,38 +31,6 @@ namespace ValdeRo.Model.NH
             && string.IsNullOrEmpty(BannerColor) && string.IsNullOrEmpty(BannerContentType) && string.IsNullOrEmpty(BannerImageHash);
 
         /// <summary>
-        /// Reads stored icon JSON. No JSON, unreadable JSON and JSON that describes an empty icon
-        /// all read back as null, the same as no icon.
-        /// </summary>
-        public static IconData FromJson(string json)
-        {
-            if (string.IsNullOrEmpty(json))
-            {
-                return null;
-            }
-
-            try
-            {
-                var iconData = System.Text.Json.JsonSerializer.Deserialize<IconData>(json);
-                return iconData != null && iconData.IsEmpty ? null : iconData;
-            }
-            catch
-            {
-                return null;
-            }
-        }
-
-        /// <summary>
-        /// The JSON to store for the icon; an empty icon is stored as null to reduce stored data.
-        /// A null icon throws: to clear the icon, pass an empty IconData.
-        /// </summary>
-        public static string ToJson(IconData iconData)
-        {
-            ArgumentNullException.ThrowIfNull(iconData);
-            return iconData.IsEmpty ? null : System.Text.Json.JsonSerializer.Serialize(iconData);
-        }
-
-        /// <summary>
         /// Takes over the icon group when the other data has an icon type, and the banner group
         /// when it has a banner type; a group the other data leaves unset stays as it is.
         /// </summary>

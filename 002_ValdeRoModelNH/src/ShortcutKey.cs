@@ -497,7 +497,7 @@ namespace ValdeRo.Model.NH
         /// <returns>IconData object or null if not specified</returns>
         public virtual IconData GetTypedIconData()
         {
-            return NH.IconData.FromJson(this.IconData);
+            return Template.GetTypedIconData(this.IconData);
         }
 
         /// <summary>
@@ -506,7 +506,7 @@ namespace ValdeRo.Model.NH
         /// <param name="iconData">The icon data to store</param>
         public virtual void SetTypedIconData(IconData iconData)
         {
-            this.IconData = NH.IconData.ToJson(iconData);
+            this.IconData = Template.GetIconDataJson(iconData);
         }
 
         /// <summary>

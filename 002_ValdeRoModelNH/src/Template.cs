@@ -104,18 +104,56 @@ public class Template
     /// Gets the typed icon data, deserializing from JSON if present
     /// </summary>
     /// <returns>IconData object or null if not specified</returns>
-    public virtual IconData GetTypedIconData()
+    public virtual IconData GetTypedIconData() => GetTypedIconData(this.IconData);
+
+    /// <summary>
+    /// The same for any stored icon JSON; ShortcutKey reads its icon through it.
+    /// </summary>
+    public static IconData GetTypedIconData(string iconDataJson)
     {
-        return NH.IconData.FromJson(this.IconData);
+        if (string.IsNullOrEmpty(iconDataJson))
+        {
+            return null;
+        }
+
+        try
+        {
+            // A stored JSON value that describes an empty icon reads back as null, the same as no
+            // icon.
+            var iconData = JsonSerializer.Deserialize<IconData>(iconDataJson);
+            // Filter out empty IconData - treat as no icon
+            if (iconData != null && iconData.IsEmpty)
+                return null;
+            return iconData;
+        }
+        catch
+        {
+            // If deserialization fails, return null rather than throwing
+            return null;
+        }
     }
 
     /// <summary>
     /// Sets the typed icon data, serializing to JSON
     /// </summary>
     /// <param name="iconData">The icon data to store</param>
-    public virtual void SetTypedIconData(IconData iconData)
+    public virtual void SetTypedIconData(IconData iconData) => this.IconData = GetIconDataJson(iconData);
+
+    /// <summary>
+    /// The JSON SetTypedIconData stores; ShortcutKey stores its icon through it.
+    /// </summary>
+    public static string GetIconDataJson(IconData iconData)
     {
-        this.IconData = NH.IconData.ToJson(iconData);
+        // A null icon throws. To clear the icon, pass an empty IconData.
+        ArgumentNullException.ThrowIfNull(iconData);
+
+        // Treat empty IconData as null to reduce stored data
+        if (iconData.IsEmpty)
+        {
+            return null;
+        }
+
+        return JsonSerializer.Serialize(iconData);
     }
 
     /// <summary>

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Text.Json;
 using System.Threading.Tasks;
 using NHibernate;
 using NHibernate.Criterion;
@@ -514,7 +513,7 @@ namespace ValdeRo.Model.NH
         /// unread mention counts (per link id) may be handed in when the caller has them for many
         /// links; what is not handed in is loaded here. Mention counts come only from the caller.
         /// </summary>
-        public virtual async Task<ShortcutNotificationState> GetFullNotificationState(User user, DateTime unreadCommentsStartDate, ISession session,
+        public virtual Task<ShortcutNotificationState> GetFullNotificationState(User user, DateTime unreadCommentsStartDate, ISession session,
             IDictionary<Guid, Dictionary<MentionSourceType, int>> unreadMentions = null,
             IEnumerable<Issue> issues = null,
             IEnumerable<IssueComment> issueComments = null,
@@ -524,12 +523,12 @@ namespace ValdeRo.Model.NH
             var commentList = issueComments ?? IssueComment.GetIssueCommentsByIssues(issueList, session);
             var readList = issuesRead ?? (user == null
                 ? Enumerable.Empty<UserIssueRead>()
-                : await session.QueryOver<UserIssueRead>().Where(r => r.ShortcutId == Id && r.UserId == user.Id).ListAsync());
+                : UserIssueRead.GetAllForShortcutUser(Id, user.Id, session));
 
             Dictionary<MentionSourceType, int> mentions = null;
             unreadMentions?.TryGetValue(Id, out mentions);
 
-            return BuildNotificationState(user, unreadCommentsStartDate, issueList, commentList, readList, mentions);
+            return Task.FromResult(BuildNotificationState(user, unreadCommentsStartDate, issueList, commentList, readList, mentions));
         }
 
         /// <summary>

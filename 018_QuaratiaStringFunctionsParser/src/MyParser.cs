@@ -45,14 +45,13 @@ namespace Quaratia.StringFunctionsParser
 
         public static STO Item(string name, int position, bool target)
         {
-            AddRefactorerInstance(name, position);
-            return new ExprSTO(name, Type.STRING, name);
+            return ID(name, position);
         }
 
         public static STO ID(string name, int position)
         {
             AddRefactorerInstance(name, position);
-            return new ExprSTO(name, Type.STRING, name);
+            return Expression(Type.STRING, name);
         }
 
         /// <summary>
@@ -60,7 +59,7 @@ namespace Quaratia.StringFunctionsParser
         /// </summary>
         public static STO String(string text)
         {
-            return new ExprSTO(text, Type.STRING, text);
+            return Expression(Type.STRING, text);
         }
 
         /// <summary>

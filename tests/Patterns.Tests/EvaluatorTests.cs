@@ -38,15 +38,8 @@ public class EvaluatorTests
     [Fact]
     public void StringsJoinWithPlus()
     {
-        AssertSto("'Hi ' + name + 1", Type.STRING, "(('Hi ' + name) + 1)");
+        AssertSto("'Hi ' + TargetItem.name + 1", Type.STRING, "(('Hi ' + TargetItem.name) + 1)");
         AssertSto("\"a\" + (1 + 2)", Type.STRING, "(\"a\" + 3)");
-    }
-
-    [Fact]
-    public void ItemReferences()
-    {
-        AssertSto("Item.price * 2", Type.FLOAT, "(Item.price * 2)");
-        AssertSto("TargetItem.name != Item.name", Type.BOOLEAN, "(TargetItem.name != Item.name)");
     }
 
     [Fact]

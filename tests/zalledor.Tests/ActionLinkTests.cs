@@ -61,7 +61,7 @@ namespace zalledor.Tests
         [Fact]
         public async Task JoinWorkspaceLinkAcceptsTheInvitation()
         {
-            var (owner, _) = await NewUserAsync();
+            var (owner, _, _) = await _Server.NewUserAsync();
             using var admin = await _Server.LoginAsAdminAsync();
             // A workspace of another organization: the invitation stays pending until the link is opened.
             var fsId = await CreateWorkspaceAsync(owner, "Joined by link", "new");
@@ -80,9 +80,9 @@ namespace zalledor.Tests
         public async Task RequestAccessLinkSharesTheWorkspaceOnceAndUnsubscribeAllLinkStopsComments()
         {
             using var admin = await _Server.LoginAsAdminAsync();
-            var fsId = await CreateWorkspaceAsync(admin, "Asked for", await OrganizationId(admin));
+            var fsId = await CreateWorkspaceAsync(admin, "Asked for", await ZalledorServer.OrganizationIdAsync(admin));
             var shortcut = await CreateProjectAsync(admin, fsId, "Asked project");
-            var (requester, _) = await NewUserAsync();
+            var (requester, _, _) = await _Server.NewUserAsync();
             await ZalledorServer.ExpectSuccess(requester, "fs/RequestInvite", new[] { ("shortcut", shortcut) });
 
             var mail = await _Server.WaitForMailAsync(ZalledorServer.AdminEmail, "Workspace access requested");
@@ -106,7 +106,7 @@ namespace zalledor.Tests
         public async Task UnsubscribeProjectLinkMutesTheProject()
         {
             using var admin = await _Server.LoginAsAdminAsync();
-            var fsId = await CreateWorkspaceAsync(admin, "Muted", await OrganizationId(admin));
+            var fsId = await CreateWorkspaceAsync(admin, "Muted", await ZalledorServer.OrganizationIdAsync(admin));
             var shortcut = await CreateProjectAsync(admin, fsId, "Muted project");
             var adminId = (await Workspaces(admin))["Filesystems"].First().Value<string>("OwnerId");
 
@@ -130,7 +130,7 @@ namespace zalledor.Tests
             Assert.Equal(HttpStatusCode.InternalServerError, unknown.StatusCode);
             Assert.Contains("Error code:", await unknown.Content.ReadAsStringAsync());
 
-            var (owner, _) = await NewUserAsync();
+            var (owner, _, _) = await _Server.NewUserAsync();
             var fsId = await CreateWorkspaceAsync(owner, "Deleted before joining", "new");
             await ZalledorServer.ExpectSuccess(owner, "fs/ShareFilesystem", new[] { ("filesystemId", fsId), ("userEmails", ZalledorServer.AdminEmail) });
             var link = Link(await _Server.WaitForMailAsync(ZalledorServer.AdminEmail, "Deleted before joining"), "JoinWorkspace");
@@ -150,7 +150,7 @@ namespace zalledor.Tests
         public async Task GetDataReadsANewUsersInvitationLink()
         {
             using var admin = await _Server.LoginAsAdminAsync();
-            var fsId = await CreateWorkspaceAsync(admin, "For a new user", await OrganizationId(admin));
+            var fsId = await CreateWorkspaceAsync(admin, "For a new user", await ZalledorServer.OrganizationIdAsync(admin));
             var newEmail = $"new-{Guid.NewGuid():N}@example.com";
             await ZalledorServer.ExpectSuccess(admin, "fs/ShareFilesystem", new[] { ("filesystemId", fsId), ("userEmails", newEmail) });
 
@@ -168,21 +168,9 @@ namespace zalledor.Tests
             Assert.False(changed.Value<bool>("success"));
         }
 
-        private async Task<(HttpClient Client, string Email)> NewUserAsync()
-        {
-            var email = $"u{Guid.NewGuid():N}@example.com";
-            await _Server.CreateUserAsync(email, "Us3r-Passw0rd!");
-            return (await _Server.LoginAsync(email, "Us3r-Passw0rd!"), email);
-        }
-
         private static async Task<JToken> Workspaces(HttpClient client)
         {
             return (await ZalledorServer.GetJsonAsync(client, "fs/GetUserWorkspaces"))["data"];
-        }
-
-        private static async Task<string> OrganizationId(HttpClient client)
-        {
-            return (await Workspaces(client))["Filesystems"].First(f => f.Value<bool>("IsDefaultFs")).Value<string>("SubInstanceId");
         }
 
         internal static async Task<string> CreateWorkspaceAsync(HttpClient client, string name, string organizationId)
@@ -228,7 +216,7 @@ namespace zalledor.Tests
 
             public IReadOnlyCollection<XElement> GetAllElements()
             {
-                using var connection = new MySqlConnection($"Server={ZalledorServer.DbHost};Port={ZalledorServer.DbPort};User ID={ZalledorServer.DbUser};Password={ZalledorServer.DbPassword};Database={_Server.DbName}");
+                using var connection = new MySqlConnection(_Server.DbConnectionString);
                 connection.Open();
                 using var command = new MySqlCommand("select Xml from valdero_DataProtectionKey", connection);
                 using var reader = command.ExecuteReader();

@@ -127,8 +127,7 @@ namespace zalledor.Tests
 
         internal static async Task<string> CreateClickthroughAsync(HttpClient client, string name)
         {
-            var workspaces = await ZalledorServer.GetJsonAsync(client, "fs/GetUserWorkspaces");
-            var fsId = workspaces["data"]["Filesystems"].First(f => f.Value<bool>("IsDefaultFs")).Value<string>("FilesystemId");
+            var fsId = (await ZalledorServer.DefaultWorkspaceAsync(client)).Value<string>("FilesystemId");
             var created = await ZalledorServer.ExpectSuccess(client, "expo/Create", new[] { ("Name", name), ("filesystemId", fsId) });
             return created["data"]["Vars"].Value<string>("shortcut");
         }

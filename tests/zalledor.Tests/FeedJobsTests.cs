@@ -11,7 +11,6 @@ namespace zalledor.Tests
     // Issue 11, job 9: a workspace's activity feed (feed/GetItemsForFilesystem) over the database activity store.
     public class FeedJobsTests : IClassFixture<ZalledorServer>
     {
-        private const string Password = "Us3r-Passw0rd!";
         private readonly ZalledorServer _Server;
 
         public FeedJobsTests(ZalledorServer server)
@@ -55,7 +54,7 @@ namespace zalledor.Tests
             // Creating, joining and renaming are no highlights.
             Assert.Empty((await ZalledorServer.GetJsonAsync(member, path + "&HighlightsOnly=true"))["data"]["FeedItems"]);
 
-            var (outsider, _, _) = await NewUserAsync();
+            var (outsider, _, _) = await _Server.NewUserAsync();
             Assert.False((await ZalledorServer.GetJsonAsync(outsider, path)).Value<bool>("success"));
 
             await ZalledorServer.ExpectSuccess(admin, "fs/DeleteFilesystem", new[] { ("filesystemId", fsId) });
@@ -72,22 +71,12 @@ namespace zalledor.Tests
         private async Task<(HttpClient Admin, HttpClient Member, string MemberId, string FilesystemId, string Shortcut)> WorkspaceWithActivityAsync(string name)
         {
             var admin = await _Server.LoginAsAdminAsync();
-            var orgId = (await ZalledorServer.GetJsonAsync(admin, "fs/GetUserWorkspaces"))["data"]["Filesystems"].First(f => f.Value<bool>("IsDefaultFs")).Value<string>("SubInstanceId");
-            var fsId = await ActionLinkTests.CreateWorkspaceAsync(admin, name, orgId);
-            var (member, memberEmail, memberId) = await NewUserAsync();
+            var fsId = await ActionLinkTests.CreateWorkspaceAsync(admin, name, await ZalledorServer.OrganizationIdAsync(admin));
+            var (member, memberEmail, memberId) = await _Server.NewUserAsync();
             await ZalledorServer.ExpectSuccess(admin, "fs/ShareFilesystem", new[] { ("filesystemId", fsId), ("userEmails", memberEmail) });
             var shortcut = await ActionLinkTests.CreateProjectAsync(admin, fsId, name + " project");
             await ZalledorServer.ExpectSuccess(admin, "fs/RenameFilesystem", new[] { ("filesystemId", fsId), ("name", name + " renamed") });
             return (admin, member, memberId, fsId, shortcut);
-        }
-
-        private async Task<(HttpClient Client, string Email, string Id)> NewUserAsync()
-        {
-            var email = $"f{Guid.NewGuid():N}@example.com";
-            await _Server.CreateUserAsync(email, Password);
-            var client = await _Server.LoginAsync(email, Password);
-            var workspaces = await ZalledorServer.GetJsonAsync(client, "fs/GetUserWorkspaces");
-            return (client, email, workspaces["data"]["Filesystems"].First(f => f.Value<bool>("IsDefaultFs")).Value<string>("OwnerId"));
         }
     }
 }

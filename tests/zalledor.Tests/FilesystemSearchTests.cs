@@ -20,8 +20,7 @@ namespace zalledor.Tests
         public async Task SearchFindsProjectsOnlyInWorkspacesTheUserCanSee()
         {
             using var admin = await _Server.LoginAsAdminAsync();
-            var workspaces = await ZalledorServer.GetJsonAsync(admin, "fs/GetUserWorkspaces");
-            var organizationId = workspaces["data"]["Filesystems"].First().Value<string>("SubInstanceId");
+            var organizationId = await ZalledorServer.OrganizationIdAsync(admin);
             var team = await CreateWorkspaceWithProject(admin, organizationId, "Team Space", "Alpha Project");
             var secret = await CreateWorkspaceWithProject(admin, organizationId, "Private Space", "Alpha Secret");
 

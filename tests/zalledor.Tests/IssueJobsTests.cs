@@ -33,7 +33,7 @@ namespace zalledor.Tests
                 new[] { (DesktopApp.VersionKey, new byte[] { 1 }), (PageId.Replace("-", "") + "/bundle", DesktopApp.Bundle(("page.json", "{}"))) });
             Assert.True(commit.Value<bool>("success"), commit.ToString());
             // What the generator (011, not run here) writes when it is done: the prototype is generated, the link ready.
-            await using var connection = await OpenDbAsync();
+            await using var connection = await _Server.OpenDbAsync();
             using var generated = new MySqlCommand("UPDATE valdero_Prototype p JOIN valdero_ShortcutKey s ON s.TargetPrototypeId = p.Id " +
                                                    "SET p.GenerationTimestamp = UTC_TIMESTAMP() WHERE s.Shortcut = @shortcut", connection);
             generated.Parameters.AddWithValue("@shortcut", shortcut);
@@ -41,15 +41,8 @@ namespace zalledor.Tests
             return (shortcut, token);
         }
 
-        private async Task<MySqlConnection> OpenDbAsync()
-        {
-            var connection = new MySqlConnection($"Server={ZalledorServer.DbHost};User ID={ZalledorServer.DbUser};Password={ZalledorServer.DbPassword};Database={_Server.DbName}");
-            await connection.OpenAsync();
-            return connection;
-        }
-
         private static async Task<string> AdminIdAsync(HttpClient admin)
-            => (await ZalledorServer.GetJsonAsync(admin, "fs/GetUserWorkspaces"))["data"]["Filesystems"].First().Value<string>("OwnerId");
+            => (await ZalledorServer.DefaultWorkspaceAsync(admin)).Value<string>("OwnerId");
 
         /// <summary>The admin's browser: signed in, sending its calls as AJAX as the prototype player does.</summary>
         private async Task<HttpClient> AdminAsync()
@@ -97,7 +90,7 @@ namespace zalledor.Tests
             Assert.Equal(code, push.GetProperty("IssueCode").GetString());
 
             // The notification rows are written after the response, in the background.
-            await using var connection = await OpenDbAsync();
+            await using var connection = await _Server.OpenDbAsync();
             using var command = new MySqlCommand(
                 "SELECT COUNT(DISTINCT e.Id), COUNT(u.Id) FROM valdero_NotificationEvent e JOIN valdero_ShortcutKey s ON s.Id = e.ShortcutId " +
                 "LEFT JOIN valdero_NotificationEventToUser u ON u.EventId = e.Id WHERE s.Shortcut = @shortcut AND e.SourceTypeId = @discussion", connection);

@@ -13,7 +13,6 @@ namespace zalledor.Tests
     // Issue 11, job 8: notification settings and subscriptions (notification/*) and the push hub (/hubs/notifications).
     public class NotificationJobsTests : IClassFixture<ZalledorServer>
     {
-        private const string Password = "Us3r-Passw0rd!";
         private readonly ZalledorServer _Server;
 
         public NotificationJobsTests(ZalledorServer server)
@@ -24,8 +23,8 @@ namespace zalledor.Tests
         [Fact]
         public async Task EmailSettingsAndEmailAndTeamsSubscriptions()
         {
-            var (user, _) = await NewUserAsync();
-            var fsId = await ActionLinkTests.CreateWorkspaceAsync(user, "Watched", await OrganizationId(user));
+            var (user, _, _) = await _Server.NewUserAsync();
+            var fsId = await ActionLinkTests.CreateWorkspaceAsync(user, "Watched", await ZalledorServer.OrganizationIdAsync(user));
 
             var saved = await ZalledorServer.ExpectSuccess(user, "notification/SaveNotificationSettings", new[] { ("notificationType", "Email"), ("projectCommentsType", "Some") });
             Assert.Equal(1, saved["data"].Value<int>("ProjectCommentsType"));
@@ -64,7 +63,7 @@ namespace zalledor.Tests
         [Fact]
         public async Task SlackSubscriptionGoesThroughSlacksAuthorizePageAndBack()
         {
-            var (user, _) = await NewUserAsync();
+            var (user, _, _) = await _Server.NewUserAsync();
             var slack = await ZalledorServer.ExpectSuccess(user, "notification/AddSubscription", new[]
             {
                 ("targetId", ""), ("targetType", "all"), ("subscriptionRate", "instant"), ("isSlack", "true"),
@@ -85,9 +84,9 @@ namespace zalledor.Tests
         [Fact]
         public async Task SubscriptionRulesRefuseWhatTheyMust()
         {
-            var (owner, _) = await NewUserAsync();
-            var (other, _) = await NewUserAsync();
-            var fsId = await ActionLinkTests.CreateWorkspaceAsync(owner, "Private to owner", await OrganizationId(owner));
+            var (owner, _, _) = await _Server.NewUserAsync();
+            var (other, _, _) = await _Server.NewUserAsync();
+            var fsId = await ActionLinkTests.CreateWorkspaceAsync(owner, "Private to owner", await ZalledorServer.OrganizationIdAsync(owner));
 
             async Task<string> Refused(HttpClient client, params (string, string)[] form)
             {
@@ -118,8 +117,8 @@ namespace zalledor.Tests
         [Fact]
         public async Task HubClientReceivesTheInvitationAndTheChangesOfItsWorkspace()
         {
-            var (_, memberEmail) = await NewUserAsync();
-            var (_, outsiderEmail) = await NewUserAsync();
+            var (_, memberEmail, _) = await _Server.NewUserAsync();
+            var (_, outsiderEmail, _) = await _Server.NewUserAsync();
             await using var member = await ConnectAsync(memberEmail);
             await using var outsider = await ConnectAsync(outsiderEmail);
             var invited = Expect(member, "UserWorkspaceInvited");
@@ -127,7 +126,7 @@ namespace zalledor.Tests
             var outsiderChanged = Expect(outsider, "WorkspaceChanged");
 
             using var admin = await _Server.LoginAsAdminAsync();
-            var fsId = await ActionLinkTests.CreateWorkspaceAsync(admin, "Pushed", await OrganizationId(admin));
+            var fsId = await ActionLinkTests.CreateWorkspaceAsync(admin, "Pushed", await ZalledorServer.OrganizationIdAsync(admin));
             await ZalledorServer.ExpectSuccess(admin, "fs/ShareFilesystem", new[] { ("filesystemId", fsId), ("userEmails", memberEmail) });
             Assert.Equal(fsId, (await invited.WaitAsync(TimeSpan.FromSeconds(10))).GetProperty("FilesystemId").GetString());
 
@@ -155,7 +154,7 @@ namespace zalledor.Tests
             using (var client = new HttpClient(new HttpClientHandler { CookieContainer = cookies }) { BaseAddress = new Uri(_Server.BaseUrl + "/") })
             {
                 client.DefaultRequestHeaders.Add("Origin", _Server.BaseUrl);
-                await ZalledorServer.ExpectSuccess(client, "user/DoLogin", new[] { ("loginEmail", email), ("loginPassword", Password), ("clearPass", "true") });
+                await ZalledorServer.ExpectSuccess(client, "user/DoLogin", new[] { ("loginEmail", email), ("loginPassword", ZalledorServer.UserPassword), ("clearPass", "true") });
             }
             var connection = new HubConnectionBuilder()
                 .WithUrl(_Server.BaseUrl + "/hubs/notifications", o =>
@@ -166,19 +165,6 @@ namespace zalledor.Tests
                 .Build();
             await connection.StartAsync();
             return connection;
-        }
-
-        private async Task<(HttpClient Client, string Email)> NewUserAsync()
-        {
-            var email = $"n{Guid.NewGuid():N}@example.com";
-            await _Server.CreateUserAsync(email, Password);
-            return (await _Server.LoginAsync(email, Password), email);
-        }
-
-        private static async Task<string> OrganizationId(HttpClient client)
-        {
-            var workspaces = await ZalledorServer.GetJsonAsync(client, "fs/GetUserWorkspaces");
-            return workspaces["data"]["Filesystems"].First(f => f.Value<bool>("IsDefaultFs")).Value<string>("SubInstanceId");
         }
     }
 }

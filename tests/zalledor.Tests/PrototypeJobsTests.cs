@@ -77,8 +77,7 @@ namespace zalledor.Tests
 
         public static async Task<(string FilesystemId, string RootFolderId)> DefaultWorkspaceAsync(HttpClient client)
         {
-            var workspaces = await ZalledorServer.GetJsonAsync(client, "fs/GetUserWorkspaces");
-            var fsId = workspaces["data"]["Filesystems"].First(fs => fs.Value<bool>("IsDefaultFs")).Value<string>("FilesystemId");
+            var fsId = (await ZalledorServer.DefaultWorkspaceAsync(client)).Value<string>("FilesystemId");
             var root = await ZalledorServer.GetJsonAsync(client, "fs/GetFilesystemRootFolderContents?filesystemId=" + fsId);
             return (fsId, root["data"]["Listing"]["AdditionalVars"].Value<string>("fsRootFolderId"));
         }
@@ -102,7 +101,7 @@ namespace zalledor.Tests
 
         public static async Task LeaveGeneratedAsync(ZalledorServer server, string shortcut)
         {
-            await using var db = await OpenAsync(server);
+            await using var db = await server.OpenDbAsync();
             var keyId = (byte[])await ScalarAsync(db, "SELECT Id FROM valdero_ShortcutKey WHERE Shortcut = @s", ("@s", shortcut));
             var prototypeId = (byte[])await ScalarAsync(db, "SELECT TargetPrototypeId FROM valdero_ShortcutKey WHERE Shortcut = @s", ("@s", shortcut));
             var id = new Guid(prototypeId).ToString("N");
@@ -139,13 +138,6 @@ namespace zalledor.Tests
             {
                 File.WriteAllText(path, (string)content);
             }
-        }
-
-        public static async Task<MySqlConnection> OpenAsync(ZalledorServer server)
-        {
-            var connection = new MySqlConnection($"Server={ZalledorServer.DbHost};Port={ZalledorServer.DbPort};User ID={ZalledorServer.DbUser};Password={ZalledorServer.DbPassword};Database={server.DbName}");
-            await connection.OpenAsync();
-            return connection;
         }
 
         public static async Task<object> ScalarAsync(MySqlConnection db, string sql, params (string Name, object Value)[] parameters)
@@ -199,7 +191,7 @@ namespace zalledor.Tests
             Assert.Contains("Generating prototype", await GetTextAsync(admin, shortcut.Value<string>("Shortcut") + "/"));
 
             // A failed generation (the generator records the time) shows the failure page.
-            await using (var db = await Prototypes.OpenAsync(_Server))
+            await using (var db = await _Server.OpenDbAsync())
             {
                 await Prototypes.ScalarAsync(db, "UPDATE valdero_Prototype p JOIN valdero_ShortcutKey k ON k.TargetPrototypeId = p.Id SET p.GenerationFailedTimestamp = UTC_TIMESTAMP() WHERE k.Shortcut = @s",
                     ("@s", shortcut.Value<string>("Shortcut")));
@@ -332,7 +324,7 @@ namespace zalledor.Tests
 
             // Link access is stored for every kind of file; only online files show it (LinkAccessToDisplay).
             await ZalledorServer.ExpectSuccess(admin, "prototype/UpdateLinkAccess/" + shortcut, new[] { ("linkAccess", "2") });
-            await using (var db = await Prototypes.OpenAsync(_Server))
+            await using (var db = await _Server.OpenDbAsync())
             {
                 Assert.Equal(2, await Prototypes.ScalarAsync(db, "SELECT LinkAccess FROM valdero_ShortcutKey WHERE Shortcut = @s", ("@s", shortcut)));
             }

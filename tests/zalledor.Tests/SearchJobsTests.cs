@@ -98,8 +98,7 @@ namespace zalledor.Tests
         /// <summary>A workspace of the admin's organization with a folder that holds one empty prototype.</summary>
         public static async Task<(string FilesystemId, string FolderId)> Create(HttpClient admin, string workspace, string folder, string file)
         {
-            var own = (await ZalledorServer.GetJsonAsync(admin, "fs/GetUserWorkspaces"))["data"]["Filesystems"].Single(f => f.Value<bool>("IsDefaultFs"));
-            var organizationId = own.Value<string>("SubInstanceId");
+            var organizationId = await ZalledorServer.OrganizationIdAsync(admin);
             var created = await ZalledorServer.ExpectSuccess(admin, "fs/CreateFilesystem", new[] { ("Name", workspace), ("OrganizationId", organizationId), ("organizationId", organizationId) });
             var fs = created["data"]["FilesystemInfo"].Value<string>("FilesystemId");
             var folderId = (await ZalledorServer.ExpectSuccess(admin, "fs/CreateFolder", new[] { ("filesystemId", fs), ("Name", folder) }))["data"].Value<string>("FolderId");
@@ -156,7 +155,7 @@ namespace zalledor.Tests
                      {
                          "exec", "--runtimeconfig", Path.Combine(directory, "zalledor.Tests.runtimeconfig.json"),
                          "--depsfile", Path.Combine(directory, "zalledor.Tests.deps.json"), Path.Combine(directory, "Quaratia.Cloud.Search.dll"),
-                         $"--ConnectionStrings:ApplicationServices=Server={DbHost};Port={DbPort};User ID={DbUser};Password={DbPassword};Database={DbName}",
+                         "--ConnectionStrings:ApplicationServices=" + DbConnectionString,
                          "--DbDialect=MySql", "--OpensearchConfig:PollingSeconds=1",
                      }.Concat(ExtraArguments))
             {

@@ -19,11 +19,9 @@ namespace zalledor.Tests
     {
         public const string OldWorkspaceId = "6c1b2a3d-0000-4000-8000-000000000001";
 
-        private string ConnectionString => $"Server={DbHost};Port={DbPort};User ID={DbUser};Password={DbPassword};Database={DbName}";
-
         protected override bool RunsFirstSetup => false;
 
-        protected override IEnumerable<string> ExtraArguments => new[] { "--DbDialect=MySql", "--ConnectionStrings:ApplicationServices=" + ConnectionString };
+        protected override IEnumerable<string> ExtraArguments => new[] { "--DbDialect=MySql", "--ConnectionStrings:ApplicationServices=" + DbConnectionString };
 
         async Task IAsyncLifetime.InitializeAsync()
         {
@@ -31,7 +29,7 @@ namespace zalledor.Tests
             await RunTool(new[] { "--configuredb" }.Concat(db), "The database was successfully configured.");
             await RunTool(new[] { "--resetpassword", AdminPassword }.Concat(db), "The password was successfully applied");
 
-            await using (var connection = new MySqlConnection(ConnectionString))
+            await using (var connection = new MySqlConnection(DbConnectionString))
             {
                 await connection.OpenAsync();
                 using var command = new MySqlCommand(@"

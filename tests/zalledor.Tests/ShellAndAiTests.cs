@@ -77,8 +77,8 @@ namespace zalledor.Tests
             Assert.Equal(new[] { "error", "complete" }, unknown.Select(e => e.Event));
 
             // Just under the 24-hour limit: one more answer (whose cost is booked now) goes over it.
-            var userId = (await ZalledorServer.GetJsonAsync(user, "fs/GetUserWorkspaces"))["data"]["Filesystems"].First(f => f.Value<bool>("IsDefaultFs")).Value<string>("OwnerId");
-            await using (var connection = new MySqlConnection($"Server={ZalledorServer.DbHost};Port={ZalledorServer.DbPort};User ID={ZalledorServer.DbUser};Password={ZalledorServer.DbPassword};Database={_Server.DbName};Old Guids=True"))
+            var userId = (await ZalledorServer.DefaultWorkspaceAsync(user)).Value<string>("OwnerId");
+            await using (var connection = new MySqlConnection(_Server.DbConnectionString + ";Old Guids=True"))
             {
                 await connection.OpenAsync();
                 using var command = new MySqlCommand("INSERT INTO valdero_AiLedgerEntry (UserId, CreatedOn, Amount) VALUES (@user, UTC_TIMESTAMP(), 0.49999)", connection);

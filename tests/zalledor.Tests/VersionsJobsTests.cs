@@ -177,9 +177,8 @@ namespace zalledor.Tests
             {
                 await ZalledorServer.GetJsonAsync(web, "fs/GetUserWorkspaces");
             }
-            await using (var connection = new MySqlConnection($"Server={ZalledorServer.DbHost};User ID={ZalledorServer.DbUser};Password={ZalledorServer.DbPassword};Database={_Server.DbName}"))
+            await using (var connection = await _Server.OpenDbAsync())
             {
-                await connection.OpenAsync();
                 using var command = new MySqlCommand("UPDATE valdero_User SET TrialStartDate = @start WHERE Email = 'publisher@example.com'", connection);
                 command.Parameters.AddWithValue("@start", DateTime.UtcNow.AddDays(-61));
                 Assert.Equal(1, await command.ExecuteNonQueryAsync());

@@ -13,7 +13,6 @@ namespace zalledor.Tests
     // project-assignee/...) and icons (icons/...), as the web client and the desktop app call them.
     public class WorkspaceJobsTests : IClassFixture<ZalledorServer>
     {
-        private const string Password = "Wsp-Passw0rd!1";
         private readonly ZalledorServer _Server;
 
         public WorkspaceJobsTests(ZalledorServer server)
@@ -25,7 +24,7 @@ namespace zalledor.Tests
         public async Task WorkspaceIsCreatedRenamedSharedAndUnshared()
         {
             using var admin = await _Server.LoginAsAdminAsync();
-            var (bob, bobEmail, _) = await NewUser("bob");
+            var (bob, bobEmail, _) = await _Server.NewUserAsync();
             using var bobClient = bob;
             var (fs, _) = await CreateWorkspace(admin, "Team One");
             await Expect(admin, "fs/CreateFolder", ("filesystemId", fs), ("Name", "Designs"));
@@ -46,7 +45,7 @@ namespace zalledor.Tests
         public async Task InvitationToAnotherOrganizationWaitsForTheAnswer()
         {
             using var admin = await _Server.LoginAsAdminAsync();
-            var (bob, bobEmail, _) = await NewUser("invitee");
+            var (bob, bobEmail, _) = await _Server.NewUserAsync();
             using var bobClient = bob;
             // "new" makes a new organization of the admin's, where the invitee is no member yet.
             var created = await Expect(admin, "fs/CreateFilesystem", ("Name", "Partner Space"), ("OrganizationId", "new"));
@@ -96,10 +95,10 @@ namespace zalledor.Tests
         public async Task WorkspaceIsFavouredArchivedJoinedHandedOverAndDeleted()
         {
             using var admin = await _Server.LoginAsAdminAsync();
-            var (bob, _, bobId) = await NewUser("joiner");
+            var (bob, _, bobId) = await _Server.NewUserAsync();
             using var bobClient = bob;
             var (fs, _) = await CreateWorkspace(admin, "Open Space");
-            var organizationId = await OrganizationId(admin);
+            var organizationId = await ZalledorServer.OrganizationIdAsync(admin);
 
             await Expect(admin, "fs/FavoriteWorkspace", ("filesystemId", fs), ("favorite", "true"));
             await Expect(admin, "fs/ArchiveWorkspace", ("filesystemId", fs), ("archive", "true"));
@@ -127,7 +126,7 @@ namespace zalledor.Tests
         public async Task IconsAreKeptOnTheWorkspaceLinkAndOnFiles()
         {
             using var admin = await _Server.LoginAsAdminAsync();
-            var organizationId = await OrganizationId(admin);
+            var organizationId = await ZalledorServer.OrganizationIdAsync(admin);
             var created = await Expect(admin, "fs/CreateFilesystem", ("Name", "Icon Space"), ("OrganizationId", organizationId), ("organizationId", organizationId));
             var fs = created["data"]["FilesystemInfo"].Value<string>("FilesystemId");
             var link = created["data"]["FilesystemInfo"].Value<string>("Shortcut");
@@ -172,7 +171,7 @@ namespace zalledor.Tests
 
             // The organization's super admin sees its workspaces in the create dialog's tree.
             var createTree = await ZalledorServer.GetJsonAsync(admin, "fs/GetUserCreateProjectTree");
-            var organizationId = await OrganizationId(admin);
+            var organizationId = await ZalledorServer.OrganizationIdAsync(admin);
             var organization = createTree["data"]["WorkspacesInOrganization"].Single(o => o.Value<string>("Id") == organizationId);
             Assert.Contains("Desk Space", organization["Workspaces"]["children"].Select(c => c.Value<string>("name")));
         }
@@ -181,7 +180,7 @@ namespace zalledor.Tests
         public async Task EmptyOrWrongFieldsAreRefusedWithAMessage()
         {
             using var admin = await _Server.LoginAsAdminAsync();
-            var organizationId = await OrganizationId(admin);
+            var organizationId = await ZalledorServer.OrganizationIdAsync(admin);
             var (fs, _) = await CreateWorkspace(admin, "Field Space");
             var folder = (await Expect(admin, "fs/CreateFolder", ("filesystemId", fs), ("Name", "Drafts")))["data"].Value<string>("FolderId");
             var file = await CreateFile(admin, fs, "Draft Page");
@@ -199,7 +198,7 @@ namespace zalledor.Tests
         public async Task OnlyMembersOwnersAndAdminsMayChangeAWorkspace()
         {
             using var admin = await _Server.LoginAsAdminAsync();
-            var (outsider, outsiderEmail, _) = await NewUser("outsider");
+            var (outsider, outsiderEmail, _) = await _Server.NewUserAsync();
             using var outsiderClient = outsider;
             var (fs, _) = await CreateWorkspace(admin, "Closed Space");
             var file = await CreateFile(admin, fs, "Closed Page");
@@ -216,21 +215,9 @@ namespace zalledor.Tests
             Assert.Contains(file, (await ZalledorServer.GetJsonAsync(admin, $"fs/GetFilesystemRootFolderContents?filesystemId={fs}"))["data"]["Listing"]["Shortcuts"].Select(s => s.Value<string>("Shortcut")));
         }
 
-        private async Task<(HttpClient Client, string Email, string Id)> NewUser(string name)
-        {
-            var email = $"{name}-{Guid.NewGuid():N}@example.com";
-            await _Server.CreateUserAsync(email, Password);
-            var client = await _Server.LoginAsync(email, Password);
-            var own = (await ZalledorServer.GetJsonAsync(client, "fs/GetUserWorkspaces"))["data"]["Filesystems"].Single(f => f.Value<bool>("IsDefaultFs"));
-            return (client, email, own.Value<string>("OwnerId"));
-        }
-
-        private static async Task<string> OrganizationId(HttpClient client) =>
-            (await ZalledorServer.GetJsonAsync(client, "fs/GetUserWorkspaces"))["data"]["Filesystems"].Single(f => f.Value<bool>("IsDefaultFs")).Value<string>("SubInstanceId");
-
         private static async Task<(string FilesystemId, string RootFolderId)> CreateWorkspace(HttpClient client, string name)
         {
-            var organizationId = await OrganizationId(client);
+            var organizationId = await ZalledorServer.OrganizationIdAsync(client);
             var created = await Expect(client, "fs/CreateFilesystem", ("Name", name), ("OrganizationId", organizationId), ("organizationId", organizationId));
             return (created["data"]["FilesystemInfo"].Value<string>("FilesystemId"), created["data"].Value<string>("RootFolderId"));
         }

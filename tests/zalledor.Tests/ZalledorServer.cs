@@ -31,6 +31,7 @@ namespace zalledor.Tests
         public const string DbPassword = "test";
         public const string AdminEmail = "admin@example.com";
         public const string AdminPassword = "Adm1n-Passw0rd!";
+        public const string UserPassword = "Us3r-Passw0rd!";
 
         public static readonly string ProjectDir = typeof(ZalledorServer).Assembly
             .GetCustomAttributes<AssemblyMetadataAttribute>().First(a => a.Key == "ZalledorProjectDir").Value;
@@ -43,6 +44,7 @@ namespace zalledor.Tests
         public string DbName { get; }
         public string ContentRoot { get; }
         public string RootStoragePath => Path.Combine(ContentRoot, "data");
+        public string DbConnectionString => $"Server={DbHost};Port={DbPort};User ID={DbUser};Password={DbPassword};Database={DbName}";
 
         /// <summary>What the server wrote to its console so far.</summary>
         public string Output { get { lock (_Output) return _Output.ToString(); } }
@@ -238,6 +240,29 @@ namespace zalledor.Tests
                 ("userEmails", email), ("useSaml", "false"), ("password", password), ("accessLevel", accessLevel.ToString()),
                 ("quaratiaRpRole", "0"), ("pending", "false"), ("assignSeats", "false"), ("cloudRole", cloudRole.ToString()),
             });
+        }
+
+        /// <summary>A new member with an e-mail of its own and UserPassword, signed in; Id is the user's (their workspace's owner).</summary>
+        public async Task<(HttpClient Client, string Email, string Id)> NewUserAsync()
+        {
+            var email = $"u{Guid.NewGuid():N}@example.com";
+            await CreateUserAsync(email, UserPassword);
+            var client = await LoginAsync(email, UserPassword);
+            return (client, email, (await DefaultWorkspaceAsync(client)).Value<string>("OwnerId"));
+        }
+
+        /// <summary>The signed-in user's default workspace as fs/GetUserWorkspaces lists it.</summary>
+        public static async Task<JToken> DefaultWorkspaceAsync(HttpClient client) =>
+            (await GetJsonAsync(client, "fs/GetUserWorkspaces"))["data"]["Filesystems"].First(f => f.Value<bool>("IsDefaultFs"));
+
+        public static async Task<string> OrganizationIdAsync(HttpClient client) =>
+            (await DefaultWorkspaceAsync(client)).Value<string>("SubInstanceId");
+
+        public async Task<MySqlConnection> OpenDbAsync()
+        {
+            var connection = new MySqlConnection(DbConnectionString);
+            await connection.OpenAsync();
+            return connection;
         }
 
         /// <summary>POSTs a form and returns the JSON answer (throws with the body when it is not JSON).</summary>

@@ -46,6 +46,7 @@ namespace zalledor.Utils
             }
 
             var sb = new StringBuilder(value.Length);
+            Span<byte> bytes = stackalloc byte[4];
             foreach (var rune in value.EnumerateRunes())
             {
                 var c = rune.Value;
@@ -56,7 +57,6 @@ namespace zalledor.Utils
                     continue;
                 }
 
-                Span<byte> bytes = stackalloc byte[4];
                 var count = rune.EncodeToUtf8(bytes);
                 for (var i = 0; i < count; i++)
                 {

@@ -44,7 +44,7 @@ public class AiModel
 /// </summary>
 public static class AiModels
 {
-  private static readonly Dictionary<string, AiModel> s_Models = new[]
+  private static readonly Dictionary<string, AiModel> _Models = new[]
   {
     Model("grok-3-mini", 0.30m, 0.50m),
     Model("grok-3", 3m, 15m),
@@ -67,7 +67,7 @@ public static class AiModels
 
   public static AiModel GetAiModel(string model)
   {
-    if (!s_Models.TryGetValue(model, out var aiModel))
+    if (!_Models.TryGetValue(model, out var aiModel))
     {
       throw new ArgumentException($"Unknown AI model {model}", nameof(model));
     }

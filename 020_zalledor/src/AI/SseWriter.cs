@@ -12,7 +12,7 @@ public record IdPayload<T>(T Id);
 /// </summary>
 public class SseWriter
 {
-  private static readonly JsonSerializerOptions s_JsonOptions = new JsonSerializerOptions(JsonSerializerDefaults.Web);
+  private static readonly JsonSerializerOptions _JsonOptions = new JsonSerializerOptions(JsonSerializerDefaults.Web);
 
   private readonly HttpResponse _Response;
 
@@ -23,7 +23,7 @@ public class SseWriter
 
   public async Task SendEventAsync(string eventName, object payload)
   {
-    var data = JsonSerializer.Serialize(payload, payload?.GetType() ?? typeof(object), s_JsonOptions);
+    var data = JsonSerializer.Serialize(payload, payload?.GetType() ?? typeof(object), _JsonOptions);
     await _Response.WriteAsync($"event: {eventName}\ndata: {data}\n\n");
     await _Response.Body.FlushAsync();
   }

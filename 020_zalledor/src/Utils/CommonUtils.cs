@@ -12,7 +12,7 @@ namespace zalledor.Utils
         /// </summary>
         public static DateTime GetUtcDay()
         {
-            return DateTime.SpecifyKind(DateTime.UtcNow.Date, DateTimeKind.Utc);
+            return DateTime.UtcNow.Date;
         }
 
         private static readonly Lazy<List<TimeZoneJs>> _TimeZones = new(() =>

@@ -5,7 +5,6 @@ using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
-using System.Security.Cryptography;
 using System.Text;
 using System.Threading.Tasks;
 using MySqlConnector;
@@ -290,7 +289,7 @@ namespace zalledor.Tests
 
             var wrong = await ZalledorServer.PostAsync(visitor, "prototype/dologin/" + shortcut, new[] { ("password", "nope"), ("path", "Home.html") });
             Assert.Equal("The access code is not valid", wrong.Value<string>("message"));
-            var hash = Convert.ToHexString(SHA512.HashData(Encoding.UTF8.GetBytes("open sesame"))).ToLowerInvariant();
+            var hash = ValdeRo.Config.Utils.Encryption.GetHashedString("open sesame");
             var login = await ZalledorServer.ExpectSuccess(visitor, "prototype/dologin/" + shortcut, new[] { ("password", hash), ("path", "Home.html") });
             Assert.Equal($"/{shortcut}/Home.html", login.Value<string>("redirecturl"));
             var cookie = login["data"]["Vars"].Value<string>("authCookieString").Split('=', 2);

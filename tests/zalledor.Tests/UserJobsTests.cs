@@ -5,8 +5,6 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
-using System.Security.Cryptography;
-using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.WebUtilities;
@@ -34,10 +32,6 @@ namespace zalledor.Tests
             await _Server.CreateUserAsync(email, Password);
             return email;
         }
-
-        /// <summary>What the desktop app sends instead of the clear password (User.GetHashForClearPass).</summary>
-        private static string ClientHash(string password) =>
-            Convert.ToHexString(SHA512.HashData(Encoding.UTF8.GetBytes("quaratia" + password))).ToLowerInvariant();
 
         private static HttpRequestMessage WithToken(string path, string token)
         {
@@ -191,9 +185,9 @@ namespace zalledor.Tests
         {
             var email = await NewUserAsync();
             using var app = _Server.CreateClient();
-            var wrong = await ZalledorServer.PostAsync(app, "user/QuaratiaGetUserToken", new[] { ("email", email), ("password", ClientHash("Wrong-1")) });
+            var wrong = await ZalledorServer.PostAsync(app, "user/QuaratiaGetUserToken", new[] { ("email", email), ("password", ValdeRo.Model.NH.User.GetHashForClearPass("Wrong-1")) });
             Assert.Equal(4, wrong.Value<int>("ErrorType"));
-            var token = (await ZalledorServer.ExpectSuccess(app, "user/QuaratiaGetUserToken", new[] { ("email", email), ("password", ClientHash(Password)) })).Value<string>("AuthToken");
+            var token = (await ZalledorServer.ExpectSuccess(app, "user/QuaratiaGetUserToken", new[] { ("email", email), ("password", ValdeRo.Model.NH.User.GetHashForClearPass(Password)) })).Value<string>("AuthToken");
 
             // The app opens a web page signed in: QuaratiaAuthRedirect hands the page a one-use code, the page trades it for a token.
             using var redirect = await app.SendAsync(WithToken("user/QuaratiaAuthRedirect?redirect=" + Uri.EscapeDataString(_Server.BaseUrl + "/app/x"), token));

@@ -5,7 +5,6 @@ using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
-using System.Security.Cryptography;
 using System.Text;
 using System.Threading.Tasks;
 using MySqlConnector;
@@ -77,8 +76,7 @@ namespace zalledor.Tests
 
         public static async Task<(string FilesystemId, string RootFolderId)> DefaultWorkspaceAsync(HttpClient client)
         {
-            var workspaces = await ZalledorServer.GetJsonAsync(client, "fs/GetUserWorkspaces");
-            var fsId = workspaces["data"]["Filesystems"].First(fs => fs.Value<bool>("IsDefaultFs")).Value<string>("FilesystemId");
+            var fsId = (await ZalledorServer.DefaultWorkspaceAsync(client)).Value<string>("FilesystemId");
             var root = await ZalledorServer.GetJsonAsync(client, "fs/GetFilesystemRootFolderContents?filesystemId=" + fsId);
             return (fsId, root["data"]["Listing"]["AdditionalVars"].Value<string>("fsRootFolderId"));
         }
@@ -102,7 +100,7 @@ namespace zalledor.Tests
 
         public static async Task LeaveGeneratedAsync(ZalledorServer server, string shortcut)
         {
-            await using var db = await OpenAsync(server);
+            await using var db = await server.OpenDbAsync();
             var keyId = (byte[])await ScalarAsync(db, "SELECT Id FROM valdero_ShortcutKey WHERE Shortcut = @s", ("@s", shortcut));
             var prototypeId = (byte[])await ScalarAsync(db, "SELECT TargetPrototypeId FROM valdero_ShortcutKey WHERE Shortcut = @s", ("@s", shortcut));
             var id = new Guid(prototypeId).ToString("N");
@@ -139,13 +137,6 @@ namespace zalledor.Tests
             {
                 File.WriteAllText(path, (string)content);
             }
-        }
-
-        public static async Task<MySqlConnection> OpenAsync(ZalledorServer server)
-        {
-            var connection = new MySqlConnection($"Server={ZalledorServer.DbHost};Port={ZalledorServer.DbPort};User ID={ZalledorServer.DbUser};Password={ZalledorServer.DbPassword};Database={server.DbName}");
-            await connection.OpenAsync();
-            return connection;
         }
 
         public static async Task<object> ScalarAsync(MySqlConnection db, string sql, params (string Name, object Value)[] parameters)
@@ -199,7 +190,7 @@ namespace zalledor.Tests
             Assert.Contains("Generating prototype", await GetTextAsync(admin, shortcut.Value<string>("Shortcut") + "/"));
 
             // A failed generation (the generator records the time) shows the failure page.
-            await using (var db = await Prototypes.OpenAsync(_Server))
+            await using (var db = await _Server.OpenDbAsync())
             {
                 await Prototypes.ScalarAsync(db, "UPDATE valdero_Prototype p JOIN valdero_ShortcutKey k ON k.TargetPrototypeId = p.Id SET p.GenerationFailedTimestamp = UTC_TIMESTAMP() WHERE k.Shortcut = @s",
                     ("@s", shortcut.Value<string>("Shortcut")));
@@ -298,7 +289,7 @@ namespace zalledor.Tests
 
             var wrong = await ZalledorServer.PostAsync(visitor, "prototype/dologin/" + shortcut, new[] { ("password", "nope"), ("path", "Home.html") });
             Assert.Equal("The access code is not valid", wrong.Value<string>("message"));
-            var hash = Convert.ToHexString(SHA512.HashData(Encoding.UTF8.GetBytes("open sesame"))).ToLowerInvariant();
+            var hash = ValdeRo.Config.Utils.Encryption.GetHashedString("open sesame");
             var login = await ZalledorServer.ExpectSuccess(visitor, "prototype/dologin/" + shortcut, new[] { ("password", hash), ("path", "Home.html") });
             Assert.Equal($"/{shortcut}/Home.html", login.Value<string>("redirecturl"));
             var cookie = login["data"]["Vars"].Value<string>("authCookieString").Split('=', 2);
@@ -332,7 +323,7 @@ namespace zalledor.Tests
 
             // Link access is stored for every kind of file; only online files show it (LinkAccessToDisplay).
             await ZalledorServer.ExpectSuccess(admin, "prototype/UpdateLinkAccess/" + shortcut, new[] { ("linkAccess", "2") });
-            await using (var db = await Prototypes.OpenAsync(_Server))
+            await using (var db = await _Server.OpenDbAsync())
             {
                 Assert.Equal(2, await Prototypes.ScalarAsync(db, "SELECT LinkAccess FROM valdero_ShortcutKey WHERE Shortcut = @s", ("@s", shortcut)));
             }

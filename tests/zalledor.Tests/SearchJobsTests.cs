@@ -132,8 +132,8 @@ namespace zalledor.Tests
 
         async Task IAsyncLifetime.InitializeAsync()
         {
-            _IndexService = OpenSearch.Server.Program.Build(Array.Empty<string>());
-            _IndexService.Urls.Add("http://127.0.0.1:0");
+            // The server's appsettings.json beside the tests names its own port: the endpoint given here wins over it.
+            _IndexService = OpenSearch.Server.Program.Build(new[] { "--Kestrel:Endpoints:Http:Url=http://127.0.0.1:0" });
             await _IndexService.StartAsync();
             _ClusterUri = _IndexService.Urls.First();
             // SqsIndexQueue sends with a MessageGroupId: a FIFO queue.

@@ -145,8 +145,6 @@ namespace OpenSearch.Client
 
         internal object Value { get; }
 
-        public static Fuzziness Auto => new("AUTO");
-
         public static Fuzziness EditDistance(int distance) => new(distance);
     }
 
@@ -168,21 +166,13 @@ namespace OpenSearch.Client
 
     public enum TextQueryType
     {
-        BestFields,
-        MostFields,
         CrossFields,
-        Phrase,
-        PhrasePrefix,
         BoolPrefix
     }
 
     public enum NestedScoreMode
     {
-        Average,
-        Max,
-        Min,
-        None,
-        Sum
+        Average
     }
 
     public enum HighlighterOrder
@@ -192,8 +182,7 @@ namespace OpenSearch.Client
 
     public enum SortSpecialField
     {
-        Score,
-        DocumentIndexOrder
+        Score
     }
 
     public enum SortOrder
@@ -210,8 +199,7 @@ namespace OpenSearch.Client
 
     public enum DynamicMapping
     {
-        Strict,
-        False
+        Strict
     }
 
     public interface IPromise<out TValue>

@@ -220,7 +220,7 @@ namespace OpenSearch.Client
 
         public TypeMappingDescriptor<T> Dynamic(DynamicMapping dynamic)
         {
-            Body["dynamic"] = dynamic == DynamicMapping.Strict ? "strict" : "false";
+            Body["dynamic"] = "strict";
             return this;
         }
 

@@ -86,8 +86,6 @@ namespace OpenSearch.Client
 
         public DateRangeQueryDescriptor<T> GreaterThanOrEquals(DateMath value) => Set("gte", value);
 
-        public DateRangeQueryDescriptor<T> LessThan(DateMath value) => Set("lt", value);
-
         public DateRangeQueryDescriptor<T> LessThanOrEquals(DateMath value) => Set("lte", value);
     }
 
@@ -100,8 +98,6 @@ namespace OpenSearch.Client
         public MatchQueryDescriptor<T> PrefixLength(int length) => Set("prefix_length", length);
 
         public MatchQueryDescriptor<T> MaxExpansions(int count) => Set("max_expansions", count);
-
-        public MatchQueryDescriptor<T> Operator(Operator op) => Set("operator", op.ToString().ToLowerInvariant());
     }
 
     public class MatchPhraseQueryDescriptor<T> : FieldQueryDescriptorBase<MatchPhraseQueryDescriptor<T>, T>
@@ -296,15 +292,7 @@ namespace OpenSearch.Client
 
         public MultiMatchQueryDescriptor<T> Type(TextQueryType type)
         {
-            Body["type"] = type switch
-            {
-                TextQueryType.BestFields => "best_fields",
-                TextQueryType.MostFields => "most_fields",
-                TextQueryType.CrossFields => "cross_fields",
-                TextQueryType.Phrase => "phrase",
-                TextQueryType.PhrasePrefix => "phrase_prefix",
-                _ => "bool_prefix"
-            };
+            Body["type"] = type == TextQueryType.CrossFields ? "cross_fields" : "bool_prefix";
             return this;
         }
 
@@ -337,7 +325,7 @@ namespace OpenSearch.Client
 
         public NestedQueryDescriptor<T> ScoreMode(NestedScoreMode mode)
         {
-            Body["score_mode"] = mode == NestedScoreMode.Average ? "avg" : mode.ToString().ToLowerInvariant();
+            Body["score_mode"] = "avg";
             return this;
         }
 

@@ -186,11 +186,9 @@ namespace OpenSearch.Client
             return this;
         }
 
-        private static string Special(SortSpecialField field) => field == SortSpecialField.Score ? "_score" : "_doc";
+        public SortDescriptor<T> Ascending(SortSpecialField field) => Add("_score", SortOrder.Ascending);
 
-        public SortDescriptor<T> Ascending(SortSpecialField field) => Add(Special(field), SortOrder.Ascending);
-
-        public SortDescriptor<T> Descending(SortSpecialField field) => Add(Special(field), SortOrder.Descending);
+        public SortDescriptor<T> Descending(SortSpecialField field) => Add("_score", SortOrder.Descending);
 
         public SortDescriptor<T> Ascending(Expression<Func<T, object>> field) => Add(new Field(field), SortOrder.Ascending);
 

@@ -74,15 +74,9 @@ namespace OpenSearch.Client
     {
     }
 
+    /// <summary>One document the by-query request could not change; the callers only count them.</summary>
     public class BulkIndexByScrollFailure
     {
-        public string Index { get; internal set; }
-
-        public string Id { get; internal set; }
-
-        public int Status { get; internal set; }
-
-        public string Cause { get; internal set; }
     }
 
     public abstract class ByQueryResponseBase : ResponseBase
@@ -90,8 +84,6 @@ namespace OpenSearch.Client
         public long Total { get; internal set; }
 
         public long Noops { get; internal set; }
-
-        public long VersionConflicts { get; internal set; }
 
         public IReadOnlyCollection<BulkIndexByScrollFailure> Failures { get; internal set; } = [];
 
@@ -101,14 +93,7 @@ namespace OpenSearch.Client
         {
             Total = (long?)json["total"] ?? 0;
             Noops = (long?)json["noops"] ?? 0;
-            VersionConflicts = (long?)json["version_conflicts"] ?? 0;
-            Failures = (json["failures"] as JsonArray ?? []).OfType<JsonObject>().Select(f => new BulkIndexByScrollFailure
-            {
-                Index = (string)f["index"],
-                Id = (string)f["id"],
-                Status = (int?)f["status"] ?? 0,
-                Cause = f["cause"]?.ToJsonString()
-            }).ToList();
+            Failures = (json["failures"] as JsonArray ?? []).Select(_ => new BulkIndexByScrollFailure()).ToList();
             Task = (string)json["task"];
         }
     }
@@ -135,38 +120,25 @@ namespace OpenSearch.Client
         }
     }
 
-    public class AcknowledgedResponseBase : ResponseBase
-    {
-        public bool Acknowledged { get; internal set; }
-
-        internal override void Read(JsonObject json, ResponseReader reader) => Acknowledged = (bool?)json["acknowledged"] ?? false;
-    }
-
-    public class PutIndexTemplateResponse : AcknowledgedResponseBase
+    public class PutIndexTemplateResponse : ResponseBase
     {
     }
 
-    public class CreateIndexResponse : AcknowledgedResponseBase
+    public class CreateIndexResponse : ResponseBase
     {
     }
 
-    public class PutMappingResponse : AcknowledgedResponseBase
+    public class PutMappingResponse : ResponseBase
     {
     }
 
     public class TaskStatus
     {
-        public long Total { get; internal set; }
-
         public long Deleted { get; internal set; }
-
-        public long Updated { get; internal set; }
     }
 
     public class TaskInfo
     {
-        public string Action { get; internal set; }
-
         public TaskStatus Status { get; internal set; }
     }
 
@@ -179,17 +151,7 @@ namespace OpenSearch.Client
         internal override void Read(JsonObject json, ResponseReader reader)
         {
             Completed = (bool?)json["completed"] ?? false;
-            var status = json["task"]?["status"];
-            Task = new TaskInfo
-            {
-                Action = (string)json["task"]?["action"],
-                Status = new TaskStatus
-                {
-                    Total = (long?)status?["total"] ?? 0,
-                    Deleted = (long?)status?["deleted"] ?? 0,
-                    Updated = (long?)status?["updated"] ?? 0
-                }
-            };
+            Task = new TaskInfo { Status = new TaskStatus { Deleted = (long?)json["task"]?["status"]?["deleted"] ?? 0 } };
         }
     }
 

@@ -13,22 +13,16 @@ namespace OpenSearch.Net.Auth.AwsSigV4
     {
         private readonly RegionEndpoint _Region;
         private readonly string _Service;
-        private readonly AWSCredentials _Credentials;
 
-        public AwsSigV4HttpConnection(RegionEndpoint region, string service = "es") : this(null, region, service)
+        public AwsSigV4HttpConnection(RegionEndpoint region, string service = "es")
         {
-        }
-
-        public AwsSigV4HttpConnection(AWSCredentials credentials, RegionEndpoint region, string service = "es")
-        {
-            _Credentials = credentials;
             _Region = region;
             _Service = service;
         }
 
         protected override async Task PrepareRequestAsync(HttpRequestMessage message, byte[] body, CancellationToken token)
         {
-            var credentials = await (_Credentials ?? DefaultAWSCredentialsIdentityResolver.GetCredentials()).GetCredentialsAsync();
+            var credentials = await DefaultAWSCredentialsIdentityResolver.GetCredentials().GetCredentialsAsync();
             var now = DateTime.UtcNow;
             var amzDate = now.ToString("yyyyMMddTHHmmssZ");
             var day = now.ToString("yyyyMMdd");

@@ -192,7 +192,6 @@ public class IndexStore
     /// <summary>
     /// Scripted update: ctx._source is the stored document (or, for a scripted upsert of a missing
     /// document, the upsert document with ctx.op "create"); the script may set ctx.op to "noop".
-    /// Without a script the "doc" is merged into the stored document.
     /// </summary>
     public (int Status, JsonObject Body) Update(string indexName, string id, JsonObject body)
     {
@@ -204,14 +203,13 @@ public class IndexStore
             var script = body["script"] as JsonObject;
             var scriptedUpsert = (bool?)body["scripted_upsert"] ?? false;
 
-            if (existing == null && upsert == null && body["doc_as_upsert"] is null)
+            if (existing == null && upsert == null)
             {
                 throw new ServerException(404, "document_missing_exception", $"[{id}]: document missing");
             }
             if (existing == null && (script == null || !scriptedUpsert))
             {
-                var fresh = (JsonObject)(upsert ?? body["doc"]).DeepClone();
-                index.Documents[id] = new StoredDocument { Id = id, Source = fresh, Version = 1, SeqNo = ++_SeqNo };
+                index.Documents[id] = new StoredDocument { Id = id, Source = (JsonObject)upsert.DeepClone(), Version = 1, SeqNo = ++_SeqNo };
                 return (201, WriteResult(index, id, "created", 1));
             }
 
@@ -221,22 +219,9 @@ public class IndexStore
             {
                 RunScript(script, ctx);
             }
-            else
-            {
-                foreach (var (key, value) in body["doc"] as JsonObject ?? new JsonObject())
-                {
-                    source[key] = value?.DeepClone();
-                }
-            }
-
-            var op = (string)ctx["op"];
-            if (op is "noop" or "none")
+            if ((string)ctx["op"] == "noop")
             {
                 return (200, WriteResult(index, id, "noop", existing?.Version ?? 0));
-            }
-            if (op == "delete")
-            {
-                return existing == null ? (404, WriteResult(index, id, "not_found", 0)) : Delete(index.Name, id);
             }
             var version = (existing?.Version ?? 0) + 1;
             index.Documents[id] = new StoredDocument { Id = id, Source = ctx["_source"] as JsonObject ?? source, Version = version, SeqNo = ++_SeqNo };
@@ -246,11 +231,6 @@ public class IndexStore
 
     private static void RunScript(JsonObject script, JsonObject ctx)
     {
-        var lang = (string)script["lang"] ?? "painless";
-        if (lang != "painless")
-        {
-            throw new ServerException(400, "illegal_argument_exception", $"script_lang not supported [{lang}]");
-        }
         try
         {
             Painless.Run((string)script["source"] ?? "", ctx, script["params"]?.DeepClone() as JsonObject);
@@ -274,7 +254,7 @@ public class IndexStore
     {
         lock (_Lock)
         {
-            long updated = 0, noops = 0, deleted = 0;
+            long updated = 0, noops = 0;
             var matches = Matching(indices, body["query"]);
             foreach (var (index, document) in matches)
             {
@@ -283,25 +263,17 @@ public class IndexStore
                 {
                     RunScript(script, ctx);
                 }
-                switch ((string)ctx["op"])
+                if ((string)ctx["op"] == "noop")
                 {
-                    case "noop":
-                    case "none":
-                        noops++;
-                        break;
-                    case "delete":
-                        index.Documents.Remove(document.Id);
-                        deleted++;
-                        break;
-                    default:
-                        document.Source = ctx["_source"] as JsonObject ?? document.Source;
-                        document.Version++;
-                        document.SeqNo = ++_SeqNo;
-                        updated++;
-                        break;
+                    noops++;
+                    continue;
                 }
+                document.Source = ctx["_source"] as JsonObject ?? document.Source;
+                document.Version++;
+                document.SeqNo = ++_SeqNo;
+                updated++;
             }
-            return ByQueryResult(matches.Count, updated, deleted, noops);
+            return ByQueryResult(matches.Count, updated, 0, noops);
         }
     }
 
@@ -325,13 +297,7 @@ public class IndexStore
             _Tasks[taskId] = new JsonObject
             {
                 ["completed"] = true,
-                ["task"] = new JsonObject
-                {
-                    ["node"] = "loopback",
-                    ["id"] = _TaskCounter,
-                    ["action"] = "indices:data/write/delete/byquery",
-                    ["status"] = new JsonObject { ["total"] = result["total"]!.DeepClone(), ["deleted"] = result["deleted"]!.DeepClone(), ["updated"] = 0, ["noops"] = 0 }
-                },
+                ["task"] = new JsonObject { ["status"] = new JsonObject { ["deleted"] = matches.Count } },
                 ["response"] = result
             };
             return new JsonObject { ["task"] = taskId };

@@ -1,6 +1,6 @@
 // Part of the loopback index service standing in for an OpenSearch cluster (none can be had here):
 // value helpers - comparing JSON values (numbers exactly, as long ticks exceed double precision),
-// text of a value, and dates with OpenSearch date math ("now-30d", "2024-01-01||+1d/d").
+// text of a value, and dates with OpenSearch date math on "now" ("now-30d").
 using System.Globalization;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -57,56 +57,31 @@ public static class Json
             DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out date);
     }
 
-    private static readonly Regex MATH = new(@"([+-])(\d+)([yMwdhHms])|/([yMwdhHms])");
+    private static readonly Regex MATH = new(@"([+-])(\d+)([yMwdhHms])");
 
-    /// <summary>A range bound: a date, epoch milliseconds, or date math on "now" or on "date||".</summary>
+    /// <summary>A range bound: a date, epoch milliseconds, or date math on "now".</summary>
     public static DateTimeOffset DateMath(JsonNode node, DateTimeOffset now)
     {
         var text = Text(node);
-        string math;
-        DateTimeOffset date;
-        if (text.StartsWith("now", StringComparison.Ordinal))
+        if (!text.StartsWith("now", StringComparison.Ordinal))
         {
-            date = now;
-            math = text[3..];
+            return TryDate(node, out var date) ? date : throw new FormatException($"failed to parse date field [{text}]");
         }
-        else
+        foreach (Match m in MATH.Matches(text[3..]))
         {
-            var parts = text.Split("||", 2);
-            if (!TryDate(parts.Length == 2 ? JsonValue.Create(parts[0]) : node, out date))
-            {
-                throw new FormatException($"failed to parse date field [{text}]");
-            }
-            math = parts.Length == 2 ? parts[1] : "";
-        }
-        foreach (Match m in MATH.Matches(math))
-        {
-            if (m.Groups[4].Success)
-            {
-                date = m.Groups[4].Value switch
-                {
-                    "y" => new DateTimeOffset(date.Year, 1, 1, 0, 0, 0, TimeSpan.Zero),
-                    "M" => new DateTimeOffset(date.Year, date.Month, 1, 0, 0, 0, TimeSpan.Zero),
-                    "d" => new DateTimeOffset(date.Date, TimeSpan.Zero),
-                    "h" or "H" => new DateTimeOffset(date.Year, date.Month, date.Day, date.Hour, 0, 0, TimeSpan.Zero),
-                    "m" => new DateTimeOffset(date.Year, date.Month, date.Day, date.Hour, date.Minute, 0, TimeSpan.Zero),
-                    _ => new DateTimeOffset(date.Year, date.Month, date.Day, date.Hour, date.Minute, date.Second, TimeSpan.Zero)
-                };
-                continue;
-            }
             var amount = int.Parse(m.Groups[2].Value) * (m.Groups[1].Value == "-" ? -1 : 1);
-            date = m.Groups[3].Value switch
+            now = m.Groups[3].Value switch
             {
-                "y" => date.AddYears(amount),
-                "M" => date.AddMonths(amount),
-                "w" => date.AddDays(7 * amount),
-                "d" => date.AddDays(amount),
-                "h" or "H" => date.AddHours(amount),
-                "m" => date.AddMinutes(amount),
-                _ => date.AddSeconds(amount)
+                "y" => now.AddYears(amount),
+                "M" => now.AddMonths(amount),
+                "w" => now.AddDays(7 * amount),
+                "d" => now.AddDays(amount),
+                "h" or "H" => now.AddHours(amount),
+                "m" => now.AddMinutes(amount),
+                _ => now.AddSeconds(amount)
             };
         }
-        return date;
+        return now;
     }
 
     public static JsonObject Error(string type, string reason, int status) =>

@@ -1,7 +1,7 @@
 // Part of the loopback index service standing in for an OpenSearch cluster (none can be had here):
 // a small interpreter for the part of the Painless script language that update scripts use -
-// if/else, return, assignment, comparisons, && and ||, casts, member access on ctx and params, and
-// the map methods putAll, get, containsKey and remove.
+// if/else, return, assignment, comparisons, &&, casts, member access on ctx and params, and the map
+// method putAll.
 using System.Globalization;
 using System.Text.Json.Nodes;
 
@@ -62,7 +62,7 @@ public static class Painless
             else
             {
                 var two = i + 1 < source.Length ? source.Substring(i, 2) : null;
-                if (two is "==" or "!=" or "<=" or ">=" or "&&" or "||")
+                if (two is "==" or "!=" or "<=" or ">=" or "&&")
                 {
                     tokens.Add(two);
                     i += 2;
@@ -83,9 +83,7 @@ public static class Painless
     private record Const(JsonNode Value) : Node;
     private record Var(string Name) : Node;
     private record Member(Node Target, string Name) : Node;
-    private record Index(Node Target, Node Key) : Node;
     private record Call(Node Target, string Name, List<Node> Args) : Node;
-    private record Unary(string Op, Node Operand) : Node;
     private record Binary(string Op, Node Left, Node Right) : Node;
 
     private class Parser
@@ -192,18 +190,7 @@ public static class Painless
             };
         }
 
-        private Node Expression() => Or();
-
-        private Node Or()
-        {
-            var left = And();
-            while (Peek() == "||")
-            {
-                Next();
-                left = new Binary("||", left, And());
-            }
-            return left;
-        }
+        private Node Expression() => And();
 
         private Node And()
         {
@@ -229,11 +216,6 @@ public static class Painless
 
         private Node UnaryExpression()
         {
-            if (Peek() == "!")
-            {
-                Next();
-                return new Unary("!", UnaryExpression());
-            }
             // (Map)params: a cast to a type name leaves the value as it is
             if (Peek() == "(" && Peek(1) is { } type && char.IsUpper(type[0]) && Peek(2) == ")")
             {
@@ -268,13 +250,6 @@ public static class Painless
                     {
                         node = new Member(node, name);
                     }
-                }
-                else if (Peek() == "[")
-                {
-                    Next();
-                    var key = Expression();
-                    Expect("]");
-                    node = new Index(node, key);
                 }
                 else
                 {
@@ -322,21 +297,8 @@ public static class Painless
                 return env.TryGetValue(v.Name, out var value) ? value : throw new InvalidOperationException($"Script: unknown variable '{v.Name}'");
             case Member m:
                 return Eval(m.Target, env) is JsonObject obj ? obj[m.Name] : null;
-            case Index ix:
-                var target = Eval(ix.Target, env);
-                var key = Eval(ix.Key, env);
-                return target switch
-                {
-                    JsonObject o => o[Json.Text(key)],
-                    JsonArray a => a[(int)Json.Number(key)],
-                    _ => null
-                };
-            case Unary u:
-                return JsonValue.Create(!Truthy(Eval(u.Operand, env)));
             case Binary b when b.Op == "&&":
                 return JsonValue.Create(Truthy(Eval(b.Left, env)) && Truthy(Eval(b.Right, env)));
-            case Binary b when b.Op == "||":
-                return JsonValue.Create(Truthy(Eval(b.Left, env)) || Truthy(Eval(b.Right, env)));
             case Binary b:
                 var left = Eval(b.Left, env);
                 var right = Eval(b.Right, env);
@@ -364,41 +326,23 @@ public static class Painless
             throw new InvalidOperationException($"Script: cannot call {call.Name} on a null or non-map value");
         }
         var args = call.Args.Select(a => Eval(a, env)).ToList();
-        switch (call.Name)
+        if (call.Name != "putAll" || args.Count != 1 || args[0] is not JsonObject map)
         {
-            case "putAll" when args.Count == 1 && args[0] is JsonObject map:
-                foreach (var pair in map.ToList())
-                {
-                    target[pair.Key] = pair.Value?.DeepClone();
-                }
-                return null;
-            case "put" when args.Count == 2:
-                target[Json.Text(args[0])] = args[1]?.DeepClone();
-                return null;
-            case "get" when args.Count == 1:
-                return target[Json.Text(args[0])];
-            case "containsKey" when args.Count == 1:
-                return JsonValue.Create(target.ContainsKey(Json.Text(args[0])));
-            case "remove" when args.Count == 1:
-                var key = Json.Text(args[0]);
-                var removed = target[key]?.DeepClone();
-                target.Remove(key);
-                return removed;
+            throw new InvalidOperationException($"Script: unsupported method {call.Name}");
         }
-        throw new InvalidOperationException($"Script: unsupported method {call.Name}");
+        foreach (var pair in map.ToList())
+        {
+            target[pair.Key] = pair.Value?.DeepClone();
+        }
+        return null;
     }
 
     private static void Assign(Node target, JsonNode value, Dictionary<string, JsonNode> env)
     {
-        switch (target)
+        if (target is not Member m || Eval(m.Target, env) is not JsonObject obj)
         {
-            case Member m when Eval(m.Target, env) is JsonObject obj:
-                obj[m.Name] = value?.DeepClone();
-                return;
-            case Index ix when Eval(ix.Target, env) is JsonObject obj:
-                obj[Json.Text(Eval(ix.Key, env))] = value?.DeepClone();
-                return;
+            throw new InvalidOperationException("Script: unsupported assignment");
         }
-        throw new InvalidOperationException("Script: unsupported assignment");
+        obj[m.Name] = value?.DeepClone();
     }
 }

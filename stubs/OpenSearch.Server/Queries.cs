@@ -1,9 +1,9 @@
 // Part of the loopback index service standing in for an OpenSearch cluster (none can be had here):
-// evaluates the query language against one stored document and scores it. Supported: match_all,
-// term, terms, exists, prefix, range (numbers and dates with date math), bool (must, filter,
-// must_not, should, minimum_should_match), constant_score, dis_max, match (operator, fuzziness,
-// prefix_length), match_phrase (slop), multi_match (best_fields, most_fields, cross_fields,
-// bool_prefix, phrase; field^boost) and nested (score modes, inner hits); "_name" on any of them.
+// evaluates the query language against one stored document and scores it. Supported: term, terms,
+// exists, prefix, range (numbers and dates with date math), bool (must, filter, must_not, should,
+// minimum_should_match), constant_score, dis_max, match (operator, fuzziness, prefix_length),
+// match_phrase (slop), multi_match (cross_fields, bool_prefix; field^boost) and nested (average
+// score, inner hits); "_name" on any of them.
 // Fields are read from the document source; a path that ends inside a text value ("Name.keyword",
 // "Name.suggestion._2gram") reads that value as a sub-field: "keyword"/"raw" compare the whole value
 // (lowercased, as the lowercase normalizer), other sub-fields and plain text fields compare the
@@ -146,12 +146,6 @@ public static class Queries
         (bool Match, double Score) result;
         switch (kind)
         {
-            case "match_all":
-                result = (true, Boost(body));
-                break;
-            case "match_none":
-                result = (false, 0);
-                break;
             case "term":
             {
                 (var field, options) = FieldQuery(body, "value");
@@ -278,14 +272,14 @@ public static class Queries
             return (false, 0);
         }
         var and = (string)options["operator"] == "and";
-        var fuzziness = options["fuzziness"];
+        var fuzziness = options["fuzziness"] is JsonNode z ? (int)Json.Number(z) : 0;
         var prefixLength = options["prefix_length"] is JsonNode p ? (int)Json.Number(p) : 0;
         var best = 0.0;
         var matchedAny = false;
         foreach (var (field, boost) in fields)
         {
             var fieldTokens = Values(scope, field, out _).SelectMany(v => Tokens(Json.Text(v))).ToList();
-            var count = queryTokens.Count(q => fieldTokens.Any(f => TokenMatches(q, f, Fuzz(fuzziness, q), prefixLength)));
+            var count = queryTokens.Count(q => fieldTokens.Any(f => TokenMatches(q, f, fuzziness, prefixLength)));
             if (and ? count == queryTokens.Count : count > 0)
             {
                 matchedAny = true;
@@ -299,7 +293,7 @@ public static class Queries
     {
         var fields = (body["fields"] as JsonArray ?? []).Select(f => FieldBoost((string)f)).ToList();
         var text = Json.Text(body["query"]);
-        var type = (string)body["type"] ?? "best_fields";
+        var prefixLast = (string)body["type"] == "bool_prefix";
         var and = (string)body["operator"] == "and";
         var queryTokens = Tokens(text);
         if (queryTokens.Count == 0)
@@ -308,43 +302,21 @@ public static class Queries
         }
         List<string> FieldTokens(string field) => Values(scope, field, out _).SelectMany(v => Tokens(Json.Text(v))).ToList();
 
-        switch (type)
+        // cross_fields: each query word may match in any field; bool_prefix also takes the last word as a prefix.
+        var score = 0.0;
+        var matched = 0;
+        for (var i = 0; i < queryTokens.Count; i++)
         {
-            case "cross_fields":
-            case "bool_prefix":
+            var asPrefix = prefixLast && i == queryTokens.Count - 1;
+            var hit = fields.Where(f => FieldTokens(f.Field).Any(t => asPrefix ? t.StartsWith(queryTokens[i], StringComparison.Ordinal) : t == queryTokens[i])).ToList();
+            if (hit.Count > 0)
             {
-                var score = 0.0;
-                var matched = 0;
-                for (var i = 0; i < queryTokens.Count; i++)
-                {
-                    var asPrefix = type == "bool_prefix" && i == queryTokens.Count - 1;
-                    var hit = fields.Where(f => FieldTokens(f.Field).Any(t => asPrefix ? t.StartsWith(queryTokens[i], StringComparison.Ordinal) : t == queryTokens[i])).ToList();
-                    if (hit.Count > 0)
-                    {
-                        matched++;
-                        score += hit.Max(f => f.Boost);
-                    }
-                }
-                var ok = and ? matched == queryTokens.Count : matched > 0;
-                return (ok, ok ? score / queryTokens.Count * Boost(body) : 0);
-            }
-            case "phrase":
-            {
-                var hit = fields.Where(f => Values(scope, f.Field, out _).Any(v => PhraseMatches(Tokens(Json.Text(v)), queryTokens, 0))).ToList();
-                return (hit.Count > 0, hit.Count > 0 ? hit.Max(f => f.Boost) * Boost(body) : 0);
-            }
-            default:
-            {
-                var scores = fields.Select(f => (f.Boost, Count: queryTokens.Count(q => FieldTokens(f.Field).Contains(q))))
-                    .Where(f => and ? f.Count == queryTokens.Count : f.Count > 0)
-                    .Select(f => f.Boost * f.Count / queryTokens.Count).ToList();
-                if (scores.Count == 0)
-                {
-                    return (false, 0);
-                }
-                return (true, (type == "most_fields" ? scores.Sum() : scores.Max()) * Boost(body));
+                matched++;
+                score += hit.Max(f => f.Boost);
             }
         }
+        var ok = and ? matched == queryTokens.Count : matched > 0;
+        return (ok, ok ? score / queryTokens.Count * Boost(body) : 0);
     }
 
     private static (bool, double) Nested(JsonObject body, Scope scope, EvalContext context)
@@ -370,16 +342,7 @@ public static class Queries
         {
             context.InnerHits[(string)spec["name"] ?? path] = new InnerHitsState { Path = path, Spec = spec, Query = body["query"], Matches = matches };
         }
-        var scores = matches.Select(m => m.Score).ToList();
-        var score = (string)body["score_mode"] switch
-        {
-            "max" => scores.Max(),
-            "min" => scores.Min(),
-            "sum" => scores.Sum(),
-            "none" => 0,
-            _ => scores.Average()
-        };
-        return (true, score * Boost(body));
+        return (true, matches.Average(m => m.Score) * Boost(body));
     }
 
     public static bool TermMatches(JsonNode value, JsonNode term, string subfield)
@@ -443,19 +406,6 @@ public static class Queries
             }
         }
         return true;
-    }
-
-    private static int Fuzz(JsonNode fuzziness, string token)
-    {
-        if (fuzziness == null)
-        {
-            return 0;
-        }
-        if (Json.IsNumber(fuzziness) || int.TryParse(Json.Text(fuzziness), out _))
-        {
-            return (int)Json.Number(fuzziness);
-        }
-        return token.Length <= 2 ? 0 : token.Length <= 5 ? 1 : 2;
     }
 
     public static bool TokenMatches(string query, string token, int fuzziness, int prefixLength)

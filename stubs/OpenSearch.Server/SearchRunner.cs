@@ -126,21 +126,12 @@ public static class SearchRunner
     private static List<(string Field, bool Descending)> ReadSorts(JsonNode sort)
     {
         var result = new List<(string, bool)>();
-        foreach (var item in sort as JsonArray ?? (sort == null ? [] : [sort.DeepClone()]))
+        foreach (var item in (sort as JsonArray ?? []).OfType<JsonObject>())
         {
-            switch (item)
+            foreach (var (field, spec) in item)
             {
-                case JsonValue v:
-                    var name = (string)v;
-                    result.Add((name, name == "_score"));
-                    break;
-                case JsonObject o:
-                    foreach (var (field, spec) in o)
-                    {
-                        var order = spec is JsonObject so ? (string)so["order"] : (string)spec;
-                        result.Add((field, order != null ? order == "desc" : field == "_score"));
-                    }
-                    break;
+                var order = (string)spec?["order"];
+                result.Add((field, order != null ? order == "desc" : field == "_score"));
             }
         }
         return result.Count == 0 ? [("_score", true)] : result;
@@ -193,18 +184,8 @@ public static class SearchRunner
             case JsonValue v when v.TryGetValue<bool>(out var enabled):
                 return enabled ? source.DeepClone() : null;
         }
-        var includes = (filter is JsonObject o ? o["includes"] : filter) switch
-        {
-            JsonArray array => array.Select(x => (string)x).ToList(),
-            JsonValue single => [(string)single],
-            _ => new List<string>()
-        };
-        var excludes = (filter as JsonObject)?["excludes"] switch
-        {
-            JsonArray array => array.Select(x => (string)x).ToList(),
-            JsonValue single => [(string)single],
-            _ => new List<string>()
-        };
+        var includes = (filter["includes"] as JsonArray ?? []).Select(x => (string)x).ToList();
+        var excludes = (filter["excludes"] as JsonArray ?? []).Select(x => (string)x).ToList();
         var result = new JsonObject();
         foreach (var (key, value) in source)
         {
@@ -221,12 +202,7 @@ public static class SearchRunner
         var pre = (string)(highlight["pre_tags"] as JsonArray)?.FirstOrDefault() ?? "<em>";
         var post = (string)(highlight["post_tags"] as JsonArray)?.FirstOrDefault() ?? "</em>";
         var requireFieldMatch = (bool?)highlight["require_field_match"] ?? true;
-        var fields = highlight["fields"] switch
-        {
-            JsonArray array => array.OfType<JsonObject>().SelectMany(o => o.Select(p => p.Key)).ToList(),
-            JsonObject obj => obj.Select(p => p.Key).ToList(),
-            _ => new List<string>()
-        };
+        var fields = (highlight["fields"] as JsonArray ?? []).OfType<JsonObject>().SelectMany(o => o.Select(p => p.Key)).ToList();
         var result = new JsonObject();
         foreach (var field in fields)
         {
@@ -265,7 +241,7 @@ public static class SearchRunner
             if (spec["docvalue_fields"] is JsonArray docValues)
             {
                 var fields = new JsonObject();
-                foreach (var field in docValues.Select(f => f is JsonObject fo ? (string)fo["field"] : (string)f))
+                foreach (var field in docValues.Select(f => (string)f))
                 {
                     var values = Queries.Values(scope, field, out _);
                     if (values.Count > 0)

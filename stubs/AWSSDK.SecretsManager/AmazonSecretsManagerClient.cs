@@ -56,7 +56,6 @@ namespace Amazon.SecretsManager
         public async Task<GetSecretValueResponse> GetSecretValueAsync(GetSecretValueRequest request, CancellationToken cancellationToken = default)
         {
             var body = new Dictionary<string, string> { ["SecretId"] = request.SecretId };
-            if (request.VersionId != null) body["VersionId"] = request.VersionId;
             if (request.VersionStage != null) body["VersionStage"] = request.VersionStage;
 
             var endpoint = Config.DetermineServiceOperationEndpoint(new ServiceOperationEndpointParameters(request)).URL;
@@ -89,16 +88,8 @@ namespace Amazon.SecretsManager
             }
 
             using var doc = JsonDocument.Parse(json);
-            var root = doc.RootElement;
-            string Get(string name) => root.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
-            return new GetSecretValueResponse
-            {
-                ARN = Get("ARN"),
-                Name = Get("Name"),
-                VersionId = Get("VersionId"),
-                SecretString = Get("SecretString"),
-                HttpStatusCode = response.StatusCode,
-            };
+            var secret = doc.RootElement.TryGetProperty("SecretString", out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
+            return new GetSecretValueResponse { SecretString = secret, HttpStatusCode = response.StatusCode };
         }
     }
 }

@@ -8,15 +8,8 @@ namespace Braintree
 {
     public class Environment
     {
-        public static readonly Environment PRODUCTION = new Environment("production");
-        public static readonly Environment SANDBOX = new Environment("sandbox");
-
-        public string EnvironmentName { get; }
-
-        private Environment(string name)
-        {
-            EnvironmentName = name;
-        }
+        public static readonly Environment PRODUCTION = new Environment();
+        public static readonly Environment SANDBOX = new Environment();
     }
 
     public class BraintreeGateway
@@ -51,15 +44,13 @@ namespace Braintree
 
     public class Customer
     {
-        public string Id { get; set; }
     }
 
     public class Result<T>
     {
-        public T Target { get; private set; }
         public string Message { get; private set; }
 
-        public bool IsSuccess() => Target != null;
+        public bool IsSuccess() => false;
 
         internal static Result<T> Failure(string message) => new Result<T> { Message = message };
     }

@@ -36,28 +36,18 @@ namespace FSharp.Text.Parsing
     /// </summary>
     public class ParseErrorContext<T>
     {
-        internal ParseErrorContext(string message, T currentToken, int[] reducibleProductions)
+        internal ParseErrorContext(string message)
         {
             Message = message;
-            CurrentToken = currentToken;
-            ReducibleProductions = reducibleProductions;
         }
 
         public string Message { get; }
-
-        public T CurrentToken { get; }
-
-        /// <summary>
-        /// The productions the parser was inside when it met the token.
-        /// </summary>
-        public int[] ReducibleProductions { get; }
     }
 
     /// <summary>
     /// An action is 0 for error, 0x4000 | state for shift and 0x8000 | production for reduce. An
     /// action row is [count, default, (terminal, action) * count], a goto row (one per nonterminal)
-    /// [count, (state, target) * count], a state's production row [count, productions]; an
-    /// immediate action is taken without reading a token, 65535 meaning none. There is no error
+    /// [count, (state, target) * count]; an immediate action is taken without reading a token, 65535 meaning none. There is no error
     /// recovery: after the error function the parse fails.
     /// </summary>
     public class Tables<T>
@@ -68,7 +58,7 @@ namespace FSharp.Text.Parsing
         private readonly FSharpFunc<T, int> _TagOfToken;
         private readonly FSharpFunc<T, object> _DataOfToken;
         private readonly ushort[] _ActionTableElements, _ActionTableRowOffsets, _ReductionSymbolCounts, _ImmediateActions;
-        private readonly ushort[] _Gotos, _SparseGotoTableRowOffsets, _StateToProdIdxsTableElements, _StateToProdIdxsTableRowOffsets;
+        private readonly ushort[] _Gotos, _SparseGotoTableRowOffsets;
         private readonly ushort[] _ProductionToNonTerminalTable;
         private readonly FSharpFunc<ParseErrorContext<T>, Unit> _ParseError;
 
@@ -87,8 +77,6 @@ namespace FSharp.Text.Parsing
             _ImmediateActions = immediateActions;
             _Gotos = gotos;
             _SparseGotoTableRowOffsets = sparseGotoTableRowOffsets;
-            _StateToProdIdxsTableElements = stateToProdIdxsTableElements;
-            _StateToProdIdxsTableRowOffsets = stateToProdIdxsTableRowOffsets;
             _ProductionToNonTerminalTable = productionToNonTerminalTable;
             _ParseError = parseError;
         }
@@ -143,10 +131,7 @@ namespace FSharp.Text.Parsing
                         parseState.Push(value, end);
                         break;
                     default:
-                        var offset = _StateToProdIdxsTableRowOffsets[state];
-                        var prods = new int[_StateToProdIdxsTableElements[offset]];
-                        Array.Copy(_StateToProdIdxsTableElements, offset + 1, prods, 0, prods.Length);
-                        var context = new ParseErrorContext<T>("syntax error at position " + lexbuf.StartPos.pos_cnum, token, prods);
+                        var context = new ParseErrorContext<T>("syntax error at position " + lexbuf.StartPos.pos_cnum);
                         _ParseError.Invoke(context);
                         throw new Exception(context.Message);
                 }

@@ -29,9 +29,6 @@ public class IdentityProviderService : IDisposable
 
     public X509Certificate2 Certificate { get; }
 
-    /// <summary>When set, the Assertion is signed instead of the whole Response.</summary>
-    public bool SignAssertion { get; set; }
-
     /// <summary>
     /// Uses the PKCS#12 key file when it exists, else makes a new self-signed RSA certificate (and
     /// writes it there when a path is given, so restarts keep the certificate the server holds).
@@ -105,7 +102,7 @@ public class IdentityProviderService : IDisposable
                 new XElement(A + "AttributeStatement",
                     new XElement(A + "Attribute", new XAttribute("Name", "mail"), new XElement(A + "AttributeValue", email)))));
         _Sessions[sessionIndex] = email;
-        return Sign(response, SignAssertion ? A + "Assertion" : null);
+        return Sign(response);
     }
 
     /// <summary>
@@ -132,7 +129,7 @@ public class IdentityProviderService : IDisposable
         }
         var status = ended > 0 ? "urn:oasis:names:tc:SAML:2.0:status:Success" : "urn:oasis:names:tc:SAML:2.0:status:Requester";
         var response = Message("LogoutResponse", (string)root.Attribute("ID"), (string)root.Element(A + "Issuer"), issuer, DateTime.UtcNow, status);
-        return new LogoutResult(nameId, ended, Sign(response, null));
+        return new LogoutResult(nameId, ended, Sign(response));
     }
 
     private static XElement Message(string name, string inResponseTo, string destination, string issuer, DateTime now, string status, params object[] content)
@@ -146,15 +143,14 @@ public class IdentityProviderService : IDisposable
     }
 
     /// <summary>
-    /// Signs the root, or its child of the given name, with an enveloped signature over its ID placed
-    /// right after its Issuer, and returns the document as base64 of its UTF-8 text.
+    /// Signs the message with an enveloped signature over its ID placed right after its Issuer, and
+    /// returns the document as base64 of its UTF-8 text.
     /// </summary>
-    private string Sign(XElement message, XName signedName)
+    private string Sign(XElement message)
     {
         var document = new XmlDocument { PreserveWhitespace = true };
         document.LoadXml(message.ToString(SaveOptions.DisableFormatting));
-        var target = signedName == null ? document.DocumentElement
-            : (XmlElement)document.DocumentElement.GetElementsByTagName(signedName.LocalName, signedName.NamespaceName)[0];
+        var target = document.DocumentElement;
 
         var signedXml = new SignedXml(document) { SigningKey = Certificate.GetRSAPrivateKey() };
         signedXml.SignedInfo.CanonicalizationMethod = SignedXml.XmlDsigExcC14NTransformUrl;

@@ -7,7 +7,7 @@
 //   GET  /certificate  the signing certificate (PEM) for the server's identity-provider settings
 //   POST /users  (email, password) tells it about one more user
 // Start: dotnet run --project stubs/SamlIdentityProvider -- --urls http://127.0.0.1:5190
-//          --Users:alice@example.test alice-pass [--KeyFile /tmp/idp.pfx] [--SignAssertion true]
+//          --Users:alice@example.test alice-pass [--KeyFile /tmp/idp.pfx]
 using System.Net;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
@@ -38,7 +38,7 @@ public static class Program
         var app = builder.Build();
         if (idp == null)
         {
-            idp = new IdentityProviderService(app.Configuration["KeyFile"]) { SignAssertion = app.Configuration.GetValue<bool>("SignAssertion") };
+            idp = new IdentityProviderService(app.Configuration["KeyFile"]);
             foreach (var user in app.Configuration.GetSection("Users").GetChildren())
             {
                 idp.AddUser(user.Key, user.Value);

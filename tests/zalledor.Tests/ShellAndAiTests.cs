@@ -5,6 +5,7 @@ using System.Net;
 using System.Net.Http;
 using System.Text;
 using System.Threading.Tasks;
+using Microsoft.AspNetCore.Builder;
 using MySqlConnector;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -12,12 +13,12 @@ using Xunit;
 namespace zalledor.Tests
 {
     // Issue 12, jobs 7 and 8: the front-end shell pages (/app, /app/project/{shortcut}, /app/embed/...) and the AI chat
-    // (ai/{action}) streamed as server-sent events; with no model key the local chat client answers from the prompt.
-    public class ShellAndAiTests : IClassFixture<ZalledorServer>
+    // (ai/{action}) streamed as server-sent events, answered by the chat-model stand-in from the prompt.
+    public class ShellAndAiTests : IClassFixture<ChatModelZalledorServer>
     {
         private readonly ZalledorServer _Server;
 
-        public ShellAndAiTests(ZalledorServer server)
+        public ShellAndAiTests(ChatModelZalledorServer server)
         {
             _Server = server;
         }
@@ -105,6 +106,35 @@ namespace zalledor.Tests
                 .Select(block => block.Split('\n'))
                 .Select(lines => (lines[0].Substring("event: ".Length), JObject.Parse(lines[1].Substring("data: ".Length))))
                 .ToList();
+        }
+    }
+
+    /// <summary>
+    /// The server with every model key set and AiEndpoint pointing its chat models at the stand-in
+    /// (stubs/ChatModel.Server), hosted in the test on a free port.
+    /// </summary>
+    public class ChatModelZalledorServer : ZalledorServer, IAsyncLifetime
+    {
+        private WebApplication _ChatModel;
+        private string _Endpoint;
+
+        protected override IEnumerable<string> ExtraArguments => new[]
+        {
+            "--GeminiKey=local", "--GrokKey=local", "--OpenAiApiKey=local", $"--AiEndpoint={_Endpoint}/v1",
+        };
+
+        async Task IAsyncLifetime.InitializeAsync()
+        {
+            _ChatModel = ChatModel.Server.Program.Build(new[] { "--Kestrel:Endpoints:Http:Url=http://127.0.0.1:0" });
+            await _ChatModel.StartAsync();
+            _Endpoint = _ChatModel.Urls.First();
+            await InitializeAsync();
+        }
+
+        async Task IAsyncLifetime.DisposeAsync()
+        {
+            await DisposeAsync();
+            await _ChatModel.StopAsync();
         }
     }
 }

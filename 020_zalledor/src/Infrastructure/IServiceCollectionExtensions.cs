@@ -421,13 +421,11 @@ public static class IServiceCollectionExtensions
         string? endpoint = null)
     {
         var apiKey = config[apiKeyKey];
-        // On-prem with no key configured, the local stand-in answers for that model from the prompt
-        // it is given (no hosted model can be reached here).
-        if (string.IsNullOrEmpty(apiKey))
-        {
-            services.AddKeyedChatClient(model, new LocalAi.LocalChatClient(model), ServiceLifetime.Singleton);
-            return;
-        }
+        // With no key configured, that model is never registered. Resolving the keyed client for
+        // it then finds nothing, so callers must handle a missing model.
+        if (string.IsNullOrEmpty(apiKey)) return;
+        // A set AiEndpoint points every model at that OpenAI-compatible endpoint instead of its provider's.
+        endpoint = config["AiEndpoint"] ?? endpoint;
 
         ChatClient chatClient;
         // A null endpoint leaves the OpenAI library's default endpoint in place.

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using NHibernate;
 using NHibernate.Criterion;
+using ValdeRo.Utility;
 
 namespace ValdeRo.Model.NH
 {
@@ -268,8 +269,7 @@ namespace ValdeRo.Model.NH
 
         /// <summary>
         /// A workspace has new comments when any live file in it has comments new to the user, as
-        /// ShortcutKey.GetFullNotificationState counts them. Unread mentions are not stored in this
-        /// model and stay 0.
+        /// ShortcutKey.GetFullNotificationState counts them; its unread mentions are those of its live files.
         /// </summary>
         public static IList<FilesystemNotificationState> GetUserWorkspacesNotificationState(IEnumerable<Guid> filesystemIds, User user, DateTime unreadCommentsStartDate, ISession session)
         {
@@ -296,16 +296,21 @@ namespace ValdeRo.Model.NH
             var issuesByShortcut = issues.ToLookup(i => i.PackageInfo.ShortcutKey.Id);
             var commentsByShortcut = comments.ToLookup(c => c.Issue.PackageInfo.ShortcutKey.Id);
             var readByShortcut = issuesRead.ToLookup(r => r.ShortcutId);
+            var unreadMentions = AsyncHelper.RunSync(() => Mention.GetUnreadMentions(user, shortcuts.Select(sk => sk.Id).ToList(), session));
 
             foreach (var node in files)
             {
                 var state = states[node.Filesystem.Id];
+                var shortcutId = node.TargetShortcut.Id;
+                if (unreadMentions.TryGetValue(shortcutId, out var mentions))
+                {
+                    state.UnreadMentionsCount += mentions.Values.Sum();
+                }
                 if (state.HasNewComments)
                 {
                     continue;
                 }
 
-                var shortcutId = node.TargetShortcut.Id;
                 state.HasNewComments = ShortcutKey.BuildNotificationState(user, unreadCommentsStartDate, issuesByShortcut[shortcutId],
                     commentsByShortcut[shortcutId], readByShortcut[shortcutId], null).HasNewComments;
             }

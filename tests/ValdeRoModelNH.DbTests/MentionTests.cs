@@ -10,10 +10,10 @@ namespace ValdeRoModelNH.DbTests
     public class MentionTests
     {
         private readonly DatabaseFixture _Db;
-        private readonly Guid _Author, _Reader, _Other, _Shortcut, _Issue, _Comment;
+        private readonly Guid _Author, _Reader, _Other, _Shortcut, _Issue, _Comment, _Workspace;
 
         /// <summary>
-        /// A file with an issue and a comment on one of its pages, written by the author.
+        /// A file in the author's workspace with an issue and a comment on one of its pages, written by the author.
         /// </summary>
         public MentionTests(DatabaseFixture db)
         {
@@ -34,7 +34,9 @@ namespace ValdeRoModelNH.DbTests
             var issue = Issue.CreateIssue(page, author.Id, author.Email, "Look", null, session);
             var comment = new IssueComment { Issue = issue, UserId = author.Id, Commenter = author.Email, CommentText = "Here" };
             session.Save(comment);
-            (_Shortcut, _Issue, _Comment) = (key.Id, issue.Id, comment.Id);
+            var workspace = Filesystem.Create(author, "Team", session, FilesystemDefaultMappingType.None, SubInstance.DEFAULT_SUBINSTANCE_ID);
+            FilesystemNode.CreateFileNode(FilesystemNode.CreateRootFolderForFilesystem(workspace, session), key, session);
+            (_Shortcut, _Issue, _Comment, _Workspace) = (key.Id, issue.Id, comment.Id, workspace.Id);
             tx.Commit();
         }
 
@@ -49,6 +51,13 @@ namespace ValdeRoModelNH.DbTests
 
         private Task<System.Collections.Generic.Dictionary<MentionSourceType, int>> Unread(Guid userId) =>
             InSession(s => Mention.GetUnreadCount(s.Get<User>(userId), s.Get<ShortcutKey>(_Shortcut), s));
+
+        private int WorkspaceMentions(Guid userId)
+        {
+            using var session = _Db.Sessions.CreateSession();
+            return Filesystem.GetUserWorkspacesNotificationState(new[] { _Workspace }, session.Get<User>(userId), DateTime.UtcNow.AddDays(-30), session)
+                .Single().UnreadMentionsCount;
+        }
 
         private Task<bool> MarkIssueRead(DateTime upUntil) => InSession(async s =>
         {
@@ -65,6 +74,7 @@ namespace ValdeRoModelNH.DbTests
             Assert.Equal(new[] { (MentionSourceType.Issue, 1), (MentionSourceType.Comment, 1) },
                 (await Unread(_Reader)).OrderBy(kv => kv.Key).Select(kv => (kv.Key, kv.Value)));
             Assert.Empty(await Unread(_Other));
+            Assert.Equal(2, WorkspaceMentions(_Reader));
             var notViewed = await InSession(s => Mention.GetNotViewedByShortcut(_Reader, s.Get<ShortcutKey>(_Shortcut), new[] { MentionSourceType.Comment }, s));
             Assert.Equal(_Comment, notViewed.Single().SourceId);
 
@@ -74,6 +84,7 @@ namespace ValdeRoModelNH.DbTests
 
             await MarkIssueRead(DateTime.UtcNow.AddMinutes(1));
             Assert.Empty(await Unread(_Reader));
+            Assert.Equal(0, WorkspaceMentions(_Reader));
 
             await InSession(async s =>
             {

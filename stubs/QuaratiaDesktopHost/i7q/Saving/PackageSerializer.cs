@@ -4,6 +4,7 @@ using System;
 using System.Linq;
 using System.Text.Json.Nodes;
 using Quaratia.DocumentModel.Objects;
+using Quaratia.Platform;
 using Quaratia.Platform.Drawing;
 using Quaratia.Platform.ObjectPersistanceContext;
 
@@ -55,6 +56,12 @@ namespace Quaratia.DocumentModel.Saving
             };
             if (obj is IHasText t)
                 o["Text"] = t.Text;
+            if (obj is VectorShape vs)
+            {
+                o["Shape"] = (int)vs.Shape;
+                o["Points"] = new JsonArray(vs.MultipleControlPoints().Select(loop => (JsonNode)new JsonArray(loop.Select(p => (JsonNode)new JsonArray(
+                    WritePoint(p.PathPoint), WritePoint(p.LowerHandle), WritePoint(p.HigherHandle), p.HigherSegmentExists)).ToArray())).ToArray());
+            }
             if (obj is ReferenceDiagramObject rdo)
                 o["Master"] = rdo.ReferredMasterId;
             if (obj is IDiagramObjectContainer c)
@@ -80,6 +87,12 @@ namespace Quaratia.DocumentModel.Saving
             obj.PrototypeVisible = (bool)o["Visible"];
             if (obj is IHasText t)
                 t.Text = (string)o["Text"];
+            if (obj is VectorShape vs)
+            {
+                vs.Shape = (Shape)(int)o["Shape"];
+                vs.SetControlPoints(o["Points"].AsArray().Select(loop => loop.AsArray().Select(p => new AxBezierPoint(
+                    ReadPoint(p[0]), ReadPoint(p[1]), ReadPoint(p[2]), (bool)p[3])).ToList()).ToList());
+            }
             if (obj is ReferenceDiagramObject rdo)
                 rdo.ReferredMasterId = (Guid)o["Master"];
             if (obj is IDiagramObjectContainer c)
@@ -96,5 +109,10 @@ namespace Quaratia.DocumentModel.Saving
                 }
             return obj;
         }
+
+        // A missing handle (Point.INVALID) is null: JSON has no NaN.
+        private static JsonArray WritePoint(Point p) => p.IsInvalid ? null : new JsonArray(p.X, p.Y);
+
+        private static Point ReadPoint(JsonNode p) => p == null ? Point.INVALID : new Point((double)p[0], (double)p[1]);
     }
 }

@@ -1,10 +1,11 @@
 // Written for the build: the renderers of the Direct2D controls are not in this repository. This is a
 // plain stand-in with the members the controls call: each renderer keeps a target bitmap the size of
-// its control and the rectangles invalidated since the last update; drawing into it is the desktop
-// application's renderer and is not rebuilt here.
+// its control and the rectangles invalidated since the last update, and on update redraws each of them
+// into the bitmap through a DxGraphics handed to its host or paint node.
 using System;
 using System.Collections.Generic;
 using Quaratia.Platform.Drawing;
+using Quaratia.Platform.RichTextServices;
 using SharpDX.Direct2D1;
 
 namespace Quaratia.Platform.Win32.Direct2d
@@ -69,8 +70,45 @@ namespace Quaratia.Platform.Win32.Direct2d
             UpdateSize();
         }
 
-        /// <summary>Takes the pending rectangles; painting them is the application's renderer.</summary>
-        public void Update() => _InvalidRects.Clear();
+        /// <summary>
+        /// Redraws each pending rectangle into the bitmap: cleared to the control's back colour, then
+        /// rendered over in the control's logical units (its pixels over its scale).
+        /// </summary>
+        public void Update()
+        {
+            var context = Context;
+            if (Bitmap != null && context != null)
+            {
+                using (var target = context.Target)
+                {
+                    context.Target = Bitmap;
+                    try
+                    {
+                        foreach (var rect in _InvalidRects)
+                        {
+                            using (context.TrapDraw())
+                            using (context.TrapSave())
+                            using (var g = new DxGraphics(context, LineHeightOptions.Root, new[] { rect }, new Rect(Point.EMPTY, Control.Rect.Size), false))
+                            {
+                                g.ResetTransform(true);
+                                context.PushAxisAlignedClip(rect.ToRawRectangleF(), AntialiasMode.Aliased);
+                                g.Clear(Control.BackColor);
+                                g.ScaleTransform(Control.Scale(), Control.Scale(), true);
+                                Render(g);
+                                context.PopAxisAlignedClip();
+                            }
+                        }
+                    }
+                    finally
+                    {
+                        context.Target = target;
+                    }
+                }
+            }
+            _InvalidRects.Clear();
+        }
+
+        protected abstract void Render(DxGraphics graphics);
 
         public void Dispose() => CleanupBitmap();
     }
@@ -84,6 +122,8 @@ namespace Quaratia.Platform.Win32.Direct2d
         }
 
         public DxHost Host { get; set; }
+
+        protected override void Render(DxGraphics graphics) => Host?.DoHost_Paint(graphics);
     }
 
     /// <summary>The renderer of one paint node that a host registered.</summary>
@@ -96,5 +136,15 @@ namespace Quaratia.Platform.Win32.Direct2d
         }
 
         public Drawing.PaintNode PaintNode { get; }
+
+        /// <summary>The node draws in content units, so the control's scroll offset is taken off.</summary>
+        protected override void Render(DxGraphics graphics)
+        {
+            using (DxPerfTool.Log(DxEvent.PaintNodeRender, PaintNode.Name))
+            {
+                graphics.TranslateTransform(Point.EMPTY - Control.ScrollOffset / Control.Scale());
+                PaintNode.Paint(graphics);
+            }
+        }
     }
 }

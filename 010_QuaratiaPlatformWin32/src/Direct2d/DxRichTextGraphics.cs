@@ -1,8 +1,8 @@
 // Written for the build: the DirectWrite rich text graphics of this platform is not in this
 // repository. A plain stand-in with the members its callers use: a paragraph's size is taken from its
-// DirectWrite layout at the given width, and the baseline adjustment from the layout's line metrics;
-// laying out and drawing whole attributed strings is the application's text renderer and is not
-// rebuilt here.
+// DirectWrite layout at the given width, the baseline adjustment from the layout's line metrics, and a
+// text storage's paragraphs are drawn from their own layouts through DxTextRenderer; laying out whole
+// attributed strings is the application's text renderer and is not rebuilt here.
 using System.Linq;
 using Quaratia.Platform.Drawing;
 using Quaratia.Platform.RichTextServices;
@@ -53,8 +53,47 @@ namespace Quaratia.Platform.Win32.Direct2d
             return defaultSpacing ? 0f : (first.Height - first.Baseline) / 2f;
         }
 
+        /// <summary>
+        /// Draws the paragraphs one under another, their block placed in the area by the vertical
+        /// alignment. Paragraphs wholly outside the visible rect are skipped; with lastLineEllipsis the
+        /// paragraph crossing the area's bottom is cut there with an ellipsis and nothing below is drawn.
+        /// </summary>
         public static void RenderParagraphs(SharpDX.Direct2D1.DeviceContext context, DxTextStorage storage, Rect area, AxStringAlignment verticalAlignment, bool lastLineEllipsis, Rect visibleRect)
         {
+            var last = storage.LastParagraph;
+            var free = area.Height - (last.ComputedOffsetY + last.ComputedSize.Height);
+            var top = area.Y + (verticalAlignment == AxStringAlignment.Center ? free / 2 : verticalAlignment == AxStringAlignment.Far ? free : 0);
+            using (var renderer = DxTextRenderer.Create(context))
+            {
+                renderer.ClipRect = visibleRect;
+                foreach (var paragraph in storage.Paragraphs)
+                {
+                    var y = top + paragraph.ComputedOffsetY;
+                    if (y > visibleRect.Bottom || (lastLineEllipsis && y >= area.Bottom)) break;
+                    if (y + paragraph.ComputedSize.Height < visibleRect.Y) continue;
+                    var x = (float)(area.X + paragraph.ListInfo.IndentPixels);
+                    var layout = paragraph.Layout;
+                    if (!lastLineEllipsis || y + paragraph.ComputedSize.Height <= area.Bottom)
+                    {
+                        layout.Draw(renderer, x, (float)y);
+                        continue;
+                    }
+
+                    // The layout is the paragraph's own, so its height and trimming are put back after the cut draw.
+                    var maxHeight = layout.MaxHeight;
+                    layout.GetTrimming(out var trimming, out var sign);
+                    using (var ellipsis = new EllipsisTrimming(Dx.DWrite.Factory, layout))
+                    {
+                        layout.MaxHeight = (float)(area.Bottom - y);
+                        layout.SetTrimming(new Trimming { Granularity = TrimmingGranularity.Character }, ellipsis);
+                        layout.Draw(renderer, x, (float)y);
+                    }
+                    layout.SetTrimming(trimming, sign);
+                    sign?.Dispose();
+                    layout.MaxHeight = maxHeight;
+                    break;
+                }
+            }
         }
     }
 }

@@ -1,7 +1,7 @@
 // Stand-in for the desktop application's platform base classes (not in this repository) that the
-// Windows platform (010) derives from: the windowless control host, the application files, the
-// theme and the shared platform services. Each keeps the state its subclasses set and read back;
-// the rest are the plain defaults a subclass overrides.
+// Windows platform (010) derives from: the windowless control host and its paint nodes, the
+// application files, the theme and the shared platform services. Each keeps the state its subclasses
+// set and read back; the rest are the plain defaults a subclass overrides.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -213,5 +213,7 @@ namespace Quaratia.Platform.Drawing
     public partial class PaintNode
     {
         public string Name { get; set; }
+
+        public virtual void Paint(IGraphics graphics) { }
     }
 }

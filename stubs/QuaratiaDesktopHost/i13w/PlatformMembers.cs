@@ -1,7 +1,8 @@
 // Stand-in for the desktop application's platform layer (not in this repository), continued: the
 // members of the platform entry point, services, popups, windowless controls, commands, menus,
 // dialogs and event arguments that the Windows platform (010) calls. Each keeps what is set on it
-// and hands on what it is given; showing, hosting and routing are the application's own work.
+// and hands on what it is given; showing, hosting, routing and painting controls beyond their
+// backgrounds are the application's own work.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -443,6 +444,8 @@ namespace Quaratia.Platform.WindowlessControls
         public void DoHost_PinchZoom(MouseEventArgs e) { }
         public void DoHost_ReleaseCapture() => _CapturedControl = null;
         public void DoHost_Resize() => OnContainerResize();
+        // Only the controls' backgrounds, in the theme's background colour; what they draw is the application's.
+        public void DoHost_Paint(IGraphics graphics) => Controls.ForEach(c => graphics.FillRect(new AxSolidBrush(Theme.ColorProfile.PrimaryBackgroundColor), new Rect(c.Location, c.Size)));
         public void OnContainerResize() { }
         public void DoHost_KeyUp(AxKeyEventArgs e) { }
         public void DoHost_CommandKeyPressed(AxKeyEventArgs e, object source) { }

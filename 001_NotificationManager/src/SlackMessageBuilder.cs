@@ -176,14 +176,14 @@ namespace NotificationManager
 		{
 			var message = ReplaceSpecialChars(notificationMessage.Message?
 				.Replace(CHECKIN_OPEN_TAG, "")
-				.Replace(CHECKIN_CLOSE_TAG, ""));
+				.Replace(CHECKIN_CLOSE_TAG, "") ?? string.Empty);
 
 			var msgEnries = notificationMessage.Payload.Entries;
 			if (msgEnries != null && msgEnries.Length > 0)
 			{
 				var sb = new StringBuilder();
 				sb.AppendLine("Check in notes:");
-				sb.AppendLine(ReplaceSpecialChars(message));
+				sb.AppendLine(message);
 				ProcessVersionItemsInfo(sb, evt, notificationMessage, "New pages:", notificationMessage.Payload.AddedPages, true);
 				ProcessVersionItemsInfo(sb, evt, notificationMessage, "Changed pages:", notificationMessage.Payload.ChangedPages, true);
 				ProcessVersionItemsInfo(sb, evt, notificationMessage, "Deleted pages:", notificationMessage.Payload.DeletedPages);
@@ -192,7 +192,7 @@ namespace NotificationManager
 				ProcessVersionItemsInfo(sb, evt, notificationMessage, "Deleted components:", notificationMessage.Payload.DeletedComponents);
 				ProcessVersionItemsInfo(sb, evt, notificationMessage, "Changed properties:", notificationMessage.Payload.ChangedProperties);
 
-				message = ReplaceSpecialChars(sb.ToString(), true);
+				message = sb.ToString().Replace("\r", "").Replace("\n", "\\n");
 			}
 			
 			var action = notificationMessage.Payload.CommitNumber == 1 ? NotificationAction.Create : notificationMessage.Action;
@@ -409,6 +409,10 @@ namespace NotificationManager
 			{
 				userActivityStr += "changed status of";
 			}
+			else if (type == NotificationSourceType.ProjectAssigneeChanged)
+			{
+				userActivityStr += "changed assignee of";
+			}
 			else
 			{
 				userActivityStr += GetCommentActionText(msg, evNoun, type == NotificationSourceType.Discussion ? directLink : null);
@@ -454,6 +458,10 @@ namespace NotificationManager
 					var statusText = $"`{oldName}` to `{newName}`";
 
 					userActivityStr += $" <{pageLink}|{pageName}> from {statusText}";
+					break;
+				case NotificationSourceType.ProjectAssigneeChanged:
+					var assigneeNotification = notification as NotificationMessage<ProjectAssigneeChangedPayload>;
+					userActivityStr += $" <{pageLink}|{pageName}> from `{assigneeNotification?.Payload?.OldAssignee}` to `{assigneeNotification?.Payload?.NewAssignee}`";
 					break;
 				default:
 					break;

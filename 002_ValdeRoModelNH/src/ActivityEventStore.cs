@@ -150,13 +150,18 @@ namespace ValdeRo.Model.NH
             {
                 var queryFilter = new QueryFilter();
                 queryFilter.AddCondition("FilesystemId",QueryOperator.Equal, filesystemId);
-                if (lessThanDate != null)
+                if (lessThanDate != null && greaterThanDate.HasValue)
+                {
+                    // Between is inclusive, so shift each tick bound by one to keep both exclusive.
+                    queryFilter.AddCondition("Timestamp", QueryOperator.Between, greaterThanDate.Value.Ticks + 1, lessThanDate.Value.Ticks - 1);
+                }
+                else if (lessThanDate != null)
                 {
                     // Ticks match the numeric form written by TimestampConverter; a DateTime value
                     // here would not compare against the stored numbers.
                     queryFilter.AddCondition("Timestamp", QueryOperator.LessThan, lessThanDate.Value.Ticks);
                 }
-                if (greaterThanDate.HasValue)
+                else if (greaterThanDate.HasValue)
                 {
                     queryFilter.AddCondition("Timestamp", QueryOperator.GreaterThan, greaterThanDate.Value.Ticks);                    
                 }

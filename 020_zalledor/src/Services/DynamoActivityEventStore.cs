@@ -78,11 +78,16 @@ public class DynamoActivityEventStore : IActivityEventStore
             QueryFilter filter = new QueryFilter();
             filter.AddCondition("FilesystemId", QueryOperator.Equal, fs.Id);
 
-            if (lessThanDate != null)
+            if (lessThanDate != null && greaterThanDate != null)
+            {
+                // Between is inclusive, so shift each tick bound by one to keep both exclusive.
+                filter.AddCondition("Timestamp", QueryOperator.Between, greaterThanDate.Value.Ticks + 1, lessThanDate.Value.Ticks - 1);
+            }
+            else if (lessThanDate != null)
             {
                 filter.AddCondition("Timestamp", QueryOperator.LessThan, lessThanDate.Value.Ticks);
             }
-            if (greaterThanDate != null)
+            else if (greaterThanDate != null)
             {
                 filter.AddCondition("Timestamp", QueryOperator.GreaterThan, greaterThanDate.Value.Ticks);
             }

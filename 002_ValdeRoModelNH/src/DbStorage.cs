@@ -164,7 +164,7 @@ namespace ValdeRo.Model.NH
             await Task.Run(async () =>
             {
                 data.Position = 0;
-                using (BinaryReader br = new BinaryReader(data))
+                using (BinaryReader br = new BinaryReader(data, System.Text.Encoding.UTF8, true))
                 {
                     byte[] content = br.ReadBytes((int)data.Length);
                     using (ISession session = CreateSession())
@@ -176,8 +176,7 @@ namespace ValdeRo.Model.NH
                         }
                     }
                 }
-                // The stream is closed here even when autoCloseStream is false, because disposing
-                // the BinaryReader closes the stream it wraps.
+                // The reader leaves the stream open; it is closed here only when autoCloseStream is true.
                 if (autoCloseStream) { data.Close(); }
             });
         }
@@ -340,16 +339,15 @@ namespace ValdeRo.Model.NH
                 {
                     using (ITransaction tx = session.BeginTransaction())
                     {
-                        // When the source is not in the database, it is read from the fallback as
-                        // UTF-8 text and stored again, so binary content may not survive. An empty
-                        // source copies nothing.
+                        // When the source is not in the database, its bytes are read from the
+                        // fallback and stored again.
                         var success = await FileStorageItem.CopyFileAsync(srcBucket, srcKey, destBucket, destKey, session);
                         if (!success && UseFallbackProvider)
                         {
-                            var content = await FallbackProvider.DownloadFileToStringAsync(srcBucket, srcKey);
-                            if (!string.IsNullOrEmpty(content))
+                            var content = (await FallbackProvider.DownloadFileToStreamAsync(srcBucket, srcKey, false)).Stream;
+                            if (content != null)
                             {
-                                var byteContent = System.Text.Encoding.UTF8.GetBytes(content);
+                                var byteContent = content.ToArray();
                                 var mimeType = MimeUtility.GetMimeMapping(srcKey);
                                 await FileStorageItem.SetFileContentAsync(destBucket, destKey, byteContent, session, mimeType);
                             }
@@ -407,12 +405,20 @@ namespace ValdeRo.Model.NH
         }
 
         /// <summary>
-        /// Throws a NullReferenceException when the file is missing, since the fallback is not
-        /// asked.
+        /// When the file has no database row, the fallback is asked; with no fallback, a missing
+        /// file throws.
         /// </summary>
         public async Task<DateTime> GetFileCreationTime( string bucket, string key)
         {
             var file = await GetFile(bucket, key);
+            if (file == null)
+            {
+                if (UseFallbackProvider)
+                {
+                    return await FallbackProvider.GetFileCreationTime(bucket, key);
+                }
+                throw new Exception($"File {bucket}/{key} not found.");
+            }
             return file.CreatedOn;
         }
     }

@@ -1,8 +1,13 @@
 using System;
+using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
+using Microsoft.Extensions.Configuration;
+using ValdeRo.Config;
 using ValdeRo.Model.NH;
 using ValdeRo.Model.NH.Expo;
+using ValdeRo.Model.NH.Expo.Typings;
 using Xunit;
 
 namespace ValdeRoModelNH.DbTests
@@ -73,6 +78,51 @@ namespace ValdeRoModelNH.DbTests
                 Assert.Equal(shortcut, file.TargetShortcut.Shortcut);
                 Assert.Equal(filesystem, Filesystem.GetByShortcut(file.TargetShortcut, session));
             }
+        }
+
+        [Fact]
+        public void NodeInsertedAfterANodeOfAnotherFolderGoesFirst()
+        {
+            var owner = SaveUser($"{Guid.NewGuid():N}@example.com");
+            using var session = _Db.Sessions.CreateSession();
+            using var tx = session.BeginTransaction();
+            var filesystem = Filesystem.Create(session.Get<User>(owner.Id), "Team", session, FilesystemDefaultMappingType.None, SubInstance.DEFAULT_SUBINSTANCE_ID);
+            var root = FilesystemNode.CreateRootFolderForFilesystem(filesystem, session);
+            var other = FilesystemNode.CreateFolderNode(FilesystemNode.CreateFolderNode(root, "Designs", session), "Old", session);
+            var archive = FilesystemNode.CreateFolderNode(root, "Archive", session);
+            FilesystemNode.CreateFolderNode(archive, "2023", session);
+
+            FilesystemNode.CreateFolderNode(archive, "2024", session, insertAfter: other.Id.ToString());
+
+            Assert.Equal(new[] { "2024", "2023" }, FilesystemNode.GetChildNodes(archive, false, session).Select(n => n.Name));
+        }
+
+        [Fact]
+        public async Task BinaryFileKeptOnDiskIsCopiedUnchanged()
+        {
+            var root = Directory.CreateTempSubdirectory("valdero-dbstorage-").FullName;
+            AxConfig.Init(new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string>
+            {
+                ["DbDialect"] = "MySql",
+                ["ConnectionStrings:ApplicationServices"] = _Db.ConnectionString,
+                ["RootStoragePath"] = root,
+            }).Build());
+            var png = new byte[] { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A, 0xFF, 0x00 };
+            Directory.CreateDirectory(Path.Combine(root, "static", "img"));
+            File.WriteAllBytes(Path.Combine(root, "static", "img", "logo.png"), png);
+
+            var storage = new DbStorage();
+            await storage.CopyObjectAsync("static", "img/logo.png", "static", "img/copy.png");
+
+            Assert.Equal(png, (await storage.DownloadFileToStreamAsync("static", "img/copy.png")).Stream.ToArray());
+        }
+
+        [Fact]
+        public void WebPlatformAppliedBackKeepsTheBackgroundImageSize()
+        {
+            var project = new ExpoProject { Device = DeviceType.Web, Width = 1440, Height = 900, HasBackgroundImage = true, BackgroundImageWidth = 1920, BackgroundImageHeight = 1080 };
+            Platform.FromProject(project).ApplyTo(project);
+            Assert.Equal((1920, 1080), (project.BackgroundImageWidth, project.BackgroundImageHeight));
         }
 
         [Fact]

@@ -85,7 +85,8 @@ namespace ValdeRo.Model.NH.Expo
         public List<Guid> SubAssetIds { get; set; }
 
         /// <summary>
-        /// Reading can also repair the links: when the order was broken and writes are allowed, the
+        /// Reading can also repair the links: when all of the project's artboards are read, the order
+        /// was broken and writes are allowed, the
         /// stored NextArtboardId values are rewritten to match the returned order.
         /// </summary>
         public static async Task<IEnumerable<ExpoArtboard>> GetByProject(IDbDapper db, Guid projectId, bool archivedOnly = false)
@@ -94,7 +95,7 @@ namespace ValdeRo.Model.NH.Expo
             using (var conn = db.ConnectRead())
             {
                 var query = "select * from valdero_ExpoArtboard where ExpoProjectId = @expoProjectId";
-                var filteredQuery = "select * from valdero_ExpoArtboard where ExpoProjectId = @expoProjectId and IsArchived = true";
+                var filteredQuery = "select * from valdero_ExpoArtboard where ExpoProjectId = @expoProjectId and ArchiveDate is not null";
 
                 query = archivedOnly ? filteredQuery : query;
 
@@ -104,7 +105,7 @@ namespace ValdeRo.Model.NH.Expo
 
             var results = artboards.GetSorted(out bool shouldResort);
 
-            if (shouldResort && !AxConfig.Current.ReadOnlyMode) await Resequence(db, results);
+            if (shouldResort && !archivedOnly && !AxConfig.Current.ReadOnlyMode) await Resequence(db, results);
             return results;
         }
         public static async Task<IEnumerable<Guid>> GetUsedMasters(IDbDapper db, Guid artboardId)

@@ -107,8 +107,8 @@ namespace ValdeRo.Model.NH.Expo.Typings
             this.BackgroundColor = project.BackgroundColor;
 
             this.HasBackgroundImage = project.HasBackgroundImage;
-            // BackgroundImageWidth and BackgroundImageHeight are not read from the project, so
-            // they stay 0 and ApplyTo writes 0 back over the stored values.
+            this.BackgroundImageWidth = project.BackgroundImageWidth;
+            this.BackgroundImageHeight = project.BackgroundImageHeight;
             this.BackgroundImageExt = project.BackgroundImageExt;
             this.BackgroundImageName = project.BackgroundImageName;
 

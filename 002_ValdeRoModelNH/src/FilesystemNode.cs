@@ -363,7 +363,7 @@ public partial class FilesystemNode : IdObject
         if (includeDescendants) {
             // With descendants included, only files that the breadth-first walk reaches are
             // counted.
-            return GetAllDescendants(parentNode, includeDeleted, false, session).Count();
+            return GetAllDescendants(parentNode, includeDeleted, true, session).Count(node => node.IsFile);
         }
 
         var query = session.QueryOver<FilesystemNode>().Where(node => node.Parent == parentNode && node.NodeType == Type.File);
@@ -394,6 +394,8 @@ public partial class FilesystemNode : IdObject
         int insertIndex = Children.IndexOf(after.Identity);
         if(insertIndex != -1) {
             insertIndex++;
+        } else {
+            insertIndex = 0;
         }
         InsertRange(insertIndex, nodes, session);
     }

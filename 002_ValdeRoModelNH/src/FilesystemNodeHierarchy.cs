@@ -235,10 +235,10 @@ namespace ValdeRo.Model.NH
 
             // Build path from non-empty names only
             var validNames = pathNodes.Select(n => n.Name)
-                                     .Where(n => !string.IsNullOrEmpty(n));
+                                     .Where((n, i) => !string.IsNullOrEmpty(n) || (excludeRoot && i == 0));
             
-            // Skip runs after empty names are removed, so it drops the first named node, which may
-            // not be the root. With excludeSelf and no ancestors, this point is never reached
+            // With excludeRoot the first node's name is kept by the filter, so Skip drops exactly
+            // that node. With excludeSelf and no ancestors, this point is never reached
             // because an empty list returns early.
             if (excludeRoot)
                 validNames = validNames.Skip(1);

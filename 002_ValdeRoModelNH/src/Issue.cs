@@ -262,7 +262,7 @@ namespace ValdeRo.Model.NH
 			// Need to do a double check on visibility purely because previous versions of the software did not check on deletion correctly.
 			return GetIssuesByShortcut(shortcutKey, session, 0, 0, SortByColumn.CreatedOn, true)
 				.Where(i => (i.PackageInfo.ShortcutKey.Type == FileType.Expo || i.PackageInfo.ShortcutKey.Type == FileType.Document || i.PackageInfo.ShortcutKey.Type == FileType.Design || i.PackageInfo.ShortcutKey.Type == FileType.Whiteboard) ||
-							(i.PackageInfo.PrototypeId == shortcutKey.TargetPrototype.Id && i.PackageInfo.FileName != null)).ToList();
+							(shortcutKey.TargetPrototype != null && i.PackageInfo.PrototypeId == shortcutKey.TargetPrototype.Id && i.PackageInfo.FileName != null)).ToList();
 		}
 
 		public static IList<Issue> GetVisibleIssues(IEnumerable<ShortcutKey> shortcuts, ISession session)

@@ -121,9 +121,12 @@ namespace ValdeRo.Model.NH
 		
 		public static void DeleteVisitorSubscription(Guid subscriberId, Guid targetId, ISession session)
 		{
-			// If no subscription matches, null is passed straight on to Delete.
+			// If no subscription matches, there is nothing to delete.
 			var subscription = GetVisitorSubscriptionBySpecifications(subscriberId, targetId, session);
-			session.Delete(subscription);
+			if (subscription != null)
+			{
+				session.Delete(subscription);
+			}
 		}
 
 		public static void DeleteVisitorSubscriptionsForUserAndShortcuts(User user, List<ShortcutKey> shortcutList, ISession session)

@@ -60,8 +60,8 @@ namespace ValdeRo.Model.NH
 			}
 			catch
 			{
-				// Any query failure is swallowed and treated as having no previous run.
-				return null;
+				// Any query failure is passed on to the caller rather than treated as having no previous run.
+				throw;
 			}
 		}
 		

@@ -74,9 +74,8 @@ namespace ValdeRo.Model.NH
 			}
 			catch
 			{
-				// A failed query is treated as no previous run, which widens the window back to
-				// MIN_DATE.
-				return null;
+				// Any query failure is passed on to the caller rather than treated as having no previous run.
+				throw;
 			}
 		}
 		

@@ -145,9 +145,13 @@ public class PrototypePackageInfo : IdObject
     {
         // Shortcuts without a target are dropped before their TargetPrototype.Id is read.
         var filtered = shortcuts.Where(s => s.TargetPrototype != null).ToList();
+        var pairs = Restrictions.Disjunction();
+        foreach (var s in filtered)
+        {
+            pairs.Add(Restrictions.And(Restrictions.Eq("ShortcutKey", s), Restrictions.Eq("PrototypeId", s.TargetPrototype.Id)));
+        }
         return session.QueryOver<PrototypePackageInfo>()
-            .WhereRestrictionOn(ppi => ppi.ShortcutKey).IsIn(filtered)
-            .WhereRestrictionOn(ppi => ppi.PrototypeId).IsIn(filtered.Select(i => i.TargetPrototype.Id).ToArray())
+            .Where(pairs)
             .List();
     }
 

@@ -61,7 +61,7 @@ namespace ValdeRo.Model.NH
             var uncheckedSharedFilesysMappings = session.QueryOver<SharedFilesystemMapping>()
                                                         .JoinAlias(fsMapping => fsMapping.User, () => user)
                                                         .JoinAlias(fsMapping => fsMapping.Filesystem, () => filesystem)
-                                                        .Where(sharedMapping => filesystem.SubInstanceIdColumn == organizationId && sharedMapping.Accepted != false)
+                                                        .Where(sharedMapping => filesystem.SubInstanceIdColumn == organizationId && (sharedMapping.Accepted == null || sharedMapping.Accepted == true))
                                                         .List();
 
             return uncheckedSharedFilesysMappings.Where(x => !x.User.IsManuallyDeleted()).ToList();

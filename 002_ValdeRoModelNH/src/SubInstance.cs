@@ -100,7 +100,7 @@ public class SubInstance : IdObject, ISoftDelete
         // Counts the owner's memberships whose organization name starts with the default name.
         // With two such organizations, the new name is "<default> 2".
         int numOrgsUserIsSuperAdminOf =
-            owner.UserToSubInstances.Count(x => x.SubInstance.Name.StartsWith(orgName, StringComparison.OrdinalIgnoreCase));
+            owner.UserToSubInstances.Count(x => x.SubInstance.Name?.StartsWith(orgName, StringComparison.OrdinalIgnoreCase) == true);
         orgName += $" {numOrgsUserIsSuperAdminOf}";
 
         return CreateOrganization(orgName, owner, session);

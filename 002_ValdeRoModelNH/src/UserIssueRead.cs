@@ -117,7 +117,8 @@ namespace ValdeRo.Model.NH
                     usc.ModifiedOn = :Now
             FROM valdero_UserIssueRead usc
                 INNER JOIN valdero_ShortcutKey sk ON usc.ShortcutId = sk.id
-                INNER JOIN valdero_PrototypePackageInfo AS ppi ON sk.id = ppi.ShortcutId
+                INNER JOIN valdero_Issue AS i ON usc.IssueId = i.id
+                INNER JOIN valdero_PrototypePackageInfo AS ppi ON i.PackageInfoId = ppi.id AND sk.id = ppi.ShortcutId
             WHERE
                 usc.UserId=:UserId AND 
                 usc.ShortcutId in (:ShortcutIds) AND

@@ -333,8 +333,8 @@ namespace ValdeRo.Admin
 						{
 							line = Regex.Replace(line, " TIMESTAMP ", " TIMESTAMP(6) ", RegexOptions.IgnoreCase);
 							line = Regex.Replace(line, " DATETIME ", " DATETIME(6) ", RegexOptions.IgnoreCase);
-							line = Regex.Replace(line, " DATETIME(0) ", " DATETIME(6) ", RegexOptions.IgnoreCase);
-							line = Regex.Replace(line, " CURRENT_TIMESTAMP(0),", " CURRENT_TIMESTAMP(6),", RegexOptions.IgnoreCase);
+							line = Regex.Replace(line, @" DATETIME\(0\) ", " DATETIME(6) ", RegexOptions.IgnoreCase);
+							line = Regex.Replace(line, @" CURRENT_TIMESTAMP\(0\),", " CURRENT_TIMESTAMP(6),", RegexOptions.IgnoreCase);
 							line = Regex.Replace(line, " CURRENT_TIMESTAMP,", " CURRENT_TIMESTAMP(6),", RegexOptions.IgnoreCase);
 							line = Regex.Replace(line, " CURRENT_TIMESTAMP ", " CURRENT_TIMESTAMP(6) ", RegexOptions.IgnoreCase);
 						}

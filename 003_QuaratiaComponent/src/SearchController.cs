@@ -604,6 +604,17 @@ namespace Quaratia.Component
                     // as the earlier replacements change the text.
                     var matches = new List<SearchMatchInfo>(GetMatchesFromPackageContext(options, pkgCtx, entry.Item1, entry.Item2));
 
+                    // Hits that overlap the previous kept hit in the same block are dropped, so
+                    // each replaced span is distinct.
+                    for (var k = 1; k < matches.Count; k++)
+                    {
+                        if (matches[k].MatchObject == matches[k - 1].MatchObject
+                            && matches[k].TextStartIndex < matches[k - 1].TextStartIndex + matches[k - 1].TextLength)
+                        {
+                            matches.RemoveAt(k--);
+                        }
+                    }
+
                     for (var i = 0; i < matches.Count; i++)
                     {
                         var match = matches[i];

@@ -165,4 +165,17 @@ public class SearchControllerTests
         Assert.Equal(new[] { "Register now, Register today", "Sign up flow" }, StoredTexts(file, first));
         Assert.Equal(new[] { "Register button", "Explain Register", "Keep Register", "Please Register" }, StoredTexts(file, second));
     }
+
+    [Fact]
+    public void ReplaceAllReplacesOverlappingHitsOnce()
+    {
+        var file = Host.File;
+        var page = Guid.NewGuid();
+        Store(file, page, Block("plain-text-object", "aaaa and aaa"));
+        var options = new SearchOptions { SearchText = "aa", SearchPackageIds = new[] { page } };
+
+        new SearchController(_Client).ReplaceAll(options, "b", file);
+
+        Assert.Equal(new[] { "bb and ba" }, StoredTexts(file, page));
+    }
 }

@@ -71,10 +71,9 @@ namespace ValdeRo.Config
             CredentialProfile axAppProfile = new CredentialProfile(profile, analyticsProfileOptions); // notice the construction context
 
             // override if you need to
-            if (!string.IsNullOrEmpty(AxConfig.Current.AwsRegion))
+            if (!string.IsNullOrEmpty(region) || !string.IsNullOrEmpty(AxConfig.Current.AwsRegion))
             {
-                // The region is set on the profile only when one is configured; a region passed in
-                // alone is ignored on this path.
+                // The region is set on the profile when one is passed in or configured.
                 axAppProfile.Region = regionEndpoint;
             }
 
@@ -82,7 +81,7 @@ namespace ValdeRo.Config
             var awsCredentials = axAppProfile.GetAWSCredentials(null);
 
             // The returned region comes from the profile, so it is null unless a region is
-            // configured.
+            // passed in or configured.
             return new AWSOptions
             {
                 DefaultConfigurationMode = DefaultConfigurationMode.Standard,

@@ -44,6 +44,7 @@ public class AxConfig
         // configuration. An absent section yields an empty set rather than an error.
         _connectionStrings = new NameValueSettingManager(configuration.GetSection("ConnectionStrings"));
 
+        SubscribeToConfigurationChanges();
         return InitImpl(isAxShareWeb);
     }
 

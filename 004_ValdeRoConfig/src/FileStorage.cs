@@ -105,12 +105,14 @@ namespace ValdeRo.Config
         }
 
         /// <summary>
-        /// This is a plain prefix test. A sibling such as RootPath + "x" also passes, because no
-        /// separator is required after the root.
+        /// This is a prefix test that requires a separator after the root, so a sibling such as
+        /// RootPath + "x" does not pass.
         /// </summary>
         private bool IsUnderneathRoot(string fullPath)
         {
-            return fullPath.StartsWith(RootPath, StringComparison.OrdinalIgnoreCase);
+            var root = RootPath.TrimEnd(_pathSeparators);
+            return fullPath.Equals(root, StringComparison.OrdinalIgnoreCase)
+                || fullPath.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
         }
 
         private string GetValidatedPath(string bucket, string filename = "")
@@ -193,7 +195,7 @@ namespace ValdeRo.Config
             {
                 return false;
             }
-            return _fileProvider.GetDirectoryContents(path).Exists;
+            return Directory.Exists(path);
         }
 
 

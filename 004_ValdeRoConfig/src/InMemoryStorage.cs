@@ -169,9 +169,9 @@ namespace ValdeRo.Config
                 await fileStream.CopyToAsync(ms);
             }
 
-            // TryAdd keeps the first value stored, so uploading to an existing key does not
-            // overwrite it.
-            _storage.TryAdd(path, ms);
+            // The indexer replaces any value already stored, so uploading to an existing key
+            // overwrites it.
+            _storage[path] = ms;
         }
 
         public async Task UploadStreamToFileAsync(Stream data, string bucket, string key, bool autoCloseStream = true)
@@ -180,13 +180,13 @@ namespace ValdeRo.Config
             var ms = new MemoryStream();
             // Copies from the current position without rewinding, and autoCloseStream is ignored.
             await data.CopyToAsync(ms);
-            _storage.TryAdd(path, ms);
+            _storage[path] = ms;
         }
 
         public Task UploadStringToFileAsync(string data, string bucket, string key)
         {
             var path = GetPath(bucket, key);
-            _storage.TryAdd(path,ToStream(data));
+            _storage[path] = ToStream(data);
             return Task.CompletedTask;
         }
 

@@ -141,7 +141,7 @@ public class OnPremSettingsDictionary : ISettingDictionary
                 while (reader.Read())
                 {
                     var key = (string)reader["SettingKey"];
-                    var val = (string)reader["SettingValue"];
+                    var val = reader["SettingValue"] as string;
                     if (!DB_SETTINS_TO_IGNORE.Contains(key))
                         result.Add(key, val);
                 }

@@ -1641,7 +1641,8 @@ namespace ValdeRo.Config
             if (isAuthTokenFresh)
             {
                 string password = readOnly ? AwsReadDbPassword : AwsWriteDbPassword;
-                return GetCombinedConnectionString(originalConnectionString, AwsDbUser, password);
+                string user = AxConfig.Current.UseAwsIamDbAuth ? new MySqlConnectionStringBuilder(originalConnectionString).UserID : AwsDbUser;
+                return GetCombinedConnectionString(originalConnectionString, user, password);
             }
 
             // Credential is expired (or missing). Start building a fresh connection string.

@@ -362,8 +362,8 @@ public class S3Storage : IStorageProvider
             if (response.IsTruncated.GetValueOrDefault())
             {
                 // NextMarker is returned only when a delimiter is set; without one it may be null,
-                // so this loop relies on S3 sending it.
-                request.Marker = response.NextMarker;
+                // so the last key of this page is used instead.
+                request.Marker = response.NextMarker ?? response.S3Objects?.LastOrDefault()?.Key;
             }
             else
             {

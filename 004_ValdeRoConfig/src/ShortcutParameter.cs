@@ -22,10 +22,12 @@ public record ShortcutParameter : IParsable<ShortcutParameter>
     }
 
     /// <summary>
-    /// Checks only the length, not which characters are used.
+    /// Checks the length and that no dot, path separator or invalid file name character is used.
     /// </summary>
     private static bool IsValid([NotNullWhen(true)] string? value) => 
-        value is { Length: 22 or 6 };
+        value is { Length: 22 or 6 }
+        && value.IndexOfAny(new[] { '.', '/', '\\' }) < 0
+        && value.IndexOfAny(Path.GetInvalidFileNameChars()) < 0;
 
     public static ShortcutParameter Parse(string value) =>
         Parse(value, CultureInfo.InvariantCulture);

@@ -150,7 +150,7 @@ namespace ValdeRo.Config
                     UploadPartResponse uploadResponse = await _Client.UploadPartAsync(uploadRequest, _TokenSource.Token);
                     _UploadResponses.Add(uploadResponse);
                     partStream.Dispose();
-                }, 5, 1000, async (ex) => { await HandleError(); return false; });
+                }, 5, 1000, async (ex) => { await HandleError(); return false; }, false, null, _TokenSource.Token);
                 _RunningTasks.Add(uploadTask);
             }
             catch( Exception ex )

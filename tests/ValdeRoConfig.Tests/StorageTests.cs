@@ -2,9 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Configuration;
 using ValdeRo.Config;
+using ValdeRo.Utility;
 using Xunit;
 
 namespace ValdeRoConfig.Tests
@@ -38,6 +40,26 @@ namespace ValdeRoConfig.Tests
             // A key may not lead out of the storage root.
             await Assert.ThrowsAsync<InvalidOperationException>(() => AxStorage.UploadStringToFileAsync("x", "content", "../../outside.txt"));
             Assert.False(File.Exists(Path.Combine(root, "..", "outside.txt")));
+
+            await AxStorage.DeleteFolderAsync("content", "proto");
+            Assert.False(Directory.Exists(Path.Combine(root, "content", "proto")));
+        }
+
+        [Fact]
+        public async Task InMemoryStorageOverwritesAnExistingKey()
+        {
+            var storage = new InMemoryStorage();
+            await storage.UploadStringToFileAsync("old", "content", "proto/data.json");
+            await storage.UploadStringToFileAsync("new", "content", "proto/data.json");
+            Assert.Equal("new", await storage.DownloadFileToStringAsync("content", "proto/data.json"));
+        }
+
+        [Fact]
+        public async Task BatchUploadThrowsWhenAnItemKeepsFailing()
+        {
+            using var cts = new CancellationTokenSource();
+            await Assert.ThrowsAsync<IOException>(() => Utility.BatchFuncWithRetries(
+                i => i == 2 ? throw new IOException("upload failed") : Task.CompletedTask, new[] { 1, 2, 3 }, 2, cts, 1, 10));
         }
     }
 }

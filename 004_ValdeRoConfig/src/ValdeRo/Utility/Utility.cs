@@ -124,7 +124,7 @@ namespace ValdeRo.Utility
                     await action();
                     break;
                 }
-                catch (OperationCanceledException)
+                catch (OperationCanceledException) when (token.IsCancellationRequested)
                 {
                     if (!silenceLog)
                     {
@@ -248,8 +248,9 @@ namespace ValdeRo.Utility
         }
 
         /// <summary>
-        /// Runs func on every item with at most batchSize running at once; any failure cancels the
-        /// shared source so items that have not started yet are skipped.
+        /// Runs func on every item with at most batchSize running at once; an item that still fails
+        /// after its retries cancels the shared source, so items that have not started yet are
+        /// skipped, and its error is thrown.
         /// </summary>
         public static async Task BatchFuncWithRetries<T>(Func<T, Task> func, IEnumerable<T> items, int batchSize,
             CancellationTokenSource tokenSource, int numRetries = 5, int timeOut = 1000)
@@ -276,17 +277,15 @@ namespace ValdeRo.Utility
                     }
                     catch
                     {
-                        // Cancelling here also makes RetryActionAsync stop before the next
-                        // attempt, so one failure does not get retried once it has cancelled the
-                        // batch.
-                        tokenSource.Cancel();
+                        // The batch is cancelled only once this item's retries are exhausted, in
+                        // the retryExhausted callback passed below.
                         throw;
                     }
                     finally
                     {
                         taskSemaphore.Release();
                     }
-                }, numRetries, timeOut, null, false, null, token));
+                }, numRetries, timeOut, exc => { tokenSource.Cancel(); return Task.FromResult(false); }, false, null, token));
             }
 
             // Every item's task is created up front; only the semaphore limits how many run func

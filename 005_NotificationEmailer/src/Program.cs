@@ -420,10 +420,10 @@ namespace NotificationEmailer
 
             // Reached whether or not the inner stages threw. The metrics gathered so far are still
             // sent, except on premises or when no metrics service was resolved.
-            _WatchFullProcess.Stop();
+            _WatchFullProcess?.Stop();
 
             // Report CW Metrics
-            AddMetricData(CwMetric.TotalProcessTime, _WatchFullProcess.ElapsedMilliseconds);
+            AddMetricData(CwMetric.TotalProcessTime, _WatchFullProcess?.ElapsedMilliseconds ?? 0);
             if (!AxConfig.ON_PREM && _MetricsService != null)
             {
                 await _MetricsService.LogMetricAsync(Metrics.EmailerNamespace, _MetricsToSend.ToArray());
@@ -528,7 +528,8 @@ namespace NotificationEmailer
                         SlackUrl = notification.SlackUrl,
                         MsTeamsUrl = notification.MsTeamsUrl,
                         UserId = notification.UserId,
-                        NotificationEventId = notification.NotificationEventId
+                        NotificationEventId = notification.NotificationEventId,
+                        IsMention = notification.IsMention
                     });
                 }
             }
@@ -1022,13 +1023,13 @@ namespace NotificationEmailer
                 }
 
                 // Posts for one webhook URL go out in parallel up to MaxParallelEmails. The lookup
-                // of the message sits outside the try, so an event without a Slack message faults
-                // the whole ForEachAsync instead of being counted as failed.
+                // of the message sits inside the try, so an event without a Slack message is
+                // counted as failed.
                 await Parallel.ForEachAsync(events, new ParallelOptions { MaxDegreeOfParallelism = Math.Max(1, MAX_PARALLEL_EMAILS) }, async (evt, _) =>
                 {
-                    var messageEvt = _EventToSlackMessage[evt];
                     try
                     {
+                        var messageEvt = _EventToSlackMessage[evt];
                         string message = NotificationManager.SlackMessageBuilder.GetSlackMessage(evt, messageEvt);
                         var result = await WebSender(slackUrl, message);
                         // WebSender returns the response body, or the exception message if the
@@ -1119,9 +1120,9 @@ namespace NotificationEmailer
                 // examined, so Teams URLs are never queued for removal.
                 await Parallel.ForEachAsync(events, new ParallelOptions { MaxDegreeOfParallelism = Math.Max(1, MAX_PARALLEL_EMAILS) }, async (evt, _) =>
                 {
-                    var messageEvt = _EventToMsTeamsMessage[evt];
                     try
                     {
+                        var messageEvt = _EventToMsTeamsMessage[evt];
                         string message = MicrosoftTeamsMessageBuilder.GetMsTeamsMessage(evt, messageEvt);
                         await WebSender(msTeamsUrl, message);
                         Interlocked.Increment(ref _TotalSentMsTeams);

@@ -8,32 +8,47 @@ namespace NotificationEmailer
 {
     public static class Utility
     {
+        [ThreadStatic] private static bool _addingLog;
+        private static readonly object _logLock = new object();
+
         public static void AddLog(string data)
         {
+            if (_addingLog)
+            {
+                AddLogToDisk(data);
+                return;
+            }
+
+            _addingLog = true;
             try
             {
-
-                RetryAction(async () =>
+                // One append at a time, so parallel senders do not overwrite each other's lines.
+                lock (_logLock)
+                RetryAction(() =>
                 {
                     // The key has no zero padding, as in notifications/year/month/day, with one
                     // file per UTC day.
                     var fileName = string.Format("notifications/{0}/{1}/{2}", DateTime.UtcNow.Year,
                         DateTime.UtcNow.Month, DateTime.UtcNow.Day);
                     var fileBucket = AxConfig.Current.LogFileBucket;
-                    var fileExits = await AxStorage.ExistsAsync(fileName, fileBucket);
+                    var fileExits = AxStorage.ExistsAsync(fileName, fileBucket).GetAwaiter().GetResult();
                     // Appends by downloading the whole file and uploading it again with the new
                     // line after a newline. An empty or missing file gets the line alone, with no
                     // leading newline.
-                    var currText = fileExits ? await AxStorage.DownloadFileToStringAsync(fileBucket, fileName) : "";
+                    var currText = fileExits ? AxStorage.DownloadFileToStringAsync(fileBucket, fileName).GetAwaiter().GetResult() : "";
 
 
-                    await AxStorage.UploadStringToFileAsync(currText == "" ? data : $"{currText}\n{data}", fileBucket,
-                        fileName);
+                    AxStorage.UploadStringToFileAsync(currText == "" ? data : $"{currText}\n{data}", fileBucket,
+                        fileName).GetAwaiter().GetResult();
                 });
             }
             catch (Exception e)
             {
                 AddLogToDisk($"[ERROR] Adding log failed! {e}");
+            }
+            finally
+            {
+                _addingLog = false;
             }
         }
 

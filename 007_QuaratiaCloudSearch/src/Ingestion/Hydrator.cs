@@ -20,8 +20,8 @@ public class Hydrator
     }
     
     /// <summary>
-    /// An unknown request type throws; the node branch can return null when the node type is
-    /// missing or the node is not found.
+    /// An unknown request type throws; any branch can return null when its node is not found, and
+    /// the node branch also when the node type is missing.
     /// </summary>
     public OpensearchDocument GetDocumentForCreate(IndexRequest request, ISession session)
     {
@@ -100,6 +100,12 @@ public class Hydrator
         
         var node = ValdeRo.Model.NH.FilesystemNode.GetNodeById(request.NodeId.Value, session);
         
+        if (node is null)
+        {
+            _Logger.LogWarning("Node {id} does not exist, cannot create document", request.NodeId);
+            return null;
+        }
+        
         // Page, feedback and note documents take their path and deletion date from the parent
         // node, not from the request.
         var (path, stringPath) = GetNodePath(node, session);
@@ -143,6 +149,12 @@ public class Hydrator
         }
         
         var node = ValdeRo.Model.NH.FilesystemNode.GetNodeById(request.NodeId.Value, session);
+        
+        if (node is null)
+        {
+            _Logger.LogWarning("Node {id} does not exist, cannot create document", request.NodeId);
+            return null;
+        }
         
         var (path, stringPath) = GetNodePath(node, session);
 
@@ -189,6 +201,12 @@ public class Hydrator
         }
         
         var node = ValdeRo.Model.NH.FilesystemNode.GetNodeById(request.NodeId.Value, session);
+        
+        if (node is null)
+        {
+            _Logger.LogWarning("Node {id} does not exist, cannot create document", request.NodeId);
+            return null;
+        }
         
         var (path, stringPath) = GetNodePath(node, session);
         
@@ -313,8 +331,9 @@ public class Hydrator
     }
 
     /// <summary>
-    /// Null is returned when the id is not a GUID, the node type is missing, or the organization
-    /// document cannot be built. Otherwise the first document is always the moved root.
+    /// Null is returned when the id is not a GUID, the node type is missing, the node is not found,
+    /// or the organization document cannot be built. Otherwise the first document is always the
+    /// moved root.
     /// </summary>
     public IEnumerable<NodeDocument>? GetDocumentsForMove(NodeIndexRequest request, ISession session)
     {
@@ -331,6 +350,12 @@ public class Hydrator
         }
         
         var rootNode = FilesystemNode.GetNodeById(nodeId, session);
+
+        if (rootNode is null)
+        {
+            _Logger.LogWarning("Node {id} does not exist, cannot move document", request.Id);
+            return null;
+        }
 
         // Organization nodes are indexed under the organization's display name rather than the
         // node name, and their descendants are left alone.

@@ -441,7 +441,7 @@ public class Indexer
         // comments.
         if ( document is FeedbackDocument fd )
         {
-            await DeleteCommentAndIssues( fd, token );
+            return await DeleteCommentAndIssues( fd, token );
         }
         else
         {
@@ -477,7 +477,7 @@ public class Indexer
             // never after a NoOp or an invalid response.
             if ( document is NodeDocument nd )
             {
-                await DeleteShortcutData( nd, token );
+                return await DeleteShortcutData( nd, token );
             }
         }
 
@@ -549,7 +549,8 @@ public class Indexer
                                                                                        .Index( FeedbackDocument.IndexName ),
                                                                                    token );
 
-            if ( !response.IsValid )
+            // A comment that is already gone counts as deleted, as a node does in Delete.
+            if ( !response.IsValid && response.Result != Result.NotFound )
             {
                 _Logger.LogError( "Failed to delete {index} {id}: {debug}", document.TargetIndex, document.Id, response.DebugInformation );
 

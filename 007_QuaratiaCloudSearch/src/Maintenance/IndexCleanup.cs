@@ -37,6 +37,7 @@ public class IndexCleanup : BackgroundService
         if(!_CleanupOptions.Value.MinAgeDays.HasValue)
         {
             _Logger.LogError("MinAgeDays is not set, skipping cleanup");
+            _Lifetime.StopApplication();
             return;
         }
 

@@ -64,15 +64,15 @@ public abstract record OpensearchDocument
     /// <summary>
     /// The Opensearch subfield for 2-gram completion suggestions
     /// </summary>
-    public static readonly string NAME_2GRAM_FIELD = GetNameFieldPath(NAME_SUGGESTION_FIELD, "_2gram");
+    public static readonly string NAME_2GRAM_FIELD = GetNameFieldPath(SUGGESTION_FIELD, "_2gram");
     /// <summary>
     /// The Opensearch subfield for 3-gram completion suggestions
     /// </summary>
-    public static readonly string NAME_3GRAM_FIELD = GetNameFieldPath(NAME_SUGGESTION_FIELD, "_3gram");
+    public static readonly string NAME_3GRAM_FIELD = GetNameFieldPath(SUGGESTION_FIELD, "_3gram");
     /// <summary>
     /// The Opensearch subfield for 3-gram prefix (index_prefix) completion suggestions
     /// </summary>
-    public static readonly string NAME_3GRAM_PREFIX = GetNameFieldPath(NAME_SUGGESTION_FIELD, "_index_prefix");
+    public static readonly string NAME_3GRAM_PREFIX = GetNameFieldPath(SUGGESTION_FIELD, "_index_prefix");
 
     /// <summary>
     /// The order is most general first: the plain completion field, then the 2-gram, 3-gram and

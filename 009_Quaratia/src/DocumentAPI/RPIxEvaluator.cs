@@ -118,6 +118,13 @@ namespace Quaratia.DocumentAPI
         {
           DisposeAllEnabled(enabledTraps, first);
         }
+        else
+        {
+          foreach (var trap in enabledTraps.Values)
+          {
+            trap.Dispose();
+          }
+        }
 
         throw;
       }
@@ -218,12 +225,19 @@ namespace Quaratia.DocumentAPI
         }
       }
 
-      foreach (var obj in objs.FlattenWidgets(onlyDeleteContainedWidgets:true,addMasters:true, alreadyGeneratedMasters:new AxSet<RPPackageHandle>(alreadyGeneratedMasters)))
+      // Master contents are not flattened in: every master instance is descended into below, so
+      // its widgets' on-load cases run once per instance, in the instance's scope.
+      foreach (var obj in objs.FlattenWidgets(onlyDeleteContainedWidgets:true,addMasters:false, alreadyGeneratedMasters:new AxSet<RPPackageHandle>(alreadyGeneratedMasters)))
       {
-        if (obj?.Interaction != null)
+        if (obj is RPMasterInstance || obj?.Interaction != null)
         {
           if (obj is RPMasterInstance masterInstance)
           {
+            // A missing or broken master has nothing to evaluate.
+            if (masterInstance.Master == null)
+            {
+              continue;
+            }
             // Master contents are addressed through the instance's id pushed onto the path, so the
             // same master placed twice yields distinct paths.
             using (path.TrapRdo(masterInstance.ObjectHandle.Value))
@@ -285,6 +299,11 @@ namespace Quaratia.DocumentAPI
         }
         if (obj is RPMasterInstance masterInstance)
         {
+          // A missing or broken master has nothing to preprocess.
+          if (masterInstance.Master == null)
+          {
+            continue;
+          }
           using (path.TrapRdo(masterInstance.ObjectHandle.Value))
           {
             using (PushId(masterInstance))

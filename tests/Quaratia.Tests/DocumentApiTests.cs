@@ -111,5 +111,30 @@ namespace Quaratia.Tests
             int Int(int at) => bytes[at] << 24 | bytes[at + 1] << 16 | bytes[at + 2] << 8 | bytes[at + 3];
             Assert.Equal((110, 70), (Int(16), Int(20)));
         }
+
+        [Fact]
+        public void RenderScreenshot_PutsBackAPanelThatTheOnLoadCaseHidAndSwitched()
+        {
+            var file = SampleFile(out var page);
+            var panel = new DynamicPanel { Name = "Tabs", Rect = new Rect(0, 90, 50, 20) };
+            var first = new PanelDiagram(page) { Name = "First" };
+            var second = new PanelDiagram(page) { Name = "Second" };
+            panel.AddPanelState(new PanelState { PanelDiagram = first });
+            panel.AddPanelState(new PanelState { PanelDiagram = second });
+            page.Diagram.DiagramObjects.Add(panel);
+            var onLoad = page.IxMap.AddNode(null, new IxEvent { EventType = IxEventType.OnPageLoad });
+            var kase = page.IxMap.AddNode(onLoad, new IxCase());
+            var hide = new IxFadeWidgetAction();
+            hide.PathsInfoMap[new DiagramObjectPath(page, null, null, panel.UniqueIdentifier)] = new FadeWidgetInfo { FadeActionType = FadeActionType.Hide };
+            page.IxMap.AddNode(kase, hide);
+            var show = new IxSetPanelStateAction();
+            show.PathsToStates[new DiagramObjectPath(page, null, null, panel.UniqueIdentifier)] = second;
+            page.IxMap.AddNode(kase, show);
+
+            Home(RPDocument.Load(file)).Diagram.RenderScreenshot(new MemoryStream(), RPImageFormat.Png, checkPanelInteractions: true);
+
+            Assert.True(panel.PrototypeVisible);
+            Assert.Equal(new[] { first, second }, panel.PanelDiagrams);
+        }
     }
 }

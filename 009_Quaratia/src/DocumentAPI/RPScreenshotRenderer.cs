@@ -326,10 +326,10 @@ namespace Quaratia.DocumentAPI
                                         }
                                         else
                                         {
-                                            // When argVal is neither a string nor an attributed
-                                            // string, the cast throws. A null argVal yields null
-                                            // Text.
-                                            hasTextObj.Text = (string)PopulateKnownVariables(argVal);
+                                            // Values that are not strings, such as numbers or
+                                            // booleans, are used in their string form. A null
+                                            // argVal yields null Text.
+                                            hasTextObj.Text = (string)PopulateKnownVariables(argVal?.ToString());
                                         }
                                     }
                                     break;
@@ -370,9 +370,11 @@ namespace Quaratia.DocumentAPI
                             }
                             break;
                         case "GetDisabledState":
-                            // Unlike the other getters, this reads dObj directly, so a path that
-                            // does not resolve throws NullReferenceException here.
-                            retVal = dObj.Disabled;
+                            // A path that does not resolve leaves the value null.
+                            if (dObj != null)
+                            {
+                                retVal = dObj.Disabled;
+                            }
                             break;
                         case "GetSelectedOption":
                             ListObject lo = dObj as ListObject;
@@ -916,6 +918,8 @@ namespace Quaratia.DocumentAPI
                     if (dObj is DynamicPanel)
                     {
                         DynamicPanel dp = dObj as DynamicPanel;
+                        // Save off current state so that it can be restored
+                        originalStates.Add(new PreviousPanelState(dp));
                         FadeWidgetInfo fadeInfo = fadeAction.PathsInfoMap[path];
                         if (fadeInfo.FadeActionType == FadeActionType.Show)
                         {
@@ -944,8 +948,7 @@ namespace Quaratia.DocumentAPI
                         // Save off current state so that it can be restored
                         DynamicPanel dp = state.ParentPanel;
                         // Saved before the change, so Restore puts the panel states back. Fades
-                        // above are not saved, so a panel's visibility is restored only when it
-                        // also has a state or move action.
+                        // above are saved before they change visibility.
                         originalStates.Add(new PreviousPanelState(dp));
 
                         dp.SetPanelDiagramIndex(state.UniqueIdentifier, 0);
@@ -975,6 +978,9 @@ namespace Quaratia.DocumentAPI
                 }
             }
 
+            // A panel with several actions is saved once per action; newest first, so restoring in
+            // order puts back the state saved before its first action last.
+            originalStates.Reverse();
             return originalStates;
         }
 

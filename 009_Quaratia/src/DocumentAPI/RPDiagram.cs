@@ -59,7 +59,11 @@ namespace Quaratia.DocumentAPI
       foreach (var obj in objs)
       {
         var rpWidget = RPWidget.GetWrappedObject(obj, this);
-        _Widgets.Add(rpWidget);
+        // Objects of a type that has no wrapper are not stored as widgets.
+        if (rpWidget != null)
+        {
+          _Widgets.Add(rpWidget);
+        }
       }
     }
 

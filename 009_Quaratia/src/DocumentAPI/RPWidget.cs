@@ -40,7 +40,7 @@ namespace Quaratia.DocumentAPI
 
         /// <summary>
         /// Maps a model object to its wrapper type and returns null for any type not listed;
-        /// callers that add the result to a list keep that null entry.
+        /// callers that add the result to a list must skip that null entry.
         /// </summary>
         internal static RPWidget GetWrappedObject(DiagramObject obj, IRPWidgetContainer parent)
         {
@@ -197,8 +197,10 @@ namespace Quaratia.DocumentAPI
                 foreach (DiagramObject childDObj in container.DiagramObjects)
                 {
                     // GetWrappedObject can return null for unrecognised types, and that null is
-                    // stored as a child.
-                    _Widgets.Add(GetWrappedObject(childDObj, this));
+                    // not stored as a child.
+                    RPWidget child = GetWrappedObject(childDObj, this);
+                    if (child != null)
+                        _Widgets.Add(child);
                 }
             }
         }

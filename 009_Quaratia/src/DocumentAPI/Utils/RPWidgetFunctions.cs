@@ -56,8 +56,8 @@ namespace Quaratia.DocumentAPI.Utils
 
                     // With firstUseOnly, the content of each master is emitted only at its first
                     // instance; excludedMasters is shared across the whole walk and is changed by
-                    // it.
-                    if (!firstUseOnly || !excludedMasters.Contains(master.PackageHandle))
+                    // it. A missing or broken master (null) has no content to add.
+                    if (master != null && (!firstUseOnly || !excludedMasters.Contains(master.PackageHandle)))
                     {
                         foreach (var child in FlattenWidgets(master.Diagram.Widgets, includeChildren, includePanels, includeRepeaters, includeRDOs, firstUseOnly, excludedMasters))
                             yield return child;

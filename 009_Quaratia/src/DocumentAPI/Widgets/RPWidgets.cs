@@ -286,7 +286,7 @@ namespace Quaratia.DocumentAPI.Widgets
 
             foreach (RPMasterInstance rdo in instances)
             {
-                if (included.Contains(rdo.Master.PackageHandle)) continue;
+                if (rdo.Master == null || included.Contains(rdo.Master.PackageHandle)) continue;
 
                 toReturn.Add(rdo.Master);
                 included.Add(rdo.Master.PackageHandle);

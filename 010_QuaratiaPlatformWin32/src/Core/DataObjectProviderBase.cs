@@ -456,8 +456,12 @@ namespace Quaratia.Platform.Win32.Core
 
 				using (var reader = new BinaryReader(webResponse.GetResponseStream()))
 				{
-					// Reads at most 1,000,000 bytes, so a larger image comes through truncated.
-					image = reader.ReadBytes(1000000);
+					// Reads the whole response, whatever its size.
+					using (var buffer = new MemoryStream())
+					{
+						reader.BaseStream.CopyTo(buffer);
+						image = buffer.ToArray();
+					}
 					reader.Close();
 				}
 
@@ -466,10 +470,11 @@ namespace Quaratia.Platform.Win32.Core
 				using (var imgStream = new MemoryStream(image, 0, image.Length))
 				{
 					imgStream.Write(image, 0, image.Length);
+					imgStream.Seek(0, SeekOrigin.Begin);
 
 					if (returnStream)
 					{
-						return imgStream;
+						return new MemoryStream(image, 0, image.Length);
 					}
 
 					IImage img = AxPlatform.DrawingServices.ImageFromStream(imgStream);

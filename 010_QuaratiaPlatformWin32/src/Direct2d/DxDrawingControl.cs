@@ -370,11 +370,11 @@ namespace Quaratia.Platform.Win32.Direct2d
 
                     D2D.Context.DrawBitmap(sct.Bitmap, destRect.ToRawRectangleF(), 1.0f, SharpDX.Direct2D1.BitmapInterpolationMode.Linear, sourceRect.ToRawRectangleF());
                 }
-                // Children are clipped to the intersection of the parent's clip and the parent's
-                // absolute rect, so a child never paints outside its parent.
-                foreach (var child in con.Children)
-                    Paint(child, location, clip.Intersection(con.Rect + currentOffset));
             }
+            // Children are clipped to the intersection of the parent's clip and the parent's
+            // absolute rect, so a child never paints outside its parent.
+            foreach (var child in con.Children)
+                Paint(child, location, clip.Intersection(con.Rect + currentOffset));
         }
 
         void SafeDoPaint(List<Quaratia.Platform.Drawing.Rect> controlInvalidRects)
@@ -718,9 +718,9 @@ namespace Quaratia.Platform.Win32.Direct2d
             var control = GetSubControlAt(this, mousePoint);
             (control as DxSubControl)?.CheckHotZones(mousePoint);
 
-            // Once the target is the drawing control itself it is never changed here;
-            // ClearMouseOverControl on mouse leave is what resets it.
-            if (control != CurrentMouseOverTarget && CurrentMouseOverTarget != this)
+            // The target follows the control under the pointer; ClearMouseOverControl on mouse
+            // leave is what resets it.
+            if (control != CurrentMouseOverTarget)
             {
                 CurrentMouseOverTarget?.Host?.HideScrollbarsIfNecessary();
 
@@ -917,7 +917,7 @@ namespace Quaratia.Platform.Win32.Direct2d
 
                 pdwEffect = (int)e.Effect;
             }
-            catch (Exception) { }
+            catch (Exception) { pdwEffect = 0; }
 
             return (uint)HResult.Ok;
         }

@@ -53,6 +53,7 @@ namespace Quaratia.Platform.Win32.Direct2d
         {
             _ClipRects = clipRects?.ToList();
             DrawingSurfaceRect = drawingSurfaceRect;
+            this.LineHeightOption = lineHeight;
             this._Context = ctx;
             this.DisposeContext = disposeContext;
             this._Effects = new DirectEffects();

@@ -899,13 +899,14 @@ namespace Quaratia.Platform.Win32.Direct2d
 
         /// <summary>
         /// Characters typed with Ctrl or Alt held give null, so they are not treated as text.
-        /// ConvertFromUtf32 throws for surrogate values and for values above 0x10FFFF.
+        /// Surrogate values are passed on as single code units. ConvertFromUtf32 throws for values
+        /// above 0x10FFFF.
         /// </summary>
         public static AxTextInputEventArgs ToAxTextInputEventArgs(this KeyCharPacket packet)
         {
             var controlPressed = Win32Wrapper.User32.User32Methods.GetKeyState((VirtualKey)VirtualKey.VK_CONTROL).IsPressed;
             var altPressed = Win32Wrapper.User32.User32Methods.GetKeyState((VirtualKey)VirtualKey.VK_MENU).IsPressed;
-            var character = char.ConvertFromUtf32(packet.CharCode);
+            var character = (packet.CharCode >= 0xD800 && packet.CharCode <= 0xDFFF) ? ((char)packet.CharCode).ToString() : char.ConvertFromUtf32(packet.CharCode);
             return (controlPressed || altPressed) ? null : new AxTextInputEventArgs(character);
         }
 

@@ -101,10 +101,9 @@ namespace Quaratia.Platform.Win32.Direct2d
 			int[] pdwEffects = new int[1];
 			var netData = (System.Runtime.InteropServices.ComTypes.IDataObject)(((IPlatformObject)data.Provider).NativeObject);
 
-			// The effect written to pdwEffects is not read; the caller always gets back the
-			// effects it allowed.
+			// The caller gets back the effect that the drop target actually performed.
 			DoDragDrop(netData, this, (int)effects, pdwEffects);
-			return effects;
+			return (AxDragDropEffects)pdwEffects[0];
 		}
 
 		public override void HideToolTip()

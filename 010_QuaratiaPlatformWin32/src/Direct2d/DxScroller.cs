@@ -74,11 +74,13 @@ namespace Quaratia.Platform.Win32.Direct2d
 				{
 					_SettingValue = true;
 					var originalDoubleValue = _DoubleValue;
+					var originalKnobRect = _KnobRect;
 					// The stored value is clamped, but the change test compares against the raw
 					// value. So setting 1.5 while at 1 still raises ValueChanged.
 					_DoubleValue = value.Trap(0, 1);
 					if (System.Math.Abs(originalDoubleValue - value) > 0.0001)
 					{
+						Target.Root?.Invalidate(originalKnobRect);
 						Invalidate();
 						OnValueChanged(System.EventArgs.Empty);
 					}
@@ -163,9 +165,8 @@ namespace Quaratia.Platform.Win32.Direct2d
 
 		public void MouseMove (Point mousePoint)
 		{
-			if (!_Captured) return;
-			// Dividing by _MaxScroll gives infinity or NaN when the knob fills the track.
-			// DoubleValue clamps infinity but does not clamp NaN.
+			// A knob that fills the track has no travel, so dragging it leaves the value as is.
+			if (!_Captured || _MaxScroll <= 0) return;
 			var knobPos = (HostPointToLocalPoint(mousePoint) - _CaptureDelta) / _MaxScroll;
 			DoubleValue = _IsHorizontal ? knobPos.X : knobPos.Y;
 		}
@@ -216,6 +217,7 @@ namespace Quaratia.Platform.Win32.Direct2d
 
 			var temp = _HotZoneRect.Contains(point);
 			if (_MouseOverHotZone == temp) return;
+			Invalidate();
 			_MouseOverHotZone = temp;
 			Invalidate();
 		}

@@ -188,7 +188,7 @@ public class DxParagraph : IDxRenderParagraph, IDisposable
 
 		par.HorizontalAlignment = Layout.TextAlignment.ToAxStringAlignment();
 		// Only non-editing results are frozen and cached.
-		if (!forEditing)
+		if (!forEditing && rangeToUse == null && !killLink)
 		{
 			par.Freeze();
 			_CachedAxParagraph = par;
@@ -343,7 +343,7 @@ public class DxParagraph : IDxRenderParagraph, IDisposable
 				// Scales the size-to-spacing ratio by the font's ascent plus descent over its em
 				// size. Example: ratio 0.5, ascent 1800, descent 400, 2048 units per em gives 0.5
 				// * 2200 / 2048 ≈ 0.537.
-				ratio *= ((double)metrics.Ascent - metrics.Descent) / metrics.DesignUnitsPerEm;
+				ratio *= ((double)metrics.Ascent + metrics.Descent) / metrics.DesignUnitsPerEm;
 			}
 
 			// the >.5< and >1< below are magic numbers I found on a blog somewhere
@@ -406,10 +406,11 @@ public class DxParagraph : IDxRenderParagraph, IDisposable
 		// pre-delete positions; assigning Layout later disposes it.
 		var origLayout = Layout;
 		var locationForEnd = Text.Length;
+		TextLayout1 newLayout = null;
 		try
 		{
 			Text.Remove(r.Start, r.Length);
-			var newLayout = RecreateLayout(origLayout, TextToDisplay);
+			newLayout = RecreateLayout(origLayout, TextToDisplay);
 			CopyGlobalProperties(origLayout, newLayout);
 
 			if (r.Start == 0)
@@ -437,7 +438,10 @@ public class DxParagraph : IDxRenderParagraph, IDisposable
 		}
 		catch (Exception)
 		{
-			Layout = origLayout;
+			if (Layout != newLayout)
+			{
+				newLayout?.Dispose();
+			}
 			throw;
 		}
 	}
@@ -767,6 +771,7 @@ public class DxParagraph : IDxRenderParagraph, IDisposable
 
 	public void InsertTextAt(int location, string textToInsert, DxTextFormat format)
 	{
+		_CachedAxParagraph = null;
 		TextLayout1 oldLayout = Layout;
 		var locationForEnd = TextLength;
 		Text.Insert(location, textToInsert);

@@ -303,6 +303,7 @@ public class DxTextEditor : DxControlExtensionBase, IDxFocusable, IHandlesOwnUnd
         public IDisposable TrapEdit(DxTextEditor editor, DxParagraph startPar)
         {
             editor.FinishCurrentEdit();
+            editor._RedoPoints.Clear();
             editor.CurrentEdit = this;
             ParagraphsBefore = [.. editor.Data.Paragraphs];
             PreCaret = (editor._CaretAnchor, editor._CaretAnchorOffset, editor._CaretPosition, editor._CaretPositionOffset);
@@ -1530,7 +1531,7 @@ public class DxTextEditor : DxControlExtensionBase, IDxFocusable, IHandlesOwnUnd
         var charCode = packet.CharCode;
         if (charCode >= ' ' && charCode != 127)
         {
-            var chars = char.ConvertFromUtf32(charCode);
+            var chars = (charCode >= 0xD800 && charCode <= 0xDFFF) ? ((char)charCode).ToString() : char.ConvertFromUtf32(charCode);
             return DoKeyChar(packet, chars);
         }
         return false;
@@ -1554,7 +1555,7 @@ public class DxTextEditor : DxControlExtensionBase, IDxFocusable, IHandlesOwnUnd
 
     private bool DuringTextInput { get; set; }
 
-    public static readonly AxKeys[] NON_KEY_PRESS_KEYS;
+    public static readonly AxKeys[] NON_KEY_PRESS_KEYS = [];
 
     /// <summary>
     /// Text is offered to TextInput listeners unless Ctrl or Alt is held. DuringTextInput is true
@@ -2107,7 +2108,7 @@ public class DxTextEditor : DxControlExtensionBase, IDxFocusable, IHandlesOwnUnd
         if (paragraphIndex >= 0)
         {
             DxParagraph par = Data.Paragraphs[paragraphIndex];
-            var shunt = GetShuntForPoint((float)point.Y, par);
+            var shunt = GetShuntForPoint((float)(point.Y - par.ComputedOffsetY), par);
             // The list indent and Flow shunt are removed, so the hit test works in the paragraph's
             // own layout coordinates.
             var range = par.Layout.HitTestPoint((float)(point.X - par.ListInfo.IndentPixels), (float)(point.Y - par.ComputedOffsetY - shunt), out var isTrailingHit, out _);

@@ -161,7 +161,7 @@ namespace Quaratia.Platform.Win32.Direct2d.Text
             return new AxParagraph([run])
             {
                 HorizontalAlignment = format.HorizontalAlignment.ToAxStringAlignment(),
-                LineSpacing = format.LineSpacing,
+                LineSpacing = format.LineSpacing.PixelsToPoints(),
                 ListInfo = format.ListInfo
             };
         }

@@ -58,10 +58,10 @@ namespace Quaratia.Platform.Win32.Direct2d.Text
                 var clip = ClipRect.Value;
                 var fontMetric = glyphRun.FontFace.Metrics;
                 var scaling = (double)glyphRun.FontSize / fontMetric.DesignUnitsPerEm;
-                // Descent is a positive distance below the baseline, so this is the lowest pixel
-                // row the run can reach; e.g. FontSize 16, 2048 units per em, Descent 434 gives
-                // scaling 0.0078125 and a bottom of baseline + 3.39, floored.
-                var top = MathAdditions.Floor((double)baselineOriginY + fontMetric.Descent * scaling);
+                // Ascent is a positive distance above the baseline, so this is the highest pixel
+                // row the run can reach; e.g. FontSize 16 and 2048 units per em give scaling
+                // 0.0078125 and a top of baseline minus Ascent times that, floored.
+                var top = MathAdditions.Floor((double)baselineOriginY - fontMetric.Ascent * scaling);
                 // A run is skipped only when it lies wholly below the clip; runs above or beside
                 // the clip are still drawn.
                 if (top > clip.Bottom)

@@ -109,6 +109,8 @@ namespace Quaratia.Platform.Win32.Direct2d.Text
                 storage.Paragraphs.Add(par);
             }
 
+            storage.UpdateParagraphOffsets();
+
             return storage;
         }
 

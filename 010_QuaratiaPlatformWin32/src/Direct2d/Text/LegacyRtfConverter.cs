@@ -169,6 +169,11 @@ namespace Quaratia.Platform.Win32.Direct2d.Text
                 AxRun newRun = new AxRun(CONVERTER.SelectionBullet ? "• " : "");
                 SetRunPropertiesFromCharFormat(newRun, cf, dpi);
                 runs.Add(newRun);
+                pars.Add(new AxParagraph(
+                            runs,
+                            W32PlatformConverter.ToAxStringAlignment(CONVERTER.SelectionAlignment)
+                ));
+                runs.Clear();
             }
 
             AxAttributedString ret = new AxAttributedString(pars);

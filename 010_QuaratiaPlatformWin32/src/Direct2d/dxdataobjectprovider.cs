@@ -75,7 +75,11 @@ namespace Quaratia.Platform.Win32.Direct2d
 
                 // Other applications get a System.Drawing copy under the Bitmap format, while the
                 // tool's own image stays under the caller's format.
-                System.Drawing.Image dotNetImg = System.Drawing.Image.FromStream(stream);
+                System.Drawing.Image dotNetImg;
+                using (System.Drawing.Image streamImg = System.Drawing.Image.FromStream(stream))
+                {
+                    dotNetImg = new System.Drawing.Bitmap(streamImg);
+                }
                 _Data.SetData(DataFormats.Bitmap, dotNetImg);
             }
 

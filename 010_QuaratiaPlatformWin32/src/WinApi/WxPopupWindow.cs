@@ -143,7 +143,7 @@ public class WxPopupWindow : WxWindow, IPopupWindow {
     }
 
     protected override void Dispose(bool disposing) {
-        // Also reached from the finalizer, where disposing is true as well.
+        // Also reached from the finalizer, where disposing is false.
         GC.SuppressFinalize(this);
         if (disposing) {
             _Hooks.MouseDown -= Hooks_MouseDown;
@@ -156,7 +156,7 @@ public class WxPopupWindow : WxWindow, IPopupWindow {
     }
 
     ~WxPopupWindow() {
-        Dispose(true);
+        Dispose(false);
     }
 
     public static WindowFactory FACTORY { get; } = WindowFactory.Create(@"PopupWindow", WindowClassStyles.VerticalRedraw | WindowClassStyles.HorizontalRedraw, null, null, IntPtr.Zero, null, null);
@@ -179,9 +179,8 @@ public class WxPopupWindow : WxWindow, IPopupWindow {
                 ShowInTaskbar = info.ShowInTaskbar
             };
         win.Owner = owner;
-        // Starts at the owner's location when there is an owner; locationOnScreen is used only
-        // when there is none.
-        win.Location = owner?.Location ?? W32PlatformConverter.ToW32Point(locationOnScreen);
+        // Starts at locationOnScreen whether or not there is an owner.
+        win.Location = W32PlatformConverter.ToW32Point(locationOnScreen);
         win.ContainerInfo = info;
 
         // The display size is scaled by the content scale before converting to a window size.

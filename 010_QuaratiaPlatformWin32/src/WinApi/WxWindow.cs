@@ -46,8 +46,9 @@ namespace Quaratia.Platform.Win32.WinApi
         {
             var found = _TitleFonts.TryGetValue(emSize, out var font);
             if (found) return font;
-            // Families[0] assumes the private collection already holds at least one family; with
-            // an empty collection this indexer throws.
+            // The private collection is loaded from the title font file on first use, so
+            // Families[0] holds its family.
+            if (_TitleFontCollection.Families.Length == 0) _TitleFontCollection.AddFontFile(_TitleFontFile);
             var newFont = new System.Drawing.Font(_TitleFontCollection.Families[0], emSize);
             _TitleFonts[emSize] = newFont;
             return newFont;
@@ -127,26 +128,30 @@ namespace Quaratia.Platform.Win32.WinApi
             using (Trapper.Guard(val => Initializing = val, Initializing))
             {
                 // Reading Handle here forces the native window to be created, which runs
-                // CreateParams while ExStyles is still null, so constructor ex styles only apply
-                // if the handle is recreated later.
+                // CreateParams, so ExStyles is assigned first for the constructor ex styles to apply.
+                ExStyles = exStyles;
                 CurrentDpi = User32Helpers.GetDpi(Handle);
                 GdiScale = GetGdiScale();
-                ExStyles = exStyles;
                 MenuDecorator = new WxMenuDecorator(this);
                 this.InitializeComponent();
             }
         }
 
         protected float ButtonFontSize = 7.5f;
+        private float _ButtonFontGdiScale = 1f;
 
         protected override void Dispose(bool disposing)
         {
             // The theme event holds this window; unsubscribing keeps a closed window from being
-            // kept alive and repainted after disposal.
-            AxPlatform.Theme.ColorModeChanged -= Theme_ColorModeChanged;
-            MenuDecorator?.Dispose(); MenuDecorator = null;
-            Host?.Dispose(); Host = null;
-            Content?.Dispose(); Content = null;
+            // kept alive and repainted after disposal. From the finalizer (disposing false) none
+            // of this is touched.
+            if (disposing)
+            {
+                AxPlatform.Theme.ColorModeChanged -= Theme_ColorModeChanged;
+                MenuDecorator?.Dispose(); MenuDecorator = null;
+                Host?.Dispose(); Host = null;
+                Content?.Dispose(); Content = null;
+            }
             base.Dispose(disposing);
         }
 
@@ -258,9 +263,10 @@ namespace Quaratia.Platform.Win32.WinApi
             // Rounded to one decimal so the font cache keys stay few; for example 8.5 at scale
             // 1.25 gives 10.6 after rounding 10.625.
             GdiScaledTitleAndMenuFontSize = (float)Math.Round(TITLE_AND_MENU_FONT_SIZE * GdiScale, 1);
-            // This multiplies the current value, so each GDI scale change compounds on the
-            // previous one instead of starting again from 7.5.
-            ButtonFontSize *= GdiScale;
+            // The scale applied last time is divided out first, so each GDI scale change starts
+            // again from the unscaled size.
+            ButtonFontSize = ButtonFontSize / _ButtonFontGdiScale * GdiScale;
+            _ButtonFontGdiScale = GdiScale;
 
             if (MainMenuStrip == null && ContextMenuStrip == null) return;
             var font = GetTitleFont(GdiScaledTitleAndMenuFontSize);
@@ -356,8 +362,7 @@ namespace Quaratia.Platform.Win32.WinApi
                     }
 
                     // The GDI scale is read again on every DPI change, and font properties are
-                    // rebuilt only when it actually changes, because
-                    // SetGdiScaleDependentProperties compounds ButtonFontSize.
+                    // rebuilt only when it actually changes.
                     var newGdiScale = GetGdiScale();
                     var oldGdiScale = GdiScale;
                     GdiScale = newGdiScale;

@@ -42,15 +42,9 @@ namespace ValdeRo.Generator
         /// Bundle generation in this process: the sitemap-only bundle, then one bundle per page the
         /// configuration generates, each rendered and uploaded as the parallel generation does it.
         /// </summary>
-        private static async Task GeneratePagesAndBundles(DocumentFile file, HtmlPrototypeGenerator generator, HtmlPrototypeGeneratorConfiguration protoConfig, ShortcutKey shortcutKey, Prototype prototype, string targetGeneratedDir, string genTempDir, bool isSinglePageGenerationAllowed, User user)
+        private static async Task GeneratePagesAndBundles(DocumentFile file, HtmlPrototypeGenerator generator, HtmlPrototypeGeneratorConfiguration protoConfig, ShortcutKey shortcutKey, Prototype prototype, string targetGeneratedDir, string genTempDir, bool isSinglePageGenerationAllowed, User user, Dictionary<Guid, PrototypePackageInfo> currentDbPackages)
         {
             await GenerateAndBundleSitemapOnly(targetGeneratedDir, protoConfig, generator, file, shortcutKey, prototype);
-
-            Dictionary<Guid, PrototypePackageInfo> currentDbPackages;
-            using (var ns = Db.CreateSession())
-            {
-                currentDbPackages = PrototypePackageInfo.GetFromShortcut(shortcutKey, ns).ToDictionary(x => x.PackageId, v => v);
-            }
 
             // Each page's run narrows PageIdsToGenerate to that page; the caller reads the chosen
             // pages again afterwards.

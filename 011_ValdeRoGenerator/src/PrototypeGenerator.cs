@@ -277,6 +277,11 @@ namespace ValdeRo.Generator
                         if (!file.LoadFromDir(repoSourceFilesDir, out error))
                             throw new Exception(error);
                     }
+                    HashSet<Guid> existingDbPackageIds;
+                    using (var ns = Db.CreateSession())
+                    {
+                        existingDbPackageIds = PrototypePackageInfo.GetFromShortcut(shortcut, ns).Select(x => x.PackageId).ToHashSet();
+                    }
                     var metadata = ProcessPrototypePackageInfos(file, shortcut, null, false, false);
                     //solve shortcut prototype config issue
                     using (var protoConfig = GetProtoConfig(shortcut.Shortcut, file, protoConfigId, false, false, false))
@@ -303,7 +308,7 @@ namespace ValdeRo.Generator
                         // Packages that are already in the database are sent as updates and the
                         // rest as creates. Database packages missing from the extracted pages are
                         // then de-indexed.
-                        await IndexProjectMetadata(shortcut, user, pages, metadata.Item2.Keys.ToHashSet());
+                        await IndexProjectMetadata(shortcut, user, pages, existingDbPackageIds);
                     }
                 }
             }
@@ -1384,13 +1389,18 @@ namespace ValdeRo.Generator
                 }
 
                 var generator = GetGenerator(protoConfig);
+                Dictionary<Guid, PrototypePackageInfo> currentDbPackages;
+                using (var ns = Db.CreateSession())
+                {
+                    currentDbPackages = PrototypePackageInfo.GetFromShortcut(shortcutKey, ns).ToDictionary(x => x.PackageId, v => v);
+                }
                 ProcessPrototypePackageInfos(file, shortcutKey, generator, isCustomLoginPrototype, isQuaratiaUser);
                 
                 if (doBundleGen)
                 {
                     PrototypeGenerator._UseCompressionInsideBundle = useCompressionInsideBundle;
                     
-                    await GeneratePagesAndBundles(file, generator, protoConfig, shortcutKey, prototype, targetGeneratedDir, genTempDir, isSinglePageGenerationAllowed, user);
+                    await GeneratePagesAndBundles(file, generator, protoConfig, shortcutKey, prototype, targetGeneratedDir, genTempDir, isSinglePageGenerationAllowed, user, currentDbPackages);
                 }
                 
                 if (doLegacyGen)

@@ -195,6 +195,11 @@ internal class HttpPreviewServer : IDisposable
             {
                 continue;
             }
+            catch
+            {
+                Status = PreviewServerStatus.Stopped;
+                throw;
+            }
             finally
             {
                 // Runs on success and on retry: endpoints Kestrel did not report as bound are

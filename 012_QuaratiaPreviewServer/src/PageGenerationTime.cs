@@ -60,8 +60,8 @@ internal static class PageGenerationTime
         {
             // Path[1..] drops the leading slash because genTime already ends with one: "/a.html"
             // with "/12.30.05/" becomes "/12.30.05/a.html".
-            var redirectUri = $"{request.PathBase}{genTime}{request.Path.Value[1..]}{request.QueryString}";
-            context.Response.Redirect(Uri.EscapeUriString(redirectUri));
+            var redirectUri = $"{request.PathBase}{genTime}{request.Path.Value[1..]}";
+            context.Response.Redirect(Uri.EscapeUriString(redirectUri) + request.QueryString.ToUriComponent());
 
             return true;
         }

@@ -84,7 +84,7 @@ internal class StartPageContentInjectionMiddleware
             "<link rel='icon' type='image/svg+xml' href='resources/images/favicon_play.svg' />\r\n" +
             "<link rel='shortcut icon' href='resources/images/favicon_play.ico' />\r\n" +
             "<script type=\"text/javascript\">\r\n" +
-            "        PREVIEW_INFO = { fileName : '" + fileName + " '}\r\n" +
+            "        PREVIEW_INFO = { fileName : '" + fileName + "' }\r\n" +
             "</script>\r\n");
     }
 }

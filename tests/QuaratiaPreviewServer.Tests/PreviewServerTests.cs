@@ -54,7 +54,7 @@ public class PreviewServerTests : IDisposable
         using var http = new HttpClient { BaseAddress = _Server.Addresses.Single() };
 
         var start = await http.GetStringAsync("/start.html");
-        Assert.Contains("PREVIEW_INFO = { fileName : 'Demo.rp '}", start);
+        Assert.Contains("PREVIEW_INFO = { fileName : 'Demo.rp' }", start);
         Assert.True(start.IndexOf("PREVIEW_INFO") < start.IndexOf("<script src='start.js'>"));
         Assert.Empty(_Generator.Generated);
 

@@ -20,23 +20,25 @@ namespace Quaratia.Atlassian.Connect
 
         public Task SaveAsync(IInstalledInstance instance)
         {
-            // Saving does not replace an existing entry, so reinstalling with the same client key
-            // adds a duplicate entry.
+            // Saving replaces any existing entry with the same client key, so a reinstall keeps
+            // only the latest entry.
+            foreach (var existing in _instances.Where(i => i.ClientKey == instance.ClientKey).ToList())
+            {
+                _instances.Remove(existing);
+            }
             _instances.Add(instance);
             return Task.CompletedTask;
         }
 
         public Task<IInstalledInstance> GetFromClientKey(string clientKey)
         {
-            // Lookup returns the first match or null. After duplicates, that is always the oldest
-            // entry.
+            // Lookup returns the one entry for the client key, or null.
             return Task.FromResult(_instances.FirstOrDefault(i => i.ClientKey == clientKey));
         }
 
         public async Task DeleteAsync(IInstalledInstance instanceData)
         {
-            // Only the first match is removed, so when duplicates exist an earlier entry can
-            // remain after an uninstall.
+            // Saving keeps one entry per client key, so removing it leaves none behind.
             var installedInstance = await GetFromClientKey(instanceData.ClientKey);
             if (installedInstance != null)
             {

@@ -22,6 +22,7 @@ namespace Quaratia.Cloud.Shared.Utils
 			// "<Action> <Type>: <PackageName>".
 			var sb = new StringBuilder(changeset.Message);
 			sb.AppendLine();
+			if (changeset.Entries != null)
 			foreach (var entry in changeset.Entries)
 			{
 				// Any operation type other than Add or Edit is shown as "Deleted", and any

@@ -30,6 +30,13 @@ namespace ValdeRoSharedModels.Tests
         }
 
         [Fact]
+        public void StoredChangesetWithoutEntriesReadsAsItsMessage()
+        {
+            // Serialize leaves null Entries out of the stored JSON.
+            Assert.Equal("Release 3" + Environment.NewLine, new Changeset { Message = "Release 3" }.Serialize().GetChangesetString());
+        }
+
+        [Fact]
         public void OldMessageMarkersNeedEntriesOfThatType()
         {
             Assert.True(_Changeset.IsValid(null));

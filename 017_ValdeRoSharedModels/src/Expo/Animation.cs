@@ -15,8 +15,8 @@ namespace ValdeRo.Shared.Models.Expo
 		}
 
 		/// <summary>
-		/// Returns null only when both in and out are missing. If either is set, every in and out
-		/// field must have a value, or .Value throws.
+		/// Returns null only when both in and out are missing. A side whose animation is set must have
+		/// every field of that side set, or .Value throws; a side without animation gets the defaults.
 		/// </summary>
 		public static Animation Get(ExpoAction action)
 		{
@@ -24,8 +24,8 @@ namespace ValdeRo.Shared.Models.Expo
 				return null;
 			return new Animation
 			{
-				Out = new AnimationSetting { Animation = action.OutAnimation.Value, Duration = action.OutDuration.Value, Easing = action.OutEasing.Value},
-				In = new AnimationSetting { Animation = action.InAnimation.Value, Duration = action.InDuration.Value, Easing = action.InEasing.Value}
+				Out = action.OutAnimation.HasValue ? new AnimationSetting { Animation = action.OutAnimation.Value, Duration = action.OutDuration.Value, Easing = action.OutEasing.Value} : new AnimationSetting(),
+				In = action.InAnimation.HasValue ? new AnimationSetting { Animation = action.InAnimation.Value, Duration = action.InDuration.Value, Easing = action.InEasing.Value} : new AnimationSetting()
 			};
 		}
 	}

@@ -36,7 +36,7 @@ namespace ValdeRo.Shared.Models.Expo
         {
             // A missing or empty string reads back as null; any other text must be in "o" format
             // or ParseExact throws.
-            get => string.IsNullOrEmpty(FormattedModifiedOn) ? (DateTime?)null : DateTime.ParseExact(FormattedModifiedOn, "o", System.Globalization.CultureInfo.InvariantCulture);
+            get => string.IsNullOrEmpty(FormattedModifiedOn) ? (DateTime?)null : DateTime.ParseExact(FormattedModifiedOn, "o", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.RoundtripKind);
             set => FormattedModifiedOn = value?.ToString("o");
         }
 
@@ -47,7 +47,7 @@ namespace ValdeRo.Shared.Models.Expo
         public DateTime CreatedOn
         {
             // Throws if CreatedOn was never set, for example when a payload arrives without it.
-            get => DateTime.ParseExact(FormattedCreatedOn, "o", System.Globalization.CultureInfo.InvariantCulture);
+            get => DateTime.ParseExact(FormattedCreatedOn, "o", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.RoundtripKind);
             set => FormattedCreatedOn = value.ToString("o");
         }
 

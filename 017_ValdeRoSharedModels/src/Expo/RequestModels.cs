@@ -106,9 +106,8 @@ namespace ValdeRo.Shared.Models.Expo
 
             // EditHotspotAction
             hotspot.Apply(action);
-            // setting defaults to null, so a request sent without it throws here after the hotspot
-            // has already been applied.
-            setting.Apply(action);
+            // setting defaults to null, so a request sent without it keeps the existing setting.
+            setting?.Apply(action);
             // Always overwritten, so omitting relativeToBottom clears any existing value.
             action.RelativeToBottom = relativeToBottom;
         }

@@ -133,7 +133,7 @@ namespace zalledor.Authentication
 
 				// Step 3: Get the user's email address
 
-				authResult.UserEmail = entry.Attributes[_UserEmailAttribute].GetValues(typeof(string)).FirstOrDefault() as string;
+				authResult.UserEmail = entry.Attributes[_UserEmailAttribute]?.GetValues(typeof(string)).FirstOrDefault() as string;
 
 				return authResult;
 			}

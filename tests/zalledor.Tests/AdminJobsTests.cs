@@ -149,6 +149,19 @@ namespace zalledor.Tests
         }
 
         [Fact]
+        public async Task AMemberCannotMakeAnotherUserAdmin()
+        {
+            var (member, _, _) = await _Server.NewUserAsync();
+            var (_, otherEmail, _) = await _Server.NewUserAsync();
+            using var admin = await _Server.LoginAsAdminAsync();
+            var other = await AccountAsync(admin, otherEmail);
+
+            var refused = await ZalledorServer.PostAsync(member, "admin/SetAccessLevel", new[] { ("organizationId", await LdapSignInTests.OrganizationIdAsync(member)), ("userIds", other.Value<string>("Id")), ("accessLevel", "2") });
+            Assert.False(refused.Value<bool>("success"));
+            Assert.Equal(3, (await AccountAsync(admin, otherEmail)).Value<int>("Level"));
+        }
+
+        [Fact]
         public async Task WithoutALicenceNoPublisherSeatIsGiven()
         {
             await _Server.CreateUserAsync("ona@example.test", "0na-Passw0rd!");

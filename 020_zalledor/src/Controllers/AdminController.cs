@@ -1036,6 +1036,10 @@ namespace zalledor.Controllers
                 || userType == ValdeRo.Model.NH.User.UserType.TechnicalAdmin)
                     return Json(ResponseObject.FailWithMessage("You cannot change role to super admin, technical admin or admin."));
             }
+            if (currentUserType == ValdeRo.Model.NH.User.UserType.Author && isSubInstance && userType == ValdeRo.Model.NH.User.UserType.Admin)
+            {
+                return Json(ResponseObject.FailWithMessage("You cannot change role to super admin, technical admin or admin."));
+            }
             if (currentUserType != ValdeRo.Model.NH.User.UserType.Superadmin && currentUserType != ValdeRo.Model.NH.User.UserType.TechnicalAdmin && userType == ValdeRo.Model.NH.User.UserType.TechnicalAdmin)
             {
                 return Json(ResponseObject.FailWithMessage("You cannot change role to technical admin."));

@@ -57,7 +57,7 @@ namespace zalledor.Controllers
                 filesystem = fsNode.Filesystem;
             }
 
-            var authorizationResult = await _AuthorizationService.AuthorizeAsync(User, filesystem, "Filesystem.Write");
+            var authorizationResult = await _AuthorizationService.AuthorizeAsync(User, fsNode.Filesystem, "Filesystem.Write");
 
             if (!authorizationResult.Succeeded)
             {

@@ -230,6 +230,11 @@ namespace zalledor.Controllers
 				var project = await ExpoProject.GetByShortcut(_Db, shortcutKey.Id);
 				var (tProject, tMasters, tArtboards) = await Project.Get(_Db, project, shortcutKey.Shortcut);
 
+				if (archivedOnly)
+				{
+					tArtboards = tArtboards.Where(x => x.ArchiveDate.HasValue).ToList();
+				}
+
 				var taskArtboards = tArtboards
 					.Select(x => Artboard.Get(_Db, x))
 					.ToArray();
@@ -237,11 +242,6 @@ namespace zalledor.Controllers
 
 				var taskMasters = tMasters.Select(x => Master.Get(_Db, x)).ToArray();
 				var mastersJs = await Task.WhenAll(taskMasters);
-
-				if (archivedOnly)
-				{
-					tArtboards = tArtboards.Where(x => x.ArchiveDate.HasValue).ToList();
-				}
 
 				var imageLinks = new Dictionary<string, string>();
 				var thumbnailLinks = new Dictionary<string, string>();
@@ -575,9 +575,9 @@ namespace zalledor.Controllers
 					};
 				}
 
-				ppi.PageName = string.IsNullOrEmpty(artboard.Name.Trim()) ? manifestArtboard.Asset.FileName : artboard.Name.Trim();
+				ppi.PageName = string.IsNullOrEmpty(artboard.Name.Trim()) ? manifestArtboard.Asset?.FileName : artboard.Name.Trim();
 				ppi.PageTitle = "";
-				ppi.FileName = mainAsset.FileName;
+				ppi.FileName = mainAsset?.FileName;
 
 				if (newPpi)
 				{
@@ -991,6 +991,11 @@ namespace zalledor.Controllers
 			if (targetAb == null || targetAb.ExpoProjectId != project.Id || (tailAb != null && tailAb.ExpoProjectId != project.Id))
 			{
 				return Json(ResponseObject.Fail);
+			}
+
+			if ((targetAb.NextArtboardId ?? Guid.Empty) == tailAbId)
+			{
+				return Json(ResponseObject.Success);
 			}
 
 			var prev = await ExpoArtboard.GetByNextArtboard(_Db, targetAb.Id, project.Id);

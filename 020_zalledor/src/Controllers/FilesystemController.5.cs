@@ -285,7 +285,7 @@ public partial class FilesystemController : BaseController
         {
             id = filesystem.Id.ToString(),
             name = filesystem.DisplayName,
-            type = FilesystemNode.Type.File,
+            type = rootNode.NodeType,
             isOwner = currentUser is not null && filesystem.User.Id == currentUser.Id,
             isFilesystem = true,
             isDefaultFs = filesystem.IsDefault(),

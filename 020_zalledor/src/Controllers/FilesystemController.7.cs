@@ -105,7 +105,7 @@ public partial class FilesystemController : BaseController
                 {
                     results = results?.Select(f => new
                     {
-                        path = f.GetPath(startingPointNodeId.HasValue ? (Guid)startingPointNodeId : ancestorId is not null && !(ancestorId != Guid.Empty) ? (Guid)ancestorId : null),
+                        path = f.GetPath(startingPointNodeId.HasValue ? (Guid)startingPointNodeId : ancestorId is not null && ancestorId != Guid.Empty ? (Guid)ancestorId : null),
                         lastModified = f.LastModified,
                         type = f.Type,
                         name = f.Name

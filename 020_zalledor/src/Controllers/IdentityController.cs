@@ -676,7 +676,7 @@ namespace zalledor.Controllers
                         req.ConsumerServiceUrl = GetActionAbsoluteUrl("Logout", "Identity");
                         req.Issuer = HostUrlFunctions.GetCurrentAxShareHostSecureUrl(HttpContext);
 
-                        var url = provider.LogOutUrl + $"?SAMLRequest={WebUtility.UrlEncode(req.GetRequest(SamlSend.AuthRequestFormat.Base64, idpUserId, idpSessionId))}";
+                        var url = provider.LogOutUrl + (provider.LogOutUrl.Contains("?") ? "&" : "?") + $"SAMLRequest={WebUtility.UrlEncode(req.GetRequest(SamlSend.AuthRequestFormat.Base64, idpUserId, idpSessionId))}";
 
                         return Redirect(url);
                     }

@@ -2035,18 +2035,21 @@ namespace zalledor.Controllers
         [PrototypeLoad]
         [Authentication(AuthenticationRole.Viewer)]
         [LicenseCheck]
-        public async Task<ActionResult> UpdatePinLocation(User currentUser, string token, string pageId, string issueCode, int x, int y, float? relativeX = null, float? relativeY = null)
+        public async Task<ActionResult> UpdatePinLocation(User currentUser, string token, string shortcut, ShortcutKey shortcutKey, string pageId, string issueCode, int x, int y, float? relativeX = null, float? relativeY = null)
         {
             try
             {
                 var session = _DbSessionManager.Current();
                 var issue = Issue.GetFromIssueCode(issueCode, session);
+                if (!BelongsToShortcut(issue, shortcutKey))
+                {
+                    return JsonOrJsonp(ResponseObject.FailWithMessage("This thread could not be found."));
+                }
                 issue.X = x;
                 issue.Y = y;
                 issue.RelativeX = relativeX;
                 issue.RelativeY = relativeY;
 
-                var shortcutKey = issue.PackageInfo.ShortcutKey;
                 var node = FilesystemNode.GetFromTargetShortcut(shortcutKey, session);
                 await _PushNotificationsService.CommentsChanged(new CommentsChangedArgs(
                     shortcutKey: shortcutKey,
@@ -2068,15 +2071,18 @@ namespace zalledor.Controllers
         [PrototypeLoad]
         [Authentication(AuthenticationRole.Viewer)]
         [LicenseCheck]
-        public async Task<ActionResult> UpdatePinColor(User currentUser, string token, string pageId, string issueCode, string color)
+        public async Task<ActionResult> UpdatePinColor(User currentUser, string token, string shortcut, ShortcutKey shortcutKey, string pageId, string issueCode, string color)
         {
             try
             {
                 var session = _DbSessionManager.Current();
                 var issue = Issue.GetFromIssueCode(issueCode, session);
+                if (!BelongsToShortcut(issue, shortcutKey))
+                {
+                    return JsonOrJsonp(ResponseObject.FailWithMessage("This thread could not be found."));
+                }
                 issue.Color = color;
 
-                var shortcutKey = issue.PackageInfo.ShortcutKey;
                 var node = FilesystemNode.GetFromTargetShortcut(shortcutKey, session);
                 await _PushNotificationsService.CommentsChanged(new CommentsChangedArgs(
                     shortcutKey: shortcutKey,
@@ -2523,6 +2529,10 @@ namespace zalledor.Controllers
                 if (issueCode != null)
                 {
                     var session = _DbSessionManager.Current();
+                    if (!BelongsToShortcut(Issue.GetFromIssueCode(issueCode, session), ShortcutKey.GetFromShortcut(shortcut, session)))
+                    {
+                        return JsonOrJsonp(ResponseObject.FailWithMessage("This thread could not be found."));
+                    }
                     var (issue, profiles) = await GetIssueResponse(issueCode, session);
 
                     return JsonOrJsonp(new ResponseObject<GetIssueJs>
@@ -2558,6 +2568,10 @@ namespace zalledor.Controllers
                 if (issueCode != null)
                 {
                     var issue = Issue.GetFromIssueCode(issueCode, _DbSessionManager.Current());
+                    if (!BelongsToShortcut(issue, ShortcutKey.GetFromShortcut(shortcut, _DbSessionManager.Current())))
+                    {
+                        return JsonOrJsonp(ResponseObject.FailWithMessage("This thread could not be found."));
+                    }
                     var comments = IssueComment.GetIssueCommentsByIssue(issue, _DbSessionManager.Current());
 
                     var uniqueUserIds = new HashSet<Guid>();

@@ -265,7 +265,7 @@ namespace zalledor.Controllers
                 if (oldUserIdToNewUserToPreserve.TryGetValue(userId, out var mappedUser)) {
                     if (isFsMapping) {
                         if (!mappedUser.Item2) {
-                            mappedUser.Item2 = true;
+                            oldUserIdToNewUserToPreserve[userId] = (mappedUser.Item1, true);
                         }
                         if (userToMigratedFilesystemNames.TryGetValue(mappedUser.Item1, out var migratedFilesystemNames)) {
                             migratedFilesystemNames.Add(fs.Name);
@@ -431,7 +431,7 @@ namespace zalledor.Controllers
                 if (oldUserIdToNewUserToPreserve.TryGetValue(userId, out var mappedUser)) {
                     if (isFsMapping) {
                         if (!mappedUser.Item2) {
-                            mappedUser.Item2 = true;
+                            oldUserIdToNewUserToPreserve[userId] = (mappedUser.Item1, true);
                         }
                         if (userToMigratedFilesystemNames.TryGetValue(mappedUser.Item1, out var migratedFilesystemNames)) {
                             migratedFilesystemNames.Add(fs.Name);
@@ -562,8 +562,8 @@ namespace zalledor.Controllers
                     //      1. We are preserving new users for unauthorized users in the new organization. Need to update the target filesystem name mapping.
                     //      2. We are adding current organization users to the new organization. However, we have already preserved this user due to unauthorized new organization access.
                     if (isFsMapping) {
-                        if (!mappedUser.Item2) {
-                            mappedUser.Item2 = true;
+                        if (!mappedUser.Item2 && mappedUser.Item1.HasJoinedOrganization(organization)) {
+                            oldUserIdToNewUserToPreserve[userId] = (mappedUser.Item1, true);
                         }
                         if (userToMigratedFilesystemNames.TryGetValue(mappedUser.Item1, out var migratedFilesystemNames)) {
                             migratedFilesystemNames.Add(fs.Name);

@@ -287,7 +287,7 @@ ResourceDirVersion: {version}
 Shortcut: {shortcut}
 Exception: {e}
 ########################################");
-                return Content(e.ToString(), "application/json", Encoding.UTF8);
+                return StatusCode(500);
 
             }
         }

@@ -164,8 +164,8 @@ namespace zalledor.Controllers
                 usesPasswordAuth = check.Valid;
             }
 
-            // No null check follows, so the initializer below dereferences fsNode and
-            // fsNode.Filesystem directly.
+            // fsNode may be null when the shortcut has no target node, so the initializer below
+            // guards its reads of fsNode.
             var fsNode = FilesystemNode.GetFromTargetShortcut(shortcutKey, session);
 
             string url = HostUrlFunctions.BuildPrototypeUrl(this.HttpContext, shortcutKey);
@@ -182,13 +182,13 @@ namespace zalledor.Controllers
                 ShortcutState = Enum.GetName(typeof(ShortcutKey.ShortcutState), shortcutKey.GetState()),
                 HasPassword = usesPasswordAuth,
                 AccessCode = usesPasswordAuth ? shortcutKey.GetHashedPasswordShort() : null,
-                HasChildren = fsNode.Children?.Count > 0,
+                HasChildren = fsNode?.Children?.Count > 0,
                 Status = shortcutKey.Status,
                 Assignee = shortcutKey.Assignee?.Id,
                 IconData = shortcutKey.GetTypedIconData(),
                 LinkAccess = shortcutKey.LinkAccessToDisplay,
                 SubInstanceId = shortcutKey.SubInstanceId,
-                FilesystemId = fsNode.Filesystem.Id,
+                FilesystemId = fsNode != null ? fsNode.Filesystem.Id : default,
             };
 
             // Not setting on above creation because it can throw an exception if the target prototype can't be loaded

@@ -290,9 +290,9 @@ namespace zalledor.Controllers
                 if (prettyUrl == "%_-404-_%") {
                     prettyUrl = WebUtility.UrlEncode(ppi.PrettyUrl);
                 }
-                // Dictionary.Add throws if two entries share a file name that differs only in
-                // case, because the keys are lowercased.
-                fileNamesToPrettyUrls.Add(ppi.FileName.ToLowerInvariant(), "./" + prettyUrl);
+                // Keys are lowercased, so file names that differ only in case share one entry,
+                // and the last one wins.
+                fileNamesToPrettyUrls[ppi.FileName.ToLowerInvariant()] = "./" + prettyUrl;
 
                 // The Referer is parsed as an absolute URI; a relative or malformed value throws
                 // here.

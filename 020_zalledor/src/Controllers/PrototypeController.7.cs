@@ -692,7 +692,7 @@ namespace zalledor.Controllers
 
                 // A separate session is used for the mapping lookup, on the read replica when one
                 // is configured.
-                var session = AxConfig.Current.HasReadDbDefined ? Db.CreateReadSession() : Db.CreateSession();
+                using var session = AxConfig.Current.HasReadDbDefined ? Db.CreateReadSession() : Db.CreateSession();
                 var shortcutMapping = ShortcutMapping.GetForShortcutAndPrototype(shortcutKey, shortcutKey.TargetPrototype, session);
                 var fileVersion = PrototypeUtil.GetPrototypeFileVersion(shortcutKey);
 

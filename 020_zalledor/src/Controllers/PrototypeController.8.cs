@@ -452,10 +452,10 @@ namespace zalledor.Controllers
 					var descriptionStartPattern = "meta name=\"description\" content=\"";
 					var descriptionStartIdx = delimitedHtml.IndexOf(descriptionStartPattern, StringComparison.OrdinalIgnoreCase);
 					descriptionStartIdx = descriptionStartIdx == -1 ? -1 : descriptionStartIdx + descriptionStartPattern.Length;
-					// The description is replaced up to the closing "/>". A description tag
-					// written in another form is not matched, and a new tag is added after
-					// </title>.
-					var descriptionStopIdx = descriptionStartIdx != -1 ? delimitedHtml.IndexOf("\"/>", descriptionStartIdx, StringComparison.OrdinalIgnoreCase) : -1;
+					// The description is replaced up to the closing quote of its content
+					// attribute. A description tag written in another form is not matched, and a
+					// new tag is added after </title>.
+					var descriptionStopIdx = descriptionStartIdx != -1 ? delimitedHtml.IndexOf("\"", descriptionStartIdx, StringComparison.OrdinalIgnoreCase) : -1;
 					if (descriptionStartIdx != -1)
 					{
 						delimitedHtml = delimitedHtml.Substring(0, descriptionStartIdx) + System.Text.Encodings.Web.HtmlEncoder.Default.Encode(currProtoPkgInfo.MetaDescription) + delimitedHtml.Substring(descriptionStopIdx);
@@ -769,7 +769,12 @@ namespace zalledor.Controllers
 		{
 			try
 			{
-				return await ServeResourceLocally(shortcutKey, path);
+				var result = await ServeResourceLocally(shortcutKey, path);
+				if (result is NotFoundResult)
+				{
+					return await HandleUserContentPath(shortcutKey, path);
+				}
+				return result;
 			}
 			catch
 			{

@@ -1,3 +1,4 @@
+using System.Threading.Tasks;
 using System.Web;
 using zalledor.Authentication;
 using zalledor.Utils;
@@ -11,14 +12,20 @@ namespace zalledor.Controllers
         [AllowReadOnlyMode]
         public IActionResult Go(string url)
         {
+            // An outside address is followed only when routing set it (the https and prototype
+            // domain redirects), never from the query string.
+            if (!Url.IsLocalUrl(url) && !RouteData.Values.ContainsKey("url"))
+                return BadRequest();
             return Redirect(url);
         }
 
         [AllowHttpOverride]
         [AllowReadOnlyMode]
         [DisableViewResultOverride]
-        public IActionResult GoContent(string url, string metadataUrl = "")
+        public async Task<IActionResult> GoContent(string url, string metadataUrl = "")
         {
+            if (!Url.IsLocalUrl(url) && !await HostUrlFunctions.VerifyAllowedHostsAsync(Request, url))
+                return BadRequest();
             return DoContentRedirect(url, metadataUrl);
         }
 

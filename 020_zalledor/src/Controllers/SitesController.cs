@@ -150,7 +150,7 @@ namespace zalledor.Controllers
                     {
                         // A note description is JSON rich text. A null result gives empty
                         // plain-text notes.
-                        var notes = JsonConvert.DeserializeObject<RichText>(publishNote.Description);
+                        var notes = publishNote.Description != null ? JsonConvert.DeserializeObject<RichText>(publishNote.Description) : null;
                         data.Add(new HistoryJs
                         {
                             Revision = revisionNumber--,

@@ -371,6 +371,11 @@ namespace zalledor.Controllers
                     return NotFound();
                 }
 
+                if (Path.GetFileName(appsetings) != appsetings)
+                {
+                    return NotFound();
+                }
+
                 return new PhysicalFileResult(Path.Combine(_HostingEnvironment.ContentRootPath, appsetings),
                     "application/json");
             }

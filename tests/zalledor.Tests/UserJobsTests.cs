@@ -8,6 +8,7 @@ using System.Net.Http.Headers;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.WebUtilities;
+using MySqlConnector;
 using Newtonsoft.Json.Linq;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.PixelFormats;
@@ -83,6 +84,21 @@ namespace zalledor.Tests
             Assert.Equal("Cannot create user, please contact your System Administrator.", web.Value<string>("message"));
             var desktop = await ZalledorServer.PostAsync(client, "user/PostCreate", new[] { ("email", "self@example.com"), ("password", Password), ("clearPass", "true") });
             Assert.Equal(42, desktop.Value<int>("ErrorType"));
+        }
+
+        [Fact]
+        public async Task GetOrCreateGivesNoResetLinkToAnAnonymousCaller()
+        {
+            var email = await NewUserAsync();
+            await using (var connection = await _Server.OpenDbAsync())
+            using (var unverified = new MySqlCommand("UPDATE valdero_User SET Verified = 0 WHERE Email = @email", connection))
+            {
+                unverified.Parameters.AddWithValue("@email", email);
+                Assert.Equal(1, await unverified.ExecuteNonQueryAsync());
+            }
+            using var anonymous = _Server.CreateClient();
+            var sso = await ZalledorServer.GetJsonAsync(anonymous, "user/GetOrCreate?email=" + Uri.EscapeDataString(email));
+            Assert.Equal((email, ""), (sso.Value<string>("userEmail"), sso.Value<string>("verifyAccountUrl")));
         }
 
         [Fact]

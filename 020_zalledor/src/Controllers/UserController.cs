@@ -639,7 +639,7 @@ namespace zalledor.Controllers
 
             if (redirect != "false")
             {
-                authRedirectUrl += "&redirect=" + redirect;
+                authRedirectUrl += "&redirect=" + WebUtility.UrlEncode(redirect);
             }
             return Json(new ResponseObject
             {
@@ -864,7 +864,7 @@ namespace zalledor.Controllers
 
             if (!forceRedirectUser)
             {
-                if (string.IsNullOrEmpty(redirect))
+                if (string.IsNullOrEmpty(redirect) || (!Url.IsLocalUrl(redirect) && !HostUrlFunctions.VerifyAllowedHostsAsync(Request, redirect).GetAwaiter().GetResult()))
                 {
                     redirect = HostUrlFunctions.GetCurrentAxShareClientUrl(HttpContext);
                 }
@@ -1234,7 +1234,7 @@ namespace zalledor.Controllers
                         vUrl = resetUrl;
                     }
 
-                    if (makeVerificationUrl && !user.Verified)
+                    if (makeVerificationUrl && !user.Verified && Request.ValidSecurityToken())
                     {
                         vUrl = HostUrlFunctions.MakeResetPasswordUrl(HttpContext, user, ssoId, 1440, true);
                     }
@@ -1628,7 +1628,7 @@ namespace zalledor.Controllers
             // check file extension
             var allowedImageExtensions = new[] { ".jpg", ".png", ".jpeg", ".gif" };
             var fileExt = Path.GetExtension(fileToUpload.FileName);
-            if (string.IsNullOrEmpty(fileExt) || !allowedImageExtensions.Contains(fileExt))
+            if (string.IsNullOrEmpty(fileExt) || !allowedImageExtensions.Contains(fileExt, StringComparer.OrdinalIgnoreCase))
             {
                 return Json(ResponseObject.FailWithMessage("File type must be \"jpg\", \"png\", \"jpeg\", or \"gif\"."));
             }

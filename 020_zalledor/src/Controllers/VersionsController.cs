@@ -533,7 +533,7 @@ namespace zalledor.Controllers
             }
             else
             {
-                var latestRev = Revision.GetMaxRevision(sess, shortcutKey.Repository.Id).Number;
+                var latestRev = Revision.GetMaxRevision(sess, shortcutKey.Repository.Id)?.Number ?? 0;
                 if (latestRev != revision)
                 {
                     currentManifest = await _PrototypeService.GetManifest(shortcutKey.Repository, -1, sess, true, latestRev < revision ? -1 : revision, true);
@@ -634,7 +634,7 @@ namespace zalledor.Controllers
 
                 var repoId = shortcutKey.Repository.Id;
                 var session = _DbSessionManager.Current();
-                latestRev = Revision.GetMaxRevision(session, repoId).Number;
+                latestRev = Revision.GetMaxRevision(session, repoId)?.Number ?? 0;
 
                 if (latestRev == revision && !outDate)
                 {
@@ -913,6 +913,8 @@ namespace zalledor.Controllers
 
             var canFailToLog = true;
 
+            var committed = false;
+
             try
             {
                 (bool succeeded, errorType) = await TryTakeRepoTransaction(session, repoId, 1);
@@ -1000,6 +1002,7 @@ namespace zalledor.Controllers
                 UpdateRepoModifiedTime(session, repoId);
                 session.GetCurrentTransaction().Commit();
                 session.BeginTransaction();
+                committed = true;
                 
                 await _IndexService.IndexModifiedNode(filesystemNode, currentUser);
 
@@ -1074,7 +1077,7 @@ namespace zalledor.Controllers
                     }
                 }
 
-                return await VersionsController.RevertCommitAndReturn(session, errorType, newRev, newManifest, shortcutKey.Repository.S3TripletBasePath, uploadedKeys, errorId);
+                return await VersionsController.RevertCommitAndReturn(session, errorType, committed ? null : newRev, committed ? null : newManifest, shortcutKey.Repository.S3TripletBasePath, committed ? null : uploadedKeys, errorId);
             }
         }
         
@@ -1878,7 +1881,13 @@ namespace zalledor.Controllers
                 return Content("Invalid shortcut id");
             }
 
-            var revNumToUse = revNumber ?? Revision.GetMaxRevision(session, shortcutKey.Repository.Id).Number;
+            var maxRevision = revNumber.HasValue ? null : Revision.GetMaxRevision(session, shortcutKey.Repository.Id);
+            if (!revNumber.HasValue && maxRevision == null)
+            {
+                return Content("No revisions found");
+            }
+
+            var revNumToUse = revNumber ?? maxRevision.Number;
 
 
             var filePath = await DownloadAndZipRevisionProto(revNumToUse, shortcutKey.Repository);
@@ -1932,6 +1941,7 @@ namespace zalledor.Controllers
                 {
                     var task = await Task.WhenAny(activeTasks);
                     activeTasks.Remove(task);
+                    await task;
                 }
 
                 activeTasks.Add(DownloadKeyInfo(key, versionProtoDir, repoBasePath, is9File));

@@ -176,7 +176,7 @@ namespace zalledor.Core
                 var configProps = limits.GetChildren();
 
                 var propertiesToSet = typeof(KestrelServerLimits).GetProperties()
-                    .Where(p => p.CanWrite && configProps.Any(c => c.Key.Equals(p.Name)));
+                    .Where(p => p.CanWrite && configProps.Any(c => c.Key.Equals(p.Name, StringComparison.OrdinalIgnoreCase)));
 
                 foreach (var prop in propertiesToSet)
                 {

@@ -14,7 +14,7 @@ public static class UriExtensions
     {
         var queryParams = QueryHelpers.ParseQuery(uri.Query);
         queryParams.Remove(key);
-        var query = string.Join("&", queryParams.Select(e => e.Key + "=" + HttpUtility.UrlEncode(queryParams[e.Key].ToString())));
+        var query = string.Join("&", queryParams.SelectMany(e => e.Value.Select(v => e.Key + "=" + HttpUtility.UrlEncode(v))));
         var path = uri.GetLeftPart(UriPartial.Path);
         var output = queryParams.Count > 0 ? $"{path}?{query}{uri.Fragment}" : $"{path}{uri.Fragment}";
         return new Uri(output);

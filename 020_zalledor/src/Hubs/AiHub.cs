@@ -326,7 +326,7 @@ namespace zalledor.Hubs
             {
                 conversation.Messages.Add(new AI.AiMessage
                 {
-                    Id = Guid.NewGuid(),
+                    Id = newMessageId,
                     Role = AI.Role.Assistant,
                     Content = buffers.FullText
                 });

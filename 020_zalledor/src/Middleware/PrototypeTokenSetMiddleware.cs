@@ -32,12 +32,17 @@ public class PrototypeTokenSetMiddleware
         var sk = httpContext.Request.Query["sk"];
         var at = httpContext.Request.Query["at"];
         
-        if(!string.IsNullOrEmpty(redirectUrl) && !string.IsNullOrEmpty(sk) && !string.IsNullOrEmpty(at))
+        if(!string.IsNullOrEmpty(redirectUrl) && IsLocalUrl(redirectUrl.ToString()) && !string.IsNullOrEmpty(sk) && !string.IsNullOrEmpty(at))
         {
             ViewerAuthentication.SetViewerAuthToken(httpContext.Response, sk, at, false);
             httpContext.Response.Redirect(redirectUrl);
         }
         
         return Task.CompletedTask;
+    }
+
+    private static bool IsLocalUrl(string url)
+    {
+        return url.StartsWith('/') && !url.StartsWith("//") && !url.StartsWith("/\\");
     }
 }

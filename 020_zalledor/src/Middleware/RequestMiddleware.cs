@@ -88,6 +88,7 @@ public class RequestMiddleware
             //if DB failed try not to rollback session or cache
             if (!AxConfig.Current.IsDbReady)
             {
+                await HandleExceptionAsync(context, exception);
                 return;
             }
 

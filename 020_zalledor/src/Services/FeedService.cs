@@ -157,8 +157,8 @@ namespace zalledor.Services {
          }
 
          var item = new ShortcutItem() {
-            UserId = committer.Id, 
-            UserName = committer.DisplayEmail,
+            UserId = committer?.Id ?? Guid.Empty, 
+            UserName = committer?.DisplayEmail,
 
             ShortcutName = shortcutKey.Name, 
             Action = action,

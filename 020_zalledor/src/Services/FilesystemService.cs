@@ -549,6 +549,8 @@ public class FilesystemService(
 			workspaceInvitationModel.ViewerOnly = mappingForUserToInviteAgain.Viewer;
 			workspaceInvitationModel.IsPublisher = mappingForUserToInviteAgain.User.GetQuaratiaRpRole(filesystem.SubInstanceId) == User.UserQuaratiaRpRole.Publisher;
 			workspaceInvitationModel.IsSubInstanceAdmin = mappingForUserToInviteAgain.User.IsSubInstanceAdmin(filesystem.SubInstanceId);
+			workspaceInvitationModel.NewUser = mappingForUserToInviteAgain.User.Pending;
+			workspaceInvitationModel.SetPasswordUrl = GetJoinQuaratiaWorkspaceUrl(mappingForUserToInviteAgain.User, filesystem);
 			workspaceInvitationModel.WorkspaceUrl = LinkUtility.GetJoinWorkspaceLink(mappingForUserToInviteAgain.User.Id, filesystem.Id, subInstanceId, hostUrl, _Provider);
 
 			if (ShouldImmediatelyAcceptShare(currentUser, mappingForUserToInviteAgain.User, filesystem.SubInstanceId))

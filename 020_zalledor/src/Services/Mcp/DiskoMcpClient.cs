@@ -36,8 +36,8 @@ public class DiskoMcpClient
     
     public async Task<(byte[] Bytes, string ContentType)> GetVisualDocumentContext(ShortcutParameter shortcut, string filename)
     {
-        // The filename is put into the query string without escaping.
-        using var response = await _Client.GetAsync($"context/{shortcut.Value}/document-visual?filename={filename}");
+        // The filename is escaped before it is put into the query string.
+        using var response = await _Client.GetAsync($"context/{shortcut.Value}/document-visual?filename={Uri.EscapeDataString(filename ?? string.Empty)}");
         if (response.StatusCode == System.Net.HttpStatusCode.NoContent)
         {
             return (null, null);

@@ -80,18 +80,22 @@ public class ShortcutKeyIconService
     {
         try
         {
-            // The old uploaded icon is deleted before the new one is uploaded. If the upload then
-            // fails, the stored data still points at a hash whose object is gone.
-            await DeleteUploadedIcon(shortcutKey);
-
+            // The old uploaded icon is deleted only after a new one is uploaded, or when the icon
+            // type is no longer an uploaded image.
             if (iconData.Type == IconType.UploadedImage && imageFile != null)
             {
                 var result = await UploadIcon(shortcutKey, imageFile);
                 if (!result.Success)
                     return new ChangeIconResult { Success = false, ErrorMessage = result.ErrorMessage };
+                if (shortcutKey.GetTypedIconData()?.ImageHash != result.ImageHash)
+                    await DeleteUploadedIcon(shortcutKey);
                 // The hash is written into the caller's iconData before the merge, so Update
                 // carries it onto the stored data.
                 iconData.ImageHash = result.ImageHash;
+            }
+            else if (iconData.Type != IconType.UploadedImage)
+            {
+                await DeleteUploadedIcon(shortcutKey);
             }
 
             var existingData = shortcutKey.GetTypedIconData();
@@ -117,16 +121,20 @@ public class ShortcutKeyIconService
     {
         try
         {
-            // Same order as ChangeIcon: the old banner object is removed before the replacement is
-            // uploaded.
-            await DeleteUploadedBanner(shortcutKey);
-
+            // Same order as ChangeIcon: the old banner object is removed only after the replacement
+            // is uploaded, or when the banner type is no longer an uploaded image.
             if (iconData.BannerType == BannerType.UploadedImage && imageFile != null)
             {
                 var result = await UploadBanner(shortcutKey, imageFile);
                 if (!result.Success)
                     return new ChangeIconResult { Success = false, ErrorMessage = result.ErrorMessage };
+                if (shortcutKey.GetTypedIconData()?.BannerImageHash != result.ImageHash)
+                    await DeleteUploadedBanner(shortcutKey);
                 iconData.BannerImageHash = result.ImageHash;
+            }
+            else if (iconData.BannerType != BannerType.UploadedImage)
+            {
+                await DeleteUploadedBanner(shortcutKey);
             }
 
             var existingData = shortcutKey.GetTypedIconData();

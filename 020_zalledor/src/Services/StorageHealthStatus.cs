@@ -65,18 +65,24 @@ public class StorageHealthService: BackgroundService
         using var timer = new PeriodicTimer(TimeSpan.FromSeconds(60));
         while (!stoppingToken.IsCancellationRequested && await timer.WaitForNextTickAsync(stoppingToken))
         {
-            // An exception from the fetch or parse is not caught, so it ends the polling loop for
-            // good.
-            var client = _ClientFactory.CreateClient();
-            var metadataString = await client.GetStringAsync($"{ecsMetadataUri}/task");
-            var metadataJson = JsonNode.Parse(metadataString);
-            var ephemeralStorageMetrics = metadataJson?["EphemeralStorageMetrics"];
-            if (ephemeralStorageMetrics != null) // Should not be null for Windows 1.7+ or Linux 1.4+
+            // An exception from the fetch or parse is logged and the next tick tries again.
+            try
             {
-                // Missing fields read as 0, and 0 reserved minus 0 used counts as no free space.
-                long reserved = (long?) ephemeralStorageMetrics["Reserved"] ?? 0;
-                long utilized = (long?) ephemeralStorageMetrics["Utilized"] ?? 0;
-                _StorageHealthStatus.UpdateStorageMetrics(reserved, utilized);
+                var client = _ClientFactory.CreateClient();
+                var metadataString = await client.GetStringAsync($"{ecsMetadataUri}/task");
+                var metadataJson = JsonNode.Parse(metadataString);
+                var ephemeralStorageMetrics = metadataJson?["EphemeralStorageMetrics"];
+                if (ephemeralStorageMetrics != null) // Should not be null for Windows 1.7+ or Linux 1.4+
+                {
+                    // Missing fields read as 0, and 0 reserved minus 0 used counts as no free space.
+                    long reserved = (long?) ephemeralStorageMetrics["Reserved"] ?? 0;
+                    long utilized = (long?) ephemeralStorageMetrics["Utilized"] ?? 0;
+                    _StorageHealthStatus.UpdateStorageMetrics(reserved, utilized);
+                }
+            }
+            catch (Exception ex) when (!stoppingToken.IsCancellationRequested)
+            {
+                Log.Info($"StorageHealthStatus check failed: {ex.Message}");
             }
         }
     }

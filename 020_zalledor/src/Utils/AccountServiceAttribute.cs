@@ -63,7 +63,7 @@ namespace zalledor.Utils
     /// <summary>
     /// Replaces the base synchronous marker behaviour. When proxying, the request is forwarded and
     /// next() is never called, so neither the action nor the marker runs. Otherwise
-    /// OnActionExecuting is not invoked, and the marker is not added.
+    /// OnActionExecuting is invoked to add the marker before next() runs.
     /// </summary>
     public override async Task OnActionExecutionAsync(ActionExecutingContext filterContext, ActionExecutionDelegate next)
     {
@@ -74,6 +74,7 @@ namespace zalledor.Utils
       }
       else
       {
+        OnActionExecuting(filterContext);
         await next();
       }
     }

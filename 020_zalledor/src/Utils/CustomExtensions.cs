@@ -402,7 +402,7 @@ namespace zalledor.Utils
         public static async Task CheckRequestUserIdIntegrity(this HttpRequest httpRequest, Guid expectedUserId)
         {
             var token = UserAuthentication.GetUserToken(httpRequest, out _);
-            if (token == null)
+            if (token == null && httpRequest.HasFormContentType)
             {
                 var form = await httpRequest.ReadFormAsync();
                 token = form["token"];

@@ -21,6 +21,10 @@ namespace zalledor.Utils
 
         public ValdeRo.Model.NH.CachedResponse GetByTag(string tag)
         {
+            if (AxConfig.Current.ReadOnlyMode)
+            {
+                return null;
+            }
             var session = _DbSessionManager.CurrentWrite();
             if (session == null)
             {

@@ -129,9 +129,9 @@ namespace zalledor.Utils
                 else if (tag == EpilogueTag.EndLocation)
                 {
                     // On the last page, data is the end offset counted from the page start,
-                    // preamble included. That is why InternalRead adds the preamble back when it
-                    // works out what is left.
-                    _CurrentPageDataLength = data;
+                    // preamble included. The preamble is taken off here because InternalRead adds
+                    // it back when it works out what is left.
+                    _CurrentPageDataLength = data - PAGE_PREAMBLE_SIZE;
                     _NextPage = -1;
                 }
                 else

@@ -93,7 +93,7 @@ namespace zalledor.Utils
                                 fileVersionMax = fileVersion;
                             }
 
-                            if (loadFileMeta)
+                            if (loadFileMeta && fileVersion == fileVersionMax)
                             {
                                 using Stream entryStream = zipFile.GetInputStream(entry);
                                 fileMetaStrem = new MemoryStream();

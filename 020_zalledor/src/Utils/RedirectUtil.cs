@@ -307,7 +307,7 @@ namespace zalledor.Utils
             request.Headers.Add("Via", via);
 
             var contentBodyNotAllowed = _ContentBodyNotAllowedVerbs.Contains(request.Method.ToUpper());
-            if (request.ContentLength >= 0 && !contentBodyNotAllowed)
+            if ((context.Request.ContentLength >= 0 || context.Request.Headers.ContainsKey(HeaderNames.TransferEncoding)) && !contentBodyNotAllowed)
             {
                 using (var requestStream = await request.GetRequestStreamAsync())
                 using (var bufferStream = new BufferedStream(context.Request.Body, PROXY_BUFFER_SIZE))

@@ -55,7 +55,7 @@ namespace zalledor.Utils
 
         /// <summary>
         /// Unlike the constructor, this method rethrows after logging. If connecting fails, Cache
-        /// still refers to the disposed instance.
+        /// is left null.
         /// </summary>
         public async Task ReconnectAsync()
         {
@@ -64,6 +64,7 @@ namespace zalledor.Utils
                 if (Cache != null)
                 {
                     Cache.Dispose();
+                    Cache = null;
                 }
                 if(!string.IsNullOrEmpty(AxConfig.Current.RedisConnectionString))
                 {

@@ -87,6 +87,23 @@ namespace zalledor.Tests
         }
 
         [Fact]
+        public async Task PendingUserSignsUpWithAPasswordThatSignsIn()
+        {
+            // An account the admin added as pending is completed through user/Create; the password is stored as a sign-in takes it.
+            var email = "p" + Guid.NewGuid().ToString("N").Substring(0, 8) + "@example.com";
+            using (var admin = await _Server.LoginAsAdminAsync())
+            {
+                await ZalledorServer.ExpectSuccess(admin, "admin/AddAccounts", new[]
+                {
+                    ("userEmails", email), ("useSaml", "false"), ("password", "Temp-Passw0rd!"), ("accessLevel", "3"),
+                    ("quaratiaRpRole", "0"), ("pending", "true"), ("assignSeats", "false"), ("cloudRole", "1"),
+                });
+            }
+            await ZalledorServer.ExpectSuccess(_Server.CreateClient(), "user/Create", new[] { ("email", email), ("password", Password) });
+            (await _Server.LoginAsync(email, Password)).Dispose();
+        }
+
+        [Fact]
         public async Task GetOrCreateGivesNoResetLinkToAnAnonymousCaller()
         {
             var email = await NewUserAsync();

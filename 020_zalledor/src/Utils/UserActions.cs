@@ -79,12 +79,19 @@ namespace zalledor.Utils
                 {
                     var writeSession = _DbSessionManager.CurrentWrite();
 
-                    // Returns null if another request inserted the same email first; the hash call
-                    // below then fails on null.
+                    // Returns null if another request inserted the same email first; that user is
+                    // then read back instead.
                     user = InsertUserIntoDatabase(writeSession, emailOrId, subInstanceId, HostUrlFunctions.IsSubInstance(context));
 
-                    User.GenerateSaltAndPasswordHash(user);
-                    user.Pending = true; // Init() sets this to false
+                    if (user == null)
+                    {
+                        user = User.GetUserByEmail(emailOrId, subInstanceId, writeSession, includeDeactivated);
+                    }
+                    else
+                    {
+                        User.GenerateSaltAndPasswordHash(user);
+                        user.Pending = true; // Init() sets this to false
+                    }
                 }
 
                 // Billing data is requested even if create is false, so with portalCreate and no
@@ -289,7 +296,7 @@ namespace zalledor.Utils
                 {
                     errorType = existingUser == null ? RpErrorTypes.CannotCreateUser : RpErrorTypes.None;
                 }
-                else if (createUserOptions.IsClearTextPassword)
+                if (errorType == RpErrorTypes.None && createUserOptions.IsClearTextPassword)
                 {
                     if (!createUserOptions.NoPasswordShouldSetForSaml)
                     {

@@ -141,10 +141,16 @@ public class ZipCreator
 
         // Download all source files
         var t = tasks.ToArray();
-        await Task.WhenAll(t).ConfigureAwait(false);
-        // This must follow WhenAll: if it were set earlier, the archiver could see an empty queue
-        // and stop while files are still missing.
-        _AllDownloadsCompleted = true;
+        try
+        {
+            await Task.WhenAll(t).ConfigureAwait(false);
+        }
+        finally
+        {
+            // This must follow WhenAll: if it were set earlier, the archiver could see an empty queue
+            // and stop while files are still missing.
+            _AllDownloadsCompleted = true;
+        }
 
         // Wait for gzip to be done
         await gzipTask;
@@ -213,8 +219,14 @@ public class ZipCreator
 
         // Download all files
         var t = tasks.ToArray();
-        await Task.WhenAll(t).ConfigureAwait(false);
-        _AllDownloadsCompleted = true;
+        try
+        {
+            await Task.WhenAll(t).ConfigureAwait(false);
+        }
+        finally
+        {
+            _AllDownloadsCompleted = true;
+        }
 
         // Wait for gzip to be done
         await gzipTask;

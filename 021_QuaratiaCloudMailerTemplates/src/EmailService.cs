@@ -145,9 +145,8 @@ namespace Quaratia.Cloud.Mailer.Templates
 
         public async Task FreemiumLimitReached(string recipientEmail, FreemiumLimitReachedEmailModel model, EmailContext context)
         {
-            // This passes model.Context, not the context argument, so SetContext receives whatever
-            // the model already holds.
-            await SendEmailBase(recipientEmail, EmailTemplate.FreemiumLimitReached, model, model.Context);
+            // This passes the context argument, so SetContext receives the caller's context.
+            await SendEmailBase(recipientEmail, EmailTemplate.FreemiumLimitReached, model, context);
         }
 
         #endregion

@@ -130,7 +130,7 @@ namespace NotificationManager
 			var issueCode = discuss.Payload.DiscussionType == DiscussionType.Issue ? "" : evt.SourceId.ToString();
 			var issueDesc = discuss.Payload.DiscussionType == DiscussionType.Issue ? "" : discuss.Payload.IssueDescription;
 
-			var message = action == NotificationAction.Delete ? "\"" + discuss.Payload.PreviousMessage + "\" Deleted" : action == NotificationAction.Edit ? "\"" + discuss.Payload.PreviousMessage + "\" to \"" + discuss.Message + "\"" : discuss.Message;
+			var message = action == NotificationAction.Delete ? "\"" + discuss.Payload.PreviousMessage + "\" Deleted" : action == NotificationAction.Edit && discuss.Payload.PreviousMessage != null ? "\"" + discuss.Payload.PreviousMessage + "\" to \"" + discuss.Message + "\"" : discuss.Message;
 
 			var imageUrls = action != NotificationAction.Delete ? GenImageUrls(discuss, discuss.Payload.Images) : null;
 

@@ -162,9 +162,10 @@ namespace Quaratia.Cloud.Mailer.Templates
 
             if (notificationMessage.PayloadObject is DiscussionPayload discussionPayload)
             {
-                // We don't want a null comparison with PreviousMessage because that means it's an edited 
+                // We need a null check on PreviousMessage because null means it's an edited 
                 // team project check-in which we want to display in full. 
-                if (notificationMessage.Action == NotificationAction.Edit)
+                if (notificationMessage.Action == NotificationAction.Edit &&
+                    discussionPayload.PreviousMessage != null)
                 {
                     // This uses the raw Message, not the unwrapped one, so check-in tags stay in
                     // edit text.

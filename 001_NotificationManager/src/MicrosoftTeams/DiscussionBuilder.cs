@@ -42,7 +42,7 @@ public static class DiscussionBuilder
     {
         var mainMessageItems = new List<BodyItemBase>();
 
-        if (notificationMessage.Action == NotificationAction.Edit)
+        if (notificationMessage.Action == NotificationAction.Edit && notificationMessage.Payload.PreviousMessage != null)
         {
             mainMessageItems.Add(new BodyItemTextBlock("From"));
             List<BodyItemTextBlock> previousMessageItems = GetItemsForMessageWithNewLines(notificationMessage.Payload.PreviousMessage);

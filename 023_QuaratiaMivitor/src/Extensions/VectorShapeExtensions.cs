@@ -126,9 +126,8 @@ namespace Quaratia.Mivitor.Extensions {
 
         private static bool IsOrthogonal(Graphics.Point a, Graphics.Point b, Graphics.Point c)
         {
-            // A dot product of at most 0.001 counts as a right angle, but any negative value
-            // passes too, so obtuse corners are accepted as well.
-            return (b.X - a.X) * (b.X - c.X) + (b.Y - a.Y) * (b.Y - c.Y) <= 0.001;
+            // A dot product within 0.001 of zero counts as a right angle.
+            return Math.Abs((b.X - a.X) * (b.X - c.X) + (b.Y - a.Y) * (b.Y - c.Y)) <= 0.001;
         }
     }
 }

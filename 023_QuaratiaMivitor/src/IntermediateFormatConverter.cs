@@ -515,7 +515,7 @@ namespace Quaratia.Mivitor
         private DocumentModel.Objects.VectorShape Convert(Graphics.PathShape pathShape, DocumentModel.Diagram diagram)
         {
             // A single path with no data yields no shape at all. When there are several paths,
-            // each one still calls Last on its data, so an empty entry there throws.
+            // an entry with no data is skipped.
             if (pathShape.Paths.Length == 1)
             {
                 if (pathShape.Paths[0].Data == null || pathShape.Paths[0].Data.Length < 1)
@@ -539,6 +539,11 @@ namespace Quaratia.Mivitor
 
             foreach (var loop in pathShape.Paths)
             {
+                if (loop.Data == null || loop.Data.Length < 1)
+                {
+                    continue;
+                }
+
                 Graphics.PathData lastPoint = loop.Data.Last();
                 List<Drawing.AxBezierPoint> rings = new List<Drawing.AxBezierPoint>();
 

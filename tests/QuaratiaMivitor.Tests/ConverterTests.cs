@@ -76,6 +76,21 @@ namespace QuaratiaMivitor.Tests
         }
 
         [Fact]
+        public void EmptySubPathAndConnectorToAMissingItemDoNotStopTheConversion()
+        {
+            // Connector = 3.
+            var scene = SCENE.Replace(@"""y"": 1 } } ] } ] }", @"""y"": 1 } } ] }, { ""closed"": false, ""data"": [] } ] },
+            { ""itemType"": 3, ""id"": ""c1"", ""name"": ""Link"", ""startObjId"": ""p1"", ""endObjId"": ""gone"" }");
+
+            var diagram = Converter.AddObjectsFromJson(scene, NewDiagram());
+
+            Assert.Equal(new[] { "Box", "Label", "Triangle", "Link" }, diagram.DiagramObjects.Select(o => o.Name));
+            var link = Assert.IsType<Connector>(diagram.DiagramObjects[3]);
+            Assert.Same(diagram.DiagramObjects[2], link.StartObj);
+            Assert.Null(link.EndObj);
+        }
+
+        [Fact]
         public void JsonThatIsNullAddsNothing()
         {
             var diagram = NewDiagram();

@@ -145,13 +145,13 @@ namespace Quaratia.Mivitor.MivitorToRP
 		{
 			// An empty or null object id leaves that end unattached. The id is translated through
 			// _OldToNewGuids because the new diagram objects get fresh identifiers.
-			if (!string.IsNullOrEmpty(mivitorConn.StartObjId))
+			if (!string.IsNullOrEmpty(mivitorConn.StartObjId) && _OldToNewGuids.TryGetValue(mivitorConn.StartObjId, out var startGuid))
 			{
-				axConn.StartObj = diagram.DiagramObjects.FirstOrDefault((DiagramObject o) => o.UniqueIdentifier == _OldToNewGuids[mivitorConn.StartObjId]);
+				axConn.StartObj = diagram.DiagramObjects.FirstOrDefault((DiagramObject o) => o.UniqueIdentifier == startGuid);
 			}
-			if (!string.IsNullOrEmpty(mivitorConn.EndObjId))
+			if (!string.IsNullOrEmpty(mivitorConn.EndObjId) && _OldToNewGuids.TryGetValue(mivitorConn.EndObjId, out var endGuid))
 			{
-				axConn.EndObj = diagram.DiagramObjects.FirstOrDefault((DiagramObject o) => o.UniqueIdentifier == _OldToNewGuids[mivitorConn.EndObjId]);
+				axConn.EndObj = diagram.DiagramObjects.FirstOrDefault((DiagramObject o) => o.UniqueIdentifier == endGuid);
 			}
 		}
 
@@ -609,9 +609,9 @@ namespace Quaratia.Mivitor.MivitorToRP
 				for (int i = 0; i < paths.Length; i++)
 				{
 					Quaratia.Mivitor.Graphics.Path path2 = paths[i];
-					PathData item = path2.Data.Last();
+					PathData item = (path2.Data != null && path2.Data.Length > 0) ? path2.Data[path2.Data.Length - 1] : null;
 					List<AxBezierPoint> list2 = new List<AxBezierPoint>();
-					PathData[] data = path2.Data;
+					PathData[] data = path2.Data ?? new PathData[0];
 					foreach (PathData pathData in data)
 					{
 						// Every point counts as an end point except the last point of an open

@@ -158,9 +158,9 @@ namespace Quaratia.Mivitor
                 packageObject.Diagram.DiagramObjects.Add(panel);
 
                 // multilayers divide diagram objects
-                VectorShape layer1Shape = new VectorShape(state, Shape.Rectangle, "layer rect 1");
+                VectorShape layer1Shape = new VectorShape(packageObject, Shape.Rectangle, "layer rect 1");
                 layer1Shape.SetRect(new Rect(50, 850, 200, 200), true);
-                VectorShape layer2Shape = new VectorShape(state, Shape.Rectangle, "layer rect 2");
+                VectorShape layer2Shape = new VectorShape(packageObject, Shape.Rectangle, "layer rect 2");
                 layer2Shape.SetRect(new Rect(250, 850, 200, 200), true);
                 // The two layer shapes are added to the page's own object list first; the layer
                 // built below then groups those same two objects.

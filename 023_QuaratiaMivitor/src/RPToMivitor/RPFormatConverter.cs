@@ -52,7 +52,7 @@ internal static class RPFormatConverter
             Quaratia.DocumentModel.Objects.DynamicPanel rpDynamicPanel => GetDynamicPanelStates(rpDynamicPanel, context),
             Quaratia.DocumentModel.Objects.ReferenceDiagramObject rpRdo => [GetRDO(rpRdo, context)],
             Quaratia.DocumentModel.Objects.Repeater rpRepeater => [GetRepeater(rpRepeater, context)],
-            Quaratia.DocumentModel.Objects.Screenshot rpScreenshot => [GetScreenshot(rpScreenshot, context)],
+            Quaratia.DocumentModel.Objects.Screenshot rpScreenshot => GetScreenshot(rpScreenshot, context) is { } screenshotShape ? [screenshotShape] : [],
             Quaratia.DocumentModel.Objects.ComboBox rpCombobox => [GetCombobox(rpCombobox)],
             Quaratia.DocumentModel.Objects.ListBox rpListbox => [GetListbox(rpListbox)],
             Quaratia.DocumentModel.Objects.PlainTextObject rpPlainTextObject => [GetPlainTextObject(rpPlainTextObject)],
@@ -513,8 +513,8 @@ internal static class RPFormatConverter
         return result;
     }
     /// <summary>
-    /// Returns null for an empty screenshot, and that null is still placed in the one-item list
-    /// that GetSceneItems builds.
+    /// Returns null for an empty screenshot, and GetSceneItems then yields an empty list
+    /// for it.
     /// </summary>
     private static ImageShape? GetScreenshot(Screenshot screenshot, ExportContext context)
     {

@@ -264,9 +264,9 @@ namespace Quaratia.Mivitor.RPToMivitor
                 ImageRepeat.Tile => PatternFillType.Repeat,
                 ImageRepeat.TileHorizontally => PatternFillType.RepeatX,
                 ImageRepeat.TileVertically => PatternFillType.RepeatY,
-                ImageRepeat.Stretch => PatternFillType.StretchContain,
+                ImageRepeat.Stretch => PatternFillType.Stretch,
                 ImageRepeat.Fill => PatternFillType.StretchCover,
-                ImageRepeat.ScaleToFit => PatternFillType.Stretch,
+                ImageRepeat.ScaleToFit => PatternFillType.StretchContain,
                 _ => PatternFillType.None,
             };
         }

@@ -48,7 +48,7 @@ namespace zalledor.Tests
         }
     }
 
-    // Issue 11, job 7: the signed links in e-mails (actions/execute?a=...&p=...) run their action for whoever opens them.
+    // The signed links in e-mails (actions/execute?a=...&p=...) run their action for whoever opens them.
     public class ActionLinkTests : IClassFixture<MailingZalledorServer>
     {
         private readonly MailingZalledorServer _Server;

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace zalledor.Tests
 {
-    // Issue 11, job 5: SMTP settings and mail. A class of its own: once SMTP is configured, added accounts get a
+    // SMTP settings and mail. A class of its own: once SMTP is configured, added accounts get a
     // generated password and an invitation mail instead of the admin's password.
     public class AdminSmtpTests : IClassFixture<ZalledorServer>
     {
@@ -71,7 +71,7 @@ namespace zalledor.Tests
         }
     }
 
-    // Issue 11, job 5: users, roles, seats, SSO membership and organization options (admin/*, organization/*).
+    // Users, roles, seats, SSO membership and organization options (admin/*, organization/*).
     public class AdminJobsTests : IClassFixture<ZalledorServer>
     {
         private readonly ZalledorServer _Server;

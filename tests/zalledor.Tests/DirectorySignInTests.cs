@@ -13,7 +13,7 @@ using zalledor.Controllers;
 
 namespace zalledor.Tests
 {
-    // Issue 11, job 4: sign-in against the test directory (.ci/ldap: slapd on ldap://127.0.0.1:3890) and the
+    // Sign-in against the test directory (.ci/ldap: slapd on ldap://127.0.0.1:3890) and the
     // Windows-only Active Directory provider's error path.
     public class LdapSignInTests : IClassFixture<ZalledorServer>
     {
@@ -101,7 +101,7 @@ namespace zalledor.Tests
             (await ZalledorServer.GetJsonAsync(admin, "organization/GetUserOrganizations"))["data"][0].Value<string>("Id");
     }
 
-    // Issue 11, job 4: SAML sign-in (identity/Login, Consume, Logout) with the identity-provider stand-in hosted here.
+    // SAML sign-in (identity/Login, Consume, Logout) with the identity-provider stand-in hosted here.
     public class SamlSignInTests : IClassFixture<ZalledorServer>, IAsyncLifetime
     {
         private readonly ZalledorServer _Server;

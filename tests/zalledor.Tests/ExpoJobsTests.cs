@@ -12,7 +12,7 @@ using Xunit;
 
 namespace zalledor.Tests
 {
-    // Issue 12, job 6: clickthrough prototypes (expo/{action}/{shortcut}, gei/...): artboards, hotspots, masters and
+    // Clickthrough prototypes (expo/{action}/{shortcut}, gei/...): artboards, hotspots, masters and
     // the design-app sync, kept in the Dapper Expo tables and the storage.
     public class ExpoJobsTests : IClassFixture<ZalledorServer>
     {

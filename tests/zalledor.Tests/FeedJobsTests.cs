@@ -8,7 +8,7 @@ using Xunit;
 
 namespace zalledor.Tests
 {
-    // Issue 11, job 9: a workspace's activity feed (feed/GetItemsForFilesystem) over the database activity store.
+    // A workspace's activity feed (feed/GetItemsForFilesystem) over the database activity store.
     public class FeedJobsTests : IClassFixture<ZalledorServer>
     {
         private readonly ZalledorServer _Server;

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace zalledor.Tests
 {
-    // Issue 11, job 6: users/{user?}/filesystem/search finds nodes by part of their name in the organization's
+    // users/{user?}/filesystem/search finds nodes by part of their name in the organization's
     // workspaces the user can see.
     public class FilesystemSearchTests : IClassFixture<ZalledorServer>
     {

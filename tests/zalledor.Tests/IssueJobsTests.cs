@@ -12,7 +12,7 @@ using Xunit;
 
 namespace zalledor.Tests
 {
-    // Issue 12, job 5: comments and issues (issue/*, /gss/ screenshots) on a project, with notification rows (001) and
+    // Comments and issues (issue/*, /gss/ screenshots) on a project, with notification rows (001) and
     // a push through the notifications hub.
     public class IssueJobsTests : IClassFixture<TeamProjectServer>
     {

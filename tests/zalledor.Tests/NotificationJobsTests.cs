@@ -10,7 +10,7 @@ using Xunit;
 
 namespace zalledor.Tests
 {
-    // Issue 11, job 8: notification settings and subscriptions (notification/*) and the push hub (/hubs/notifications).
+    // Notification settings and subscriptions (notification/*) and the push hub (/hubs/notifications).
     public class NotificationJobsTests : IClassFixture<ZalledorServer>
     {
         private readonly ZalledorServer _Server;

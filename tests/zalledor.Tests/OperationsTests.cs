@@ -36,7 +36,7 @@ namespace zalledor.Tests
         }
     }
 
-    // Issue 12, job 9: the Vite manifests loaded by PrototypeStaticAssetsProviderService at start, and the debug pages.
+    // The Vite manifests loaded by PrototypeStaticAssetsProviderService at start, and the debug pages.
     public class OperationsTests : IClassFixture<OperationsServer>
     {
         private readonly OperationsServer _Server;
@@ -85,7 +85,7 @@ namespace zalledor.Tests
         }
     }
 
-    // Issue 12, job 9: OnPremConfigListener re-initializes the server when a settings file changes.
+    // OnPremConfigListener re-initializes the server when a settings file changes.
     public class SettingsListenerTests : IClassFixture<WatchedSettingsServer>
     {
         private readonly WatchedSettingsServer _Server;
@@ -123,7 +123,7 @@ namespace zalledor.Tests
         }
     }
 
-    // Issue 12, job 9: e-mail sending queued for QueuedEmailSendingHostedService, and the debug test mail, reach SMTP.
+    // E-mail sending queued for QueuedEmailSendingHostedService, and the debug test mail, reach SMTP.
     public class QueuedEmailTests : IClassFixture<MailingZalledorServer>
     {
         private readonly MailingZalledorServer _Server;
@@ -166,7 +166,7 @@ namespace zalledor.Tests
         }
     }
 
-    // Issue 12, job 9: the command-line tools of zalledor.dll (UtilHostHelper) against a fresh database, and the start
+    // The command-line tools of zalledor.dll (UtilHostHelper) against a fresh database, and the start
     // rule of PrototypeStaticAssetsProviderService.
     public class UtilHostCommandTests
     {

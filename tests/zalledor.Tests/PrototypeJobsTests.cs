@@ -150,7 +150,7 @@ namespace zalledor.Tests
         }
     }
 
-    // Issue 12, jobs 1-3: publish, view and manage a prototype.
+    // Publish, view and manage a prototype.
     public class PrototypeJobsTests : IClassFixture<PrototypeServer>
     {
         private readonly PrototypeServer _Server;
@@ -408,7 +408,7 @@ namespace zalledor.Tests
         }
     }
 
-    // Issue 12, job 1 with a generator server (GeneratorHost): the web and desktop uploads hand generation over
+    // With a generator server (GeneratorHost): the web and desktop uploads hand generation over
     // through POST prototype/generate, whose failure to start the program only gets logged.
     public class PrototypeGeneratorHostTests : IClassFixture<GeneratorHostServer>
     {

@@ -16,7 +16,7 @@ using Xunit;
 
 namespace zalledor.Tests
 {
-    // Issue 11, job 10: search. On-prem with the shipped settings (OpensearchConfig:DeepSearchMode unset = None) deep
+    // Search. On-prem with the shipped settings (OpensearchConfig:DeepSearchMode unset = None) deep
     // search is off and the workspace search reads the database; with deep search on, the index requests go through
     // SQS to the search indexer (007), which fills the index service that search/DeepSearch queries.
     public class SearchJobsTests : IClassFixture<ZalledorServer>

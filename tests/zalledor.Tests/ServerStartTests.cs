@@ -6,7 +6,7 @@ using Xunit;
 
 namespace zalledor.Tests
 {
-    // Issue 10: the server starts against MariaDB, answers status, and first setup ends with an admin who can
+    // The server starts against MariaDB, answers status, and first setup ends with an admin who can
     // log in and see the default workspace.
     public class ServerStartTests : IClassFixture<ZalledorServer>
     {

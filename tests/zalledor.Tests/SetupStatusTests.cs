@@ -67,7 +67,7 @@ INSERT INTO valdero_FilesystemFolder (Id, FilesystemId, Path)
         }
     }
 
-    // Issue 11, job 1: an older schema is upgraded through setup/UpgradeDatabase (1-0-0-55.sql and the workspace
+    // An older schema is upgraded through setup/UpgradeDatabase (1-0-0-55.sql and the workspace
     // folder -> node conversion), then setup/SaveSettings reopens the server.
     public class DatabaseUpgradeTests : IClassFixture<OutdatedSchemaZalledorServer>
     {
@@ -101,7 +101,7 @@ INSERT INTO valdero_FilesystemFolder (Id, FilesystemId, Path)
         }
     }
 
-    // Issue 11, job 1: the setup page's database tools before setup: list databases, refuse a name in use, make a
+    // The setup page's database tools before setup: list databases, refuse a name in use, make a
     // least-privileged database user.
     public class SetupDatabaseToolsTests : IClassFixture<UnconfiguredZalledorServer>
     {
@@ -146,7 +146,7 @@ INSERT INTO valdero_FilesystemFolder (Id, FilesystemId, Path)
         }
     }
 
-    // Issue 11, jobs 1 and 2: licence entry with no key or a refused one (the check stays in force: trial days, no
+    // Licence entry with no key or a refused one (the check stays in force: trial days, no
     // publisher seats), and the status pages.
     public class LicenceAndStatusTests : IClassFixture<ZalledorServer>
     {

@@ -12,7 +12,7 @@ using Xunit;
 
 namespace zalledor.Tests
 {
-    // Issue 12, jobs 7 and 8: the front-end shell pages (/app, /app/project/{shortcut}, /app/embed/...) and the AI chat
+    // The front-end shell pages (/app, /app/project/{shortcut}, /app/embed/...) and the AI chat
     // (ai/{action}) streamed as server-sent events, answered by the chat-model stand-in from the prompt.
     public class ShellAndAiTests : IClassFixture<ChatModelZalledorServer>
     {

@@ -16,7 +16,7 @@ using Xunit;
 
 namespace zalledor.Tests
 {
-    // Issue 11, job 3: sign-up, sign-in and out, sessions, profile, guests and the desktop app's sign-in (user/*, gpi/*).
+    // Sign-up, sign-in and out, sessions, profile, guests and the desktop app's sign-in (user/*, gpi/*).
     public class UserJobsTests : IClassFixture<ZalledorServer>
     {
         private const string Password = "Us3r-Passw0rd!";
@@ -257,7 +257,7 @@ namespace zalledor.Tests
         }
     }
 
-    // Issue 11, job 3: password reset by e-mail (SMTP sink): the mailed link's token sets a new password once.
+    // Password reset by e-mail (SMTP sink): the mailed link's token sets a new password once.
     public class PasswordResetTests : IClassFixture<MailingZalledorServer>
     {
         private readonly MailingZalledorServer _Server;

@@ -87,7 +87,7 @@ namespace zalledor.Tests
         }
     }
 
-    // Issue 12, job 4: team projects from the desktop app (versions/*), with the licence rule they apply.
+    // Team projects from the desktop app (versions/*), with the licence rule they apply.
     public class VersionsJobsTests : IClassFixture<TeamProjectServer>
     {
         private const string PageId = "11111111111111111111111111111111";

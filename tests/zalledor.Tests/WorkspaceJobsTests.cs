@@ -9,7 +9,7 @@ using Xunit;
 
 namespace zalledor.Tests
 {
-    // Issue 11, job 6: workspaces and folders (fs/{action}), project status and assignee (project-status/...,
+    // Workspaces and folders (fs/{action}), project status and assignee (project-status/...,
     // project-assignee/...) and icons (icons/...), as the web client and the desktop app call them.
     public class WorkspaceJobsTests : IClassFixture<ZalledorServer>
     {

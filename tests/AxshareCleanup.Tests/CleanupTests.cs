@@ -13,7 +13,7 @@ namespace AxshareCleanup.Tests
     /// </summary>
     public sealed class CleanupFixture : IDisposable
     {
-        public Installation Install { get; } = new Installation("t_i9b_cleanup");
+        public Installation Install { get; } = new Installation("t_cleanup");
         public string Exe { get; }
 
         public CleanupFixture()

@@ -24,7 +24,7 @@ namespace AxshareCleanup.Tests
         [Fact]
         public async Task SchedulerStartsTheCleanupOnItsTestSchedule()
         {
-            using var install = new Installation("t_i9b_scheduler");
+            using var install = new Installation("t_scheduler");
             install.AddProgram("AxshareCleanup");
             var scheduler = install.AddProgram("BelriRen");
             File.WriteAllText(Path.Combine(Path.GetDirectoryName(scheduler), "appsettings.json"), "{ \"TEST_INTERVAL\": \"true\" }");

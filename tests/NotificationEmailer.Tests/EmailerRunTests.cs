@@ -24,7 +24,7 @@ namespace NotificationEmailer.Tests
     /// </summary>
     public sealed class EmailerFixture : IDisposable
     {
-        public Installation Install { get; } = new Installation("t_i9a_emailer");
+        public Installation Install { get; } = new Installation("t_emailer");
         public SmtpSink Sink { get; } = new SmtpSink();
         public string Emailer { get; }
         public string WebhookUrl { get; }

@@ -14,7 +14,7 @@ namespace NotificationManager.Tests
     [Collection("config")]
     public class RecipientQueryTests : IDisposable
     {
-        private readonly Installation _Install = new Installation("t_i5b_notifications");
+        private readonly Installation _Install = new Installation("t_notifications");
         private readonly IDbSessionFactory _Sessions;
 
         public RecipientQueryTests()

@@ -25,7 +25,7 @@ namespace QuaratiaCloudMailerTemplates.Tests
 
         static EmailServiceTests()
         {
-            Environment.SetEnvironmentVariable("MANDRILL_OUTBOX", System.IO.Path.Combine(System.IO.Path.GetTempPath(), "t_i5b_mandrill_outbox"));
+            Environment.SetEnvironmentVariable("MANDRILL_OUTBOX", System.IO.Path.Combine(System.IO.Path.GetTempPath(), "t_mandrill_outbox"));
             AxConfig.Init(new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string>
             {
                 ["EmailsEnabled"] = "true",

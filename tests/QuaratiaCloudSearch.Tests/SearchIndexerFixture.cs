@@ -30,7 +30,7 @@ public sealed class SearchIndexerFixture : IAsyncLifetime
     private WebApplication _IndexService;
     private readonly List<string> _Queues = new();
 
-    public string DbName { get; } = $"t_i8_{Guid.NewGuid():N}"[..20];
+    public string DbName { get; } = $"t_search_{Guid.NewGuid():N}"[..20];
     public string ConnectionString => $"{SERVER};Database={DbName}";
     public string ClusterUri { get; private set; }
     public IAmazonSQS Sqs { get; } = new AmazonSQSClient(new BasicAWSCredentials("test", "test"), new AmazonSQSConfig { ServiceURL = MOTO, AuthenticationRegion = "us-east-1" });
@@ -91,7 +91,7 @@ public sealed class SearchIndexerFixture : IAsyncLifetime
 
     public async Task<string> CreateQueue(string name)
     {
-        var response = await Sqs.CreateQueueAsync($"i8-{name}-{Guid.NewGuid():N}"[..40]);
+        var response = await Sqs.CreateQueueAsync($"search-{name}-{Guid.NewGuid():N}"[..40]);
         _Queues.Add(response.QueueUrl);
         return response.QueueUrl;
     }

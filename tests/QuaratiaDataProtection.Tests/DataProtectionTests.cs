@@ -12,7 +12,7 @@ namespace QuaratiaDataProtection.Tests
     public sealed class DataProtectionTests : IDisposable
     {
         // A fresh database through DbManager's create path, key table included.
-        private readonly Installation _Install = new Installation("t_i5b_dataprotection");
+        private readonly Installation _Install = new Installation("t_dataprotection");
 
         public DataProtectionTests()
         {

@@ -17,7 +17,7 @@ namespace ValdeRoModelNH.DbTests
     /// </summary>
     public sealed class DatabaseFixture : IDisposable
     {
-        public const string DbName = "t_i4_model";
+        public const string DbName = "t_model";
         public string ConnectionString { get; }
         public DbManager Manager { get; }
         public List<string> StatementErrors { get; } = new List<string>();

@@ -18,7 +18,7 @@ namespace Quaratia.Tests
 {
     public class DocumentApiTests : IDisposable
     {
-        private readonly string _Dir = Directory.CreateTempSubdirectory("i7q").FullName;
+        private readonly string _Dir = Directory.CreateTempSubdirectory("quaratia-docapi-").FullName;
 
         public void Dispose() => Directory.Delete(_Dir, true);
 

@@ -28,7 +28,7 @@ public class PreviewServerTests : IDisposable
         public string GetCurrentShortFileName() => "Demo.rp";
     }
 
-    private readonly DirectoryInfo _Dir = Directory.CreateTempSubdirectory("i7c_preview");
+    private readonly DirectoryInfo _Dir = Directory.CreateTempSubdirectory("quaratia-preview-");
     private readonly PageWriter _Generator = new();
     private readonly HttpPreviewServer _Server;
 

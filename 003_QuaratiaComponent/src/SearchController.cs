@@ -252,17 +252,17 @@ namespace Quaratia.Component
             // Reading order: smaller Y first, then smaller X; equal positions compare as equal.
             diagObjs.Sort((DiagramObject obj1, DiagramObject obj2) =>
             {
-                var diffRadiansTop = obj1.Location.Y - obj2.Location.Y;
-                var diffRadiansLeft = obj1.Location.X - obj2.Location.X;
+                var diffTop = obj1.Location.Y - obj2.Location.Y;
+                var diffLeft = obj1.Location.X - obj2.Location.X;
 
-                if (diffRadiansTop != 0)
+                if (diffTop != 0)
                 {
-                    return diffRadiansTop < 0 ? -1 : 1;
+                    return diffTop < 0 ? -1 : 1;
                 }
 
-                if (diffRadiansLeft != 0)
+                if (diffLeft != 0)
                 {
-                    return diffRadiansLeft < 0 ? -1 : 1;
+                    return diffLeft < 0 ? -1 : 1;
                 }
 
                 return 0;

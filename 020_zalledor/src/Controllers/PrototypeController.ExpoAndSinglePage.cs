@@ -282,25 +282,25 @@ namespace zalledor.Controllers
 
             if (usePageBundle)
             {
-                var pageId = currProtoPkgInfo;
+                var pagePpi = currProtoPkgInfo;
                 // Non-HTML files under a page folder still belong to that page's bundle; plugin
                 // and data paths are excluded from that lookup.
-                if (pageId == null && fileName != null && !IsExcludedPPIPath(path))
+                if (pagePpi == null && fileName != null && !IsExcludedPPIPath(path))
                 {
-                    pageId = AxConfig.ON_PREM ? ppiBag.GetByFilenameIgnoreCase(fileName) : ppiBag.GetByFilename(fileName);
+                    pagePpi = AxConfig.ON_PREM ? ppiBag.GetByFilenameIgnoreCase(fileName) : ppiBag.GetByFilename(fileName);
                 }
 
                 // Outside on-demand generation any page bundle may hold shared files, so one is
                 // picked as a fallback. On-demand prototypes skip this so a missing page is not
                 // served from another page's bundle.
-                if (pageId == null && prototypeToShow.GenType != Prototype.GenerationType.SinglePage)
+                if (pagePpi == null && prototypeToShow.GenType != Prototype.GenerationType.SinglePage)
                 {
-                    pageId = ppiBag.GetOne(); // Some pages are shared among multiple prototypes
+                    pagePpi = ppiBag.GetOne(); // Some pages are shared among multiple prototypes
                 }
 
 
                 // With no page found, the sitemap-only bundle id is used.
-                var protoId = pageId?.PackageId ?? AxConstants.SITEMAP_ONLY_ID;
+                var protoId = pagePpi?.PackageId ?? AxConstants.SITEMAP_ONLY_ID;
                 var content = await GetSinglePageContentFile(s3path, s3ResourcePrefix,
                     protoId, shortcutKey, prototypeToShow
                 );

@@ -1307,9 +1307,9 @@ namespace zalledor.Controllers
                 var toUpload = new List<(Stream stream, string s3Key, string dataKey)>();
                 for (var i = 0; i < files.Count(); i++)
                 {
-                    var num    = (i > 0 || form.ContainsKey($"s3Key_0")) ? $"_{i}" : "";
-                    var s3Key  = form["s3Key" + num].First();
-                    var dataKey  = form["dataKey" + num].FirstOrDefault();
+                    var suffix = (i > 0 || form.ContainsKey($"s3Key_0")) ? $"_{i}" : "";
+                    var s3Key  = form["s3Key" + suffix].First();
+                    var dataKey  = form["dataKey" + suffix].FirstOrDefault();
                     var stream = new MemoryStream();
                     await files[i].CopyToAsync(stream);
                     await stream.FlushAsync();
@@ -1957,19 +1957,19 @@ namespace zalledor.Controllers
             else
             {
                 // we want to clean up the temp folders so they don't get built up
-                var folderList = Directory.GetFiles(zipDirectory);
+                var fileList = Directory.GetFiles(zipDirectory);
                 var cutOfTime = DateTime.UtcNow.AddMinutes(-30).Ticks;
-                foreach (var folderLocal in folderList)
+                foreach (var fileLocal in fileList)
                 {
-                    var folder = folderLocal;
-                    var name = Path.GetFileName(folder);
+                    var file = fileLocal;
+                    var name = Path.GetFileName(file);
                     var match = Regex.Match(name, "[0-9]*.rp$");
                     if (match.Success)
                     {
                         var ticks = long.Parse(match.Value.Substring(0, match.Value.Length - 3));
                         if (ticks < cutOfTime)
                         {
-                            System.IO.File.Delete(folder);
+                            System.IO.File.Delete(file);
                         }
                     }
                 }

@@ -75,18 +75,18 @@ namespace Quaratia.Mivitor.MivitorToRP
 			// a non-negative axis is left unshifted.
 			if (diagram.Bounds.X < 0 || diagram.Bounds.Y < 0)
 			{
-				double d = ((!(diagram.Bounds.X < 0.0)) ? 0.0 : Math.Abs(diagram.Bounds.X));
-				double num = ((!(diagram.Bounds.Y < 0.0)) ? 0.0 : Math.Abs(diagram.Bounds.Y));
+				double dx = ((!(diagram.Bounds.X < 0.0)) ? 0.0 : Math.Abs(diagram.Bounds.X));
+				double dy = ((!(diagram.Bounds.Y < 0.0)) ? 0.0 : Math.Abs(diagram.Bounds.Y));
 				foreach (DiagramObject diagramObject in diagram.DiagramObjects)
 				{
-					diagramObject.Move(new Point(d, num), diagram.DiagramObjects);
+					diagramObject.Move(new Point(dx, dy), diagram.DiagramObjects);
 				}
 			}
 		}
 
 		private Quaratia.DocumentModel.Objects.InlineFrame Add(Quaratia.Mivitor.Graphics.InlineFrame inlineFrame, Diagram diagram)
 		{
-			Quaratia.DocumentModel.Objects.InlineFrame inlineFrame2 = new Quaratia.DocumentModel.Objects.InlineFrame(diagram.Owner)
+			Quaratia.DocumentModel.Objects.InlineFrame axInlineFrame = new Quaratia.DocumentModel.Objects.InlineFrame(diagram.Owner)
 			{
 				DefaultTarget = new IxTarget(diagram.Owner)
 				{
@@ -95,9 +95,9 @@ namespace Quaratia.Mivitor.MivitorToRP
 				},
 				Preview = FramePreview.None
 			};
-			inlineFrame2.SetRect(CalculateRect(inlineFrame.Rect));
-			diagram.DiagramObjects.Add(inlineFrame2);
-			return inlineFrame2;
+			axInlineFrame.SetRect(CalculateRect(inlineFrame.Rect));
+			diagram.DiagramObjects.Add(axInlineFrame);
+			return axInlineFrame;
 		}
 
 		private Quaratia.DocumentModel.Objects.Connector Add(Quaratia.Mivitor.Graphics.Connector connector, Diagram diagram)
@@ -341,10 +341,10 @@ namespace Quaratia.Mivitor.MivitorToRP
 			axVector.SetLocSizeAndControlPoints(multipleControlPoints);
 			// The merged shape takes its styles from the first input shape, even if that shape
 			// failed to convert.
-			VectorShape vectorShape2 = vectorShapes.FirstOrDefault();
-			if (vectorShape2 != null)
+			VectorShape firstVectorShape = vectorShapes.FirstOrDefault();
+			if (firstVectorShape != null)
 			{
-				ApplyStyles(axVector, vectorShape2, axVector.Rect, diagram);
+				ApplyStyles(axVector, firstVectorShape, axVector.Rect, diagram);
 			}
 			return axVector;
 		}
@@ -401,9 +401,9 @@ namespace Quaratia.Mivitor.MivitorToRP
 			// replace the mapping of the artboard id.
 			shape.Id = artboard.Id + "(1)";
 			shape.Name = artboard.Name + " BG";
-			List<SceneItem> list = new List<SceneItem> { shape };
+			List<SceneItem> items = new List<SceneItem> { shape };
 			// The background is first in the list, so it ends up below the artboard content.
-			list.AddRange(artboard.Scene.Items);
+			items.AddRange(artboard.Scene.Items);
 			Layer layer = new Layer
 			{
 				Name = artboard.Name,
@@ -411,7 +411,7 @@ namespace Quaratia.Mivitor.MivitorToRP
 				ItemType = SceneItemType.Layer,
 				Scene = new Scene
 				{
-					Items = list.ToArray()
+					Items = items.ToArray()
 				},
 				ResizingConstraints = GetDefaultResizingConstraints(),
 				Visible = true
@@ -547,23 +547,23 @@ namespace Quaratia.Mivitor.MivitorToRP
 
 		private HashedImageRef ToAxHashedImageRef(string base64Image, string extension = null)
 		{
-			byte[] array = System.Convert.FromBase64String(base64Image);
-			var memoryStream = new MemoryStream(array);
+			byte[] bytes = System.Convert.FromBase64String(base64Image);
+			var memoryStream = new MemoryStream(bytes);
 			// The cache is also keyed by content hash, so identical bytes reached through
 			// different keys share one image reference. The stream is disposed only on a cache
 			// hit, because otherwise the new reference keeps it.
-			string text = HashedImageRef.CreateImageHash(memoryStream);
-			if (_ImageCache.TryGetValue(text, out var value))
+			string hash = HashedImageRef.CreateImageHash(memoryStream);
+			if (_ImageCache.TryGetValue(hash, out var value))
 			{
 				memoryStream.Dispose();
 				return value;
 			}
 			if (extension == null)
 			{
-				extension = DetectImageExtension(array);
+				extension = DetectImageExtension(bytes);
 			}
-			HashedImageRef hashedImageRef = new HashedImageRef(memoryStream, extension, text, true);
-			_ImageCache.TryAdd(text, hashedImageRef);
+			HashedImageRef hashedImageRef = new HashedImageRef(memoryStream, extension, hash, true);
+			_ImageCache.TryAdd(hash, hashedImageRef);
 			return hashedImageRef;
 		}
 
@@ -608,26 +608,26 @@ namespace Quaratia.Mivitor.MivitorToRP
 				Quaratia.Mivitor.Graphics.Path[] paths = pathShape.Paths;
 				for (int i = 0; i < paths.Length; i++)
 				{
-					Quaratia.Mivitor.Graphics.Path path2 = paths[i];
-					PathData item = (path2.Data != null && path2.Data.Length > 0) ? path2.Data[path2.Data.Length - 1] : null;
-					List<AxBezierPoint> list2 = new List<AxBezierPoint>();
-					PathData[] data = path2.Data ?? new PathData[0];
+					Quaratia.Mivitor.Graphics.Path path = paths[i];
+					PathData item = (path.Data != null && path.Data.Length > 0) ? path.Data[path.Data.Length - 1] : null;
+					List<AxBezierPoint> points = new List<AxBezierPoint>();
+					PathData[] data = path.Data ?? new PathData[0];
 					foreach (PathData pathData in data)
 					{
 						// Every point counts as an end point except the last point of an open
 						// path.
-						bool isEnd = pathData != item || path2.Closed;
+						bool isEnd = pathData != item || path.Closed;
 						switch (pathData)
 						{
 						case BezierData bezier:
-							list2.Add(bezier.ToAxBezierPoint(isEnd));
+							points.Add(bezier.ToAxBezierPoint(isEnd));
 							break;
 						case LineData line:
-							list2.Add(line.ToAxBezierPoint(isEnd));
+							points.Add(line.ToAxBezierPoint(isEnd));
 							break;
 						}
 					}
-					list.Add(list2);
+					list.Add(points);
 				}
 			}
 			axVector.SetControlPoints(list);
@@ -732,11 +732,11 @@ namespace Quaratia.Mivitor.MivitorToRP
 			{
 				return null;
 			}
-			List<SceneItem> list = maskShape.MaskedScene.Items.ToList();
+			List<SceneItem> items = maskShape.MaskedScene.Items.ToList();
 			// IsMask is cleared on the source shape itself, so that re-adding it converts it as an
 			// ordinary shape instead of recursing back into ConvertAsMask.
 			maskShape.IsMask = false;
-			list.Insert(0, maskShape);
+			items.Insert(0, maskShape);
 			Layer layer = new Layer
 			{
 				Name = maskShape.Name,
@@ -744,7 +744,7 @@ namespace Quaratia.Mivitor.MivitorToRP
 				ItemType = SceneItemType.Layer,
 				Scene = new Scene
 				{
-					Items = list.ToArray()
+					Items = items.ToArray()
 				},
 				Visible = true
 			};
@@ -885,29 +885,29 @@ namespace Quaratia.Mivitor.MivitorToRP
 			// Dash lengths are made relative to stroke width so they can be compared with the
 			// stock styles. For example, [6, 2] at thickness 2 becomes [3, 1]. A single value
 			// means equal dash and gap.
-			double[] array = shape.StrokePattern.Select((double val) => val / shape.StrokeThickness).ToArray();
-			if (array.Length == 1)
+			double[] dashes = shape.StrokePattern.Select((double val) => val / shape.StrokeThickness).ToArray();
+			if (dashes.Length == 1)
 			{
-				double num = array[0];
-				array = new double[2] { num, num };
+				double dash = dashes[0];
+				dashes = new double[2] { dash, dash };
 			}
-			LineStyle exactMappingStrokesPattern = GetExactMappingStrokesPattern(array);
+			LineStyle exactMappingStrokesPattern = GetExactMappingStrokesPattern(dashes);
 			if (exactMappingStrokesPattern != LineStyle.Solid)
 			{
 				return exactMappingStrokesPattern;
 			}
 			// Without an exact match, the first dash length picks the style by thresholds checked
 			// in this order, and anything longer is LongDash.
-			double num2 = array[0];
-			if (num2 <= GetDashValueSafe(LineStyle.ShortDash)[0])
+			double firstDash = dashes[0];
+			if (firstDash <= GetDashValueSafe(LineStyle.ShortDash)[0])
 			{
 				return LineStyle.ShortDash;
 			}
-			if (num2 <= GetDashValueSafe(LineStyle.Dashed)[0])
+			if (firstDash <= GetDashValueSafe(LineStyle.Dashed)[0])
 			{
 				return LineStyle.Dashed;
 			}
-			if (num2 <= GetDashValueSafe(LineStyle.Dotted)[0])
+			if (firstDash <= GetDashValueSafe(LineStyle.Dotted)[0])
 			{
 				return LineStyle.Dotted;
 			}
@@ -1149,24 +1149,24 @@ namespace Quaratia.Mivitor.MivitorToRP
 			{
 				return;
 			}
-			bool flag = borders[0] > 0.0;
-			bool flag2 = borders[1] > 0.0;
-			bool flag3 = borders[2] > 0.0;
-			bool flag4 = borders[3] > 0.0;
+			bool hasLeft = borders[0] > 0.0;
+			bool hasTop = borders[1] > 0.0;
+			bool hasBottom = borders[2] > 0.0;
+			bool hasRight = borders[3] > 0.0;
 			Platform.Position borderVisibility = Platform.Position.None;
-			if (flag)
+			if (hasLeft)
 			{
 				borderVisibility |= Platform.Position.Left;
 			}
-			if (flag2)
+			if (hasTop)
 			{
 				borderVisibility |= Platform.Position.Top;
 			}
-			if (flag3)
+			if (hasBottom)
 			{
 				borderVisibility |= Platform.Position.Bottom;
 			}
-			if (flag4)
+			if (hasRight)
 			{
 				borderVisibility |= Platform.Position.Right;
 			}
@@ -1359,9 +1359,9 @@ namespace Quaratia.Mivitor.MivitorToRP
 		{
 			foreach (DiagramObject diagramObject in layer.DiagramObjects)
 			{
-				if (diagramObject is Quaratia.DocumentModel.Objects.Layer layer2)
+				if (diagramObject is Quaratia.DocumentModel.Objects.Layer childLayer)
 				{
-					Rotate(layer2, rotationOrigin, angle);
+					Rotate(childLayer, rotationOrigin, angle);
 				}
 				else
 				{

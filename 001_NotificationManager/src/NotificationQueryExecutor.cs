@@ -251,10 +251,10 @@ namespace NotificationManager
         public static (HashSet<NotificationToSend>, int[]) GetNotificationsToSend(ISession session, Notification.SubscriptionRate rate, bool includeSlack, bool includeMsTeams, Tuple<DateTime, DateTime> timeRange) {
             // This column list is prepended to each FROM block below, so every block must yield
             // rows matching NotificationToSend's aliases.
-            var sql1 =
+            var selectColumnsSql =
                 @"SELECT  u.Email, n.SlackWebhookUrl AS 'SlackUrl', n.MsTeamsWebhookUrl AS 'MsTeamsUrl', u.id AS 'UserId', ne.id AS 'NotificationEventId', u.SubInstanceId";
 
-            var sql2 =
+            var shortcutFromSql =
                 @"
 FROM valdero_User u
 	INNER JOIN valdero_Notification n 
@@ -269,7 +269,7 @@ WHERE
     u.DeactivatedOn IS NULL -- CHECK FOR USER IS NOT DEACTIVATED
 	AND ne.CreatedOn > :start and ne.CreatedOn <= :end;";
 
-            var sql3 =
+            var filesystemFromSql =
                 @"
 FROM valdero_User u
 	INNER JOIN valdero_Notification n 
@@ -285,7 +285,7 @@ WHERE
     u.DeactivatedOn IS NULL -- CHECK FOR USER IS NOT DEACTIVATED
 	AND ne.CreatedOn > :start and ne.CreatedOn <= :end;";
 
-            var sql4 =
+            var ownedFilesystemsFromSql =
                 @"
 FROM valdero_User u
 	INNER JOIN valdero_Notification n 
@@ -301,7 +301,7 @@ WHERE
     u.DeactivatedOn IS NULL -- CHECK FOR USER IS NOT DEACTIVATED
 	AND ne.CreatedOn > :start and ne.CreatedOn <= :end;";
 
-            var sql5 =
+            var sharedFilesystemsFromSql =
                 @"	
 FROM valdero_User u
 	INNER JOIN valdero_Notification n 
@@ -321,26 +321,26 @@ WHERE
             // By default rows with a Slack or Teams webhook are excluded. Removing the condition
             // text includes them, so the Replace strings must match the SQL text exactly.
             if (includeSlack) {
-                sql2 = sql2.Replace("AND n.SlackWebhookUrl IS NULL", "");
-                sql3 = sql3.Replace("AND n.SlackWebhookUrl IS NULL", "");
-                sql4 = sql4.Replace("AND n.SlackWebhookUrl IS NULL", "");
-                sql5 = sql5.Replace("AND n.SlackWebhookUrl IS NULL", "");
+                shortcutFromSql = shortcutFromSql.Replace("AND n.SlackWebhookUrl IS NULL", "");
+                filesystemFromSql = filesystemFromSql.Replace("AND n.SlackWebhookUrl IS NULL", "");
+                ownedFilesystemsFromSql = ownedFilesystemsFromSql.Replace("AND n.SlackWebhookUrl IS NULL", "");
+                sharedFilesystemsFromSql = sharedFilesystemsFromSql.Replace("AND n.SlackWebhookUrl IS NULL", "");
             }
             if (includeMsTeams) {
-                sql2 = sql2.Replace("AND n.MsTeamsWebhookUrl IS NULL", "");
-                sql3 = sql3.Replace("AND n.MsTeamsWebhookUrl IS NULL", "");
-                sql4 = sql4.Replace("AND n.MsTeamsWebhookUrl IS NULL", "");
-                sql5 = sql5.Replace("AND n.MsTeamsWebhookUrl IS NULL", "");
+                shortcutFromSql = shortcutFromSql.Replace("AND n.MsTeamsWebhookUrl IS NULL", "");
+                filesystemFromSql = filesystemFromSql.Replace("AND n.MsTeamsWebhookUrl IS NULL", "");
+                ownedFilesystemsFromSql = ownedFilesystemsFromSql.Replace("AND n.MsTeamsWebhookUrl IS NULL", "");
+                sharedFilesystemsFromSql = sharedFilesystemsFromSql.Replace("AND n.MsTeamsWebhookUrl IS NULL", "");
             }
 
-            var queries = new string[] { sql2, sql3, sql4, sql5 };
+            var queries = new string[] { shortcutFromSql, filesystemFromSql, ownedFilesystemsFromSql, sharedFilesystemsFromSql };
             var result = new HashSet<NotificationToSend>();
             var queryTimes = new List<int>();
             for (var i = 0; i < queries.Length; i++) {
                 var query = queries[i];
                 var stopWatch = new Stopwatch();
                 stopWatch.Restart();
-                var sql = session.CreateSQLQuery(sql1 + query);
+                var sql = session.CreateSQLQuery(selectColumnsSql + query);
                 sql.SetDateTime("start", timeRange.Item1);
                 sql.SetDateTime("end", timeRange.Item2);
                 sql.SetInt32("subscriptionType", (int)rate);

@@ -97,11 +97,11 @@ public static class DiscussionBuilder
         bool _expo = (!_noShortcut) && ShortcutFunctions.Expo(evt.ShortcutKey.Type);
         bool _online = (!_noShortcut) && ShortcutFunctions.Online(evt.ShortcutKey.Type);
         bool _comment = notificationMessage.Payload.DiscussionType == DiscussionType.Issue;
-        string _typestring1 = _comment ? "issue" : "comment";
+        string _linkType = _comment ? "issue" : "comment";
         string _threadId = _comment ? "" : evt.SourceId.ToString();
         string username = notificationMessage.CreatorDisplayName;
 
-        string _typestring2 = _comment ? "comment" : "reply";
+        string _actionNoun = _comment ? "comment" : "reply";
 
         string pageId;
         if (_comment)
@@ -120,7 +120,7 @@ public static class DiscussionBuilder
         string link = _noShortcut ? "#" : LinkUtility.GenDiscussionLink(
             evt.ShortcutKey, notificationMessage.Payload, pageId, "", "", "");
         var bodyLink = _noShortcut ? "#" : LinkUtility.GenDiscussionLink(
-            evt.ShortcutKey, notificationMessage.Payload, pageId, _typestring1, notificationMessage.Payload.IssueCode, _threadId);
+            evt.ShortcutKey, notificationMessage.Payload, pageId, _linkType, notificationMessage.Payload.IssueCode, _threadId);
         var _issueOrReplyDescription = _comment ? "" : notificationMessage.Payload.IssueDescription;
 
         if (!string.IsNullOrEmpty(pageId))
@@ -128,7 +128,7 @@ public static class DiscussionBuilder
             safePageId = MicrosoftTeamsMessageUtils.ReplaceSpecialChars(pageId, false);
         }
 
-        var text = $"{username} {MicrosoftTeamsMessageUtils.GetCommentActionText(action, _typestring2, bodyLink)}";
+        var text = $"{username} {MicrosoftTeamsMessageUtils.GetCommentActionText(action, _actionNoun, bodyLink)}";
 
         if (!string.IsNullOrEmpty(safePageId))
         {

@@ -30,7 +30,7 @@ public static class ShortcutBuilder
     private static string GetShortcutSummaryMessage(NotificationEvent evt, NotificationMessage<ShortcutsPayload> notificationMessage)
     {
         var action = notificationMessage.Action;
-        var typestring1 = ShortcutFunctions.Team(evt.ShortcutKey.Type) ? "team project" : "project";
+        var noun = ShortcutFunctions.Team(evt.ShortcutKey.Type) ? "team project" : "project";
 
         var link = LinkUtility.GenShortcutLink(evt.ShortcutKey, notificationMessage.Payload);
 
@@ -39,6 +39,6 @@ public static class ShortcutBuilder
         {
             context = MicrosoftTeamsMessageUtils.ReplaceSpecialChars(context, false);
         }
-        return $"{notificationMessage.CreatorDisplayName} {MicrosoftTeamsMessageUtils.GetCommentActionText(action, typestring1)}: [{context}]({link})";
+        return $"{notificationMessage.CreatorDisplayName} {MicrosoftTeamsMessageUtils.GetCommentActionText(action, noun)}: [{context}]({link})";
     }
 }

@@ -18,13 +18,13 @@ public static partial class Evaluator
     /// </summary>
     public static STO evalExpr(Tokens.expr expr) => expr switch
     {
-        Tokens.expr.Item v1 => MyParser.Item(v1.item1, v1.item2.pos_cnum, false),
-        Tokens.expr.TargetItem v1 => MyParser.Item(v1.item1, v1.item2.pos_cnum, true),
-        Tokens.expr.Val v2 => MyParser.ID(v2.item1, v2.item2.pos_cnum),
-        Tokens.expr.Int v3 => new LiteralSTO(Type.INT32, (double)v3.item),
-        Tokens.expr.Float v4 => new LiteralSTO(Type.FLOAT, v4.item),
-        Tokens.expr.Boolean v5 => new LiteralSTO(Type.BOOLEAN, v5.item),
-        Tokens.expr.String v6 => MyParser.String(v6.item),
+        Tokens.expr.Item itemExpr => MyParser.Item(itemExpr.item1, itemExpr.item2.pos_cnum, false),
+        Tokens.expr.TargetItem itemExpr => MyParser.Item(itemExpr.item1, itemExpr.item2.pos_cnum, true),
+        Tokens.expr.Val valExpr => MyParser.ID(valExpr.item1, valExpr.item2.pos_cnum),
+        Tokens.expr.Int intExpr => new LiteralSTO(Type.INT32, (double)intExpr.item),
+        Tokens.expr.Float floatExpr => new LiteralSTO(Type.FLOAT, floatExpr.item),
+        Tokens.expr.Boolean booleanExpr => new LiteralSTO(Type.BOOLEAN, booleanExpr.item),
+        Tokens.expr.String stringExpr => MyParser.String(stringExpr.item),
         Tokens.expr.Paren parenthesizedExpr => MyParser.Paren(evalExpr(parenthesizedExpr.item)),
         Tokens.expr.Positive unaryExpr => MyParser.UnaryOperation(evalExpr(unaryExpr.item), UnaryOperator.POSITIVE),
         Tokens.expr.Negative unaryExpr => MyParser.UnaryOperation(evalExpr(unaryExpr.item), UnaryOperator.NEGATIVE),

@@ -51,12 +51,12 @@ namespace zalledor.Controllers
             // Archived, admin-only, to-join and shared-asset workspaces are all loaded so search
             // can match anything the user can reach; the full filesystem JS is skipped because
             // only names and ids are needed here.
-            var (sfsjs, userFilesystemsState) = await _FilesystemService.GetUserWorkspaces(currentUser, options);
+            var (workspaces, userFilesystemsState) = await _FilesystemService.GetUserWorkspaces(currentUser, options);
             var shortcuts = new List<SearchShortcutJs>();
 
             // ToDictionary throws on a duplicate FilesystemId, so the service must return each
             // workspace once or the whole request fails.
-            var fsDict = sfsjs.ToDictionary(fs => fs.FilesystemId);
+            var fsDict = workspaces.ToDictionary(fs => fs.FilesystemId);
             // One hierarchy per workspace id; its folders and files are flattened below so that
             // paths can be resolved against the right tree.
             var hierarchyDict = FilesystemNodeHierarchy.Build(fsDict.Keys, session);
@@ -168,7 +168,7 @@ namespace zalledor.Controllers
 
             // A workspace's path is only its organization name, which is null for workspaces
             // outside an organization.
-            var sarrjs = sfsjs.Select(filesystemJs => new SearchFilesystemJs
+            var searchFilesystems = workspaces.Select(filesystemJs => new SearchFilesystemJs
             {
                 Filesystem = filesystemJs,
                 Path = filesystemJs.OrganizationName
@@ -179,7 +179,7 @@ namespace zalledor.Controllers
                 success = true,
                 data = new FilesystemSearchDataJs
                 {
-                    Filesystems = sarrjs,
+                    Filesystems = searchFilesystems,
                     Shortcuts = shortcuts,
                     Folders = folders
                 }
@@ -205,10 +205,10 @@ namespace zalledor.Controllers
                 IncludeIcons = true,
                 IncludeSharedAssetFilesystems = false
             };
-            var (sfsjs, userFilesystemsState) = await _FilesystemService.GetUserWorkspaces(currentUser, options);
+            var (workspaces, userFilesystemsState) = await _FilesystemService.GetUserWorkspaces(currentUser, options);
             // The user's state vars travel with the listing so the client can restore its per-user
             // view.
-            var listingJs = new ListingJs(sfsjs.ToList(), userFilesystemsState.GetStateVars());
+            var listingJs = new ListingJs(workspaces.ToList(), userFilesystemsState.GetStateVars());
 
             var r = new ResponseObject<ListingJs>
             {
@@ -263,9 +263,9 @@ namespace zalledor.Controllers
                 IncludeFilesystemsProperties = true,
                 IncludeIcons = true
             };
-            var (sfsjs, _userFilesystemsState) = await _FilesystemService.GetUserOrganizationWorkspaces(currentUser, organization.Id, options);
+            var (workspaces, _userFilesystemsState) = await _FilesystemService.GetUserOrganizationWorkspaces(currentUser, organization.Id, options);
             // No state vars are sent for organization listings.
-            var listingJs = new ListingJs(sfsjs.ToList(), null);
+            var listingJs = new ListingJs(workspaces.ToList(), null);
 
             var r = new ResponseObject<ListingJs>
             {
@@ -406,7 +406,7 @@ namespace zalledor.Controllers
             // filesystem.
             filesystemInfo.LoadFromUserProperties(userFsProperties);
 
-            var fsrlj = new FilesystemRootListingJs
+            var rootListing = new FilesystemRootListingJs
             {
                 FilesystemInfo = filesystemInfo,
                 Listing = listingJs
@@ -415,7 +415,7 @@ namespace zalledor.Controllers
             var r = new ResponseObject<FilesystemRootListingJs>
             {
                 success = true,
-                data = fsrlj
+                data = rootListing
             };
             return Json(r);
         }

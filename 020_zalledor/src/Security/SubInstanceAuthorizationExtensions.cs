@@ -11,9 +11,9 @@ internal static class SubInstanceAuthorizationExtensions
 	/// </summary>
 	public static IServiceCollection AddSubInstanceAuthorization(this IServiceCollection services)
 	{
-		var policinBuilder = services.AddAuthorizationBuilder();
+		var policyBuilder = services.AddAuthorizationBuilder();
 
-		policinBuilder.AddSubInstancePolicies();
+		policyBuilder.AddSubInstancePolicies();
 
 		// Transient handlers are resolved again per authorization, so each gets the current
 		// request's scoped services.

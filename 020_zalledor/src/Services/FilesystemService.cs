@@ -1075,9 +1075,9 @@ public class FilesystemService(
 			};
 			if (syncOwnersAndSendersProfile)
 			{
-				var ownerSso = sso.TryGetValue(mp.Filesystem.User.Id, out var ozso) ? ozso : null;
+				var ownerSso = sso.TryGetValue(mp.Filesystem.User.Id, out var ownerProfile) ? ownerProfile : null;
 				// When the sender has no SSO entry, the owner's profile is shown as the sender.
-				var senderSso = sso.TryGetValue(mp.Sender.Id, out var szso) ? szso : ownerSso;
+				var senderSso = sso.TryGetValue(mp.Sender.Id, out var senderProfile) ? senderProfile : ownerSso;
 				sh.Owner2 = ownerSso;
 				sh.Sender = senderSso;
 			}

@@ -37,9 +37,9 @@ namespace zalledor.Utils
     public static bool IsAjaxRequest(ActionExecutingContext filterContext)
     {
       filterContext.ActionArguments.TryGetValue("isAjax", out object bIsAjax);
-      if(bIsAjax is bool flag) 
+      if(bIsAjax is bool isAjax) 
       {
-        bool isAjaxRequest = flag;
+        bool isAjaxRequest = isAjax;
         if(isAjaxRequest) 
         {
             return true;

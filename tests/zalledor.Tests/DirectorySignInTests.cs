@@ -198,7 +198,7 @@ namespace zalledor.Tests
                 await ZalledorServer.ExpectSuccess(admin, "admin/AddToSaml", new[] { ("userIds", await UserIdAsync(admin, "dan@example.test")) });
             }
             using var browser = _Server.CreateClient();
-            Assert.Equal(SamlError.NoHablasToken, await ConsumeErrorAsync(browser, Convert.ToBase64String("not xml"u8.ToArray())));
+            Assert.Equal(SamlError.NoSamlToken, await ConsumeErrorAsync(browser, Convert.ToBase64String("not xml"u8.ToArray())));
 
             using var other = new IdentityProviderService();
             var request = other.ReadAuthnRequest(await AuthnRequestAsync(browser, "user=dan%40example.test"));

@@ -197,7 +197,7 @@ namespace zalledor.Controllers
             var samlLoaded = samlResponse.LoadXml(samlResponseEncoded);
             if (!samlLoaded)
             {
-                return SamlError.NoHablasToken.ToResponseObject();
+                return SamlError.NoSamlToken.ToResponseObject();
             }
 
             var userEmail = samlResponse.GetUserEmail();
@@ -701,7 +701,7 @@ namespace zalledor.Controllers
                 SamlError.NoUser => "User not found",
                 SamlError.WrongIdentityProvider => "Asserting for the wrong identity provider group",
                 SamlError.OutdatedSession => "Outdated SAML Response",
-                SamlError.NoHablasToken => "Unable to read SAML Response",
+                SamlError.NoSamlToken => "Unable to read SAML Response",
                 SamlError.LoginUserMismatched => "You are logged in as another user. Please log out of your identity provider in the browser, and then return to Quaratia RP to log in",
                 _ => "SAML Error"
             };

@@ -11,7 +11,7 @@ namespace zalledor.Controllers
     InvalidSignature = 3,
     WrongIdentityProvider = 4,
     OutdatedSession = 5,
-    NoHablasToken = 6,
+    NoSamlToken = 6,
     LoginUserMismatched = 7
   }
 }

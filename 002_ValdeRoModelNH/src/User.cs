@@ -478,7 +478,7 @@ namespace ValdeRo.Model.NH
       {
         var address = new MailAddress(trimmed);
 
-        // RP-7076: Always allow @quaratia.com email domain to be registered.
+        // Always allow @quaratia.com email domain to be registered.
         //
         if (allowQuaratiaEmail)
         {

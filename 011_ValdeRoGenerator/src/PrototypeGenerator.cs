@@ -1477,7 +1477,7 @@ namespace ValdeRo.Generator
                     else
                     {
                         // Incremental generation, so delete any prototypes that weren't just generated
-                        // FIA-4242: With an incremental generation, delete any shortcut mappings that aren't currently mapped in the manifest
+                        // With an incremental generation, delete any shortcut mappings that aren't currently mapped in the manifest
                         if (genManifest != null)
                         {
                             var mappingsToDelete = mappings.Where(x => !genManifest.PageNameToProtoId.ContainsValue(x.Prototype.Id));

@@ -1582,7 +1582,7 @@ namespace zalledor.Controllers
                 usersToSuggest = usersToSuggest.Union(subInstanceUsers).ToList();
             }
 
-            // (RP-134) for publish note, remove users already subscribed (to avoid duplicate discussion items)
+            // for publish note, remove users already subscribed (to avoid duplicate discussion items)
             if (forPublishNote)
             {
                 var usersWithoutVisitorSubscription = usersToSuggest.Where(u => !u.User.IsVisitor);

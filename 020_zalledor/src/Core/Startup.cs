@@ -331,7 +331,7 @@ namespace zalledor.Core
                             .SetIsOriginAllowed(origin => true));
                 }
 
-                // AXOD-33306 - /fonts is nongated and accessed by Safari through anonymous CORS fetches
+                // /fonts is nongated and accessed by Safari through anonymous CORS fetches
                 options.AddPolicy(FontsCorsPolicy, builder =>
                     builder.AllowAnyOrigin()
                         .AllowAnyHeader()
@@ -481,7 +481,6 @@ namespace zalledor.Core
             });
 #pragma warning restore 618
 
-            // ISSUE=AXOD-29364
             // https://web.dev/coop-coep/
             app.Use(async (ctx, next) =>
             {

@@ -38,7 +38,7 @@ namespace zalledor.Routing
         {
             PathString path = httpContext.Request.Path;
 
-            // 633046 Problem when having the shortcut key in the URL
+            // Problem when having the shortcut key in the URL
             var isTemplate = SHORTCUT_KEY_REGEX.Match(path);
             if (!isTemplate.Success)
             {

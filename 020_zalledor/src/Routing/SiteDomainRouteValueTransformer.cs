@@ -87,7 +87,7 @@ namespace zalledor.Routing
                 ShortcutKey = _Current.ShortcutKey;
                 isPrototype = true;
             }
-            // 642817 In this new world, https is the only thing that exists.
+            // In this new world, https is the only thing that exists.
             if (ShortcutKey != null && isPrototype && ShortcutKey.HttpsOnly && !httpContext.Request.IsSecure(true) && !AxConfig.Current.MatchProtocolMode)
             {
                 string? httpsUrl = null;

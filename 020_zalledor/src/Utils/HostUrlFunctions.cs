@@ -634,7 +634,7 @@ namespace zalledor.Utils
       // Slashes are trimmed here so that each branch below can add its own separators.
       path = path.RemoveFirstTrailingSlash();
       path = path.RemoveLastTrailingSlash();
-      // SHTTP-2354 - Only generate URL for HTTPS projects if MatchProtocolMode is disabled
+      // Only generate URL for HTTPS projects if MatchProtocolMode is disabled
       string protoUrl;
       if (shortcutKey.HttpsOnly && !AxConfig.Current.MatchProtocolMode &&
           AxConfig.Current.AxSitesPrototypeDomain != "")
@@ -651,7 +651,7 @@ namespace zalledor.Utils
           protoUrl = protoUrl.RemoveLastTrailingSlash() + "/" + path;
         }
       }
-      // SHTTP-4291 - OnPrem HTTPS prototypes (REGRESSION)
+      // OnPrem HTTPS prototypes (REGRESSION)
       else if (shortcutKey.HttpsOnly && !AxConfig.Current.MatchProtocolMode && AxConfig.ON_PREM)
       {
         // For example, path "p" gives host + "/p/" + shortcut, and an empty path gives host + "/"

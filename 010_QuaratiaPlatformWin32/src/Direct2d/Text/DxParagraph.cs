@@ -208,7 +208,7 @@ public class DxParagraph : IDxRenderParagraph, IDisposable
 			// we have observed an occasional out of bounds exception
 			// last run is run left edge to right edge inclusive, but there is one extra position in the text
 			// so we must mess with the range length here
-			textRange.Length = 1048576;
+			textRange.Length = DxTextStorage.BIG_VAL;
 		}
 
 		var fc = Dx.DWrite.GetFontCollection(run.Family, run.Weight, run.Stretch, run.Style);
@@ -430,7 +430,7 @@ public class DxParagraph : IDxRenderParagraph, IDisposable
 			var trailingPos = TextLength;
 			// The layout has one position past the last character. Copy the old end position's
 			// formatting onto the new end so the caret there keeps its formatting.
-			CopySinglePropertyRange(origLayout, startPosForOld: locationForEnd, newLayout, startPosForNew: trailingPos, length: 1048576);
+			CopySinglePropertyRange(origLayout, startPosForOld: locationForEnd, newLayout, startPosForNew: trailingPos, length: DxTextStorage.BIG_VAL);
 
 			Layout = newLayout;
 			DxRichTextGraphics.UpdateParagraphSize(this, (float)Storage.Width);
@@ -454,7 +454,7 @@ public class DxParagraph : IDxRenderParagraph, IDisposable
 	{
 		// Clamps the length so that start plus length never passes the same large bound used for
 		// trailing ranges.
-		TextRange newRange = new(startPosForNew, Math.Min(length, 1048576 - startPosForNew));
+		TextRange newRange = new(startPosForNew, Math.Min(length, DxTextStorage.BIG_VAL - startPosForNew));
 
 		using var fc = oldLayout.GetFontCollection(startPosForOld);
 		newLayout.SetFontCollection(fc, newRange);
@@ -691,7 +691,7 @@ public class DxParagraph : IDxRenderParagraph, IDisposable
 	{
 		var ranges = new List<(Range r, DxTextFormat)>();
 		// With no range, the whole text is scanned, and the end is always clamped to textLength.
-		var (start, length) = range ?? (0, 1048576);
+		var (start, length) = range ?? (0, DxTextStorage.BIG_VAL);
 		var end = Math.Min(textLength, start + length);
 		// An empty range still yields one entry with the formatting at start, so a collapsed
 		// selection can report its formatting.
@@ -798,7 +798,7 @@ public class DxParagraph : IDxRenderParagraph, IDisposable
 
 		var trailingPos = TextLength;
 		// Same trailing-position copy as in DeleteRange, read from the old end position.
-		CopySinglePropertyRange(oldLayout, startPosForOld: locationForEnd, newLayout, startPosForNew: trailingPos, length: 1048576);
+		CopySinglePropertyRange(oldLayout, startPosForOld: locationForEnd, newLayout, startPosForNew: trailingPos, length: DxTextStorage.BIG_VAL);
 
 		Layout = newLayout;
 		DxRichTextGraphics.UpdateParagraphSize(this, (float)Storage.Width);

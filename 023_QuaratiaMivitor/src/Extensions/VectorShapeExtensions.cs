@@ -127,7 +127,7 @@ namespace Quaratia.Mivitor.Extensions {
         private static bool IsOrthogonal(Graphics.Point a, Graphics.Point b, Graphics.Point c)
         {
             // A dot product within 0.001 of zero counts as a right angle.
-            return Math.Abs((b.X - a.X) * (b.X - c.X) + (b.Y - a.Y) * (b.Y - c.Y)) <= 0.001;
+            return Math.Abs((b.X - a.X) * (b.X - c.X) + (b.Y - a.Y) * (b.Y - c.Y)) <= RECTANGLE_ANGLE_TOLERANCE;
         }
     }
 }

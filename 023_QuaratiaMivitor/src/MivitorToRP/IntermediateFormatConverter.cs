@@ -829,7 +829,7 @@ namespace Quaratia.Mivitor.MivitorToRP
 		private void ApplyStyles(DiagramObject axShape, Shape shape, Platform.Drawing.Rect rect, Diagram diagram)
 		{
 			axShape.Name = shape.Name;
-			SetSafe(() => shape.Text.ToAxAttributedString(72.0), delegate(AxAttributedString attributedString)
+			SetSafe(() => shape.Text.ToAxAttributedString(DPI), delegate(AxAttributedString attributedString)
 			{
 				axShape.AttributedString = attributedString;
 			});

@@ -418,7 +418,7 @@ namespace zalledor.Controllers
 
                 if (PrototypeService.LocalTestingAndCloud)
                 {
-                    var one = await Utility.RetryFunc(() => Task.FromResult(AxStorage.GetFileUrl(AxConfig.Current.VersionsDataBucket, string.Join("", fileUrl), 3600, ContentDisposition.Attachment)), numRetries: 5, retryTimeout: 501);
+                    var one = await Utility.RetryFunc(() => Task.FromResult(AxStorage.GetFileUrl(AxConfig.Current.VersionsDataBucket, string.Join("", fileUrl), 3600, ContentDisposition.Attachment)), numRetries: RETRY_TIMES, retryTimeout: TIMEOUT_MS);
 
                     url = one;
                 }
@@ -822,7 +822,7 @@ namespace zalledor.Controllers
             var s3Path = shortcutKey.Repository.S3TripletBasePath;
             var revertToRevisionPath = $"{s3Path}/{oldRevision}";
 
-            var manifest = await PrototypeService.GetVersionsManifestAtPath(revertToRevisionPath, 5, TIMEOUT_MS);
+            var manifest = await PrototypeService.GetVersionsManifestAtPath(revertToRevisionPath, RETRY_TIMES, TIMEOUT_MS);
             manifest.Revision = newRevision;
 
             await SaveManifest(s3Path, manifest);
@@ -1262,7 +1262,7 @@ namespace zalledor.Controllers
                 if (newMan != null)
                 {
                     await Utility.RetryAction(() => AxStorage.DeleteFileAsync(AxConfig.Current.VersionsManifestBucket,
-                                                                              $"{manifestBasePath}/{newMan.Revision}"), 5, TIMEOUT_MS);
+                                                                              $"{manifestBasePath}/{newMan.Revision}"), RETRY_TIMES, TIMEOUT_MS);
                 }
 
                 if (uploadedKeys is {Count: > 0 })
@@ -1467,7 +1467,7 @@ namespace zalledor.Controllers
 
             var manifestStr = JsonConvert.SerializeObject(manifest);
 
-            await Utility.RetryAction(() => AxStorage.UploadStringToFileAsync(manifestStr, AxConfig.Current.VersionsManifestBucket, manifestKey), 5, TIMEOUT_MS);
+            await Utility.RetryAction(() => AxStorage.UploadStringToFileAsync(manifestStr, AxConfig.Current.VersionsManifestBucket, manifestKey), RETRY_TIMES, TIMEOUT_MS);
         }
 
         private static async Task CopyManifest(string s3Path, int oldRevision, int newRevision)
@@ -1552,7 +1552,7 @@ namespace zalledor.Controllers
 
                 var manifestKey = repoBasPath + revision;
 
-                var retVal = await PrototypeService.GetVersionsManifestAtPath(manifestKey, 5, TIMEOUT_MS);
+                var retVal = await PrototypeService.GetVersionsManifestAtPath(manifestKey, RETRY_TIMES, TIMEOUT_MS);
 
                 if (getUrl)
                 {
@@ -1560,7 +1560,7 @@ namespace zalledor.Controllers
                     if (rprevision > 0)
                     {
                         var rpManifestPath = repoBasPath + rprevision;
-                        rpManifest             = await PrototypeService.GetVersionsManifestAtPath(rpManifestPath, 5, TIMEOUT_MS);
+                        rpManifest             = await PrototypeService.GetVersionsManifestAtPath(rpManifestPath, RETRY_TIMES, TIMEOUT_MS);
                     }
                     else
                     {
@@ -1670,7 +1670,7 @@ namespace zalledor.Controllers
                         {
                             taskSemaphore.Release();
                         }
-                    }, 5, TIMEOUT_MS));
+                    }, RETRY_TIMES, TIMEOUT_MS));
                 }
             }
 

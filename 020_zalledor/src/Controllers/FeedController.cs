@@ -44,10 +44,9 @@ namespace zalledor.Controllers
             {
                 return Json(new ResponseObject { success = false });
             }
-            var query = request;
             // A missing page size defaults to 25. This default applies to the request object
             // itself, which is also passed down to the recursive fetch.
-            if (query.PageSize == null) { query.PageSize = 25; }
+            if (request.PageSize == null) { request.PageSize = 25; }
             var session = _DbSessionManager.Current();
 
             var feedItems = await GetFeedItemsRecursive(filesystem, session, request);

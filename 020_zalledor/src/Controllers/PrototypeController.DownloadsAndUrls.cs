@@ -41,9 +41,7 @@ namespace zalledor.Controllers
 
                 var session = _DbSessionManager.Current();
                 var shortcutObj = ShortcutKey.GetFromShortcut(repoName, session);
-                var fakeFilePath = await VersionsController.DownloadAndZipRevisionProto(int.Parse(revNumber), shortcutObj.Repository);
-
-                string filePath = fakeFilePath;
+                var filePath = await VersionsController.DownloadAndZipRevisionProto(int.Parse(revNumber), shortcutObj.Repository);
 
                 var fileName = shortcut + (shortcutObj.Type == FileType.Library ? ".rplib" : ".rp");
                 return new PhysicalFileResult(filePath, "application/octet-stream")

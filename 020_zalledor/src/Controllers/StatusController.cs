@@ -289,11 +289,9 @@ namespace zalledor.Controllers
 
                 string json = await client.GetStringAsync(uriv4);
 
-                string theJson = json;
-
                 Regex rx = new Regex("\"TaskARN\":\"arn:aws:ecs:.+:\\d+:task/([a-zA-z0-9\\-]+/)?([0-9a-f\\-]+)\"");
 
-                Match match = rx.Match(theJson.Replace(" ", ""));
+                Match match = rx.Match(json.Replace(" ", ""));
 
                 if (match.Success && secret.Trim()==match.Groups[2].Value)
                 {

@@ -418,9 +418,7 @@ namespace zalledor.Controllers
 
                 if (PrototypeService.LocalTestingAndCloud)
                 {
-                    var one = await Utility.RetryFunc(() => Task.FromResult(AxStorage.GetFileUrl(AxConfig.Current.VersionsDataBucket, string.Join("", fileUrl), 3600, ContentDisposition.Attachment)), numRetries: RETRY_TIMES, retryTimeout: TIMEOUT_MS);
-
-                    url = one;
+                    url = await Utility.RetryFunc(() => Task.FromResult(AxStorage.GetFileUrl(AxConfig.Current.VersionsDataBucket, string.Join("", fileUrl), 3600, ContentDisposition.Attachment)), numRetries: RETRY_TIMES, retryTimeout: TIMEOUT_MS);
                 }
                 else
                 {
@@ -1268,9 +1266,8 @@ namespace zalledor.Controllers
                 if (uploadedKeys is {Count: > 0 })
                 {
 
-                    foreach (var keylocal in uploadedKeys)
+                    foreach (var key in uploadedKeys)
                     {
-                        var key = keylocal;
                         await Utility.RetryAction(() => AxStorage.DeleteFileAsync(AxConfig.Current.VersionsDataBucket, key), 5, 5);
                     }
                 }
@@ -1959,9 +1956,8 @@ namespace zalledor.Controllers
                 // we want to clean up the temp folders so they don't get built up
                 var fileList = Directory.GetFiles(zipDirectory);
                 var cutOfTime = DateTime.UtcNow.AddMinutes(-30).Ticks;
-                foreach (var fileLocal in fileList)
+                foreach (var file in fileList)
                 {
-                    var file = fileLocal;
                     var name = Path.GetFileName(file);
                     var match = Regex.Match(name, "[0-9]*.rp$");
                     if (match.Success)

@@ -39,8 +39,7 @@ namespace zalledor.Utils
       filterContext.ActionArguments.TryGetValue("isAjax", out object bIsAjax);
       if(bIsAjax is bool isAjax) 
       {
-        bool isAjaxRequest = isAjax;
-        if(isAjaxRequest) 
+        if(isAjax) 
         {
             return true;
         }

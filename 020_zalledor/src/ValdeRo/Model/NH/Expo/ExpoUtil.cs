@@ -45,12 +45,11 @@ public static class ExpoUtil {
         IFormFile fileData, Guid assetId,
         string layerId, double scale = 0) {
         var projectPath = new ExpoProjectPaths(projectId);
-        var assetGuid = assetId;
         var ext = Path.GetExtension(fileData.FileName);
         var assetPath =
-            $"{projectPath.S3AssetFolderPath(artboard.Id, artboard.CurrentRevisionNumber)}asset_{assetGuid}{ext}";
+            $"{projectPath.S3AssetFolderPath(artboard.Id, artboard.CurrentRevisionNumber)}asset_{assetId}{ext}";
         var thumbnailPath =
-            $"{projectPath.S3AssetFolderPath(artboard.Id, artboard.CurrentRevisionNumber)}asset_{assetGuid}_thumb.png";
+            $"{projectPath.S3AssetFolderPath(artboard.Id, artboard.CurrentRevisionNumber)}asset_{assetId}_thumb.png";
         var thumbnailAvailable = false;
         var imgHeight = 0;
         var imgWidth = 0;
@@ -106,7 +105,7 @@ public static class ExpoUtil {
             File.Delete(tempFileName);
         }
 
-        var asset = new Asset(assetGuid, fileData.FileName, assetPath, ext, new Dimensions(imgWidth, imgHeight),
+        var asset = new Asset(assetId, fileData.FileName, assetPath, ext, new Dimensions(imgWidth, imgHeight),
             layerId, thumbnailAvailable, scale);
 
         return asset;

@@ -396,12 +396,11 @@ namespace Quaratia.Mivitor.MivitorToRP
 				Visible = true,
 				ResizingConstraints = GetDefaultResizingConstraints()
 			};
-			Shape shape = backgroundShape;
 			// The suffix gives the background its own entry in _OldToNewGuids, so it does not
 			// replace the mapping of the artboard id.
-			shape.Id = artboard.Id + "(1)";
-			shape.Name = artboard.Name + " BG";
-			List<SceneItem> items = new List<SceneItem> { shape };
+			backgroundShape.Id = artboard.Id + "(1)";
+			backgroundShape.Name = artboard.Name + " BG";
+			List<SceneItem> items = new List<SceneItem> { backgroundShape };
 			// The background is first in the list, so it ends up below the artboard content.
 			items.AddRange(artboard.Scene.Items);
 			Layer layer = new Layer
@@ -506,8 +505,7 @@ namespace Quaratia.Mivitor.MivitorToRP
 			// the key exists. Otherwise the data itself is decoded as base64.
 			if (image.IsHash && _Root.ImageMap.TryGetValue(hash, out var value))
 			{
-				string hash2 = hash;
-				return ToAxHashedImageRefFromHash(hash2, value);
+				return ToAxHashedImageRefFromHash(hash, value);
 			}
 			return ToAxHashedImageRef(hash);
 		}
@@ -522,8 +520,7 @@ namespace Quaratia.Mivitor.MivitorToRP
 			string hash = fill.Image;
 			if (fill.IsHash && _Root.ImageMap.TryGetValue(hash, out var value))
 			{
-				string hash2 = hash;
-				return ToAxHashedImageRefFromHash(hash2, value);
+				return ToAxHashedImageRefFromHash(hash, value);
 			}
 			return ToAxHashedImageRef(hash);
 		}
@@ -1100,8 +1097,7 @@ namespace Quaratia.Mivitor.MivitorToRP
 			{
 				return;
 			}
-			var array = shapeEffects;
-			foreach (Effect shapeEffect in array)
+			foreach (Effect shapeEffect in shapeEffects)
 			{
 				switch (shapeEffect)
 				{

@@ -841,7 +841,7 @@ namespace zalledor.Controllers
         }
 
         [AllowReadOnlyMode]
-        public ActionResult Logout(bool isAjax = false, string redirect = "", bool firstLoad = false)
+        public async Task<ActionResult> Logout(bool isAjax = false, string redirect = "", bool firstLoad = false)
         {
             if (!isAjax & firstLoad)
             {
@@ -864,7 +864,7 @@ namespace zalledor.Controllers
 
             if (!forceRedirectUser)
             {
-                if (string.IsNullOrEmpty(redirect) || (!Url.IsLocalUrl(redirect) && !HostUrlFunctions.VerifyAllowedHostsAsync(Request, redirect).GetAwaiter().GetResult()))
+                if (string.IsNullOrEmpty(redirect) || (!Url.IsLocalUrl(redirect) && !await HostUrlFunctions.VerifyAllowedHostsAsync(Request, redirect)))
                 {
                     redirect = HostUrlFunctions.GetCurrentAxShareClientUrl(HttpContext);
                 }

@@ -282,7 +282,7 @@ namespace ValdeRo.Generator
                     {
                         existingDbPackageIds = PrototypePackageInfo.GetFromShortcut(shortcut, ns).Select(x => x.PackageId).ToHashSet();
                     }
-                    var metadata = ProcessPrototypePackageInfos(file, shortcut, null, false, false);
+                    ProcessPrototypePackageInfos(file, shortcut, null, false, false);
                     //solve shortcut prototype config issue
                     using (var protoConfig = GetProtoConfig(shortcut.Shortcut, file, protoConfigId, false, false, false))
                     {

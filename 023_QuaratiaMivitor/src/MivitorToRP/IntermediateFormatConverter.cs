@@ -606,7 +606,7 @@ namespace Quaratia.Mivitor.MivitorToRP
 				for (int i = 0; i < paths.Length; i++)
 				{
 					Quaratia.Mivitor.Graphics.Path path = paths[i];
-					PathData item = (path.Data != null && path.Data.Length > 0) ? path.Data[path.Data.Length - 1] : null;
+					PathData item = path.Data?.LastOrDefault();
 					List<AxBezierPoint> points = new List<AxBezierPoint>();
 					PathData[] data = path.Data ?? new PathData[0];
 					foreach (PathData pathData in data)

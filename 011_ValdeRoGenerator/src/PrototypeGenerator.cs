@@ -1426,12 +1426,11 @@ namespace ValdeRo.Generator
                     if (pageFileNames.Count() > 0)
                     {
                         // With GenerateAllPages every generated page id is used. Otherwise only
-                        // the configured subset is used. Existing manifest keys are only
-                        // re-pointed here and never added, unlike the parallel path.
+                        // the configured subset is used. Each page is added or re-pointed here.
                         foreach (var pageId in (protoConfig.GenerateAllPages ? generator.PageIdToPageFileName.Keys.Cast<Guid>() : protoConfig.PageIdsToGenerate))
                         {
                             var pageName = (string)generator.PageIdToPageFileName[pageId];
-                            if (pageName != null && genManifest.PageNameToProtoId.ContainsKey(pageName))
+                            if (pageName != null)
                                 genManifest.PageNameToProtoId[pageName] = prototype.Id;
                         }
                     }

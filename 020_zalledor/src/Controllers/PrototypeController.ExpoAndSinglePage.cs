@@ -809,14 +809,14 @@ namespace zalledor.Controllers
         }
 
         /// <summary>
-        /// Builds the fan-out prefix from the first six hex digits of the id, as
-        /// "ab/cd/ef/abcdef…".
+        /// Builds the prototype's resource prefix (Prototype.S3ResourcePrefix) from the first six hex
+        /// digits of the id, as "ab/cd/ef/abcdef…/abcdef…".
         /// </summary>
         private string GetS3PrefixForProtoID(Guid protoId)
         {
             var protoIdN = protoId.ToString("N");
             var paddedHash = string.Format("{0}/{1}/{2}", protoIdN.Substring(0, 2), protoIdN.Substring(2, 2), protoIdN.Substring(4, 2));
-            return string.Format("{0}/{1:N}", paddedHash, protoId);
+            return string.Format("{0}/{1:N}/{1:N}", paddedHash, protoId);
         }
     }
 }

@@ -56,6 +56,18 @@ namespace zalledor.Tests
         }
 
         [Fact]
+        public async Task ArtboardWithAnUpperCaseExtensionIsReadAsAnImage()
+        {
+            using var admin = await _Server.LoginAsAdminAsync();
+            var shortcut = await CreateClickthroughAsync(admin, "Upper case");
+            var id = (await AddArtboardsAsync(admin, shortcut, ("DETAIL.PNG", Png(600, 700, 0, 0, 255))))[0];
+
+            var content = (await ZalledorServer.GetJsonAsync(admin, $"expo/GetStaticContent/{shortcut}"))["data"];
+            Assert.Equal(600, content["assets"][id]["Dimensions"].Value<int>("Width"));
+            Assert.NotEqual(JTokenType.Null, content["thumbnails"][id].Type);
+        }
+
+        [Fact]
         public async Task MasterWithItsHotspotIsSharedCopiedAndRemoved()
         {
             using var admin = await _Server.LoginAsAdminAsync();

@@ -113,7 +113,7 @@ public static class ExpoUtil {
 
 
     public static bool IsImage(string extension) {
-        return extension is ".png" or ".jpg" or ".jpeg" or ".gif";
+        return extension.ToLowerInvariant() is ".png" or ".jpg" or ".jpeg" or ".gif";
     }
 
     public static async Task<bool> VerifyArtboardFile(IFormFile file) {

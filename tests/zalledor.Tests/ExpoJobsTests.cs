@@ -68,6 +68,21 @@ namespace zalledor.Tests
         }
 
         [Fact]
+        public async Task SvgArtboardIsTakenUnlessItHoldsAScript()
+        {
+            using var admin = await _Server.LoginAsAdminAsync();
+            var shortcut = await CreateClickthroughAsync(admin, "Vector");
+            const string svg = "<svg xmlns=\"http://www.w3.org/2000/svg\" width=\"8\" height=\"8\"{0}><rect width=\"8\" height=\"8\"/>{1}</svg>";
+            await AddArtboardsAsync(admin, shortcut, ("plain.svg", Encoding.UTF8.GetBytes(string.Format(svg, "", ""))));
+            foreach (var scripted in new[] { string.Format(svg, "", "<script type=\"text/javascript\">var a = 1;</script>"), string.Format(svg, " onload=\"var a = 1;\"", "") })
+            {
+                using var form = new MultipartFormDataContent { { new ByteArrayContent(Encoding.UTF8.GetBytes(scripted)), "fileData", "scripted.svg" } };
+                using var response = await admin.PostAsync($"expo/AddArtboard/{shortcut}", form);
+                Assert.False(JObject.Parse(await response.Content.ReadAsStringAsync()).Value<bool>("success"), scripted);
+            }
+        }
+
+        [Fact]
         public async Task MasterWithItsHotspotIsSharedCopiedAndRemoved()
         {
             using var admin = await _Server.LoginAsAdminAsync();

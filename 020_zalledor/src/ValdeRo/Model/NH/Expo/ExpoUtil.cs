@@ -9,6 +9,7 @@ using SixLabors.ImageSharp.Processing;
 using System;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Xml;
 using System.Xml.Linq;
@@ -133,7 +134,7 @@ public static class ExpoUtil {
 
                 XmlConvert.VerifyXmlChars(content);
 
-                return !content.Contains("<script>", StringComparison.OrdinalIgnoreCase);
+                return !Regex.IsMatch(content, @"<script[\s>]|<[^<>]*\son\w+\s*=", RegexOptions.IgnoreCase);
             }
 
             return await Image.DetectFormatAsync(stream) != null;

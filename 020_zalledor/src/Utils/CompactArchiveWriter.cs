@@ -166,9 +166,10 @@ namespace zalledor.Utils {
                 foreach (var (item,offset) in current.parts) {
                     // Skips the reserved uint32 to reach the stored length.
                     archiveStream.Seek(headerOffset + offset + 4, SeekOrigin.Begin);
-                    // Uses the shared 4-byte static BUFFER.
-                    await archiveStream.ReadExactlyAsync(BUFFER, 0, 4);
-                    var length = BitConverter.ToUInt32(BUFFER);
+                    // A 4-byte buffer of its own: archives of requests running at once are unpacked side by side.
+                    var buffer = new byte[4];
+                    await archiveStream.ReadExactlyAsync(buffer, 0, 4);
+                    var length = BitConverter.ToUInt32(buffer);
                     unpackedGroup.parts[item] = length;
                 }
             }

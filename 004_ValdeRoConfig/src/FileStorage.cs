@@ -200,12 +200,12 @@ namespace ValdeRo.Config
 
 
         /// <summary>
-        /// Makes sure the parent directory of a file path exists. A path that fails validation is
-        /// silently ignored.
+        /// Makes sure the parent directory of a file path exists. A null path is ignored; a download
+        /// target may lie outside the storage root, so the path is not held to it here.
         /// </summary>
         private void EnsureCreateDirectory(string? path)
         {
-            var fullPath = GetFullPath(path!);
+            var fullPath = path == null ? null : Path.GetFullPath(path);
             if( fullPath != null )
             {
                 var directoryContents = _fileProvider.GetDirectoryContents(fullPath);

@@ -46,6 +46,20 @@ namespace ValdeRoConfig.Tests
         }
 
         [Fact]
+        public async Task FileStorageDownloadCreatesTheTargetFolderOutsideTheRoot()
+        {
+            AxConfig.Init(new ConfigurationBuilder()
+                .AddInMemoryCollection(new Dictionary<string, string> { ["RootStoragePath"] = Directory.CreateTempSubdirectory("valdero-storage-").FullName })
+                .Build());
+            var storage = new FileStorage();
+            await storage.UploadStringToFileAsync("x", "content", "a.txt");
+
+            var target = Path.Combine(Directory.CreateTempSubdirectory("valdero-target-").FullName, "new", "a.txt");
+            await storage.DownloadFileAsync(target, "content", "a.txt", true);
+            Assert.Equal("x", File.ReadAllText(target));
+        }
+
+        [Fact]
         public async Task InMemoryStorageOverwritesAnExistingKey()
         {
             var storage = new InMemoryStorage();

@@ -143,12 +143,13 @@ namespace Quaratia.Atlassian.Connect
         }
 
         /// <summary>
-        /// Registered as scoped, so a persister that keeps state in fields, such as the in-memory
-        /// one, starts empty for every request.
+        /// Registered as scoped, as a persister may use per-request services; the in-memory one
+        /// keeps its sites in fields, so it is a singleton that outlives the install request.
         /// </summary>
         public static AtlassianConnectBuilder AddPersister<T>(this AtlassianConnectBuilder builder) where T : IInstalledInstancePersister
         {
-            builder.Services.AddScoped(typeof(IInstalledInstancePersister), typeof(T));
+            var lifetime = typeof(T) == typeof(InMemoryInstalledInstancePersister) ? ServiceLifetime.Singleton : ServiceLifetime.Scoped;
+            builder.Services.Add(new ServiceDescriptor(typeof(IInstalledInstancePersister), typeof(T), lifetime));
             return builder;
         }
     }

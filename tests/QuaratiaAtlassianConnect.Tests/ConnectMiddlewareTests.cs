@@ -84,6 +84,16 @@ namespace QuaratiaAtlassianConnect.Tests
             Assert.Equal(HttpStatusCode.Unauthorized, await InstallAsync(_publishedKey, "POST&/jira/uninstalled&"));
         }
 
+        [Fact]
+        public async Task InstalledSiteIsFoundByALaterRequest()
+        {
+            Assert.Equal(HttpStatusCode.Created, await InstallAsync(_publishedKey, "POST&/jira/installed&"));
+
+            using var later = _app.Services.CreateScope();
+            var instance = await later.ServiceProvider.GetRequiredService<IInstalledInstancePersister>().GetFromClientKey("client-1");
+            Assert.Equal("https://site.example", instance?.BaseUrl);
+        }
+
         private async Task<HttpStatusCode> InstallAsync(RSA signingKey, string signedRequest)
         {
             var qsh = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(signedRequest))).ToLowerInvariant();

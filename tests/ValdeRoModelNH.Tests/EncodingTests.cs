@@ -1,5 +1,8 @@
+using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Diagnostics;
+using System.Threading.Tasks;
 using MySqlConnector;
 using ValdeRo.Model.NH;
 using Xunit;
@@ -30,6 +33,15 @@ namespace ValdeRoModelNH.Tests
             Assert.Null(RoundTrip(type, null));
             Assert.True(type.Equals(new List<int> { 1, 2 }, type.DeepCopy(new List<int> { 1, 2 })));
             Assert.False(type.Equals(new List<int> { 1, 2 }, new List<int> { 2, 1 }));
+        }
+
+        [Fact]
+        public async Task WaitingForAnExitedProcessCompletes()
+        {
+            using var process = Process.Start("true");
+            process.EnableRaisingEvents = true;
+            process.WaitForExit();
+            await ValdeRo.Admin.Extensions.WaitForExitAsync(process).WaitAsync(TimeSpan.FromSeconds(10));
         }
 
         private static object RoundTrip(BinaryIntList type, List<int> value)

@@ -17,9 +17,12 @@ namespace ValdeRo.Admin
         {
             var tcs = new TaskCompletionSource<object>();
             // Exited is only raised when this is enabled; without it the task would never
-            // complete.
-            process.EnableRaisingEvents = true;
+            // complete. The handler is attached first, and a process that has already exited
+            // (whose Exited may have been raised before) completes the task at once.
             process.Exited += (sender, args) => tcs.TrySetResult(null);
+            process.EnableRaisingEvents = true;
+            if (process.HasExited)
+                tcs.TrySetResult(null);
             // A default token cannot be cancelled, so no registration is made for it.
             if (cancellationToken != default)
                 cancellationToken.Register(() => tcs.TrySetCanceled());

@@ -66,15 +66,15 @@ namespace ValdeRo.Model.NH
         /// </summary>
         public void Rebuild()
         {
+            // The settings cache is cleared before both factories are rebuilt, so both builds
+            // read the current settings.
+            AxConfig.Current.CleanupDbSettingsCache();
+
             _MasterSessionFactory?.Dispose();
             _MasterSessionFactory = GetSessionFactory(false);
 
             _ReadSessionFactory?.Dispose();
             _ReadSessionFactory = GetSessionFactory(true);
-
-            // The settings cache is cleared only after both factories are rebuilt, so both builds
-            // use the same cached settings.
-            AxConfig.Current.CleanupDbSettingsCache();
         }
 
         private ISessionFactory GetSessionFactory(bool readOnly)

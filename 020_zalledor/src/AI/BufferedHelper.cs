@@ -15,9 +15,9 @@ public abstract class BufferedHelper
   public string FullText => _FullText.ToString();
   public bool TagDetected { get; protected set; }
 
-  public abstract Task AddDelta(string text, IHubContext<AiHub, IAiHubActions> hub);
+  public abstract Task AddDelta(string text, IAiHubActions client);
 
-  public abstract Task FlushRemainder(IHubContext<AiHub, IAiHubActions> hub);
+  public abstract Task FlushRemainder(IAiHubActions client);
 }
 
 /// <summary>
@@ -25,7 +25,7 @@ public abstract class BufferedHelper
 /// </summary>
 public class DirectBufferedHelper : BufferedHelper
 {
-  public override async Task AddDelta(string text, IHubContext<AiHub, IAiHubActions> hub)
+  public override async Task AddDelta(string text, IAiHubActions client)
   {
     if (string.IsNullOrEmpty(text))
     {
@@ -33,10 +33,10 @@ public class DirectBufferedHelper : BufferedHelper
     }
 
     _FullText.Append(text);
-    await hub.Clients.All.AssistantMessageFragment(text);
+    await client.AssistantMessageFragment(text);
   }
 
-  public override Task FlushRemainder(IHubContext<AiHub, IAiHubActions> hub) => Task.CompletedTask;
+  public override Task FlushRemainder(IAiHubActions client) => Task.CompletedTask;
 }
 
 /// <summary>
@@ -60,7 +60,7 @@ public class TwoStageBufferedHelper : BufferedHelper
     _MessageId = messageId;
   }
 
-  public override async Task AddDelta(string text, IHubContext<AiHub, IAiHubActions> hub)
+  public override async Task AddDelta(string text, IAiHubActions client)
   {
     if (string.IsNullOrEmpty(text))
     {
@@ -85,26 +85,26 @@ public class TwoStageBufferedHelper : BufferedHelper
         return;
       }
 
-      await hub.Clients.All.AssistantMessageStarted(_MessageId);
-      await hub.Clients.All.AssistantMessageFragment(bufferStr);
+      await client.AssistantMessageStarted(_MessageId);
+      await client.AssistantMessageFragment(bufferStr);
     }
     else if (_StartBufferChecked && _Buffer.Length >= _ChunkBufferLen)
     {
-      await hub.Clients.All.AssistantMessageFragment(_Buffer.ToString());
+      await client.AssistantMessageFragment(_Buffer.ToString());
       _Buffer.Clear();
     }
   }
 
-  public override async Task FlushRemainder(IHubContext<AiHub, IAiHubActions> hub)
+  public override async Task FlushRemainder(IAiHubActions client)
   {
     if (!TagDetected && _Buffer.Length > 0)
     {
       if (!_StartBufferChecked)
       {
-        await hub.Clients.All.AssistantMessageStarted(_MessageId);
+        await client.AssistantMessageStarted(_MessageId);
       }
 
-      await hub.Clients.All.AssistantMessageFragment(_Buffer.ToString());
+      await client.AssistantMessageFragment(_Buffer.ToString());
       _Buffer.Clear();
     }
   }

@@ -37,6 +37,10 @@ namespace zalledor.Hubs
         private readonly IHubContext<AiHub, IAiHubActions> _Hub;
         private readonly ILogger<AiHub> _Logger;
         private readonly IChatClient _ChatClient;
+        /// <summary>
+        /// The asking connection, taken while the hub call runs; replies go to it alone.
+        /// </summary>
+        private IAiHubActions _Caller = null!;
 
         public const string HUB_URL = "/hubs/ai";
 
@@ -70,6 +74,7 @@ namespace zalledor.Hubs
 
             Console.WriteLine($"AiHub SubmitPrompt chatId: {chatId} prompt: {prompt} userId: {userId}");
 
+            _Caller = _Hub.Clients.Client(Context.ConnectionId);
             FireAndForget(() => ProcessPromptAsync(chatId, prompt, replyToMessageId));
 
             return Task.CompletedTask;
@@ -126,6 +131,7 @@ namespace zalledor.Hubs
             // Only the "template-section" context starts a reply with no user prompt.
             if (context == "template-section")
             {
+                _Caller = _Hub.Clients.Client(Context.ConnectionId);
                 FireAndForget(() => StartDirectResponse(cacheKey, conversation, Guid.NewGuid()));
             }
         }
@@ -240,8 +246,8 @@ namespace zalledor.Hubs
         #endregion
 
         /// <summary>
-        /// Adds usage figures to the caller's totals and streams text deltas to clients; reasoning
-        /// text is only logged and never sent.
+        /// Adds usage figures to the caller's totals and streams text deltas to the asking client;
+        /// reasoning text is only logged and never sent.
         /// </summary>
         private async Task ProcessChunk(
             ChatResponseUpdate chunk,
@@ -258,7 +264,7 @@ namespace zalledor.Hubs
 
                 if (content is TextContent text)
                 {
-                    await buffers.AddDelta(text.Text, _Hub);
+                    await buffers.AddDelta(text.Text, _Caller);
 
                     continue;
                 }
@@ -300,13 +306,13 @@ namespace zalledor.Hubs
 
             // Sends any text still held back, so the end of a reply is not lost when the stream
             // closes.
-            await buffers.FlushRemainder(_Hub);
+            await buffers.FlushRemainder(_Caller);
 
             if (buffers.TagDetected)
             {
                 Console.WriteLine("AiHub StartMultiPassResponse tag detected SECOND PASS");
 
-                await _Hub.Clients.All.ActionTagDetected(TAG);
+                await _Caller.ActionTagDetected(TAG);
 
                 conversation.Messages.Add(new AI.AiMessage
                 {
@@ -371,7 +377,7 @@ namespace zalledor.Hubs
 
             // Announces the message id before any deltas, so clients can attach the streamed text
             // to it.
-            await _Hub.Clients.All.AssistantMessageStarted(newMessageId);
+            await _Caller.AssistantMessageStarted(newMessageId);
 
             await foreach (var chunk in _ChatClient.GetStreamingResponseAsync(msgs, options))
             {
@@ -379,7 +385,7 @@ namespace zalledor.Hubs
                 await ProcessChunk(chunk, bufferedHelper, new UsageDetails());
             }
 
-            await bufferedHelper.FlushRemainder(_Hub);
+            await bufferedHelper.FlushRemainder(_Caller);
 
             conversation.Messages.Add(new AI.AiMessage
             {

@@ -40,7 +40,8 @@ namespace zalledor.Authentication
 
 		public LdapAuthenticationResult Authenticate(string login, string password)
 		{
-			// Try with the default connection settings first, then with protocol version 3 and each authentication type
+			// Try with the default connection settings first, then with protocol version 3 and each authentication type;
+			// a password refused to the simple (Basic) bind of the found entry ends the attempt with an exception
 			LdapAuthenticationResult options = Challenge(login, password);
 			if (!options.Success)
 				options = Challenge(login, password, 3, AuthType.Digest);
@@ -124,7 +125,7 @@ namespace zalledor.Authentication
 				authResult.CredentialsValidated =
 					finalAuthConn.TryBind(distinguishedName, password) ||  // First with DN string defined in config
 					finalAuthConn.TryBind(searchFilter, password) ||		// Then with login (username or email, depending on the AD schema)
-					finalAuthConn.TryBind(entry.DistinguishedName, password); // Finally with any, appears to be unnecessary, but kept as a backup
+					finalAuthConn.TryBind(entry.DistinguishedName, password, authType == AuthType.Basic); // Finally with any, appears to be unnecessary, but kept as a backup
 
 				if (!authResult.CredentialsValidated)
 				{
@@ -256,21 +257,21 @@ namespace zalledor.Authentication
 
 	public static class LdapConnectionExtensions
 	{
-		public static bool TryBind(this LdapConnection connection, string login, string password)
+		public static bool TryBind(this LdapConnection connection, string login, string password, bool throwIfRefused = false)
 		{
-			return connection.TryBind(new NetworkCredential(login, password));
+			return connection.TryBind(new NetworkCredential(login, password), throwIfRefused);
 		}
 
-		public static bool TryBind(this LdapConnection connection, NetworkCredential credential)
+		public static bool TryBind(this LdapConnection connection, NetworkCredential credential, bool throwIfRefused = false)
 		{
 			try
 			{
 				// Any bind failure, including a server that cannot be reached, is reported as
-				// false.
+				// false, except invalid credentials (49) when throwIfRefused is set.
 				connection.Bind(credential);
 				return true;
 			}
-			catch
+			catch (Exception e) when (!throwIfRefused || e is not LdapException { ErrorCode: 49 })
 			{
 				return false;
 			}

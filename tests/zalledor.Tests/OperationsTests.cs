@@ -164,6 +164,23 @@ namespace zalledor.Tests
             Assert.Contains("The test email was sent.", await response.Content.ReadAsStringAsync());
             await _Server.WaitForMailAsync("ops@example.com", "Test Email");
         }
+
+        [Fact]
+        public async Task StopWithSpentStopTokenReturnsWhileTheLoopIsBusy()
+        {
+            var queue = new zalledor.Services.BackgroundEmailSendingQueue();
+            var service = new zalledor.Services.QueuedEmailSendingHostedService(queue);
+            var sending = new TaskCompletionSource();
+            await service.StartAsync(default);
+            queue.QueueBackgroundWorkItem(_ => sending.Task);
+            queue.QueueBackgroundWorkItem(_ => Task.CompletedTask);
+
+            // The host's shutdown time is used up while a mail is still being sent.
+            var stop = Task.Run(() => service.StopAsync(new System.Threading.CancellationToken(true)));
+            var stopped = await Task.WhenAny(stop, Task.Delay(5000)) == stop;
+            sending.SetResult();
+            Assert.True(stopped);
+        }
     }
 
     // The command-line tools of zalledor.dll (UtilHostHelper) against a fresh database, and the start

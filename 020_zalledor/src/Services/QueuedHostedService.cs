@@ -14,15 +14,16 @@ public class QueuedHostedService : BackgroundService {
     public IBackgroundTaskQueue TaskQueue { get; }
 
     /// <summary>
-    /// On shutdown the queue is drained: ForceQueue is called each round before processing, until
-    /// GetCount reaches zero. The token passed in is the stop token, so the drain can be cut short.
+    /// On shutdown the background loop is stopped first, then the queue is drained: ForceQueue is
+    /// called each round before processing, until GetCount reaches zero. The token passed in is the
+    /// stop token, so the drain can be cut short.
     /// </summary>
     public override async Task StopAsync(CancellationToken cancellationToken) {
-        while (TaskQueue.GetCount() > 0) {
+        await base.StopAsync(cancellationToken);
+        while (TaskQueue.GetCount() > 0 && !cancellationToken.IsCancellationRequested) {
             TaskQueue.ForceQueue();
             await ProcessQueue(cancellationToken);
         }
-        await base.StopAsync(cancellationToken);
     }
 
     protected override async Task ExecuteAsync(CancellationToken cancellationToken) {

@@ -267,6 +267,17 @@ namespace zalledor.Tests
         }
 
         [Fact]
+        public async Task BundleFilesAreServedOnlyWithTheirToken()
+        {
+            var key = "ab/cd/bundleinfo.binf";
+            Directory.CreateDirectory(Path.Combine(_Server.RootStoragePath, "content", "ab/cd"));
+            File.WriteAllText(Path.Combine(_Server.RootStoragePath, "content", key), "info");
+            using var anonymous = _Server.CreateClient();
+            Assert.Equal("info", await GetTextAsync(anonymous, $"gbf/{key}?token={zalledor.Utils.PrototypeUtil.GenerateToken(key)}"));
+            Assert.Contains("Not found", await GetTextAsync(anonymous, $"gbf/{key}"));
+        }
+
+        [Fact]
         public async Task PasswordProtectedPrototypeAsksForTheCode()
         {
             using var admin = await _Server.LoginAsAdminAsync();

@@ -384,6 +384,7 @@ namespace zalledor.Controllers
                     url = HttpContext.NormalizeUrl(url);
                     url = QueryHelpers.AddQueryString(url, new Dictionary<string, string>
                     {
+                        { "token", PrototypeUtil.GenerateToken(bundleFileLocation) },
                         { "offset", fileInfo.Value.Item1.ToString() },
                         { "length", fileInfo.Value.Item2.ToString() },
                         { "ondemand", (prototype.GenType == Prototype.GenerationType.SinglePage).ToString() }
@@ -574,6 +575,7 @@ namespace zalledor.Controllers
                     var url = staticContentUrl + "/gbf/" + bundleInfoKey;
                     url = HttpContext.NormalizeUrl(url);
                     url = QueryHelpers.AddQueryString(url, new Dictionary<string, string> {
+                        { "token", PrototypeUtil.GenerateToken(bundleInfoKey) },
                         { "ondemand", (prototype.GenType == Prototype.GenerationType.SinglePage).ToString() },
                         { "waitForContent", waitForContent.ToString() }
                     });

@@ -68,6 +68,7 @@ namespace zalledor.Controllers
 			var url = HttpContext.NormalizeUrl($"{mainHost}/gbf/{s3key}");
 			var urlParams = new Dictionary<string, string>
 			{
+				{ "token", PrototypeUtil.GenerateToken(s3key) },
 				{ "offset", offset.ToString() },
 				{ "length", length.ToString() },
 				{ "ondemand", (prototype.GenType == Prototype.GenerationType.SinglePage).ToString() },

@@ -236,6 +236,12 @@ namespace zalledor.Controllers
 		public async Task<ActionResult> GetBundleFile(string path, string token, long offset, long length, bool ondemand, bool waitForContent = true) // lgtm [cs/web/missing-function-level-access-control]
 		{
 			_DbSessionManager.Cleanup();
+			if (token != PrototypeUtil.GenerateToken(path))
+			{
+				// Tokens expire every day
+				if (DateTime.UtcNow.Subtract(CommonUtils.GetUtcDay()).TotalMinutes > 2 || token != PrototypeUtil.GenerateToken(path, true))
+					return View("Show_NotFound");
+			}
 
 			TimeSpan maxAge = new TimeSpan(5, 0, 0, 0);
 

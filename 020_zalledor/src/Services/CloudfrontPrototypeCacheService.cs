@@ -112,6 +112,7 @@ namespace zalledor.Services
             var bundleInfoUrl = context.NormalizeUrl($"{staticContentUrl}/gbf/{bundleInfoPath}");
             var queryValues = new Dictionary<string, string>
             {
+                ["token"] = PrototypeUtil.GenerateToken(bundleInfoPath),
                 ["ondemand"] = (shortcutKey.TargetPrototype.IsSinglePage()).ToString(),
                 ["waitForContent"] = false.ToString(),
             };

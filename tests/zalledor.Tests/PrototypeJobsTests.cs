@@ -321,6 +321,14 @@ namespace zalledor.Tests
         }
 
         [Fact]
+        public async Task ViewerTokenGoesOnlyToTheServersOwnHosts()
+        {
+            using var anonymous = _Server.CreateClient();
+            using var away = await anonymous.GetAsync("prototype/GetVtkPrototypeUrl?url=" + WebUtility.UrlEncode("https://example.com/"));
+            Assert.Equal(HttpStatusCode.BadRequest, away.StatusCode);
+        }
+
+        [Fact]
         public async Task ManageInfoLinkAccessCloneNotesAndReport()
         {
             using var admin = await _Server.LoginAsAdminAsync();

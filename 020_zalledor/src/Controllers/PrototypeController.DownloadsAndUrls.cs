@@ -173,20 +173,22 @@ namespace zalledor.Controllers
 
         [Authentication(AuthenticationRole.User)]
         [AllowReadOnlyMode]
-        public ActionResult GetPrototypeUrl(string url)
+        public async Task<ActionResult> GetPrototypeUrl(string url)
         {
-            return BuildVtkPrototypeUrlAction(url);
+            return await BuildVtkPrototypeUrlAction(url);
         }
 
         [AllowReadOnlyMode]
-        public ActionResult GetVtkPrototypeUrl(string url)
+        public async Task<ActionResult> GetVtkPrototypeUrl(string url)
         {
-            return BuildVtkPrototypeUrlAction(url);
+            return await BuildVtkPrototypeUrlAction(url);
         }
 
         [NonAction]
-        private ActionResult BuildVtkPrototypeUrlAction(string url)
+        private async Task<ActionResult> BuildVtkPrototypeUrlAction(string url)
         {
+            if (!Url.IsLocalUrl(url) && !await HostUrlFunctions.VerifyAllowedHostsAsync(Request, url))
+                return BadRequest();
             var builder = new UriBuilder(url);
             var httpParam = ViewerAuthentication.GetVtkHttpParam(_UserAuthentication.UserGuid, Request);
             if (string.IsNullOrEmpty(builder.Query))

@@ -324,8 +324,19 @@ namespace zalledor.Tests
         public async Task ViewerTokenGoesOnlyToTheServersOwnHosts()
         {
             using var anonymous = _Server.CreateClient();
-            using var away = await anonymous.GetAsync("prototype/GetVtkPrototypeUrl?url=" + WebUtility.UrlEncode("https://example.com/"));
-            Assert.Equal(HttpStatusCode.BadRequest, away.StatusCode);
+            using (var away = await anonymous.GetAsync("prototype/GetVtkPrototypeUrl?url=" + WebUtility.UrlEncode("https://example.com/")))
+            {
+                Assert.Equal(HttpStatusCode.BadRequest, away.StatusCode);
+            }
+            using var admin = await _Server.LoginAsAdminAsync();
+            var shortcut = await Prototypes.PublishGeneratedAsync(_Server, admin, "Pier");
+            var pretty = $"prototype/GetPrettyPrototypeUrl?shortcutText={shortcut}&root=Home&url=";
+            using (var own = await admin.GetAsync(pretty + WebUtility.UrlEncode($"{_Server.BaseUrl}/{shortcut}/")))
+            {
+                Assert.StartsWith($"{_Server.BaseUrl}/{shortcut}/", own.Headers.Location.ToString());
+            }
+            using var elsewhere = await admin.GetAsync(pretty + WebUtility.UrlEncode("https://example.com/"));
+            Assert.Equal(HttpStatusCode.BadRequest, elsewhere.StatusCode);
         }
 
         [Fact]

@@ -226,8 +226,10 @@ namespace zalledor.Controllers
 
         [AllowReadOnlyMode]
         [Authentication(AuthenticationRole.User)]
-        public ActionResult GetPrettyPrototypeUrl(User currentUser, string url, string shortcutText, string root)
+        public async Task<ActionResult> GetPrettyPrototypeUrl(User currentUser, string url, string shortcutText, string root)
         {
+            if (!Url.IsLocalUrl(url) && !await HostUrlFunctions.VerifyAllowedHostsAsync(Request, url))
+                return BadRequest();
             var session = _DbSessionManager.Current();
             var shortcutKey = ShortcutKey.GetFromShortcut(shortcutText, session);
 

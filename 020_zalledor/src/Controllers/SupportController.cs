@@ -682,7 +682,7 @@ namespace zalledor.Controllers
 
             var shortcutKey = ShortcutKey.GetFromShortcut(shortcutParam, session);
 
-            if (shortcutKey == null)
+            if (shortcutKey == null || !AllowSupportAccess(shortcutKey.SubInstanceId, currentUser))
             {
                 var plainTextError = Json(new ResponseObject { success = false, message = "Shortcut not found." });
                 plainTextError.ContentType = "text/plain";

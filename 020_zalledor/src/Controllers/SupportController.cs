@@ -224,10 +224,16 @@ namespace zalledor.Controllers
             // The admin is flagged pending until they follow the set-password link sent below.
             newUser.Pending = true;
 
-            // This is an async void call and is not awaited. The response is returned without
-            // waiting for the email to be sent, and any failure in sending never reaches this
-            // action.
-            SendEmailToNewUser(newUser, newSubinstance);
+            // The email is sent before the response, while the request is still live. A failed
+            // send is only logged; the instance is still created and returned.
+            try
+            {
+                await SendEmailToNewUser(newUser, newSubinstance);
+            }
+            catch (Exception ex)
+            {
+                Log.Error("Unable to send Create Instance email", ex);
+            }
 
             return await ReturnInstanceInfo(newSubinstance, session);
         }
@@ -237,7 +243,7 @@ namespace zalledor.Controllers
         /// URL context. The link is built with a value of 1440, which reads as one day if it is in
         /// minutes.
         /// </summary>
-        private async void SendEmailToNewUser(User newUser, SubInstance newSubinstance)
+        private async Task SendEmailToNewUser(User newUser, SubInstance newSubinstance)
         {
             var url = HostUrlFunctions.MakeResetPasswordUrl(HttpContext, newUser, SsoId.Quaratia, 1440, true, 
                 subinstanceHost: HostUrlFunctions.GetAxShareHostSecureUrlForSubInstance(HttpContext, newSubinstance));

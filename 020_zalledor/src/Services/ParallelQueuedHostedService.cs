@@ -68,12 +68,15 @@ public class ParallelQueuedHostedService : QueuedHostedService
     protected virtual bool DrainOnStop => true;
     public override async Task StopAsync(CancellationToken cancellationToken)
     {
-        // First handle any remaining queued work, if required
+        // First stop the background loop, so it takes no more items while the queue is drained
+        await base.StopAsync(cancellationToken);
+
+        // Then handle any remaining queued work, if required
         if (DrainOnStop)
         {
-            // Keeps starting queued items until the queue is empty, still limited to _MaxTasks
+            // Keeps starting queued items until the queue is empty or the stop token is cancelled, still limited to _MaxTasks
             // running at once.
-            while (TaskQueue.GetCount() > 0)
+            while (TaskQueue.GetCount() > 0 && !cancellationToken.IsCancellationRequested)
             {
                 await ProcessQueue(cancellationToken);
             }
@@ -98,8 +101,5 @@ public class ParallelQueuedHostedService : QueuedHostedService
                 }
             }
         }
-        
-        // Last give the underlying service a chance to handle stopping
-        await base.StopAsync(cancellationToken);
     }
 }

@@ -166,7 +166,7 @@ namespace zalledor.Utils {
                 foreach (var (item,offset) in current.parts) {
                     // Skips the reserved uint32 to reach the stored length.
                     archiveStream.Seek(headerOffset + offset + 4, SeekOrigin.Begin);
-                    // A 4-byte buffer of its own: archives of requests running at once are unpacked side by side.
+                    // A buffer per call, as requests running at once unpack their archives side by side.
                     var buffer = new byte[4];
                     await archiveStream.ReadExactlyAsync(buffer, 0, 4);
                     var length = BitConverter.ToUInt32(buffer);
@@ -346,9 +346,6 @@ namespace zalledor.Utils {
                 });
             }
         }
-
-        // Keep this to only 4 bytes, since that is what all offset lookups are designed around
-        private static byte[] BUFFER = new byte[4];
 
         /// <summary>
         /// Uses BitConverter, so the byte order is the machine's, typically little-endian.

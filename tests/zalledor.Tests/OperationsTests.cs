@@ -281,4 +281,19 @@ namespace zalledor.Tests
             return await output + await error;
         }
     }
+
+    // A multipart body that the old-client patch fails on still reaches the next middleware whole.
+    public class PatchedMultipartTests
+    {
+        [Fact]
+        public async Task BodyThePatchFailsOnIsHandedOnFromItsStart()
+        {
+            var context = new Microsoft.AspNetCore.Http.DefaultHttpContext();
+            context.Request.ContentType = "multipart/form-data; boundary=abcdefgh";
+            context.Request.Body = new MemoryStream(System.Text.Encoding.ASCII.GetBytes("x"));
+            string seen = null;
+            await new zalledor.Middleware.PatchRpMultipartFormDataRequestMiddleware(async c => seen = await new StreamReader(c.Request.Body).ReadToEndAsync()).InvokeAsync(context);
+            Assert.Equal("x", seen);
+        }
+    }
 }

@@ -43,8 +43,8 @@ namespace zalledor.Middleware
 		{
 			try
 			{
-				// Any failure while patching is logged and swallowed, and the request continues.
-				// The body may already be partly read at that point.
+				// Any failure while patching is logged and swallowed, and the request continues
+				// with the body rewound where it was buffered.
 				if (IsPossiblyAffected(context.Request))
 				{
 					var request = context.Request;
@@ -59,6 +59,7 @@ namespace zalledor.Middleware
 				Log.Error($"{nameof(TryPatchMultipartFormDataBoundary)} error. Path:{context.Request.Path}. UA:{context.Request.Headers[HeaderNames.UserAgent]}");
 				Guid x = Guid.NewGuid();
 				Log.LogExceptionWithId(x, e);
+				if (context.Request.Body.CanSeek) context.Request.Body.Seek(0, SeekOrigin.Begin);
 			}
 			
 
